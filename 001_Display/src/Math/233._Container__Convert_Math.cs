@@ -1,0 +1,8 @@
+namespace Display.Math;
+
+/// <summary>
+/// Empty holder type with no members or behaviour of its own.
+/// </summary>
+internal class Container_Convert_Math
+{
+}

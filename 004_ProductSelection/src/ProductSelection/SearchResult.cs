@@ -1,0 +1,28 @@
+namespace ProductSelection;
+
+public class SearchResult
+{
+    public int Id { get; set; }
+    public string Catalog { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string Distribution { get; set; } = string.Empty;
+    public string Manufacturer { get; set; } = string.Empty;
+    public string Website { get; set; } = string.Empty;
+    public string IesFileUrl { get; set; } = string.Empty;
+    public string Series { get; set; } = string.Empty;
+    public string BrandAcronym { get; set; } = string.Empty;
+    public string WebPageName { get; set; } = string.Empty;
+    /// <summary>
+    /// Null when the result's kind was not set; the string properties instead start empty rather
+    /// than null.
+    /// </summary>
+    public ResultType? Type { get; set; }
+    public int WebPageId { get; set; }
+}
+
+public enum ResultType
+{
+    Luminaire,
+    Control,
+    SeriesSuggestion
+}

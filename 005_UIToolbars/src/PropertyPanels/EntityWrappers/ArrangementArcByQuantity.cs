@@ -1,0 +1,117 @@
+using System.ComponentModel;
+using System.Text.Json.Serialization;
+using System.Windows;
+using DomainData.Arrangement;
+using DomainData.DrawingEntity;
+using DomainData.Entity;
+using DomainData.Project;
+using DomainData.Utilities;
+using DomainLogic.DesignCommands.Properties;
+using DomainLogic.Services;
+using System;
+
+namespace UIToolbars.PropertyPanels.EntityWrappers
+{
+    /// <summary>
+    /// Both arc wrappers share the display name "Arrangement", but their type keys differ, so a
+    /// mixed selection of the two still forms two groups.
+    /// </summary>
+    [DisplayName("Arrangement")]
+    internal class ArrangementArcByQuantity : IEntityWrap
+    {
+        private readonly Arrangement _arrangement;
+
+        [DisplayName("Explode"), Category("Actions")]
+        public CommandProperty Command { get; } = new CommandProperty { CommandId = "explode", Text = "Explode", Tooltip = "Explode into individual luminaires", IconKey = "Icon_explode" };
+
+        [DisplayName("Edit Arc"), Category("Actions")]
+        public CommandProperty Edit { get; } = new CommandProperty { CommandId = "editarrangementarc", Text = "Edit Arc", Tooltip = "Edit arc arrangement control points", IconKey = "Icon_angle" };
+
+        public ArrangementArcByQuantity(Arrangement arrangement)
+        {
+            _arrangement = arrangement;
+        }
+
+        public IEntity GetEntity(IProjectData data)
+        {
+            _arrangement.Generate(data, null);
+            return _arrangement;
+        }
+
+        [DisplayName("Luminaire"), Category("Luminaire")]
+        public Guid ProductDefinitionId
+        {
+            // An unset luminaire reads as Guid.Empty, and the unset angles below read as 0.
+            get => _arrangement.Settings.ProductDefinitionId ?? Guid.Empty;
+            set => _arrangement.Settings.ProductDefinitionId = value;
+        }
+
+        [DisplayName("Orientation"), Category("Luminaire"), Description("Degree")]
+        public double Orientation
+        {
+            get => _arrangement.Settings.Orientation ?? 0;
+            set => _arrangement.Settings.Orientation = value;
+        }
+
+        [DisplayName("Tilt"), Category("Luminaire"), Description("Degree")]
+        public double Tilt
+        {
+            get => _arrangement.Settings.Tilt ?? 0;
+            set => _arrangement.Settings.Tilt = value;
+        }
+
+        [DisplayName("Roll"), Category("Luminaire"), Description("Degree")]
+        public double Roll
+        {
+            get => _arrangement.Settings.Roll ?? 0;
+            set => _arrangement.Settings.Roll = value;
+        }
+
+        [DisplayName("Height"), Category("Luminaire"), Description("Length")]
+        public double MountingHeight
+        {
+            get => _arrangement.Settings.MountingHeight;
+            set => _arrangement.Settings.MountingHeight = value;
+        }
+
+        [DisplayName("Type"), Category("Arrangement")]
+        public ArrangementMode Mode
+        {
+            // Always reads ByCount, since this wrapper stands for the quantity layout.
+            get => ArrangementMode.ByCount;
+            set
+            {
+                // Any value other than BySpacing keeps the quantity layout. Choosing BySpacing
+                // swaps the strategy, and after that the arrangement is expected to be shown
+                // through ArrangementArcBySpacing.
+                var mode = value == ArrangementMode.BySpacing ? LayoutKind.ArcBySpacing : LayoutKind.ArcByQuantity;
+                _arrangement.SetStrategy(ArrangementStrategyFactory.SetStrategy(mode));
+            }
+        }
+
+        /// <summary>
+        /// Number of luminaires of the object.
+        /// </summary>
+        [DisplayName("Count"), Category("Arc")]
+        public int Count
+        {
+            // An unset row quantity reads as 0.
+            get => _arrangement.Settings.QuantityRow ?? 0;
+            set => _arrangement.Settings.QuantityRow = value;
+        }
+
+        [DisplayName("Center Along Arc"), Category("Arc")]
+        public bool CenterAlongPath
+        {
+            get => _arrangement.Settings.CenterAlongPath;
+            set => _arrangement.Settings.CenterAlongPath = value;
+        }
+
+        [DisplayName("Orient to Path"), Category("Arc")]
+        public bool OrientToPath
+        {
+            get => _arrangement.Settings.OrientToPath;
+            set => _arrangement.Settings.OrientToPath = value;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace UIDrawing.SymbolDesigner.Tree
+{
+    /// <summary>
+    /// Whether selecting a tree node also selects its descendants.
+    /// </summary>
+    public enum SymbolTreeSelectionMode
+    {
+        IncludeDescendants = 0,
+        NodeOnly = 1,
+    }
+}

@@ -1,0 +1,20 @@
+using System.ComponentModel;
+
+namespace DomainData.Arrangement
+{
+	public enum CeilingGridKind
+	{
+		[Description("Open")]
+		Open,
+		[Description("Auto")]
+		Auto,
+		[Description("Auto-Centered")]
+		AutoCentered,
+		[Description("2x2")]
+		TwoByTwo,
+		[Description("2x4")]
+		TwoByFour,
+		[Description("4x2")]
+		FourByTwo
+	}
+}

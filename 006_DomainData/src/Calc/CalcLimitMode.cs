@@ -1,0 +1,10 @@
+namespace DomainData.Calc
+{
+	public enum CalcLimitMode
+	{
+		None,
+		Minimum,
+		Maximum,
+		Custom
+	}
+}

@@ -1,0 +1,13 @@
+namespace DomainData.Display
+{
+    
+    public enum DisplayMode
+    {
+        WireFrame,
+        HiddenLine,
+        Xray,
+        Shaded,
+        Textured,
+        Rendered
+    }
+}

@@ -1,0 +1,9 @@
+namespace DomainData.Display
+{
+    
+    public enum RenderStyle
+    {
+        Default,
+        Grayscale
+    }
+}

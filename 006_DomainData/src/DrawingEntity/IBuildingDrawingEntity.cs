@@ -1,0 +1,7 @@
+namespace DomainData.DrawingEntity
+{
+	public interface IBuildingDrawingEntity
+	{
+		bool IsBuildingDrawingEntity { get; set; }
+	}
+}

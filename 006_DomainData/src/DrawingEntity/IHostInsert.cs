@@ -1,0 +1,11 @@
+using System;
+
+
+namespace DomainData.DrawingEntity
+{
+	public interface IHostInsert
+	{
+		public Guid HostGuid { get; }
+		public Guid LevelGuid { get; }
+	}
+}

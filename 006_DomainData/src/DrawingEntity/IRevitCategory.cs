@@ -1,0 +1,9 @@
+using System;
+
+namespace DomainData.DrawingEntity
+{
+	public interface IRevitCategory
+	{
+		public Guid RevitCategoryId { get;  }
+	}
+}

@@ -1,0 +1,7 @@
+namespace DomainData.DrawingEntity
+{
+	internal interface IRevitRoundTrip
+	{
+		public long RevitInstanceId { get; set; }
+	}
+}

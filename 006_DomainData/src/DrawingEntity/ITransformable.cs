@@ -1,0 +1,7 @@
+namespace DomainData.DrawingEntity
+{
+	public interface ITransformable
+	{
+		public Transform Transform { get; set; }
+	}
+}

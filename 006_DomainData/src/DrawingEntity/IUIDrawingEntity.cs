@@ -1,0 +1,7 @@
+namespace DomainData.DrawingEntity
+{
+	public interface IUIDrawingEntity
+	{
+		bool IsUIDrawingEntity { get; set; }
+	}
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace DomainData.DrawingEntity
+{
+    public class Point : BaseDrawingEntity, IUIDrawingEntity
+    {
+        public enum PointStyle
+        {
+            DOT,
+            CROSS,
+            XCROSS,
+            ASTERISK,
+            DIAMOND,
+            SQUARE,
+            CIRCLE,
+            FILLEDSQUARE,
+            PYRAMID,
+            CUBE,
+            SPHERE,
+            TRIANGLE
+        }
+
+        public Point(Guid drawingId) : base(drawingId) { }
+
+        /// <summary>
+        /// This private constructor has no drawing id.
+        /// </summary>
+        private Point() { }
+
+        public XYZ Location { get; set; }
+
+        public PointStyle Style { get; set; }
+
+        public Color Color { get; set; }
+
+        public bool IsUIDrawingEntity { get; set; }
+
+        /// <summary>
+        /// Moving does not clear the cached bounds, so a BoundingBox already computed keeps the old
+        /// location.
+        /// </summary>
+        public override void Move(XYZ displacement) => Location += displacement;
+
+        public override BoundingBox BoundingBox()
+        {
+            if (_bounds != null) return _bounds;
+
+            _bounds = new BoundingBox();
+            _bounds.Add(Location);
+
+            return _bounds;
+        }
+
+        /// <summary>
+        /// A point has no orientation, so rotation is ignored. Rotating about a basepoint other
+        /// than the point does not move it either.
+        /// </summary>
+        public override void Rotate(XYZ basepoint, double angleInDegrees) { return; }
+
+        public override void ApplyTransform(Transform transform)
+        {
+            // Only the basepoint translation is applied and the rotation is ignored.
+            Location += transform.Basepoint;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DomainData.Project
+{
+	public interface IChangeCoordinator
+	{
+		public IEntityChange WatchChange(IEntityChange change);
+	}
+}

@@ -1,0 +1,26 @@
+namespace DomainLogic.ObjectSnap
+{
+    using System.Collections.Generic;
+    using DomainData.DrawingEntity;
+
+    /// <summary>
+    /// Tries to find a snapping that lies on a Polygon.
+    /// </summary>
+    internal class SnapOnPolygon : ISnapOnEntity
+    {
+        /// <summary>
+        /// Snaps on the polygon's vertex list; the last vertex wraps to the first, so the closing
+        /// edge counts too.
+        /// </summary>
+        public PickPointData? GetSnapOnEntity(XYZ point, XYZ pickOrigin, XYZ pickDirection, IDrawingEntity ent, List<IDrawingEntity> datas, List<XYZ> points, SnapSettings settings)
+        {
+            if (ent is Polygon polygon)
+            {
+                // Uses the default forceZInPlan of true, so plan picks keep the query point's Z.
+                return SnapOnVertexArray.GetSnap(point, pickOrigin, pickDirection, polygon.Id, polygon.Vertices, datas, points, settings);
+            }
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace UI.VisualLighting.Features.Import.Application;
+
+public sealed record CalcGridSummary(
+    Guid   Guid,
+    string Name,
+    string Unit,
+    bool   HasResults,
+    double Avg,
+    double Min,
+    double Max)
+{
+    public IReadOnlyList<CalcGridSceneSummary> SceneSummaries { get; init; } = [];
+    public int   Index       { get; init; }
+    /// <summary>
+    /// Empty without results; otherwise F1 rounds each value, e.g. 412.36 shows as 412.4.
+    /// </summary>
+    public string SummaryText => HasResults
+        ? $"Avg: {Avg:F1}  ·  Min: {Min:F1}  ·  Max: {Max:F1}  {Unit}"
+        : string.Empty;
+}

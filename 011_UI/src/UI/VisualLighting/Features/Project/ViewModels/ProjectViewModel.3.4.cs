@@ -1,0 +1,922 @@
+#nullable enable
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.Extensions.Logging;
+using Autodesk.Revit.DB;
+using VisualRevitAddin.Shared.Extensions;
+using VisualRevitAddin.Core.Threading;
+using Revit.Utilities.Revit;
+using Revit.Utilities.Visual;
+using Revit.Utilities.Visual.ViewComposition;
+using UI.VisualLighting.Common.Filtering;
+using UI.VisualLighting.Features.Project.Application;
+using UI.VisualLighting.Features.Project.Models;
+using UI.VisualLighting.Features.ViewPointCameras.ViewModels;
+using UI.VisualLighting.Features.Project.Services.Animation;
+using UI.VisualLighting.Features.Project.Services.ExternalEvents.Handlers;
+using UI.VisualLighting.Features.Project.Services.Transaction;
+using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Services;
+using UI.VisualLighting.Services.Project;
+using UI.VisualLighting.Services.Status;
+using UI.VisualLighting.Services.ViewManagement;
+using UI.VisualLighting.Services.Tagging;
+using UI.VisualLighting.Services.ViewModels;
+using UI.VisualLighting.Services.Interfaces;
+using UI.VisualLighting.Shell.Abstractions;
+using UI.VisualLighting.Shell.Events;
+using UI.VisualLighting.Shell;
+using UI.VisualLighting.Shell.ViewModels;
+
+namespace UI.VisualLighting.Features.Project.ViewModels;
+
+/// <summary>
+/// ViewModel for the Project page.
+/// </summary>
+public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStateReset, IRequiresExternalEventInit, INavigationAwarePage, IFilterViewModel, IProjectSectionContext, IProjectBoundsStateSync
+{
+    /// <summary>
+    /// Returns true when a view switch is still pending. The current tree selection is then stored
+    /// so it can be replayed after the new view's data loads, and the caller should not apply it
+    /// now.
+    /// </summary>
+    private bool DeferLevelsRoomsSelectionUntilViewSwitchCompletes()
+    {
+        // Zero means no view-switch request is open, so there is nothing to defer.
+        if (_activeViewSelectionRequestVersion == 0)
+            return false;
+
+        // Rooms are stored by their numeric Revit id rather than by node, so the selection can be
+        // matched against the nodes rebuilt by the next load.
+        _deferredViewSwitchRoomIds = _allLevels
+            .SelectMany(level => level.Rooms)
+            .Where(room => room.IsSelected)
+            .Select(room => RevitIdHelper.GetRevitIdValue(room.RoomId))
+            .ToHashSet();
+
+        // Only levels without rooms are stored. For levels with rooms, the selection is fully
+        // described by the room ids.
+        _deferredViewSwitchLevelIds = _allLevels
+            .Where(level => level.Rooms.Count == 0 && level.IsDirectlySelected)
+            .Select(level => RevitIdHelper.GetRevitIdValue(level.LevelId))
+            .ToHashSet();
+
+        _logger.LogDebug(
+            "[ViewSelectionOrder] Deferred Levels/Rooms selection for request {RequestVersion}: rooms={RoomCount}, levels={LevelCount}",
+            _activeViewSelectionRequestVersion,
+            _deferredViewSwitchRoomIds.Count,
+            _deferredViewSwitchLevelIds.Count);
+        return true;
+    }
+
+    private void ApplyDeferredViewSwitchSelectionAfterLoad(int loadVersion)
+    {
+        // Replay needs three things: this load is the latest one, a switch request is still open,
+        // and Revit has confirmed the working view was activated. Otherwise the deferred state is
+        // kept untouched.
+        if (!_loadCoordinator.IsCurrent(loadVersion) ||
+            _activeViewSelectionRequestVersion == 0 ||
+            !_viewSwitchActivationConfirmed)
+        {
+            return;
+        }
+
+        var loadedViewId = _projectDataCache.ActiveViewId;
+        var workingViewId = _viewService.SessionWorkingViewId;
+        // A load can finish before the working view becomes active. A negative working id or a
+        // mismatch means this load describes the old view, so the request stays open for a later
+        // load.
+        if (workingViewId < 0 || loadedViewId != workingViewId)
+        {
+            _logger.LogDebug(
+                "[ViewSelectionOrder] Keeping request {RequestVersion} open after pre-activation load {LoadVersion}: activeView={ActiveViewId}, workingView={WorkingViewId}",
+                _activeViewSelectionRequestVersion,
+                loadVersion,
+                loadedViewId,
+                workingViewId);
+            return;
+        }
+
+        // The request is closed before replaying, so a second load for the same view cannot replay
+        // it twice.
+        _activeViewSelectionRequestVersion = 0;
+        _viewSwitchActivationConfirmed = false;
+        // With nothing deferred, the request is simply closed. No replay happens and no bounds
+        // update is scheduled.
+        if (_deferredViewSwitchRoomIds is null &&
+            !_hasDeferredViewSwitchCeilingChoice &&
+            !_hasDeferredViewSwitchFloorChoice)
+        {
+            return;
+        }
+
+        // The floor or ceiling flags can be set while the id sets are null, so empty sets stand in
+        // and the replay clears the tree.
+        var roomIds = _deferredViewSwitchRoomIds ?? [];
+        var levelIds = _deferredViewSwitchLevelIds ?? [];
+        _deferredViewSwitchRoomIds = null;
+        _deferredViewSwitchLevelIds = null;
+
+        // Suppression stops every checkbox and dropdown change during the replay from scheduling
+        // its own section box update. The previous value is restored rather than forced to false.
+        var previousSuppress = _suppressSectionBoxUpdate;
+        _suppressSectionBoxUpdate = true;
+        try
+        {
+            // The tree is cleared first, so only the deferred ids end up selected.
+            ClearAllTreeSelections();
+            ApplyLevelsRoomsSelection(roomIds, levelIds);
+
+            if (_hasDeferredViewSwitchCeilingChoice)
+            {
+                _userCeilingChoiceIsAuto = _deferredViewSwitchCeilingIsAuto;
+                _userCeilingChoiceValue = _deferredViewSwitchCeilingValue;
+                // Marking the axis records that the user chose this value, so it is treated as an
+                // explicit choice when bounds are computed.
+                _changedDropdownAxes |= (byte)ChangedDropdownAxis.Ceiling;
+            }
+
+            if (_hasDeferredViewSwitchFloorChoice)
+            {
+                _userFloorChoiceIsAuto = _deferredViewSwitchFloorIsAuto;
+                _userFloorChoiceValue = _deferredViewSwitchFloorValue;
+                _changedDropdownAxes |= (byte)ChangedDropdownAxis.Floor;
+            }
+
+            // The options are rebuilt after the user choices are restored, so the dropdowns select
+            // the replayed values.
+            RebuildElevOptions();
+        }
+        finally
+        {
+            _suppressSectionBoxUpdate = previousSuppress;
+        }
+
+        _hasDeferredViewSwitchCeilingChoice = false;
+        _hasDeferredViewSwitchFloorChoice = false;
+
+        _logger.LogDebug(
+            "[ViewSelectionOrder] Replayed deferred selection after load {LoadVersion}: rooms={RoomCount}, levels={LevelCount}, axes={ChangedAxes}",
+            loadVersion,
+            roomIds.Count,
+            levelIds.Count,
+            _changedDropdownAxes);
+        // A single bounds update runs after suppression is lifted. It covers the whole replayed
+        // selection.
+        ScheduleBoundsUpdate();
+    }
+
+    /// <summary>
+    /// Returns false when no state was saved for this section, and nothing is changed in that case.
+    /// The section keys are the same strings as the LevelFilter values.
+    /// </summary>
+    private bool RestorePageFilterState(string section)
+    {
+        if (!_sectionState.TryGetPageFilterState(section, out var state))
+            return false;
+
+        // The backing field is assigned directly so the SearchText setter does not run. Only the
+        // change notification is raised.
+        _searchText = state.SearchText;
+        OnPropertyChanged(nameof(SearchText));
+
+        if (section == "Project")
+        {
+            _selectedLevelName = state.SelectedLevelName;
+
+            var selectionRestore = ResolveLevelsRoomsSelectionForRestore(
+                state.SelectedRoomIds ?? [],
+                state.SelectedLevelIds ?? []);
+
+            _suppressSectionBoxUpdate = true;
+            try
+            {
+                foreach (var level in _allLevels)
+                {
+                    // A level without rooms holds its own check state. A level with rooms derives
+                    // its state from its rooms, so only the change notification is raised for it.
+                    if (level.Rooms.Count == 0)
+                    {
+                        level.CheckState = selectionRestore.LevelIds.Contains(
+                            RevitIdHelper.GetRevitIdValue(level.LevelId));
+                    }
+                    else
+                    {
+                        foreach (var room in level.Rooms)
+                            room.IsSelected =
+                                selectionRestore.RoomIds.Contains(
+                                    RevitIdHelper.GetRevitIdValue(room.RoomId));
+
+                        level.RaiseCheckStateChanged();
+                    }
+
+                    // A null expanded list leaves each level's current expansion as it is.
+                    if (state.ExpandedLevelIds is not null)
+                    {
+                        level.IsExpanded =
+                            state.ExpandedLevelIds.Contains(
+                                RevitIdHelper.GetRevitIdValue(level.LevelId));
+                    }
+                }
+            }
+            finally
+            {
+                // Suppression is forced off here, not restored to a previous value.
+                _suppressSectionBoxUpdate = false;
+            }
+
+            // CheckState null, meaning partially selected, counts as a selection just like true.
+            if (_allLevels.Any(l => l.CheckState != false))
+            {
+                // Restore Floor/Ceiling selection.
+                if (state.UserCeilingChoiceValue.HasValue ||
+                    state.UserCeilingChoiceIsAuto)
+                {
+                    _userCeilingChoiceIsAuto = state.UserCeilingChoiceIsAuto;
+                    _userCeilingChoiceValue = state.UserCeilingChoiceValue;
+                }
+
+                if (state.UserFloorChoiceValue.HasValue ||
+                    state.UserFloorChoiceIsAuto)
+                {
+                    _userFloorChoiceIsAuto = state.UserFloorChoiceIsAuto;
+                    _userFloorChoiceValue = state.UserFloorChoiceValue;
+                }
+
+                // The axes are rebuilt from the fields, not from the saved state. A choice kept
+                // from before the restore still marks its axis.
+                _changedDropdownAxes = (byte)ChangedDropdownAxis.None;
+                if (_userFloorChoiceValue.HasValue || _userFloorChoiceIsAuto)
+                    _changedDropdownAxes |= (byte)ChangedDropdownAxis.Floor;
+                if (_userCeilingChoiceValue.HasValue || _userCeilingChoiceIsAuto)
+                    _changedDropdownAxes |= (byte)ChangedDropdownAxis.Ceiling;
+
+                // Apply if section box already exists; otherwise debounce.
+                if (_viewService.IsSectionBoxModified)
+                {
+                    // The section box was already changed in the view, so only the dropdowns and
+                    // flags are refreshed and no new bounds are applied.
+                    RebuildElevOptions();
+                    OnPropertyChanged(nameof(HasAnySelection));
+                    OnPropertyChanged(nameof(ShowFooterFloorCeiling));
+                    OnPropertyChanged(nameof(ShowResetButton));
+                    OnPropertyChanged(nameof(HasActiveFilter));
+                }
+                else
+                {
+                    ScheduleBoundsUpdate();
+                }
+            }
+            else
+            {
+                RebuildElevOptions();
+                OnPropertyChanged(nameof(HasAnySelection));
+                OnPropertyChanged(nameof(ShowFooterFloorCeiling));
+                OnPropertyChanged(nameof(ShowResetButton));
+            }
+        }
+        else if (section == "Calculation Results")
+        {
+            _analysisSelection.IsDirty = false;
+            // The dirty flag is cleared before the rebuild starts. The rebuild is not awaited.
+            RebuildAnalysisResultItemsAsync().FireAndForget(_logger, nameof(RebuildAnalysisResultItemsAsync));
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// This is the synchronous filter. It cancels any queued background filter so a late result
+    /// cannot overwrite this one.
+    /// </summary>
+    private void ApplyFilter()
+    {
+        _levelsFilterRunner.Cancel();
+        var term = SearchText;
+
+        var filter = LevelFilter;
+        var isResultsMode = filter == "Calculation Results";
+        var isAllMode = filter == "Project" && _selectedLevelName == null;
+
+        var filteredLevels = new List<ComposerLevelNode>();
+
+        foreach (var level in _allLevels)
+        {
+            // Levels without rooms never appear in the filtered tree, in any mode.
+            if (level.Rooms.Count == 0)
+                continue;
+
+            if (isResultsMode)
+            {
+                if (!level.HasAnalysisResults(_analysisSelection.RoomsWithCalculationResults))
+                    continue;
+                if (!level.MatchesSearch(term))
+                    continue;
+                level.ApplyRoomFilterAnalysis(term, _analysisSelection.RoomsWithCalculationResults);
+                if (level.FilteredRooms.Count == 0)
+                    continue;
+            }
+            else
+            {
+                if (!isAllMode && _selectedLevelName != null && level.Name != _selectedLevelName)
+                    continue;
+                if (!level.MatchesSearch(term))
+                    continue;
+                level.ApplyRoomFilter(term);
+            }
+
+            // While a search is active, every matching level is expanded so its hits are visible.
+            if (!string.IsNullOrWhiteSpace(term) && level.Rooms.Count > 0)
+                level.IsExpanded = true;
+            filteredLevels.Add(level);
+        }
+
+        FilteredLevels = filteredLevels;
+    }
+
+    /// <summary>
+    /// The snapshot is taken on the calling thread. The compute step then only reads copies and
+    /// never touches live nodes.
+    /// </summary>
+    private Task QueueLevelsRoomsFilterRefreshAsync()
+    {
+        var snapshot = CreateLevelsRoomsFilterSnapshot();
+        return _levelsFilterRunner.RunAsync(
+            ct => ComputeLevelsRoomsFilter(snapshot, ct),
+            result =>
+            {
+                foreach (var item in result)
+                {
+                    item.Level.SetFilteredRooms(item.FilteredRooms);
+                    if (item.Expand)
+                        item.Level.IsExpanded = true;
+                }
+
+                FilteredLevels = result.Select(item => item.Level).ToList();
+            });
+    }
+
+    private LevelsRoomsFilterSnapshot CreateLevelsRoomsFilterSnapshot()
+    {
+        var levels = _allLevels
+            .Select(level => new LevelFilterItem(
+                level,
+                level.Name,
+                RevitIdHelper.GetRevitIdValue(level.LevelId),
+                level.Rooms.Select(room => new RoomFilterItem(
+                    room,
+                    room.DisplayName,
+                    RevitIdHelper.GetRevitIdValue(room.RoomId))).ToList()))
+            .ToList();
+
+        return new LevelsRoomsFilterSnapshot(
+            levels,
+            SearchText,
+            LevelFilter,
+            _selectedLevelName,
+            ShowTreeView,
+            new HashSet<long>(_analysisSelection.RoomsWithCalculationResults));
+    }
+
+    /// <summary>
+    /// A pure function of the snapshot. Cancellation is checked once per level and surfaces as
+    /// OperationCanceledException.
+    /// </summary>
+    private static List<LevelFilterResult> ComputeLevelsRoomsFilter(
+        LevelsRoomsFilterSnapshot snapshot,
+        CancellationToken cancellationToken)
+    {
+        // The term is trimmed, so padding spaces do not affect matching. A blank term means no
+        // search.
+        var term = snapshot.SearchText?.Trim();
+        var hasSearch = !string.IsNullOrWhiteSpace(term);
+        var isResultsMode = snapshot.LevelFilter == "Calculation Results";
+        var isAllMode = snapshot.LevelFilter == "Project" && snapshot.SelectedLevelName == null;
+        var results = new List<LevelFilterResult>();
+
+        foreach (var level in snapshot.Levels)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            if (level.Rooms.Count == 0)
+                continue;
+
+            List<ComposerRoomNode>? filteredRooms;
+            if (isResultsMode)
+            {
+                if (!level.Rooms.Any(room => snapshot.RoomsWithAnalysisResults.Contains(room.RoomId)))
+                    continue;
+                if (!MatchesLevelSearch(level, term))
+                    continue;
+
+                filteredRooms = level.Rooms
+                    .Where(room => snapshot.RoomsWithAnalysisResults.Contains(room.RoomId))
+                    .Where(room => !hasSearch || room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Select(room => room.Room)
+                    .ToList();
+                if (filteredRooms.Count == 0)
+                    continue;
+            }
+            else
+            {
+                if (!isAllMode && snapshot.SelectedLevelName != null && level.Name != snapshot.SelectedLevelName)
+                    continue;
+                if (!MatchesLevelSearch(level, term))
+                    continue;
+
+                // Null means show all rooms, which is different from an empty list. If only the
+                // level name matched the search, the list can be empty.
+                filteredRooms = hasSearch
+                    ? level.Rooms
+                        .Where(room => room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0)
+                        .Select(room => room.Room)
+                        .ToList()
+                    : null;
+            }
+
+            // The search flag doubles as the expand flag for the result.
+            results.Add(new LevelFilterResult(level.Level, filteredRooms, hasSearch));
+        }
+
+        return results;
+    }
+
+    /// <summary>
+    /// A level matches when its name or any room display name contains the term, compared
+    /// case-insensitively. A blank term matches everything.
+    /// </summary>
+    private static bool MatchesLevelSearch(LevelFilterItem level, string? term)
+    {
+        if (string.IsNullOrWhiteSpace(term))
+            return true;
+
+        return level.Name.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0 ||
+               level.Rooms.Any(room => room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0);
+    }
+
+    /// <summary>
+    /// This refreshes the UI right away and applies bounds after a 300 ms debounce. A new call
+    /// restarts the delay, so three clicks within 300 ms give only one update, for the last
+    /// version.
+    /// </summary>
+    private void ScheduleBoundsUpdate()
+    {
+        // Rebuilding options raises setter changes that lead back here. This guard stops that
+        // recursion.
+        if (_rebuildingOptions)
+            return;
+
+        if (_suppressSectionBoxUpdate)
+            return;
+
+        // The selection is captured before the pending mark, so the pending apply refers to this
+        // selection.
+        CaptureCommittedLevelsRoomsSelection();
+
+        _boundsCoordinator.MarkPendingApply();
+
+        RebuildElevOptions();
+        OnPropertyChanged(nameof(HasAnySelection));
+        OnPropertyChanged(nameof(ShowFooterFloorCeiling));
+        OnPropertyChanged(nameof(ShowResetButton));
+        OnPropertyChanged(nameof(HasActiveFilter));
+
+        // Taking a new version makes any update already in flight stale. Those updates stop at
+        // their next version check.
+        var version = _boundsCoordinator.BeginUpdate();
+        var cts = _boundsCoordinator.BeginDebounce();
+        Task.Delay(300, cts.Token)
+            .ContinueWith(t =>
+            {
+                if (t.IsCanceled)
+                    return;
+
+                // This runs on the thread pool and is not awaited. Failures inside are not
+                // observed here.
+                _ = UpdateBoundsAsync(version);
+            }, TaskScheduler.Default)
+            .Observe(_logger, nameof(ScheduleBoundsUpdate));
+    }
+
+    /// <summary>
+    /// Every await is followed by a version check, so results from a superseded request are dropped
+    /// before they touch state.
+    /// </summary>
+    private async Task UpdateBoundsAsync(int version)
+    {
+        if (version != _boundsCoordinator.CurrentVersion)
+            return;
+
+        bool anyLevelSelected = _allLevels.Any(l => l.CheckState != false);
+        // With nothing selected, the working view strategy is applied, the room box is cleared and
+        // floor and ceiling return to auto.
+        if (!anyLevelSelected)
+        {
+            // This is assigned only inside the Revit executor callback and is not read afterwards.
+            bool resetWorkingView;
+            await RunOnRevitExecutorAsync(() =>
+            {
+                resetWorkingView = ApplyWorkingView3DSectionBoxStrategy();
+            });
+            if (version != _boundsCoordinator.CurrentVersion)
+                return;
+
+            _levelsUpdateCoordinator.SetWarning(null);
+            _stagingService.ClearRoomBBox();
+            ResetCeilingFloorToAuto();
+            await FetchCandidatesAsync(version);
+            return;
+        }
+
+        var selections = BuildSelectionEntries();
+
+        // This applies only in tree view. If any selected room lacks a bounding box, the current
+        // view's section box is used instead of computing bounds.
+        bool anyRoomMissingBbox = ShowTreeView &&
+            _allLevels.SelectMany(l => l.Rooms).Any(r => r.IsSelected && !r.BboxMinX.HasValue);
+
+        if (anyRoomMissingBbox)
+        {
+            _levelsUpdateCoordinator.SetWarning(null);
+            var updateResult =
+                await _sectionBoxBridge.UpdateSectionBoxFromCurrentViewAsync();
+            if (version != _boundsCoordinator.CurrentVersion)
+                return;
+
+            if (updateResult.Succeeded)
+            {
+                await RunOnRevitExecutorAsync(() => _boundsOrchestrator.LoadCandidatesFromSection(
+                    (data, cache) =>
+                    {
+                        UseProjectData(data);
+                        return true;
+                    }));
+
+                if (version == _boundsCoordinator.CurrentVersion)
+                    await FetchCandidatesAsync(version);
+            }
+
+            // The elevation fallback runs whether or not the section box update succeeded.
+            await ApplyRoomMinElevationFallbackAsync(updateResult, version);
+
+            return;
+        }
+
+        var result = await _boundsOrchestrator.ComputeBoundsAsync(
+            selections,
+            _userFloorChoiceIsAuto,
+            _userFloorChoiceValue,
+            _userCeilingChoiceIsAuto,
+            _userCeilingChoiceValue,
+            version);
+
+        if (version != _boundsCoordinator.CurrentVersion)
+            return;
+
+        // A null result means the room boundaries could not be resolved. A warning is shown and
+        // the section box is left unchanged.
+        if (result == null)
+        {
+            _levelsUpdateCoordinator.SetWarning(LevelsUpdateService.RoomBoundaryWarning);
+            return;
+        }
+
+        var (bounds, computedFloorZ, computedCeilingZ) = result;
+
+        _levelsUpdateCoordinator.SetWarning(null);
+
+        // The dropdown follows the computed Z only when that exact double appears among the option
+        // values. Otherwise the current selection stays.
+        var elevOptionValues = new HashSet<double>(
+            _floorOptions.Concat(_ceilingOptions).Select(c => c.Value));
+
+        _suppressSectionBoxUpdate = true;
+        try
+        {
+            if (computedFloorZ.HasValue &&
+                elevOptionValues.Contains(computedFloorZ.Value) &&
+                _selectedFloorOption?.Value != computedFloorZ.Value)
+            {
+                // The backing fields are assigned directly, so selecting an option here does not
+                // start another bounds update.
+                _selectedFloorOption = _floorOptions
+                    .FirstOrDefault(c => c.Value == computedFloorZ.Value);
+            }
+
+            if (computedCeilingZ.HasValue &&
+                elevOptionValues.Contains(computedCeilingZ.Value) &&
+                _selectedCeilingOption?.Value != computedCeilingZ.Value)
+            {
+                _selectedCeilingOption = _ceilingOptions
+                    .FirstOrDefault(c => c.Value == computedCeilingZ.Value);
+            }
+        }
+        finally
+        {
+            _suppressSectionBoxUpdate = false;
+        }
+
+        await RunOnRevitExecutorAsync(() =>
+        {
+            // The isolation policy gets the first chance to apply the bounds. The plain section
+            // bounds are applied only when the policy declines.
+            if (_applyIsolatedBoundsInWorkingViewWhenOpenPolicy.Apply(bounds, IsolationStatus))
+                return true;
+
+            return _applySectionBounds.Execute(bounds);
+        });
+        if (version != _boundsCoordinator.CurrentVersion)
+            return;
+
+        _stagingService.ClearRoomBBox();
+
+        await FetchCandidatesAsync(version);
+        if (version != _boundsCoordinator.CurrentVersion)
+            return;
+
+        await UpdateIsolatedBoundsElevationAsync(version, bounds);
+    }
+
+    /// <summary>
+    /// Refreshes the elevation labels for the isolated view. The measured section box takes
+    /// priority over the passed bounds.
+    /// </summary>
+    private async Task UpdateIsolatedBoundsElevationAsync(int version, BoundingBoxXYZ? fallbackBounds)
+    {
+        var elevationResult = await ViewSectionBoxMeasurementService.TryRefreshIsolatedSectionBoundsFromElevationAsync();
+        if (version != _boundsCoordinator.CurrentVersion)
+            return;
+
+        var elevationBounds = elevationResult.SectionBoxBounds ?? fallbackBounds;
+        // With no bounds or no levels, the elevation display is cleared instead of showing stale
+        // values.
+        if (elevationBounds == null || _allLevels.Count == 0)
+        {
+            ClearIsolatedElevationDisplay();
+            return;
+        }
+
+        IReadOnlyList<ViewSectionBoxElevationModel> models = [];
+        await RunOnRevitExecutorAsync(() =>
+        {
+            models = _viewSectionBoxElevationService.Build(
+                    _allLevels,
+                    floorComposerLevelName => MeasureLevelElevation(floorComposerLevelName, elevationBounds));
+        });
+
+        if (version != _boundsCoordinator.CurrentVersion)
+            return;
+
+        IsolatedElevLevels = _viewSectionBoxElevationMapper.MapLevels(models);
+        IsolatedElevMinLabels = _viewSectionBoxElevationMapper.MapMinLabels(models);
+        IsolatedElevMaxLabels = _viewSectionBoxElevationMapper.MapMaxLabels(models);
+    }
+
+    /// <summary>
+    /// Candidates are fetched only for rooms not yet loaded that have a full XY box and both floor
+    /// and ceiling elevations.
+    /// </summary>
+    private List<ComposerRoomNode> GetRoomsNeedingCandidates(
+        IEnumerable<ComposerRoomNode> rooms) =>
+        rooms.Where(r => !r.CandidatesLoaded
+            && r.BboxMinX.HasValue && r.BboxMinY.HasValue
+            && r.BboxMaxX.HasValue && r.BboxMaxY.HasValue
+            && r.FloorElevFt.HasValue && r.CeilingElevFt.HasValue)
+            .ToList();
+
+    private async Task FetchCandidatesForRoomsAsync(List<ComposerRoomNode> roomsNeedingCandidates)
+    {
+        if (roomsNeedingCandidates.Count == 0)
+            return;
+
+        // A short 100 ms pause is taken before the query.
+        await Task.Delay(100);
+
+        // Ids of zero or less are dropped and duplicates removed before querying the active view.
+        long[] roomIds = roomsNeedingCandidates
+            .Select(r => RevitIdHelper.GetRevitIdValue(r.RoomId))
+            .Where(id => id > 0)
+            .Distinct()
+            .ToArray();
+
+        var response = await _tagLocationQueryBridge.GetCandidatesAsync(
+            _projectDataCache.ActiveViewId,
+            roomIds);
+
+        // A null response or null map leaves every room untouched.
+        if (response?.Candidates == null)
+            return;
+
+        // Suppression keeps candidate changes on the nodes from scheduling bounds updates. It is
+        // not wrapped in try/finally.
+        _suppressSectionBoxUpdate = true;
+        foreach (var nodeRoom in roomsNeedingCandidates)
+        {
+            long roomId = RevitIdHelper.GetRevitIdValue(nodeRoom.RoomId);
+            if (roomId <= 0 || !response.Candidates.TryGetValue(roomId, out var cached))
+                continue;
+
+            nodeRoom.ApplyCandidates(cached);
+        }
+        _suppressSectionBoxUpdate = false;
+    }
+
+    private List<ViewComposerSelection> BuildSelectionEntries()
+    {
+        // When the calculation results view has an analysis selection, it replaces the tree
+        // selection entirely.
+        if (ShowCalculationResultsView && HasAnalysisSelection)
+            return BuildAnalysisSelectionEntries(_selectedAnalysisComboItem, relaxToView: true);
+
+        var list = new List<ViewComposerSelection>();
+
+        foreach (var level in _allLevels)
+        {
+            if (level.Rooms.Count == 0)
+            {
+                // A directly selected level without rooms requests its full level range.
+                if (level.IsDirectlySelected)
+                {
+                    list.Add(new ViewComposerSelection
+                    {
+                        LevelId = level.LevelId,
+                        UseFullLevelRange = true,
+                        RoomIds = Array.Empty<ElementId>()
+                    });
+                }
+                continue;
+            }
+
+            var selectedRoomIds = level.Rooms
+                .Where(r => r.IsSelected)
+                .Select(r => r.RoomId)
+                .ToList();
+
+            if (selectedRoomIds.Count == 0)
+                continue;
+
+            list.Add(new ViewComposerSelection
+            {
+                LevelId = level.LevelId,
+                UseFullLevelRange = level.CheckState ?? false,
+                RoomIds = selectedRoomIds,
+                OverrideCeilingZ = _selectedCeilingOption?.Value,
+                OverrideFloorZ = _selectedFloorOption?.Value
+            });
+        }
+
+        return list;
+    }
+
+    private void CancelDebounce() =>
+        _boundsCoordinator.CancelDebounce();
+
+    private async Task CleanupAndRestoreAsync(
+        ElementId viewId,
+        bool originalWasActive,
+        BoundingBoxXYZ? originalBounds)
+    {
+        await RunOnRevitExecutorAsync(() =>
+        {
+            // If the original view was active, it is switched back to instead of restoring bounds.
+            // Otherwise the cached 3D section box takes priority over the passed bounds.
+            if (originalWasActive)
+            {
+                ActiveViewRequestExecutor.TryControlExecutor(
+                    _externalEventRequests.SwitchActiveViewHandler.Run,
+                    viewId,
+                    _logger,
+                    nameof(ExternalEventRequestExecutorExtensions.SwitchActiveViewHandler),
+                    "[ViewSwitch] SwitchActiveViewHandler restore left ExternalEvent busy");
+                return;
+            }
+
+            var sm3d = _projectDataCache.ActiveViewSectionBox3d;
+            if (sm3d.HasValue)
+            {
+                _applySectionBounds.Execute(sm3d.Value);
+                return;
+            }
+
+            if (originalBounds != null)
+                _applySectionBounds.Execute(originalBounds);
+        });
+    }
+
+    public void SyncBoundsStateFromCoordinator(ViewStateDiff? diff)
+    {
+        if (diff?.NewState is null)
+            return;
+        // State changes that arrive while this page is navigated away are ignored.
+        if (_isNavigatedAway)
+            return;
+
+        var state = diff.NewState;
+
+        if (diff.SectionBoxChanged)
+        {
+            IsSectionBoxModified = _viewService.IsSectionBoxModified;
+
+            // When the view's section box is back to unmodified, the remembered room selection for
+            // that view is dropped.
+            if (!IsSectionBoxModified)
+            {
+                ClearLevelsRoomsSelectionMemoryForViewReset();
+            }
+
+            if (state.IsSectionBoxActive)
+            {
+                // The dropdowns follow the live Z only when the box differs from the one last
+                // applied here, meaning it was changed in the view.
+                if (!LastKnownSectionBoxMatchesAppliedBounds())
+                {
+                    SyncElevDropdownToLiveZ(CeilingOptions, state.MaxZ,
+                        isCeiling: true);
+                    SyncElevDropdownToLiveZ(FloorOptions, state.MinZ,
+                        isCeiling: false);
+                }
+            }
+            else
+            {
+                _liveSyncedCeilingZ = null;
+                _liveSyncedFloorZ = null;
+            }
+
+            if (IsGuidedWorkflowActive || ViewPageVm.Export.IsGuidedExportWalkthroughComplete)
+                RefreshGuidedBoundsSummaryFromCurrentViewAsync(state.IsSectionBoxActive).FireAndForget(_logger, nameof(RefreshGuidedBoundsSummaryFromCurrentViewAsync));
+            else
+            {
+                RecomputeOutOfViewBoundsAsync().FireAndForget(_logger, nameof(RecomputeOutOfViewBoundsAsync));
+            }
+
+            RefreshOrClearAnalysisDisplayForCurrentSectionAsync().FireAndForget(_logger, nameof(RefreshOrClearAnalysisDisplayForCurrentSectionAsync));
+        }
+
+        if (diff.ScopeBoxAssignmentChanged && IsGuidedSectionBoxScope)
+        {
+            LoadScopeBoxOptionsAsync().FireAndForget(_logger, nameof(LoadScopeBoxOptionsAsync));
+        }
+    }
+
+    public void BeginUserViewSwitch(long sourceViewId)
+    {
+        // Interlocked.Increment produces a unique, non-zero version, because zero is reserved for
+        // "no open request".
+        var requestVersion = Interlocked.Increment(ref _viewSelectionRequestVersion);
+        // Selections are reset before the new version is recorded, so the reset is not deferred by
+        // this request.
+        ResetSelectionsForSourceViewSwitch();
+
+        _activeViewSelectionRequestVersion = requestVersion;
+        _viewSwitchActivationConfirmed = false;
+        _deferredViewSwitchRoomIds = null;
+        _deferredViewSwitchLevelIds = null;
+        _hasDeferredViewSwitchCeilingChoice = false;
+        _hasDeferredViewSwitchFloorChoice = false;
+
+        _logger.LogDebug(
+            "[ViewSelectionOrder] Started request {RequestVersion} for source view {SourceViewId}",
+            requestVersion,
+            sourceViewId);
+    }
+
+    public void CancelUserViewSwitch()
+    {
+        if (_activeViewSelectionRequestVersion == 0)
+            return;
+
+        _logger.LogDebug(
+            "[ViewSelectionOrder] Cancelled request {RequestVersion} before working-view activation",
+            _activeViewSelectionRequestVersion);
+        ClearUserViewSwitchRequest();
+    }
+
+    public void ConfirmUserViewSwitchActivation(long workingViewId)
+    {
+        // A confirmation that arrives after a cancel, or with no request open, is ignored.
+        if (_activeViewSelectionRequestVersion == 0)
+            return;
+
+        _viewSwitchActivationConfirmed = true;
+        _logger.LogDebug(
+            "[ViewSelectionOrder] Confirmed Revit activation for request {RequestVersion}: workingView={WorkingViewId}",
+            _activeViewSelectionRequestVersion,
+            workingViewId);
+    }
+
+    private void ClearUserViewSwitchRequest()
+    {
+        _activeViewSelectionRequestVersion = 0;
+        _viewSwitchActivationConfirmed = false;
+        _deferredViewSwitchRoomIds = null;
+        _deferredViewSwitchLevelIds = null;
+        _hasDeferredViewSwitchCeilingChoice = false;
+        _hasDeferredViewSwitchFloorChoice = false;
+    }
+
+}

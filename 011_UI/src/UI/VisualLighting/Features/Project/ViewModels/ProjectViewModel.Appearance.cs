@@ -1,0 +1,85 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Microsoft.Extensions.Logging;
+using UI.VisualLighting.Common.Constants;
+using UI.VisualLighting.Features.Project.Services.UI;
+using UI.VisualLighting.Features.Project.Services.Lighting;
+using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Services.Loading;
+using UI.VisualLighting.Services.Revit;
+using UI.VisualLighting.Services.DataServices;
+using UI.VisualLighting.Services.ViewManagement;
+using UI.VisualLighting.Services.ViewOperations;
+using UI.VisualLighting.Services.Documents;
+using UI.VisualLighting.Services.Interfaces;
+using UI.VisualLighting.Interfaces;
+using UI.VisualLighting.Services.Geometry;
+using View   = Autodesk.Revit.DB.View;
+using Viewport = Autodesk.Revit.DB.Viewport;
+using wf = System.Windows.Forms;
+
+namespace UI.VisualLighting.Features.Project.ViewModels;
+
+public sealed partial class ProjectViewModel
+{
+    /// <summary>Whether to hide demolished (or, without phasing, excluded) fixtures.
+    /// Delegates to <see cref="ProjectFixtureAppearance"/>.
+    /// </summary>
+    public bool HideDemolished
+    {
+        get => _appearanceService.HideDemolished;
+        set
+        {
+            // The equality check stops WPF two-way binding from repeating the filter pass and the
+            // notifications when the value has not changed.
+            if (_appearanceService.HideDemolished == value) return;
+            _appearanceService.ApplyHideDemolished(value);
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(HideDemolishedLabel));
+            OnPropertyChanged(nameof(HideDemolishedDescription));
+            OnPropertyChanged(nameof(HasActiveFixtureFilters));
+            OnPropertyChanged(nameof(HasActiveFilter));
+            // The fixture list is filtered again after the notifications so that the filter reads
+            // the new flag.
+            FilterLightingFixtures();
+        }
+    }
+
+    /// <summary>Phase-aware label for the demolished/excluded filter shown in the Fixture Filter menu.</summary>
+    public string HideDemolishedLabel => UsePhasing ? "Hide Demolished Lights" : "Hide Excluded Lights";
+
+    /// <summary>Phase-aware tooltip for the demolished/excluded filter.</summary>
+    public string HideDemolishedDescription => UsePhasing ? "Hide replaced/demolished lights" : "Hide replaced/excluded lights";
+
+    /// <summary>Toggle — hides fixtures of the active mode whose photometry file is missing or has <c>FILE_NOT_FOUND</c>.
+    /// Delegates to <see cref="ProjectFixtureAppearance"/>.</summary>
+    public bool HideGenericPhotometry
+    {
+        get => _appearanceService.HideGenericPhotometry;
+        set
+        {
+            if (_appearanceService.HideGenericPhotometry == value) return;
+            _appearanceService.ApplyHideGenericPhotometry(value);
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(HasActiveFixtureFilters));
+            OnPropertyChanged(nameof(HasActiveFilter));
+            OnPropertyChanged(nameof(FixtureEmptyStateText));
+            FilterLightingFixtures();
+            // Applying the setting to the Revit view runs without being awaited; failures are only
+            // logged, so the setter returns before the view has changed.
+            ApplyHideFixturesWithoutIesToActiveViewAsync(value).FireAndForget(_logger, nameof(ApplyHideFixturesWithoutIesToActiveViewAsync));
+        }
+    }
+
+    /// <summary>True when any lighting fixture filter (demolished, generic photometry, or fixture search) is active.</summary>
+    public bool HasActiveFixtureFilters
+    {
+        get => _hasActiveFixtureFilters;
+        private set
+        {
+            if (_hasActiveFixtureFilters == value) return;
+            _hasActiveFixtureFilters = value;
+            OnPropertyChanged();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Turbolift.WarpClasses
+{
+  /// <summary>
+  /// Reply to a SendCommandAsync call.
+  /// </summary>
+  public enum AcknowledgmentStatus
+  {
+    Acknowledged,
+    Busy,
+    InvalidRequest,
+    Error
+  }
+}
