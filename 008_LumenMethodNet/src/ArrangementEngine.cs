@@ -115,7 +115,7 @@ public class ArrangementEngine
     /// back to FixtureCountWithConstraints. Unlike the count-only path, room and fixture sizes must
     /// be strictly positive here.
     /// </summary>
-    public static Layout LayoutWithUserConstraints(int FixtureCount, double roomX, double roomY, double luminaireX, double luminaireY, double gridX, double gridY, int NumRows, int NumCols, double Xspacing, double Yspacing)
+    public static Layout LayoutWithUserConstraints(int FixtureCount, double roomX, double roomY, double luminaireX, double luminaireY, double gridX, double gridY, int NumRows = 0, int NumCols = 0, double Xspacing = 0, double Yspacing = 0)
     {
         if (FixtureCount < 0)
         {

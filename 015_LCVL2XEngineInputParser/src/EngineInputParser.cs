@@ -210,6 +210,11 @@ namespace LC.VL2X.EngineInputParser
             private float _GlazingThickness;
             public float GlazingThickness => _GlazingThickness;
 
+            // Numbers the groups that hold surfaces from 1 in file order; SurfacesPrimitive starts
+            // a new group entry whenever this changes.
+            private int _GroupIndex = 0;
+            public int GroupIndex => _GroupIndex;
+
 
             // Entity tracking (Loop counters)
             private int _SurfaceCounter = 0;
@@ -234,6 +239,7 @@ namespace LC.VL2X.EngineInputParser
                     
                     if (_GroupSurfaceCounter < _NumberOfSurfacesInCurrentGroup)
                     {
+                        if (_GroupSurfaceCounter == 0) _GroupIndex += 1;
                         _ID = _reader.ReadInt32();
                         var vertexCount = _reader.ReadInt32();
 

@@ -122,6 +122,12 @@ namespace CYRINO.Photom
         public GenericPhotoData(string iesFilepath, Units outputUnits, float minDimension)
             : this(iesFilepath, outputUnits, minDimension, minDimension, minDimension) { }
 
+        // The engine input parser names a photometric file by path alone. Its name field is padded
+        // to a fixed width; Windows drops trailing spaces when it opens a path, and trimming them
+        // here does the same on every platform.
+        public GenericPhotoData(string iesFilepath)
+            : this(iesFilepath.TrimEnd(' ', '\0'), Units.Feet, 0) { }
+
         public GenericPhotoData(byte[] byteArray, Units outputUnits, float minWidth, float minLength, float minHeight)
             : this(outputUnits, minWidth, minLength, minHeight)
         {

@@ -23,7 +23,7 @@ namespace Utilities.Strings
         /// </summary>
         /// <param name="num">the column number.</param>
         /// <returns>Return the column corresponding to a number</returns>
-        public static string ConvertInttoAlpha(int num)
+        public static string ConvertInttoAlpha(this int num)
         {
             StringBuilder result = new StringBuilder();
             // Columns count from 1 with no zero digit, so each step subtracts 1 before taking the

@@ -1,0 +1,7 @@
+namespace LumenMethodNet;
+
+public enum LengthUnit
+{
+    Feet,
+    Meters
+}
