@@ -7,6 +7,23 @@ namespace DomainData.Arrangement
 		[Description("By Spacing")]
 		BySpacing,
 		[Description("By Quantity")]
-		ByQuantity
+		ByQuantity,
+		// Names other parts use for the same modes.
+		Spacing = BySpacing,
+		SetBySpacing = BySpacing,
+		SpecifyRowSpacing = BySpacing,
+		Quantity = ByQuantity,
+		ByCount = ByQuantity,
+		SetByQuantity = ByQuantity,
+		SpecifyQuantity = ByQuantity,
+		OverallQuantity = ByQuantity,
+		[Description("Linear")]
+		Linear,
+		[Description("Rectangle")]
+		Rectangle,
+		[Description("Columns")]
+		ManualRectangularColumn,
+		[Description("Rows")]
+		ManualRectangularRow
 	}
 }

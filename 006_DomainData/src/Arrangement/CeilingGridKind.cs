@@ -15,6 +15,14 @@ namespace DomainData.Arrangement
 		[Description("2x4")]
 		TwoByFour,
 		[Description("4x2")]
-		FourByTwo
+		FourByTwo,
+		[Description("600 x 600")]
+		SmallRounded,
+		[Description("1200 x 1200")]
+		Standard,
+		[Description("2400 x 2400")]
+		Large,
+		[Description("Custom")]
+		Custom
 	}
 }

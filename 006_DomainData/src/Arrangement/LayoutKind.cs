@@ -17,6 +17,26 @@ namespace DomainData.Arrangement
 		[Description("Arc By Quantity")]
 		ArcByQuantity,
 		[Description("Circle By Quantity")]
-		CircleByQuantity
+		CircleByQuantity,
+		// Names other parts use for the same layouts.
+		ByQuantity = RectangularByQuantity,
+		BySpacing = RectangularBySpacing,
+		Rectangular = RectangularBySpacing,
+		AlongPath = PathBySpacing,
+		LinearPath = PathBySpacing,
+		AlongPathQuantity = PathByQuantity,
+		LinearPathQty = PathByQuantity,
+		AlongArc = ArcBySpacing,
+		Spacing = ArcBySpacing,
+		AlongArcQuantity = ArcByQuantity,
+		Quantity = ArcByQuantity,
+		AlongCircleQuantity = CircleByQuantity,
+		Circle = CircleByQuantity,
+		// Further kinds; a strategy factory that does not know them places by quantity.
+		Radial,
+		Row,
+		Column,
+		Fixed,
+		Uniform
 	}
 }

@@ -13,6 +13,8 @@ namespace DomainData.Arrangement
 		[Description("Inside")] 
 		Inset = 1,
 		[Description("On Boundary")]
-		OnEdge = 2
+		OnEdge = 2,
+		/// <summary>The same as OnEdge.</summary>
+		Edge = OnEdge
 	}
 }

@@ -1,5 +1,4 @@
 using DomainData.DrawingEntity;
-using DomainData.FileWrappers;
 
 namespace DomainData.Arrangement;
 

@@ -5,6 +5,10 @@ namespace DomainData.Calc
 		None,
 		Minimum,
 		Maximum,
-		Custom
+		Custom,
+		// Names other parts use for the same modes.
+		Min = Minimum,
+		Max = Maximum,
+		CustomValue = Custom
 	}
 }

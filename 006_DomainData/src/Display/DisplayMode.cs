@@ -8,6 +8,20 @@ namespace DomainData.Display
         Xray,
         Shaded,
         Textured,
-        Rendered
+        Rendered,
+        BackgroundColor,
+        Drawing,
+        HighContrast,
+        Model,
+        OnLineSolid,
+        Outlined,
+        Photometric,
+        Photoreal,
+        RayTrace,
+        Rendering,
+        ShadingWithEdges,
+        Solid,
+        /// <summary>The same as WireFrame.</summary>
+        Wireframe = WireFrame,
     }
 }

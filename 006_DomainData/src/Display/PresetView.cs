@@ -12,6 +12,8 @@ namespace DomainData.Display
 		NorthEast = 6,
 		SouthWest = 7,
 		SouthEast = 8,
-		RCP = 9
+		RCP = 9,
+		/// <summary>The view a drawing opens in: the plan.</summary>
+		Default = Plan
 	}
 }

@@ -4,6 +4,8 @@ namespace DomainData.Display
     public enum RenderStyle
     {
         Default,
-        Grayscale
+        Grayscale,
+        /// <summary>The same as Grayscale: brightness shown as grey.</summary>
+        FalseColor = Grayscale
     }
 }

@@ -13,7 +13,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using static DomainData.Calc.Point;
-using Point = DomainData.Calc.Point;
 
 namespace DomainData.DrawingEntity;
 
@@ -36,7 +35,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
 
     private CalcGrid() : base(Array.Empty<XY>(), Guid.Empty)
     {
-        this.CalcPoints = Array.Empty<Point>();
+        this.CalcPoints = Array.Empty<Calc.Point>();
     }
 
 
@@ -118,11 +117,11 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
             }
         }
     }
-    private readonly Dictionary<Guid, Point.CalcValueType> _displayedValues = new Dictionary<Guid, CalcValueType>();
+    private readonly Dictionary<Guid, Calc.Point.CalcValueType> _displayedValues = new Dictionary<Guid, CalcValueType>();
 
     [DisplayName("Value Kind")]
     [Category("DEBUG")]
-    public Point.CalcValueType DisplayedValues => _displayedValues.ContainsKey(DisplayedScene)
+    public Calc.Point.CalcValueType DisplayedValues => _displayedValues.ContainsKey(DisplayedScene)
             ? _displayedValues[DisplayedScene]
             : CalcValueType.NotSet;
 
@@ -141,7 +140,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
     }
     private Guid displayedScene;
 
-    public Point[] CalcPoints { get; private set; }
+    public Calc.Point[] CalcPoints { get; private set; }
 
     [DisplayName("Text Size")]
     [Description("Length")]
@@ -294,10 +293,10 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
         }
     }
 
-    internal IReadOnlyList<Point> GetCalcPoints()
+    internal IReadOnlyList<Calc.Point> GetCalcPoints()
     {
         // The wrapper is read-only, but the Point objects in it can still be changed.
-        return ((IList<Point>)CalcPoints).AsReadOnly();
+        return ((IList<Calc.Point>)CalcPoints).AsReadOnly();
     }
 
 
@@ -566,14 +565,25 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
     {
         NotCalculated,
         Calculated,
-        Stale
+        Stale,
+        StaleClean,
+        StaleDirty,
+        NeedRendering,
+        Incomplete,
+        Updating,
+        Unsupported,
+        // Names other parts use for the same states.
+        None = NotCalculated,
+        Unset = NotCalculated,
+        Solved = Calculated,
+        Success = Calculated,
     }
 
 
     internal int RowCount => rows;
     internal int ColumnCount => columns;
 
-    private static Point[] GenerateCalcPoints(CalcGrid grid)
+    private static Calc.Point[] GenerateCalcPoints(CalcGrid grid)
     {
         double polyMinX = grid.Vertices.Select(x => x.X).Min();
         double polyMinY = grid.Vertices.Select(x => x.Y).Min();
@@ -583,7 +593,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
         double offsetX = Offset(polyMaxX - polyMinX, grid.ColumnSpacing);
         double offsetY = Offset(polyMaxY - polyMinY, grid.RowSpacing);
 
-        List<Point> points = new List<Point>();
+        List<Calc.Point> points = new List<Calc.Point>();
         grid.rows = 0;
         grid.columns = 0;
         // This builds a simple lattice aligned to the bounding box, centred with Offset. Rows are
@@ -597,7 +607,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 {
                     if (grid.columns == 0)
                         grid.rows++;
-                    points.Add(new Point { Location = location });
+                    points.Add(new Calc.Point { Location = location });
                 }
             }
             // A column counts even if none of its points fell inside the polygon.
@@ -606,7 +616,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
         return points.ToArray();
     }
 
-    private static Point[] GenerateCalcPointsAdvanced(CalcGrid grid)
+    private static Calc.Point[] GenerateCalcPointsAdvanced(CalcGrid grid)
     {
         // Points are tested against the boundary shrunk inward by a quarter of the smaller
         // spacing. With 2.0 by 2.0 spacing the boundary moves in by 0.5, so no point sits on or
@@ -626,7 +636,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 maxDist = d;
         }
 
-        List<Point> points = new List<Point>();
+        List<Calc.Point> points = new List<Calc.Point>();
         grid.rows = 0;
         grid.columns = 0;
 
@@ -650,7 +660,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 {
                     x_incrments.Add(cl);
                     y_incrments.Add(tr);
-                    points.Add(new Point { Location = _pt });
+                    points.Add(new Calc.Point { Location = _pt });
                 }
                 if (cm > 0)
                 {
@@ -658,7 +668,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                     if (PointInsideClipBounds(clipPolygons, _pt))
                     {
                         x_incrments.Add(-cl);
-                        points.Add(new Point { Location = _pt });
+                        points.Add(new Calc.Point { Location = _pt });
                     }
                 }
                 if (rw > 0)
@@ -667,7 +677,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                     if (PointInsideClipBounds(clipPolygons, _pt))
                     {
                         y_incrments.Add(-tr);
-                        points.Add(new Point { Location = _pt });
+                        points.Add(new Calc.Point { Location = _pt });
                     }
                 }
                 if (cm > 0 && rw > 0)
@@ -675,7 +685,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                     _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(grid.GridCenter.X - (cm * grid.columnSpacing), grid.GridCenter.Y - (rw * grid.rowSpacing)));
                     if (PointInsideClipBounds(clipPolygons, _pt))
                     {
-                        points.Add(new Point { Location = _pt });
+                        points.Add(new Calc.Point { Location = _pt });
                     }
                 }
                 rw++;

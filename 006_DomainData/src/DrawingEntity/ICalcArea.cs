@@ -1,4 +1,3 @@
-using DomainData.Calc.Standards;
 using DomainData.Entity;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using DomainData.DrawingEntity.Protocols;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

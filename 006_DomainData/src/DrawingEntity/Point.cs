@@ -19,7 +19,29 @@ namespace DomainData.DrawingEntity
             PYRAMID,
             CUBE,
             SPHERE,
-            TRIANGLE
+            TRIANGLE,
+            Crosshair,
+            Extra,
+            Plane_X,
+            Plane_Y,
+            Plane_Z,
+            PointIcon45,
+            SMALL_TRIANGLE_LEFT,
+            SMALL_TRIANGLE_UP,
+            X2,
+            PlusToBase,
+            // Names other parts use for the same styles.
+            Dot = DOT,
+            Cross = CROSS,
+            Plus = CROSS,
+            X = XCROSS,
+            x = XCROSS,
+            Asterisk = ASTERISK,
+            Box = SQUARE,
+            Circle = CIRCLE,
+            O = CIRCLE,
+            Square = SQUARE,
+            Triangle = TRIANGLE,
         }
 
         public Point(Guid drawingId) : base(drawingId) { }

@@ -8,6 +8,11 @@ namespace DomainData.DrawingEntity
 {
     public class Polygon : BaseDrawingEntity
     {
+        /// <summary>
+        /// A polygon that belongs to no drawing.
+        /// </summary>
+        public Polygon(IList<XYZ> Verts) : this(Verts, Guid.Empty) { }
+
         public Polygon(IList<XYZ> Verts, Guid drawingId) : base(drawingId)
         {
             // At least three vertices are required; fewer throws.
@@ -81,7 +86,7 @@ namespace DomainData.DrawingEntity
         /// This function returns the normal and area of a closed polygon.
         /// </summary>
         /// <param name="Verts">An array containing vertices.</param>
-        public static (XYZ normal, double area) PolygonNormalArea(IList<XYZ> Verts)
+        public static (XYZ Normal, double Area) PolygonNormalArea(IList<XYZ> Verts)
         {
             var count = Verts.Count;
 

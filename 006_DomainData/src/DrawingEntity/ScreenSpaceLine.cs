@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 

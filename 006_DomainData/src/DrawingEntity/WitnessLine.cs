@@ -79,6 +79,16 @@ public class WitnessLine : BaseDrawingEntity, IUIDrawingEntity, IPath {
     public XYZ Start => Vertices.First();
     public XYZ End => Vertices.Last();
 
+    public void Reverse() => Vertices = [.. Vertices.Reverse()];
+
+    /// <summary>
+    /// Points along the line at the spacing, as for a Polyline3.
+    /// </summary>
+    public XYZ[] GetPointsAlong(double spacing) {
+        if (spacing <= 0) throw new ArgumentOutOfRangeException(nameof(spacing), "Spacing must be greater than zero.");
+        return Polyline3.GetPointsAlong(Vertices, spacing);
+    }
+
     public override BoundingBox BoundingBox() {
         if (_bounds != null) return _bounds;
         _bounds = new BoundingBox();

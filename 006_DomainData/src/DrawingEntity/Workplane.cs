@@ -1,3 +1,4 @@
+using System.Drawing;
 namespace DomainData.DrawingEntity;
 
 public class Workplane : BaseDrawingEntity {

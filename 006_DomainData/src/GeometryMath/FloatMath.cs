@@ -17,13 +17,18 @@ public static class FloatMath
         return Math.Abs(a - b) < tolerance;
     }
 
-    public static bool NearlyEqual(double a, double b)
+    public static bool NearlyEqual(this double a, double b)
     {
         return Math.Abs(a - b) < Epsilon;
     }
 
-    public static bool NearlyEqual(double a, double b, double tolerance)
+    public static bool NearlyEqual(this double a, double b, double tolerance)
     {
         return Math.Abs(a - b) < tolerance;
     }
+
+    /// <summary>
+    /// Degrees to radians.
+    /// </summary>
+    public static double ToRadians(this double degrees) => degrees * Math.PI / 180.0;
 }

@@ -398,7 +398,7 @@ public static class ThreeD
 	}
 
 
-	public static XYZ ComputeNormal(IList<XYZ> Vertices)
+	public static XYZ ComputeNormal(this IList<XYZ> Vertices)
 	{
 		// Distinct drops repeated points such as a closing vertex equal to the first. Without that
 		// step, Newell's sum would gain a zero-length edge and wrap incorrectly. For example, the

@@ -230,7 +230,7 @@ public static class TwoD
     /// <param name="planePoint"></param>
     /// <param name="planeNormal">A normalized plane normal is applied inside the function</param>
     /// <returns></returns>
-    public static List<XY> ProjectPolygonOntoPlane(IList<XYZ> polygon3D, XYZ planePoint, XYZ planeNormal)
+    public static List<XY> ProjectPolygonOntoPlane(this IList<XYZ> polygon3D, XYZ planePoint, XYZ planeNormal)
     {
         (XYZ uAxis, XYZ vAxis) = CreatePlaneBasis(planeNormal, polygon3D[0], polygon3D[1]);
 
@@ -690,7 +690,7 @@ public static class TwoD
         {
             // The hash uses coordinates rounded to six places, and equality uses the operator ==,
             // so Distinct merges points only when == holds.
-            return HashCode.Combine(Math.Round(p.X, 6), Math.Round(p.Y, 6));
+            return System.HashCode.Combine(Math.Round(p.X, 6), Math.Round(p.Y, 6));
         }
     }
 

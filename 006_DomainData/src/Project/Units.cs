@@ -15,7 +15,17 @@ public static class Units
         Illuminance,
         Area,
         Volume,
-        PowerDensity
+        PowerDensity,
+        Percent,
+        Meters,
+        SquareFoot,
+        Inch,
+        FractionalInch,
+        Xy,
+        // Names other parts use.
+        None = Unkown,
+        Distance = Length,
+        ILLUMINANCE = Illuminance,
     }
 
     /// <summary>
@@ -31,7 +41,9 @@ public static class Units
         /// <summary>
         /// Lux - SI unit (metric)
         /// </summary>
-        Lux
+        Lux,
+        /// <summary>The same as Lux.</summary>
+        Lx = Lux
     }
 
     public enum LengthUnit
@@ -44,7 +56,11 @@ public static class Units
         /// <summary>
         /// Meters - SI unit (metric)
         /// </summary>
-        Meters
+        Meters,
+        /// <summary>The same as Meters.</summary>
+        Meter = Meters,
+        /// <summary>The same as Feet.</summary>
+        Imperial = Feet
     }
 
 

@@ -1,4 +1,4 @@
-using DomainData.Calc.Point;
+using static DomainData.Calc.Point;
 using DomainData.Entity;
 
 namespace DomainData.Scene;

@@ -5,6 +5,12 @@ namespace DomainData.Entity.Audit
 		Warning = 0,
 		Error = 1,
 		Information = 2,
-		Debug = 3
+		Debug = 3,
+		// Names other parts use for the same severities.
+		WARNING = Warning,
+		ERROR = Error,
+		SUGGESTION = Information,
+		Advisory = Information,
+		EXCEPTION = 4
 	}
 }

@@ -22,7 +22,13 @@ namespace DomainData.Entity.Audit
             AddPhotometry,
             Remove,
             EditMaterial,
-            EditDefinition
+            EditDefinition,
+            RemoveProducts,
+            ReplaceProducts,
+            SetProductPositionToMounting,
+            ShowMaterials,
+            RevitPhotometricFileSelect,
+            FixOverlapping
         }
     }
 }

@@ -27,6 +27,27 @@ namespace DomainData.Entity.Products
 		Other,
 		[Display(Name = "Revit Geometry")]
 		[IsSelectable(false)]
-		RevitGeometry
+		RevitGeometry,
+		// Names other parts use for the same shapes.
+		Box = RectangularBox,
+		Rectangular = RectangularBox,
+		XCylinder = CylinderLength,
+		YCylinder = CylinderWidth,
+		ZCylinder = CylinderHeight,
+		Cylinder = CylinderHeight,
+		Spheroid = Spherical,
+		Revit = RevitGeometry,
+		Rectangle,
+		Cone,
+		InvertedCone,
+		Cube,
+		Ellipsoid,
+		Grid,
+		Linear,
+		Plane,
+		Pole,
+		Round,
+		Square,
+		Unspecified
 	}
 }

@@ -1,0 +1,24 @@
+using System.ComponentModel;
+
+namespace DomainData.Entity.Products.Luminaire;
+
+/// <summary>
+/// A luminaire body drawn from a simple shape and its dimensions.
+/// </summary>
+public class VisualLuminaire : BaseLuminaire
+{
+    public VisualLuminaire() { }
+
+    public VisualLuminaire(Guid parentProductId) : base(parentProductId) { }
+
+    public ProductShape Shape { get; set; } = ProductShape.RectangularBox;
+
+    [DisplayName("Width")]
+    public double LuminaireWidth { get; set; }
+
+    [DisplayName("Length")]
+    public double LuminaireLength { get; set; }
+
+    [DisplayName("Height")]
+    public double LuminaireHeight { get; set; }
+}

@@ -1,0 +1,52 @@
+using System.Drawing;
+using DomainData.Calc;
+using DomainData.ColorMath;
+using DomainData.DrawingEntity;
+
+namespace DomainData.Tests;
+
+public class RuleTests
+{
+    [Fact]
+    public void IsotropicCandelaTableGivesFourPiTimesIntensity()
+    {
+        // Quarter-symmetric photometry: horizontal angles 0..90, mirrored round to a full turn.
+        float[] h = [0, 45, 90];
+        float[] v = Enumerable.Range(0, 37).Select(i => i * 5f).ToArray();
+        var candelas = new double[h.Length, v.Length];
+        for (int i = 0; i < h.Length; i++)
+            for (int j = 0; j < v.Length; j++)
+                candelas[i, j] = 100;
+
+        var data = new CandelaData { HorizontalAngles = h, VerticalAngles = v, Candelas = candelas };
+
+        Assert.Equal(4 * Math.PI * 100, data.CalculateTotalLumens(), 6);
+    }
+
+    [Fact]
+    public void MeshOutlineIsTracedFromTrianglesWhenItHasNoEdgeLines()
+    {
+        var mesh = Mesh.CreateTestMesh(Guid.Empty, [new(0, 0, 0), new(4, 0, 0), new(4, 2, 0), new(2, 3, 0), new(0, 2, 0)]);
+        mesh.EdgeSegments.Clear();
+
+        var outline = mesh.GetEdgeVertices();
+
+        Assert.Equal(6, outline.Length);
+        Assert.Equal(outline[0], outline[^1]);
+        Assert.Equal(10, new Polygon(outline[..^1]).Area, 6);
+    }
+
+    [Fact]
+    public void ToneMapRunsFromBlackThroughTheColourToWhite()
+    {
+        var colour = Color.FromArgb(200, 100, 50);
+        var map = new ToneMap(colour);
+
+        Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), map.GetColorArray(0).ToArgb());
+        var atColour = map.GetColorArray(map.ToneSlopeStart);
+        Assert.InRange(atColour.R, 199, 201);
+        Assert.InRange(atColour.G, 99, 101);
+        Assert.InRange(atColour.B, 49, 51);
+        Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), map.GetColorArray(1).ToArgb());
+    }
+}
