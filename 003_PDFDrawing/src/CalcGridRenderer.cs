@@ -151,7 +151,7 @@ internal sealed class CalcGridRenderer : IEntityRenderer
         int minJ = index.Keys.Min(k => k.j);
         int maxJ = index.Keys.Max(k => k.j);
 
-        XYZ[] boundary = grid.Get3DVerticies(includeCentrePoint: false);
+        XYZ[] boundary = grid.Get3DVerticies(repeatStart: false);
         if (boundary.Length == 0) return;
 
         // These are fractional step extents of the boundary along gridX (iLo/iHi) and gridY
@@ -382,7 +382,7 @@ internal sealed class CalcGridRenderer : IEntityRenderer
 
     private static void RenderBoundary(CalcGrid grid, XGraphics gfx, WorldToPageTransform transform, XPen pen)
     {
-        XYZ[] verts = grid.Get3DVerticies(includeCentrePoint: false);
+        XYZ[] verts = grid.Get3DVerticies(repeatStart: false);
         // Fewer than two vertices cannot form an outline. DrawPolygon closes the shape.
         if (verts.Length < 2) return;
 

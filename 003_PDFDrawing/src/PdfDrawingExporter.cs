@@ -25,6 +25,7 @@ public sealed class PdfDrawingExporter
 
     public PdfDocument Export(BaseDrawingEntity[] entities, PageSetup pageSetup)
     {
+        PdfFonts.EnsureResolver();
         var document = new PdfDocument();
         PdfPage page = document.AddPage();
         // Size and orientation are set before the graphics context is created from the page.

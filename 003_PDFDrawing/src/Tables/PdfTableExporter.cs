@@ -163,6 +163,7 @@ public sealed class PdfTableExporter
     /// </summary>
     public PdfDocument Export(DataTable table, PdfTableSettings settings)
     {
+        PdfFonts.EnsureResolver();
         Document document = BuildDocument(table, settings);
         PdfDocumentRenderer renderer = new() { Document = document };
         // This lays out and paginates the document. The returned PdfDocument is not saved here.
@@ -236,8 +237,8 @@ public sealed class PdfTableExporter
 
     internal static PageFormat MapPageFormat(PdfSharp.PageSize pageSize)
     {
-        // No MigraDoc format of the same name — map to P11x17.
-        if (pageSize == PdfSharp.PageSize.SRA3)
+        // Tabloid (11 × 17 in) has no MigraDoc format of the same name — map to P11x17.
+        if (pageSize == PdfSharp.PageSize.Tabloid)
             return PageFormat.P11x17;
 
         // Formats with matching names are mapped by name; anything else falls back to Letter.

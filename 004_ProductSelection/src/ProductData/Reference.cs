@@ -2,7 +2,7 @@ namespace ProductData {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://vendor.example/services/productdata")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://productdata.example/services/productdata")]
     public class WebPageItem {
         
         private int webpageIDField;
@@ -204,7 +204,7 @@ namespace ProductData {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://vendor.example/services/productdata")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://productdata.example/services/productdata")]
     public class ProductType {
         
         private string typeNameField;
@@ -237,7 +237,7 @@ namespace ProductData {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://vendor.example/services/productdata")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://productdata.example/services/productdata")]
     public class ProductGroup {
         
         private string groupNameField;
@@ -270,7 +270,7 @@ namespace ProductData {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://vendor.example/services/productdata")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://productdata.example/services/productdata")]
     public class BrandWithWebpages : BrandItem {
         
         private ProductGroup[] productGroupsField;
@@ -290,25 +290,25 @@ namespace ProductData {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
     [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="GetProductImage", WrapperNamespace="http://vendor.example/services/productdata", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetProductImage", WrapperNamespace="http://productdata.example/services/productdata", IsWrapped=true)]
     internal class GetProductImageRequest {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=0)]
         public string brandAcronym;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=1)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=1)]
         public string webpage;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=2)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=2)]
         public int webpageID;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=3)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=3)]
         public string series;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=4)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=4)]
         public int pixelSize;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=5)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=5)]
         public string appKey;
         
         public GetProductImageRequest() {
@@ -328,10 +328,10 @@ namespace ProductData {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.2.0-preview1.23462.5")]
     [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="GetProductImageResponse", WrapperNamespace="http://vendor.example/services/productdata", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetProductImageResponse", WrapperNamespace="http://productdata.example/services/productdata", IsWrapped=true)]
     internal class GetProductImageResponse {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/services/productdata", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://productdata.example/services/productdata", Order=0)]
         [System.Xml.Serialization.XmlElementAttribute(DataType="base64Binary")]
         public byte[] GetProductImageResult;
         

@@ -14,6 +14,7 @@ namespace ProductSelection
     public class ProductService
     {
         private const string appKey = "{YOUR-APP-KEY}";
+        private const string EndpointSetting = "PRODUCTDATA_ENDPOINT";
         private readonly ProductData.ProductDataSoapClient client;
         private readonly bool useDevEndpoint;
 
@@ -26,6 +27,7 @@ namespace ProductSelection
             // replaced so that the choice of host lives in GetEndpoint alone.
             this.client = new ProductData.ProductDataSoapClient(ProductData.ProductDataSoapClient.EndpointConfiguration.ProductDataSoap12);
             this.client.Endpoint.Address = new System.ServiceModel.EndpointAddress(GetEndpoint());
+            UsePlainHttpForHttpAddress();
         }
 
         /// <summary>
@@ -39,6 +41,7 @@ namespace ProductSelection
             this.useDevEndpoint = devEndpoint;
             this.client = new ProductData.ProductDataSoapClient(ProductData.ProductDataSoapClient.EndpointConfiguration.ProductDataSoap12);
             this.client.Endpoint.Address = new System.ServiceModel.EndpointAddress(GetEndpoint());
+            UsePlainHttpForHttpAddress();
         }
 
         /// <summary>
@@ -46,11 +49,33 @@ namespace ProductSelection
         /// </summary>
         private string GetEndpoint()
         {
+            // The setting PRODUCTDATA_ENDPOINT points the client at another server, such as the
+            // stand-in on this machine (stubs/ProductDataServer).
+            string setting = Environment.GetEnvironmentVariable(EndpointSetting);
+            if (!string.IsNullOrWhiteSpace(setting))
+                return setting;
+
             // The parameterless constructor leaves useDevEndpoint at its default of false, so it
             // always targets the production host.
             if (!useDevEndpoint)
                 return "https://www.productdata.example/services/ProductData.asmx";
             else return "https://www.dev.productdata.example/services/ProductData.asmx";
+        }
+
+        /// <summary>
+        /// The SOAP 1.2 binding carries an https transport; a plain http address (the stand-in
+        /// server) gets the same encoding over http.
+        /// </summary>
+        private void UsePlainHttpForHttpAddress()
+        {
+            if (this.client.Endpoint.Address.Uri.Scheme != Uri.UriSchemeHttp)
+                return;
+            var encoding = new System.ServiceModel.Channels.TextMessageEncodingBindingElement();
+            encoding.MessageVersion = System.ServiceModel.Channels.MessageVersion.CreateVersion(System.ServiceModel.EnvelopeVersion.Soap12, System.ServiceModel.Channels.AddressingVersion.None);
+            var http = new System.ServiceModel.Channels.HttpTransportBindingElement();
+            http.MaxBufferSize = int.MaxValue;
+            http.MaxReceivedMessageSize = int.MaxValue;
+            this.client.Endpoint.Binding = new System.ServiceModel.Channels.CustomBinding(encoding, http);
         }
 
         /// <summary>
