@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using Serilog;
-using TurboLiftCommon.Rpc;
 using Turbolift.WarpClasses;
 
 namespace Turbolift

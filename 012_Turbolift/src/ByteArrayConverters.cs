@@ -3,7 +3,6 @@ using System.Text;
 using ProtoBuf;
 using SydeRa.Interop;
 using Turbolift.WarpClasses;
-using TurboLiftCommon.Rpc;
 
 namespace Turbolift
 {
@@ -63,35 +62,39 @@ namespace Turbolift
         /// Acknowledgement status is a four-byte int, like WarpStatus.
         /// </summary>
         public static AcknowledgmentStatus   ToAcknowledgmentStatus       (byte[] bytes) => (AcknowledgmentStatus)ToInt(bytes);
+        /// <summary>
+        /// Reads an enum payload written as a four-byte int (ToBytes of WarpStatus or AcknowledgmentStatus).
+        /// </summary>
+        public static T                      FromBytes<T>                 (this byte[] bytes) where T : struct, Enum => (T)Enum.ToObject(typeof(T), ToInt(bytes));
 
         internal static RpcEnvelope             ToRpcEnvelope            (byte[] bytes) => RpcEnvelope            .Deserialize(bytes);
         internal static RpcResponseEnvelope     ToRpcResponseEnvelope    (byte[] bytes) => RpcResponseEnvelope    .Deserialize(bytes);
 
         // ---------------------------------------------------------------------
 
-        public static byte[] ToBytes(bool        boolData  ) => boolData ? [1] : new byte[1];
-        public static byte[] ToBytes(string      stringData) => new UnicodeEncoding().GetBytes(stringData);
+        public static byte[] ToBytes(this bool        boolData  ) => boolData ? [1] : new byte[1];
+        public static byte[] ToBytes(this string      stringData) => new UnicodeEncoding().GetBytes(stringData);
         /// <summary>
         /// Four bytes in machine byte order, for example 1 becomes 01 00 00 00 on little-endian
         /// hardware.
         /// </summary>
-        public static byte[] ToBytes(int         intData   ) => BitConverter.GetBytes(intData);
+        public static byte[] ToBytes(this int         intData   ) => BitConverter.GetBytes(intData);
         /// <summary>
         /// Eight bytes, and there is no matching reader in this class.
         /// </summary>
-        public static byte[] ToBytes(long        longData  ) => BitConverter.GetBytes(longData);
-        public static byte[] ToBytes(WarpStatus  warpStatus) => ToBytes((int)warpStatus);
+        public static byte[] ToBytes(this long        longData  ) => BitConverter.GetBytes(longData);
+        public static byte[] ToBytes(this WarpStatus  warpStatus) => ToBytes((int)warpStatus);
         /// <summary>
         /// A null document becomes an empty array.
         /// </summary>
-        public static byte[] ToBytes(WarpRevitDocument warpRevitDoc    ) => warpRevitDoc    == null ? Array.Empty<byte>() : warpRevitDoc    .Serialize();
-        public static byte[] ToBytes(WarpDesignerDocument warpDesignerDoc) => warpDesignerDoc == null ? Array.Empty<byte>() : warpDesignerDoc.Serialize();
+        public static byte[] ToBytes(this WarpRevitDocument warpRevitDoc    ) => warpRevitDoc    == null ? Array.Empty<byte>() : warpRevitDoc    .Serialize();
+        public static byte[] ToBytes(this WarpDesignerDocument warpDesignerDoc) => warpDesignerDoc == null ? Array.Empty<byte>() : warpDesignerDoc.Serialize();
 
         /// <summary>
         /// Unlike the audit overloads, the protobuf overloads below have no null check of their
         /// own.
         /// </summary>
-        public static byte[] ToBytes(RenderingOutput render)
+        public static byte[] ToBytes(this RenderingOutput render)
         {
             using (var stream = new MemoryStream())
             {
@@ -99,7 +102,7 @@ namespace Turbolift
                 return stream.ToArray();
             }
         }
-        public static byte[] ToBytes(WarpAuthResult auth)
+        public static byte[] ToBytes(this WarpAuthResult auth)
         {
             using (var stream = new MemoryStream())
             {
@@ -107,7 +110,7 @@ namespace Turbolift
                 return stream.ToArray();
             }
         }
-        public static byte[] ToBytes(WarpLicenseResult licenseResult)
+        public static byte[] ToBytes(this WarpLicenseResult licenseResult)
         {
             using (var stream = new MemoryStream())
             {
@@ -116,7 +119,7 @@ namespace Turbolift
             }
         }
 
-        public static byte[] ToBytes(List<WarpMaterial> materials)
+        public static byte[] ToBytes(this List<WarpMaterial> materials)
         {
             using (var stream = new MemoryStream())
             {
@@ -125,7 +128,7 @@ namespace Turbolift
             }
         }
 
-        public static byte[] ToBytes(List<WarpEngineAudit> auditResults)
+        public static byte[] ToBytes(this List<WarpEngineAudit> auditResults)
         {
             // Null becomes an empty array, which ToAuditResultsList turns back into an empty list
             // rather than null.
@@ -137,7 +140,7 @@ namespace Turbolift
             }
         }
 
-        public static byte[] ToBytes(WarpEngineAuditPhase? engineAuditPhase)
+        public static byte[] ToBytes(this WarpEngineAuditPhase? engineAuditPhase)
         {
             // Null becomes an empty array, which ToAuditClear reads back as UNSPECIFIED.
             if (engineAuditPhase == null) return Array.Empty<byte>();
@@ -148,10 +151,10 @@ namespace Turbolift
             }
         }
 
-        public static byte[] ToBytes(AcknowledgmentStatus status)
+        public static byte[] ToBytes(this AcknowledgmentStatus status)
             => ToBytes((int)status);
 
-        internal static byte[] ToBytes(RpcEnvelope         envelope) => envelope.Serialize();
-        internal static byte[] ToBytes(RpcResponseEnvelope response) => response.Serialize();
+        internal static byte[] ToBytes(this RpcEnvelope         envelope) => envelope.Serialize();
+        internal static byte[] ToBytes(this RpcResponseEnvelope response) => response.Serialize();
     }
 }

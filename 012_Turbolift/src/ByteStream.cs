@@ -14,7 +14,14 @@ namespace Turbolift {
 
         // When non-null, onChunkTransferred is called with the number of bytes
         // transferred in each read or write step.
-        public async Task<byte[]> ReadStream (CancellationToken cancellationToken = default, Action<int>? onChunkTransferred = null)
+        /// <summary>
+        /// As ReadStream; expectedLength (the size of the previous message, 0 if none) sizes the
+        /// buffer the message is gathered in.
+        /// </summary>
+        public Task<byte[]> ReadStream (CancellationToken cancellationToken, int expectedLength, Action<int>? onChunkTransferred = null)
+            => ReadStream(cancellationToken, onChunkTransferred, expectedLength);
+
+        public async Task<byte[]> ReadStream (CancellationToken cancellationToken = default, Action<int>? onChunkTransferred = null, int expectedLength = 0)
         {
             byte[] lengthInBytes = new byte[4];
             // The prefix is read first and counts toward the progress callback like payload bytes.
@@ -32,7 +39,7 @@ namespace Turbolift {
             // only grows as data actually arrives.
             byte[] chunk = new byte[Math.Min(inStreamLength, MaxChunkSize)];
             // A zero length gives an empty chunk, skips the loop and returns an empty array.
-            using var inBuffer = new MemoryStream(chunk.Length);
+            using var inBuffer = new MemoryStream(Math.Min(inStreamLength, Math.Max(chunk.Length, expectedLength)));
             int remaining = inStreamLength;
             while (remaining > 0)
             {

@@ -70,8 +70,8 @@ namespace Turbolift
 
             _listenTimer.Elapsed += _listenTimer_Elapsed;
 
-            // Both threads build the same pipe name, one opened In and one Out, matching the two
-            // single-instance server streams.
+            // The read thread opens "Bridge2<endpoint>" In and the write thread "<endpoint>2Bridge"
+            // Out, matching the bridge's two single-instance server streams.
             _readThread = new Thread(ClientReadThread);
             _readThread.Start();
             _writeThread = new Thread(ClientWriteThread);
@@ -158,7 +158,7 @@ namespace Turbolift
         private async void ClientReadThread()
         {
             //Try to connect to read pipe
-            string pipeName = _processGuid + "_" + _endPoint + "2Bridge";
+            string pipeName = _processGuid + "_Bridge2" + _endPoint;
             NamedPipeClientStream clientReadPipe = new NamedPipeClientStream(
                           ".",
                           pipeName,
@@ -213,10 +213,11 @@ namespace Turbolift
                     var command = PipeCommand.Deserialize(data,out nextMessageLength);
                     MarkActivity();
                     Serilog.Log.Debug("[" + Environment.CurrentManagedThreadId + $"] ClientPipe: Read from stream {command.Command} from {command.Source} to {command.Target}");
-                    // Any message carrying a correlation id is treated as an acknowledgment and is
-                    // never queued for events. An empty payload means Acknowledged, otherwise the
-                    // payload holds the status.
-                    if(command.CorrelationId != null)
+                    // An ACKNOWLEDGE carrying a correlation id completes the matching
+                    // SendCommandAsync and is never queued for events. An empty payload means
+                    // Acknowledged, otherwise the payload holds the status. RPC requests and
+                    // responses carry correlation ids too and go to their handlers below.
+                    if(command.Command == WarpCommand.ACKNOWLEDGE && command.CorrelationId != null)
                     {
                         TaskCompletionSource<AcknowledgmentStatus> tcs;
                         if (_pendingAcks.TryRemove(command.CorrelationId, out tcs))

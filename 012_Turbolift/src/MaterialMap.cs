@@ -1,5 +1,4 @@
 using Serilog;
-using WarpEngine.InteropNET;
 using Turbolift.WarpClasses;
 using Type = System.Type;
 

@@ -70,10 +70,26 @@ namespace Turbolift
         }
 
         /// <summary>
-        /// Returns a boxed value whose runtime type depends on PayloadType, so callers must cast to
-        /// match it.
+        /// The smallest serialized command: one field tag and its value. Shorter reads carry no
+        /// command.
         /// </summary>
-        public object GetData()
+        public const int MinSize = 2;
+
+        /// <summary>
+        /// As DeSerialize; messageLength gives the size of this message, which the readers pass to
+        /// their next read as a buffer size hint.
+        /// </summary>
+        public static PipeCommand Deserialize(byte[] message, out int messageLength)
+        {
+            messageLength = message.Length;
+            return DeSerialize(message);
+        }
+
+        /// <summary>
+        /// Returns the payload as its own runtime type, chosen by PayloadType; it is dynamic, so the
+        /// bridge compares and passes it on without casting.
+        /// </summary>
+        public dynamic GetData()
         {
             if (this.Payload != null && this.PayloadType != null)
             {

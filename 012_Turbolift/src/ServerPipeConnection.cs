@@ -75,8 +75,9 @@ namespace Turbolift
             string pipeName = _processGuid + "_" + _endPoint + "2Bridge";
             try
             {
-                // The read server uses the same name as the write server; with one instance each
-                // and opposite directions, the client's In and Out streams pair with them.
+                // Each direction has its own pipe name ("<endpoint>2Bridge" in, "Bridge2<endpoint>"
+                // out): a second server instance under one name is refused, so the client's In and
+                // Out streams pair with these two by name.
                 NamedPipeServerStream serverReadPipe = new NamedPipeServerStream(
                                 pipeName,
                                 PipeDirection.In, 1,
@@ -136,8 +137,6 @@ namespace Turbolift
                             var command = PipeCommand.Deserialize(data, out nextByteLength);
                             MarkActivity();
                             Log.Debug("[" + Environment.CurrentManagedThreadId + $"] ServerPipe [{pipeName} Read]: Read from stream {command.Command} from {command.Source} to {command.Target}");
-                            //Set command to Bridge
-                            command.Target = WarpComponent.BRIDGE;
                             //Internal command for latency ping
                             if (command.Command == WarpCommand.PINGREQUEST)
                             {
@@ -178,7 +177,7 @@ namespace Turbolift
         private async void ServerWriteThread()
         {
             Log.Debug("[" + Environment.CurrentManagedThreadId + $"] ServerPipe [Bridge {_endPoint.ToString()} Write]: Connecting to pipe ");
-            string pipeName = _processGuid + "_" + _endPoint + "2Bridge";
+            string pipeName = _processGuid + "_Bridge2" + _endPoint;
             try
             {
                 NamedPipeServerStream serverWritePipe = new NamedPipeServerStream(

@@ -216,12 +216,12 @@ namespace Turbolift
             WriteString(writer, "Revit");
             WriteString(writer, metadata.Version);
             WriteString(writer, metadata.Title);
-            // A calc mode of 1 means multipoint; any other mode writes 2.
-            writer.Write(metadata.CalcMode == CalcMode.MULTIPOINT ? 1 : 2);
+            // Direct calc mode writes 1; any other mode writes 2.
+            writer.Write(metadata.CalcMode == WarpCalcMode.DIRECT ? 1 : 2);
             // Feet writes 1; any other unit writes 2.
             writer.Write(metadata.Units == WarpUnits.FEET ? 1 : metadata.Units == WarpUnits.METERS ? 2 : 2);
-            // Debug off writes 1; any other setting writes 2.
-            writer.Write(metadata.DebugFlag == DebugFlag.OFF ? 1 : 2);
+            // Debug writes 1; any other setting writes 2.
+            writer.Write(metadata.DebugFlag == WarpDebugFlag.DEBUG ? 1 : 2);
             WriteXYZ(writer, metadata.MinExtents);
             WriteXYZ(writer, metadata.MaxExtents);
         }
@@ -390,7 +390,8 @@ namespace Turbolift
 
         private static void WriteMaterial(BinaryWriter writer, WarpMaterial material)
         {
-            writer.Write((int)material.RevitId.Value);            
+            // The default material has no Revit id and is written with the no-material sentinel.
+            writer.Write((int)(material.RevitId ?? EngineHelpers.DefaultMaterialID));
             // A mode of 1 means one reflectance float follows; 2 means three color channels follow
             // instead.
             writer.Write(material.Reflectance.HasValue ? 1 : 2);

@@ -417,9 +417,8 @@ namespace Turbolift
 
         private static void WriteMaterial(StreamWriter writer, WarpMaterial material)
         {
-            // RevitId must have a value, otherwise the null-forgiving access throws
-            // InvalidOperationException.
-            writer.WriteLine((int)material.RevitId!.Value);
+            // The default material has no Revit id and is written with the no-material sentinel.
+            writer.WriteLine((int)(material.RevitId ?? EngineHelpers.DefaultMaterialID));
             // When Reflectance is set it is written and Color is ignored. When it is absent, Color
             // must be set.
             var type = (material.Reflectance.HasValue) ? "1 [Reflectance]" : "2 [RGB]";

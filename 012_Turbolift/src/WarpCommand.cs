@@ -31,6 +31,41 @@ namespace Turbolift
     UPDATEPROJECT,
     ACKNOWLEDGE,
     RPC_REQUEST,
-    RPC_RESPONSE
+    RPC_RESPONSE,
+    PINGRESPONSE,
+    SHUTDOWN,
+    CALCULATEDATA,
+    START,
+    STOP,
+    END,
+    RESET,
+    UI_Download,
+    CreateLuminaireDefinition,
+    Produce_Symbol,
+    Rename_Symbol,
+
+    // Other spellings the callers use for the same commands (same value, no new number).
+    // The server pipe answers a ping with REVIT_STATUSINQUIRY; the client reads it as PINGRESPONSE.
+    REVIT_STATUSINQUIRY = PINGRESPONSE,
+    Null = NULL,
+    Status = STATUS,
+    EXECUTE = OPENAPP,
+    WARPDATA = RECEIVEDATA,
+    RevitData = RECEIVEDATA,
+    PING = PINGREQUEST,
+    CLOSE = CLOSEAPP,
+    OFF = CLOSEAPP,
+    READY = ENGINEREADY,
+    FAILED = ENGINEOPERATIONFAILED,
+    DISCONNECT = ENGINEDISCONNECTED,
+    ERROR = ENGINEERROR,
+    AUTH_RESULT = STATUS,
+    StopRequested = CANCELOPERATION,
+    OpenArchive = OPENPROJECT,
+    SaveArchive = SAVEPROJECT,
+    SaveWarpDocument = UPDATEPROJECT,
+    PreprocessedData = PREPROCESS,
+    CreateEngineInput = CALCULATEDATA,
+    SendWarpDesignerDocument = CALCULATE
   }
 }

@@ -10,6 +10,22 @@ namespace Turbolift
     DESIGNER,
     REVIT,
     ALL,
-    ENGINE
+    ENGINE,
+    None,
+
+    // Other spellings the callers use for the same endpoints (same value, no new number).
+    Bridge = BRIDGE,
+    WarpBridge = BRIDGE,
+    DesignerBridge = BRIDGE,
+    Warp = BRIDGE,
+    Viewer = VIEWER,
+    Designer = DESIGNER,
+    VISUAL = DESIGNER,
+    Revit = REVIT,
+    Broadcast = ALL,
+    Engine = ENGINE,
+    DesignerEngine = ENGINE,
+    EngineInputParser = ENGINE,
+    Render = ENGINE
   }
 }

@@ -11,7 +11,7 @@ using Turbolift;
 using Turbolift.WarpClasses;
 using WarpBridge.Engine;
 using WarpBridge.Authorization;
-using WarpBridge.Licensing.LicensingModels;
+using static WarpBridge.Licensing.LicensingModels;
 using SydeRa.Interop;
 using ProtoBuf;
 
@@ -72,6 +72,9 @@ namespace WarpBridge
         public int AuthExitCode = -1;
 
         internal BridgeStartupMode StartupMode { get; set; } = BridgeStartupMode.Session;
+
+        // Set by the gRPC AuthService (GrpcServer, localhost:5295) once a client waits for sign-in.
+        internal bool IsGrpcClientConnected { get; set; }
 
         private readonly SemaphoreSlim _authStateGate = new SemaphoreSlim(1, 1);
 
@@ -297,7 +300,7 @@ namespace WarpBridge
                     Log.Information($"[{Environment.CurrentManagedThreadId}] Bridge: CLOSEAPP detected, initiating graceful shutdown");
                     SendAcknowledgment(command, AcknowledgmentStatus.Ok);
                     BroadcastCommand(command);
-                    ReadyForClose(ProcessExitCodes.SUCCESSFUL_CLOSE);
+                    ReadyForClose(ProcessExitCodes.Success);
                 }
                 // Not authenticated: reject everything except the commands allowed before authorization.
                 else if (Authorized || IsCommandAllowedBeforeAuthorization(command)) {
@@ -574,7 +577,7 @@ namespace WarpBridge
                     break;
                 case WarpCommand.CALCULATEREFLECTANCES:
                     Log.Warning($"[{Environment.CurrentManagedThreadId}] Bridge: WarpCommand.CALCULATEREFLECTANCES is deprecated, treating as a no-op");
-                    if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.ReadyForCommand) {
+                    if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.EngineIdle) {
                         BroadcastEngineReady();
                     }
                     break;
@@ -784,7 +787,7 @@ namespace WarpBridge
                             // The engine refused the cancel but is already idle. ENGINEREADY is
                             // broadcast so the Designer leaves its busy state as if the cancel had
                             // succeeded.
-                            if (_engineManager.CurrentEngineStatus == MMFEngineStatus.ReadyForCommand) {
+                            if (_engineManager.CurrentEngineStatus == MMFEngineStatus.EngineIdle) {
                                 // Engine already idle — send SUCCESS immediately
                                 BroadcastEngineReady();
                             }
@@ -877,7 +880,7 @@ namespace WarpBridge
         /// code without repeating teardown. With exitEnvironment true, only the first caller gets
         /// past the shutdown to Environment.Exit.
         /// </summary>
-        public int ReadyForClose(ProcessExitCodes exitCode = ProcessExitCodes.SUCCESSFUL_CLOSE, bool exitEnvironment = true) {
+        public int ReadyForClose(ProcessExitCodes exitCode = ProcessExitCodes.Success, bool exitEnvironment = true) {
             bool wasClosed;
             lock (_lock) {
                 if (_isClosed) {
@@ -999,7 +1002,7 @@ namespace WarpBridge
                 case WarpComponent.Engine:
                     // Starting the engine goes through the permission check, which starts the
                     // engine if it is not running. The result is not used.
-                    IsEngineActionAllowed(EngineAction.StartEngine);
+                    IsEngineActionAllowed(EngineAction.Start);
                     break;
             }
         }
@@ -1089,7 +1092,7 @@ namespace WarpBridge
                     Authorized = false;
                     BroadcastBridgeStatus(AuthResult);
                     await Task.Delay(200);
-                    return ProcessExitCodes.UNSUCCESSFUL_VALIDATION;
+                    return ProcessExitCodes.CertCheckFailed;
                 }
 
                 BroadcastBridgeStatus("Authenticating");
@@ -1105,7 +1108,7 @@ namespace WarpBridge
                     };
                     Authorized = false;
                     BroadcastBridgeStatus(AuthResult);
-                    return ProcessExitCodes.UNSUCCESSFUL_AUTH;
+                    return ProcessExitCodes.Unauthenticated;
                 }
 
                 BroadcastBridgeStatus("Authorizing");
@@ -1130,9 +1133,9 @@ namespace WarpBridge
                     // The delays before returning give the broadcast licence result time to reach
                     // components before the caller acts on the failure exit code.
                     await Task.Delay(3000);
-                    return ProcessExitCodes.UNSUCCESSFUL_REG_CHECK;
+                    return ProcessExitCodes.Unauthorized;
                 }
-                return ProcessExitCodes.SUCCESSFUL_CLOSE;
+                return ProcessExitCodes.Success;
             });
         }
 
@@ -1149,7 +1152,7 @@ namespace WarpBridge
             return _authClient.LoggedIn;
         }
 
-        private static bool IsLicenseActive(LicenseStatus status) =>
+        internal static bool IsLicenseActive(LicenseStatus status) =>
             status is LicenseStatus.ActiveSubscription or LicenseStatus.Grandfathered or LicenseStatus.ActiveOffline;
 
         private Task<WarpLicenseResult> AuthorizeTask() =>
@@ -1332,7 +1335,7 @@ namespace WarpBridge
             try {
             // Initial preprocessing step 1, initialize the selected project
             if (!cancelable || !_cancelRequested) {
-                if (IsEngineActionAllowed(EngineAction.InitProject)) {
+                if (IsEngineActionAllowed(EngineAction.InitalizeProject)) {
                     result.InitializationSucceeded = await _engineManager.InitializeProjectMMF(RevitDocument);
                     if (!result.InitializationSucceeded) {
                         Log.Warning($"[{Environment.CurrentManagedThreadId}] Bridge: Initialize project failed, cannot preprocess Revit doc");
@@ -1360,7 +1363,7 @@ namespace WarpBridge
             if (result.InitializationSucceeded && result.ReflectanceSucceeded) {
                 if (!cancelable || !_cancelRequested) {
                     if (IsEngineActionAllowed(EngineAction.UpdateMaterials)) {
-                        result.MaterialsSucceeded = await _engineManager.UpdateMaterialsMMF(RevitDocument);
+                        result.MaterialsSucceeded = await _engineManager.UpdateMaterialsMMF(RevitDocument, null);
                         if (!result.MaterialsSucceeded) {
                             Log.Warning($"[{Environment.CurrentManagedThreadId}] Bridge: Update materials failed, cannot preprocess Revit doc");
                         }
@@ -1500,15 +1503,15 @@ namespace WarpBridge
                 }
 
                 // --- Preprocess gate ---
-                if (_calculateFirstPass && !_cancelRequested && !_engineManager.GetEngineAuditFlag(AuditFlags.KEY_INPUTS_PROCESSED)) {
+                if (_calculateFirstPass && !_cancelRequested && !_engineManager.GetEngineAuditFlag(AuditFlags.AuditPreprocessPassed)) {
                     Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: Preprocessing required before calculation");
                     await InitializeProject(command, ignoreWaitForEngine);
                 }
 
                 // Begin calc if we've passed preprocessing gate and have not been cancelled.
                 if (!_cancelRequested
-                    && _engineManager.GetEngineAuditFlag(AuditFlags.KEY_INPUTS_PROCESSED)
-                    && _engineManager.GetEngineAuditFlag(AuditFlags.CALC_AUTHORITY)) {
+                    && _engineManager.GetEngineAuditFlag(AuditFlags.AuditPreprocessPassed)
+                    && _engineManager.GetEngineAuditFlag(AuditFlags.AuditMaterialsPassed)) {
                     if (!IsEngineActionAllowed(EngineAction.Calculate)) {
                         Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: CALCULATE command not allowed in current engine state {_engineManager.CurrentEngineStatus}");
                         _designerPipe?.SendCommand(WarpCommand.STATUS, WarpPayloadType.String, ByteArrayConverters.ToBytes("Calculate command not allowed in current engine mode"));
@@ -1516,7 +1519,7 @@ namespace WarpBridge
                     }
                     _designerPipe?.SendCommand(WarpCommand.STATUS, WarpPayloadType.String, ByteArrayConverters.ToBytes("Starting Calc"));
 
-                    // Mark calc as pending in case cancel arrives while we dwell in ReadyForCommand
+                    // Mark calc as pending in case cancel arrives while we dwell in EngineIdle
                     _calculateCommandPending = true;
 
                     // Send CALCULATE command to the Engine via MMF   
@@ -1538,10 +1541,10 @@ namespace WarpBridge
 
         private async void OnEngineIdleCommandReceived(object sender, string e) {
             // Engine completed the current command step and returned to idle.
-            if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.ReadyForCommand && _inCalcOperation) {
+            if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.EngineIdle && _inCalcOperation) {
 
                 // Calculation complete: clear the calc state and report the engine ready
-                if (_engineManager.GetEngineAuditFlag(AuditFlags.SIMULATION_VALID))
+                if (_engineManager.GetEngineAuditFlag(AuditFlags.AuditCalculatePassed))
                 {
                     _inCalcOperation = false;
                     _cancelRequested = false;
@@ -1552,7 +1555,7 @@ namespace WarpBridge
                 }
 
                 // First pass went idle before key inputs were processed: re-attempt the calculation
-                if (_calculateFirstPass && !_engineManager.GetEngineAuditFlag(AuditFlags.KEY_INPUTS_PROCESSED))
+                if (_calculateFirstPass && !_engineManager.GetEngineAuditFlag(AuditFlags.AuditPreprocessPassed))
                 {
                     _inCalcOperation = true;
                     _calculateCommandPending = false;
@@ -1573,17 +1576,17 @@ namespace WarpBridge
                 // nothing. The bridge stays in Processing until a later idle resolves it.
                 return;
             }
-            else if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.ReadyForCommand && _inInitializeOperation) {
+            else if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.EngineIdle && _inInitializeOperation) {
                 Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: Engine idle during initialization sub-operation, continuing pipeline");
             }
-            else if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.ReadyForCommand) {
+            else if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.EngineIdle) {
                 // A plain idle outside any tracked operation also clears a pending cancel, because
                 // there is nothing left to cancel.
                 _cancelRequested = false;
                 BroadcastEngineReady();
             }
             // Only notify of Engine Error when engine is actually in Error state.
-            else if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.Error) {
+            else if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.EngineStatusError) {
                 BroadcastCommand(new PipeCommand(WarpCommand.ENGINEERROR, WarpComponent.Bridge, WarpComponent.Broadcast, WarpPayloadType.String, ByteArrayConverters.ToBytes("Engine Error: " + e)));
             }
         }
@@ -1592,7 +1595,7 @@ namespace WarpBridge
             _designerPipe?.SendCommand(WarpCommand.PROGRESS, WarpPayloadType.String, ByteArrayConverters.ToBytes(e));
             // If a progress message arrives in Error state it represents the error detail,
             // so broadcast it as an engine error as well.
-            if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.Error) {
+            if (_engineManager?.CurrentEngineStatus == MMFEngineStatus.EngineStatusError) {
                 BroadcastCommand(new PipeCommand(WarpCommand.ENGINEERROR, WarpComponent.Bridge, WarpComponent.Broadcast, WarpPayloadType.String, ByteArrayConverters.ToBytes("Engine Error: " + e)));
             }
         }
@@ -1620,7 +1623,7 @@ namespace WarpBridge
         }
 
         private void ProcessEngineReturnData(EngineCommandCodes command, object data) {
-            if (command == EngineCommandCodes.CommandCodeAuditlists) {
+            if (command == EngineCommandCodes.CommandCodeAuditresult) {
                 if (data is List<WarpEngineAudit> auditList) {
                     Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: Sending AuditResults to Designer.");
                     _designerPipe?.SendCommand(WarpCommand.WARPDATA, WarpPayloadType.AuditResults,
@@ -1635,7 +1638,7 @@ namespace WarpBridge
                     Log.Warning($"[{Environment.CurrentManagedThreadId}] Bridge: Audit result data is null or invalid.");
                 }
             }
-            else if (command == EngineCommandCodes.CommandCodeCalculate) {
+            else if (command == EngineCommandCodes.CommandCodeCalcresult) {
                 if (DesignerDocument != null && data is CalcResults calcResults) {
                     EngineInterop.UpdateFromEngineResults(DesignerDocument, calcResults);
                     Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: Updated DesignerDocument with Engine results.");
@@ -1649,7 +1652,7 @@ namespace WarpBridge
                     _designerPipe?.SendCommand(WarpCommand.WARPDATA, WarpPayloadType.DesignerDocument, Array.Empty<byte>());
                 }
             }
-            else if (command == EngineCommandCodes.CommandCodeRender)
+            else if (command == EngineCommandCodes.CommandCodeRenderoutput)
             {
                 if (data is RenderingOutput renderResults)
                 {
@@ -1680,7 +1683,7 @@ namespace WarpBridge
                 Log.Warning($"[{Environment.CurrentManagedThreadId}] Bridge: Engine data return type " +
                     $"EngineCommandCodes.CommandCodeMateriallist is deprecated");
             }
-            else if (command == EngineCommandCodes.CommandCodePreprocess) {
+            else if (command == EngineCommandCodes.CommandCodeEnginespatialelementlist) {
                 // Accept both the per-element EngineSpatialElementList shape and the
                 // WarpEngineSpatialElement list shape.
                 if (RevitDocument != null && data is EngineSpatialElementList engineSpatialElementList) {
@@ -1830,7 +1833,7 @@ namespace WarpBridge
                 _projectManager.SaveRevitDocumentDebugFiles(true, _testMode);
 
                 if (_engineManager != null) {
-                    if (!IsEngineActionAllowed(EngineAction.InitProject)) {
+                    if (!IsEngineActionAllowed(EngineAction.InitalizeProject)) {
                         Log.Error($"[{Environment.CurrentManagedThreadId}] Bridge: Initialize project action not allowed for RelayRevitDocument");
                         // A null payload tells the Designer that preprocessing was not done. It is
                         // still sent, so the Designer is never left waiting for a document.

@@ -621,8 +621,8 @@ namespace WarpBridge
                     string visualProjectLogFiles = System.IO.Path.Combine(_commonAppDataDirectory, "Visual Project Manager");
                     //VisualCalcEngineLog.dat is copied from the working directory
                     string visualCalcEngineFilePath = System.IO.Path.Combine(workingDirectoryPath, "VisualCalcEngineLog.dat");
-                    //Visual Designer log files
-                    string designerLogFiles = System.IO.Path.Combine(_commonAppDataDirectory, "Visual Designer");
+                    //Visual Designer log files (the Designer writes them under its own company folder)
+                    string designerLogFiles = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Jalrotra Brands", "Visual Lighting", "3.0", "Visual Designer");
                     //Revit Add-on log files
                     string revitAddinLogFiles = System.IO.Path.Combine(_commonAppDataDirectory, "Revit Addin");
 

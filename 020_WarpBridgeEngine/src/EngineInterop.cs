@@ -37,7 +37,7 @@ namespace WarpBridge.Engine
             // When no scene definition matches the active scene, values are keyed by the literal
             // "Total Illuminance" instead of a scene id.
             string activeSceneString = warpDocument.SceneDefinitions.FirstOrDefault(x => x.Id == activeScene)?.Id.ToString() ??
-                MapCalcSubType(SydeRa.Interop.CalcGridCalcSubType.TotalIlluminance);
+                MapCalcSubType(SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeTotal);
 
             // Clear status for all calc grids
             warpDocument.CalcGrids.ForEach(x => x.CalcStatus = CalcStatus.Uncalculated);
@@ -92,13 +92,13 @@ namespace WarpBridge.Engine
         {
             switch (calcSubType)
             {
-                case SydeRa.Interop.CalcGridCalcSubType.DirectIlluminance:
+                case SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeDirect:
                     return "Direct Illuminance";
 
-                case SydeRa.Interop.CalcGridCalcSubType.IndirectIlluminance:
+                case SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeInterreflected:
                     return "Indirect Illuminance";
 
-                case SydeRa.Interop.CalcGridCalcSubType.TotalIlluminance:
+                case SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeTotal:
                     return "Total Illuminance";
 
                 default:
@@ -109,13 +109,13 @@ namespace WarpBridge.Engine
         {
             switch (calcSubType)
             {
-                case SydeRa.Interop.CalcGridCalcSubType.DirectIlluminance:
+                case SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeDirect:
                     return PointValueTypes.DirectIlluminance;
 
-                case SydeRa.Interop.CalcGridCalcSubType.IndirectIlluminance:
+                case SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeInterreflected:
                     return PointValueTypes.IndirectIlluminance;
 
-                case SydeRa.Interop.CalcGridCalcSubType.TotalIlluminance:
+                case SydeRa.Interop.CalcGridCalcSubType.CgCalcsubtypeTotal:
                     return PointValueTypes.TotalIlluminance;
 
                 default:

@@ -18,6 +18,9 @@ namespace WarpBridge.Engine
 		EngineNotStarted = 0,
 		EngineStarting = 1,
 		EngineClosing = 2,
+		// Bridge-side statuses the engine does not write (EngineStateMachine reads them)
+		EngineStopping = 3,
+		EngineSaving = 60,
 		EngineIdle = 10,
 		EngineOperationTerminating = 11,
 		EngineInitializingProject = 50,

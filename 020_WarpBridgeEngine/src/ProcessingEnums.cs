@@ -43,7 +43,20 @@ namespace WarpBridge.Engine
         CommandCodeMateriallist = 5,
         CommandCodeEnginespatialelementlist = 6,
         CommandCodeSurfacemateriallist = 7,
-        CommandCodeAuditresult = 8
+        CommandCodeAuditresult = 8,
+
+        // Codes exchanged in the MMF command regions: the same numbers as MMFBridgeCommand
+        // (bridge => engine) and MMFEngineCommand (engine => bridge).
+        CommandCodeEngineClose = MMFBridgeCommand.Close,
+        CommandCodeCancelOperation = MMFBridgeCommand.Cancel,
+        CommandCodeInitializeProject = MMFBridgeCommand.InitializeProject,
+        CommandCodePreprocess = MMFBridgeCommand.Preprocess,
+        CommandCodeUpdateMaterials = MMFBridgeCommand.UpdateMaterials,
+        CommandCodeExecuteCalc = MMFBridgeCommand.CombinedCalc,
+        CommandCodeEngineHandshake = MMFEngineCommand.EngineHandshake,
+        CommandCodeEngineCreateMMF = MMFEngineCommand.EngineCreateMMF,
+        CommandCodeReflectanceResult = MMFEngineCommand.EngineReflectancesResult,
+        CommandCodeEngineIdle = MMFEngineCommand.EngineIdle
     }
     internal enum AuditModes
     {
@@ -74,6 +87,12 @@ namespace WarpBridge.Engine
         Calculate, // Does fresh compute
         UpdateMaterials,
         Cancel, // Terminates current operation without stopping engine
-        Close // Closes engine
+        Close, // Closes engine
+        Run,
+        Status,
+        IsBusy,
+        Ping,
+        Wait,
+        Materials
     }
 }

@@ -20,10 +20,11 @@ namespace WarpSupportUtility
 
         public ProjectDirectoryService()
         {
-            // The root is fixed under LocalApplicationData and cannot be overridden.
+            // The root is fixed under LocalApplicationData and cannot be overridden. It is the
+            // folder the bridge writes its sessions to (ProjectManager's user app data directory).
             _userAppDataDirectory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Jalrotra Brands", "Visual Lighting", "3.0", "Visual Project Manager"
+                "ZalviRen", "Visual Lighting", "3.0", "Visual Project Manager"
             );
             // Existence checks, file checks and metadata reads go through _fileSystem. The
             // directory listings call Directory.GetDirectories directly, so swapping _fileSystem
@@ -386,10 +387,9 @@ namespace WarpSupportUtility
                     throw new DirectoryNotFoundException($"Project directory not found: {projectDirectoryPath}");
                 }
 
-                // Create ProjectManager for this project
-                var projectManager = new ProjectManager(projectGuid, _fileSystem, null);
-                // Override the working directory to point to the actual project location
-                projectManager.WorkingDirectory = projectDirectoryPath;
+                // Create ProjectManager for this project, working in the actual project location
+                // (a null directory would make it create a folder of its own first)
+                var projectManager = new ProjectManager(projectGuid, _fileSystem, projectDirectoryPath);
 
                 // Archive the project
                 bool success = projectManager.ArchiveProject(outputFilePath, projectDirectoryPath);

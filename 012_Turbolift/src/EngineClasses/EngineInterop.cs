@@ -189,7 +189,7 @@ public static class EngineInterop
         if (faces.Count > 0)
         {
             var result = new SpatialElementList();
-            var space = SpatialElementType.Space;
+            var space = SpatialElementType.SpatialelementTypeSpace;
             // All faces go into one Space with id 0 on level 0.
             var spatial = new SpatialElement
             {
@@ -261,8 +261,8 @@ public static class EngineInterop
     {
         return boundaryType switch
         {
-            GridBoundaryType.POLYGON => CalcGridBoundaryType.CalcGridBoundaryPolygon,
-            GridBoundaryType.POLYLINE => CalcGridBoundaryType.CalcGridBoundaryPolyline,
+            GridBoundaryType.POLYGON => CalcGridBoundaryType.CgBoundaryPolygon,
+            GridBoundaryType.POLYLINE => CalcGridBoundaryType.CgBoundaryLine,
             _ => throw new ArgumentOutOfRangeException(nameof(boundaryType), boundaryType, null)
         };
     }
@@ -271,11 +271,11 @@ public static class EngineInterop
     {
         return calcType switch
         {
-            GridCalcType.NORMAL => CalcGridCalcType.CalcGridNormal,
-            GridCalcType.TVILLUMINANCE => CalcGridCalcType.CalcGridTvIlluminance,
-            GridCalcType.MAXILLUMINANCE => CalcGridCalcType.CalcGridMaxIlluminance,
-            GridCalcType.UGR => CalcGridCalcType.CalcGridUgr,
-            GridCalcType.SPHERICAL => CalcGridCalcType.CalcGridSpherical,
+            GridCalcType.NORMAL => CalcGridCalcType.CgCalctypeNormal,
+            GridCalcType.TVILLUMINANCE => CalcGridCalcType.CgCalctypeTvillum,
+            GridCalcType.MAXILLUMINANCE => CalcGridCalcType.CgCalctypeMaxillum,
+            GridCalcType.UGR => CalcGridCalcType.CgCalctypeUgr,
+            GridCalcType.SPHERICAL => CalcGridCalcType.CgCalctypeSpherical,
             _ => throw new ArgumentOutOfRangeException(nameof(calcType), calcType, null)
         };
     }
@@ -380,8 +380,8 @@ public static class EngineInterop
     {
         return warpCalcMode switch
         {
-            WarpCalcMode.DIRECT => CalcMode.DirectInterreflection,
-            WarpCalcMode.FULL => CalcMode.FullInterreflection,
+            WarpCalcMode.DIRECT => CalcMode.CalcModeDirect,
+            WarpCalcMode.FULL => CalcMode.CalcModeFull,
             _ => throw new ArgumentOutOfRangeException(nameof(warpCalcMode), warpCalcMode, null)
         };
     }
@@ -484,9 +484,9 @@ public static class EngineInterop
         // 1 = Type C, 2 = Type B, 3 = Type A
         return warpPhotometryType switch
         {
-            1 => PhotometryType.TypeC,
-            2 => PhotometryType.TypeB,
-            3 => PhotometryType.TypeA,
+            1 => PhotometryType.PhotometryTypeC,
+            2 => PhotometryType.PhotometryTypeB,
+            3 => PhotometryType.PhotometryTypeA,
             _ => throw new ArgumentOutOfRangeException(nameof(warpPhotometryType), warpPhotometryType, null)
         };
     }
@@ -499,7 +499,7 @@ public static class EngineInterop
         var scene = warpDocument.SceneDefinitions.FirstOrDefault(x => x.Id == activeScene);
         // Results are stored per scene id. Without a matching scene, the "Total Illuminance" label
         // is used as the key.
-        var sceneId = scene?.Id.ToString() ?? MapCalcSubType(CalcGridCalcSubType.CalcGridTotalIlluminance);
+        var sceneId = scene?.Id.ToString() ?? MapCalcSubType(CalcGridCalcSubType.CgCalcsubtypeTotal);
         // reset all calc grids to not calculated first
         warpDocument.CalcGrids.ForEach(x => x.CalcStatus = CalcStatus.NOTCALCULATED);
 
@@ -542,9 +542,9 @@ public static class EngineInterop
     {
         return calcSubType switch
         {
-            CalcGridCalcSubType.CalcGridDirectIlluminance => "Direct Illuminance",
-            CalcGridCalcSubType.CalcGridIndirectIlluminance => "Indirect Illuminance",
-            CalcGridCalcSubType.CalcGridTotalIlluminance => "Total Illuminance",
+            CalcGridCalcSubType.CgCalcsubtypeDirect => "Direct Illuminance",
+            CalcGridCalcSubType.CgCalcsubtypeInterreflected => "Indirect Illuminance",
+            CalcGridCalcSubType.CgCalcsubtypeTotal => "Total Illuminance",
             _ => throw new Exception($"Unknown CalcGridCalcSubType: {calcSubType}")
         };
     }
@@ -553,9 +553,9 @@ public static class EngineInterop
     {
         return calcSubType switch
         {
-            CalcGridCalcSubType.CalcGridDirectIlluminance => PointValueTypes.DirectIlluminance,
-            CalcGridCalcSubType.CalcGridIndirectIlluminance => PointValueTypes.IndirectIlluminance,
-            CalcGridCalcSubType.CalcGridTotalIlluminance => PointValueTypes.TotalIlluminance,
+            CalcGridCalcSubType.CgCalcsubtypeDirect => PointValueTypes.DirectIlluminance,
+            CalcGridCalcSubType.CgCalcsubtypeInterreflected => PointValueTypes.IndirectIlluminance,
+            CalcGridCalcSubType.CgCalcsubtypeTotal => PointValueTypes.TotalIlluminance,
             _ => throw new Exception($"Unknown CalcGridCalcSubType: {calcSubType}")
         };
     }
@@ -585,8 +585,8 @@ public static class EngineInterop
     {
         return warpDebugFlag switch
         {
-            WarpDebugFlag.DEBUG => DebugFlag.Debug,
-            WarpDebugFlag.RELEASE => DebugFlag.Release,
+            WarpDebugFlag.DEBUG => DebugFlag.DebugDebug,
+            WarpDebugFlag.RELEASE => DebugFlag.DebugRelease,
             _ => throw new ArgumentOutOfRangeException(nameof(warpDebugFlag), warpDebugFlag, null)
         };
     }
@@ -647,11 +647,11 @@ public static class EngineInterop
 
         // check for non renderable parameters
         if (material.Transmittance == 0)
-            material.transmittanceType = TransmittanceType.None;
+            material.transmittanceType = TransmittanceType.TransmittanceTypeUnspecified;
         else
             material.transmittanceType = warpMaterial.IsImagePreserving
-                ? TransmittanceType.ImagePreserving
-                : TransmittanceType.NonImagePreserving;
+                ? TransmittanceType.TransmittanceTypeImagepreserving
+                : TransmittanceType.TransmittanceTypeDiffuse;
 
         material.Color = MapColor(warpMaterial.Color);
         return material;
@@ -710,9 +710,9 @@ public static class EngineInterop
     {
         return warpUnits switch
         {
-            WarpUnits.METERS => UnitsOfLength.Meters,
-            WarpUnits.FEET => UnitsOfLength.Feet,
-            WarpUnits.OTHER => UnitsOfLength.Other,
+            WarpUnits.METERS => UnitsOfLength.UnitsLengthMeter,
+            WarpUnits.FEET => UnitsOfLength.UnitsLengthFoot,
+            WarpUnits.OTHER => UnitsOfLength.UnitsLengthUnspecified,
             _ => throw new ArgumentOutOfRangeException(nameof(warpUnits), warpUnits, null)
         };
     }
@@ -721,10 +721,10 @@ public static class EngineInterop
     {
         return warpSpatialType switch
         {
-            WarpSpatialElementType.ROOM => SpatialElementType.Room,
-            WarpSpatialElementType.AREA => SpatialElementType.Area,
-            WarpSpatialElementType.SPACE => SpatialElementType.Space,
-            WarpSpatialElementType.ELECTRICALLOADAREA => SpatialElementType.ElectricalLoadArea,
+            WarpSpatialElementType.ROOM => SpatialElementType.SpatialelementTypeRoom,
+            WarpSpatialElementType.AREA => SpatialElementType.SpatialelementTypeArea,
+            WarpSpatialElementType.SPACE => SpatialElementType.SpatialelementTypeSpace,
+            WarpSpatialElementType.ELECTRICALLOADAREA => SpatialElementType.SpatialelementTypeEla,
             _ => throw new ArgumentOutOfRangeException(nameof(warpSpatialType), warpSpatialType, null)
         };
     }
@@ -808,14 +808,14 @@ public static class EngineInterop
         var face = MapFace(warpFace, supportedSpatialFaceTypes, supportedCurveTypesForFaceboundaries, null);
         // check if type is Planar or Mesh
         var geometricFace = new SpatialFace();
-        if (face.faceType == FaceType.NonMesh)
+        if (face.faceType == FaceType.FaceTypePlanar)
         {
-            geometricFace.spatialFaceType = SpatialFaceType.Planar;
+            geometricFace.spatialFaceType = SpatialFaceType.SpatialfaceTypePlanar;
             geometricFace.planarFace = face.nonMeshFace;
         }
-        else if (face.faceType == FaceType.Mesh)
+        else if (face.faceType == FaceType.FaceTypeMesh)
         {
-            geometricFace.spatialFaceType = SpatialFaceType.Mesh;
+            geometricFace.spatialFaceType = SpatialFaceType.SpatialfaceTypeMesh;
             geometricFace.meshFace = face.meshFace;
         }
         else
@@ -858,12 +858,12 @@ public static class EngineInterop
         {
             if (warpFace is WarpPlanarFace)
             {
-                result.faceType = FaceType.NonMesh;
+                result.faceType = FaceType.FaceTypePlanar;
                 result.nonMeshFace = MapNonMeshFace(warpFace);
             }
             else if (warpFace is WarpCylindricalFace)
             {
-                result.faceType = FaceType.Cylindrical;
+                result.faceType = FaceType.FaceTypeCylindrical;
                 result.nonMeshFace = MapNonMeshFace(warpFace);
             }
             else
@@ -873,7 +873,7 @@ public static class EngineInterop
         }
         else
         {
-            result.faceType = FaceType.Mesh;
+            result.faceType = FaceType.FaceTypeMesh;
             result.meshFace = MapMeshFace(warpFace.Mesh);
         }
 
@@ -915,7 +915,7 @@ public static class EngineInterop
 
         if (warpEdge is WarpLine warpLine)
         {
-            edge.edgeType = EdgeType.LineStartEnd;
+            edge.edgeType = EdgeType.EdgeTypeLine;
 
             edge.edgeTypeLine = new EdgeStartEnd
             {
@@ -925,7 +925,7 @@ public static class EngineInterop
         }
         else if (warpEdge is WarpArc warpArc)
         {
-            edge.edgeType = EdgeType.ArcRadiusNormalStartEnd;
+            edge.edgeType = EdgeType.EdgeTypeArc;
 
             edge.edgeTypeArc = new EdgeArc
             {
@@ -941,7 +941,7 @@ public static class EngineInterop
         }
         else if (warpEdge is WarpEllipse warpEllipse)
         {
-            edge.edgeType = EdgeType.Ellipse;
+            edge.edgeType = EdgeType.EdgeTypeEllipse;
 
             edge.edgeTypeEllipse = new EdgeEllipse
             {

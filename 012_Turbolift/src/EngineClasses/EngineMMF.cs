@@ -793,10 +793,10 @@ namespace Turbolift.EngineClasses
 		{
 			return calcSubType switch
 			{
-				1 => CalcGridCalcSubType.RES,
-				2 => CalcGridCalcSubType.LHT,
-				3 => CalcGridCalcSubType.GLR,
-				_ => CalcGridCalcSubType.NONE,
+				1 => CalcGridCalcSubType.CgCalcsubtypeDirect,
+				2 => CalcGridCalcSubType.CgCalcsubtypeInterreflected,
+				3 => CalcGridCalcSubType.CgCalcsubtypeTotal,
+				_ => CalcGridCalcSubType.CgCalcsubtypeUnknown,
 			};
 		}
 
@@ -804,12 +804,12 @@ namespace Turbolift.EngineClasses
 		{
 			return calcType switch
 			{
-				1 => CalcGridCalcType.Illuminance,
-				2 => CalcGridCalcType.TVIlluminance,
-				3 => CalcGridCalcType.MaxIlluminance,
-				4 => CalcGridCalcType.UGR,
-				5 => CalcGridCalcType.Spherical,
-				_ => CalcGridCalcType.None,
+				1 => CalcGridCalcType.CgCalctypeNormal,
+				2 => CalcGridCalcType.CgCalctypeTvillum,
+				3 => CalcGridCalcType.CgCalctypeMaxillum,
+				4 => CalcGridCalcType.CgCalctypeUgr,
+				5 => CalcGridCalcType.CgCalctypeSpherical,
+				_ => CalcGridCalcType.CgCalctypeUnknown,
 			};
 		}
 

@@ -8,6 +8,11 @@ namespace Turbolift.WarpClasses
     Acknowledged,
     Busy,
     InvalidRequest,
-    Error
+    Error,
+    Rejected,
+
+    // Other spellings the bridge uses for the same replies (same value, no new number).
+    Ok = Acknowledged,
+    Failed = Error
   }
 }

@@ -10,6 +10,14 @@ namespace Turbolift.WarpClasses
     Failure,
     InvalidCredentials,
     Unauthorized,
-    Error
+    Error,
+    NotAuthenticated,
+
+    // Other spellings the bridge uses for the same results (same value, no new number).
+    NotProcessed = Unknown,
+    Authorized = Success,
+    ValidationFailed = Failure,
+    AuthenticationFailed = InvalidCredentials,
+    AuthorizationFailed = Unauthorized
   }
 }

@@ -7,6 +7,14 @@ namespace Turbolift.WarpClasses
   {
     NOTCALCULATED,
     CALCULATED,
-    STALE
+    STALE,
+    Unsupported,
+
+    // Other spellings the callers use for the same states (same value, no new number).
+    None = NOTCALCULATED,
+    Uncalculated = NOTCALCULATED,
+    SIMULATION_UNSOLVED = NOTCALCULATED,
+    Calculated = CALCULATED,
+    HasResults = CALCULATED
   }
 }

@@ -6,6 +6,9 @@ namespace Turbolift.WarpClasses
   public enum GridBoundaryType
   {
     POLYGON,
-    POLYLINE
+    POLYLINE,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    Default = POLYGON
   }
 }

@@ -9,6 +9,10 @@ namespace Turbolift.WarpClasses
     TVILLUMINANCE,
     MAXILLUMINANCE,
     UGR,
-    SPHERICAL
+    SPHERICAL,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    // The designer's illuminance grid ("ray calc type") is the normal grid.
+    Indoor = NORMAL
   }
 }

@@ -82,7 +82,24 @@ namespace Turbolift.WarpClasses
     Unauthorized = 6,
     ServerError = 7,
     OfflineGrace = 8,
-    Failure = 9
+    Failure = 9,
+    Grandfathered = 10,
+    NotGrandfathered = 11,
+    InactiveNoMatch = 12,
+    NullClient = 13,
+    LocalCacheExpired = 14,
+    ServiceUnavailable = 15,
+
+    // Other spellings the callers use for the same states (same value, no new number).
+    // Only Active/ActiveSubscription, Grandfathered and OfflineGrace/ActiveOffline count as a
+    // licence in force (WarpBridge.IsLicenseActive); every other state stays a refusal.
+    Licensed = Active,
+    ActiveSubscription = Active,
+    ActiveOffline = OfflineGrace,
+    OfflineCacheValid = OfflineGrace,
+    LicenseExpired = Expired,
+    SeatsExhausted = SeatLimitExceeded,
+    Error = Failure
   }
 
   public enum ParameterValueTypes
@@ -106,6 +123,15 @@ namespace Turbolift.WarpClasses
     DirectIlluminance = 1,
     IndirectIlluminance = 2,
     TotalIlluminance = 3,
+    // Values the designer shows, numbered as DomainData's CalcValueType.
+    Luminance = 4,
+    Combination = 8,
+    MAINTAINED = 16,
+    NOMINAL = 32,
+    ADDITIONAL_DAYLIGHT = 64,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    Illuminance = TotalIlluminance,
   }
 
   /// <summary>
@@ -127,7 +153,13 @@ namespace Turbolift.WarpClasses
   public enum WarpCalcType
   {
     INDOOR = 0,
-    OUTDOOR = 1
+    OUTDOOR = 1,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    Indoor = INDOOR,
+    // The designer writes an outdoor scene as HybridOutdoor and reads it back as Roundtrip.
+    HybridOutdoor = OUTDOOR,
+    Roundtrip = OUTDOOR
   }
 
   /// <summary>
@@ -137,7 +169,17 @@ namespace Turbolift.WarpClasses
   {
     Exclude = 1,
     Simplify = 2,
-    BlockingOnly = 3
+    BlockingOnly = 3,
+    // Settings only the designer names; the engine input writes anything but Simplify and
+    // BlockingOnly as Exclude.
+    Floor = 4,
+    Ceiling = 5,
+    IncludeAll = 6,
+    IncludeEmitter = 7,
+    IncludeReflection_RevitRaytrace = 8,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    None = Exclude
   }
 
   public enum WarpCeilingGridKind
@@ -181,7 +223,27 @@ namespace Turbolift.WarpClasses
     REALISTIC = 7,
     FLATCOLORS = 8,
     REALISTICWITHEDGES = 9,
-    TEXTURES = 10
+    TEXTURES = 10,
+    // Display styles only the designer names.
+    InArcProduction = 11,
+    Painting = 12,
+    RealisticPainting = 13,
+    LineArt = 14,
+    Ray_traced = 15,
+    On_line_Isolines = 16,
+    On_line_Spectrum = 17,
+    On_line_Solid = 18,
+    On_line_Skeleton = 19,
+    High_Contrast = 20,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    Wireframe = WIREFRAME,
+    HiddenLine = HLR,
+    Shading = SHADING,
+    ShadingWithEdges = SHADINGWITHEDGES,
+    Shading_with_Edges = SHADINGWITHEDGES,
+    Rendering = RENDERING,
+    Realistic = REALISTIC
   }
 
   /// <summary>
@@ -194,7 +256,11 @@ namespace Turbolift.WarpClasses
     PREPROCESSOR = 100,
     MATERIALS = 180,
     CALCULATION = 400,
-    RENDERER = 450
+    RENDERER = 450,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    MATERIAL = MATERIALS,
+    CALC = CALCULATION
   }
 
   /// <summary>
@@ -209,6 +275,10 @@ namespace Turbolift.WarpClasses
     WARNING = 3000,
     INFORMATION = 4000,
     DEBUG = 5000,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    ERROR = EXCEPTION,
+    SUGGESTION = INFORMATION,
   }
 
   public enum WarpFaceType : int
@@ -218,7 +288,9 @@ namespace Turbolift.WarpClasses
     CONICAL = 3,
     REVOLVED = 4,
     RULED = 5,
-    HERMITE = 6
+    HERMITE = 6,
+    // Tag the engine reads for a face sent as a triangle mesh (ToEngineBinary writes 7 too).
+    MESH = 7
   }
 
   public enum WarpFamilyPlacementType
@@ -257,7 +329,12 @@ namespace Turbolift.WarpClasses
   {
     ATEACHPOINT = 0,
     ONEPERFACE = 1,
-    ONEACHFACET = 2
+    ONEACHFACET = 2,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    EachPoint = ATEACHPOINT,
+    OnePerFace = ONEPERFACE,
+    EachFacet = ONEACHFACET
   }
 
   public enum WarpPositionKind
@@ -270,7 +347,12 @@ namespace Turbolift.WarpClasses
   public enum WarpRegionType
   {
     UserRegion = 0,
-    RevitSpatialElement = 1
+    RevitSpatialElement = 1,
+    // The designer writes every region that is not a user region as Unknown.
+    Unknown = 2,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    User = UserRegion
   }
 
   public enum WarpSpatialElementType : int
@@ -279,6 +361,9 @@ namespace Turbolift.WarpClasses
     AREA = 2,
     SPACE = 3,
     ELECTRICALLOADAREA = 4,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    Room = ROOM,
   }
 
   public enum WarpUnits : int
@@ -294,6 +379,10 @@ namespace Turbolift.WarpClasses
     FLOORPLAN = 1,
     CEILINGPLAN = 2,
     ELEVATION = 3,
-    THREE_D = 4
+    THREE_D = 4,
+
+    // Other spellings the callers use for the same values (same value, no new number).
+    PLAN = FLOORPLAN,
+    REFLECTED_CEILING_PLAN = CEILINGPLAN
   }
 }

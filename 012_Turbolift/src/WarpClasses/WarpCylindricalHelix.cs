@@ -1,4 +1,3 @@
-using HydraNet;
 using ProtoBuf;
 using System;
 

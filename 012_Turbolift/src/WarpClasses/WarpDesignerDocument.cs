@@ -95,7 +95,7 @@ namespace Turbolift.WarpClasses
         /// <summary>
         /// Gets or sets a dictionary that maps each API category GUID to its corresponding override settings for warping calculations.
         /// </summary>
-        [ProtoMember(15)] public Dictionary<Guid, WarpCategoryCalcOverride?> CategoryCalcOverrides { get; set; } = [];
+        [ProtoMember(15)] public Dictionary<Guid, WarpCategoryCalcOverride> CategoryCalcOverrides { get; set; } = [];
 
         /// <summary>
         /// Gets or sets the guid of the active scene.

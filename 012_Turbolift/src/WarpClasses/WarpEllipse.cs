@@ -1,4 +1,3 @@
-using HydraNet;
 using ProtoBuf;
 
 namespace Turbolift.WarpClasses

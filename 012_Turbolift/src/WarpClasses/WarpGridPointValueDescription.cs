@@ -74,7 +74,7 @@ namespace Turbolift.WarpClasses
         /// Only NORMAL produces descriptions, in the order direct, indirect, total. Every other
         /// calc type, including unknown enum values, returns an empty list, never null.
         /// </summary>
-        public static List<WarpGridPointValueDescription> GetPointValueDescriptions(GridCalcType gridCalcType)
+        public static List<WarpGridPointValueDescription> GetPointValueDescriptions(this GridCalcType gridCalcType)
         {
             var list = new List<WarpGridPointValueDescription>();
             switch (gridCalcType)

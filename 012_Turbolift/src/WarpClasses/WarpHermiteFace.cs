@@ -1,9 +1,6 @@
 using ProtoBuf;
 using System.Collections.Generic;
 using System.Linq;
-using Turbolift.Extensions;
-using static Turbolift.Extensions.WarpEngineHelpers;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 
 namespace Turbolift.WarpClasses

@@ -1,6 +1,5 @@
 using ProtoBuf;
 using System.Collections.Generic;
-using Turbolift.Extensions;
 
 namespace Turbolift.WarpClasses
 {

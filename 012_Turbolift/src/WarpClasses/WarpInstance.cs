@@ -1,5 +1,4 @@
 using ProtoBuf;
-using static Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

@@ -1,5 +1,4 @@
 using ProtoBuf;
-using Turbolift.Extensions;
 
 namespace Turbolift.WarpClasses
 {

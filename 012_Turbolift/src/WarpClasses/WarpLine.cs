@@ -1,7 +1,4 @@
 using ProtoBuf;
-using Turbolift.Extensions;
-using WarpEngine.Extensions;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

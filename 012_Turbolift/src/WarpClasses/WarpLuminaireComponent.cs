@@ -1,7 +1,5 @@
 using ProtoBuf;
 using System.Collections.Generic;
-using Turbolift.Extensions;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

@@ -1,8 +1,5 @@
 using ProtoBuf;
 using System.Collections.Generic;
-using Turbolift.Extensions;
-using WarpEngine.Extensions;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

@@ -1,6 +1,4 @@
 using ProtoBuf;
-using Turbolift.Extensions;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

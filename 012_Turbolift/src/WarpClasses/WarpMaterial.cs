@@ -1,6 +1,5 @@
 using ProtoBuf;
 using System.Drawing;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

@@ -1,6 +1,5 @@
 using ProtoBuf;
 using System.Collections.Generic;
-using WarpHelpers = Turbolift.Extensions.WarpEngineHelpers;
 
 namespace Turbolift.WarpClasses
 {

@@ -147,7 +147,10 @@ namespace WarpBridge.Authorization
             // that only one helper is registered on the current cache.
             UnregisterCacheHelper();
 
-            var storageProperties = new Microsoft.Identity.Client.Extensions.Msal.StorageCreationPropertiesBuilder(cacheFilename, cacheDirectory).Build();
+            // WithLinuxUnprotectedFile only applies off Windows (no keyring there); Windows keeps
+            // its protected cache file.
+            var storageProperties = new Microsoft.Identity.Client.Extensions.Msal.StorageCreationPropertiesBuilder(cacheFilename, cacheDirectory)
+                .WithLinuxUnprotectedFile().Build();
             var helper = await Microsoft.Identity.Client.Extensions.Msal.MsalCacheHelper.CreateAsync(storageProperties);
             helper.RegisterCache(app.UserTokenCache);
             _cacheHelper = helper;
@@ -471,8 +474,9 @@ namespace WarpBridge.Authorization
 
             try
             {
-                // forceFresh is passed as true for every user-initiated authorization.
-                var result = await licensingClient.ActivateAsync(email: UserEmail, appVersion: Turbolift.Utilities.InstallerVersion().ToString(), forceFresh: true);
+                // Every user-initiated authorization is a fresh online activation: no offline
+                // fallback (the bridge passes allowOffline = !forceRefresh the same way).
+                var result = await licensingClient.ActivateAsync(email: UserEmail, appVersion: Turbolift.Utilities.InstallerVersion().ToString(), allowOfflineFallback: false);
                 var warpResult = MapToWarpLicenseResult(result);
                 PopulateAuthenticatedIdentity(warpResult);
                 return warpResult;

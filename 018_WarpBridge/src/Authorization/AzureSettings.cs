@@ -28,6 +28,7 @@ namespace WarpBridge.Authorization
         internal string AuthorityResetPassword;
 
         internal string ActivationUrl;
+        internal const string ActivationUrlSetting = "WARPBRIDGE_ACTIVATION_URL";
 
         public AzureSettings(int environment)
         {
@@ -42,7 +43,10 @@ namespace WarpBridge.Authorization
 
             // For Production the host prefix is empty, so the host begins with "www" and nothing
             // else.
-            ActivationUrl = $"https://www{hostPrefix}.vendor-portal.example/Services/Auth";
+            // Setting WARPBRIDGE_ACTIVATION_URL points the licensing client at another server
+            // (here: the always-refusing stand-in in stubs/LicenseServer on 127.0.0.1).
+            ActivationUrl = Environment.GetEnvironmentVariable(ActivationUrlSetting)
+                ?? $"https://www{hostPrefix}.vendor-portal.example/Services/Auth";
 
             Tenant = TenantName + ".onmicrosoft.com";
 

@@ -7,7 +7,6 @@ using Serilog;
 using Turbolift.EngineClasses;
 using Turbolift.WarpClasses;
 using SydeRa.Interop;
-using SydeRa.Interop.Communication;
 using WarpEngineUtilities;
 
 namespace WarpBridge.Engine
@@ -15,7 +14,7 @@ namespace WarpBridge.Engine
     /// <summary>
     /// Main manager class that coordinates engine operations
     /// </summary>
-    internal class EngineManager : IDisposable
+    internal class EngineManager : IDisposable, IAuditFlagResetter
     {
         #region Private Fields
 
@@ -57,7 +56,7 @@ namespace WarpBridge.Engine
 
         #region Constructor and Destructor
 
-        public EngineManager(IEngineProcess engineProcess, IIPC_MMF_Service mmfService, IFileSystem fileSystem, string workingDirectory, bool isInDebug, bool useMMF = false)
+        public EngineManager(IEngineProcess engineProcess, IIPC_MMF_Service mmfService, IFileSystem fileSystem, string workingDirectory, bool isInDebug, bool generateScratchFiles = false, bool testMode = false)
         {
             _stateMachine = new EngineStateMachine(mmfService);
             _engineProcess = engineProcess ?? throw new ArgumentNullException(nameof(engineProcess));
@@ -710,11 +709,11 @@ namespace WarpBridge.Engine
         internal static WarpEngineAuditPhase GetAuditPhaseForEngineStatus(MMFEngineStatus engineStatus)
         {
             return engineStatus switch {
-                MMFEngineStatus.EngineInitializingProject => WarpEngineAuditPhase.AuditCodeInitializeproject,
-                MMFEngineStatus.EngineUpdatingMaterials => WarpEngineAuditPhase.AuditCodeUpdatematerials,
-                MMFEngineStatus.EnginePreprocessing => WarpEngineAuditPhase.AuditCodeInitializeproject,
-                MMFEngineStatus.EngineCalculating => WarpEngineAuditPhase.AuditCodeCalculatescenario,
-                MMFEngineStatus.EngineRendering => WarpEngineAuditPhase.AuditCodeRenderscenario,
+                MMFEngineStatus.EngineInitializingProject => WarpEngineAuditPhase.PREPROCESSOR,
+                MMFEngineStatus.EngineUpdatingMaterials => WarpEngineAuditPhase.MATERIALS,
+                MMFEngineStatus.EnginePreprocessing => WarpEngineAuditPhase.PREPROCESSOR,
+                MMFEngineStatus.EngineCalculating => WarpEngineAuditPhase.CALCULATION,
+                MMFEngineStatus.EngineRendering => WarpEngineAuditPhase.RENDERER,
                 _ => 0,
             };
         }
@@ -742,7 +741,7 @@ namespace WarpBridge.Engine
             foreach (var audit in audits) {
                 // An exception-level audit fails whichever stage the engine reported it from. One
                 // such audit is enough, whatever the others say.
-                if (audit.Severity == WarpEngineAuditSeverity.AuditSeverityException) {
+                if (audit.Severity == WarpEngineAuditSeverity.EXCEPTION) {
                     // Stall the client thread and send the "EngineAuditResultsError" code
                     // where message text is the Audit-CalcStep-Severity-ExceptionMessage code,
                     // e.g. "3-1-4-SpatialUnsupported". The main application can then look up 
@@ -777,7 +776,7 @@ namespace WarpBridge.Engine
                             break;
                     }
                 }
-                else if (audit.Severity == WarpEngineAuditSeverity.AuditSeverityCritical) {
+                else if (audit.Severity == WarpEngineAuditSeverity.CRITICAL) {
                     // Continue client operation but record state and send the "EngineAuditResultsError"
                     // code with the Audit-CalcStep-Severity-ExceptionMessage code, as above.
 
@@ -792,11 +791,11 @@ namespace WarpBridge.Engine
                         case MMFEngineStatus.EngineCalculating:
                         case MMFEngineStatus.EngineRendering:
                             switch (audit.ResolutionPhaseCode) {
-                                case WarpEngineAuditPhase.AuditCodeCalculatescenario:
+                                case WarpEngineAuditPhase.CALCULATION:
                                     auditResults[AuditFlags.AuditCalculatePassed] = false;
                                     resetFlags[MMFEngineStatus.EngineCalculating] = true;
                                     break;
-                                case WarpEngineAuditPhase.AuditCodeRenderscenario:
+                                case WarpEngineAuditPhase.RENDERER:
                                     auditResults[AuditFlags.AuditRenderPassed] = false;
                                     // A critical audit in the render phase also fails the
                                     // calculation and resets it.
@@ -864,6 +863,7 @@ namespace WarpBridge.Engine
         {
             var command = e.Command;
             if (command != null) {
+                // CommandCode is the code the engine wrote in its command region (MMFEngineCommand).
                 switch (command.CommandCode) {
                     case (int)EngineCommandCodes.CommandCodeEngineHandshake:
                         Log.Debug($"[{Environment.CurrentManagedThreadId}] EngineManager: Received EngineHandshake command");
@@ -908,19 +908,19 @@ namespace WarpBridge.Engine
                     case (int)EngineCommandCodes.CommandCodeReflectanceResult:
                         Log.Warning($"[{Environment.CurrentManagedThreadId}] EngineManager: Received deprecated EngineReflectancesResult command.");
                         break;
-                    case (int)EngineCommandCodes.CommandCodeEnginespatialelementlist:
+                    case MMFEngineCommand.EngineSpatialDataResult:
                         // Deserialize spatial data from MMF and forward to subscribers
                         ProcessSpatialDataResultCommand(command.CommandString);
                         break;
-                    case (int)EngineCommandCodes.CommandCodeCalcresult:
+                    case MMFEngineCommand.EngineCalcResult:
                         // Deserialize calc result from MMF and forward to subscribers
                         ProcessCalcResultCommand(command.CommandString);
                         break;
-                    case (int)EngineCommandCodes.CommandCodeRenderoutput:
+                    case MMFEngineCommand.EngineRenderResult:
                         // Deserialize render output from MMF and forward to subscribers
                         ProcessRenderResultCommand(command.CommandString);
                         break;
-                    case (int)EngineCommandCodes.CommandCodeAuditresult:
+                    case MMFEngineCommand.EngineAuditResult:
                         // Deserialize audit result from MMF and forward to subscribers
                         ProcessAuditResultCommand(command);
                         break;
@@ -963,6 +963,12 @@ namespace WarpBridge.Engine
         {
             _stateMachine.SetPassingFlagsForEngineStatus(engineStatus);
         }
+
+        /// <summary>
+        /// ProjectManager hands over the engine status code of the stage that must run again.
+        /// </summary>
+        void IAuditFlagResetter.ForceResetFlags(int engineStatusCode)
+            => ForceResetFlagsForEngineStatus((MMFEngineStatus)engineStatusCode);
 
         internal bool GetEngineAuditFlag(AuditFlags auditFlag)
             => _stateMachine.GetAuditFlag(auditFlag);

@@ -17,7 +17,7 @@ public class AuthService : IAuthService
         // The client call stays open until the whole check, sign-in and authorization finishes;
         // the exit code is stored on the shared instance.
         WarpBridge.Instance().AuthExitCode =
-            await WarpBridge.Instance().Validate_Authenticate_Authorize();
+            (int)await WarpBridge.Instance().Validate_Authenticate_Authorize();
         Log.Debug($"[{Environment.CurrentManagedThreadId}] AuthService: Returned from Validate_Authenticate_Authorize");
         return WarpBridge.Instance().AuthResult;
     }

@@ -1,0 +1,93 @@
+using Turbolift;
+using Turbolift.WarpClasses;
+
+namespace WarpBridge.Tests
+{
+    /// <summary>
+    /// The bridge with its own server pipes and the components' client pipes (Turbolift), in one
+    /// process. Nothing here signs in, so the bridge stays unauthorized throughout.
+    /// </summary>
+    public sealed class BridgePipeTests : IDisposable
+    {
+        private readonly string _workDir = Directory.CreateTempSubdirectory("bridge-pipes-").FullName;
+        private readonly Guid _guid = Guid.NewGuid();
+        private readonly WarpBridge _bridge;
+        private readonly List<ClientPipeConnection> _clients = new();
+
+        public BridgePipeTests()
+        {
+            _bridge = new WarpBridge(_guid, null, null, new RealFileSystem(), _workDir);
+            // Start the pipe workers off the test's synchronization context.
+            Task.Run(() =>
+            {
+                _bridge.StartPipe(WarpComponent.Revit);
+                _bridge.StartPipe(WarpComponent.Designer);
+            }).Wait();
+        }
+
+        private ClientPipeConnection Connect(WarpComponent component)
+        {
+            var client = Task.Run(() => new ClientPipeConnection(_guid, component)).Result;
+            _clients.Add(client);
+            Assert.True(_bridge.WaitForClientConnection(component));
+            return client;
+        }
+
+        [Fact]
+        public async Task Before_authorization_commands_are_rejected_except_status()
+        {
+            var revit = Connect(WarpComponent.Revit);
+
+            Assert.Equal(AcknowledgmentStatus.Rejected,
+                await revit.SendCommandAsync(WarpCommand.CALCULATE, WarpComponent.Bridge, timeout: TimeSpan.FromSeconds(10)));
+            Assert.Equal(AcknowledgmentStatus.Ok,
+                await revit.SendCommandAsync(WarpCommand.STATUS, WarpComponent.Bridge, WarpPayloadType.String, "here".ToBytes(), TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void Only_status_close_and_the_sign_in_rpcs_pass_before_authorization()
+        {
+            PipeCommand Rpc(string method, WarpComponent target) =>
+                new PipeCommand(WarpCommand.RPC_REQUEST, WarpComponent.Revit, target, WarpPayloadType.RpcEnvelope, new RpcEnvelope(method).Serialize());
+
+            foreach (WarpCommand command in Enum.GetValues<WarpCommand>())
+            {
+                bool allowed = _bridge.IsCommandAllowedBeforeAuthorization(
+                    new PipeCommand(command, WarpComponent.Revit, WarpComponent.Bridge, WarpPayloadType.String, "x".ToBytes()));
+                Assert.Equal(command == WarpCommand.STATUS || command == WarpCommand.CLOSEAPP, allowed);
+            }
+            Assert.True(_bridge.IsCommandAllowedBeforeAuthorization(Rpc(RpcMethods.GetLicense.Name, WarpComponent.Bridge)));
+            Assert.True(_bridge.IsCommandAllowedBeforeAuthorization(Rpc(RpcMethods.ChangeUser.Name, WarpComponent.Bridge)));
+            Assert.True(_bridge.IsCommandAllowedBeforeAuthorization(Rpc(RpcMethods.SignOut.Name, WarpComponent.Bridge)));
+            Assert.False(_bridge.IsCommandAllowedBeforeAuthorization(Rpc(RpcMethods.GetRevitViewData.Name, WarpComponent.Bridge)));
+            Assert.False(_bridge.IsCommandAllowedBeforeAuthorization(Rpc(RpcMethods.GetLicense.Name, WarpComponent.Designer)));
+        }
+
+        [Fact]
+        public async Task A_message_from_revit_is_relayed_to_the_designer()
+        {
+            var revit = Connect(WarpComponent.Revit);
+            var designer = Connect(WarpComponent.Designer);
+            var received = new TaskCompletionSource<PipeCommand>(TaskCreationOptions.RunContinuationsAsynchronously);
+            designer.ReceiveCommand += (sender, _) =>
+            {
+                if (sender is PipeCommand c && c.Source == WarpComponent.Revit && c.PayloadType == WarpPayloadType.String)
+                    received.TrySetResult(c);
+            };
+
+            Assert.Equal(AcknowledgmentStatus.Ok,
+                await revit.SendCommandAsync(WarpCommand.STATUS, WarpComponent.Designer, WarpPayloadType.String, "hello designer".ToBytes(), TimeSpan.FromSeconds(10)));
+
+            var relayed = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("hello designer", (string)relayed.GetData());
+        }
+
+        public void Dispose()
+        {
+            _bridge.ReadyForClose(ProcessExitCodes.Success, exitEnvironment: false);
+            foreach (var client in _clients)
+                client.Close();
+            try { Directory.Delete(_workDir, true); } catch (IOException) { }
+        }
+    }
+}

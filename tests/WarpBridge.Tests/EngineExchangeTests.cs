@@ -1,0 +1,90 @@
+using System.IO.MemoryMappedFiles;
+using WarpBridge;
+using WarpBridge.Engine;
+using WarpEngineStandIn;
+
+namespace WarpBridge.Tests
+{
+    /// <summary>
+    /// Named maps are Windows-only, so the bridge side (IPC_MMF_Service) runs here on unnamed,
+    /// file-backed maps through its factory; the engine side is the stand-in engine.
+    /// </summary>
+    public sealed class EngineExchangeTests : IDisposable
+    {
+        private sealed class FileBackedMapFactory : IMemoryMappedFileFactory
+        {
+            internal readonly string Path = System.IO.Path.GetTempFileName();
+
+            public MemoryMappedFile CreateNew(string name, long size, MemoryMappedFileAccess access)
+            {
+                var stream = new FileStream(Path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                stream.SetLength(size);
+                return MemoryMappedFile.CreateFromFile(stream, null, size, access, HandleInheritability.None, false);
+            }
+
+            public MemoryMappedFile OpenExisting(string name, MemoryMappedFileRights rights)
+            {
+                var stream = new FileStream(Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                return MemoryMappedFile.CreateFromFile(stream, null, 0, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
+            }
+        }
+
+        private sealed class RunningEngineProcess : IEngineProcess
+        {
+            public bool EngineIsRunning => true;
+            public bool StartEngine(IIPC_MMF_Service mmfService, bool connectToExistingProcess, bool debug) => true;
+            public event EventHandler EngineProcessExited { add { } remove { } }
+            public void Dispose() { }
+        }
+
+        private readonly FileBackedMapFactory _factory = new();
+        private readonly IPC_MMF_Service _service;
+        private MemoryMappedFile _engineMap;
+        private MemoryMappedViewAccessor _engineView;
+
+        public EngineExchangeTests()
+        {
+            _service = new IPC_MMF_Service("WARP-TEST", false, 10_000, _factory);
+            // The server thread creates the map shortly after construction.
+            Assert.True(SpinWait.SpinUntil(() => new FileInfo(_factory.Path).Length == 4096, 5000));
+            _engineMap = _factory.OpenExisting("WARP-TEST", MemoryMappedFileRights.ReadWrite);
+            _engineView = _engineMap.CreateViewAccessor(0, 4096);
+        }
+
+        [Fact]
+        public void Engine_handshake_and_bridge_command_go_through_the_map()
+        {
+            var manager = new EngineManager(new RunningEngineProcess(), _service, new RealFileSystem(), Path.GetTempPath(), false);
+            var engine = new EngineStandIn(_engineView);
+
+            // Engine -> bridge: the EngineManager answers the handshake with the engine's value.
+            string reply = engine.SendEngineCommand(EngineStandIn.EngineHandshake, 4242, TimeSpan.FromSeconds(5));
+            Assert.Equal("4242", reply);
+            Assert.True(_service.HandshakeComplete);
+
+            // Bridge -> engine: SendCommand blocks until the engine writes Done.
+            engine.SetStatus(EngineStandIn.StatusIdle, "Idle");
+            Assert.True(SpinWait.SpinUntil(() => _service.ReadEngineStatus() == MMFEngineStatus.EngineIdle, 2000));
+            using var cts = new CancellationTokenSource();
+            var engineLoop = Task.Run(() => { while (!cts.IsCancellationRequested) { engine.AnswerBridgeCommand(); Thread.Sleep(10); } });
+            Assert.True(_service.SendCommand((int)EngineCommandCodes.CommandCodeInitializeProject, "PROJECT-MAP"));
+            Assert.True(_service.ReadModelState().ModelInitialized);
+            Assert.Equal((MMFBridgeCommand.InitializeProject, "PROJECT-MAP"), engine.AnsweredCommands.Single());
+
+            // Disposing the manager closes the engine through the same exchange.
+            Assert.True(SpinWait.SpinUntil(() => _engineView.ReadInt32(396) == 0, 2000));
+            manager.Dispose();
+            Assert.Equal(MMFBridgeCommand.Close, engine.AnsweredCommands.Last().Code);
+            cts.Cancel();
+            engineLoop.Wait();
+        }
+
+        public void Dispose()
+        {
+            _engineView.Dispose();
+            _engineMap.Dispose();
+            _service.Dispose();
+            File.Delete(_factory.Path);
+        }
+    }
+}
