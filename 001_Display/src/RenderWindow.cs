@@ -18,7 +18,7 @@ namespace Display
         public Lighting Lighting;
         public Material Material;
         public Overlay Overlay;
-        public Picking Picking;
+        public Picking.Picking Picking;
         public Scene Scene;
         public View View;
         internal Profiling.Profiling Profiling;

@@ -3,7 +3,9 @@ namespace Display.AttributeSystem
     public enum ArrowStyle
     {
         FULL = 0,
-        ARROWHEAD = 1
+        ARROWHEAD = 1,
+        ForwardPointing = FULL,
+        line = ARROWHEAD
     }
     /// <summary>
     /// Values match GridMode DOTS and LINES, which lets a cast carry them across. There is no NONE
@@ -22,7 +24,11 @@ namespace Display.AttributeSystem
     {
         RIGHT = -1,
         CENTER = 0,
-        LEFT = 1
+        LEFT = 1,
+        right = RIGHT,
+        center = CENTER,
+        Center = CENTER,
+        left = LEFT
     }
     public enum LineStyle
     {
@@ -35,7 +41,14 @@ namespace Display.AttributeSystem
         DIVIDE = 6,
         DOT = 7,
         PHANTOM = 8,
-        WIDEDOT = 9
+        WIDEDOT = 9,
+        solid = SOLID,
+        Solid = SOLID,
+        continuous = SOLID,
+        dot = DOT,
+        dash = DASHED,
+        Dash = DASHED,
+        longDash = PHANTOM
     }
     public enum PointStyle
     {
@@ -56,12 +69,31 @@ namespace Display.AttributeSystem
         TRIANGLE = 11,
         TRIANGLE_FILLED = 14,
         PERPENDICULAR = 12,
-        PICKMARKER = 13
+        PICKMARKER = 13,
+        Dot = DOT,
+        Plus = CROSS,
+        cross = CROSS,
+        Ex = XCROSS,
+        Asterisk = ASTERISK,
+        asterisk = ASTERISK,
+        Box = SQUARE,
+        Circle = CIRCLE,
+        circle = CIRCLE,
+        Zero = CIRCLE,
+        ZeroPlus = 15,
+        Ex2 = 16,
+        PlaneX = 17,
+        PlaneY = 18,
+        PlaneZ = 19
     }
     public enum VerticalJustify
     {
         TOP = -1,
         CENTER = 0,
-        BOTTOM = 1
+        BOTTOM = 1,
+        top = TOP,
+        Center = CENTER,
+        middle = CENTER,
+        bottom = BOTTOM
     }
 }

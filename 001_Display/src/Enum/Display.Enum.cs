@@ -9,14 +9,29 @@ namespace Display.Enum
         SOLID = 1,
         HIDDEN_DASHED = 2,
         HIDDEN = 3,
-        UNKNOWN = 4
+        UNKNOWN = 4,
+        // The spellings the drawing views use, joined with the modes above.
+        None = NONE,
+        FaceOnly = NONE,
+        Edges = SOLID,
+        All = SOLID,
+        EdgePrimitives = SOLID,
+        EdgeMode = SOLID,
+        FaceEdge = SOLID,
+        Edges2And2 = HIDDEN_DASHED,
+        EdgesColour2 = 5
     }
     public enum FaceDisplayMode
     {
         WIREFRAME = 0,
         SHADED = 1,
         TRANSPARENT = 2,
-        FACET = 3
+        FACET = 3,
+        NoFill = WIREFRAME,
+        Fill = SHADED,
+        FaceMode = SHADED,
+        Transparency = TRANSPARENT,
+        HighlightFaces = FACET
     }
     public enum GridMode
     {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml;
 using AB_Display;
 using AB_Display.RenderService;
-using AB_Display.Scene;
 using Display.AttributeSystem;
 using Display.Entities;
 using Display.Math;

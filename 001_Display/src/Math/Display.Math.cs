@@ -4,7 +4,7 @@ namespace Display.Math
     /// The struct holds Matrix separately from the axes, so set both together. A default instance
     /// has zero Scale.
     /// </summary>
-    public struct Plane
+    public partial struct Plane
     {
         public Vector3 DirX;
         public Vector3 DirY;

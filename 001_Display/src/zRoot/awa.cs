@@ -1,0 +1,14 @@
+namespace Display.zRoot
+{
+    /// <summary>
+    /// Base of the wrappers whose native object belongs to the display rather than to the wrapper
+    /// (such as Viewport); they are marked ownedByDisplay.
+    /// </summary>
+    public class awa : NativeObject
+    {
+        internal awa()
+        {
+            ownedByDisplay = true;
+        }
+    }
+}
