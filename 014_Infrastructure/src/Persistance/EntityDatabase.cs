@@ -1,3 +1,5 @@
+using Infrastructure.Persistance.Repository;
+using Infrastructure.Persistance.Serialization;
 using Microsoft.Data.Sqlite;
 using ProtoBuf.Meta;
 

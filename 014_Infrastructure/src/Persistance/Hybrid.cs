@@ -1,4 +1,3 @@
-using Domain.Data.Select;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Project;
@@ -355,6 +354,11 @@ public class Hybrid : IProjectData, IDisposable
             return entity;
         }
     }
+
+    /// <summary>
+    /// Same search as GetEntity, drawing items first; null when the id is of another type.
+    /// </summary>
+    public T? GetEntity<T>(Guid id) where T : BaseEntity => GetEntity(id) as T;
 
     public IEnumerable<T> GetEntityType<T>()
         where T : BaseEntity

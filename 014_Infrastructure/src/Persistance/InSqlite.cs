@@ -742,6 +742,11 @@ WHERE rowid = (SELECT MIN(rowid) FROM session_meta)";;
         }
     }
 
+    /// <summary>
+    /// Same search as GetEntity, drawing entities first; null when the id is of another type.
+    /// </summary>
+    public T? GetEntity<T>(Guid id) where T : BaseEntity => GetEntity(id) as T;
+
     public IEnumerable<T> GetEntityType<T>() where T : BaseEntity
     {
         var type = typeof(T);

@@ -10,8 +10,10 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using ProtoBuf.Meta;
 using System.IO;
+using Infrastructure.Persistance.Serialization;
 using System.Linq.Expressions;
 using Color = System.Drawing.Color;
+using Point = DomainData.Calc.Point;
 
 namespace Infrastructure.Persistance
 {
@@ -104,9 +106,9 @@ namespace Infrastructure.Persistance
             modelBuilder.Entity<CalcGrid>().Ignore(e => e.Transform);
             modelBuilder.Entity<CalcGrid>().Property(e => e.CalcPoints).HasConversion(converterPointArray);
             modelBuilder.Entity<CalcGrid>().Property(e => e.Color).HasConversion( v => v.ToArgb(), v => Color.FromArgb(v));
-            // Orientation is mapped through Transform even though Transform itself is ignored
-            // above; it is stored packed as a matrix column on the CalcGrid row.
-            modelBuilder.Entity<CalcGrid>().Property(e => e.Transform.Orientation).HasConversion(converterMatrixXYZ);
+            // Orientation reads and writes Transform's rotation even though Transform itself is
+            // ignored above; it is stored packed as a matrix column on the CalcGrid row.
+            modelBuilder.Entity<CalcGrid>().Property(e => e.Orientation).HasConversion(converterMatrixXYZ);
             modelBuilder.Entity<CalcGrid>().Ignore(e => e.Results);
             modelBuilder.Entity<CalcGrid>().Ignore(e => e.Criteria);
             modelBuilder.Entity<CalcGrid>().Ignore(e => e.GridCenter);
@@ -177,6 +179,25 @@ namespace Infrastructure.Persistance
             // EdgeSegments has no explicit foreign key, so EF Core adds a shadow key column on
             // Edge pointing to its mesh.
             modelBuilder.Entity<Mesh>().HasMany(e => e.EdgeSegments).WithOne();
+
+            modelBuilder.Entity<IesPhotometricData>().Ignore(e => e.HeaderData);
+            modelBuilder.Entity<BaseLuminaire>().Property(e => e.LuminaireColor).HasConversion( v => v.ToArgb(), v => Color.FromArgb(v));
+            modelBuilder.Entity<ProductInsert>().Property(e => e.TagOffset).HasConversion(converterXYZ);
+            modelBuilder.Entity<ProductInsert>().Property(e => e.RevitLocationPoint).HasConversion(converterXYZ);
+
+            // Value types reached through members of the mapped entities; they have no table of
+            // their own.
+            modelBuilder.Ignore<Transform>();
+            modelBuilder.Ignore<CalcLimit>();
+            modelBuilder.Ignore<Mask>();
+            modelBuilder.Ignore<VisualReflectance>();
+
+            // Edges and instance properties carry no id of their own, so their rows get a shadow
+            // key.
+            modelBuilder.Entity<Edge>().Property<int>("RowId");
+            modelBuilder.Entity<Edge>().HasKey("RowId");
+            modelBuilder.Entity<BaseInstanceProperties>().Property<int>("RowId");
+            modelBuilder.Entity<BaseInstanceProperties>().HasKey("RowId");
         }
 
         /// <summary>

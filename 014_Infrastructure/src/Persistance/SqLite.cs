@@ -315,4 +315,60 @@ public class SqLite : IProjectData
     {
         return redos.Select(x => x.Name).ToList();
     }
+
+    // The members below came into IProjectData after this store was written. It keeps no session
+    // record, like InMemory and Hybrid.
+    public void MarkCleanExit() { }
+    public Guid? RevitProjectId => null;
+    public bool HasDirtySession => false;
+    public DateTime? LastCommitAt => null;
+    public string StoredSchemaVersion => null;
+    public string CurrentSchemaVersion =>
+        System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "unknown";
+
+    /// <summary>
+    /// Drops and recreates the database, as the constructor does, and forgets the history.
+    /// </summary>
+    public void ResetDatabase()
+    {
+        context.ChangeTracker.Clear();
+        context.Database.EnsureDeleted();
+        context.Database.EnsureCreated();
+        ClearUndoHistory();
+    }
+
+    public void ClearUndoHistory()
+    {
+        undos.Clear();
+        redos.Clear();
+    }
+
+    public Task<IEntityChange> CommitChangeAsync(IEntityChange change, IProgress<ProgressData> progress = null, System.Threading.CancellationToken cancellationToken = default)
+    {
+        return Task.Run(() => CommitChange(change), cancellationToken);
+    }
+
+    public bool HasDrawingEntityType<T>() where T : BaseDrawingEntity
+    {
+        return context.Set<T>().Any();
+    }
+
+    public bool HasDrawingEntityType<T>(Func<object, bool> condition) where T : BaseDrawingEntity
+    {
+        return context.Set<T>().AsEnumerable().Any(condition);
+    }
+
+    /// <summary>
+    /// Entities without valid bounds are kept, as InMemory does.
+    /// </summary>
+    public IEnumerable<T> GetDrawingEntityType<T>(Guid drawingId, BoundingBox bounds) where T : BaseDrawingEntity
+    {
+        return GetDrawingEntityType<T>(drawingId)
+            .Where(x =>
+            {
+                var bound = x.BoundingBox();
+                return bound == null || bound.IsValid == false || bounds.Overlaps(bound);
+            })
+            .ToArray();
+    }
 }
