@@ -322,6 +322,10 @@ namespace UITheme.Controls
             var colorEditorPopup = GetColorEditorPopup();
             if (colorEditorPopup != null)
             {
+                // The popup sits in the button's resources, outside its visual tree, so it is
+                // pointed at the button here: its bindings read this button's editor properties.
+                colorEditorPopup.DataContext = this;
+                colorEditorPopup.PlacementTarget = this;
                 // Backing fields load the current color without the grayscale sync in the setters.
                 // Alpha is not reloaded here and keeps its last edited value.
                 _red = SelectedColor.R;

@@ -7,7 +7,7 @@ namespace UITheme.Controls;
 /// <summary>
 /// Holds image, text and layout settings as dependency properties for a template to bind to.
 /// </summary>
-public class ImageButton : Button
+public partial class ImageButton : Button
 {
     /// <summary>
     /// The image is supplied as a ControlTemplate, so any visual content can stand in for a bitmap.

@@ -10,6 +10,9 @@ namespace UITheme.Controls;
 
 #region RoundedPopup
 
+// Views put the popup's content straight inside the element, so that content is PopupContent; the
+// control's own XAML (a UserControl root) still fills Content with the inner Popup.
+[System.Windows.Markup.ContentProperty(nameof(PopupContent))]
 public partial class RoundedPopup : UserControl
 {
     public static readonly RoutedUICommand ClosePopupCommand = new("Close Popup", "ClosePopupCommand", typeof(RoundedPopup));
