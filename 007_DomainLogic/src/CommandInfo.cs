@@ -1,3 +1,5 @@
+using DomainLogic.Services;
+
 namespace DomainLogic;
 
 /// <summary>

@@ -8,7 +8,6 @@ using DomainLogic.Services;
 using DomainLogic.DesignCommands.Properties;
 using System;
 using System.Drawing;
-using DomainData.Tracking;
 
 namespace DomainLogic.DesignCommands
 {

@@ -1,4 +1,5 @@
 using DomainData.DrawingEntity;
+using GeometryMath = DomainData.GeometryMath;
 using DomainData.Project;
 using DomainData;
 using DomainLogic.ObjectSnap;
@@ -7,7 +8,6 @@ using System;
 using DomainLogic.Services;
 using System.Collections.Generic;
 using DomainData.GeometryMath;
-using DomainLogic.DesignCommands.Tools;
 
 namespace DomainLogic.DesignCommands
 {

@@ -1,4 +1,5 @@
 using DomainData.DrawingEntity;
+using GeometryMath = DomainData.GeometryMath;
 using DomainData.Project;
 using DomainData;
 using DomainLogic.ObjectSnap;
@@ -7,7 +8,6 @@ using System;
 using DomainLogic.Services;
 using System.Collections.Generic;
 using DomainData.GeometryMath;
-using DomainLogic.DesignCommands.Tools;
 
 namespace DomainLogic.DesignCommands
 {
@@ -18,9 +18,8 @@ namespace DomainLogic.DesignCommands
     {
         public AlignVertical(IProjectData project, Guid drawingId) : base(project, drawingId)
         {
-            // This name is the command's lookup key, so changing it changes how the command is
-            // called.
-            Name = "alignverticall";
+            // This name is the command's lookup key, so it matches the name it is registered under.
+            Name = "alignvertical";
             DisplayName = "Align Column";
             Description = "Align centers to make a column";
             Summary = "Align Column snaps selected luminaires to a common position along the vertical axis. Select three or more luminaires, and the command finds the most common X position among them and moves all selected luminaires to that X coordinate, leaving their Y and Z positions unchanged.\n\nThis is useful for straightening a column of luminaires that became misaligned during placement. No additional point picking is needed after the selection is confirmed.";

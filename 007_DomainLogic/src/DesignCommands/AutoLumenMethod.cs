@@ -261,7 +261,7 @@ namespace DomainLogic.DesignCommands {
                                     BlockDefinition = previewDefinition
                                 }
                             };
-                            arrangement.Generate(project, reflectanceInferrer: reflectanceInferrer);
+                            arrangement.Generate(project, inferrer: reflectanceInferrer);
 
                             // An arrangement that places no instances is discarded. Its room then
                             // gets no calculation grid either.

@@ -1,9 +1,11 @@
 using DomainData;
 using DomainData.DrawingEntity;
+using DrawingEntity = DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Project;
 using DomainLogic.ObjectSnap;
 using DomainLogic.Services;
+using DomainLogic.DesignCommands.Properties;
 
 using System.Linq;
 

@@ -1,6 +1,9 @@
 using DomainData.DrawingEntity;
+using DomainData.GeometryMath;
+using DrawingEntity = DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.Products;
+using Luminaire = DomainData.Entity.Products.Luminaire;
 
 using System.Drawing;
 using System.Linq;

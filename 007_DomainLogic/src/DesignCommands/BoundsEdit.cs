@@ -3,6 +3,7 @@ using DomainData.DrawingEntity;
 using DomainData.GeometryMath;
 using DomainData.Project;
 using DomainLogic.ObjectSnap;
+using OnEntity = DomainLogic.ObjectSnap.OnEntity;
 using DomainLogic.Services;
 using System.Drawing;
 

@@ -32,7 +32,7 @@ internal class CalculateCmd : BaseDesignCmd
     /// <summary>
     /// The command is available only when PreviewRedo returns at least one item.
     /// </summary>
-    public override bool CanStart() => project.PreviewRedo().Count > 0;
+    public override bool CanStart() => project.GetDrawingEntities(drawingId).Any();
 
     public override async Task StartAsync(IProgress<ProgressData>? progress = null, CancellationToken cancellationToken = default)
     {
@@ -152,7 +152,7 @@ internal class CalculateCmd : BaseDesignCmd
 	    {
 		    var bounds = box.BoundingBox();
 		    // Grown slightly so meshes lying exactly on the region boundary are still found.
-		    bounds.GrowByEpsilon();
+		    bounds.GrowByEpsilon(0.1);
 
             var meshes = project.GetDrawingEntityType<RenderMesh>(drawingId, bounds).ToArray();
             if (meshes != null && meshes.Length > 0)
@@ -193,7 +193,7 @@ internal class CalculateCmd : BaseDesignCmd
 	    else
 	    {
 	        var bounds = box.BoundingBox();
-	        bounds.GrowByEpsilon();
+	        bounds.GrowByEpsilon(0.1);
 
 	        var meshes = project.GetDrawingEntityType<RenderMesh>(drawingId, bounds).ToArray();
 

@@ -4,7 +4,6 @@ using DomainData.Display;
 using DomainData.DrawingEntity;
 using DomainData.Entity.RevitProperties;
 using DomainData.Project;
-using WarpEngine;
 
 namespace DomainLogic.DesignCommands;
 

@@ -34,10 +34,12 @@ internal class ClearUndoCmd : BaseDesignCmd
         // The add must be committed before the remove, otherwise the removal would name an entity
         // absent from the project.
         this.project.CommitChange(added);
-        EntityChange changed = new();
         // Change watchers are skipped so the temporary point sets off no dependent updates.
-        changed.ApplyChangeWatchers = false;
-        changed.IsUndoable = false;
+        EntityChange changed = new()
+        {
+            ApplyChangeWatchers = false,
+            IsUndoable = false
+        };
         changed.Label = "Clear undo";
         changed.TrackRemoved([baseEntity]);
         // Once this commit completes, the project holds exactly the content it had before the

@@ -3,13 +3,11 @@ using DomainData.Entity;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.ObjectSnap;
-using DomainLogic.Project;
 using DomainLogic.Services;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using static DomainLogic.ObjectSnap.ObjectSnapService;
 
 namespace DomainLogic.DesignCommands
 {

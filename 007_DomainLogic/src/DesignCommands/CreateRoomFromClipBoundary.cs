@@ -2,7 +2,6 @@ using DomainData.DrawingEntity;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.ObjectSnap;
-using DomainLogic.Project;
 using DomainLogic.Services;
 using System;
 using System.Collections.Generic;

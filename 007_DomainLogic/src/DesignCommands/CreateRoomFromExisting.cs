@@ -1,13 +1,8 @@
 using DomainData.DrawingEntity;
-using DomainData.Views;
 using DomainLogic.DesignCommands.Properties;
-using DomainLogic.DesignCommands.Views;
-using DomainLogic.Layers;
 using DomainLogic.ObjectSnap;
-using DomainLogic.PropertiesEditor;
 using DomainLogic.Services;
 using DomainData.Project;
-using DomainLogic.UndoLog;
 
 namespace DomainLogic.DesignCommands
 {

@@ -3,7 +3,6 @@ using DomainData.GeometryMath;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.ObjectSnap;
-using DomainLogic.PropertiesEditor;
 using DomainLogic.Services;
 using System.Text;
 

@@ -160,6 +160,21 @@ namespace DomainLogic.DesignCommands
     /// </summary>
     public enum InputMode
     {
-        None, Selection, Basepoint, Folder, IesFile, RevitExport, DesignerExport, GenericFile, OutputFile, LegacyFile
+        None, Selection, Basepoint, Folder, IesFile, RevitExport, DesignerExport, GenericFile, OutputFile, LegacyFile,
+        // The mode reported while no command is active.
+        Inactive = None,
+        // Names the designer's view (010) reads the same modes by.
+        NoCommand = None,
+        Selecting = Selection,
+        EditGeometry = Selection,
+        Point = Basepoint,
+        GeometryInteraction = Basepoint,
+        ExistingFolder = Folder,
+        ProductSearch = IesFile,
+        ExistingProjectFile = RevitExport,
+        ExistingWarpFile = DesignerExport,
+        ExistingFile = GenericFile,
+        NewFile = OutputFile,
+        VisualFile = LegacyFile
     }
 }

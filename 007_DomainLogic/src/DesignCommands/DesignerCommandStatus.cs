@@ -18,6 +18,11 @@ public class DesignerCommandStatus
         StartProgressDialog,
         UpdateCommandLine,
         MeasureResult,
+        // Names the designer's view (010) reads the same kinds by.
+        General = Normal,
+        MessageBox = ShowMsgInDialog,
+        ProgressContinue = StartProgressDialog,
+        InCommand = UpdateCommandLine,
     }
     public StatusType Kind { get; init; }
 

@@ -8,7 +8,6 @@ using DomainData.Project;
 using DomainLogic.LumenMethod;
 using DomainLogic.ObjectSnap;
 using DomainLogic.Services;
-using DomainData.Cost;
 
 namespace DomainLogic.DesignCommands;
 

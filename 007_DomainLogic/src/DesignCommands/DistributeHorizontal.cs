@@ -4,7 +4,6 @@ using DomainData.Project;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DomainData.Cost;
 
 namespace DomainLogic.DesignCommands;
 

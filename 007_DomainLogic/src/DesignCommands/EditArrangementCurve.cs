@@ -219,7 +219,7 @@ namespace DomainLogic.DesignCommands
                     new List<IDrawingEntity>(), new List<XYZ>(),
                     settings, false);
 
-                if (vertexSnap != null && vertexSnap.PointType != OSnapPointType.None)
+                if (vertexSnap != null && vertexSnap.PointType != PickPointType.None)
                 {
                     // The snapped point may not sit exactly on a handle, so the index is found
                     // below by distance rather than by equality.
@@ -363,7 +363,7 @@ namespace DomainLogic.DesignCommands
                     }
                 }
 
-                list.AddRange(GetSnapPreview(snap: GetSnap(point, null, -1, -1, false, null)));
+                list.AddRange(GetSnapPreview(GetSnap(point, null, -1, -1, false, null)));
             }
             else
             {
@@ -613,7 +613,7 @@ namespace DomainLogic.DesignCommands
                     new List<IDrawingEntity>(), new List<XYZ>(),
                     settings, false);
 
-                if (vertexSnap != null && vertexSnap.PointType != OSnapPointType.None)
+                if (vertexSnap != null && vertexSnap.PointType != PickPointType.None)
                 {
                     pickedVertex = vertexSnap.Point;
 
@@ -736,7 +736,7 @@ namespace DomainLogic.DesignCommands
                     }
                 }
 
-                list.AddRange(GetSnapPreview(snap: GetSnap(point, null, -1, -1, false, null)));
+                list.AddRange(GetSnapPreview(GetSnap(point, null, -1, -1, false, null)));
             }
             else
             {

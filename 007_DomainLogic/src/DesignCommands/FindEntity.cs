@@ -4,7 +4,6 @@ using DomainData.Entity;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.Services;
-using DomainLogic.UiInterfaces;
 
 namespace DomainLogic.DesignCommands;
 

@@ -2,7 +2,6 @@ using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.Products;
 using DomainData.Project;
-using DomainLogic.Commands;
 using System.Data;
 
 namespace DomainLogic.DesignCommands {

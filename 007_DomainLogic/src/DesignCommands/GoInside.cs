@@ -1,7 +1,6 @@
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Project;
-using DomainLogic.Commands;
 using DomainLogic.Services;
 
 namespace DomainLogic.DesignCommands {

@@ -1,5 +1,7 @@
 using DomainData;
 using DomainData.DrawingEntity;
+using GeometryMath = DomainData.GeometryMath;
+using DrawingEntity = DomainData.DrawingEntity;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.ObjectSnap;
@@ -211,7 +213,7 @@ Click a circle to start rotating around that axis, then drag to set the angle. T
                     // draw angle sweep
                     DrawingEntity.XYZ normal = GeometryMath.ThreeD.ComputeNormal(orientLines[matchAxis].Vertices);
                     DrawingEntity.XYZ sweepPoint = new DrawingEntity.XYZ();
-                    GeometryMath.ThreeD.ProjectRayOntoPlane(point.PickOrigin, point.PickDirection, orientLines[matchAxis].Vertices[0], normal, ref sweepPoint);
+                    GeometryMath.ThreeD.ProjectRayOntoPlane(point.PickOrigin, point.PickDirection, orientLines[matchAxis].Vertices[0], normal, out sweepPoint);
                     var v = sweepPoint - product.Basepoint;
                     // A zero vector is not normalized, which avoids dividing by zero when the ray
                     // hits the basepoint.
@@ -449,8 +451,8 @@ Click a circle to start rotating around that axis, then drag to set the angle. T
                     var v1 = new DrawingEntity.XYZ(0, 1, 0);
                     var v2 = new DrawingEntity.XYZ(0, 0, 1);
                     orientProps = new DrawingEntity.OrientationMatrix(prod.OrientationMatrix.Orientation, 0, 0);
-                    v1 = orientProps.TransformLocalLocationToWorld(v1);
-                    v2 = orientProps.TransformLocalLocationToWorld(v2);
+                    v1 = orientProps.TransformLocalLocationToWorld(v1, new DrawingEntity.XYZ());
+                    v2 = orientProps.TransformLocalLocationToWorld(v2, new DrawingEntity.XYZ());
                     var v3 = DrawingEntity.XYZ.CrossProduct(v1, v2);
                     // Basis vectors passed as (Y, Z, Y×Z) so the arc lies in the same plane as the
                     // tilt polyline.
@@ -468,8 +470,8 @@ Click a circle to start rotating around that axis, then drag to set the angle. T
                     var xv = new DrawingEntity.XYZ(1, 0, 0);
                     var zv = new DrawingEntity.XYZ(0, 0, 1);
                     orientProps = new DrawingEntity.OrientationMatrix(prod.OrientationMatrix.Orientation, prod.OrientationMatrix.Tilt, 0);
-                    xv = orientProps.TransformLocalLocationToWorld(xv);
-                    zv = orientProps.TransformLocalLocationToWorld(zv);
+                    xv = orientProps.TransformLocalLocationToWorld(xv, new DrawingEntity.XYZ());
+                    zv = orientProps.TransformLocalLocationToWorld(zv, new DrawingEntity.XYZ());
                     var yv = DrawingEntity.XYZ.CrossProduct(xv, zv);
                     // Basis passed as (X, Z, X×Z) to match the local X-Z plane of the roll
                     // polyline.
@@ -560,7 +562,7 @@ Click a circle to start rotating around that axis, then drag to set the angle. T
             foreach (var pl in orientLines)
             {
                 var psnap = DomainLogic.ObjectSnap.OnEntity.SnapOnVertexArray.GetSnap(point.Point, point.PickOrigin, point.PickDirection, pl.Value.Id, pl.Value.Vertices, new List<DrawingEntity.IDrawingEntity>(), new List<DrawingEntity.XYZ>(), ObjectSnap.Settings);
-                if (product != null && psnap != null && psnap.PointType != DrawingEntity.PickPointType.none)
+                if (product != null && psnap != null && psnap.PointType != PickPointType.None)
                 {
                     if (psnap.MatchDistance < distance)
                     {

@@ -6,7 +6,6 @@ using DomainLogic.ObjectSnap;
 using DomainLogic.Services;
 using System.Collections.Generic;
 using System.Linq;
-using System.ObjectExtensions;
 
 namespace DomainLogic.DesignCommands
 {

@@ -230,7 +230,7 @@ namespace DomainLogic.DesignCommands
                 XYZ currentVector = new XYZ();
                 // The cursor ray is projected onto the plane through the pivot with the active
                 // axis as normal, so the angle is always measured inside the ring's own plane.
-                ThreeD.ProjectRayOntoPlane(point.PickOrigin, point.PickDirection, pivot.Value, normal, ref currentVector);
+                ThreeD.ProjectRayOntoPlane(point.PickOrigin, point.PickDirection, pivot.Value, normal, out currentVector);
                 XYZ normalized = currentVector - pivot.Value;
                 // A zero-length vector is left unnormalized when the ray hits the pivot itself;
                 // the angle for that frame then depends on how AngleBetweenVectors treats a zero
@@ -520,7 +520,7 @@ namespace DomainLogic.DesignCommands
                     this.ObjectSnap.Settings,
                     false
                 );
-                if (pivot.HasValue && snap != null && snap.PointType != SnapPointType.None && snap.MatchDistance < snapDis)
+                if (pivot.HasValue && snap != null && snap.PointType != PickPointType.None && snap.MatchDistance < snapDis)
                 {
                     matchAxis = pairValue.Key;
                     // The returned vector is pivot-relative, and it becomes startVector for the

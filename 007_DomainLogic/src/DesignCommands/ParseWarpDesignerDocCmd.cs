@@ -3,28 +3,16 @@ using System.Linq;
 using DomainData;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
-using DomainData.Entity.Layout;
-using DomainData.Entity.MunsellColors;
 using DomainData.Entity.RevitProperties;
 using DomainData.Project;
-using DomainLogic.DrawingLogic;
 using DomainLogic.Services;
 using Turbolift;
 using Turbolift.WarpClasses;
-using WarpEngine;
 using BoundingBox = DomainData.DrawingEntity.BoundingBox;
-using Floor = DomainData.Entity.RevitProperties.Floor;
 using Level = DomainData.Entity.RevitProperties.Level;
-using Line = DomainData.DrawingEntity.Line;
 using Material = DomainData.Entity.RevitProperties.Material;
-using PhotometricInterface = DomainData.DrawingEntity.PhotometricInterface;
 using Point = DomainData.DrawingEntity.Point;
-using Polyline = DomainData.DrawingEntity.Polyline;
-using ReflectingMedium = DomainData.DrawingEntity.ReflectingMedium;
 using Region = DomainData.DrawingEntity.Region;
-using Room = DomainData.Entity.RevitProperties.Room;
-using RoomGridPoint = DomainData.DrawingEntity.RoomGridPoint;
-using ViewPoint = DomainData.DrawingEntity.ViewPoint;
 
 using DomainLogic.Parsers;
 
@@ -42,7 +30,7 @@ namespace DomainLogic.DesignCommands
 	{
 		public ParseWarpDesignerDocCmd( IProjectData project, Guid drawingId ) : base( project, drawingId )
 		{
-			this.Name = "designerEntities";
+			this.Name = "parsedesignerentities";
 			this.DisplayName = "Parse Calc Grid And Luminaire Data";
 			this.Description = "Parse calc grid and luminaire data";
 			this.Summary =

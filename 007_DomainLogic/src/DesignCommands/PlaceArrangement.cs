@@ -308,7 +308,7 @@ internal class PlaceArrangement : BaseLuminaireCmd
 
                 // The preview is clipped to the current bounds, and its result is ignored, so an
                 // out-of-bounds layout still previews.
-                rows.Generate(project, clipBoundary: currentBounds);
+                rows.Generate(project, viewBounds: currentBounds);
 
                 entities.Add(rows);
             }
@@ -430,7 +430,7 @@ internal class PlaceArrangement : BaseLuminaireCmd
 
             // A failed generation ends the command before anything is tracked, so no undo entry is
             // created.
-            if (!rows.Generate(project, clipBoundary: null))
+            if (!rows.Generate(project, viewBounds: null))
             {
                 OnEnded(new()
                 {

@@ -174,7 +174,7 @@ internal class PlaceArrangement2Pt : PlaceArrangement
                     };
 
                     // As in the base preview, the clip bounds apply and the result is not checked.
-                    rows.Generate(project, clipBoundary: currentBounds);
+                    rows.Generate(project, viewBounds: currentBounds);
 
                     entities.Add(rows);
                 }

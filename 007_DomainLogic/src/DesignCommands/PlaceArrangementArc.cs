@@ -197,7 +197,7 @@ class PlaceArrangementArc : BaseLuminaireCmd {
                         // The preview is generated with ClipBoundary and its result is ignored.
                         // The committed arrangement in Execute is generated without a clip
                         // boundary, and there a failed Generate aborts placement.
-                        previewArr.Generate(project, clipBoundary: ClipBoundary);
+                        previewArr.Generate(project, viewBounds: ClipBoundary);
                         entities.Add(previewArr);
                     }
                 }

@@ -434,7 +434,8 @@ namespace DomainLogic.DesignCommands
                 var change = new EntityChange()
                 {
                     Label = "Luminaire placed"
-                }.TrackAdded(new ProductInsert(drawingId)
+                };
+                change.TrackAdded(new ProductInsert(drawingId)
                 {
                     Basepoint = point.Point + mountingHeightOffset,
                     BlockDefinition = definition.Symbol,

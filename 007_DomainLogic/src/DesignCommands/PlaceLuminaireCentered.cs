@@ -122,7 +122,8 @@ namespace DomainLogic.DesignCommands
                 var change = new EntityChange()
                 {
                     Label = "Luminaire placed"
-                }.TrackAdded(new ProductInsert(drawingId)
+                };
+                change.TrackAdded(new ProductInsert(drawingId)
                 {
                     Basepoint = centerPoint + mountingHeightOffset,
                     BlockDefinition = definition.Symbol,

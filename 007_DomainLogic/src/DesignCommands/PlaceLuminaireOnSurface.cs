@@ -376,7 +376,7 @@ namespace DomainLogic.DesignCommands
 			point.PickOrigin,
 			point.PickDirection,
 			[targetSurface],
-			polyline: verticies
+			points: verticies
 		);
 
 		// 2) If it found something already, return it

@@ -2,6 +2,8 @@ using DomainData;
 using DomainData.DrawingEntity;
 using DomainData.GeometryMath;
 using DomainData.Project;
+using Project = DomainData.Project;
+using Entity = DomainData.Entity;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.ObjectSnap;
 using System;

@@ -1,5 +1,6 @@
 using DomainData.DrawingEntity;
 using DomainData.Project;
+using DomainLogic.ObjectSnap;
 using System;
 
 namespace DomainLogic.DesignCommands;

@@ -1,6 +1,5 @@
 using DomainData.Arrangement;
 using DomainData.DrawingEntity;
-using DomainData.Materials;
 using DomainData.Project;
 using DomainData.Scene;
 using DomainLogic.Services;

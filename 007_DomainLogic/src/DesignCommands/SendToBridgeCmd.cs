@@ -1,5 +1,4 @@
 using DomainData.DrawingEntity;
-using DomainData.Materials;
 using DomainData.Project;
 using DomainData.Scene;
 using DomainLogic.Services;
@@ -33,9 +32,8 @@ namespace DomainLogic.DesignCommands
         /// <returns></returns>
         public override bool CanStart()
         {
-            // The command is available only when the redo preview returns at least one item.
-            var last = project.PreviewRedo();
-            return last.Count > 0;
+            // The command is available only when the drawing holds something to send.
+            return project.GetDrawingEntities(drawingId).Any();
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using DomainData.Display;
 using DomainData.DrawingEntity;
-using DomainData.Geometry;
 using DomainData.GeometryMath;
 using DomainData.Project;
 using DomainLogic.ObjectSnap;

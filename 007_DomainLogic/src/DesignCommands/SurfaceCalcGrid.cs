@@ -1,5 +1,4 @@
 using DomainData.DrawingEntity;
-using DomainData.Geometry;
 using DomainData.GeometryMath;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;

@@ -2,7 +2,6 @@ using DomainData.Arrangement;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.RevitProperties;
-using DomainData.Geometry;
 using DomainData.GeometryMath;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;

@@ -73,8 +73,8 @@ class ZoomWindow : BaseDesignCmd
                 Display = new DisplayState()
                 {
                     CameraAction = CameraAction.FocusOnRegion,
-                    WindowStart = new(screenPoints[0].X, screenPoints[0].Y),
-                    WindowEnd = new(screenPoints[1].X, screenPoints[1].Y)
+                    WindowStart = new(screenPoints[0].X, screenPoints[0].Y, 0),
+                    WindowEnd = new(screenPoints[1].X, screenPoints[1].Y, 0)
                 }
             };
 

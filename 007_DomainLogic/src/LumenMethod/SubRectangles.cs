@@ -1,5 +1,4 @@
 using DomainData.Arrangement;
-using DomainData.Definition;
 using DomainData.Entity;
 using DomainData.GeometryMath;
 using DomainData.DrawingEntity;

@@ -104,7 +104,7 @@ namespace DomainLogic.ObjectSnap
                 parallel.Vertices[1],
                 perpendicular.Vertices[0],
                 perpendicular.Vertices[1],
-                ref origin);
+                out origin);
 
 
             // Which grid direction becomes U depends on whether the main direction lies closer to

@@ -36,6 +36,10 @@ namespace DomainLogic.ObjectSnap
         {
         }
 
+        public PickPointData(XYZ point, AlignmentPoint alignedPoint, PickPointType pointType) : this(point, pointType, new List<Guid>(), new List<XYZ>(), new List<AlignmentPoint> { alignedPoint })
+        {
+        }
+
         public PickPointData(XYZ point, List<AlignmentPoint> alignedPoints) : this(point, PickPointType.ON_LINE, new List<Guid>(), new List<XYZ>(), alignedPoints)
         {
         }

@@ -44,6 +44,13 @@ namespace DomainLogic.ObjectSnap
         [Display(Name = "On Surface")]
         ON_SURFACE = 15,
         [Display(Name = "Fixed")]
-        FIXED = 16
+        FIXED = 16,
+        // Names other commands use for the same values: no snap is an absolute point, and the
+        // rounded and fixed lengths of the increment snap.
+        NONE = ABS,
+        None = ABS,
+        NOPOINT = ABS,
+        CUSTOM = INCREMENT,
+        CUSTOM_DIST = DISTANCE
     }
 }

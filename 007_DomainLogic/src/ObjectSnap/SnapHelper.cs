@@ -1,5 +1,6 @@
 using DomainData;
 using DomainData.DrawingEntity;
+using GeometryMath = DomainData.GeometryMath;
 using DomainLogic.ObjectSnap.OnEntity;
 using System.Collections.Concurrent;
 
@@ -634,7 +635,7 @@ namespace DomainLogic.ObjectSnap
                     XYZ pointOut = new XYZ();
 
                     // The crossing point of the two chosen lines becomes the snap.
-                    if (GeometryMath.ThreeD.LineLineIntersection(point1, point2, point3, point4, ref pointOut))
+                    if (GeometryMath.ThreeD.LineLineIntersection(point1, point2, point3, point4, out pointOut))
                     {
 
                         //ok, two intersecting lines - does one of the lines intersect at the end of a line? Store this point alignment and the other line direction

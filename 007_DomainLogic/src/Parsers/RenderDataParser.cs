@@ -10,6 +10,8 @@ using System.Linq;
 using System.Numerics;
 using Turbolift.WarpClasses;
 using SydeRa.Interop;
+using Mesh = DomainData.DrawingEntity.Mesh;
+using Material = DomainData.Entity.RevitProperties.Material;
 using DomainData.Entity;
 using DomainData.Scene;
 using DomainLogic.Services;
@@ -112,7 +114,7 @@ namespace DomainLogic.Parsers
                     {
                         // All or Nothing: the list is only used if every value passes, because the
                         // break above leaves the whole parse.
-                        illuminances = new List<float>(quad.Illuminances?.Count ?? 0);
+                        illuminances = new List<float>(quad.Illuminances?.Length ?? 0);
                         foreach (var item in quad.Illuminances)
                         {
                             if (!Validation.IsValid(item))

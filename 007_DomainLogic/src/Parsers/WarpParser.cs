@@ -6,21 +6,19 @@ using DomainData;
 using DomainData.Arrangement;
 using DomainData.Arrangement.Strategies;
 using DomainData.Calc;
-using DomainData.Calc.Point;
+using static DomainData.Calc.Point;
+using static DomainData.DrawingEntity.CalcGrid;
 using DomainData.Display;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.Products;
 using DomainData.Entity.Products.Luminaire;
 using DomainData.Entity.RevitProperties;
-using DomainData.Extensions;
 using DomainData.GeometryMath;
-using DomainData.GeometryMath.Extensions;
 using DomainData.Project;
 using DomainData.Scene;
 using DomainLogic.Services;
 using DomainLogic.LumenMethod;
-using TurboliftMath;
 using Utilities.IO;
 using Level = DomainData.Entity.RevitProperties.Level;
 using Mesh = DomainData.DrawingEntity.Mesh;
@@ -653,7 +651,7 @@ internal class WarpParser : IFileParser
 
 				// Any status other than unsolved counts as calculated for that scene.
 				var dict = warpGrid.CalcStatusSceneMap
-					.ToDictionary(kvp => kvp.Key, kvp => kvp.Value switch { CalcStatus.SIMULATION_UNSOLVED => CalculationState.PENDING, _ => CalculationState.CALCULATED });
+					.ToDictionary(kvp => kvp.Key, kvp => kvp.Value switch { CalcStatus.SIMULATION_UNSOLVED => CalculationState.NotCalculated, _ => CalculationState.Calculated });
 				grid.SetRoundtripScenesState(dict);
 
 				results.Entities.Add(grid.Duplicate(warpGrid.Guid) as CalcGrid);
@@ -945,7 +943,7 @@ internal class WarpParser : IFileParser
 					SpacingColumn = warpArrangement.Settings.SpacingColumn,
 					SpacingRow = warpArrangement.Settings.SpacingRow,
 					RectangularLayout = kind,
-					Positioning = warpArrangement.Settings.Positioning,
+					Positioning = (PositionKind)warpArrangement.Settings.Positioning,
 					ProductDefinitionId = prodDef.Id,
 					SuspensionLength = warpArrangement.Settings.SuspensionLength,
 					MountingHeight = warpArrangement.Settings.MountingHeight,
@@ -957,7 +955,7 @@ internal class WarpParser : IFileParser
 					Pt3 = WarpUtils.ToXYZ(warpArrangement.Settings.Pt3),
 					ShowProductTags = projectSettings == null ? warpArrangement.Settings.ShowProductTags : projectSettings.LuminaireLabels,
 					LevelId = level?.Id ?? Guid.Empty,
-					CeilingGrid = warpArrangement.Settings.CeilingGrid,
+					CeilingGrid = (CeilingGridKind)warpArrangement.Settings.CeilingGrid,
 					DesignQuantity = warpArrangement.Settings.DesignQuantity,
 					LightingPowerDensity = warpArrangement.Settings.LightingPowerDensity,
 					PreviousStrategyType = warpArrangement.Settings.PreviousStrategyType,
@@ -1011,7 +1009,7 @@ internal class WarpParser : IFileParser
 			return "Lumen Method";
 		}
 
-		string? name = settings.RectangularLayout switch
+		string? name = ((LayoutKind)settings.RectangularLayout) switch
 		{
 			LayoutKind.BySpacing => "By Spacing",
 			LayoutKind.AlongPath => "Path By Spacing",
@@ -1317,8 +1315,8 @@ internal class WarpParser : IFileParser
 			settings.GridShowValues = warpSettings.ProjectSettings.GridShowValues;
 			settings.GridShowHeatmap = warpSettings.ProjectSettings.GridShowHeatmap;
 			settings.GridShowSummary = warpSettings.ProjectSettings.GridShowSummary;
-			settings.LengthUnit = warpSettings.ProjectSettings.LengthUnit;
-			settings.IlluminanceUnit = warpSettings.ProjectSettings.IlluminanceUnit;
+			settings.LengthUnit = (Units.LengthUnit)warpSettings.ProjectSettings.LengthUnit;
+			settings.IlluminanceUnit = (Units.IlluminanceUnit)warpSettings.ProjectSettings.IlluminanceUnit;
 			settings.LuminaireLabels = warpSettings.ProjectSettings.LuminaireLabels;
 			return settings;
 		}
@@ -1503,8 +1501,8 @@ internal class WarpParser : IFileParser
 		revitText.Properties.IsItalic = warpText.Property.IsItalic;
 		revitText.Properties.IsUnderlined = warpText.Property.IsUnderlined;
 		revitText.Properties.IsTransparent = warpText.Property.IsTransparent;
-		revitText.Properties.VerticalAlignment = warpText.Property.VerticalAlignment;
-		revitText.Properties.HorizontalAlignment = warpText.Property.HorizontalAlignment;
+		revitText.Properties.VerticalAlignment = (VerticalAlignment)warpText.Property.VerticalAlignment;
+		revitText.Properties.HorizontalAlignment = (HorizontalAlignment)warpText.Property.HorizontalAlignment;
 		revitText.RevitCategoryId = revitCategoryId;
 		revitTextEnts.Add(revitText.Id, revitText);
 	}
@@ -1740,8 +1738,8 @@ internal class WarpParser : IFileParser
 		revitText.Properties.IsItalic = warpText.Property.IsItalic;
 		revitText.Properties.IsUnderlined = warpText.Property.IsUnderlined;
 		revitText.Properties.IsTransparent = warpText.Property.IsTransparent;
-		revitText.Properties.VerticalAlignment = warpText.Property.VerticalAlignment;
-		revitText.Properties.HorizontalAlignment = warpText.Property.HorizontalAlignment;
+		revitText.Properties.VerticalAlignment = (VerticalAlignment)warpText.Property.VerticalAlignment;
+		revitText.Properties.HorizontalAlignment = (HorizontalAlignment)warpText.Property.HorizontalAlignment;
 		return revitText;
 	}
 
@@ -2711,13 +2709,4 @@ internal class WarpParser : IFileParser
 
 		return new Edge(results.ToArray());
 	}
-}
-/// <summary>
-/// Thrown when an instance refers to a symbol id that has no element definition.
-/// </summary>
-public class FamilySymbolNotFoundException : Exception
-{
-	public FamilySymbolNotFoundException() { }
-
-	public FamilySymbolNotFoundException(string? message) : base(message) { }
 }

@@ -1,6 +1,5 @@
 using DomainData.DrawingEntity;
 using DomainData.Entity;
-using DomainData.Entity.Attributes;
 using DomainData.Entity.Products;
 using DomainData.Entity.Products.AlternateProducts;
 using DomainData.Entity.Products.PhotometricData;
@@ -124,8 +123,8 @@ namespace DomainLogic.Serializers
                 };
                 designerDoc.Settings.ProjectSettings = new WarpProjectSettings()
                 {
-                    LengthUnit = projectSettings.LengthUnit,
-                    IlluminanceUnit = projectSettings.IlluminanceUnit,
+                    LengthUnit = (WarpLengthUnit)projectSettings.LengthUnit,
+                    IlluminanceUnit = (WarpIlluminanceUnit)projectSettings.IlluminanceUnit,
                     DefaultLLF = projectSettings.DefaultLLF,
                     GridShowPoints = projectSettings.GridShowPoints,
                     GridShowValues = projectSettings.GridShowValues,
@@ -405,8 +404,8 @@ namespace DomainLogic.Serializers
                     Width = arrangement.Settings.Width,
                     Length = arrangement.Settings.Length,
                     MountingHeight = arrangement.Settings.MountingHeight,
-                    RectangularLayout = arrangement.Settings.RectangularLayout,
-                    Positioning = arrangement.Settings.Positioning,
+                    RectangularLayout = (WarpLayoutKind)arrangement.Settings.RectangularLayout,
+                    Positioning = (WarpPositionKind)arrangement.Settings.Positioning,
                     QuantityRow = arrangement.Settings.QuantityRow,
                     QuantityColumn = arrangement.Settings.QuantityColumn,
                     SpacingRow = arrangement.Settings.SpacingRow,
@@ -427,7 +426,7 @@ namespace DomainLogic.Serializers
                     GridX = arrangement.Settings.GridX is { } gx ? WarpUtils.ToWarpXYZ(gx) : null,
                     GridY = arrangement.Settings.GridY is { } gy ? WarpUtils.ToWarpXYZ(gy) : null,
 
-                    CeilingGrid = arrangement.Settings.CeilingGrid,
+                    CeilingGrid = (WarpCeilingGridKind)arrangement.Settings.CeilingGrid,
                     GridIntersection = arrangement.Settings.GridIntersection is { } gi ? WarpUtils.ToWarpXYZ(gi) : null,
 
                     PathPoints = arrangement.Settings.PathPoints?.Select(WarpUtils.ToWarpXYZ).ToArray(),
@@ -725,9 +724,9 @@ namespace DomainLogic.Serializers
             var warp = new WarpPhotometricData
             {
                 Guid = photoData.Id,
-                PhotometricWidth = photoData.PhotometricWidth,
-                PhotometricLength = photoData.PhotometricLength,
-                PhotometricHeight = photoData.PhotometricHeight
+                PhotometricWidth = (float)photoData.PhotometricWidth,
+                PhotometricLength = (float)photoData.PhotometricLength,
+                PhotometricHeight = (float)photoData.PhotometricHeight
             };
 
             // Without IES bytes, only the Guid and dimensions are written. The file path, blob,
@@ -806,9 +805,9 @@ namespace DomainLogic.Serializers
             return new WarpPhotometricData
             {
                 Guid = photoData.Id,
-                PhotometricWidth = photoData.PhotometricWidth,
-                PhotometricLength = photoData.PhotometricLength,
-                PhotometricHeight = photoData.PhotometricHeight,
+                PhotometricWidth = (float)photoData.PhotometricWidth,
+                PhotometricLength = (float)photoData.PhotometricLength,
+                PhotometricHeight = (float)photoData.PhotometricHeight,
                 IESFilepath = photoData.RevitShapePlusDistribution
             };
         }

@@ -214,7 +214,7 @@ public class AutoReflectanceService
         {
             // The inferrer receives the changed materials and meshes so generation can see the new
             // reflectances before they are committed.
-            arrangement.Generate(data, generationHint: inferrer);
+            arrangement.Generate(data, inferrer: inferrer);
             change.TrackChanged(arrangement);
         }
     }

@@ -1,11 +1,4 @@
 using DomainData.Project;
-using DomainLogic.Commands;
-using DomainLogic.Managers;
-using DomainLogic.Managers.Rendering;
-using DomainLogic.Primitives;
-using DomainLogic.Shapes;
-using DomainLogic.StateManager;
-using DomainLogic.Strategies;
 using System;
 using System.Collections.Generic;
 using DomainLogic.DesignCommands;

@@ -79,7 +79,7 @@ public class MaterialOrientationAnalyzer
             {
                 MeshId = mesh.Id,
                 SurfaceType = surfaceType,
-                Source = usedFallback ? ClassificationSource.Normals : ClassificationSource.Category
+                Source = usedFallback ? ClassificationSource.Normal : ClassificationSource.Category
             });
         }
 

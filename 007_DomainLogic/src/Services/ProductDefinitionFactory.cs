@@ -1,5 +1,4 @@
 using DomainData.Calc;
-using DomainData.Drawing;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.FileFormats;
@@ -9,7 +8,6 @@ using DomainData.Entity.Products.Luminaire;
 using DomainData.Entity.Products.PhotometricData;
 using DomainData.Project;
 using DomainLogic.Parsers;
-using DomainLogic.Parsers.LumenMethod;
 using DomainLogic.Parsers.Warp;
 using CYRINO.Photom;
 using System.Drawing;
@@ -19,7 +17,6 @@ using Turbolift.WarpClasses;
 using Utilities.IO;
 using Utilities.Strings;
 using VelsaZo.CalcPrimitives;
-using WarpEngine.LumenLink;
 
 namespace DomainLogic.Services
 {
@@ -1044,7 +1041,7 @@ namespace DomainLogic.Services
 			var vizLuminaire = siblingLuminaire;
 			if (vizLuminaire != null)
 			{
-				float originalLenth = vizLuminaire.LuminaireLength;
+				double originalLenth = vizLuminaire.LuminaireLength;
 				vizLuminaire.Shape = target.EquivalentLuminaireShape;
 				vizLuminaire.LuminaireLength = Math.Max(Math.Abs(photomDimensions.X), 0.1f);
 				vizLuminaire.LuminaireWidth = Math.Max(Math.Abs(photomDimensions.Y), 0.1f);
@@ -1250,6 +1247,9 @@ namespace DomainLogic.Services
                 // luminaire, so both move together when that transform is edited.
                 IesPhotometricData newPhotometricData = new IesPhotometricData(productDef.Id)
                 {
+                    // The photometry belongs to the luminaire it is paired with (the auto layout
+                    // reads only photometry whose parent luminaire is on the product).
+                    ParentPropertyId = newLuminaire.Id,
                     IesFile = file,
                     Transform = iesTransform,
                 };

@@ -282,7 +282,7 @@ public class ProductSchedule(IProjectData data)
         // properties the caller didn't know about (subproducts, config, etc.).
         foreach (var newProp in productProperties)
         {
-            var existing = product.GetProperty<BaseProductProperties>(newProp.Id);
+            var existing = product.Properties.FirstOrDefault(p => p.Id == newProp.Id);
             if (existing != null)
             {
                 // replace existing instance with same Id

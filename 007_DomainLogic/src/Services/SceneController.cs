@@ -3,7 +3,7 @@ using DomainData.DrawingEntity;
 using DomainData.Project;
 using DomainData.Entity;
 using DomainData.Entity.Products;
-using DomainData.Calc.Point;
+using static DomainData.Calc.Point;
 using DomainData.Arrangement;
 
 namespace DomainLogic.Services

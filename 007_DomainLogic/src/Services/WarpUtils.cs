@@ -5,12 +5,10 @@ using DomainData.DrawingEntity;
 using DomainData.Entity.RevitProperties;
 using DomainData.Project;
 
-using DomainLogic.Algorithms;
-using DomainLogic.Optimization.Data.Schedules;
 using System.Drawing;
 using System.Linq;
 using DomainData;
-using DomainData.Calc.Point;
+using static DomainData.Calc.Point;
 using DomainData.Display;
 using DomainData.Entity.Products;
 using DomainData.Schedule;
@@ -86,7 +84,7 @@ public static class WarpUtils
 			Catalog = x.Catalog,
 			IesFile = x.GetProperty<IesPhotometricData>()?.IesFile?.SourcePath ?? string.Empty,
 			LightLossFactor = x.LightLossFactor,
-			Wattage = x.Wattage,
+			Wattage = (float)x.Wattage,
 			CandelaData = x.GetProperty<IesPhotometricData>()?.CandelaData,
 		}).ToList();
 

@@ -280,9 +280,17 @@ namespace DomainLogic.WarpComms
             }
             else if (e.Data is not null)
             {
-                // Data of any other type falls through without sending, yet the debug trace below
-                // is still published.
-                if (e.Data is bool boolData)
+                // Documents go out whole (calculate, render, save); data of any other type falls
+                // through without sending, yet the debug trace below is still published.
+                if (e.Data is WarpDesignerDocument designerDoc)
+                {
+                    _pipe?.SendCommand(new PipeCommand(e.Command, ThisComponent, e.Target, WarpPayloadType.WarpDesignerDocument, designerDoc.ToBytes()));
+                }
+                else if (e.Data is WarpRevitDocument revitDoc)
+                {
+                    _pipe?.SendCommand(new PipeCommand(e.Command, ThisComponent, e.Target, WarpPayloadType.WarpRevitDocument, revitDoc.ToBytes()));
+                }
+                else if (e.Data is bool boolData)
                 {
                     _pipe?.SendCommand(new PipeCommand(e.Command, ThisComponent, e.Target, WarpPayloadType.Bool, boolData.ToBytes()));
                 }

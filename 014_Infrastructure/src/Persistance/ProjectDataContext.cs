@@ -181,7 +181,7 @@ namespace Infrastructure.Persistance
             modelBuilder.Entity<Mesh>().HasMany(e => e.EdgeSegments).WithOne();
 
             modelBuilder.Entity<IesPhotometricData>().Ignore(e => e.HeaderData);
-            modelBuilder.Entity<BaseLuminaire>().Property(e => e.LuminaireColor).HasConversion( v => v.ToArgb(), v => Color.FromArgb(v));
+            modelBuilder.Entity<BaseLuminaire>().Property(e => e.LuminaireColor).HasConversion(v => v.HasValue ? v.Value.ToArgb() : (int?)null, v => v.HasValue ? Color.FromArgb(v.Value) : (Color?)null);
             modelBuilder.Entity<ProductInsert>().Property(e => e.TagOffset).HasConversion(converterXYZ);
             modelBuilder.Entity<ProductInsert>().Property(e => e.RevitLocationPoint).HasConversion(converterXYZ);
 

@@ -96,7 +96,7 @@ namespace UICore.CloudState
                     var settings = projectData.GetEntityType<ProjectSettings>().FirstOrDefault();
                     if (settings != null)
                     {
-                        settings.BrimerenLoggingId = scheduleId;
+                        settings.Visual3dLoggingId = scheduleId;
                         // Marked not undoable so the stored logging id does not appear in the
                         // user's undo history.
                         var change = new EntityChange { IsUndoable = false };

@@ -62,7 +62,7 @@ namespace UICore.CloudState
             // The document creation Guid is preferred so the id stays stable across runs; it is
             // reduced to an int by CRC-32.
             ret.AppProjectID = md.DocumentCreationGuid != Guid.Empty ? GuidToInt(md.DocumentCreationGuid) : GuidToInt(projectId);
-            ret.AtomicID = settings?.BrimerenLoggingId ?? 0;
+            ret.AtomicID = settings?.Visual3dLoggingId ?? 0;
 
             ret.ProjectTitle = md.ProjectName;
 

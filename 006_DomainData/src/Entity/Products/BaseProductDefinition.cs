@@ -25,7 +25,7 @@ public class BaseProductDefinition : BaseEntity
     public string RevitHostType { get; set; } = string.Empty;
 
     [Browsable(false)]
-    public BlockDefinition Symbol { get; set; }
+    public BlockDefinition Symbol { get; set; } = new BlockDefinition(Guid.Empty);
 
     [Browsable(false)]
     public BlockDefinition PhotometricWeb { get; set; }
@@ -64,7 +64,11 @@ public class BaseProductDefinition : BaseEntity
     /// The colour of the first luminaire body; white when there is none.
     /// </summary>
     [Browsable(false)]
-    public Color LuminaireColor => GetProperties<BaseLuminaire>().FirstOrDefault()?.LuminaireColor ?? Color.White;
+    public Color? LuminaireColor
+    {
+        get => GetProperties<BaseLuminaire>().FirstOrDefault()?.LuminaireColor;
+        set { foreach (var l in GetProperties<BaseLuminaire>()) l.LuminaireColor = value; }
+    }
 
     public T GetProperty<T>() where T : BaseProductProperties => Properties.OfType<T>().FirstOrDefault();
 

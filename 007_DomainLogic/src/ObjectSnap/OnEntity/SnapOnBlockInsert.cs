@@ -1,6 +1,5 @@
 using DomainData.DrawingEntity;
 using DomainData.GeometryMath;
-using DomainData.RenderingEntity;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using DomainData.Compatibility;
 using System;
 using System.Collections.Generic;
 using System.IO;

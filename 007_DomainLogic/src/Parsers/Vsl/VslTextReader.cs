@@ -1,4 +1,3 @@
-using DomainData.Compatibility;
 using DomainData.DrawingEntity;
 using System;
 using System.Collections.Generic;

@@ -20,5 +20,5 @@ public class BaseLuminaire : BaseProductProperties
     public Transform Transform { get; set; } = new Transform();
 
     [DisplayName("Color")]
-    public Color LuminaireColor { get; set; } = Color.White;
+    public Color? LuminaireColor { get; set; }
 }

@@ -1,0 +1,141 @@
+using DomainData.Arrangement;
+using DomainData.DrawingEntity;
+using DomainData.Entity.Products;
+using DomainData.Project;
+using DomainLogic.Services;
+
+namespace DomainLogic.Tests;
+
+public class DesignerFlowTests
+{
+    [Fact]
+    public void A_room_a_luminaire_and_an_arrangement_are_drawn()
+    {
+        var d = new Designer();
+
+        var room = d.Run("createroomrectangular", null, (0, 0), (20, 10));
+        Assert.True(room.Success, room.Status);
+        var region = Assert.Single(d.All<UserRegion>());
+        Assert.Equal(200, region.Area(), 3);
+
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        Assert.Contains(d.All<BaseProductDefinition>(), p => p.Id == product.Id);
+
+        var parameters = new Dictionary<string, object> { ["luminaire"] = product.Id };
+        d.Drawing.StartCommand("placeluminaire", parameters);
+        Assert.True(d.Drawing.PointSelected(Designer.At(5, 5)));
+        d.Drawing.CancelCommand();
+        var insert = Assert.Single(d.All<ProductInsert>());
+        Assert.Equal(product.Id, insert.ProductDefinitionId);
+        Assert.Equal(5, insert.Basepoint.X, 6);
+
+        var arrangement = d.Run("placearrangement", new Dictionary<string, object> { ["luminaire"] = product.Id }, (0, 0), (20, 0), (20, 10));
+        Assert.True(arrangement.Success, arrangement.Status);
+        var placed = Assert.Single(d.All<Arrangement>());
+        Assert.Equal(9, placed.GetInstances().OfType<ProductInsert>().Count());
+    }
+
+    [Fact]
+    public void A_calc_grid_gets_a_mask_that_excludes_its_points()
+    {
+        var d = new Designer();
+
+        var created = d.Run("rectangularcalcgrid", null, (0, 0), (10, 10));
+        Assert.True(created.Success, created.Status);
+        var grid = Assert.Single(d.All<CalcGrid>());
+        int before = grid.CalcPoints.Count(p => p.Included);
+        Assert.True(before > 0);
+
+        d.Select(grid.Id);
+        var masked = d.Run("addrectanglemask", null, (0, 0), (5, 5));
+        Assert.True(masked.Success, masked.Status);
+        grid = Assert.Single(d.All<CalcGrid>());
+        Assert.Single(grid.MaskingBoundaries);
+        Assert.InRange(grid.CalcPoints.Count(p => p.Included), 1, before - 1);
+    }
+
+    [Fact]
+    public void Move_and_copy_are_undone_and_redone()
+    {
+        var d = new Designer();
+        d.Run("createroomrectangular", null, (0, 0), (4, 4));
+        var room = Assert.Single(d.All<UserRegion>());
+
+        d.Select(room.Id);
+        var moved = d.Run("move", null, (0, 0), (10, 0));
+        Assert.True(moved.Success, moved.Status);
+        Assert.Equal(10, Assert.Single(d.All<UserRegion>()).BoundingBox().Min.X, 6);
+
+        d.Select(room.Id);
+        d.Run("copy", null, (0, 0), (0, 10));
+        Assert.Equal(2, d.All<UserRegion>().Length);
+
+        Assert.True(d.Drawing.CanUndo);
+        d.Run("undo");
+        Assert.Single(d.All<UserRegion>());
+        d.Run("undo");
+        Assert.Equal(0, Assert.Single(d.All<UserRegion>()).BoundingBox().Min.X, 6);
+        Assert.True(d.Drawing.CanRedo);
+        d.Run("redo");
+        Assert.Equal(10, Assert.Single(d.All<UserRegion>()).BoundingBox().Min.X, 6);
+    }
+
+    [Fact]
+    public void The_lumen_method_lays_out_a_room_to_its_target()
+    {
+        var d = new Designer();
+        d.Run("createroomrectangular", null, (0, 0), (30, 20));
+        var room = Assert.Single(d.All<UserRegion>());
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+
+        d.Select(room.Id);
+        var layout = d.Run("autolayout");
+        Assert.True(layout.Success, layout.Status + layout.Exception);
+
+        var arrangement = Assert.Single(d.All<Arrangement>());
+        Assert.Equal(product.Id, arrangement.Settings.ProductDefinitionId);
+        Assert.Equal(room.Id, arrangement.Settings.RoomId);
+        var luminaires = arrangement.GetInstances().OfType<ProductInsert>().ToArray();
+        Assert.NotEmpty(luminaires);
+        Assert.All(luminaires, l => Assert.True(room.IsPointInside2D(l.Basepoint)));
+        // A floor grid comes with the layout, for the target illuminance.
+        var grid = Assert.Single(d.All<CalcGrid>());
+        Assert.Equal(room.Id, grid.ParentRegionId);
+    }
+
+    [Fact]
+    public void Erase_removes_the_selection_and_explode_frees_an_arrangements_luminaires()
+    {
+        var d = new Designer();
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var parameters = new Dictionary<string, object> { ["luminaire"] = product.Id };
+        d.Run("placearrangement", parameters, (0, 0), (20, 0), (20, 10));
+        var arrangement = Assert.Single(d.All<Arrangement>());
+
+        d.Select(arrangement.Id);
+        var exploded = d.Run("explode");
+        Assert.True(exploded.Success, exploded.Status);
+        Assert.Empty(d.All<Arrangement>());
+        var inserts = d.All<ProductInsert>();
+        Assert.Equal(9, inserts.Length);
+        Assert.All(inserts, i => Assert.Equal(product.Id, i.ProductDefinitionId));
+
+        d.Select(inserts[0].Id, inserts[1].Id);
+        var erased = d.Run("erase");
+        Assert.True(erased.Success, erased.Status);
+        Assert.Equal(7, d.All<ProductInsert>().Length);
+        d.Run("undo");
+        Assert.Equal(9, d.All<ProductInsert>().Length);
+    }
+
+    [Fact]
+    public void A_photometric_file_that_does_not_parse_adds_no_product()
+    {
+        var d = new Designer();
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bad.ies");
+        File.WriteAllText(path, "not photometry");
+
+        Assert.ThrowsAny<Exception>(() => d.Drawing.AddProduct(new ProductFiles(path)));
+        Assert.Empty(d.All<BaseProductDefinition>());
+    }
+}

@@ -1,0 +1,50 @@
+using DomainData.DrawingEntity;
+using DomainData.Entity.RevitProperties;
+using Turbolift.WarpClasses;
+
+namespace DomainLogic.Tests;
+
+public class ImportTests
+{
+    /// <summary>
+    /// A document as the CAD add-in sends it: a level, a category, a material and one floor
+    /// element whose mesh is two triangles.
+    /// </summary>
+    internal static WarpRevitDocument FloorDocument()
+    {
+        var doc = new WarpRevitDocument();
+        doc.Metadata.Title = "Office";
+        doc.Metadata.Transform = WarpTransform.Identity();
+        doc.Levels.Add(new WarpLevel { RevitId = 11, Name = "Level 1", Elevation = 0 });
+        doc.Categories.Add(new WarpCategory { RevitId = 22, Name = "Floors" });
+        doc.Materials.Add(new WarpMaterial { RevitId = 33, Name = "Carpet", Reflectance = 0.2f });
+        var mesh = new WarpMesh { RevitMaterialId = 33, NormalDistributions = WarpMeshNormalDistributions.OnePerFace };
+        mesh.Normals.Add(new WarpXYZ(0, 0, 1));
+        mesh.Vertices.AddRange([new WarpXYZ(0, 0, 0), new WarpXYZ(10, 0, 0), new WarpXYZ(10, 8, 0), new WarpXYZ(0, 8, 0)]);
+        mesh.Triangles.Add(new WarpTriangle { Indices = [0, 1, 2] });
+        mesh.Triangles.Add(new WarpTriangle { Indices = [0, 2, 3] });
+        var floor = new WarpElement { Id = 44, Name = "Floor", CategoryId = 22, RevitLevelId = 11 };
+        floor.Geometries.Meshes.Add(mesh);
+        doc.Elements.Add(floor);
+        return doc;
+    }
+
+    [Fact]
+    public async Task A_CAD_document_is_imported_into_the_drawing()
+    {
+        var d = new Designer();
+
+        await d.Drawing.ParseRevit(FloorDocument());
+
+        var mesh = Assert.Single(d.Project.GetDrawingEntityType<Mesh>(d.Drawing.DrawingId));
+        Assert.Equal(4, mesh.Vertices.Length);
+        Assert.Equal(10, mesh.Vertices.Max(v => v.X), 6);
+        var category = Assert.Single(d.All<Category>());
+        Assert.Equal("Floors", category.Label);
+        Assert.Equal(category.Id, mesh.RevitCategoryId);
+        var material = Assert.Single(d.All<Material>());
+        Assert.Equal("Carpet", material.Name);
+        Assert.Equal(material.Id, mesh.RevitMaterialId);
+        Assert.Equal("Level 1", Assert.Single(d.All<Level>()).Name);
+    }
+}

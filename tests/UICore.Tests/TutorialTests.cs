@@ -1,0 +1,31 @@
+using UICore.Tutorial;
+using Xunit;
+
+namespace UICore.Tests;
+
+public class TutorialTests
+{
+    [Fact]
+    public void DesignerTourOpensCenteredThenPointsAtAnchors()
+    {
+        var tour = TutorialSteps.DesignerTour;
+
+        Assert.Equal(8, tour.Count);
+        Assert.True(tour[0].IsCentered);
+        Assert.All(tour.Skip(1), step => Assert.False(step.IsCentered));
+        Assert.Equal(TutorialCalloutSide.Auto, tour[0].CalloutSide);
+        Assert.Equal(TutorialCalloutSide.Left, tour.Single(s => s.AnchorKey == "CameraSettings").CalloutSide);
+    }
+
+    // A tab's panel registers its anchor under the tab's navigation target, so a step that
+    // switches to a tab points at that same key.
+    [Fact]
+    public void StepsThatSwitchTabsPointAtTheTabTheyOpen()
+    {
+        foreach (var step in TutorialSteps.DesignerTour.Where(s => s.AnchorKey != null && (s.LeftTabTarget ?? s.RightTabTarget) != null))
+        {
+            if (step.AnchorKey is "Revit") continue; // the return button, shown with the project tab behind it
+            Assert.Equal(step.LeftTabTarget ?? step.RightTabTarget, step.AnchorKey);
+        }
+    }
+}
