@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using DomainData.DrawingEntity;
 using DomainData.Entity.Audit;
-using DomainData.Enums;
 using DomainData.Schedule;
 
 namespace UIToolbars.Audit;

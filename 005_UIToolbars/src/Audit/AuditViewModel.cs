@@ -13,12 +13,12 @@ using Prism.Events;
 using Prism.Regions;
 using UICore;
 using UICore.Events;
-using UICore.Utilities;
 using static DomainData.DrawingEntity.BaseDrawingEntity;
 using DomainData.Display;
 using Arrangement = DomainData.Arrangement;
 
 namespace UIToolbars.Audit;
+using ProductSchedule = DomainLogic.Services.ProductSchedule;
 
 /// <summary>
 /// Keeps every shown finding in backingData, the subset within the current clip in Items, and the

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
 using DomainData.Entity.Audit;
-using UIToolbars.Commands;
 
 namespace UIToolbars.Audit;
 

@@ -98,15 +98,15 @@ namespace UIToolbars.CameraPane
                 ThreadHelper.InvokeIfNecessary(() => IsStaleRender = stale);
             });
 
-            this.Preset1 = new DelegateCommand(() => PresetViewBuilder(PresetView.Top)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset2 = new DelegateCommand(() => PresetViewBuilder(PresetView.Bottom)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset3 = new DelegateCommand(() => PresetViewBuilder(PresetView.Front)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset4 = new DelegateCommand(() => PresetViewBuilder(PresetView.Rear)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset5 = new DelegateCommand(() => PresetViewBuilder(PresetView.Left)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset6 = new DelegateCommand(() => PresetViewBuilder(PresetView.Right)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset7 = new DelegateCommand(() => PresetViewBuilder(PresetView.FrontLeft)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset8 = new DelegateCommand(() => PresetViewBuilder(PresetView.FrontRight)).ObservesCanExecute(() => AllowOrbit);
-            this.Preset9 = new DelegateCommand(() => PresetViewBuilder(PresetView.Rear_Right)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset1 = new DelegateCommand(() => PresetViewBuilder(PresetView.Plan)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset2 = new DelegateCommand(() => PresetViewBuilder(PresetView.RCP)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset3 = new DelegateCommand(() => PresetViewBuilder(PresetView.South)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset4 = new DelegateCommand(() => PresetViewBuilder(PresetView.North)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset5 = new DelegateCommand(() => PresetViewBuilder(PresetView.West)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset6 = new DelegateCommand(() => PresetViewBuilder(PresetView.East)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset7 = new DelegateCommand(() => PresetViewBuilder(PresetView.SouthWest)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset8 = new DelegateCommand(() => PresetViewBuilder(PresetView.SouthEast)).ObservesCanExecute(() => AllowOrbit);
+            this.Preset9 = new DelegateCommand(() => PresetViewBuilder(PresetView.NorthEast)).ObservesCanExecute(() => AllowOrbit);
 
             ZoomAllCommand = new DelegateCommand(ZoomAll);
             InsideCommand = new DelegateCommand(Inside).ObservesCanExecute(() => AllowOrbit);

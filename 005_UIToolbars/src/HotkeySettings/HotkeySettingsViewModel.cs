@@ -200,6 +200,54 @@ internal class HotkeySettingsViewModel : BindableNaviableBase
     /// and publishes <see cref="RequestSaveUserSettingsEvent"/> to trigger disk persistence.
     /// Applies hotkey overrides to the appropriate commands.
     /// </summary>
+    /// <summary>
+    /// Keys that only modify another key; pressing one alone assigns nothing yet.
+    /// </summary>
+    private static readonly HashSet<string> ModifierKeys = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "LeftShift", "RightShift", "LeftCtrl", "RightCtrl", "LeftAlt", "RightAlt", "System",
+    };
+
+    /// <summary>
+    /// Assigns the pressed key combination to the selected row. A reserved key, or a combination
+    /// another command already holds, is refused with a message on the row (which blocks Save until
+    /// the row is left or given a valid key); a valid key clears the message.
+    /// </summary>
+    public void CaptureHotKey(string key, bool shiftPressed, bool ctrlPressed, bool altPressed)
+    {
+        var row = SelectedRow;
+        if (row is null || string.IsNullOrEmpty(key) || ModifierKeys.Contains(key))
+            return;
+
+        var proposed = new HotKey
+        {
+            CommandName = row.CommandName,
+            Key = key,
+            ShiftPressed = shiftPressed,
+            CtrlPressed = ctrlPressed,
+            AltPressed = altPressed,
+        };
+
+        if (HotKeySettingsService.IsReserved(proposed))
+        {
+            row.ValidationMessage = $"{proposed} is reserved";
+            return;
+        }
+
+        var others = _rows.Where(r => !ReferenceEquals(r, row) && r.CurrentHotKey is not null)
+                          .Select(r => r.CurrentHotKey!).ToList();
+        if (!HotKeySettingsService.Validate(proposed, others))
+        {
+            var holder = _rows.First(r => !ReferenceEquals(r, row) && proposed.Equals(r.CurrentHotKey));
+            row.ValidationMessage = $"{proposed} is already used by {holder.DisplayName}";
+            return;
+        }
+
+        row.CurrentHotKey = proposed;
+        row.ValidationMessage = string.Empty;
+        RefreshConflictFlags();
+    }
+
     private void ExecuteSave()
     {
         // Unassigned rows are skipped, so a command with only empty rows saves no hotkeys and has

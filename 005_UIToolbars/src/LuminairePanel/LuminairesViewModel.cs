@@ -18,6 +18,7 @@ using UIToolbars.ProductSearch;
 
 namespace UIToolbars.LuminairePanel
 {
+    using ProductSchedule = DomainLogic.Services.ProductSchedule;
     /// <summary>
     /// Backs the luminaire toolbar: placement commands, catalog search, display toggles, and the
     /// list and schedule count of placed luminaires.

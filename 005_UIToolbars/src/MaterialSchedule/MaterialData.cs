@@ -65,6 +65,12 @@ internal class MaterialData : INotifyPropertyChanged
         }
     }
 
+    /// <summary>
+    /// Swatch brush of the material's colour, for display only.
+    /// </summary>
+    public System.Windows.Media.Brush Brush =>
+        new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B));
+
     public float Surfaces
     {
         get => surfaces;

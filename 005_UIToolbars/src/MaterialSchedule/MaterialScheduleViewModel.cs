@@ -5,8 +5,6 @@ using Prism.Events;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using UICore.Events;
-using UIToolbars.DisplayPanels;
-using UIToolbars.ProjectSetup.Reflectance;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -45,6 +43,27 @@ namespace UIToolbars.MaterialSchedule
         private Visibility showTable;
         private Visibility showError;
         List<IAuditResult> lastAudit = new List<IAuditResult>();
+
+        public MaterialScheduleViewModel(IRegionManager regionManager, IProjectData data, IDialogService dialogService, IEventAggregator eventAggregator, UserAppSettings settings)
+            : base(regionManager)
+        {
+            this.data = data;
+            this.dialogService = dialogService;
+            this.eventAggregator = eventAggregator;
+            hotKeys = settings.HotKeys;
+            auditMgr = new AuditManager(data);
+            materialLoad = new Dictionary<Guid, DomainLogic.Services.RelativeCalculationLoad.CategoryLoad>();
+            TableData = new ObservableCollection<MaterialData>();
+            ShowDebugButtons = FeatureFlags.Debug ? Visibility.Visible : Visibility.Collapsed;
+            AddCommand = new DelegateCommand(AddMaterial);
+            OpenPopupCommand = new DelegateCommand(OpenPopup);
+            ApplyOverridesCommand = new DelegateCommand(ApplyOverrides);
+            ResetReflectancesCommand = new DelegateCommand(ResetReflectances);
+            RemoveCommand = new DelegateCommand(ConfirmRemove).ObservesCanExecute(() => CanDelete);
+            CloseCommand = new DelegateCommand(CloseSchedule);
+            data.OnEntityChange += Data_OnEntityChange;
+            SetupTable();
+        }
 
         public override void OnNavigatedTo(NavigationContext navigationContext)
         {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using DomainData.Calc;
+using Point = System.Windows.Point;
 
 namespace UIToolbars.Photometry;
 

@@ -5,18 +5,6 @@ using System.Runtime.CompilerServices;
 namespace UIToolbars.Photometry;
 
 /// <summary>
-/// Represents the five azimuth sector groups in C/CIE 2013 LCS.
-/// </summary>
-public enum LcsZoneGroup
-{
-    CW,
-    FL,
-    FR,
-    BK,
-    UL,
-}
-
-/// <summary>
 /// Represents a single LCS zone's calculated data (lumens and percent) along with
 /// the angular boundaries used in the calculation for reproducibility.
 /// </summary>

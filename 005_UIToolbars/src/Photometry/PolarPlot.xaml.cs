@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using DomainData.Calc;
 using Color = System.Windows.Media.Color;
+using Point = System.Windows.Point;
 
 namespace UIToolbars.Photometry
 {

@@ -2,7 +2,6 @@ using DomainData.Entity.RevitProperties;
 using DomainData.Project;
 using DomainData.Schedule;
 using DomainLogic.Services;
-using DomainLogic.Services.TaskService;
 using PDFDrawing.Tables;
 using PdfSharp.Pdf;
 using Prism.Commands;
@@ -20,6 +19,7 @@ using UICore;
 using UICore.Events;
 
 namespace UIToolbars.PowerDensity;
+using ProductSchedule = DomainLogic.Services.ProductSchedule;
 
 /// <summary>
 /// Builds the per-room power table and handles closing it, showing a room in the drawing, and
@@ -66,6 +66,19 @@ internal class PowerViewModel : BindableNaviableBase
     public bool OnlyRoomWithProducts { get; set; }
     public string PowerDensityHeader { get => powerDensityHeader; set => SetProperty(ref powerDensityHeader, value); }
     public string AreaHeader { get => areaHeader; set => SetProperty(ref areaHeader, value); }
+
+    public PowerViewModel(IRegionManager regionManager, IProjectData data, IEventAggregator eventAggregator, UserAppSettings settings)
+        : base(regionManager)
+    {
+        this.data = data;
+        _eventAggregator = eventAggregator;
+        hotKeys = settings.HotKeys;
+        TableData = new ObservableCollection<PowerData>();
+        backingData = new List<PowerData>();
+        ShowBack = Visibility.Collapsed;
+        CloseCommand = new DelegateCommand(CloseSchedule);
+        ShowGridCommand = new DelegateCommand(ShowGridInDrawing, () => CanShow);
+    }
 
     public override void OnNavigatedTo(NavigationContext navigationContext) => SetupTable();
 

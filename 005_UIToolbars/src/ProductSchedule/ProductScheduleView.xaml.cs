@@ -1,6 +1,5 @@
 using DomainData.Entity.Audit;
 using DomainData.Schedule;
-using DomainLogic.Schedule;
 using Microsoft.Win32;
 using Microsoft.Xaml.Behaviors;
 using System;
@@ -16,6 +15,7 @@ using UITheme.Controls;
 
 namespace UIToolbars.ProductSchedule
 {
+    using ProductData = DomainData.Schedule.ProductData;
     /// <summary>
     /// Represents the product schedule view.
     /// </summary>

@@ -1,4 +1,3 @@
-using DomainData.DTOs;
 
 namespace UIToolbars.ProductSearch
 {

@@ -2,18 +2,13 @@ using System.Windows;
 using System.Collections.Generic;
 using DomainData.Entity.RevitProperties;
 using DomainData.Project;
-using DomainLogic.Queries;
 using UIToolbars.PropertyPanels.Controllers;
 using UICore;
-using UITheme.StatusBar;
 using Prism.Events;
 using Prism.Regions;
-using UIToolbars.StorageManagement;
 using System.Linq;
 using System.Windows.Media.Animation;
 using DomainData.Entity;
-using DomainData.Project.Specifications.DuctworkSpecification;
-using DomainData.Wharehouse;
 using Utilities;
 using System.Security.Cryptography;
 

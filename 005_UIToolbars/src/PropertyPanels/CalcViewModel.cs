@@ -1,4 +1,4 @@
-using DomainData.Calc.Point;
+using static DomainData.Calc.Point;
 using DomainData.Calc;
 using DomainData.Display;
 using DomainData.DrawingEntity;
@@ -95,7 +95,7 @@ namespace UIToolbars.PropertyPanels
                 // Passes true when the scene shows direct-only values, into a parameter named
                 // totalIlluminance. SetHeader appends " (Direct Only)" only when that argument is
                 // false, so this call never adds the suffix.
-                SetHeader(e.Name, e.IsDefault, scene?.DisplayedValues == CalcValueType.DIRECT_ONLY);
+                SetHeader(e.Name, e.IsDefault, scene?.DisplayedValues == CalcValueType.Direct);
             });
         }
 
@@ -177,13 +177,13 @@ namespace UIToolbars.PropertyPanels
                     calcAreas = calcAreas.Where(x => activeGrids.Contains(x.Id)).ToList();
 
                     SetHeader(activeScene?.Name, activeScene?.IsDefault,
-                        activeScene?.DisplayedValues == CalcValueType.DIRECT_ONLY);
+                        activeScene?.DisplayedValues == CalcValueType.Direct);
                 }
                 else
                 {
                     // Without scenes, the direct-only state is taken from the first grid only, and
                     // paths are ignored for this.
-                    SetHeader(null, null, grids.FirstOrDefault()?.DisplayedValues == CalcValueType.DIRECT_ONLY);
+                    SetHeader(null, null, grids.FirstOrDefault()?.DisplayedValues == CalcValueType.Direct);
                 }
 
                 backingData.Clear();
@@ -278,7 +278,7 @@ namespace UIToolbars.PropertyPanels
         }
         private void Calculate()
         {
-            eventAggregator.CommandFactory("calculate");
+            EventHelper.CommandFactory(eventAggregator, "calculate");
         }
         private void ZoomToGrid(CalcGrid gridEntity)
         {

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using UICore;
 using UICore.Events;
-using UIToolbars.ContextToolbars;
 using UIToolbars.PropertyPanels.Controllers;
 using UIToolbars.PropertyPanels.PropertyViews;
 

@@ -15,6 +15,7 @@ using UIToolbars.PropertyPanels.Controllers;
 
 namespace UIToolbars.PropertyPanels
 {
+    using ProductSchedule = DomainLogic.Services.ProductSchedule;
     /// <summary>
     /// View model for the command-properties panel. It keeps one BaseCmdProperties instance on show
     /// and rebuilds its property groups whenever that instance raises PropertyChanged.

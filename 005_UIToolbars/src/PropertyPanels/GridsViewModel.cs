@@ -213,7 +213,7 @@ namespace UIToolbars.PropertyPanels
         private void AdjustSetting(string name, bool value)
         {
             // The command carries a single key/value pair naming which display flag changed.
-            eventAggregator.CommandFactory("griddisplay", new Dictionary<string, object>() { { name, value } });
+            EventHelper.CommandFactory(eventAggregator, "griddisplay", new Dictionary<string, object>() { { name, value } });
         }
 
         private void PolygonCalcGrid()
@@ -241,7 +241,7 @@ namespace UIToolbars.PropertyPanels
 
         private void CommandFactory(string id)
         {
-            eventAggregator.CommandFactory(id);
+            EventHelper.CommandFactory(eventAggregator, id);
         }
     }
 }

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Windows;
 using System.Windows.Threading;
-using Turbolift.Extensions.Math;
 using UICore;
 using UICore.Events;
 using UIToolbars.PropertyPanels.Controllers;
@@ -24,9 +23,9 @@ using UIToolbars.PropertyPanels.PropertyViews;
 using UITheme;
 using DomainData.Entity.Products;
 using DomainLogic;
-using DomainData.DrawingEntity.Attach;
 
 namespace UIToolbars.PropertyPanels;
+using ProductSchedule = DomainLogic.Services.ProductSchedule;
 
 /// <summary>
 /// View model for the right-hand properties panel. It rebuilds its property groups whenever the

@@ -3,7 +3,6 @@ using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.Products;
 using DomainData.Entity.RevitProperties;
-using DomainData.Events;
 using DomainData.Project;
 using DomainData.Scene;
 using DomainLogic.Services;
@@ -20,6 +19,7 @@ using Microsoft.Xaml.Behaviors;
 using System;
 
 namespace UIToolbars.Scenes;
+using ProductSchedule = DomainLogic.Services.ProductSchedule;
 internal class SceneViewModel : BindableNaviableBase
 {
     private readonly IProjectData data;
@@ -113,6 +113,24 @@ internal class SceneViewModel : BindableNaviableBase
                 }
             });
         }
+    }
+
+    public SceneViewModel(IRegionManager regionManager, IProjectData data, IEventAggregator eventAggregator, UserAppSettings settings)
+        : base(regionManager)
+    {
+        this.data = data;
+        this.eventAggregator = eventAggregator;
+        hotKeys = settings.HotKeys;
+        controller = new SceneController(data);
+        Scenes = new ObservableCollection<SceneInfo>();
+        Lums = new ObservableCollection<LumInfo>();
+        Grids = new ObservableCollection<GridInfo>();
+        SelectedLums = new List<LumInfo>();
+        SelectedGrids = new List<GridInfo>();
+        BatchSetLumIncludedCommand = new DelegateCommand<string>(ExecuteBatchSetLumIncluded, CanExecuteBatchSetLumIncluded);
+        BatchSetGridActiveCommand = new DelegateCommand<string>(ExecuteBatchSetGridActive, CanExecuteBatchSetGridActive);
+        CloseCommand = new DelegateCommand(CloseSchedule);
+        data.OnEntityChange += Data_OnEntityChange;
     }
 
     public override void OnNavigatedTo(NavigationContext navigationContext)

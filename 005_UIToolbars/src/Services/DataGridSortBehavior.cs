@@ -7,6 +7,7 @@ using System.Windows.Data;
 
 namespace UIToolbars.Services
 {
+    using ProductData = DomainData.Schedule.ProductData;
     /// <summary>
     /// Replaces the DataGrid's built-in sort. Label columns use LabelComparer. Other columns sort
     /// by the column, then IsMainItem descending, then RowIndex. Group shading flags are recomputed

@@ -2,6 +2,7 @@ using System.Collections;
 using DomainData.Schedule;
 
 namespace UIToolbars.Services;
+using ProductData = DomainData.Schedule.ProductData;
 
 /// <summary>
 /// Sorts labels from last to first, e.g. AB before Z before A.

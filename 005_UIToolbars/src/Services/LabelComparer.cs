@@ -2,6 +2,7 @@ using System.Collections;
 using DomainData.Schedule;
 
 namespace UIToolbars.Services;
+using ProductData = DomainData.Schedule.ProductData;
 
 /// <summary>
 /// Orders labels like spreadsheet columns (A, B … Z, AA, AB), regardless of letter case.

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DomainLogic.Material;
 using DomainData.Entity.Products;
 
 namespace UIToolbars.ShapeTransformInput

@@ -101,7 +101,7 @@ namespace UIToolbars.ShapeTransformInput
             if (photoData is IesPhotometricData iesData)
             {
                 Mode = ShapeTransformMode.Photometry;
-                ShapeString = iesData.PhotometricShape;
+                ShapeString = iesData.PhotometricShape.ToString();
             }
             else if (photoData is RevitPhotometricData revitData)
             {

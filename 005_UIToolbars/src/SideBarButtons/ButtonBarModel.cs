@@ -1,7 +1,6 @@
 using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
-using DomainData.Common;
 using Microsoft.Extensions.Logging;
 using Prism.Commands;
 using Prism.Events;

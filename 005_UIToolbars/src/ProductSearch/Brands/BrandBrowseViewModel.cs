@@ -6,6 +6,7 @@ using Prism.Regions;
 using ProductSelection;
 using System.ComponentModel;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using UICore;
 using UICore.Events;

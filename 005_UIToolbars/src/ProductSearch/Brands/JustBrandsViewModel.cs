@@ -4,6 +4,7 @@ using Prism.Events;
 using Prism.Regions;
 using ProductSelection;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using UICore;
 using UICore.Events;
 

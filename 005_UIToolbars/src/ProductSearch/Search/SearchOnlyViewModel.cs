@@ -254,7 +254,7 @@ internal class SearchOnlyViewModel : BindableNaviableBase {
             }
         }
         // Results are capped at 1000 items.
-        Result<List<SearchResult>> catalogResults = await client.GetCatalogSearchResults(SearchText, top: 1000);
+        Result<List<SearchResult>> catalogResults = await client.GetCatalogSearchResults(SearchText, maxResult: 1000);
         Status = null;
         if (catalogResults.IsSuccess && catalogResults.Data is not null) {
             eventAggregator.GetEvent<ProductSearchEvent>().Publish(new ProductSearchData {
@@ -271,7 +271,7 @@ internal class SearchOnlyViewModel : BindableNaviableBase {
             return;
         }
         Status = "Searching...";
-        Result<List<SearchResult>> catalogResults = await client.GetWebPageResults(item.Id, top: 1000);
+        Result<List<SearchResult>> catalogResults = await client.GetWebPageResults(item.Id, maxResult: 1000);
         Status = null;
         if (catalogResults.IsSuccess && catalogResults.Data is not null) {
             eventAggregator.GetEvent<ProductSearchEvent>().Publish(new ProductSearchData {

@@ -8,14 +8,12 @@ using System.Text.RegularExpressions;
 using DomainLogic.Services;
 using System.Collections.ObjectModel;
 using UICore;
-using UITheme.Helpers;
 using ProductSelection;
 using Utilities;
 using UICore.Events;
-using ProductSelection.Contracts;
 using System.Timers;
 using Microsoft.Extensions.Logging;
-using UICore.Events.ProductSearchAction;
+using static UICore.Events.ProductSearchAction;
 using System.Reflection;
 
 namespace UIToolbars.ProductSearch.SearchPanel;
@@ -418,7 +416,7 @@ class WebSearchViewModel : BindableNaviableBase
 
             // Reset the filter panel completely: clears all inner VM state including
             // _isInitializing before any new data arrives
-            FilterModel.ClearImmediate(hasResults: items.Length > 0);
+            FilterModel.ClearImmediate(setLoading: items.Length > 0);
             ShowFilterPanel = items.Length > 0;
 
             // A webPageId of 0 means no page was given. A series name alone is enough context to

@@ -1,12 +1,11 @@
 using DomainData.DrawingEntity;
 using DomainLogic.DesignCommands.Properties;
-using DomainLogic.DesignCommands.Views;
 using DomainLogic.Services;
 using Prism.Mvvm;
 using System;
 using UIToolbars.PropertyPanels.EntityWrappers;
 using UIToolbars.PropertyPanels.PropertyViews;
-using UIToolbars.PropertyPanels.PropertyViews.Coords;
+using static UIToolbars.PropertyPanels.PropertyViews.Coords;
 
 namespace UIToolbars.PropertyPanels.Controllers;
 /// <summary>

@@ -5,7 +5,6 @@ using DomainData.Arrangement;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Project;
-using DomainData.Utilities;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.Services;
 using System;

@@ -5,7 +5,6 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using DomainData.DrawingEntity;
-using DomainData.Entity.ProductProperties;
 using DomainData.Calc;
 
 namespace UIToolbars.PropertyPanels.EntityWrappers;

@@ -1,7 +1,6 @@
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Project;
-using DomainData.UsageExtension;
 using System;
 
 namespace UIToolbars.PropertyPanels.EntityWrappers;

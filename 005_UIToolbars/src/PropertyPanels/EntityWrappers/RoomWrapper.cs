@@ -1,4 +1,3 @@
-using DomainData.Entity.ProductProperties;
 using DomainLogic.DesignCommands.Properties;
 
 using Task = System.Threading.Tasks.Task;

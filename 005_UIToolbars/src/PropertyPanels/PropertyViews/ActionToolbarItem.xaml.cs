@@ -7,7 +7,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews;
 
 public partial class ActionToolbarItem : BasePropertyView
 {
-    private CommandProperty buttonProp;
+    private DomainLogic.DesignCommands.Properties.CommandProperty buttonProp;
 
     public ActionToolbarItem()
     {
@@ -21,7 +21,7 @@ public partial class ActionToolbarItem : BasePropertyView
     public override void SetPropertyInfo(PropertyInfo propertyInfo)
     {
         base.SetPropertyInfo(propertyInfo);
-        if (propertyInfo?.OriginalValue is CommandProperty cb)
+        if (propertyInfo?.OriginalValue is DomainLogic.DesignCommands.Properties.CommandProperty cb)
         {
             buttonProp = cb;
             // Falls back to a default icon key. The resource reference is resolved dynamically, so

@@ -1,5 +1,4 @@
 using DomainLogic.DesignCommands.Properties;
-using DomainLogic.Models;
 using Prism.Commands;
 using System.Windows;
 using System.Windows.Controls;

@@ -18,6 +18,20 @@ internal sealed partial class IconResourceKeyConverter : IValueConverter
     public static readonly IconResourceKeyConverter Instance = new();
 
     /// <summary>
+    /// Looks the key up in the application's resources. The icons are ControlTemplates, so a
+    /// template is shown through a XamlImage; any other resource is returned as it is. An unknown
+    /// or empty key gives null (no icon).
+    /// </summary>
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value is not string key || key.Length == 0) return null;
+        var resource = System.Windows.Application.Current?.TryFindResource(key);
+        return resource is System.Windows.Controls.ControlTemplate template
+            ? new UITheme.Controls.XamlImage { Template = template }
+            : resource;
+    }
+
+    /// <summary>
     /// Icon binding is one-way; any attempt to write back throws.
     /// </summary>
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

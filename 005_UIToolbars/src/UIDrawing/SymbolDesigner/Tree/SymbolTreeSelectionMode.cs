@@ -7,5 +7,8 @@ namespace UIDrawing.SymbolDesigner.Tree
     {
         IncludeDescendants = 0,
         NodeOnly = 1,
+        // Names the symbol designer uses for the same two modes.
+        WithSubAssemblies = IncludeDescendants,
+        PropertyEntityOnly = NodeOnly,
     }
 }

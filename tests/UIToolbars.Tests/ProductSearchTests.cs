@@ -1,0 +1,47 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Logging.Abstractions;
+using Prism.Events;
+using ProductSelection;
+using UIToolbars.ProductSearch.Brands;
+using Xunit;
+
+namespace UIToolbars.Tests;
+
+/// <summary>
+/// Starts the product-data stand-in on a free port of this machine and points ProductService at it
+/// through its setting (as tests/ProductSelection.Tests does).
+/// </summary>
+public sealed class ProductDataServerFixture : IAsyncLifetime
+{
+    private WebApplication app;
+
+    public async Task InitializeAsync()
+    {
+        app = ProductDataServer.StandInServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await app.StartAsync();
+        Environment.SetEnvironmentVariable("PRODUCTDATA_ENDPOINT", app.Urls.First() + ProductDataServer.StandInServer.Path);
+    }
+
+    public async Task DisposeAsync() => await app.DisposeAsync();
+}
+
+/// <summary>The product search's brand list, loaded from the product-data service.</summary>
+public class ProductSearchTests : IClassFixture<ProductDataServerFixture>
+{
+    [Fact]
+    public async Task BrandPanel_ListsTheServiceBrands_AndPublishesThePickedBrand()
+    {
+        var events = new EventAggregator();
+        var vm = new JustBrandsViewModel(events, null, NullLogger.Instance, new ProductService());
+        for (int i = 0; i < 100 && (vm.BrandData == null || vm.BrandData.Count == 0) && string.IsNullOrEmpty(vm.ErrorStatus); i++)
+            await Task.Delay(50);
+
+        Assert.True(string.IsNullOrEmpty(vm.ErrorStatus), vm.ErrorStatus);
+        Assert.Contains(vm.BrandData, b => b.Acronym == "NOVA" && b.Name == "Nova Lighting");
+
+        Brand picked = null;
+        events.GetEvent<UICore.Events.BrandSelectEvent>().Subscribe(b => picked = b, keepSubscriberReferenceAlive: true);
+        vm.BrandSelected(vm.BrandData.First(b => b.Acronym == "ARCL"));
+        Assert.Equal("ARCL", picked?.Acronym);
+    }
+}
