@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
 using Nice3point.Revit.Toolkit;
 using Turbolift.WarpClasses;
-using Turbolift.WarpClasses.ExportedObjects;
+using VelreBex.ExtensionMethods;
 using VelreBex.Revit;
 
 namespace VelreBex.Export
@@ -70,7 +70,7 @@ namespace VelreBex.Export
         /// linked model; docTransform places a linked model in host coordinates and is null for the
         /// host.
         /// </summary>
-        WarpRevitDocument ConvertDocument(Autodesk.Revit.DB.Document doc, Transform docTransform = null)
+        internal WarpRevitDocument ConvertDocument(Autodesk.Revit.DB.Document doc, Transform docTransform = null)
         {
             logger?.LogDebug("Exporter.ConvertDocument");
             // The 3D context must point at the document being converted before its luminaire and

@@ -6,9 +6,9 @@ using Microsoft.Extensions.Logging;
 using Nice3point.Revit.Extensions;
 using Nice3point.Revit.Toolkit;
 using Nice3point.Revit.Toolkit.External.Handlers;
-using Bratavel.WarpClasses;
-using VelreBex.Parameters;
+using Turbolift.WarpClasses;
 using VelreBex.Revit;
+using Revit.Utilities.Visual;
 
 namespace VelreBex.Import {
 

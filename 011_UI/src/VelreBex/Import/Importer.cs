@@ -6,9 +6,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Bratavel.WarpClasses;
+using Turbolift.WarpClasses;
 using VelreBex.Export;
+using VelreBex.ExtensionMethods;
 using VelreBex.Revit;
+using Revit.Utilities.Visual;
 using Colour = Autodesk.Revit.DB.Color;
 using Line = Autodesk.Revit.DB.Line;
 

@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using Turbolift.WarpClasses;
 using VelreBex.ExtensionMethods;
-using VelreBex.Helpers;
 
 namespace VisualRevitAddin.Commands;
 

@@ -4,7 +4,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using Microsoft.Extensions.Logging;
-using Bratavel.WarpClasses;
+using Turbolift.WarpClasses;
+using VelreBex.Export;
 
 namespace Warp.Export;
 

@@ -1,5 +1,5 @@
 using System.Windows;
-using WarpBridgeManager.ViewModels;
+using UI.VisualLighting.Features.WarpBridgeManager;
 
 #nullable disable
 namespace WarpBridgeManager.Views

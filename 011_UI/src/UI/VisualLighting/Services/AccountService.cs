@@ -146,6 +146,7 @@ public sealed partial class AccountService : ObservableObject
             OnPropertyChanged(nameof(License));
             OnPropertyChanged(nameof(IsLicenseBlocked));
             OnPropertyChanged(nameof(HasLicenseError));
+            RaiseLicenseFacts();
         }
     }
 

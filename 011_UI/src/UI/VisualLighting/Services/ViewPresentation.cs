@@ -3,6 +3,7 @@ using Revit.Utilities.Visual;
 namespace UI.VisualLighting.Services;
 
 /// <summary>
-/// Compared by value across all four fields; Mixed defaults to false.
+/// Compared by value across all four fields; Absent (the sheet's views do not all show the same
+/// settings, i.e. mixed) defaults to false.
 /// </summary>
-public sealed record ViewPresentation(ViewSceneRole Role, ViewSceneSettings Settings, bool Stored, bool Mixed = false);
+public sealed record ViewPresentation(ViewSceneRole Role, ViewSceneSettings Settings, bool Stored, bool Absent = false);

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Turbolift.WarpClasses;
 using Warp.Import;
+using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.VisualLighting.Services
 {

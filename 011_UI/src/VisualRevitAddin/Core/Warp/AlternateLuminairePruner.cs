@@ -1,3 +1,4 @@
+using System.IO;
 using Turbolift.WarpClasses;
 using System.Globalization;
 using System.Security.Cryptography;

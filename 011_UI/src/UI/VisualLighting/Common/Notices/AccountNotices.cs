@@ -26,9 +26,9 @@ internal static class AccountNotices
         if (workflowFailure is not null)
             return InfoBarNotice.FromFailure(workflowFailure, actions);
 
-        // Only Startup replaces a null or whitespace message with fallback text. Other surfaces
+        // Only the Export page (the startup surface) replaces a null or whitespace message with fallback text. Other surfaces
         // show authErrorMessage as is, or an empty message when it is null.
-        return surface == NoticeSurface.Startup
+        return surface == NoticeSurface.ExportPage
             ? new InfoBarNotice(
                 InfoBarSeverity.Error,
                 "Unable to Sign In",
@@ -44,7 +44,7 @@ internal static class AccountNotices
     }
 
     /// <summary>
-    /// Returns null when there is no license error. Only the Startup wording points the user to
+    /// Returns null when there is no license error. Only the Export page (startup) wording points the user to
     /// Account.
     /// </summary>
     public static InfoBarNotice? LicenseUnavailable(NoticeSurface surface, bool hasLicenseError)
@@ -52,7 +52,7 @@ internal static class AccountNotices
         if (!hasLicenseError)
             return null;
 
-        var message = surface == NoticeSurface.Startup
+        var message = surface == NoticeSurface.ExportPage
             ? "The licensing server could not validate your license. Go to Account to sign out and sign back in to retry."
             : "The licensing server could not be reached or rejected the request. Sign out and sign back in to retry.";
 

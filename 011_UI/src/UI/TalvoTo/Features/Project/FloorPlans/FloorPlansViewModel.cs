@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using UI.TalvoTo.Helpers;
+using UI.VisualLighting.Helpers;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 

@@ -26,41 +26,28 @@ public sealed partial class AccountViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsSignedIn))]
     private AccountPageState state;
 
-    [ObservableProperty]
-    private bool isShowingLoggedInMessage;
+    private readonly IContentDialogService _dialogService;
 
-    public bool IsLoggingIn => State.IsLoggingIn;
-
-    public bool IsSignedIn => State.IsSignedIn;
-
-    private void StartLoggedInAnimation()
-    {
-        IsShowingLoggedInMessage = true;
-    }
-
-    public void CancelLoggedInAnimation()
-    {
-        IsShowingLoggedInMessage = false;
-    }
-
+    /// <summary>
+    /// The page state and the already-running actions need the dialog service; the other
+    /// members come from the three-argument constructor.
+    /// </summary>
     public AccountViewModel(
         AccountService accountService,
         IAppearanceService appearanceService,
         LicenseCardViewModel licenseCard,
         IContentDialogService dialogService)
+        : this(accountService, appearanceService, licenseCard)
     {
-        _accountService    = accountService;
-        _appearanceService = appearanceService;
         _dialogService     = dialogService;
-        LicenseCard        = licenseCard;
         // The backing field is set directly here, so no change notification is raised during
         // construction.
         state              = CreateState();
         // Subscribed for the view model's lifetime; there is no matching unsubscribe.
-        _accountService.PropertyChanged += OnAccountServicePropertyChanged;
+        _accountService.PropertyChanged += OnAccountServiceStateChanged;
     }
 
-    private void OnAccountServicePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnAccountServiceStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Every AccountService property change rebuilds the whole page state, so any derived flag
         // in CreateState stays consistent with the service; LogIn availability is re-queried for
@@ -125,34 +112,9 @@ public sealed partial class AccountViewModel : ObservableObject
         };
     }
 
-    // Re-check auth booleans on every visit.
-    public void OnNavigatedTo() => _accountService.RefreshAuthState();
-
-    /// <summary>
-    /// Leaving the page cancels any login in progress.
-    /// </summary>
-    public void OnNavigatedFrom() => _accountService.CancelLogin();
-
     public void OnWindowOpened() => _accountService.OnWindowOpened();
 
     public Task PrepareForWindowCloseAsync() => _accountService.PrepareForWindowCloseAsync();
-
-    public Task RefreshLicenseForProtectedLaunchAsync() => _accountService.RefreshLicenseForProtectedLaunchAsync();
-
-    public void CancelLogin() => _accountService.CancelLogin();
-
-    public void EnsureSignedOut() => _accountService.EnsureSignedOut();
-
-    [RelayCommand(CanExecute = nameof(CanLogIn))]
-    private Task LogIn()
-    {
-        // Set before the login starts so the IsSignedIn change raised during it is recognised as
-        // coming from this page.
-        _signingInActive = true;
-        return _accountService.LogInAsync();
-    }
-
-    private bool CanLogIn() => _accountService.CanLogIn;
 
     [RelayCommand]
     private void DismissAuthNotice() => _accountService.DismissAuthError();
@@ -180,62 +142,5 @@ public sealed partial class AccountViewModel : ObservableObject
         // The blocked action is retried only when the other session was actually closed.
         if (await _accountService.ForceCloseVisualLightingAsync())
             await RetryBlockedAccountAction();
-    }
-
-    // ── Build Info section ────────────────────────────────────────────────────
-
-    public string PageTitle                => "Visual\u00ae Account";
-    public string VersionSectionTitle      => "Updates";
-    public string VersionString            => Turbolift.Utilities.InstallerVersion().ToString();
-    public string CheckForUpdatesLabel     => "Check for updates";
-    public string CheckForUpdatesUri       => "https://www.product.example/links/linkRedirect.aspx?linkid=3002";
-    public string ReleaseNotesLabel        => "Release Notes";
-    public string ReleaseNotesUri          => "https://www.product.example/links/linkRedirect.aspx?linkid=3002";
-    public string ContactUsLabel           => "Contact us";
-    public string ContactUsUri             => "mailto:support@product.example";
-    public string GiveFeedbackLabel        => "Give Feedback";
-    public string GiveFeedbackUri          => "https://www.product.example/links/linkRedirect.aspx?linkid=3001";
-    public string UserGuideLabel           => "User Guide";
-    public string UserGuideUri             => "https://www.product.example/links/linkRedirect.aspx?linkid=3003";
-    public string TrainingVideosLabel      => "Training Videos";
-    public string TrainingVideosUri        => "https://www.product.example/links/linkRedirect.aspx?linkid=3004";
-
-    [RelayCommand]
-    private void CheckForUpdates() =>
-        Process.Start(new ProcessStartInfo(CheckForUpdatesUri) { UseShellExecute = true });
-
-    [RelayCommand]
-    private void OpenUserGuide() =>
-        Process.Start(new ProcessStartInfo(UserGuideUri) { UseShellExecute = true });
-
-    [RelayCommand]
-    private void OpenTrainingVideos() =>
-        Process.Start(new ProcessStartInfo(TrainingVideosUri) { UseShellExecute = true });
-
-    [RelayCommand]
-    private void OpenContactUs() =>
-        Process.Start(new ProcessStartInfo(ContactUsUri) { UseShellExecute = true });
-
-    [RelayCommand]
-    private void OpenGiveFeedback() =>
-        Process.Start(new ProcessStartInfo(GiveFeedbackUri) { UseShellExecute = true });
-
-    [RelayCommand]
-    private void ViewPlansPurchase()
-    {
-        // Recorded before the browser opens, so the host activation that follows can refresh the
-        // license for the purchase.
-        _accountService.NotifyPurchaseInitiated();
-        Process.Start(new ProcessStartInfo(LicenseCard.OfferUri) { UseShellExecute = true });
-    }
-
-    public Task OnHostActivatedAsync() => _accountService.RefreshLicenseAfterPurchaseAsync();
-
-    [RelayCommand]
-    private void CycleAccentColor()
-    {
-        _appearanceService.ApplyAccentColor(AccentColors.Next(_appearanceService.CurrentAccentColor));
-        // The license card brushes depend on the accent colour and are rebuilt after it changes.
-        LicenseCard.RefreshBrushes();
     }
 }

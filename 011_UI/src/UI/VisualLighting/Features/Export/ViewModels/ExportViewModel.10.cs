@@ -268,19 +268,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             return false;
         }
 
-        [RelayCommand(CanExecute = nameof(CanExecuteLaunch))]
-        private async Task LaunchAsync()
-        {
-            // After a general error, the failed launch state is cleared first so the retry starts
-            // from a clean state.
-            if (CurrentState == UIState.ErrorGeneral)
-            {
-                ResetFailedLaunchForRetry();
-            }
-
-            await LaunchVisualAsync();
-        }
-
         private bool CanExecuteLaunch() => IsLaunchAvailable;
 
         /// <summary>

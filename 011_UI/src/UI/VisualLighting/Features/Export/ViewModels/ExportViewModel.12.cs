@@ -37,10 +37,6 @@ public sealed partial class ExportViewModel : ObservableObject,
     IVisualLightingDataReset,
     IHostDocumentClosingHandler
 {
-    // ── Account / launcher card visibility ──
-
-    /// <summary>Sign in card — shows only after interactive sign in with valid license.</summary>
-    public bool ShowSignInAccountCard => ShowSignInSuccessInfoBar && !SignInCardDismissed && _accountService.License.Info != null && !_accountService.License.IsExpiredActivation;
     /// <summary>Renew license card — shows when license is expired.</summary>
     public bool ShowRenewCard => _accountService.License.IsExpiredActivation;
     /// <summary>
@@ -48,45 +44,6 @@ public sealed partial class ExportViewModel : ObservableObject,
     /// expired license.
     /// </summary>
     public bool ShowLaunchCard => !IsLicenseGate || IsExpiredLicense;
-
-    /// <summary>Active license card display state.</summary>
-    public LicenseCardViewModel LicenseCard => _licenseCard;
-
-    [RelayCommand] private void DismissSignInCard() { SignInCardDismissed = true; ShowSignInSuccessInfoBar = false; }
-
-    private void StartLoggedInAnimation()
-    {
-        IsShowingLoggedInMessage = true;
-    }
-
-    public void CancelLoggedInAnimation()
-    {
-        IsShowingLoggedInMessage = false;
-    }
-
-    // ── Home card: "preparing workspace" (initialising / signing in) ──
-
-    /// <summary>True when the workspace is being prepared (initialising or signing in).</summary>
-    public bool IsPreparingWorkspace
-        => CurrentState == UIState.Reset && (RequiresWelcomeGate ? _accountService.IsCheckingCachedSignIn : (_isInitializingPageData || _pageLoadGate.IsSettingsLoadInFlight));
-
-    /// <summary>Re-evaluates preparing workspace and card clickability after background checks finish.</summary>
-    public void NotifyPreparingWorkspaceChanged()
-    {
-        // These derived properties raise no change events of their own, so each one is raised
-        // here, and the stall watchdog is re-evaluated.
-        OnPropertyChanged(nameof(IsPreparingWorkspace));
-        OnPropertyChanged(nameof(DisplayStatusText));
-        OnPropertyChanged(nameof(ShowGuidedExportPreparationCard));
-        OnPropertyChanged(nameof(IsCardClickable));
-        OnPropertyChanged(nameof(IsActionButtonEnabled));
-        OnPropertyChanged(nameof(ShowActionButton));
-        OnPropertyChanged(nameof(ActionButtonText));
-        OnPropertyChanged(nameof(ShowActionButtonSpinner));
-        OnPropertyChanged(nameof(ShowActionButtonIcon));
-        OnPropertyChanged(nameof(ShowGlobeIcon));
-        UpdateStallWatchdog();
-    }
 
     // ── Home card: clickability + action button ──
 
@@ -140,25 +97,6 @@ public sealed partial class ExportViewModel : ObservableObject,
         }
     }
 
-    /// <summary>True when the action button is shown.</summary>
-    public bool ShowActionButton
-    {
-        get
-        {
-            if (!IsRevitProjectAvailable)
-            {
-                return false;
-            }
-
-            return CurrentState == UIState.CancelRequested
-                || _accountService.IsLoginBridgeRetiring
-                || IsPreparingWorkspace
-                || CanForceSignInFromInitializing
-                || CanSignInFromHeader
-                || CanLaunchFromHeader;
-        }
-    }
-
     /// <summary>True when the action button shows its icon instead of the spinner.</summary>
     public bool ShowActionButtonIcon => CurrentState != UIState.CancelRequested && !IsPreparingWorkspace
         && !_accountService.IsLoginBridgeRetiring;
@@ -193,33 +131,6 @@ public sealed partial class ExportViewModel : ObservableObject,
     private bool CanSignInFromHeader => RequiresWelcomeGate && !_accountService.IsLoggingIn
         && !_accountService.IsLoginBridgeRetiring;
 
-    /// <summary>Label inside the action button (Open Visual® / Sign in / Initializing / Cancelling).</summary>
-    public string ActionButtonText
-    {
-        get
-        {
-            // "Cancelling" takes priority over every other label, including the forced sign-in.
-            if (CurrentState == UIState.CancelRequested || _accountService.IsLoginBridgeRetiring)
-            {
-                return "Cancelling";
-            }
-
-            if (CanForceSignInFromInitializing)
-            {
-                // Stalled catch-up: let the user ask for a fresh sign-in.
-                return "Sign in";
-            }
-
-            // For example: preparing on the gate gives "Initializing"; preparing after the first
-            // load gives "Loading"; idle on the gate during a browser sign-in gives "Cancel".
-            return IsPreparingWorkspace
-                ? (RequiresWelcomeGate
-                    ? "Initializing"
-                    : (_hasCompletedInitialLoad ? "Loading" : "Initializing"))
-                : (!RequiresWelcomeGate ? "Open Visual®" : (_accountService.IsLoggingIn ? "Cancel" : "Sign in"));
-        }
-    }
-
     /// <summary>True when the globe icon is shown on the sign-in button.</summary>
     public bool ShowGlobeIcon => RequiresWelcomeGate && !IsPreparingWorkspace && !_accountService.IsLoginBridgeRetiring;
 
@@ -234,9 +145,6 @@ public sealed partial class ExportViewModel : ObservableObject,
 
     private IReadOnlyList<InfoBarAction> ActionsFor(WorkflowFailure? failure)
         => WorkflowFailureActions.For(failure, EndOtherVisualSessionCommand, RetryVisualLaunchCommand);
-
-    /// <summary>True when the sign-in failure notice is present.</summary>
-    public bool ShowWelcomeAuthErrorBar => WelcomeNotice != null;
 
     /// <summary>"Cancel" label in the action button.</summary>
     public string BrowserCancelButtonText => "Cancel";
@@ -257,9 +165,6 @@ public sealed partial class ExportViewModel : ObservableObject,
         OnPropertyChanged(nameof(WelcomeNotice));
         OnPropertyChanged(nameof(ShowWelcomeAuthErrorBar));
     }
-
-    /// <summary>True when a status/error notice is present.</summary>
-    public bool ShowAuthInfoBar => StatusNotice != null;
 
     /// <summary>The structured failure behind the current error state (null when none).</summary>
     internal WorkflowFailure? CurrentFailure
@@ -307,14 +212,6 @@ public sealed partial class ExportViewModel : ObservableObject,
         _licenseVerificationDetail = null;
     }
 
-    /// <summary>True when the Email-to-Support button should be visible.</summary>
-    public bool ShowEmailSupportButton =>
-        CurrentState is UIState.ErrorUnrecoverable or UIState.ErrorGeneral;
-
-    [RelayCommand]
-    private void EmailLogsToSupport()
-        => SupportEmail.Compose(SurfacedFailure, _loggingService.LogEntriesString, _loggingService);
-
     // ── Welcome gate ──
 
     /// <summary>Enters the welcome/sign-in gate.</summary>
@@ -335,151 +232,6 @@ public sealed partial class ExportViewModel : ObservableObject,
         StatusText = LaunchCardStatusText;
         IsVisualLauncher = true;
         ExportCards = CardVisibilityState.Visible;
-    }
-
-    private void EnsureWelcomeGateSubscription()
-    {
-        // Subscribe only once; a second subscription would run every account change twice.
-        if (_welcomeGateSubscribed) return;
-        _welcomeGateSubscribed = true;
-        _accountService.PropertyChanged += OnAccountServicePropertyChanged;
-    }
-
-    private void OnAccountServicePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-    {
-        switch (e.PropertyName)
-        {
-            case nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.IsSignedIn):
-                if (_accountService.IsSignedIn && RequiresWelcomeGate)
-                {
-                    // An expired activation always keeps its takeover, regardless of how the
-                    // account resolved.
-                    if (_accountService.License.IsExpiredActivation)
-                    {
-                        EnterWelcomeGate();
-                    }
-                    else
-                    {
-                        LeaveWelcomeGate();
-                        CancelVisible = false;
-                        SignInCardDismissed = false;
-                        ShowSignInSuccessInfoBar = _accountService.LastSignInWasInteractive;
-                        if (_accountService.LastSignInWasInteractive)
-                            StartLoggedInAnimation();
-                        // Page data is only loaded when a Revit project is open.
-                        if (IsRevitProjectAvailable)
-                        {
-                            _pendingHiddenProjectReload = false;
-                            _initTask = InitializePageDataAsync(isWelcomeGateDismissal: true);
-                        }
-                    }
-                }
-                else if (!_accountService.IsSignedIn)
-                {
-                    EnterWelcomeGate();
-                    CancelVisible = false;
-                    ShowSignInSuccessInfoBar = false;
-                    IsShowingLoggedInMessage = false;
-                }
-                OnPropertyChanged(nameof(ShowLaunchCard));
-                NotifyStatusNoticeChanged();
-                break;
-
-            case nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.IsLoggingIn):
-                if (RequiresWelcomeGate)
-                {
-                    // Status text is rewritten only while the gate is shown, so it never replaces
-                    // launcher text.
-                    if (_accountService.IsLoggingIn)
-                    {
-                        ShowSignInSuccessInfoBar = false;
-                        SignInCardDismissed = false;
-                        StatusText = "You are not signed in yet\nGo back to the browser to complete the sign in process";
-                    }
-                    else
-                    {
-                        StatusText = WelcomeGateStatusText;
-                    }
-                    CancelVisible = false;
-                }
-                OnPropertyChanged(nameof(IsCardClickable));
-                OnPropertyChanged(nameof(ShowActionButton));
-                OnPropertyChanged(nameof(ActionButtonText));
-                OnPropertyChanged(nameof(IsActionButtonEnabled));
-                OnPropertyChanged(nameof(IsBrowserOpen));
-                break;
-
-            case nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.IsLoginBridgeRetiring):
-                OnPropertyChanged(nameof(IsCardClickable));
-                OnPropertyChanged(nameof(IsActionButtonEnabled));
-                OnPropertyChanged(nameof(ShowActionButton));
-                OnPropertyChanged(nameof(ActionButtonText));
-                OnPropertyChanged(nameof(ShowActionButtonSpinner));
-                OnPropertyChanged(nameof(ShowActionButtonIcon));
-                OnPropertyChanged(nameof(ShowGlobeIcon));
-                OnPropertyChanged(nameof(IsBrowserOpen));
-                break;
-
-            case nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.IsCheckingCachedSignIn):
-                // A cached-sign-in check finishing during a browser sign-in keeps the browser
-                // prompt.
-                if (RequiresWelcomeGate && !_accountService.IsLoggingIn)
-                {
-                    StatusText = WelcomeGateStatusText;
-                    CancelVisible = false;
-                }
-                OnPropertyChanged(nameof(IsPreparingWorkspace));
-                OnPropertyChanged(nameof(DisplayStatusText));
-                OnPropertyChanged(nameof(IsCardClickable));
-                OnPropertyChanged(nameof(IsActionButtonEnabled));
-                OnPropertyChanged(nameof(ShowActionButton));
-                OnPropertyChanged(nameof(ActionButtonText));
-                OnPropertyChanged(nameof(ShowActionButtonIcon));
-                OnPropertyChanged(nameof(ShowActionButtonSpinner));
-                OnPropertyChanged(nameof(ShowGlobeIcon));
-                UpdateStallWatchdog();
-                break;
-
-            case nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.HasAuthError):
-                NotifyStatusNoticeChanged();
-                NotifyWelcomeNoticeChanged();
-                OnPropertyChanged(nameof(ActionButtonText));
-                break;
-
-            case nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.License)
-                or nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.IsLicenseBlocked)
-                or nameof(UI.VisualLighting.Services.Interfaces.IVisualLightingAccountService.HasLicenseError):
-                // Expired takeover follows the license immediately — this is what removes it when
-                // the activation is renewed.
-                OnPropertyChanged(nameof(IsTrialLicense));
-                OnPropertyChanged(nameof(IsExpiredLicense));
-                OnPropertyChanged(nameof(IsLicenseGate));
-                OnPropertyChanged(nameof(IsExpiredOrWelcomeGate));
-                OnPropertyChanged(nameof(LicenseNotice));
-                OnPropertyChanged(nameof(ShowLicenseErrorBar));
-                OnPropertyChanged(nameof(ShowTrialBanner));
-                OnPropertyChanged(nameof(TrialBannerMessage));
-                OnPropertyChanged(nameof(TrialBannerPrimaryMessage));
-                OnPropertyChanged(nameof(TrialBannerSecondaryMessage));
-                OnPropertyChanged(nameof(IsCardClickable));
-                OnPropertyChanged(nameof(IsActionButtonEnabled));
-                OnPropertyChanged(nameof(ShowActionButton));
-                OnPropertyChanged(nameof(ActionButtonText));
-                OnPropertyChanged(nameof(ShowSignInAccountCard));
-                OnPropertyChanged(nameof(ShowExportPreparationSection));
-                OnPropertyChanged(nameof(ShowGuidedExportPreparationCard));
-                OnPropertyChanged(nameof(IsGuidedExportActionEnabled));
-                OnPropertyChanged(nameof(ShowRenewCard));
-                OnPropertyChanged(nameof(ShowLaunchCard));
-                NotifyStatusNoticeChanged();
-                // The gate is re-evaluated after the notifications. An expired activation always
-                // forces it; otherwise it is lifted only for a signed-in user.
-                if (_accountService.License.IsExpiredActivation)
-                    EnterWelcomeGate();
-                else if (RequiresWelcomeGate && _accountService.IsSignedIn)
-                    LeaveWelcomeGate();
-                break;
-        }
     }
 
     // ── WarpBridge ──
@@ -558,73 +310,6 @@ public sealed partial class ExportViewModel : ObservableObject,
             or UIState.ErrorRecoverable
             or UIState.ErrorUnrecoverable
             or UIState.Ready;
-
-    /// <summary>Designer changed its document or scenario: send WarpDocument if needed, then reflect ready or error state.</summary>
-    private void BridgeManager_DesignerDocumentReceived(object? sender, DesignerDocumentReceivedEventArgs e)
-    {
-        if (!ReferenceEquals(sender, BridgeManager) || BridgeManager == null)
-            return;
-
-        OnDesignerStateChanged();
-    }
-
-    /// <summary>Reconciles export state with the connected Designer — called on designer pipe and document events.</summary>
-    private void OnDesignerStateChanged()
-    {
-        // Reset means no session is running, so designer events are ignored.
-        if (BridgeManager == null || CurrentState == UIState.Reset)
-            return;
-
-        // Completed and the import/general error states are final for this session; late designer
-        // events must not overwrite them.
-        if (CurrentState == UIState.Completed || CurrentState == UIState.ErrorWhileImporting || CurrentState == UIState.ErrorGeneral)
-            return;
-
-        WarpRevitDocument? document = WarpDocument;
-
-        // Send the project at most once per bridge. The in-flight flag covers events that arrive
-        // while a send is still running. Returning here leaves the Designer's answer to the next
-        // designer event.
-        if (document != null && BridgeManager.IsDesignerConnected && !SendToDesignerYet && !_sendToDesignerInFlight)
-        {
-            SendWarpDocumentToDesignerAsync(BridgeManager, document)
-                .FireAndForget(_loggingService, nameof(SendWarpDocumentToDesignerAsync));
-            return;
-        }
-
-        // Designer signalled a document failure: recoverable or unrecoverable.
-        if (BridgeManager.DesignerDocScenario == DesignerDocScenario.Error_Unrecoverable)
-        {
-            CurrentState = UIState.ErrorUnrecoverable;
-        }
-        else if (BridgeManager.DesignerDocScenario == DesignerDocScenario.Error_Recoverable)
-        {
-            CurrentState = UIState.ErrorRecoverable;
-        }
-        else if (BridgeManager.DesignerDocument != null)
-        {
-            // Fill the fallback catalogs before the document is published to DesignerDocument and
-            // the Import page.
-            LuminaireDefinitionRules.PopulateFallbackCatalogs(BridgeManager.DesignerDocument.LuminaireDefinitions);
-            DesignerDocument = BridgeManager.DesignerDocument;
-            // Session-dirtiness baseline: the project as the Designer returned it.
-            HasSessionDocument = true;
-            // Import and page state are set before navigating, so the Import page opens in the
-            // completed state.
-            ImportState = ImportState.Ready;
-            CurrentState = UIState.Completed;
-            // Load the material catalog for the Import page.
-            _materialCatalog.LoadMaterialsAsync(DesignerDocument)
-                .FireAndForget(_loggingService, "LoadMaterialsAsync");
-            _navigationService.Navigate(typeof(ImportPage));
-        }
-        else if (!BridgeManager.IsDesignerConnected && CurrentState == UIState.WaitingForCompletion)
-        {
-            // Designer window closed without delivering a document.
-            ReconcileDesignerDisconnectAsync(BridgeManager)
-                .FireAndForget(_loggingService, nameof(ReconcileDesignerDisconnectAsync));
-        }
-    }
 
     /// <summary>
     /// Decides what a Designer disconnect means. A brief bridge-pipe blip while the window
@@ -722,26 +407,6 @@ public sealed partial class ExportViewModel : ObservableObject,
         EnterFailureState(WorkflowOperation.Export, exception);
     }
 
-    /// <summary>Registers the read-only Revit view-data RPC.</summary>
-    private void RegisterBridgeRpcHandlers(BridgeManager bridge)
-    {
-        bridge.RegisterRpcHandler<GetRevitViewDataRequest, RevitViewDataResponse>(
-            "VisualLighting.GetRevitViewData",
-            RpcMethods.GetRevitViewData,
-            request => RevitViewDataRpcHandler.HandleAsync(
-                request,
-                viewDataHandler.RaiseAsync,
-                _loggingService,
-                "BRIDGE RPC"));
-    }
-
-    /// <summary>True when the WarpBridge process is running (independent of pipe state).</summary>
-    private bool IsWarpBridgeRunning() => _bridgeOwner.IsBridgeProcessRunning;
-
-    /// <summary>Sends the current WarpDocument over the pipe.</summary>
-    private Task SendWarpDocumentToDesignerAsync(BridgeManager bridge, WarpRevitDocument document)
-        => _designerSender.SendAsync(bridge, document);
-
     /// <summary>Waits until the pipe is up, with separate reasons for user cancel, pipe death, and timeout.</summary>
     private static async Task WaitForBridgeConnectionAsync(BridgeManager bridge, CancellationToken cancellationToken)
     {
@@ -762,40 +427,6 @@ public sealed partial class ExportViewModel : ObservableObject,
         {
             throw new BridgeConnectionTimeoutException(BridgeConnectionWaitLimit, ex);
         }
-    }
-
-    /// <summary>Clears <see cref="BridgeManager"/> when no bridge process and no lease remain (stale reference after crash or close).</summary>
-    private void ClearStaleBridgeManagerIfNeeded()
-    {
-        // A running process keeps the reference, even when the pipe is down.
-        if (IsWarpBridgeRunning())
-            return;
-
-        // Nothing to clear: the owner holds no bridge and neither does this ViewModel.
-        if (!_bridgeOwner.HasActiveBridge && BridgeManager == null)
-            return;
-
-        _loggingService?.LogDebug("[BRIDGE] Clearing stale BridgeManager; no WarpBridge process is running.");
-
-        DetachBridgeManagerHandlers(BridgeManager);
-        try
-        {
-            // Close failures are only logged at debug level; BridgeManager is cleared whatever
-            // happens.
-            if (_bridgeOwner.HasActiveBridge)
-                _bridgeOwner.CloseBridgeManager();
-        }
-        catch (Exception ex)
-        {
-            _loggingService?.LogDebug(ex, "[BRIDGE] Failed while clearing stale BridgeManager.");
-        }
-
-        BridgeManager = null;
-    }
-
-    private void CloseLaunchBridgeForRetry()
-    {
-        CloseBridge("Closing failed launch bridge so the next attempt starts cleanly.");
     }
 
     internal void CloseBridgeAfterImport()

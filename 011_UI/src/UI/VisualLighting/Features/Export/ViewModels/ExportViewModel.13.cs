@@ -11,8 +11,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using static System.Windows.MessageBoxImage;
 using Revit.Utilities.Revit;
-using UI.VisualLighting.CloudServices;
-using UI.VisualLighting.CloudServices.Models;
 using UI.VisualLighting.Common;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Helpers;
@@ -25,7 +23,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using System.Collections.ObjectModel;
 using Autodesk.Revit.Attributes;
-using UI.VisualLighting.Features.Settings.Persistence;
 using Autodesk.Revit.DB.Lighting;
 using TaskExtensions = UI.VisualLighting.Helpers.TaskExtensions;
 
@@ -621,9 +618,6 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
     private bool _signInCardDismissed;
 
     [ObservableProperty]
-    private bool _isShowingLoggedInMessage;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsWelcomeGate))]
     [NotifyPropertyChangedFor(nameof(IsWelcomeNeedsSignIn))]
     [NotifyPropertyChangedFor(nameof(IsPreparingWorkspace))]
@@ -664,11 +658,6 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
     }
 
     public Visibility ExportCardsVisibility => Visibility.Visible;
-    /// <summary>
-    /// Cards are enabled only with a Revit project open and the cards set to Visible.
-    /// </summary>
-    public bool ExportCardsEnabled => IsRevitProjectAvailable && ExportCards == CardVisibilityState.Visible;
-    public bool AreNavPagesSafe => ExportCardsEnabled && !IsImportPageActive;
     public bool IsStatusCard => !IsVisualLauncher;
     private void UpdateNavPagesEnabled()
     {
@@ -685,24 +674,4 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         // Restores the default label, which other states may have changed.
         DiscardText = "Discard";
     }
-
-
-    /// <summary>
-    /// Icon source for the Visual® card title icon.
-    /// </summary>
-    [ObservableProperty]
-    private ImageSource? _revitIconSource;
-
-    /// <summary>Large Revit icon.</summary>
-    [ObservableProperty]
-    private ImageSource? _revitLargeIconSource;
-
-    /// <summary>
-    /// Available views for the Visual® dropdown.
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<ViewItem> _availableViews = new();
-
-    [ObservableProperty]
-    private bool _isViewSwitching;
 }

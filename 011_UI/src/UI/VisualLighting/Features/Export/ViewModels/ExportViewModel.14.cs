@@ -8,35 +8,22 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using UI.VisualLighting.Common.Licensing;
-using UI.VisualLighting.Foundation.Commands;
 using UI.VisualLighting.Features.Export.Views.Pages;
-using UI.VisualLighting.Features.Export.Views.Windows;
-using UI.VisualLighting.Features.Import.Services;
 using UI.VisualLighting.Features.Import.Views.Pages;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Features.Settings.ViewModels;
 using UI.VisualLighting.Features.Settings.Views.Pages;
-using UI.VisualLighting.Foundation.Dialogs;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Infrastructure.Persistence;
-using UI.VisualLighting.Resources;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Bridge;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Logging;
-using UI.VisualLighting.Services.Navigation;
 using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Services.Commands;
 using UI.VisualLighting.ViewModels;
 using Visual;
 using VisualRevitAddin.Core;
 using VisualRevitAddin.Core.Logging;
-using VisualRevitAddin.Core.FF3.Models;
-using VisualRevitAddin.Core.FF3.Services;
 using VisualRevitAddin.Core.Visual;
 using VisualRevitAddin.Core.Warp;
-using VisualRevitAddin.Host.Jalrotra;
 using Warp.BridgeCore.Models;
 using RevitView = Autodesk.Revit.DB.View;
 using Wpf.Ui;
@@ -45,8 +32,6 @@ using Wpf.Ui.Controls;
 using Wpf.Ui.Symbols;
 using WinMessageBox = System.Windows.MessageBox;
 using Turbolift;
-using Turbolift.WpfProgressSink;
-using Turbolift.WarpServices;
 using Turbolift.WarpClasses;
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -70,16 +55,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                     && !_accountService.IsExpiredActivation;
             }
         }
-
-        /// <summary>True when the account is valid but the licence has expired — show renewal card.</summary>
-        public bool ShowRenewCard => _accountService.IsExpiredActivation;
-
-        /// <summary>
-        /// True when the Visual launcher UI should be visible:
-        /// not in a licence gate, OR in a licence-expired state
-        /// (where the card switches to renewal content while InfoBars still show).
-        /// </summary>
-        public bool ShowLaunchCard => !IsLicenseGate || IsExpiredLicense;
 
         /// <summary>
         /// Seat-limit wins over trial expiry, and trial expiry over plain licence expiry, when more
@@ -132,8 +107,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 
         public bool IsWelcomeGate => WelcomeStage != WelcomeGateStage.None;
 
-        public bool RequiresWelcomeGate => IsWelcomeGate;
-
         /// <summary>
         /// True only when the welcome gate is showing the sign-in option.
         /// Used to control visibility of the sign-in specific guidance text.
@@ -174,18 +147,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             UpdatePreparingWorkspaceFallback();
         }
 
-        /// <summary>The card is only actionable when not busy and not in a gate that blocks launch.</summary>
-        public bool IsCardClickable =>
-            IsRevitProjectAvailable &&
-            (CanForceSignInFromInitializing ||
-             (!IsPreparingWorkspace && !IsLaunchInProgress && (CanSignInFromHeader || CanLaunchFromHeader)));
-
-        public bool IsActionButtonEnabled =>
-            IsRevitProjectAvailable &&
-            CurrentState != UIState.CancelRequested &&
-            (CanForceSignInFromInitializing ||
-             (!IsPreparingWorkspace && !IsLaunchInProgress && (CanSignInFromHeader || CanLaunchFromHeader)));
-
         public bool ShowActionButton
         {
             get
@@ -198,21 +159,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                                               || CanLaunchFromHeader);
             }
         }
-
-        public bool ShowActionButtonIcon => CurrentState != UIState.CancelRequested && !IsPreparingWorkspace;
-
-        public bool ShowActionButtonSpinner => IsPreparingWorkspace;
-
-        /// <summary>
-        /// Launch needs both gates cleared, the launcher mode and a chosen export view; a missing
-        /// view alone keeps the button disabled.
-        /// </summary>
-        private bool CanLaunchFromHeader => !IsWelcomeGate && !IsLicenseGate && IsVisualLauncher && HasSelectedExportView;
-        /// <summary>
-        /// Sign-in from the header is only offered from Reset, so a session already past Reset
-        /// can't restart authentication.
-        /// </summary>
-        private bool CanSignInFromHeader => CurrentState == UIState.Reset && IsWelcomeNeedsSignIn && !_accountService.IsLoggingIn;
 
         public string ActionButtonText
         {
@@ -246,12 +192,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             }
         }
 
-        // Globe icon: show only on the sign-in welcome screen (not initialization, not loading).
-        public bool ShowGlobeIcon => IsWelcomeGate && !IsPreparingWorkspace;
-
-        // IsBrowserOpen is true while waiting for the user to complete auth in the browser.
-        public bool IsBrowserOpen => CurrentState == UIState.Reset && IsWelcomeNeedsSignIn && _accountService.IsLoggingIn;
-
         /// <summary>
         /// Tied to the welcome stage rather than CurrentState, so it shows only on the sign-in page
         /// and not with the panel InfoBar.
@@ -271,8 +211,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// <summary>Message shown on the inline sign-in success InfoBar — includes the user's name.</summary>
         public string SignInSuccessMessage =>
             "Signed in — " + (_accountService.LicenseInfo?.Name ?? "Visual® Account");
-
-        public string BrowserCancelButtonText => "Cancel";
 
         /// <summary>
         /// A closed Revit project shows the InfoBar in every state, ahead of the state checks.
@@ -620,36 +558,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             }
         }
 
-        private void AttachBridgeManagerHandlers(BridgeManager bridge)
-        {
-            bridge.ConnectionChanged += BridgeManager_ConnectionChanged;
-            bridge.DesignerDocumentReceived += BridgeManager_DesignerDocumentReceived;
-        }
-
-        private void DetachBridgeManagerHandlers(BridgeManager? bridge)
-        {
-            if (bridge == null)
-            {
-                return;
-            }
-
-            bridge.ConnectionChanged -= BridgeManager_ConnectionChanged;
-            bridge.DesignerDocumentReceived -= BridgeManager_DesignerDocumentReceived;
-        }
-
-        private void BridgeManager_ConnectionChanged(object? sender, ConnectionChangedEventArgs e)
-        {
-            // Events from an old or replaced BridgeManager are dropped, so a torn-down session
-            // can't change the current state.
-            if (sender != BridgeManager || BridgeManager == null)
-            {
-                return;
-            }
-            // Only designer connection changes matter here; other components are ignored.
-            if (e.Component == Turbolift.WarpComponent.DESIGNER)
-                OnDesignerStateChanged();
-        }
-
         private void BridgeManager_DesignerDocumentReceived(object? sender, DesignerDocumentReceivedEventArgs e)
         {
             if (sender != BridgeManager || BridgeManager == null)
@@ -843,13 +751,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             SendToDesignerYet = false;
             _sendToDesignerInFlight = false;
         }
-
-        /// <summary>
-        /// True only when the WarpBridge process is actually running.
-        /// Used by MainWindow to decide whether to show an unsaved-changes warning on close.
-        /// Never returns true just because a Revit export was done — only a live process counts.
-        /// </summary>
-        public bool IsVisualRunning => IsWarpBridgeRunning();
     }
 }
 #nullable restore

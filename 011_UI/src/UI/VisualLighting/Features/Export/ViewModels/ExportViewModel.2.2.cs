@@ -3,13 +3,7 @@ using Autodesk.Revit.DB;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.Managers;
-using UI.VisualLighting.Features.Export.Models;
 using UI.VisualLighting.Features.Settings.Interfaces;
-using UI.VisualLighting.Infrastructure.Catalogue;
-using UI.VisualLighting.Infrastructure.ExternalEvents;
-using UI.VisualLighting.Infrastructure.ExternalEvents.Handlers;
-using UI.VisualLighting.Infrastructure.Navigation;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using VisualRevitAddin.Core;
@@ -21,27 +15,9 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 {
     public sealed partial class ExportViewModel : ObservableObject, IRequiresExternalEventInit, IExportReferenceViewStateSync, IPhasingPolicyContext, IVisualLightingDataReset, IHostDocumentClosingHandler
     {
-        [ObservableProperty]
-        private ObservableCollection<string> availablePhaseFilters;
-
-        [ObservableProperty]
-        private string selectedPhaseFilter;
 
         [ObservableProperty]
         private bool isPhaseFilterEnabled = true;
-
-        /// <summary>
-        /// Changing this refreshes five dependent display properties; a new property derived from
-        /// it needs its own NotifyPropertyChangedFor here or the screen keeps showing its old
-        /// value.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ExportViewEnabled))]
-        [NotifyPropertyChangedFor(nameof(SavedDataGroupEnabled))]
-        [NotifyPropertyChangedFor(nameof(PhasingOptionsEnabled))]
-        [NotifyPropertyChangedFor(nameof(IsDemolishedEnabled))]
-        [NotifyPropertyChangedFor(nameof(DemolishedDescription))]
-        private bool hasSavedDesignerDocument;
 
         /// <summary>
         /// Session data affects import availability and the saved-data texts separately from saved

@@ -7,19 +7,13 @@ using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using Turbolift.WarpClasses;
-using UI.VisualLighting.Commands.Export;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.Lib;
 
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Preferences;
-using UI.VisualLighting.Services.FileIO;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Core;
-using UI.VisualLighting.Services.Graphics;
-using UI.VisualLighting.Features.Export.Pages;
 using VisualRevitAddin.Core.Visual;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
@@ -41,49 +35,11 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         private bool _isGlowActive;
 
         [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ShowProgressBar), nameof(ProgressBarIsIndeterminate))]
-        private bool _isExportProgress;
-
-        [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(ProgressBarValue))]
         private double _exportProgressValue;
 
         [ObservableProperty]
         private bool _sendToDesignerYet;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsCardClickable), nameof(IsActionButtonEnabled))]
-        private bool _isLaunchInProgress;
-
-        /// <summary>
-        /// Many gates on the page depend on an open project, so all of them are raised together
-        /// when it changes.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(StatusNotice), nameof(ShowAuthInfoBar), nameof(ExportCardsEnabled),
-            nameof(SavedDataGroupEnabled), nameof(PhasingOptionsEnabled), nameof(IsDemolishedEnabled),
-            nameof(ExportViewEnabled), nameof(IsCardClickable), nameof(IsActionButtonEnabled),
-            nameof(ShowActionButton), nameof(ShowActionButtonIcon), nameof(IsBrowserOpen),
-            nameof(ShowExportPreparationSection), nameof(ShowGuidedExportPreparationCard),
-            nameof(IsGuidedExportActionEnabled))]
-        private bool _isRevitProjectAvailable;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsImportAvailable), nameof(IsImportPageActive), nameof(SavedDataGroupEnabled),
-            nameof(StatusNotice), nameof(ShowAuthInfoBar), nameof(ShowEmailSupportButton),
-            nameof(ActionPanelVisible), nameof(ShowExportPreparationSection),
-            nameof(ShowGuidedExportPreparationCard))]
-        private UIState _currentState;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsStatusCard), nameof(IsCardClickable), nameof(IsActionButtonEnabled),
-            nameof(ShowActionButton), nameof(ActionButtonText), nameof(IsGuidedExportActionEnabled))]
-        private bool _isVisualLauncher;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsCardClickable), nameof(IsActionButtonEnabled), nameof(ShowActionButton),
-            nameof(ActionButtonText), nameof(ShowActionButtonIcon))]
-        private bool _canForceSignInFromInitializing;
         #endregion
 
         #region MVVM Property Changed Partial Methods

@@ -10,14 +10,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using VisualRevitAddin.Core.Logging;
 using Warp.BridgeCore;
-using Warp.BridgeCore.Helpers;
 using Warp.BridgeCore.Models;
-using Warp.BridgeCore.Services;
 using Turbolift;
-using UI.VisualLighting.Features.UserGuide.Interfaces;
 using VisualRevitAddin.Core.Services;
 using VisualRevitAddin.Core.Visual;
-using Warp.BridgeCore.RpcTypes;
 using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Features.Settings.Models;
@@ -26,7 +22,6 @@ using UI.VisualLighting.Models;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Session;
 
 namespace UI.VisualLighting.Features.Export.ViewModels;
 

@@ -19,20 +19,14 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using VisualRevitAddin.Core.Visual;
-using VisualRevitAddin.Core.Models;
-using VisualRevitAddin.Core.Runtime;
 using VisualRevitAddin.Core.Logging;
-using VisualRevitAddin.Core.Analytics;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Warp.Storage;
-using Revit.Utilities.Warp.Export;
 using Warp.Export;
 using Warp.Import;
 using Turbolift.WarpClasses;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using UI.VisualLighting.Services.Auth;
-using UI.VisualLighting.Services.Subscription;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -44,14 +38,9 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         IRequiresExternalEventInit, IExportReferenceViewStateSync,
         IPhasingPolicyContext, IVisualLightingDataReset, IHostDocumentClosingHandler
     {
-        /// <summary>
-        /// 10-second ceiling for the settings-load RunAsync.
-        /// </summary>
-        private static readonly TimeSpan SettingsLoadTimeout = TimeSpan.FromSeconds(10);
 
         private static readonly TimeSpan StallManualEscapeDelay = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan StallAutoEscapeDelay = TimeSpan.FromSeconds(15);
-        private static readonly TimeSpan LaunchPreparationWaitLimit = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan BridgeConnectionWaitLimit = TimeSpan.FromSeconds(15);
         private static readonly TimeSpan DesignerConnectionWaitLimit = TimeSpan.FromSeconds(15);
 

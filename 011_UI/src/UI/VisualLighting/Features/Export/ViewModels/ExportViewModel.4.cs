@@ -14,36 +14,19 @@ using Autodesk.Revit.UI;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Common;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.ViewModelHelpers;
 using UI.VisualLighting.Features.Export.Interfaces;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Features.Settings.ViewModels;
 using UI.VisualLighting.Features.Settings.Views;
-using UI.VisualLighting.Models.Export;
-using UI.VisualLighting.Services.Configuration.Models;
-using UI.VisualLighting.Services.Export;
-using UI.VisualLighting.Services.Export.ViewCreation;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.Revit;
-using UI.VisualLighting.Services.SettingsAccess;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Resources;
-using UI.VisualLighting.Services.Setup;
-using UI.VisualLighting.Services.Wpf.ModalContext;
-using UI.VisualLighting.Views.Export.Guidance;
-using UI.VisualLighting.Views.Export.Success;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
     /// <summary>ViewModel for Export panel (MVVM implementation).</summary>
     public sealed partial class ExportViewModel : ObservableObject, IRequiresExternalEventInit, IExportReferenceViewStateSync, IPhasingPolicyContext, IVisualLightingDataReset, IHostDocumentClosingHandler
     {
-        // ── Auth / sign-in card ───────────────────────────────────────────
-
-        // STYLING (XAML-bound UI property): True when the user has dismissed the sign-in card.
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ShowSignInAccountCard))]
-        private bool _signInCardDismissed;
 
         // STYLING (XAML-bound UI property): Tracks whether the 'Logged In' message chip is currently displayed.
         [ObservableProperty]
@@ -124,12 +107,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         };
 
         /// <summary>
-        /// Currently selected detail level.
-        /// </summary>
-        [ObservableProperty]
-        private string? _selectedDetailLevel;
-
-        /// <summary>
         /// The generated IsDetailLevelEnabled raises change notification only for itself. Any bound
         /// value derived from it has to be raised elsewhere.
         /// </summary>
@@ -185,14 +162,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// </summary>
         [ObservableProperty]
         private string? _selectedPhaseFilter;
-
-        /// <summary>
-        /// This flag is separate from PhasingOptionsEnabled. Within this class, only a change to
-        /// HasSavedDesignerDocument notifies PhasingOptionsEnabled, so setting this flag leaves
-        /// that derived value unrefreshed.
-        /// </summary>
-        [ObservableProperty]
-        private bool _isPhaseFilterEnabled;
 
         // STYLING (XAML-bound UI property): True when a saved designer document exists.
         [ObservableProperty]

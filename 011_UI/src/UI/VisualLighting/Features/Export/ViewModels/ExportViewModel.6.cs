@@ -12,17 +12,13 @@ using UI.VisualLighting.Common.Failures;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Dialogs;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Authentication;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using VisualRevitAddin;
-using VisualRevitAddin.Core.Optimization;
 using VisualRevitAddin.Core.Services;
 using VisualRevitAddin.Core.Visual;
-using UI.VisualLighting.Features.Export.ExportFlow;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using Warp.Import;
-using Warp.Import.Services;
 using Wpf.Ui.Controls;
 
 namespace UI.VisualLighting.Features.Export.ViewModels

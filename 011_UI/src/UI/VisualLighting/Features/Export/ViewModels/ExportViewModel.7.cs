@@ -23,8 +23,6 @@ using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Dialogs;
 using UI.VisualLighting.Features.Export.Application;
 using UI.VisualLighting.Features.Settings.Interfaces;
-using UI.VisualLighting.Services.Helpers;
-using UI.VisualLighting.Services.Implementations;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 

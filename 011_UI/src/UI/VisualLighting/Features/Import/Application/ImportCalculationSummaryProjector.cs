@@ -116,10 +116,10 @@ internal static class ImportCalculationSummaryProjector
                 sceneName,
                 sceneId,
                 displayUnit.Unit,
-                hasResults: false,
-                averageValue: 0.0,
-                minimumValue: 0.0,
-                maximumValue: 0.0);
+                HasResults: false,
+                Avg: 0.0,
+                Min: 0.0,
+                Max: 0.0);
         }
 
         var sceneKey = sceneId.ToString();
@@ -137,18 +137,18 @@ internal static class ImportCalculationSummaryProjector
                 sceneName,
                 sceneId,
                 displayUnit.Unit,
-                hasResults: false,
-                averageValue: 0.0,
-                minimumValue: 0.0,
-                maximumValue: 0.0)
+                HasResults: false,
+                Avg: 0.0,
+                Min: 0.0,
+                Max: 0.0)
             : new CalcGridSceneSummary(
                 sceneName,
                 sceneId,
                 displayUnit.Unit,
-                hasResults: true,
-                averageValue: sceneValues.Average(),
-                minimumValue: sceneValues.Min(),
-                maximumValue: sceneValues.Max());
+                HasResults: true,
+                Avg: sceneValues.Average(),
+                Min: sceneValues.Min(),
+                Max: sceneValues.Max());
     }
 
     /// <summary>

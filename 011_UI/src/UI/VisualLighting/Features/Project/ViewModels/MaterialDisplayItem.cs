@@ -5,8 +5,6 @@ using System.Windows.Media;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using UI.VisualLighting.Features.Common.Models;
-using UI.VisualLighting.Features.Common.ViewModels;
 using OperationCanceledException = System.OperationCanceledException;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;

@@ -11,7 +11,6 @@ using Revit.Utilities.Visual.ViewComposition;
 using Turbolift.WarpClasses;
 using ProjectLightingFixtureFilter = UI.VisualLighting.Features.Project.Application.LightingFixtureFilter;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Geometry;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.Views;

@@ -15,7 +15,6 @@ using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.Workflow;
 using UI.VisualLighting.Features.Simulated.Application;
 using UI.VisualLighting.Features.Import.Application;
-using UI.VisualLighting.Features.Solved.Application;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;

@@ -24,12 +24,8 @@ using UI.VisualLighting.Shell;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using Revit.Utilities.Revit;
-using Revit.Utilities.Coordinates;
-using Revit.Utilities.Diagnostics;
 using VisualRevitLogger;
-using UI.VisualLighting.Features.Project.ViewModels.Panels;
 using UI.VisualLighting.Features.Project.ViewModels;
-using UI.VisualLighting.Features.Project.Documents;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
@@ -190,36 +186,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
             pointCloudsIncluded,
             Array.Empty<ElementId>(),
             Array.Empty<(ElementId LevelId, string RoomKey)>());
-    }
-
-    private async Task ResetAnalysisFilterAndBoundsAsync()
-    {
-        this._analysisSelection.IsZoneIsolated = false;
-        OnPropertyChanged(nameof(ShowResetButton));
-
-        _analysisSelection.SelectedRoom = null;
-        _analysisSelection.SelectedLevelId = null;
-        _selectedAnalysisComboItem = null;
-        OnPropertyChanged(nameof(HasAnalysisSelection));
-        OnPropertyChanged(nameof(ShowFooterFloorCeiling));
-        OnPropertyChanged(nameof(SelectedAnalysisComboItem));
-        ClearAnalysisResultItemSelection();
-        OnPropertyChanged(nameof(FilterLabel));
-        var rebuildSceneSelection = PrepareSceneFilterReset();
-        CancelDebounce();
-        _boundsCoordinator.SupersedeAndAbandonPendingApply();
-        ClearAllTreeSelections();
-        // Restore every room chip and XAML ItemsControl row instead of leaving them
-        // hidden from the last Analysis Results filter.
-        RebuildAnalysisRooms();
-
-        if (rebuildSceneSelection)
-            await ApplySceneSelectionAsync();
-
-        await ResetAnalysisZoneBoundsAsync();
-        IsSectionBoxModified = false;
-        OnPropertyChanged(nameof(ShowResetButton));
-        OnPropertyChanged(nameof(HasActiveFilter));
     }
 }
 

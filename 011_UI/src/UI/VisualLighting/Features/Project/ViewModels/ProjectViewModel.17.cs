@@ -18,42 +18,20 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using UI.VisualLighting.Common.Controls.AnalysisResult.Tree;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.Services;
 using UI.VisualLighting.Features.Export;
-using UI.VisualLighting.Features.Layout.Export.Results;
-using UI.VisualLighting.Features.Layout.ViewModels;
-using UI.VisualLighting.Features.Material.ViewModels;
 using UI.VisualLighting.Features.Project.Application;
-using UI.VisualLighting.Features.Project.Facade;
 using UI.VisualLighting.Features.Project.Interfaces;
-using UI.VisualLighting.Features.Project.LightingFixture.Catalog;
-using UI.VisualLighting.Features.Project.LightingFixture.Support;
-using UI.VisualLighting.Features.Project.LightingFixture.ViewModels;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Utilities;
 using UI.VisualLighting.Features.Project.Views;
-using UI.VisualLighting.Features.Project.Visibility;
-using UI.VisualLighting.Features.Project.Visibility.ViewModels;
-using UI.VisualLighting.Features.Project.ViewManagement;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Configuration;
-using UI.VisualLighting.Services.Core;
-using UI.VisualLighting.Services.Infrastructure.Logging;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.Shell.ViewModels;
-using VisualRevitAddin.Export.Services.Import.Progress;
-using VisualRevitAddin.Core.Collections;
-using VisualRevitAddin.Core.Integration.Diagnostics;
 using VisualRevitAddin.Core.Settings;
-using VisualRevitAddin.Export.Services.Boundary;
-using VisualRevitAddin.Export.Services.Environment;
-using VisualRevitAddin.Export.Services.Fixtures.Parameters;
-using VisualRevitAddin.Export.Services.Zones;
 using Wpf.Ui.Controls;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
@@ -247,52 +225,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     }
 
     /// <summary>
-    /// Applies the current app-wide analysis display mode (heatmap / result) to a view.
-    /// Called when the active workspace view changes and when session dirty-regeneration run.
-    /// </summary>
-    public async Task ApplyCurrentAnalysisDisplayToViewAsync(ElementId viewId)
-    {
-        // A null view id, or a hidden analysis display, leaves the view as it is.
-        if (viewId == null || !IsAnalysisDisplayVisible) return;
-        try
-        {
-            await VisualizationService.EnsurePointDataReaderForViewAsync(
-                ThreadHelper.TaskRunOnWorkerContext, viewId);
-
-            var totalZones = await VisualizationService.ApplyPointGridCategoryModeAsync(viewId, AnalysisDisplayMode);
-            if (totalZones <= 0)
-                totalZones = await VisualizationService.ApplyCalculationQuickDisplayAsync(viewId, AnalysisDisplayMode);
-
-            // The result count is recorded only while the Calculation Results section is showing,
-            // so applying to another view does not overwrite the count displayed on another
-            // section.
-            if (CurrentSection == ProjectSection.CalculationResults)
-                _analysisResultItemsWithResults = totalZones;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "[Analysis] Failed to apply analysis display to view {ViewId}.", viewId.Value);
-        }
-    }
-
-    /// <summary>
-    /// Hides all analysis display overrides on a specific view (used before deactivating the preview).
-    /// </summary>
-    private async Task ClearAnalysisDisplayFromViewAsync(ElementId viewId)
-    {
-        try
-        {
-            await VisualizationService.HideAllCalculationResultsAsync(viewId);
-        }
-        catch (Exception ex)
-        {
-            // Failures are logged at debug level only, because clearing is best effort before the
-            // preview is deactivated.
-            _logger.LogDebug(ex, "[Analysis] Failed to clear analysis display from view {ViewId}.", viewId.Value);
-        }
-    }
-
-    /// <summary>
     /// Restores <see cref="IsHideCalculationResults"/> / <see cref="IsHeatMap"/> from
     /// the workspace session flag.
     /// </summary>
@@ -324,45 +256,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         OnPropertyChanged(nameof(AnalysisIsHideResult));
     }
 
-    private async Task ResetAnalysisZoneBoundsAsync()
-    {
-        // The zone is captured before the async hop, so a later change to the field does not
-        // affect this reset.
-        var zone = _displayedAnalysisZone;
-        if (zone == null) return;
-        var viewId = _viewService.SessionWorkingViewId;
-        if (viewId < 0) return;
-
-        // The work is marshalled to the UI coordinator so that StatusText is set on the UI thread.
-        // The model write itself runs in the Revit context.
-        await _uiCoordinator.InvokeAsync(async () =>
-        {
-            try
-            {
-                await _revitScene.RunOnRevitContextAsync(app =>
-                {
-                    var doc = app?.ActiveUIDocument?.Document;
-                    // With no open document, or an id that no longer resolves to a View, the call
-                    // returns without writing. The status still reports success in that case.
-                    if (doc == null) return null;
-
-                    var view = doc.GetElement(new ElementId(viewId));
-                    if (view is not View) return null;
-
-                    AnalysisBoundsWriter.ResetToDefaultBounds(view, zone);
-                    return null;
-                });
-
-                StatusText = "Analysis zone bounds reset to default.";
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "[Analysis] Failed to reset zone bounds.");
-                StatusText = "Failed to reset bounds.";
-            }
-        });
-    }
-
 
     public void InvalidateMaterialsCache() => _materialVm.InvalidateCache();
 
@@ -390,17 +283,11 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     // ── Scope Box ──
     public IProjectScopeBoxContext ScopeBox => _scopeBoxVm;
     public ObservableCollection<ScopeBoxOption> ScopeBoxOptions => _scopeBoxVm.ScopeBoxOptions;
-    public ScopeBoxOption SelectedScopeBox
-    {
-        get => _scopeBoxVm.SelectedScopeBox;
-        set => _scopeBoxVm.SelectedScopeBox = value;
-    }
     public bool IsScopeBoxComboVisible => _scopeBoxVm.IsScopeBoxComboVisible;
     public bool IsScopeBoxComboEnabled => _scopeBoxVm.IsScopeBoxComboEnabled;
     public bool IsScopeBoxLoading => _scopeBoxVm.IsScopeBoxLoading;
     public string ScopeBoxStatusMessage => _scopeBoxVm.ScopeBoxStatusMessage;
     public bool ShowScopeBoxInfoBar => _scopeBoxVm.ShowScopeBoxInfoBar;
-    public InfoBarSeverity ScopeBoxInfoBarSeverity => _scopeBoxVm.ScopeBoxInfoBarSeverity;
     public Task LoadScopeBoxOptionsAsync() => _scopeBoxVm.LoadScopeBoxOptionsAsync();
 
     private void OnViewSessionChanged()
@@ -408,8 +295,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         OnPropertyChanged(nameof(HasProjectViewPreviewChanges));
         OnPropertyChanged(nameof(ShowResetButton));
     }
-
-    internal void NotifySectionBoxChanged() => OnViewSessionChanged();
 
     internal void NotifyFixtureVisibilityChanged() => OnViewSessionChanged();
 
@@ -430,59 +315,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         }
     }
 
-    public void PrimePendingImportSubpageForProjectShell()
-    {
-        // The analysis filter wins over the lighting schedule. Once it is set, the schedule branch
-        // is never reached.
-        if (_nav.AnalysisFilter)
-        {
-            if (_currentSection != ProjectSection.CalculationResults)
-            {
-                _currentSection = ProjectSection.CalculationResults;
-                OnPropertyChanged(nameof(CurrentSection));
-                OnPropertyChanged(nameof(ShowCalculationResultsView));
-                OnPropertyChanged(nameof(ShowTreeView));
-                OnPropertyChanged(nameof(HeaderTitle));
-                OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-                NotifySectionChanged();
-                ApplyFilter();
-            }
-            return;
-        }
-
-        if (_nav.LightingSchedule && _currentSection != ProjectSection.LuminaireSchedule)
-        {
-            // The loading state is entered before the section switch, so the schedule page shows
-            // as loading rather than empty while its data arrives.
-            EnterFixtureLoadingState();
-            _currentSection = ProjectSection.LuminaireSchedule;
-            OnPropertyChanged(nameof(CurrentSection));
-            NotifySectionChanged();
-            ApplyFilter();
-        }
-    }
-
-    public void OnHostFailuresProcessing(FailuresProcessingEventArgs e)
-    {
-        // Warnings are removed only while fixture-load suppression is on. Errors are never deleted
-        // here.
-        if (!_suppressFixtureLoadWarnings) return;
-
-        var fa = e.GetFailuresAccessor();
-        foreach (var fm in fa.GetFailureMessages())
-        {
-            if (fm.GetSeverity() == FailureSeverity.Warning)
-            {
-                var desc = fm.GetDescriptionText();
-                fa.DeleteWarning(fm);
-                _logger.LogDebug("[Fixtures] Suppressed Revit warning while loading lighting metadata: {Description}", desc);
-            }
-        }
-        // Processing continues after the warnings are removed, so the transaction is not rolled
-        // back.
-        e.SetProcessingResult(FailureProcessingResult.Continue);
-    }
-
     // ── Pure VM ──
 
     /// <summary>
@@ -493,11 +325,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     /// </summary>
     private bool IsBoundsUpdateSuppressed =>
         _suppressBoundsUpdateDuringTreeRebuild || _boundsHandoffPending;
-    /// <summary>
-    /// Changing this preference also changes the labels and the active-filter flags, and it re-runs
-    /// the fixture filter.
-    /// </summary>
-    public bool HideDemolished { get => _appearanceService.Preferences.HideDemolished; set { if (_appearanceService.Preferences.HideDemolished != value) { _appearanceService.Update(c => c.UserPreferences.HideDemolished = value); OnPropertyChanged(nameof(HideDemolished)); OnPropertyChanged(nameof(HideDemolishedLabel)); OnPropertyChanged(nameof(HideDemolishedDescription)); OnPropertyChanged(nameof(HasActiveFixtureFilters)); OnPropertyChanged(nameof(HasActiveFilter)); FilterLightingFixtures(); } } }
     /// <summary>
     /// When phasing is off, "demolished" has no meaning, so the wording switches to "excluded".
     /// </summary>
@@ -525,8 +352,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         }
     }
 
-    public bool HasActiveFixtureFilters { get => _hasActiveFixtureFilters; private set { if (_hasActiveFixtureFilters == value) return; _hasActiveFixtureFilters = value; OnPropertyChanged(nameof(HasActiveFixtureFilters)); } }
-
     // ── View Page (owns all view state + filter/sort panel) ──
     public IProjectViewPageContext ViewPageVm => _viewPageVm.Value;
     private void OnProjectPageLoadingPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -544,12 +369,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             OnViewSessionChanged();
         }
     }
-
-    /// <summary>
-    /// The header title is always null. Only the subtitle carries status text.
-    /// </summary>
-    public string HeaderTitle => null;
-    public string HeaderSubtitle => StatusText;
     // ── Empty State ──
     public bool IsLoading
     {
@@ -563,13 +382,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             }
         }
     }
-    /// <summary>
-    /// The page counts as loading while any of these sources is busy. A source missing from this
-    /// list would let the page flash its empty state mid-load.
-    /// </summary>
-    public bool IsProjectPageLoading
-        => IsLoading || IsBoundsUpdateLoading || IsLevelsRoomsRevitLoading || IsLoadingFixtures
-           || IsCalculationResultsLoading || _materialVm.IsBusy || _visibilityVm.IsBusy || _scopeBoxVm.IsScopeBoxLoading;
 
     /// <summary>
     /// True while floors/rooms bounds-metadata Revit reads are in flight. ReloadSections
@@ -581,69 +393,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
 
     /// <summary>True while debounce / transaction / verification tokens are in flight.</summary>
     public bool IsBoundsUpdateLoading => _boundsCoordinator.IsLoading;
-
-    private void BeginBoundsUpdateLoading()
-    {
-        // Notices are raised only when the coordinator reports a transition, so nested begins do
-        // not raise repeated change events.
-        if (!_boundsCoordinator.BeginLoading()) return;
-        OnPropertyChanged(nameof(IsBoundsUpdateLoading));
-        OnPropertyChanged(nameof(IsProjectPageLoading));
-        OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-    }
-
-    private void EndBoundsUpdateLoading()
-    {
-        if (!_boundsCoordinator.EndLoading()) return;
-        OnPropertyChanged(nameof(IsBoundsUpdateLoading));
-        OnPropertyChanged(nameof(IsProjectPageLoading));
-        OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-    }
-
-    private void BeginLevelsRoomsRevitLoad()
-    {
-        // A counter tracks overlapping reads. Notices fire only on the first increment, from 0 to
-        // 1, and on the last decrement, back to 0. Begin and End must always be paired.
-        if (Interlocked.Increment(ref _levelsRoomsRevitLoadCount) != 1) return;
-        OnPropertyChanged(nameof(IsLevelsRoomsRevitLoading));
-        OnPropertyChanged(nameof(IsProjectPageLoading));
-        OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-    }
-
-    private void EndLevelsRoomsRevitLoad()
-    {
-        if (Interlocked.Decrement(ref _levelsRoomsRevitLoadCount) != 0) return;
-        OnPropertyChanged(nameof(IsLevelsRoomsRevitLoading));
-        OnPropertyChanged(nameof(IsProjectPageLoading));
-        OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-    }
-    public string StatusText { get => _statusText; set { if (SetProperty(ref _statusText, value, nameof(StatusText))) { OnPropertyChanged(nameof(HeaderSubtitle)); OnPropertyChanged(nameof(HasStatusText)); } } }
-    /// <summary>
-    /// When there is no current session, a static policy decides, based on the guided-workflow and
-    /// fixture-mode flags.
-    /// </summary>
-    private bool ShouldApplySceneSelection()
-        => _documentSessionService.Current?.Workflow.ShouldApplySceneSelection(IsLightingFixtureMode)
-           ?? VisualRevitAddin.Core.Visual.WorkflowPolicy.ShouldApplySceneSelection(IsGuidedWorkflowActive, IsLightingFixtureMode);
-    /// <summary>
-    /// Search refreshes only the list for the active mode. Outside fixture mode, the analysis
-    /// result search is refreshed too, but only while the results view is showing.
-    /// </summary>
-    public string SearchText { get => _searchText; set { if (!SetProperty(ref _searchText, value, nameof(SearchText))) return; if (IsLightingFixtureMode) QueueLightingFixturesFilterRefreshAsync().FireAndForget(_logger, nameof(QueueLightingFixturesFilterRefreshAsync)); else { QueueLevelsRoomsFilterRefreshAsync().FireAndForget(_logger, nameof(QueueLevelsRoomsFilterRefreshAsync)); if (ShowCalculationResultsView) QueueAnalysisResultSearchRefreshAsync().FireAndForget(_logger, nameof(QueueAnalysisResultSearchRefreshAsync)); } } }
-    public ObservableCollection<SceneCheckItem> SceneItems
-    {
-        get => _sceneItems;
-        private set
-        {
-            if (SetProperty(ref _sceneItems, value, nameof(SceneItems)))
-            {
-                OnPropertyChanged(nameof(FixtureEmptyStateText));
-                OnPropertyChanged(nameof(HasVisualLightScenes));
-                OnPropertyChanged(nameof(FixtureFilterMenuItems));
-                OnPropertyChanged(nameof(AnalysisFilterMenuItems));
-            }
-        }
-    }
 
     public bool HasHeaderControls => _sceneItems.Count > 0;
     public ViewItem SelectedView
@@ -662,10 +411,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     public bool HasViewCard => AvailableViews.Count > 0;
     public bool UsePhasing => _documentSessionService.EffectiveUsePhasing;
     public bool HasStatusText => !string.IsNullOrEmpty(_statusText);
-    /// <summary>
-    /// Choosing a phase enables the scene selector before the phase is applied in the background.
-    /// </summary>
-    public PhaseItem SelectedPhase { get => _selectedPhase; set { if (!SetProperty(ref _selectedPhase, value, nameof(SelectedPhase))) return; if (!_suppressPhaseChange && value != null) { IsSceneEnabled = true; ApplySelectedPhaseAsync(value).FireAndForget(_logger, nameof(ApplySelectedPhaseAsync)); } } }
 
     // ── Data Load ──
     public async Task LoadAsync()
@@ -1334,13 +1079,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         _documentSessionService.EffectiveUsePhasing,
         _appearanceService.Preferences.UseRevitScene);
 
-    private bool CanFastPathReload()
-        => ProjectShellLoadGuard.CanSkipReload(
-            _loadCoordinator.CompletedSnapshot,
-            CurrentShellSnapshot(),
-            HasPendingProjectShellWork(),
-            _allLevels.Count > 0);
-
     private bool HasPendingProjectShellWork()
     {
         // Any one-shot navigation or restore request blocks the fast path, because only the full
@@ -1392,55 +1130,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         }
     }
 
-    private async Task RefreshViewElevationsAsync(int loadVersion)
-    {
-        // A superseded load is skipped, so an older load does not overwrite zones set up by a
-        // newer one.
-        if (loadVersion != _loadCoordinator.Version) return;
-        try
-        {
-            var activeId = _viewService.ActiveViewId;
-            if (activeId <= 0) return;
-            _displayedAnalysisZone = _sectionDisplayService.ResolveAndLoadDisplayedAnalysisZone(activeId);
-            _displayedAnalysisDataZone = _displayedAnalysisZone;
-            _analysisZone = _sectionDisplayService.ResolveAndLoadAnalysisZone(activeId);
-            WriteZoneToDynamoForViewAsync(_displayedAnalysisZone);
-            if (CancelIfStale(loadVersion)) return;
-        }
-        catch (OperationCanceledException) { }
-        catch (Exception ex) { _logger.LogError(ex, "RefreshViewRefElevationsAsync failed."); }
-    }
-
-    public void OnNavigatingAway()
-    {
-        // Pending coalesced bounds work is aborted only when the coordinator confirms it
-        // superseded an active lifecycle.
-        if (_boundsCoordinator.SupersedeForNavigation())
-        {
-            _pendingCoalesceOp?.Abort();
-            _pendingCoalesceOp = null;
-            CancelDebounce();
-        }
-        _loadCoordinator.Invalidate();
-        _syncService.ClearMonitoredView();
-        _isNavigatedAway = true;
-    }
-
-    /// <summary>
-    /// Stops the atomic bounds lifecycle before Export reads the same view. A new
-    /// workspace load clears the guard after its fresh bounds have been hydrated.
-    /// </summary>
-    public void PrepareNavigateToExportForBoundsHandoff()
-    {
-        if (_boundsCoordinator.SupersedeForNavigation())
-        {
-            CancelDebounce();
-        }
-        // The handoff flag keeps IsBoundsUpdateSuppressed true until a new workspace load clears
-        // it.
-        _boundsHandoffPending = true;
-    }
-
     // ── Private VM ──
 
 
@@ -1473,19 +1162,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             _projectDataCache.SetActiveViewId(_viewService.SessionWorkingViewId);
         }
         await LoadAsync();
-    }
-
-    private void OnSceneCheckChanged(SceneCheckItem changedItem)
-    {
-        // Bulk scene updates set the suppress flag, so they avoid one refresh per checkbox.
-        if (_suppressSceneChange) return;
-        UpdateSceneDisplayText();
-        UpdateFixtureFilterLabel();
-        OnPropertyChanged(nameof(HasActiveFilter));
-        NotifyGuidedSceneSelectionSummaryChanged();
-        RefreshLightingFixturesForSceneSelection();
-        ApplySceneSelectionAndLightingFixtureFiltersAsync().FireAndForget(_logger, nameof(ApplySceneSelectionAndLightingFixtureFiltersAsync));
-        TriggerAnalysisRebuildIfDirty();
     }
 
     private void UpdateSceneDisplayText()

@@ -18,10 +18,7 @@ using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using VisualRevitAddin.Core.Diagnostics;
-using VisualRevitAddin.Core.Layout;
 using VisualRevitAddin.Core.Warp;
-using VisualRevitAddin.Core.Warp.Export;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 public sealed partial class ProjectViewModel : ObservableObject, IProjectImportNavigation, Wpf.Ui.Abstractions.Controls.IPageHeaderAware, IFilterViewModel, IUiDocumentStateReset, INavigationAwarePage, IProjectSectionContext, IExportProjectContext, IProjectBoundsStateSync

@@ -12,27 +12,17 @@ using Microsoft.Extensions.Logging;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Visual.ViewComposition;
-using UI.VisualLighting.Application.FloorPlan;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Interfaces;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Core;
 using UI.VisualLighting.Features.Export.ViewModels;
 using UI.VisualLighting.Features.Project.Application;
-using UI.VisualLighting.Features.Project.Certification;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Scene.Models;
-using UI.VisualLighting.Features.Scene.ViewModels;
-using UI.VisualLighting.Features.Material.ViewModels;
-using UI.VisualLighting.Features.ViewTemplates.ViewModels;
-using UI.VisualLighting.Features.Visibility.ViewModels;
-using UI.VisualLighting.Features.Views.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.Persistence;
 using Visual.Lighting.Adapters.Revit.Elements;
-using UI.VisualLighting.Services.Scene;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using Visual.Lighting.Exporter.Constants;
@@ -48,15 +38,8 @@ namespace UI.VisualLighting.Features.Project.ViewModels
     /// </summary>
     public sealed partial class ProjectViewModel : ObservableObject, IFilterViewModel, IUiDocumentStateReset, INavigationAwarePage, IProjectSectionContext, IProjectBoundsStateSync
     {
-        #region Guided scope selection state
-        public int GuidedTotalDefinitionsCount => _allLightingFixtureItems.Count(ShouldCountGuidedSummaryDefinition);
 
-        /// <summary>
-        /// Demolished instances never count; the result is clamped at zero, so 3 instances with 5
-        /// demolished gives 0, not -2.
-        /// </summary>
-        internal static int GetGuidedSummaryActiveInstanceCount(LightingFixtureItem item)
-            => Math.Max(0, item.InstanceCount - item.DemolishedInstanceCount);
+        #region Guided scope selection state
 
         internal static int GetGuidedSummaryVisibleInstanceCount(LightingFixtureItem item)
         {
@@ -71,35 +54,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 ? Math.Min(item.ViewBoundsInBoundsCount.Value, activeCount)
                 : activeCount;
         }
-
-        /// <summary>
-        /// Replacement sources and replaced definitions are left out so a replaced fixture is not
-        /// counted twice. A definition with no active instances counts only when it can be exported
-        /// without instances.
-        /// </summary>
-        internal static bool ShouldCountGuidedSummaryDefinition(LightingFixtureItem item)
-            => !item.IsReplacementSourceDefinition
-                && !item.IsReplacedRevitDefinition
-                && (item.CanExportDefinitionWithoutInstances
-                    || GetGuidedSummaryActiveInstanceCount(item) > 0);
-
-        /// <summary>
-        /// A definition without visible instances still shows as visible when it exports without
-        /// instances and is itself marked visible.
-        /// </summary>
-        internal static bool IsGuidedSummaryDefinitionVisible(LightingFixtureItem item)
-            => ShouldCountGuidedSummaryDefinition(item)
-                && (GetGuidedSummaryVisibleInstanceCount(item) > 0
-                    || (item.CanExportDefinitionWithoutInstances && item.IsVisible));
-
-        public bool IsGuidedDesignAreaManuallyAdjusted => _isGuidedDesignAreaManuallyAdjusted;
-
-        /// <summary>
-        /// An empty scene list never counts as modified; otherwise any deselected scene marks the
-        /// selection as changed.
-        /// </summary>
-        public bool IsGuidedSceneSelectionModified
-            => _sceneItems.Count > 0 && _sceneItems.Any(scene => !scene.IsSelected);
 
         public string GuidedFixtureSceneSummary
         {
@@ -209,35 +163,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             OnPropertyChanged(nameof(GuidedFixtureSceneSummary));
         }
 
-        private void NotifyGuidedLightingFixtureSummaryChanged()
-        {
-            OnPropertyChanged(nameof(GuidedVisibleInstancesCount));
-            OnPropertyChanged(nameof(GuidedTotalInstancesCount));
-            OnPropertyChanged(nameof(GuidedVisibleDefinitionsCount));
-            OnPropertyChanged(nameof(GuidedTotalDefinitionsCount));
-        }
-
         public GuidedExportStepId? GuidedExportTargetStepId { get; set; }
-
-        /// <summary>
-        /// True when a scope other than None is selected.
-        /// </summary>
-        public bool HasGuidedScopeSelection => GuidedScope != GuidedExportScope.None;
-
-        /// <summary>
-        /// True when scope is Levels/Rooms.
-        /// </summary>
-        public bool IsGuidedLevelsRoomsScope => GuidedScope == GuidedExportScope.LevelsRooms;
-
-        /// <summary>
-        /// True when scope is Section Box.
-        /// </summary>
-        public bool IsGuidedSectionBoxScope => GuidedScope == GuidedExportScope.SectionBox;
-
-        /// <summary>
-        /// True when scope is Full Project.
-        /// </summary>
-        public bool IsGuidedFullProjectScope => GuidedScope == GuidedExportScope.FullProject;
 
         /// <summary>
         /// Reset scope to Levels/Rooms and clear the design area interaction flag.
@@ -274,174 +200,10 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
         }
 
-        public void SkipGuidedScope()
-        {
-            // Skipping also drops the remembered Levels/Rooms selection, so a later return starts
-            // without it.
-            ClearLevelsRoomsSelectionMemoryForViewReset();
-            SetOrRefreshGuidedScope(GuidedExportScope.None);
-        }
-
         private void SetOrRefreshGuidedScope(GuidedExportScope value)
         {
             ClearGuidedDesignAreaManualAdjustment();
             SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(value);
-        }
-
-        private void SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(GuidedExportScope value)
-        {
-            // Raising the change for an unchanged value still lets listeners refresh when the same
-            // scope is picked again.
-            if (GuidedScope == value)
-            {
-                OnPropertyChanged(nameof(GuidedScope));
-                return;
-            }
-
-            GuidedScope = value;
-        }
-
-        [RelayCommand]
-        private void SelectLevelsRoomsScope()
-        {
-            IsGuidedDesignAreaInteracted = true;
-            SetOrRefreshGuidedScope(GuidedExportScope.LevelsRooms);
-        }
-
-        [RelayCommand]
-        private async Task SelectSectionBoxScope()
-        {
-            IsGuidedDesignAreaInteracted = true;
-            // Trigger section box editing - creates ViewSection if none active
-            await PrepareGuidedSectionBoxForEditingAsync().ConfigureAwait(false);
-            // For the PDF view and multiple-certificate workflows, the section box is still
-            // prepared but the scope falls back to Full Project.
-            var finalScope = CurrentGuidedWorkflow is GuidedWorkflowType.PdfView or GuidedWorkflowType.MultipleCertificates
-                ? GuidedExportScope.FullProject
-                : GuidedExportScope.SectionBox;
-            SetOrRefreshGuidedScope(finalScope);
-        }
-
-        [RelayCommand]
-        private async Task SelectFullProjectScope()
-        {
-            IsGuidedDesignAreaInteracted = true;
-            // Full Project also prepares the section box, so the session working view and baseline
-            // are set before the scope changes.
-            await PrepareGuidedSectionBoxForEditingAsync().ConfigureAwait(false);
-            SetOrRefreshGuidedScope(GuidedExportScope.FullProject);
-        }
-
-        private async Task PrepareGuidedSectionBoxForEditingAsync()
-        {
-            try
-            {
-                var result = await CalcThreadInvoker.RunAsync(_sectionBoxService.PrepareSectionBoxForEditingAsync).ConfigureAwait(false);
-
-                RunOnUiThread(() =>
-                {
-                    // A negative PreparedViewId means no view was prepared; the view id and
-                    // baseline are then left untouched.
-                    if (result.PreparedViewId >= 0)
-                        _viewService.SetPreparedSectionBoxViewId(result.PreparedViewId);
-
-                    if (result.View != null)
-                    {
-                        _viewService.InitializeSessionFromView(result.View, result.Document);
-
-                        _sourceViewId = (DocRevitId)result.View.Id;
-                        _viewService.SetSectionBoxSourceViewId(result.View.Id, result.Document);
-                        _viewService.SyncSectionBoxModified(result.View.IsSectionBoxActive
-                            ? ViewBoundsComposer.CloneBoundingBox(result.View.GetSectionBox())
-                            : null);
-                        _syncService.SetMonitoredView(result.View, result.Document);
-                    }
-
-                    if (result.PreparedViewId >= 0)
-                    {
-                        var app = CurrentActiveApplication;
-                        RefreshGuidedSectionBoxBaseline(app, result.PreparedViewId);
-                    }
-
-                    // Don't activate Section Box tool on the session working view.
-                    // Section Box tooling belongs only to the Section Box guided step.
-
-                    _logger.LogInformation("Guided scope: ready for Section Box interactive editing");
-                });
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Failed to prepare section box for guided scope editing");
-            }
-        }
-
-        /// <summary>
-        /// Resolves the original authored 3D view for guided Section Box editing.
-        /// This intentionally does not fall back to the monitored working view,
-        /// because original-view section box changes must stay local to their view.
-        /// </summary>
-        private View3D? ResolveGuidedSectionBoxSourceView(Document doc, UIDocument uidoc)
-        {
-            // Lookup order: the stored source view, then an active 3D view not owned by the
-            // plugin, then the source behind a plugin-owned active view, and finally the session
-            // working view. Templates are always skipped.
-            if (_sourceViewId != null)
-            {
-                var source = doc.GetElement(_sourceViewId) as View3D;
-                if (source != null && !source.IsTemplate)
-                    return source;
-            }
-
-            if (uidoc.ActiveView is View3D activeView3D
-                && !activeView3D.IsTemplate
-                && !VisualLightingViewHelper.ClassifyView(activeView3D).IsPluginOwned())
-            {
-                return activeView3D;
-            }
-
-            if (uidoc.ActiveView is View3D ownedView3D && !ownedView3D.IsTemplate)
-            {
-                var activeWorkingSource = VisualLightingViewHelper.ResolveWorkingViewSource(ownedView3D, doc) as View3D;
-                if (activeWorkingSource != null && !activeWorkingSource.IsTemplate)
-                    return activeWorkingSource;
-            }
-
-            long preparedViewId = _viewService.SessionWorkingViewId;
-            if (preparedViewId >= 0
-                && doc.GetElement(RevitIdHelper.FromLong(preparedViewId)) is View3D preparedView
-                && !preparedView.IsTemplate)
-            {
-                return preparedView;
-            }
-
-            return null;
-        }
-
-        private void RefreshGuidedSectionBoxBaseline(UIApplication app, long preparedViewId)
-        {
-            if (preparedViewId < 0)
-                return;
-
-            var doc = app.ActiveUIDocument?.Document;
-            if (doc?.GetElement(RevitIdHelper.FromLong(preparedViewId)) is not View3D preparedView
-                || preparedView.IsTemplate)
-            {
-                return;
-            }
-
-            _syncService.SetMonitoredView(preparedView, doc);
-
-            // The session is reinitialised only when no working view is set or it points to a
-            // different view, so an existing session for this view is kept.
-            if (_viewService.SessionWorkingViewId < 0
-                || _viewService.SessionWorkingViewId != RevitIdHelper.GetRevitIdValue(preparedView.Id))
-            {
-                _viewService.InitializeSessionFromView(preparedView, doc);
-            }
-
-            _viewService.SyncSectionBoxModified(preparedView.IsSectionBoxActive
-                ? ViewBoundsComposer.CloneBoundingBox(preparedView.GetSectionBox())
-                : null);
         }
 
         // EnableAllScenes signal consumed by SceneLuminaireViewModel.LoadAsync()
@@ -523,37 +285,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 QueueSectionDataLoad(value);
             }
         }
-
-        private void NotifySectionChanged()
-        {
-            // Visibility flags (from section predicates)
-            OnPropertyChanged(nameof(ShowCalculationResultsView));
-            OnPropertyChanged(nameof(IsViewsMode));
-            OnPropertyChanged(nameof(IsScenesMode));
-            OnPropertyChanged(nameof(IsLightingFixtureMode));
-            OnPropertyChanged(nameof(IsVisibilityMode));
-            OnPropertyChanged(nameof(IsMaterialsMode));
-            OnPropertyChanged(nameof(IsFloorPlansMode));
-            OnPropertyChanged(nameof(ShowVisibilityFooterActions));
-            OnPropertyChanged(nameof(IsSearchVisible));
-            OnPropertyChanged(nameof(IsNavHeaderVisible));
-            OnPropertyChanged(nameof(ShowViewsFooterButton));
-            OnPropertyChanged(nameof(ShowElevationCards));
-            OnPropertyChanged(nameof(ShowTreeView));
-            OnPropertyChanged(nameof(HasSectionFilter));
-
-            // Display properties (from section configuration)
-            OnPropertyChanged(nameof(HeaderTitle));
-            OnPropertyChanged(nameof(SectionLabel));
-            OnPropertyChanged(nameof(SearchPlaceholder));
-            OnPropertyChanged(nameof(ShowResetButton));
-            OnPropertyChanged(nameof(FilterLabel));
-            OnPropertyChanged(nameof(FilterIconSymbol));
-            OnPropertyChanged(nameof(ResetFilterCommand));
-            OnPropertyChanged(nameof(HasActiveFilter));
-            OnPropertyChanged(nameof(ShowFooterFloorCeiling));
-            OnPropertyChanged(nameof(ShowFooterPoints));
-        }
         #endregion
         #region Section Data Loading
 
@@ -625,21 +356,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
 
         public bool IsFloorPlansMode => CurrentSection == ProjectSection.FloorPlans;
 
-        public void OnHostActiveViewChanged(View? activeView)
-        {
-            bool isFloorPlan = activeView is ViewPlan { ViewType: ViewType.FloorPlan, IsTemplate: false };
-            var dispatcher = UIThread.GetDispatcher();
-            // Applied straight away when there is no dispatcher or when already on the UI thread;
-            // otherwise it is posted to the UI thread.
-            if (dispatcher is null || dispatcher.CheckAccess())
-            {
-                ApplyActiveFloorPlanState(isFloorPlan);
-                return;
-            }
-
-            dispatcher.BeginInvoke(new Action(() => ApplyActiveFloorPlanState(isFloorPlan)));
-        }
-
         private void ApplyActiveFloorPlanState(bool isActiveFloorPlan)
         {
             if (_isActiveRevitViewFloorPlan == isActiveFloorPlan)
@@ -656,40 +372,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
 
             _hasVisualLightingFixturesInProject = hasVisualLightingFixtures;
             OnPropertyChanged(nameof(HasFloorPlansContext));
-            RefreshFloorPlansMenuState();
-        }
-
-        private void RefreshFloorPlansMenuState()
-        {
-            // Writes the field directly, skipping the CurrentSection setter and its filter saving
-            // and data loading; the notifications below refresh the bindings.
-            if (IsFloorPlansAssistantNavigationActive)
-            {
-                _currentSection = ProjectSection.FloorPlans;
-            }
-            else if (!ShowFloorPlansMenu && _currentSection == ProjectSection.FloorPlans)
-            {
-                _currentSection = GetFallbackSectionAfterFloorPlansUnavailable();
-            }
-
-            OnPropertyChanged(nameof(CurrentSection));
-            OnPropertyChanged(nameof(ShowFloorPlansMenu));
-            NotifyMenuVisibilityChanged();
-            OnPropertyChanged(nameof(IsFloorPlansMode));
-            NotifySectionChanged();
-        }
-
-        public void SetFloorPlansAssistantMode(bool isActive)
-        {
-            // Returns early only when nothing would change. Re-activating the mode while on
-            // another section still forces Floor Plans.
-            if (_isFloorPlansAssistantMode == isActive && (!isActive || _currentSection == ProjectSection.FloorPlans))
-                return;
-
-            _isFloorPlansAssistantMode = isActive;
-            // Setting assistant mode also marks a deferred load as pending.
-            _loadCoordinator.DeferredLoadPending = isActive;
-            OnPropertyChanged(nameof(IsFloorPlansAssistantMode));
             RefreshFloorPlansMenuState();
         }
 
@@ -714,21 +396,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             ProjectSection.FloorPlans => ShowFloorPlansMenu,
             _ => false
         };
-
-        /// <summary>
-        /// Takes the first available section in FloorPlansFallbackOrder, or LevelsRooms when none
-        /// is available.
-        /// </summary>
-        private ProjectSection GetFallbackSectionAfterFloorPlansUnavailable()
-        {
-            foreach (var section in FloorPlansFallbackOrder)
-            {
-                if (IsSectionAvailable(section))
-                    return section;
-            }
-
-            return ProjectSection.LevelsRooms;
-        }
 
         #endregion
 
@@ -816,95 +483,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
 
             return rows;
-        }
-
-        public CeilingElevOption? SelectedCeilingOption
-        {
-            get => _selectedCeilingOption;
-            set
-            {
-                // A null value is ignored, so a binding cannot clear the selection.
-                if (value == null) return;
-                if (!SetProperty(ref _selectedCeilingOption, value)) return;
-                // Option rebuilds assign values programmatically and must not be recorded as user
-                // choices.
-                if (!_rebuildingOptions)
-                {
-                    // The separator and the "Ceiling" header clear the choice; "Auto" records
-                    // auto; any other label records its value.
-                    if (value.IsSeparator || value.Label == "Ceiling")
-                    {
-                        _userCeilingChoiceIsAuto = false;
-                        _userCeilingChoiceValue = null;
-                    }
-                    else if (value.Label == "Auto")
-                    {
-                        _userCeilingChoiceIsAuto = true;
-                        _userCeilingChoiceValue = null;
-                    }
-                    else
-                    {
-                        _userCeilingChoiceIsAuto = false;
-                        _userCeilingChoiceValue = value.Value;
-                    }
-
-                    // Bit 0b10 marks the ceiling axis as changed; bit 0b01 is used for the floor
-                    // axis.
-                    _changedDropdownAxes |= 0b10;
-                    // While an active-view selection request is in flight, the choice is saved for
-                    // replay after the view switch and no bounds update is scheduled.
-                    if (_activeViewSelectionRequestVersion != 0)
-                    {
-                        _hasDeferredViewSwitchCeilingChoice = true;
-                        _deferredViewSwitchCeilingIsAuto = _userCeilingChoiceIsAuto;
-                        _deferredViewSwitchCeilingValue = _userCeilingChoiceValue;
-                        return;
-                    }
-
-                    ScheduleBoundsUpdate();
-                }
-            }
-        }
-
-        public CeilingElevOption? SelectedFloorOption
-        {
-            get => _selectedFloorOption;
-            set
-            {
-                if (value == null) return;
-                if (!SetProperty(ref _selectedFloorOption, value)) return;
-                if (!_rebuildingOptions)
-                {
-                    // Same rules as the ceiling setter, but for the floor axis, which uses bit
-                    // 0b01.
-                    if (value.IsSeparator || value.Label == "Floor")
-                    {
-                        _userFloorChoiceIsAuto = false;
-                        _userFloorChoiceValue = null;
-                    }
-                    else if (value.Label == "Auto")
-                    {
-                        _userFloorChoiceIsAuto = true;
-                        _userFloorChoiceValue = null;
-                    }
-                    else
-                    {
-                        _userFloorChoiceIsAuto = false;
-                        _userFloorChoiceValue = value.Value;
-                    }
-
-                    _changedDropdownAxes |= 0b01;
-                    if (_activeViewSelectionRequestVersion != 0)
-                    {
-                        _hasDeferredViewSwitchFloorChoice = true;
-                        _deferredViewSwitchFloorIsAuto = _userFloorChoiceIsAuto;
-                        _deferredViewSwitchFloorValue = _userFloorChoiceValue;
-                        return;
-                    }
-
-                    ScheduleBoundsUpdate();
-                }
-            }
         }
     }
 }

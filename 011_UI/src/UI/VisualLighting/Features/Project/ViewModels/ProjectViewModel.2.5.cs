@@ -7,41 +7,19 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Logging;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Features.Materials.ViewModels;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.ViewModels;
-using UI.VisualLighting.Features.Visibility.ViewModels;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using Revit.Utilities.Bounds;
-using Revit.Utilities.ElementCollection;
-using Revit.Utilities.Locations;
-using Revit.Utilities.Materials;
-using Revit.Utilities.Parameters;
 using Revit.Utilities.Revit;
-using Revit.Utilities.Snapshots;
-using Revit.Utilities.Sprites;
-using Revit.Utilities.Settings;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Visual.ViewComposition;
-using UI.VisualLighting.Common.Export;
-using UI.VisualLighting.Exporters;
-using UI.VisualLighting.Features.Analysis.Services;
-using UI.VisualLighting.Features.Analysis.ViewModels;
 using UI.VisualLighting.Features.Export.ViewModels;
-using UI.VisualLighting.Features.Export.ViewModels.Public;
-using UI.VisualLighting.Features.Fixtures.Services;
-using UI.VisualLighting.Features.Fixtures.ViewModels;
-using UI.VisualLighting.Features.LightingViewDetection;
-using UI.VisualLighting.Features.ViewSetup.ViewModels;
-using UI.VisualLighting.Features.Scene.ViewModels;
-using UI.VisualLighting.Features.UiNavigation.Abstractions;
 using UI.VisualLighting.Services.Configuration;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
@@ -98,20 +76,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             return Math.Max(0, item.InstanceCount - item.DemolishedInstanceCount);
         }
 
-        internal static int GetGuidedSummaryVisibleInstanceCount(LightingFixtureItem item)
-        {
-            int active = GetGuidedSummaryActiveInstanceCount(item);
-            if (active == 0)
-                return 0;
-
-            // A null in-bounds count means no bounds filter has been applied, so all active
-            // instances count as visible; a matched count is capped at the active count, e.g. 12
-            // instances with 2 demolished and 15 in bounds gives 10.
-            return item.ViewBoundsInBoundsCount is int matched
-                ? Math.Min(matched, active)
-                : active;
-        }
-
         internal static bool ShouldCountGuidedSummaryDefinition(LightingFixtureItem item)
         {
             // Replacement sources and replaced Revit definitions are left out so a swapped fixture
@@ -161,106 +125,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
         }
 
-        /// <summary>
-        /// Compact scene status for the collapsed guided LF & schedules
-        /// details.  It shows "Revit", "None", "All", or the exact chosen count.
-        /// </summary>
-        public string GuidedFixtureSceneSummary
-        {
-            get
-            {
-                var validScenes = _sceneItems
-                    .Where(scene => !scene.IsRevitScene)
-                    .ToList();
-                // When only Revit scenes exist, the summary reports Revit regardless of their
-                // selection state.
-                if (validScenes.Count == 0)
-                    return "Scenes: Revit";
-
-                var selected = validScenes
-                    .Where(scene => scene.IsSelected)
-                    .ToList();
-
-                if (selected.Count == 0)
-                    return "Scenes: None";
-
-                return selected.Count == validScenes.Count
-                    ? "Scenes: All"
-                    : $"Scenes: {selected.Count}";
-            }
-        }
-
-        public async Task RefreshGuidedBoundsSummaryFromCurrentViewAsync(
-            bool sectionBoxActive)
-        {
-            // An active section box overrides the level selection and the tree selection: both are
-            // cleared before its bounds are imported so the reloaded levels and rooms follow the
-            // box rather than a previous pick.
-            if (sectionBoxActive)
-            {
-                _selectedLevelId = ElementId.InvalidElementId;
-                ClearTreeSelectionLocked();
-
-                await UIThread.InvokeAsync(
-                    () => _viewService.ImportSectionBoxBoundsFromView(),
-                    DispatcherPriority.Normal).ConfigureAwait(false);
-
-                await LoadLevelsAndRoomsAsync().ConfigureAwait(false);
-                NotifyGuidedDesignAreaSummaryChanged();
-                return;
-            }
-
-            // A manual Design Area adjustment is kept as is; re-importing bounds from the view
-            // would overwrite the user's edited box.
-            if (IsGuidedDesignAreaManuallyAdjusted)
-                return;
-
-            if (GuidedScope == GuidedExportScope.LevelsRooms)
-            {
-                await UIThread.InvokeAsync(
-                    () => _viewService.ImportLevelsRoomsBoundsFromView(),
-                    DispatcherPriority.Normal).ConfigureAwait(false);
-            }
-
-            // Levels and rooms are reloaded in every non-returning path, including the section-box
-            // and full-project scopes, so the counts always match the current bounds.
-            await LoadLevelsAndRoomsAsync().ConfigureAwait(false);
-            NotifyGuidedDesignAreaSummaryChanged();
-        }
-
-        private void ClearGuidedDesignAreaManualAdjustment()
-        {
-            SetGuidedDesignAreaManuallyAdjusted(false);
-        }
-
-        private void SetGuidedDesignAreaManuallyAdjusted(bool value)
-        {
-            if (_isGuidedDesignAreaManuallyAdjusted == value)
-                return;
-
-            _isGuidedDesignAreaManuallyAdjusted = value;
-            OnPropertyChanged(nameof(IsGuidedDesignAreaManuallyAdjusted));
-        }
-
-        private void NotifyGuidedBoundsSensitiveSummaryChanged()
-        {
-            NotifyGuidedDesignAreaSummaryChanged();
-            NotifyGuidedLightingFixtureSummaryChanged();
-        }
-
-        private void NotifyGuidedDesignAreaSummaryChanged()
-        {
-            OnPropertyChanged(nameof(GuidedSelectedLevelCount));
-            OnPropertyChanged(nameof(GuidedSelectedRoomCount));
-            OnPropertyChanged(nameof(IsGuidedDesignAreaManuallyAdjusted));
-        }
-
-        private void NotifyGuidedSceneSelectionSummaryChanged()
-        {
-            OnPropertyChanged(nameof(IsGuidedSceneSelectionModified));
-            OnPropertyChanged(nameof(GuidedFixtureSceneSummary));
-        }
-
         private void NotifyGuidedLightingFixtureSummaryChanged()
         {
             OnPropertyChanged(nameof(GuidedVisibleLightingFixtureCount));
@@ -269,8 +133,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             OnPropertyChanged(nameof(GuidedVisibleDefinitionsCount));
             OnPropertyChanged(nameof(GuidedTotalDefinitionsCount));
         }
-
-        public GuidedExportStepId? GuidedExportTargetStepId { get; set; }
 
         public bool HasGuidedScopeSelection
         {
@@ -292,52 +154,12 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             get { return GuidedScope == GuidedExportScope.FullProject; }
         }
 
-        public void ResetGuidedScope()
-        {
-            IsGuidedDesignAreaInteracted = false;
-            SetOrRefreshGuidedScope(GuidedExportScope.LevelsRooms);
-        }
-
-        public void RestoreGuidedScopeForTargetStep(GuidedExportStepId stepId)
-        {
-            IsGuidedDesignAreaInteracted = true;
-
-            switch (stepId)
-            {
-                case GuidedExportStepId.LevelsRooms:
-                    SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(
-                        GuidedExportScope.LevelsRooms);
-                    break;
-
-                case GuidedExportStepId.SectionBox:
-                    SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(
-                        GuidedExportScope.SectionBox);
-                    break;
-
-                case GuidedExportStepId.Scope:
-                    // The scope step only supplies a default when no scope is set; an existing
-                    // choice is left in place.
-                    if (GuidedScope == GuidedExportScope.None)
-                    {
-                        SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(
-                            GuidedExportScope.LevelsRooms);
-                    }
-                    break;
-            }
-        }
-
         public void SkipGuidedScope()
         {
             // Skipping clears the remembered levels and rooms selection so a later return to the
             // guided flow does not resurrect it.
             ClearLevelsRoomsSelectionMemoryForViewReset();
             SetOrRefreshGuidedScope(GuidedExportScope.None);
-        }
-
-        private void SetOrRefreshGuidedScope(GuidedExportScope value)
-        {
-            ClearGuidedDesignAreaManualAdjustment();
-            SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(value);
         }
 
         private void SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(
@@ -353,13 +175,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
 
             GuidedScope = value;
-        }
-
-        [RelayCommand]
-        private void SelectLevelsRoomsScope()
-        {
-            IsGuidedDesignAreaInteracted = true;
-            SetOrRefreshGuidedScope(GuidedExportScope.LevelsRooms);
         }
 
         [RelayCommand]
@@ -569,28 +384,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
 
             _viewService.SyncSectionBoxModified(currentEnabledBox);
-        }
-
-        private ProjectSection CurrentSection => ProjectSections.Normalize(_levelFilter);
-
-
-        /// <summary>
-        /// Pre-selects the Luminaire Schedule page before the window appears.
-        /// </summary>
-        public void SelectLightingSchedule()
-        {
-            _nav.LightingSchedule = true;
-        }
-
-        /// <summary>
-        /// Pre-enables every Scene row before the window appears.
-        /// <paramref name="includeRevitScene"/> forwards the tri-state intent;
-        /// <c>null</c> = default.
-        /// </summary>
-        public void RequestEnableAllScenes(bool? includeRevitScene = null)
-        {
-            _nav.EnableAllScenes = true;
-            _nav.IncludeRevitScene = includeRevitScene;
         }
 
         private string[] BuildLevelFilterOptions()
@@ -810,13 +603,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     break;
             }
         }
-
-public bool IsFloorPlansAssistantMode => _isFloorPlansAssistantMode;
-
-private bool IsFloorPlansAssistantNavigationActive =>
-    _isFloorPlansAssistantMode && ShowFloorPlansMenu;
-
-public bool IsFloorPlansMode => CurrentSection == ProjectSection.FloorPlans;
        /// <summary>
         /// Tracks whether the host's active view is a floor plan.
         /// </summary>
@@ -838,25 +624,6 @@ public bool IsFloorPlansMode => CurrentSection == ProjectSection.FloorPlans;
 
             dispatcher.BeginInvoke(new Action(() =>
                 ApplyActiveFloorPlanState(isFloorPlan)));
-        }
-
-        private void ApplyActiveFloorPlanState(bool isActiveFloorPlan)
-        {
-            if (_isActiveRevitViewFloorPlan == isActiveFloorPlan)
-                return;
-
-            _isActiveRevitViewFloorPlan = isActiveFloorPlan;
-            RefreshFloorPlansMenuState();
-        }
-
-        private void ApplyVisualLightingFixtureState(bool hasVisualLightingFixtures)
-        {
-            if (_hasVisualLightingFixturesInProject == hasVisualLightingFixtures)
-                return;
-
-            _hasVisualLightingFixturesInProject = hasVisualLightingFixtures;
-            OnPropertyChanged(nameof(HasFloorPlansContext));
-            RefreshFloorPlansMenuState();
         }
 
         private void RefreshFloorPlansMenuState()
@@ -899,17 +666,6 @@ public bool IsFloorPlansMode => CurrentSection == ProjectSection.FloorPlans;
             RefreshFloorPlansMenuState();
         }
 
-        private void NotifyMenuVisibilityChanged()
-        {
-            OnPropertyChanged(nameof(ShowLevelsRoomsMenu));
-            OnPropertyChanged(nameof(ShowLuminaireScheduleMenu));
-            OnPropertyChanged(nameof(ShowCalculationResultsMenu));
-            OnPropertyChanged(nameof(IsVisibilityMenuAvailable));
-            OnPropertyChanged(nameof(IsMaterialsMenuAvailable));
-            OnPropertyChanged(nameof(IsViewsMenuAvailable));
-            OnPropertyChanged(nameof(IsScenesMenuAvailable));
-        }
-
         private string GetFallbackSectionAfterFloorPlansUnavailable()
         {
             if (ShowLevelsRoomsMenu)
@@ -927,17 +683,6 @@ public bool IsFloorPlansMode => CurrentSection == ProjectSection.FloorPlans;
             // Project is the fallback even when its menu is hidden, so the filter never ends up
             // empty.
             return "Project";
-        }
-
-        /// <summary>
-        /// Performs the deferred project load and data preparation for LF & schedules.
-        /// </summary>
-
-        public async Task LoadDeferredProjectSessionAsync()
-        {
-            await _loadCoordinator.LaunchProjectLoadAsync(
-                LaunchProjectLoadAsync,
-                LevelFilter).ConfigureAwait(false);
         }
 
 

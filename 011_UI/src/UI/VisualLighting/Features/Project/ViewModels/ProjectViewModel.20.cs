@@ -14,17 +14,10 @@ using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common.Constants;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.Presentation;
-using UI.VisualLighting.Features.Shared.Results;
-using UI.VisualLighting.Features.Shared.Mapping;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Application;
-using UI.VisualLighting.Features.Project.Services.Access;
-using UI.VisualLighting.Features.Project.Services.Hosting;
-using UI.VisualLighting.Features.Project.Services.Navigation;
 using UI.VisualLighting.Features.Project.Services.Lighting;
 using UI.VisualLighting.Features.Project.Services.UI;
-using UI.VisualLighting.Features.Project.ViewerControl;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Services;
@@ -33,19 +26,16 @@ using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.DataServices;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.ViewOperations;
-using UI.VisualLighting.Services.Environment;
 using UI.VisualLighting.Services.Documents;
 using UI.VisualLighting.Services.Geometry;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
 using VisualRevitAddin.Core.Visual;
 using Turbolift.WarpClasses;
-using Turbolift.Serialization;
 using View = Autodesk.Revit.DB.View;
 using Viewport = Autodesk.Revit.DB.Viewport;
 using wf = System.Windows.Forms;
 using Revit.Utilities.Revit;
-using UI.VisualLighting.Services.Databinding;
 
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
@@ -53,39 +43,8 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 public sealed partial class ProjectViewModel : ObservableObject, IFilterViewModel, IUiDocumentStateReset, IRequiresExternalEventInit, INavigationAwarePage, IProjectSectionContext, IProjectBoundsStateSync
 {
     public IProjectMaterialContext MaterialVm => _materialVm;
-    public void InvalidateMaterialsCache() => _materialVm.InvalidateCache();
-
-    public void ReloadActiveSectionAfterReset()
-    {
-        // ContextIdle runs the reload after pending bindings and rendering so that the reset state
-        // has settled first.
-        UIThread.GetDispatcher().InvokeAsync(() =>
-        {
-            // Calculation Results has no section data load of its own and rebuilds its result
-            // items instead.
-            if (LevelFilter == "Calculation Results")
-            {
-                RebuildAnalysisResultItemsAsync().FireAndForget(_logger, nameof(RebuildAnalysisResultItemsAsync));
-                return;
-            }
-
-            LoadSectionData(LevelFilter);
-        }, System.Windows.Threading.DispatcherPriority.ContextIdle);
-    }
-
-
-    public IProjectVisibilityContext VisibilityVm => _visibilityVm;
-
-    public IProjectViewPageContext ViewPageVm => _viewPageVm.Value;
 
     public IProjectSceneLuminaireContext SceneLuminaireVm => _sceneLuminaireVm.Value;
-
-    // ── Scope-box display context ─────────────────────────────────────────────
-
-    public IProjectScopeBoxContext ScopeBox => _scopeBoxVm;
-
-    /// <summary>Plugin-managed scope box options.</summary>
-    public ObservableCollection<ScopeBoxOption> ScopeBoxOptions => _scopeBoxVm.ScopeBoxOptions;
 
     /// <summary>
     /// Currently selected scope box filter, or <see langword="null"/> if none selected.
@@ -96,48 +55,8 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         set => _scopeBoxVm.SelectedScopeBox = value;
     }
 
-    /// <summary>Whether the scope-box combo is visible.</summary>
-    public bool IsScopeBoxComboVisible => _scopeBoxVm.IsScopeBoxComboVisible;
-
-    /// <summary>Whether the scope-box combo can be used.</summary>
-    public bool IsScopeBoxComboEnabled => _scopeBoxVm.IsScopeBoxComboEnabled;
-
-    /// <inheritdoc cref="ScopeBoxStatus.IsLoading"/>
-    public bool IsScopeBoxLoading => _scopeBoxVm.IsScopeBoxLoading;
-
-    /// <inheritdoc cref="ScopeBoxStatus.StatusMessage"/>
-    public string ScopeBoxStatusMessage => _scopeBoxVm.ScopeBoxStatusMessage;
-
-    /// <inheritdoc cref="ScopeBoxStatus.ShowInfoBar"/>
-    public bool ShowScopeBoxInfoBar => _scopeBoxVm.ShowScopeBoxInfoBar;
-
     /// <inheritdoc cref="ScopeBoxStatus.InfoBarSeverity"/>
     public Wpf.Ui.Controls.InfoBarSeverity ScopeBoxInfoBarSeverity => _scopeBoxVm.ScopeBoxInfoBarSeverity;
-
-    /// <summary>Loads scope box options from the model.</summary>
-    public Task LoadScopeBoxOptionsAsync() => _scopeBoxVm.LoadScopeBoxOptionsAsync();
-
-    /// <summary>Forwards property changes of the scope-box context.</summary>
-    private void OnScopeBoxPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (!string.IsNullOrWhiteSpace(e.PropertyName))
-            OnPropertyChanged(e.PropertyName);
-        // Scope-box loading is also part of the page-wide loading flag, so that flag is raised
-        // here as well.
-        if (e.PropertyName == nameof(IProjectScopeBoxContext.IsScopeBoxLoading))
-            OnPropertyChanged(nameof(IsProjectPageLoading)); // single propagation point
-    }
-
-    // ── Phase-3 view session extraction ──────────────────────────────────────
-
-    private void OnViewSessionChanged()
-    {
-        OnPropertyChanged(nameof(HasProjectViewPreviewChanges));
-        OnPropertyChanged(nameof(ShowResetButton));
-    }
-
-    internal void NotifySectionBoxChanged() => OnViewSessionChanged();
-    internal void NotifyFixtureVisibilityChanged() => OnViewSessionChanged();
 
     // ── Cross-page navigation from Calls tab (Export Doc) ─────────────────────
 
@@ -204,37 +123,11 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         e.SetProcessingResult(FailureProcessingResult.Continue);
     }
 
-    // ── Loading state ─────────────────────────────────────────────────────────
-
-    private void OnProjectPageLoadingPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName is "IsLoading" or "IsIndexing" or "IsComplexityCalculating" or "IsRevitOperationInProgress")
-        {
-            OnPropertyChanged(nameof(IsProjectPageLoading));
-            OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-        }
-
-        if (e.PropertyName == "HasVisibilityChanges")
-            OnViewSessionChanged();
-    }
-
     public string? HeaderTitle => null;
 
     public string? HeaderSubtitle => StatusText;
 
     private bool _isLoading = true;
-    public bool IsLoading
-    {
-        get => _isLoading;
-        set
-        {
-            if (SetProperty(ref _isLoading, value))
-            {
-                OnPropertyChanged(nameof(IsProjectPageLoading));
-                OnPropertyChanged(nameof(ShowAnalysisEmptyState));
-            }
-        }
-    }
 
     /// <summary>
     /// True while any project shell work is still running, including the loading
@@ -254,9 +147,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         _scopeBoxVm.IsScopeBoxLoading;
 
     private int _levelsRoomsRevitLoadCount;
-    public bool IsLevelsRoomsRevitLoading => _levelsRoomsRevitLoadCount > 0;
-
-    public bool IsBoundsUpdateLoading => _boundsCoordinator.IsLoading;
 
     private void BeginBoundsUpdateLoading()
     {
@@ -411,33 +301,9 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
             new Action(popup.HighlightCurrentView));
     }
 
-    /// <summary>
-    /// True when any scene check-box exists.
-    /// </summary>
-    public bool HasHeaderControls => _sceneItems.Count > 0;
-
     // ── View selector ─────────────────────────────────────────────────────────
 
     private ViewItem? _selectedView;
-
-    public ViewItem? SelectedView
-    {
-        get => _selectedView;
-        set
-        {
-            if (!SetProperty(ref _selectedView, value)) return;
-            // Separator rows and programmatic changes made under suppression never trigger a view
-            // switch.
-            if (!_suppressViewChange && value != null && !value.IsSeparator)
-                OnViewSelectedAsync(value).FireAndForget(_logger, nameof(OnViewSelectedAsync));
-        }
-    }
-
-    public bool HasViewCard => AvailableViews.Count > 0;
-
-    public bool UsePhasing => _documentSessionService.EffectiveUsePhasing;
-
-    public bool HasStatusText => !string.IsNullOrEmpty(_statusText);
 
     // ── Phase selector ────────────────────────────────────────────────────────
 
@@ -455,109 +321,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
                 IsSceneEnabled = true;
                 ApplySelectedPhaseAsync(value).FireAndForget(_logger, nameof(ApplySelectedPhaseAsync));
             }
-        }
-    }
-    // ── Async loading ─────────────────────────────────────────────────────────
-
-    public async Task LoadAsync()
-    {
-        _logger.LogInformation("[Project.LoadAsync] Starting");
-
-        try
-        {
-            // Reload the project shell only when the guarded shell state changed.
-            if (await TryFastPathReloadAsync())
-                return;
-
-            // The version is bumped before any await so that older background work, such as the
-            // elevation refresh, can detect that it has been superseded.
-            int lv = ++_loadCoordinator.LoadVersion;
-            _logger.LogInformation("[Project.LoadAsync] Starting full load (version={Version})", lv);
-            IsLoading = true;
-            StatusText = "";
-
-            await _docState.BuildPhaseDocumentStateAsync(CancellationToken.None);
-
-            // Auxiliary helpers use this mask when restoring sections; reset per load.
-            _forceHelpers = false;
-
-            _includeHostInLightingFixtureFilter = PhotometricLuminaireData.IsInLightingFixtureParametricMode(_lightingAreaData);
-
-            // Standard start path: read persisted state, load views/levels/rooms,
-            // and apply the shared scene selection and fixture filters.
-            _pendingViewId = null;
-            await _documentStartupState.PrepareForLoadAsync(_forceTransientStateRestore);
-
-            // Phases and scope boxes load alongside the level and room load; the scope-box task is
-            // awaited later in InitializeScopeBoxAsync.
-            var phasingTask = LoadPhasesAsync();
-            var scopeBoxTask = LoadScopeBoxOptionsAsync();
-            // The levels must be loaded before the view and phase are resolved, because that step
-            // reads the level tabs.
-            await LoadLevelsWithRoomsAsync();         // level tabs + room cubes (_allLevels)
-
-            _visualSceneWorkflowController.UpdateSceneSelectionControls();
-
-            await _documentViewResolver.ResolveInitialViewAndPhaseAsync(LoadLevels, ApplyPendingOrDefaultView);
-
-            // ── Phase 2: load design scenes.
-            _logger.LogInformation("[Project.LoadAsync] Loading EM collection assignments");
-            await _lightingFixtureData.LoadEmLightingCollectionAssignmentsAsync();
-            _logger.LogInformation("[Project.LoadAsync] EM collection assignments loaded: {Count} designs", _lightingFixtureData.EmLightingCollectionAssignments.Count);
-
-            _logger.LogInformation("[Project.LoadAsync] Loading design scenes (async task)");
-            var scenesTask = _designSceneService.LoadDesignScenesAsync(
-                _viewService.ViewItems.Select(v => v.ViewName),
-                _documentSessionService.GetCurrentLiveDocument());
-            await scenesTask;
-            PopulateSceneItemsForView();
-            _logger.LogInformation("[Project.LoadAsync] Scenes loaded, {Count} scene items", SceneItems.Count);
-
-            await (UsePhasing
-                ? _documentViewResolver.SelectLiveViewForCurrentPhaseAsync(preserveSelection: false)
-                : _documentViewResolver.SelectLegacyLiveViewAndPhaseAsync());
-
-            // ── Scope box initialization (await only the final restore path).
-            await _documentViewResolver.InitializeScopeBoxAsync(scopeBoxTask);
-
-            _appearanceService.RefreshFlagsForCurrentView(UsePhasing, LightingAreaStorageHelper.LoadState(_storageService) is { } raSt && ProjectScopeStatePolicy.IsFixtureScope(raSt.ScopeState));
-
-            _logger.LogInformation("[Project.LoadAsync] Initializing active analysis mode");
-            await InitializeActiveAnalysisModeAsync();
-            _logger.LogInformation("[Project.LoadAsync] Analysis mode initialized, ShowBoundsField={ShowBounds}", ShowBoundsField);
-
-            // PopulateSceneItemsForView covers only the current phase scenes;
-            // append the design scenes of every other phase.
-            PopulateSceneItemsFromAllDocumentScenes();
-
-            // The one-shot flag is cleared before it is used, so a later load does not select all
-            // scenes again.
-            if (_nav.EnableAllScenes)
-            {
-                _nav.EnableAllScenes = false;
-                SelectAllSceneItems();
-            }
-
-            // Only enable active-view persistence on the FIRST post-load reload.
-            _viewService.EnableActivePersistence();
-
-            // Refresh the lighting fixture filters so host visibility matches the
-            // scene placement of the current viewport.
-            if (PhotometricLuminaireData.IsInLightingFixtureParametricMode(_lightingAreaData))
-            {
-                RefreshLightingFixturesForSceneSelection(persistFilterState: false);
-                await ApplySceneSelectionAndLightingFixtureFiltersAsync();
-            }
-
-            DeactivatePage();
-
-            CompleteReloadAndRouteNavigation("Full", lv, lv);
-        }
-        finally
-        {
-            // IsLoading is reset in finally so that the page never stays in the loading state
-            // after an exception, and also on the fast path, which returns early.
-            IsLoading = false;
         }
     }
 
@@ -579,58 +342,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
             _allLevels.Count > 0,
             _documentSessionService.EffectiveUsePhasing,
             _appearanceService.UseRevitScene);
-    }
-
-    /// <summary>True when a pending one-shot / external-navigation action needs the full
-    /// ProjectViewModel.LoadAsync path rather than a fast path.</summary>
-    private bool HasPendingProjectShellWork()
-    {
-        // Any pending one-shot work makes the fast path ineligible, because only the full load
-        // consumes these flags.
-        return _forceTransientStateRestore
-            || _pendingViewId != null
-            || _nav.AnalysisFilter
-            || _nav.LightingSchedule
-            || _nav.EnableAllScenes
-            || _nav.IncludeRevitScene != null
-            || _sceneRestore.HasPending
-            || _pendingDollhouseRestoreViewId >= 0
-            || _pendingAnalysisRoomId != null
-            || _pendingCalcZoneName != null;
-    }
-
-    /// <summary>
-    /// Fast-path resume: warm document state and reuse the shell without a full reload.
-    /// </summary>
-    private async Task<bool> TryFastPathReloadAsync()
-    {
-        if (!CanFastPathReload()) return false;
-
-        var lv = _loadCoordinator.LoadVersion;
-
-        // The log text matches the full load although this is the fast path; the load version is
-        // not bumped here.
-        _logger.LogInformation("[Project.LoadAsync] Starting full load (version={Version})", lv);
-        IsLoading = true;
-        StatusText = "";
-        try
-        {
-            if (_documentSessionService.EffectiveUsePhasing)
-            {
-                await _materialVm.RefreshForCurrentViewAsync(applyToRevit: false);
-                await _documentSessionService.InvalidateIesCacheAsync();
-            }
-            await _visibilityVm.RefreshViewPreviewVisibilityComplexityWorkloadAsync();
-        }
-        finally
-        {
-            IsLoading = false;
-        }
-
-        _logger.LogInformation("[Project.LoadAsync] Complete — skipping full reload (Fixture Mode fast path)");
-
-        CompleteReloadAndRouteNavigation("FastPath", lv, lv);
-        return true;
     }
 
     private async Task RefreshViewElevationsAsync(int loadVersion)
@@ -717,22 +428,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         // Section-box updates are suppressed so that the export page receives the current bounds
         // without this page writing them again.
         _suppressSectionBoxUpdate = true;
-    }
-
-    // ── User actions ──────────────────────────────────────────────────────────
-
-    /// <summary>
-    /// Called only when the user explicitly selects a new view from the ComboBox.
-    /// This is the only place scene selection may be cleared.
-    /// </summary>
-    private async Task OnViewSelectedAsync(ViewItem view)
-    {
-        // Scenes are cleared only here, when the user explicitly picks a view.
-        _visualSceneWorkflowController.ClearScenes();   // ← clears via PopulateSceneItemsForView
-
-        FilterLightingFixtures();
-        await _documentViewResolver.SearchAndSelectLevelRoomAsync(view);
-        await _documentViewResolver.SelectLiveViewForCurrentPhaseAsync();
     }
 
     private void OnSceneCheckChanged(SceneCheckItem changedItem)

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Interfaces;
 using VisualRevitAddin.Core.Threading;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
@@ -21,13 +20,7 @@ using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.Views;
-using Revit.Services.Revit.Contracts;
-using Revit.Services.Services.Analysis.Contracts;
 using Revit.Utilities.Revit;
-using Revit.Utilities.Validation;
-using Revit.Utilities.Visual.AnalysisDisplay;
-using Revit.Utilities.Visual.AnalysisModels;
-using Revit.Utilities.Visual.Services;
 using Revit.Utilities.Visual.ViewComposition;
 using Microsoft.Extensions.Options;
 
@@ -35,74 +28,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 
 public sealed partial class ProjectViewModel : ObservableObject, IFilterViewModel, IUiDocumentStateReset, INavigationAwarePage, IProjectSectionContext, IProjectBoundsStateSync
 {
-    private void ApplyDeferredViewSwitchSelectionAfterLoad(int loadVersion)
-    {
-        if (!_loadCoordinator.IsCurrent(loadVersion)
-            || _activeViewSelectionRequestVersion == 0
-            || !_viewSwitchActivationConfirmed)
-        {
-            return;
-        }
-
-        var activeViewId = _projectDataCache.ActiveViewId;
-        var workingViewId = _viewService.SessionWorkingViewId;
-        // Activation alone is not enough: the load must have been made against the working view. A
-        // load from before activation leaves the request open so a later load can replay it.
-        if (workingViewId < 0 || activeViewId != workingViewId)
-        {
-            _logger.LogDebug("[ViewSelectionOrder] Keeping request {RequestVersion} open after pre-activation load {LoadVersion}: activeView={ActiveViewId}, workingView={WorkingViewId}", _activeViewSelectionRequestVersion, loadVersion, activeViewId, workingViewId);
-            return;
-        }
-
-        // The request is closed before the replay so a nested load triggered by it cannot replay
-        // the same selection twice.
-        _activeViewSelectionRequestVersion = 0;
-        _viewSwitchActivationConfirmed = false;
-
-        // With no deferred rooms and no deferred Z choice there is nothing to replay; the request
-        // is still closed above.
-        if (_deferredViewSwitchRoomIds is null && !_hasDeferredViewSwitchCeilingChoice && !_hasDeferredViewSwitchFloorChoice)
-        {
-            return;
-        }
-
-        var rooms = _deferredViewSwitchRoomIds ?? [];
-        var levels = _deferredViewSwitchLevelIds ?? [];
-        _deferredViewSwitchRoomIds = null;
-        _deferredViewSwitchLevelIds = null;
-
-        // Tree rebuild and dropdown restore happen with bounds updates suppressed, so only the
-        // single ScheduleBoundsUpdate at the end runs instead of one per changed node.
-        using (SuppressScope.Begin(() => _suppressBoundsUpdateDuringTreeRebuild, v => _suppressBoundsUpdateDuringTreeRebuild = v))
-        {
-            ClearAllTreeSelections();
-            ApplyLevelsRoomsSelection(rooms, levels);
-
-            if (_hasDeferredViewSwitchCeilingChoice)
-            {
-                _userCeilingChoiceIsAuto = _deferredViewSwitchCeilingIsAuto;
-                _userCeilingChoiceValue = _deferredViewSwitchCeilingValue;
-                // Marking the axis as changed keeps the replayed dropdown choice from being
-                // replaced by a computed default in RebuildElevOptions.
-                _changedDropdownAxes |= AxisMask.Ceiling;
-            }
-
-            if (_hasDeferredViewSwitchFloorChoice)
-            {
-                _userFloorChoiceIsAuto = _deferredViewSwitchFloorIsAuto;
-                _userFloorChoiceValue = _deferredViewSwitchFloorValue;
-                _changedDropdownAxes |= AxisMask.Floor;
-            }
-
-            RebuildElevOptions();
-        }
-
-        _hasDeferredViewSwitchCeilingChoice = false;
-        _hasDeferredViewSwitchFloorChoice = false;
-
-        _logger.LogDebug("[ViewSelectionOrder] Replayed deferred selection after load {LoadVersion}: rooms={RoomCount}, levels={LevelCount}, axes={ChangedAxes}", loadVersion, rooms.Count, levels.Count, _changedDropdownAxes);
-        ScheduleBoundsUpdate();
-    }
 
     private bool RestorePageFilterState(ProjectSection section)
     {
@@ -526,37 +451,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         {
             LoadScopeBoxOptionsAsync().FireAndForget(_logger, "LoadScopeBoxOptionsAsync");
         }
-    }
-
-    public void BeginUserViewSwitch(long sourceViewId)
-    {
-        // Each switch gets a new version; a later switch replaces the active request, so a replay
-        // only runs for the most recent one.
-        int requestVersion = Interlocked.Increment(ref _viewSelectionRequestVersion);
-        ResetSelectionsForSourceViewSwitch();
-        _activeViewSelectionRequestVersion = requestVersion;
-        _viewSwitchActivationConfirmed = false;
-        _deferredViewSwitchRoomIds = null;
-        _deferredViewSwitchLevelIds = null;
-        _hasDeferredViewSwitchCeilingChoice = false;
-        _hasDeferredViewSwitchFloorChoice = false;
-        _logger.LogDebug("[ViewSelectionOrder] Started request {RequestVersion} for source view {SourceViewId}", requestVersion, sourceViewId);
-    }
-
-    public void CancelUserViewSwitch()
-    {
-        if (_activeViewSelectionRequestVersion == 0) return;
-        _logger.LogDebug("[ViewSelectionOrder] Cancelled request {RequestVersion} before working-view activation", _activeViewSelectionRequestVersion);
-        ClearUserViewSwitchRequest();
-    }
-
-    public void ConfirmUserViewSwitchActivation(long workingViewId)
-    {
-        // Confirmation without an open request is ignored, so a late activation cannot reopen a
-        // cancelled switch.
-        if (_activeViewSelectionRequestVersion == 0) return;
-        _viewSwitchActivationConfirmed = true;
-        _logger.LogDebug("[ViewSelectionOrder] Confirmed Revit activation for request {RequestVersion}: workingView={WorkingViewId}", _activeViewSelectionRequestVersion, workingViewId);
     }
 
     private void ClearUserViewSwitchRequest()

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Autodesk.Revit.DB;
-using VisualRevitAddin.Shared.Extensions;
 using VisualRevitAddin.Core.Threading;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
@@ -16,20 +15,10 @@ using Revit.Utilities.Visual.ViewComposition;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.ViewPointCameras.ViewModels;
-using UI.VisualLighting.Features.Project.Services.Animation;
-using UI.VisualLighting.Features.Project.Services.ExternalEvents.Handlers;
-using UI.VisualLighting.Features.Project.Services.Transaction;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Project;
-using UI.VisualLighting.Services.Status;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Services.Tagging;
-using UI.VisualLighting.Services.ViewModels;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Shell.Abstractions;
-using UI.VisualLighting.Shell.Events;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.Shell.ViewModels;
 
@@ -291,99 +280,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
     }
 
     /// <summary>
-    /// This is the synchronous filter. It cancels any queued background filter so a late result
-    /// cannot overwrite this one.
-    /// </summary>
-    private void ApplyFilter()
-    {
-        _levelsFilterRunner.Cancel();
-        var term = SearchText;
-
-        var filter = LevelFilter;
-        var isResultsMode = filter == "Calculation Results";
-        var isAllMode = filter == "Project" && _selectedLevelName == null;
-
-        var filteredLevels = new List<ComposerLevelNode>();
-
-        foreach (var level in _allLevels)
-        {
-            // Levels without rooms never appear in the filtered tree, in any mode.
-            if (level.Rooms.Count == 0)
-                continue;
-
-            if (isResultsMode)
-            {
-                if (!level.HasAnalysisResults(_analysisSelection.RoomsWithCalculationResults))
-                    continue;
-                if (!level.MatchesSearch(term))
-                    continue;
-                level.ApplyRoomFilterAnalysis(term, _analysisSelection.RoomsWithCalculationResults);
-                if (level.FilteredRooms.Count == 0)
-                    continue;
-            }
-            else
-            {
-                if (!isAllMode && _selectedLevelName != null && level.Name != _selectedLevelName)
-                    continue;
-                if (!level.MatchesSearch(term))
-                    continue;
-                level.ApplyRoomFilter(term);
-            }
-
-            // While a search is active, every matching level is expanded so its hits are visible.
-            if (!string.IsNullOrWhiteSpace(term) && level.Rooms.Count > 0)
-                level.IsExpanded = true;
-            filteredLevels.Add(level);
-        }
-
-        FilteredLevels = filteredLevels;
-    }
-
-    /// <summary>
-    /// The snapshot is taken on the calling thread. The compute step then only reads copies and
-    /// never touches live nodes.
-    /// </summary>
-    private Task QueueLevelsRoomsFilterRefreshAsync()
-    {
-        var snapshot = CreateLevelsRoomsFilterSnapshot();
-        return _levelsFilterRunner.RunAsync(
-            ct => ComputeLevelsRoomsFilter(snapshot, ct),
-            result =>
-            {
-                foreach (var item in result)
-                {
-                    item.Level.SetFilteredRooms(item.FilteredRooms);
-                    if (item.Expand)
-                        item.Level.IsExpanded = true;
-                }
-
-                FilteredLevels = result.Select(item => item.Level).ToList();
-            });
-    }
-
-    private LevelsRoomsFilterSnapshot CreateLevelsRoomsFilterSnapshot()
-    {
-        var levels = _allLevels
-            .Select(level => new LevelFilterItem(
-                level,
-                level.Name,
-                RevitIdHelper.GetRevitIdValue(level.LevelId),
-                level.Rooms.Select(room => new RoomFilterItem(
-                    room,
-                    room.DisplayName,
-                    RevitIdHelper.GetRevitIdValue(room.RoomId))).ToList()))
-            .ToList();
-
-        return new LevelsRoomsFilterSnapshot(
-            levels,
-            SearchText,
-            LevelFilter,
-            _selectedLevelName,
-            ShowTreeView,
-            new HashSet<long>(_analysisSelection.RoomsWithCalculationResults));
-    }
-
-    /// <summary>
     /// A pure function of the snapshot. Cancellation is checked once per level and surfaces as
     /// OperationCanceledException.
     /// </summary>
@@ -457,50 +353,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
 
         return level.Name.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0 ||
                level.Rooms.Any(room => room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0);
-    }
-
-    /// <summary>
-    /// This refreshes the UI right away and applies bounds after a 300 ms debounce. A new call
-    /// restarts the delay, so three clicks within 300 ms give only one update, for the last
-    /// version.
-    /// </summary>
-    private void ScheduleBoundsUpdate()
-    {
-        // Rebuilding options raises setter changes that lead back here. This guard stops that
-        // recursion.
-        if (_rebuildingOptions)
-            return;
-
-        if (_suppressSectionBoxUpdate)
-            return;
-
-        // The selection is captured before the pending mark, so the pending apply refers to this
-        // selection.
-        CaptureCommittedLevelsRoomsSelection();
-
-        _boundsCoordinator.MarkPendingApply();
-
-        RebuildElevOptions();
-        OnPropertyChanged(nameof(HasAnySelection));
-        OnPropertyChanged(nameof(ShowFooterFloorCeiling));
-        OnPropertyChanged(nameof(ShowResetButton));
-        OnPropertyChanged(nameof(HasActiveFilter));
-
-        // Taking a new version makes any update already in flight stale. Those updates stop at
-        // their next version check.
-        var version = _boundsCoordinator.BeginUpdate();
-        var cts = _boundsCoordinator.BeginDebounce();
-        Task.Delay(300, cts.Token)
-            .ContinueWith(t =>
-            {
-                if (t.IsCanceled)
-                    return;
-
-                // This runs on the thread pool and is not awaited. Failures inside are not
-                // observed here.
-                _ = UpdateBoundsAsync(version);
-            }, TaskScheduler.Default)
-            .Observe(_logger, nameof(ScheduleBoundsUpdate));
     }
 
     /// <summary>
@@ -677,18 +529,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
         IsolatedElevMaxLabels = _viewSectionBoxElevationMapper.MapMaxLabels(models);
     }
 
-    /// <summary>
-    /// Candidates are fetched only for rooms not yet loaded that have a full XY box and both floor
-    /// and ceiling elevations.
-    /// </summary>
-    private List<ComposerRoomNode> GetRoomsNeedingCandidates(
-        IEnumerable<ComposerRoomNode> rooms) =>
-        rooms.Where(r => !r.CandidatesLoaded
-            && r.BboxMinX.HasValue && r.BboxMinY.HasValue
-            && r.BboxMaxX.HasValue && r.BboxMaxY.HasValue
-            && r.FloorElevFt.HasValue && r.CeilingElevFt.HasValue)
-            .ToList();
-
     private async Task FetchCandidatesForRoomsAsync(List<ComposerRoomNode> roomsNeedingCandidates)
     {
         if (roomsNeedingCandidates.Count == 0)
@@ -726,56 +566,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
         _suppressSectionBoxUpdate = false;
     }
 
-    private List<ViewComposerSelection> BuildSelectionEntries()
-    {
-        // When the calculation results view has an analysis selection, it replaces the tree
-        // selection entirely.
-        if (ShowCalculationResultsView && HasAnalysisSelection)
-            return BuildAnalysisSelectionEntries(_selectedAnalysisComboItem, relaxToView: true);
-
-        var list = new List<ViewComposerSelection>();
-
-        foreach (var level in _allLevels)
-        {
-            if (level.Rooms.Count == 0)
-            {
-                // A directly selected level without rooms requests its full level range.
-                if (level.IsDirectlySelected)
-                {
-                    list.Add(new ViewComposerSelection
-                    {
-                        LevelId = level.LevelId,
-                        UseFullLevelRange = true,
-                        RoomIds = Array.Empty<ElementId>()
-                    });
-                }
-                continue;
-            }
-
-            var selectedRoomIds = level.Rooms
-                .Where(r => r.IsSelected)
-                .Select(r => r.RoomId)
-                .ToList();
-
-            if (selectedRoomIds.Count == 0)
-                continue;
-
-            list.Add(new ViewComposerSelection
-            {
-                LevelId = level.LevelId,
-                UseFullLevelRange = level.CheckState ?? false,
-                RoomIds = selectedRoomIds,
-                OverrideCeilingZ = _selectedCeilingOption?.Value,
-                OverrideFloorZ = _selectedFloorOption?.Value
-            });
-        }
-
-        return list;
-    }
-
-    private void CancelDebounce() =>
-        _boundsCoordinator.CancelDebounce();
-
     private async Task CleanupAndRestoreAsync(
         ElementId viewId,
         bool originalWasActive,
@@ -806,61 +596,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
             if (originalBounds != null)
                 _applySectionBounds.Execute(originalBounds);
         });
-    }
-
-    public void SyncBoundsStateFromCoordinator(ViewStateDiff? diff)
-    {
-        if (diff?.NewState is null)
-            return;
-        // State changes that arrive while this page is navigated away are ignored.
-        if (_isNavigatedAway)
-            return;
-
-        var state = diff.NewState;
-
-        if (diff.SectionBoxChanged)
-        {
-            IsSectionBoxModified = _viewService.IsSectionBoxModified;
-
-            // When the view's section box is back to unmodified, the remembered room selection for
-            // that view is dropped.
-            if (!IsSectionBoxModified)
-            {
-                ClearLevelsRoomsSelectionMemoryForViewReset();
-            }
-
-            if (state.IsSectionBoxActive)
-            {
-                // The dropdowns follow the live Z only when the box differs from the one last
-                // applied here, meaning it was changed in the view.
-                if (!LastKnownSectionBoxMatchesAppliedBounds())
-                {
-                    SyncElevDropdownToLiveZ(CeilingOptions, state.MaxZ,
-                        isCeiling: true);
-                    SyncElevDropdownToLiveZ(FloorOptions, state.MinZ,
-                        isCeiling: false);
-                }
-            }
-            else
-            {
-                _liveSyncedCeilingZ = null;
-                _liveSyncedFloorZ = null;
-            }
-
-            if (IsGuidedWorkflowActive || ViewPageVm.Export.IsGuidedExportWalkthroughComplete)
-                RefreshGuidedBoundsSummaryFromCurrentViewAsync(state.IsSectionBoxActive).FireAndForget(_logger, nameof(RefreshGuidedBoundsSummaryFromCurrentViewAsync));
-            else
-            {
-                RecomputeOutOfViewBoundsAsync().FireAndForget(_logger, nameof(RecomputeOutOfViewBoundsAsync));
-            }
-
-            RefreshOrClearAnalysisDisplayForCurrentSectionAsync().FireAndForget(_logger, nameof(RefreshOrClearAnalysisDisplayForCurrentSectionAsync));
-        }
-
-        if (diff.ScopeBoxAssignmentChanged && IsGuidedSectionBoxScope)
-        {
-            LoadScopeBoxOptionsAsync().FireAndForget(_logger, nameof(LoadScopeBoxOptionsAsync));
-        }
     }
 
     public void BeginUserViewSwitch(long sourceViewId)
@@ -907,16 +642,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
             "[ViewSelectionOrder] Confirmed Revit activation for request {RequestVersion}: workingView={WorkingViewId}",
             _activeViewSelectionRequestVersion,
             workingViewId);
-    }
-
-    private void ClearUserViewSwitchRequest()
-    {
-        _activeViewSelectionRequestVersion = 0;
-        _viewSwitchActivationConfirmed = false;
-        _deferredViewSwitchRoomIds = null;
-        _deferredViewSwitchLevelIds = null;
-        _hasDeferredViewSwitchCeilingChoice = false;
-        _hasDeferredViewSwitchFloorChoice = false;
     }
 
 }

@@ -16,29 +16,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
 using Revit;
-using Revit.Domain.Constants;
-using Revit.Presentation.Dialogs;
-using Revit.Utilities.Localization;
 using Revit.Utilities.Revit;
-using UI.VisualLighting.Application;
-using UI.VisualLighting.Application.Analysis;
 using UI.VisualLighting.Common;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Constants;
-using UI.VisualLighting.Features.Fixture.Services;
 using UI.VisualLighting.Features.Project.Application;
-using UI.VisualLighting.Features.Project.Application.AnalysisAreaEditor;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Models;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.CalculationResults;
-using UI.VisualLighting.Services.Dialogs;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Lighting;
-using UI.VisualLighting.Services.ProjectSettings;
-using UI.VisualLighting.Services.Schedules;
-using UI.VisualLighting.Services.Scheduling;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.ViewModels;
@@ -70,22 +56,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     [NotifyPropertyChangedFor(nameof(GuidedSelectedLevelCount))]
     [NotifyPropertyChangedFor(nameof(GuidedSelectedRoomCount))]
     private GuidedExportScope _guidedScope = GuidedExportScope.LevelsRooms;
-    [ObservableProperty] private bool _isGuidedDesignAreaInteracted;
-    [ObservableProperty] private IReadOnlyList<ComposerLevelNode> _filteredLevels = [];
-
-    /// <summary>
-    /// The flat level/room row list is replaced as a whole each time the filtered levels change, so
-    /// it always mirrors the current filter.
-    /// </summary>
-    partial void OnFilteredLevelsChanged(IReadOnlyList<ComposerLevelNode> value) =>
-        FilteredLevelRoomRows = new ObservableCollection<object>(FlattenLevelsRooms(value));
-
-    [ObservableProperty] private ObservableCollection<object> _filteredLevelRoomRows = [];
-    [ObservableProperty] private ObservableCollection<CeilingElevOption> _ceilingOptions = [];
-    [ObservableProperty] private ObservableCollection<CeilingElevOption> _floorOptions = [];
-    [ObservableProperty] private IReadOnlyList<ComposerLevelNode> _menuLevelItems = [];
-    [ObservableProperty] private IReadOnlyList<ProjectMenuEntry> _levelMenuEntries = [];
-    [ObservableProperty] private IReadOnlyList<ProjectMenuEntry> _viewsMenuEntries = [];
 
     internal static readonly ProjectSection[] FloorPlansFallbackOrder =
     [
@@ -152,21 +122,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     {
         get => _suppressAnalysisRebind;
         set => _suppressAnalysisRebind = value;
-    }
-
-    /// <summary>
-    /// Calculation results are rebuilt asynchronously, and failures are only logged. The return
-    /// keeps LoadSectionData from also running for that section.
-    /// </summary>
-    private void ReloadCurrentSection()
-    {
-        if (CurrentSection == ProjectSection.CalculationResults)
-        {
-            RebuildAnalysisResultItemsAsync().FireAndForget(_logger, nameof(RebuildAnalysisResultItemsAsync));
-            return;
-        }
-
-        LoadSectionData(CurrentSection);
     }
 
     private bool _suppressSceneChange;

@@ -65,32 +65,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
     private string sceneFooterText = "Until sheets render";
 
     [ObservableProperty]
-    private bool isSceneEnabled;
-
-    /// <summary>
-    /// Selected scope mode while the Project page is showing the active document's levels, scene, and room tree.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasGuidedScopeSelection))]
-    [NotifyPropertyChangedFor(nameof(IsGuidedLevelsRoomsScope))]
-    [NotifyPropertyChangedFor(nameof(IsGuidedSectionBoxScope))]
-    [NotifyPropertyChangedFor(nameof(IsGuidedFullProjectScope))]
-    [NotifyPropertyChangedFor(nameof(GuidedSelectedLevelCount))]
-    [NotifyPropertyChangedFor(nameof(GuidedSelectedRoomCount))]
-    private GuidedExportScope guidedScope = GuidedExportScope.None;
-
-    /// <summary>
-    /// Mirrors the toggle into the current document's workflow state so it survives page changes;
-    /// with no open document the change stays on the view model only.
-    /// </summary>
-    partial void OnIsGuidedWorkflowActiveChanged(bool value)
-    {
-        var state = _documentSessionService.Current?.Workflow;
-        if (state != null)
-            state.IsGuidedWorkflowActive = value;
-    }
-
-    [ObservableProperty]
     private bool isGuidedDesignAreaInteracted;
 
     /// <summary>
@@ -124,9 +98,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
     [ObservableProperty]
     private IReadOnlyList<ProjectMenuEntry> viewsMenuEntries = Array.Empty<ProjectMenuEntry>();
 
-    [ObservableProperty]
-    private bool isFixtureIsolationActive;
-
     [RelayCommand]
     private void ResetAnalysisView()
     {
@@ -155,37 +126,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
             EnsureProjectDataLoaded();
             PrimeLevelComboItemsFromActiveState();
         }
-    }
-
-    [RelayCommand]
-    private async Task SelectSectionBoxScope()
-    {
-        var state = EnsureWorkflowState();
-        state.IsGuidedWorkflowActive = true;
-        GuidedScope = GuidedExportScope.SectionBox;
-        // The section-box export runs before selection listeners are notified, so they see the
-        // state after the export.
-        await ApplyGuidedSectionBoxExportAsync(state, userNotifyOnSuccess: true);
-        NotifyGuidedSelectionChanged();
-    }
-
-    [RelayCommand]
-    private async Task SelectFullProjectScope()
-    {
-        var state = EnsureWorkflowState();
-        state.IsGuidedWorkflowActive = true;
-        GuidedScope = GuidedExportScope.FullProject;
-        // Full-project scope exports everything, so stored level and room picks are replaced with
-        // empty lists before the export runs.
-        state.SelectedLevels = new List<string>();
-        state.SelectedRooms = new List<string>();
-        ClearComboSelections(MenuLevelItems);
-        // The default-style flag is set only for the duration of the export call and cleared
-        // afterwards, so later exports do not inherit it.
-        state.IsFullProjectGuidedDefaultStyle = true;
-        await ApplyGuidedFullProjectExportAsync(state, userNotifyOnSuccess: true);
-        state.IsFullProjectGuidedDefaultStyle = false;
-        NotifyGuidedSelectionChanged();
     }
 
     [RelayCommand]
@@ -266,42 +206,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         var view = _documentSessionService.Current?.Project.ActiveView;
         if (view != null)
             await _viewContext.SelectRevitViewAsync(view);
-    }
-
-    [RelayCommand]
-    private async Task ResetBoundsAsync()
-    {
-        var state = EnsureWorkflowState();
-        await _scene.ResetBoundsToMinAsync(state);
-        // The section box is hidden only after the bounds reset has completed.
-        state.VisibleSectionBox = false;
-        await Task.CompletedTask;
-    }
-
-    [RelayCommand]
-    private void IsolateTreeItem()
-    {
-        // Assumes an open document; with no current session this line throws.
-        _documentSessionService.Current!.Workflow.IsIsolateActive = !_documentSessionService.Current!.Workflow.IsIsolateActive;
-        Refresh();
-    }
-
-    [RelayCommand]
-    private void SelectAllFixtureFilter()
-    {
-        _logger.Debug("ProjectViewModel.SelectAllFixtureCommand.Execute");
-    }
-
-    [RelayCommand]
-    private async Task ResetLightingFixtureVisibility()
-    {
-        await _projectViewHost.ResetLightingFixtureVisibilityAsync();
-    }
-
-    [RelayCommand]
-    private void SelectOnlyFixtureSceneFilter(string? sceneName)
-    {
-        _logger.Debug("ProjectViewModel.SelectOnlyFixtureSceneCommand.Execute: sceneName={SceneName}", sceneName ?? "(null)");
     }
 }
 #endregion Project UI ViewModel

@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.Navigation;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Helpers;
@@ -25,7 +24,6 @@ using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using UI.VisualLighting.Services.Data;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

@@ -15,32 +15,17 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Warp.Storage;
-using Revit.Utilities.Lighting.Parameters;
-using Revit.Utilities.Analysis.Lighting.FootCandle.Filters;
-using Revit.Utilities.Analysis.Lighting.FootCandle.Results;
-using Revit.Utilities.Analysis.Common;
-using Revit.Utilities.Analysis.Lighting.FootCandle.Exposure;
-using Revit.Utilities.Analysis.Lighting.FootCandle.Overlay;
-using Revit.Utilities.Visual.Display;
-using Revit.Utilities.Visual.OverrideGraphic;
 using Revit.Utilities.Visual.ViewComposition;
 using System.Windows.Controls;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Features.Analysis;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Core.Abstractions;
-using UI.VisualLighting.Features.Project.Bootstrap;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.Services;
-using UI.VisualLighting.Hosts;
 using UI.VisualLighting.Models;
 using UI.VisualLighting.Services.Analysis;
-using UI.VisualLighting.Services.Common;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Settings;
-using UI.VisualLighting.Services.State;
 using IO = System.IO;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
@@ -136,17 +121,9 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             this.DisplayReferencedLevelHeight();
             ((IAsyncRelayCommand)this.SetReferenceLevelsCommand).NotifyCanExecuteChanged();
         }
+
         #endregion
-
         #region Tasks
-
-        public async Task LoadAsync()
-        {
-            // The overlay type is passed only in overlay display mode and is null otherwise.
-            // Validated is false because this is a fresh request.
-            await this.LoadAsync(mode: this._analysisSelection.AnalysisMode, analysisDisplayMode: this._analysisSelection.AnalysisDisplayMode,
-                overlayType: (this._analysisSelection.AnalysisDisplayMode == AnalysisDisplayMode.Overlay) ? this._analysisSelection.OverlayVisualType : null, validated: false);
-        }
 
         private async Task LoadAsync(
             string? mode = "POINT",
@@ -180,30 +157,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 this._loadCoordinator.DeferredLoadPending = false;
                 await LoadAsync().ConfigureAwait(false);
             }
-        }
-
-        private async Task LoadDeferredProjectSessionAsync()
-        {
-            // A pending deferred load takes priority. An active load needs nothing more, since its
-            // own completion picks up any deferral.
-            if (this._loadCoordinator.DeferredLoadPending)
-            {
-                this._loadCoordinator.DeferredLoadPending = false;
-                await LoadAsync();
-                return;
-            }
-            if (this._loadCoordinator.InProgress)
-            {
-                return;
-            }
-            // An empty scene backed by a saved designer document needs a full load; otherwise
-            // refreshing the analysis data is enough.
-            if (this._sceneItems.Count == 0 && this._importVm.Value.HasSavedDesignerDocument)
-            {
-                await LoadAsync();
-                return;
-            }
-            await RefreshAnalysisDataAsync();
         }
 
         private async Task SetFixtureFamilyDemolishedAsync(object? parameter)

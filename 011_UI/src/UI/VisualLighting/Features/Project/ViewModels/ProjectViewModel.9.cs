@@ -19,27 +19,13 @@ using Microsoft.Extensions.Logging;
 using Autodesk.Revit.UI.Events;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Common.Messages;
-using UI.VisualLighting.Features.Project.Fixtures;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Parameters;
-using UI.VisualLighting.Features.Project.Utilities.Geometry;
-using UI.VisualLighting.Features.Project.Views.Controls;
-using UI.VisualLighting.Features.VisualStyle.ViewModels;
-using UI.VisualLighting.Features.VisualStyle.Views;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Analysis;
-using UI.VisualLighting.Services.Analysis.ResultLoader;
-using UI.VisualLighting.Services.DataManagement;
-using UI.VisualLighting.Services.FixtureScene;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Results;
-using UI.VisualLighting.Services.SceneSync;
-using UI.VisualLighting.Services.Validation;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using Revit.Utilities.Revit;
-using Revit.GeometryConversion;
 using IoPath = System.IO.Path;
 using System.Diagnostics;
 
@@ -135,48 +121,6 @@ public sealed partial class ProjectViewModel
 
         if (newHiddenIds != null)
             _dollhouseHiddenIds = newHiddenIds;
-    }
-
-    private async Task ApplyCurrentStateToViewAsync(long viewIdValue)
-    {
-        if (viewIdValue < 0L)
-            return;
-
-        var viewId = viewIdValue.FromLong();
-        var renderAnalysisDisplay = ShouldRenderAnalysisDisplayForCurrentSection;
-
-        if (_sceneItems.Count > 0 && ShouldApplySceneSelection())
-            await ApplySceneSelectionToViewAsync(viewId, renderAnalysisDisplay);
-
-        await ApplyCurrentDollhouseModeToViewAsync(viewId);
-
-        if (renderAnalysisDisplay)
-            await ApplyCurrentAnalysisDisplayToViewAsync(viewId);
-        else
-            await ClearAnalysisDisplayFromViewAsync(viewId);
-    }
-
-    // Apply scene filtering to the Revit view matching the current navigation mode:
-    //   Floor plans tab → active document view
-    //   Other tabs      → SessionWorkingViewId
-    private async Task ApplySceneSelectionAsync()
-    {
-        if (!ShouldApplySceneSelection())
-            return;
-
-        if (IsFloorPlansMode)
-        {
-            var activeViewId = await GetActiveDocumentViewIdAsync();
-            if (activeViewId != null)
-                await ApplySceneSelectionToViewAsync(activeViewId, restoreAnalysisDisplay: true);
-        }
-        else
-        {
-            var sessionViewIdValue = _viewService.SessionWorkingViewId;
-            var sessionViewId = sessionViewIdValue >= 0L ? sessionViewIdValue.FromLong() : null;
-            if (sessionViewId != null)
-                await ApplySceneSelectionToViewAsync(sessionViewId, restoreAnalysisDisplay: true);
-        }
     }
 
     private async Task ApplySelectedFixtureSceneToSessionViewAsync()

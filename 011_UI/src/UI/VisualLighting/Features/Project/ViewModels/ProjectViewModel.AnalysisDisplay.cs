@@ -7,12 +7,10 @@ using Autodesk.Revit.UI;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common.Constants;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Presentation;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.Services.UI;
 using UI.VisualLighting.Features.Project.Services.Lighting;
-using UI.VisualLighting.Features.Project.Services.Access;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Loading;
 using UI.VisualLighting.Services.Revit;
@@ -62,30 +60,6 @@ public sealed partial class ProjectViewModel
     private Task RefreshOrClearAnalysisDisplayForCurrentSectionAsync()
     {
         return RefreshAnalysisDisplayForCurrentBoundsAsync();
-    }
-
-    /// <summary>
-    /// Refreshes the active analysis display for the current display bounds.
-    /// </summary>
-    private Task RefreshAnalysisDisplayForCurrentBoundsAsync()
-    {
-        // One bounds entry is built per level, with its scope type taken from that level's section
-        // display mode.
-        var boundsList = _allLevels
-            .Select(l => new SectionBounds
-            {
-                ScopeType = AnalysisDisplayBoundsPolicy.ScopeTypeFor(GetSectionDisplayMode(l)),
-                LevelName = l.LevelName,
-                MinX      = l.BoundsMinX,  MaxX = l.BoundsMaxX,
-                MinY      = l.BoundsMinY,  MaxY = l.BoundsMaxY,
-                MinZ      = l.BoundsMinZ,  MaxZ = l.BoundsMaxZ
-            })
-            .ToList();
-
-        return _analysisDisplayService.RefreshForCurrentBoundsAsync(
-            _viewService.SessionWorkingViewId,
-            boundsList,
-            _documentSessionService.GlobalAnalysisDisplayMode);
     }
 
     /// <summary>
@@ -168,38 +142,6 @@ public sealed partial class ProjectViewModel
             .ToList();
 
         await _analysisDisplayService.ClearDisplayToViewAsync(viewId, files => ResolveIesFolder(files?.ViewName), boundsList);
-    }
-
-    /// <summary>
-    /// Reads the persisted global analysis display mode from the document session
-    /// ("Hide Result"/"Heat Map"/points) and aligns the in-memory analysis flags with it.
-    /// </summary>
-    private void ApplyAnalysisDisplayModeFromSession()
-    {
-        var mode = _documentSessionService.GlobalAnalysisDisplayMode;
-        // A blank mode leaves the current flags unchanged rather than defaulting to points.
-        if (string.IsNullOrWhiteSpace(mode))
-            return;
-
-        bool nextIsHideCalculationResults = mode == "Hide Result";
-        bool nextIsHeatMap = mode == "Heat Map";
-        // A null heat map flag counts as false here, so a change from null to false raises no
-        // notifications.
-        bool changed = _isHideCalculationResults != nextIsHideCalculationResults
-            || _isHeatMap.GetValueOrDefault() != nextIsHeatMap;
-
-        _isHideCalculationResults = nextIsHideCalculationResults;
-        // In Hide Result mode the previous heat map choice is kept, so showing results again
-        // returns to the mode the user had before.
-        _isHeatMap = nextIsHideCalculationResults ? _isHeatMap : nextIsHeatMap;
-
-        if (!changed)
-            return;
-
-        OnPropertyChanged(nameof(AnalysisDisplayMode));
-        OnPropertyChanged(nameof(AnalysisIsPoints));
-        OnPropertyChanged(nameof(AnalysisIsHeatMap));
-        OnPropertyChanged(nameof(AnalysisIsHideResult));
     }
 
     /// <summary>

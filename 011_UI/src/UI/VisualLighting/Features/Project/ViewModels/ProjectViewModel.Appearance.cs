@@ -45,32 +45,6 @@ public sealed partial class ProjectViewModel
         }
     }
 
-    /// <summary>Phase-aware label for the demolished/excluded filter shown in the Fixture Filter menu.</summary>
-    public string HideDemolishedLabel => UsePhasing ? "Hide Demolished Lights" : "Hide Excluded Lights";
-
-    /// <summary>Phase-aware tooltip for the demolished/excluded filter.</summary>
-    public string HideDemolishedDescription => UsePhasing ? "Hide replaced/demolished lights" : "Hide replaced/excluded lights";
-
-    /// <summary>Toggle — hides fixtures of the active mode whose photometry file is missing or has <c>FILE_NOT_FOUND</c>.
-    /// Delegates to <see cref="ProjectFixtureAppearance"/>.</summary>
-    public bool HideGenericPhotometry
-    {
-        get => _appearanceService.HideGenericPhotometry;
-        set
-        {
-            if (_appearanceService.HideGenericPhotometry == value) return;
-            _appearanceService.ApplyHideGenericPhotometry(value);
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(HasActiveFixtureFilters));
-            OnPropertyChanged(nameof(HasActiveFilter));
-            OnPropertyChanged(nameof(FixtureEmptyStateText));
-            FilterLightingFixtures();
-            // Applying the setting to the Revit view runs without being awaited; failures are only
-            // logged, so the setter returns before the view has changed.
-            ApplyHideFixturesWithoutIesToActiveViewAsync(value).FireAndForget(_logger, nameof(ApplyHideFixturesWithoutIesToActiveViewAsync));
-        }
-    }
-
     /// <summary>True when any lighting fixture filter (demolished, generic photometry, or fixture search) is active.</summary>
     public bool HasActiveFixtureFilters
     {

@@ -11,15 +11,9 @@ namespace UI.VisualLighting.Features.Project.ViewModels
     using Autodesk.Revit.DB.Visual;
     using global::UI.VisualLighting.Common.Items;
     using global::UI.VisualLighting.Features.Project.Application;
-    using global::UI.VisualLighting.Features.Project.Contracts;
-    using global::UI.VisualLighting.Features.Project.Platform;
-    using global::UI.VisualLighting.Features.Project.Ports;
-    using global::UI.VisualLighting.Features.Project.Scene;
     using global::UI.VisualLighting.Helpers;
     using global::UI.VisualLighting.Services;
     using global::UI.VisualLighting.Features.Export.Interfaces;
-    using global::UI.VisualLighting.Features.Shared.Threading;
-    using global::UI.VisualLighting.Localization;
     using ServiceModel = global::UI.VisualLighting.Services.Models;
     using ServiceInterfaces = global::UI.VisualLighting.Services.Interfaces;
     using UI = global::UI;
@@ -68,12 +62,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             (BuiltInCategory)(-2009609),
             BuiltInCategory.OST_TelephoneDevices
         };
-
-        /// <summary>
-        /// Built once per AppDomain from the recommended on and off sets; the result is shared by
-        /// all instances.
-        /// </summary>
-        private static readonly Dictionary<BuiltInCategory, VisibilityMode> RecommendationDefaultModes = BuildRecommendationDefaults();
 
         [ObservableProperty]
         private bool _isSelectionFilterActive;
@@ -150,16 +138,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             get { return this.toggleSelectionFilterCommand ?? (this.toggleSelectionFilterCommand = new AsyncRelayCommand(this.ToggleSelectionFilterAsync)); }
         }
 
-        /// <summary>
-        /// Collapses the family section so the new category opens collapsed, then shows the new
-        /// category's guided recommendation mode.
-        /// </summary>
-        partial void OnSelectedCategoryChanged(RevitCategoryDisplayItem value)
-        {
-            this.FamilySectionExpanded = false;
-            this.SyncSelectedCategoryModeFromGuidedRecommendation();
-        }
-
         partial void OnSearchTextChanged(string value)
         {
             // A search box cleared while a selection filter is active also drops the stored
@@ -195,26 +173,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             // Not awaited; errors are only logged, so a failed switch leaves SelectedView showing
             // the requested view.
             this.SwitchToViewAsync(value).FireAndForget(this._logger, "SwitchToViewAsync");
-        }
-
-        /// <summary>
-        /// The summary is refreshed only when loading ends, so counts are not recomputed from a
-        /// half-filled list.
-        /// </summary>
-        partial void OnIsLoadingChanged(bool value)
-        {
-            if (!value)
-            {
-                this.NotifyOptimizationSummaryChanged();
-            }
-        }
-
-        partial void OnIsComplexityCalculatingChanged(bool value)
-        {
-            if (!value)
-            {
-                this.NotifyOptimizationSummaryChanged();
-            }
         }
 
         partial void OnIsSelectionFilterActiveChanged(bool value)

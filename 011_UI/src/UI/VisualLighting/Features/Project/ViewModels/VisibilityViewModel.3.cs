@@ -527,66 +527,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             UpdateHasVisibilityChanges();
         }
 
-        public async Task PushPresetToRevitAsync(
-            HashSet<BuiltInCategory> toHideBics,
-            HashSet<BuiltInCategory> toShowBics)
-        {
-            // With no open document nothing is scheduled and no Revit operation is begun.
-            if (DocumentManager.Instance?.CurrentDocument == null) return;
-
-            var uiApp = new UIApplication(DocumentManager.Instance.CurrentDocument.Application
-                ?? throw new InvalidOperationException("Revit application context unavailable."));
-
-            BeginRevitOperation();
-
-            // The work is deferred to the Idling event because Revit accepts model changes only
-            // from its own API context. The handler detaches itself first, so it runs at most
-            // once.
-            uiApp.Idling += Idling;
-
-            void Idling(object? s, IdlingEventArgs a)
-            {
-                uiApp.Idling -= Idling; // one-shot
-
-                var uiDoc = uiApp.ActiveUIDocument;
-                var doc = uiDoc?.Document;
-
-                // If the document or target view has gone by the time Revit is idle, the preset is
-                // dropped without changes.
-                if (doc is null) return;
-
-                var view = ResolvePresetTargetView(doc, uiDoc, null);
-                if (view is null) return;
-
-                _logger.LogDebug("[VISIBILITY] Applying preset to viewId={ViewId} show={ShowCount} hide={HideCount}",
-                    RevitIdHelper.GetRevitIdValue(view.Id), toShowBics.Count, toHideBics.Count);
-
-                // Hides are applied before shows inside one transaction, so a category present in
-                // both sets ends up shown and the whole preset is undone together if the
-                // transaction fails.
-                RevitTransaction.Run(doc, "Apply Visibility Preset", () =>
-                {
-                    foreach (var bicLong in toHideBics)
-                    {
-                        VisibilityRevitService.TrySetCategoryHidden(
-                            view,
-                            RevitIdHelper.FromLong((long)bicLong),
-                            hide: true);
-                    }
-
-                    foreach (var bicLong in toShowBics)
-                    {
-                        _ = VisibilityRevitService.TrySetCategoryHidden(
-                            view,
-                            RevitIdHelper.FromLong((long)bicLong),
-                            hide: false); // show
-
-                    }
-                }, _logger);
-            }
-
-        }
-
         public void RestoreVisibilityToUI()
         {
             // 1. Get original visibility from DB

@@ -1,9 +1,7 @@
 using Autodesk.Revit.DB;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Features.Analysis;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
@@ -14,13 +12,9 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Autodesk.Revit.UI;
 using System.Threading.Tasks;
-using UI.VisualLighting.Features.Project.Model;
 using UI.VisualLighting.Features.Project;
-using UI.VisualLighting.Features.Project.PlanOptimize;
-using UI.VisualLighting.Features.Project.RecommendationTags;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using UI.VisualLighting.Shared.Interfaces;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Features.Export.Interfaces;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Navigation;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 

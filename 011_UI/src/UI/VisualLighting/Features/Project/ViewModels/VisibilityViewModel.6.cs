@@ -13,12 +13,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using UI.Theme;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Features.Project.ViewModels;
-using UI.VisualLighting.Features.Serialization.Services;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 

@@ -7,23 +7,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using UI.VisualLighting.Common.Data;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Export.Interfaces;
 using UI.VisualLighting.Features.Project.Application;
-using UI.VisualLighting.Infrastructure.Settings;
-using UI.VisualLighting.Infrastructure.UI.Dialogs;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Export;
-using UI.VisualLighting.Services.Filtering;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Lighting;
-using UI.VisualLighting.Services.RevitContext;
-using UI.VisualLighting.Services.Settings;
-using UI.VisualLighting.Services.UI;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Infrastructure.Updates;
-using UI.VisualLighting.UI.Utilities;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

@@ -4,90 +4,19 @@ using CommunityToolkit.Mvvm.Input;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Display;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Export.Interfaces;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Infrastructure.Persistence;
-using UI.VisualLighting.Infrastructure.WPF;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.V2;
-using UI.VisualLighting.Services.V2.Eligibility;
-using UI.VisualLighting.Services.V2.Presets;
-using UI.VisualLighting.Services.V2.Serialization;
 
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 public sealed partial class VisibilityViewModel : ObservableObject, IFilterViewModel, IUiDocumentStateReset, IRequiresExternalEventInit, IExportVisibilityContext
 {
-    private static readonly HashSet<BuiltInCategory> RecommendedOnCategories = new()
-    {
-        BuiltInCategory.OST_Walls,
-        BuiltInCategory.OST_Floors,
-        BuiltInCategory.OST_Ceilings,
-        BuiltInCategory.OST_Roofs,
-        BuiltInCategory.OST_Columns,
-        BuiltInCategory.OST_StructuralColumns,
-        BuiltInCategory.OST_StructuralFraming,
-        BuiltInCategory.OST_StructuralFoundation,
-        BuiltInCategory.OST_Windows,
-        BuiltInCategory.OST_CurtainWallPanels,
-        BuiltInCategory.OST_CurtainWallMullions,
-        (BuiltInCategory)(-2000090),
-        BuiltInCategory.OST_Site,
-        BuiltInCategory.OST_Topography,
-    };
-
-    private static readonly HashSet<BuiltInCategory> RecommendedOffCategories = new()
-    {
-        BuiltInCategory.OST_Entourage,
-        BuiltInCategory.OST_Planting,
-        BuiltInCategory.OST_PlumbingFixtures,
-        BuiltInCategory.OST_MechanicalEquipment,
-        BuiltInCategory.OST_PipeCurves,
-        BuiltInCategory.OST_PipeFitting,
-        BuiltInCategory.OST_PipeAccessory,
-        BuiltInCategory.OST_DuctCurves,
-        BuiltInCategory.OST_DuctFitting,
-        BuiltInCategory.OST_DuctAccessory,
-        BuiltInCategory.OST_CableTray,
-        BuiltInCategory.OST_Conduit,
-        BuiltInCategory.OST_ElectricalEquipment,
-        BuiltInCategory.OST_Sprinklers,
-        (BuiltInCategory)(-2009609),
-        BuiltInCategory.OST_TelephoneDevices,
-    };
 
     private static readonly IReadOnlyDictionary<BuiltInCategory, VisibilityMode> RecommendationDefaultModes = BuildRecommendationDefaults();
-
-    [ObservableProperty]
-    private bool _isNot3DView;
-
-    [ObservableProperty]
-    private bool _isSelectionFilterActive;
-
-    [ObservableProperty]
-    private bool _hasVisibilityChanges;
-
-    [ObservableProperty]
-    private bool _hasVisualDesignerDocument;
-
-    [ObservableProperty]
-    private string _filterLabel;
-
-    [ObservableProperty]
-    private string _isolateMenuLabel;
-
-    [ObservableProperty]
-    private string _resetIsolationMenuLabel;
-
-    [ObservableProperty]
-    private bool _isIsolationMenuVisible;
-
-    [ObservableProperty]
-    private string _viewMaterialsMenuLabel;
 
     private bool CanReviewCategoryModeChange(RevitCategoryDisplayItem category)
     {
@@ -144,35 +73,6 @@ public sealed partial class VisibilityViewModel : ObservableObject, IFilterViewM
         SyncSelectedCategoryModeFromGuidedRecommendation();
     }
 
-    partial void OnSearchTextChanged(string? value)
-    {
-        // Clearing the search text while a selection filter is active also drops the captured
-        // category and type sets and deselects in Revit, so an empty search box always ends
-        // selection filtering.
-        if (IsSelectionFilterActive && string.IsNullOrEmpty(value))
-        {
-            _selectedCategories = new HashSet<BuiltInCategory>();
-            _selectedTypeIds = new HashSet<long>();
-            IsSelectionFilterActive = false;
-            // Fire-and-forget: the Revit deselection runs without awaiting, and any failure is
-            // logged under the method name instead of reaching the property setter.
-            DeselectAllInRevitAsync().FireAndForget(_log, nameof(DeselectAllInRevitAsync));
-        }
-        // HasActiveFilter is computed from search text, selection filtering and visibility
-        // changes, so each of those change handlers raises it by name.
-        OnPropertyChanged("HasActiveFilter");
-        QueueSearchFilterRefreshAsync().FireAndForget(_log, nameof(QueueSearchFilterRefreshAsync));
-    }
-
-    partial void OnSelectedViewChanged(ViewItem? value)
-    {
-        // A null selection does not trigger a view switch.
-        if (value == null)
-            return;
-
-        SwitchToViewAsync(value).FireAndForget(_log, nameof(SwitchToViewAsync));
-    }
-
     partial void OnIsLoadingChanged(bool value)
     {
         // Preset state and the optimization summary are recomputed only when loading finishes, not
@@ -193,16 +93,6 @@ public sealed partial class VisibilityViewModel : ObservableObject, IFilterViewM
             UpdatePresetStateFromCategoryModes();
             NotifyOptimizationSummaryChanged();
         }
-    }
-
-    partial void OnIsSelectionFilterActiveChanged(bool value)
-    {
-        OnPropertyChanged("HasActiveFilter");
-    }
-
-    partial void OnHasVisibilityChangesChanged(bool value)
-    {
-        OnPropertyChanged("HasActiveFilter");
     }
 
     private void ApplyLightingRecommendationFilterMode()

@@ -12,14 +12,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using UI.Theme;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Project.Helpers;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Features.Project.ViewModels;
-using UI.VisualLighting.Features.Serialization.Services;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 
@@ -68,37 +64,6 @@ public sealed partial class VisibilityViewModel
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to restore category visibility in Revit view");
-        }
-        finally { _visibilityBatchLock.Release(); }
-    }
-
-    async Task PushPresetToRevitAsync(
-        HashSet<BuiltInCategory> presetOn,
-        HashSet<BuiltInCategory> presetOff)
-    {
-        var toShow = _allCategories
-            .Where(c => presetOn.Contains(c.BuiltInCategory))
-            .Select(c => c.CategoryId).ToList();
-
-        var toHide = _allCategories
-            .Where(c => presetOff.Contains(c.BuiltInCategory))
-            .Select(c => c.CategoryId).ToList();
-
-        await _visibilityBatchLock.WaitAsync();
-        try
-        {
-            var targetViewId = WorkingViewElementId;
-            await _externalEventRunner.RunAsync(app =>
-            {
-                _viewVisibilityManipulator.SetCategoryVisibility(
-                    app.ActiveUIDocument.Document, toShow, toHide, targetViewId);
-            });
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Failed to apply visibility preset to Revit view");
-            // After a failed push the change flag is cleared on the UI thread.
-            await UIThread.GetDispatcher().InvokeAsync(() => HasVisibilityChanges = false);
         }
         finally { _visibilityBatchLock.Release(); }
     }

@@ -16,38 +16,12 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using UI.VisualLighting.Common.Commands;
 using UI.VisualLighting.Common.Filtering;
-using UI.VisualLighting.Common.Images;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Core;
-using UI.VisualLighting.Features.LightDesigner.Models;
-using UI.VisualLighting.Features.LightDesigner.Revit;
-using UI.VisualLighting.Features.Project.Commands;
-using UI.VisualLighting.Features.Project.Commands.Revit;
-using UI.VisualLighting.Features.Project.Commands.Revit.API;
-using UI.VisualLighting.Features.Project.Commands.Revit.NonActive;
-using UI.VisualLighting.Features.Project.Services;
-using UI.VisualLighting.Features.Project.Services.ColourScheme;
-using UI.VisualLighting.Features.Project.Services.PDF;
-using UI.VisualLighting.Features.Project.Services.PhaseCreate;
-using UI.VisualLighting.Features.Project.Services.PhaseFilter;
-using UI.VisualLighting.Features.Project.Services.PointCloud;
-using UI.VisualLighting.Features.Project.Windows;
-using UI.VisualLighting.Features.Project.Services.VisibilitySetting;
 using UI.VisualLighting.Features.Export.ViewModels;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Export.Commands;
-using UI.VisualLighting.Infrastructure.Abstractions;
-using UI.VisualLighting.Infrastructure;
-using UI.VisualLighting.Infrastructure.Revit;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Filtering;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.RevitViewState;
-using UI.VisualLighting.Services.VisibilityImpact;
-using UI.VisualLighting.Services.VisibilityPresets;
-using UI.VisualLighting.Features.Project.Services.VisibilityPresets;
 using Revit.Utilities.Revit;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Helpers;
@@ -62,51 +36,8 @@ namespace UI.VisualLighting.Features.Project.ViewModels
     /// <summary>ViewModel for the Visibility / Graphics management feature.</summary>
     public sealed partial class VisibilityViewModel : ObservableObject, IFilterViewModel, IUiDocumentStateReset, IExportVisibilityContext
     {
+
         #region Undo / Restore State
-
-        /// <summary>
-        /// Copies the saved visibility back onto the panel items, then drops the snapshot so a
-        /// second call does nothing.
-        /// </summary>
-        private void RestoreVisibilityToUI()
-        {
-            if (_savedCategoryVisibility == null)
-                return;
-
-            // Toggle handling is suppressed while items are set, so restoring values here does not
-            // push each change back to the model.
-            using (SuppressScope.Begin(() => _suppressToggle, value => _suppressToggle = value))
-            {
-                foreach (var cat in _allCategories)
-                {
-                    // Categories and types missing from the snapshot keep their current
-                    // visibility. Family items are not restored directly.
-                    if (_savedCategoryVisibility.TryGetValue(cat.CategoryId, out var catVisible))
-                        cat.IsVisible = catVisible;
-
-                    foreach (var family in cat.Children)
-                    {
-                        foreach (var type in family.Children)
-                        {
-                            // The type snapshot may be null while the category snapshot exists;
-                            // only category values are restored then.
-                            if (_savedTypeVisibility != null &&
-                                _savedTypeVisibility.TryGetValue(type.FamilyTypeId, out var typeVisible))
-                            {
-                                type.IsVisible = typeVisible;
-                            }
-                        }
-                    }
-                }
-            }
-
-            // Both snapshots are cleared before change flags and the summary are recomputed, so
-            // the recomputation sees no pending restore.
-            _savedCategoryVisibility = null;
-            _savedTypeVisibility = null;
-            UpdateHasVisibilityChanges();
-            NotifyOptimizationSummaryChanged();
-        }
 
         /// <summary>
         /// Writes the preset as category-level commands (no family, type or instance id) to the

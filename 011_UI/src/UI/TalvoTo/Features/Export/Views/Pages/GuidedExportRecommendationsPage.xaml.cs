@@ -1,9 +1,9 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using UI.TalvoTo.Features.Project.ViewModels;
-using UI.TalvoTo.Helpers;
-using UI.TalvoTo.Services.Interfaces;
+using UI.VisualLighting.Features.Project.ViewModels;
+using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.TalvoTo.Features.Export.Views.Pages
 {

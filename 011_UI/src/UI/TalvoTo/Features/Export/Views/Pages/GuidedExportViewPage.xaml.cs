@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using UI.TalvoTo.Features.Export.ViewModels;
-using UI.TalvoTo.Helpers;
-using UI.TalvoTo.Services.Interfaces;
+using UI.VisualLighting.Features.Export.ViewModels;
+using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.TalvoTo.Features.Export.Views.Pages
 {

@@ -11,6 +11,8 @@ namespace UI.VisualLighting.Features.Log.Views.Pages
     /// </summary>
     public sealed partial class LogPage : Page
     {
+        public ObservableLogger ViewModel { get; }
+
         /// <summary>
         /// The page shows the shared logger's entries by binding to it as its view model, so it
         /// keeps no log state of its own.

@@ -11,11 +11,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 
 public sealed partial class AnalysisResultsPage : Page
 {
-    public bool IsGuidedHost
-    {
-        get => (bool)GetValue(IsGuidedHostProperty);
-        set => SetValue(IsGuidedHostProperty, value);
-    }
 
     static AnalysisResultsPage()
     {
@@ -36,15 +31,6 @@ public sealed partial class AnalysisResultsPage : Page
 
         themeWatcherService.Watch(this);
         Loaded += OnLoaded;
-    }
-
-    private void OnLoaded(object sender, RoutedEventArgs e)
-    {
-        // The page manages its own scrolling, so the outer ScrollViewer's vertical bar is turned
-        // off to avoid a second scrollbar.
-        this.SetAncestorScrollViewerVerticalScrollBarVisibility(ScrollBarVisibility.Disabled);
-        UpdateHostMode();
-        Dispatcher.InvokeAsync(UpdateHostMode, System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
     private void UpdateHostMode()

@@ -26,17 +26,6 @@ public sealed partial class AnalysisResultsPage
         set => SetValue(IsGuidedHostProperty, value);
     }
 
-    public AnalysisResultsPage(
-        ProjectViewModel viewModel,
-        IThemeWatcherService themeWatcherService)
-    {
-        ViewModel = viewModel;
-        DataContext = this;
-        InitializeComponent();
-        themeWatcherService.Watch(this);
-        Loaded += OnLoaded;
-    }
-
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         // Disables the outer scroll bar so the page's own lists scroll instead of the whole host
@@ -46,10 +35,5 @@ public sealed partial class AnalysisResultsPage
         // Checked again at Loaded priority because the guided export host may finish wiring its
         // visual tree after this page's Loaded fires; the first check alone could miss it.
         Dispatcher.InvokeAsync(UpdateHostMode, System.Windows.Threading.DispatcherPriority.Loaded);
-    }
-
-    private void UpdateHostMode()
-    {
-        IsGuidedHost = this.FindAncestor<GuidedExportPage>() is not null;
     }
 }

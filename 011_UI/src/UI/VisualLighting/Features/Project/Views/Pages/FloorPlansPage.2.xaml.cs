@@ -1,6 +1,6 @@
 using System.Windows;
 using Page = System.Windows.Controls.Page;
-using UI.VisualLighting.Features.Project.FloorPlans;
+using UI.TalvoTo.Features.Project.FloorPlans;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;

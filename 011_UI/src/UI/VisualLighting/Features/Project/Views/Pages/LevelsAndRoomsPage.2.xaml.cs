@@ -25,12 +25,6 @@ public sealed partial class LevelsAndRoomsPage : Page, IPreparesForNavigationAwa
     /// </summary>
     private static readonly VirtualizationCacheLength DragTreeCacheLength = new(12, 12);
 
-    public bool IsGuidedHost
-    {
-        get => (bool)GetValue(IsGuidedHostProperty);
-        set => SetValue(IsGuidedHostProperty, value);
-    }
-
     public bool IsTreeCacheExpandedForDrag
     {
         get => (bool)GetValue(IsTreeCacheExpandedForDragProperty);
@@ -65,18 +59,6 @@ public sealed partial class LevelsAndRoomsPage : Page, IPreparesForNavigationAwa
 
         themeWatcherService.Watch(this);
         Loaded += OnLoaded;
-    }
-
-    private void OnLoaded(object sender, RoutedEventArgs e)
-    {
-        this.SetAncestorScrollViewerVerticalScrollBarVisibility(ScrollBarVisibility.Disabled);
-        UpdateHostMode();
-        Dispatcher.InvokeAsync(UpdateHostMode, System.Windows.Threading.DispatcherPriority.Loaded);
-    }
-
-    private void UpdateHostMode()
-    {
-        IsGuidedHost = this.FindAncestor<GuidedExportPage>() is not null;
     }
 
     public void PrepareForNavigationAway()

@@ -23,17 +23,6 @@ public sealed partial class LevelsAndRoomsPage : IPreparesForNavigationAway
         set => SetValue(IsGuidedHostProperty, value);
     }
 
-    public LevelsAndRoomsPage(
-        ProjectViewModel viewModel,
-        IThemeWatcherService themeWatcherService)
-    {
-        ViewModel = viewModel;
-        DataContext = this;
-        InitializeComponent();
-        themeWatcherService.Watch(this);
-        Loaded += OnLoaded;
-    }
-
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         this.SetAncestorScrollViewerVerticalScrollBarVisibility(ScrollBarVisibility.Disabled);
@@ -46,13 +35,6 @@ public sealed partial class LevelsAndRoomsPage : IPreparesForNavigationAway
     private void UpdateHostMode()
     {
         IsGuidedHost = this.FindAncestor<GuidedExportPage>() is not null;
-    }
-
-    public void PrepareForNavigationAway()
-    {
-        // Collapses the page content before leaving so it is not left visible during the
-        // transition.
-        NavigationAwayPreparation.CollapsePageContent(this);
     }
 
     private void OnLevelsRoomsListPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)

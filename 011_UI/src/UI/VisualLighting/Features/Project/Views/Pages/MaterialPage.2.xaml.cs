@@ -9,17 +9,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 
 public sealed partial class MaterialPage : System.Windows.Controls.Page
 {
-    public MaterialPage(MaterialViewModel viewModel, IThemeWatcherService themeWatcherService)
-    {
-        ViewModel = viewModel;
-        DataContext = this;
-
-        // Unlike the other pages, the theme watcher is attached before InitializeComponent runs.
-        themeWatcherService.Watch(this);
-        InitializeComponent();
-
-        Loaded += OnLoaded;
-    }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {

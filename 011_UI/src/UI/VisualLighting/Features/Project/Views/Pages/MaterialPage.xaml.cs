@@ -19,9 +19,4 @@ public sealed partial class MaterialPage
         InitializeComponent();
         Loaded += OnLoaded;
     }
-
-    private void OnLoaded(object sender, RoutedEventArgs e)
-    {
-        this.SetAncestorScrollViewerVerticalScrollBarVisibility(ScrollBarVisibility.Disabled);
-    }
 }

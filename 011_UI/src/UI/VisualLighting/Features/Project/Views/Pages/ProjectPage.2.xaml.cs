@@ -8,7 +8,7 @@ using System.ComponentModel;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Features.Project.Views.Pages;
-using UI.VisualLighting.Features.Project.FloorPlans;
+using UI.TalvoTo.Features.Project.FloorPlans;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Services.Interfaces;
 using Wpf.Ui.Abstractions;
@@ -19,10 +19,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 
 public partial class ProjectPage : Page, IPreparesForNavigationAway
 {
-    private readonly RotateTransform _viewsChevronRotate = new RotateTransform(180);
-    private readonly RotateTransform _floorChevronRotate = new RotateTransform(180);
-    private readonly RotateTransform _ceilingChevronRotate = new RotateTransform(180);
-    private readonly RotateTransform _analysisChevronRotate = new RotateTransform(180);
 
     public ProjectPage(
         ProjectViewModel viewModel,
@@ -59,80 +55,6 @@ public partial class ProjectPage : Page, IPreparesForNavigationAway
 
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
-    }
-
-    public MaterialViewModel MaterialViewModel => _materialViewModel;
-    public VisibilityViewModel VisibilityViewModel => _visibilityViewModel;
-    public FloorPlansViewModel FloorPlansViewModel => _floorPlansViewModel;
-
-    private void OnLoaded(object sender, RoutedEventArgs e)
-    {
-        this.SetAncestorScrollViewerVerticalScrollBarVisibility(ScrollBarVisibility.Disabled);
-
-        _visibilityViewModel.SwitchToMaterialsRequested += ViewModel.SwitchToMaterials;
-        InternalNav.Navigating += OnInternalNavNavigating;
-        InternalNav.Navigated += OnInternalNavNavigated;
-        ViewModel.PropertyChanged += OnVmPropertyChanged;
-        _floorPlansViewModel.PropertyChanged += OnFloorPlansVmPropertyChanged;
-
-        // This runs before the tab sync below, so any pending import subpage is in place before
-        // the first navigation picks a page.
-        ViewModel.PrimePendingImportSubpageForProjectShell();
-
-        // Sync the internal NavigationView with the level filter that was already set.
-        var initialFilter = GetVisibleFilterOrFirst(ViewModel.LevelFilter);
-        if (initialFilter != null && ViewModel.LevelFilter != initialFilter)
-        {
-            // The flag stops OnVmPropertyChanged from queuing a second navigation while the filter
-            // is set here, since this method navigates itself just below.
-            _suppressNavSync = true;
-            ViewModel.LevelFilter = initialFilter;
-            _suppressNavSync = false;
-        }
-        var pageType = GetVisiblePageTypeForFilter(initialFilter ?? ViewModel.LevelFilter);
-        if (pageType != null)
-            InternalNav.Navigate(pageType);
-        UpdateHeaderToolbar();
-        // Posted at Loaded priority so the menu items exist and have their final state before the
-        // loading accents are applied.
-        _ = Dispatcher.InvokeAsync(UpdateProjectTabLoadingAccent, System.Windows.Threading.DispatcherPriority.Loaded);
-    }
-
-    /// <summary>
-    /// Unloaded detaches every handler OnLoaded attached, so a page that is loaded again does not
-    /// receive each event twice; any new subscription in OnLoaded needs its matching removal here.
-    /// </summary>
-    private void OnUnloaded(object sender, RoutedEventArgs e)
-    {
-        InternalNav.Navigating -= OnInternalNavNavigating;
-        InternalNav.Navigated -= OnInternalNavNavigated;
-        ViewModel.PropertyChanged -= OnVmPropertyChanged;
-        _floorPlansViewModel.PropertyChanged -= OnFloorPlansVmPropertyChanged;
-        _visibilityViewModel.SwitchToMaterialsRequested -= ViewModel.SwitchToMaterials;
-        // Leaving the project page also stops complexity scoring, because the Visibility tab can
-        // no longer show its result.
-        _visibilityViewModel.CancelComplexityScoring();
-    }
-
-    private void OnInternalNavNavigating(NavigationView sender, NavigatingCancelEventArgs e)
-    {
-        // The outgoing page is prepared only when the target is a different page type, so
-        // navigating to the page already shown leaves its state alone.
-        if (_currentInternalPage is { } previous && previous.GetType() != e.Page?.GetType())
-            NavigationAwayPreparation.PrepareOutgoingPage(previous);
-
-        // Pending bounds edits are flushed only when leaving the Levels and Rooms tab for another
-        // tab, not when it navigates to itself.
-        if (_currentInternalPage is LevelsAndRoomsPage &&
-            e.Page is not LevelsAndRoomsPage)
-            ViewModel.FlushPendingBoundsApplyOnNavigateAway();
-    }
-
-    /// <inheritdoc />
-    public void PrepareForNavigationAway()
-    {
-        NavigationAwayPreparation.PrepareOutgoingPage(_currentInternalPage);
-        NavigationAwayPreparation.CollapsePageContent(this);
     }
 
     private void OnInternalNavNavigated(NavigationView sender, NavigatedEventArgs e)
@@ -207,62 +129,6 @@ public partial class ProjectPage : Page, IPreparesForNavigationAway
         }
     }
 
-    private void OnFloorPlansVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(FloorPlansViewModel.IsBusy))
-            _ = Dispatcher.InvokeAsync(UpdateProjectTabLoadingAccent, System.Windows.Threading.DispatcherPriority.Loaded);
-    }
-
-    private void UpdateProjectTabLoadingAccent()
-    {
-        // Each menu item's accent is recomputed from its view model flags, so an item that
-        // finished loading is cleared as well as set.
-        foreach (var item in InternalNav.MenuItems)
-        {
-            if (item is NavigationViewItem navItem)
-                UiAnimationHelper.UpdateNavItemLoading(navItem, IsProjectNavItemLoading(navItem), 16);
-        }
-    }
-
-    /// <summary>
-    /// Maps a menu item to the busy flags of the view model behind its tab; a target type not
-    /// listed here is never shown as loading.
-    /// </summary>
-    private bool IsProjectNavItemLoading(NavigationViewItem navItem)
-    {
-        var pageType = navItem.TargetPageType;
-        if (pageType == typeof(LevelsAndRoomsPage))
-            return ViewModel.IsLevelsRoomsRevitLoading || ViewModel.IsBoundsUpdateLoading || ViewModel.IsLoading;
-        if (pageType == typeof(VisibilityPage))
-            return _visibilityViewModel.IsLoading || _visibilityViewModel.IsComplexityCalculating || _visibilityViewModel.IsRevitOperationInProgress;
-        if (pageType == typeof(MaterialPage))
-            return _materialViewModel.IsLoading || _materialViewModel.IsIndexing;
-        if (pageType == typeof(LightingFixturesPage))
-            return ViewModel.IsLoadingFixtures;
-        if (pageType == typeof(AnalysisResultsPage))
-            return ViewModel.IsCalculationResultsLoading;
-        if (pageType == typeof(FloorPlansPage))
-            return _floorPlansViewModel.IsBusy;
-        return false;
-    }
-
-    private void OnViewsFooterButtonClick(object sender, RoutedEventArgs e)
-        => UiAnimationHelper.TogglePopup(ViewsPopup);
-
-    private void OnViewsListBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
-        => UiAnimationHelper.ClosePopupOnSelection(ViewsPopup, e);
-
-    private void OnDisplayNavClick(object sender, RoutedEventArgs e)
-        => UiAnimationHelper.TogglePopup(DisplayPopup);
-
-    private void OnFixtureFilterClick(object sender, RoutedEventArgs e)
-    {
-        // Anchor the popup to the clicked button.
-        if (sender is UIElement anchor)
-            FixtureFilterPopup.PlacementTarget = anchor;
-        UiAnimationHelper.TogglePopup(FixtureFilterPopup);
-    }
-
     private void OnAnalysisFilterClick(object sender, RoutedEventArgs e)
     {
         // Same as OnFixtureFilterClick.
@@ -270,26 +136,6 @@ public partial class ProjectPage : Page, IPreparesForNavigationAway
             AnalysisFilterPopup.PlacementTarget = anchor;
         UiAnimationHelper.TogglePopup(AnalysisFilterPopup);
     }
-
-    private void OnCreateViewClick(object sender, RoutedEventArgs e)
-    {
-        if (ViewModel.IsFloorPlansMode)
-            FloorPlansViewModel.CreateViewCommand.Execute(null);
-        else
-            ViewModel.ViewPageVm.CreateViewCommand.Execute(null);
-    }
-
-    private void OnFloorFooterButtonClick(object sender, RoutedEventArgs e)
-        => UiAnimationHelper.TogglePopup(FloorPopup);
-
-    private void OnCeilingFooterButtonClick(object sender, RoutedEventArgs e)
-        => UiAnimationHelper.TogglePopup(CeilingPopup);
-
-    private void OnFloorListBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
-        => UiAnimationHelper.ClosePopupOnSelection(FloorPopup, e);
-
-    private void OnCeilingListBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
-        => UiAnimationHelper.ClosePopupOnSelection(CeilingPopup, e);
 
     private void OnAnalysisFooterButtonClick(object sender, RoutedEventArgs e)
     {
@@ -309,45 +155,6 @@ public partial class ProjectPage : Page, IPreparesForNavigationAway
         }
 
         UiAnimationHelper.TogglePopup(AnalysisPopup);
-    }
-
-    private void OnAnalysisListBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (e.AddedItems.Count > 0 &&
-            e.AddedItems[0] is ListBoxItem selected)
-        {
-            // An item without a string Tag falls back to the "Points" mode.
-            ViewModel.AnalysisDisplayMode = selected.Tag as string ?? "Points";
-            AnalysisPopup.IsOpen = false;
-        }
-    }
-
-    /// <summary>
-    /// Popup placement callback: anchors the popup so its right edge sits near the
-    /// trigger button's right edge and its bottom edge sits above the button top.
-    /// Used by the Display popup for a consistent "pop-up above" appearance.
-    /// </summary>
-    private static CustomPopupPlacement[] RightAlignedAbove(Size popupSize, Size targetSize, Point offset)
-    {
-        // Example: a 40-wide target and 200-wide popup with zero offset gives x = 40 - 200 - 12 =
-        // -172, so the right edge sits 12 left of the target's right edge; y = -(height + 16)
-        // leaves a 16 gap above the target.
-        double x = targetSize.Width - popupSize.Width - 12 + offset.X;
-        double y = -popupSize.Height - 4 - 12 + offset.Y;
-        return [new CustomPopupPlacement(new Point(x, y), PopupPrimaryAxis.None)];
-    }
-
-    /// <summary>
-    /// Popup placement callback used by the Fixture and Analysis filter popups.
-    /// Places the popup below the target so it grows downward from its bottom edge.
-    /// </summary>
-    private static CustomPopupPlacement[] RightAlignedBelow(Size popupSize, Size targetSize, Point offset)
-    {
-        // Example: a 300-wide toolbar and 200-wide popup give x = 300 - 200 + 12 = 112, so the
-        // popup overhangs the right edge by 12; y = height - 8 overlaps the bottom edge by 8.
-        double x = targetSize.Width - popupSize.Width + 12 + offset.X;
-        double y = targetSize.Height + 4 - 12 + offset.Y;
-        return [new CustomPopupPlacement(new Point(x, y), PopupPrimaryAxis.None)];
     }
 
     private static Type? GetPageTypeForFilter(string filter) => filter switch
@@ -405,37 +212,4 @@ public partial class ProjectPage : Page, IPreparesForNavigationAway
         ProjectSections.DisplayNames.CalculationResults   => ViewModel.ShowCalculationResultsMenu,
         _                                                 => false
     };
-
-    private void UpdateHeaderToolbar()
-    {
-        // Materials and Visibility have their own filter view models; every other tab, including
-        // Floor Plan, filters through the project view model.
-        IFilterViewModel filterVm = ViewModel.LevelFilter switch
-        {
-            ProjectSections.DisplayNames.Materials => _materialViewModel,
-            ProjectSections.DisplayNames.Visibility => _visibilityViewModel,
-            _ => ViewModel
-        };
-
-        string? flyoutResourceKey = ViewModel.LevelFilter switch
-        {
-            ProjectSections.DisplayNames.Project => "LRFilterFlyout",
-            ProjectSections.DisplayNames.CalculationResults => "AnalysisFilterFlyout",
-            ProjectSections.DisplayNames.LuminaireSchedule => "LightsFilterFlyout",
-            ProjectSections.DisplayNames.Materials => "MaterialsFilterFlyout",
-            _ => null
-        };
-
-        HeaderFilterToolbar.DataContext = filterVm;
-        HeaderFilterToolbar.ShowPresetToggle = ViewModel.LevelFilter == ProjectSections.DisplayNames.Visibility;
-        // FindResource throws when the key is missing, so each key here must exist in the page
-        // resources.
-        HeaderFilterToolbar.FilterFlyout = flyoutResourceKey != null ? (ContextMenu)FindResource(flyoutResourceKey) : null;
-
-        // Close fixture and analysis popups when navigating away from their respective tabs
-        if (ViewModel.LevelFilter != ProjectSections.DisplayNames.LuminaireSchedule)
-            FixtureFilterPopup.IsOpen = false;
-        if (ViewModel.LevelFilter != ProjectSections.DisplayNames.CalculationResults)
-            AnalysisFilterPopup.IsOpen = false;
-    }
 }

@@ -3,11 +3,9 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using UI.VisualLighting.Features.Project.ViewModels.Pages;
 using Wpf.Ui.Controls;
-using UI.VisualLighting.Features.Project.FloorPlans;
+using UI.TalvoTo.Features.Project.FloorPlans;
 using UI.VisualLighting.Features.Project.ViewModels;
-using UI.VisualLighting.Features.Project.Views.Pages.FloorPlans;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
 using Wpf.Ui.Abstractions;
@@ -61,39 +59,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages
         public MaterialViewModel MaterialViewModel => _materialViewModel;
         public VisibilityViewModel VisibilityViewModel => _visibilityViewModel;
         public FloorPlansViewModel FloorPlansViewModel => _floorPlansViewModel;
-
-        public ProjectPage(
-            ProjectViewModel viewModel,
-            MaterialViewModel materialViewModel,
-            VisibilityViewModel visibilityViewModel,
-            FloorPlansViewModel floorPlansViewModel,
-            IThemeWatcherService themeWatcherService,
-            INavigationViewPageProvider pageProvider)
-        {
-            ViewModel = viewModel;
-            _materialViewModel = materialViewModel;
-            _visibilityViewModel = visibilityViewModel;
-            _floorPlansViewModel = floorPlansViewModel;
-            DataContext = this;
-
-            InitializeComponent();
-
-            // Right-aligned placement for the display and filter popups.
-            DisplayPopup.CustomPopupPlacementCallback = RightAlignedAbove;
-            FixtureFilterPopup.CustomPopupPlacementCallback = RightAlignedBelow;
-            AnalysisFilterPopup.CustomPopupPlacementCallback = RightAlignedBelow;
-
-            themeWatcherService.Watch(this);
-            InternalNav.SetPageProviderService(pageProvider);
-
-            UiAnimationHelper.SetupChevronAndPopup(ViewsChevronIcon, _viewsChevronRotate, ViewsPopup);
-            UiAnimationHelper.SetupChevronAndPopup(FloorChevronIcon, _floorChevronRotate, FloorPopup);
-            UiAnimationHelper.SetupChevronAndPopup(CeilingChevronIcon, _ceilingChevronRotate, CeilingPopup);
-            UiAnimationHelper.SetupChevronAndPopup(AnalysisChevronIcon, _analysisChevronRotate, AnalysisPopup);
-
-            Loaded += OnLoaded;
-            Unloaded += OnUnloaded;
-        }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
@@ -328,64 +293,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages
             NavigationAwayPreparation.CollapsePageContent(this);
         }
 
-        private void OnInternalNavNavigated(NavigationView sender, NavigatedEventArgs e)
-        {
-            // Recorded before the loading accents are queued, since ShownInternalPageType reads
-            // this field.
-            _currentInternalPage = e.Page as Page;
-            // Complexity scoring only matters while VisibilityPage is shown; it is cancelled on
-            // every navigation elsewhere and on unload.
-            if (e.Page is not VisibilityPage)
-                _visibilityViewModel.CancelComplexityScoring();
-
-            // Queued at Loaded priority so it runs after layout, when the rail items reflect the
-            // new page.
-            Dispatcher.InvokeAsync(UpdateProjectTabLoadingAccent, System.Windows.Threading.DispatcherPriority.Loaded);
-
-            // Sync CurrentSection from the page InternalNav navigated to.
-            if (ProjectSectionPages.SectionFor(e.Page) is { } sync && ViewModel.CurrentSection != sync)
-            {
-                using (SuppressScope.Begin(() => _suppressNavSync, v => _suppressNavSync = v))
-                    ViewModel.CurrentSection = sync;
-
-                UpdateHeaderToolbar();
-                // The deferred session load is started for every section except FloorPlans.
-                if (sync != ProjectSection.FloorPlans)
-                    ViewModel.LoadDeferredProjectSessionAsync().FireAndForget(null, "LoadDeferredProjectSessionAsync");
-            }
-        }
-
-        /// <summary>
-        /// Two-way sync: rail button click → ViewModel.CurrentSection changed →
-        /// navigate InternalNav to the matching ProjectXxxPage.
-        /// </summary>
-        private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == nameof(ProjectViewModel.IsProjectPageLoading))
-                Dispatcher.InvokeAsync(UpdateProjectTabLoadingAccent, System.Windows.Threading.DispatcherPriority.Loaded);
-
-            // Changes made under suppression came from navigation already done, so only outside
-            // changes lead to a new InternalNav navigation.
-            if (_suppressNavSync || e.PropertyName != nameof(ProjectViewModel.CurrentSection))
-                return;
-
-            if (ProjectSectionPages.PageTypeFor(ViewModel.CurrentSection) is { } pageType)
-            {
-                // Navigation is queued on the dispatcher instead of run inside the property-change
-                // raise, and the toolbar is updated after it.
-                Dispatcher.InvokeAsync(() =>
-                {
-                    InternalNav.Navigate(pageType, null);
-                    UpdateHeaderToolbar();
-                }, System.Windows.Threading.DispatcherPriority.Normal);
-            }
-            else
-            {
-                // Sections without a page type still rebind the header toolbar.
-                Dispatcher.InvokeAsync(UpdateHeaderToolbar, System.Windows.Threading.DispatcherPriority.Normal);
-            }
-        }
-
         private void OnFloorPlansVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(FloorPlansViewModel.IsBusy))
@@ -459,12 +366,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages
             UiAnimationHelper.TogglePopup(FixtureFilterPopup);
         }
 
-        private void OnAnalysisFilterClick(object sender, RoutedEventArgs e)
-        {
-            if (sender is UIElement button) AnalysisFilterPopup.PlacementTarget = button;
-            UiAnimationHelper.TogglePopup(AnalysisFilterPopup);
-        }
-
         private void OnCreateViewClick(object sender, RoutedEventArgs e)
         {
             // In floor plans mode the create command goes to the floor plans view model, otherwise
@@ -486,23 +387,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages
 
         private void OnCeilingListBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
             => UiAnimationHelper.ClosePopupOnSelection(CeilingPopup, e);
-
-        private void OnAnalysisFooterButtonClick(object sender, RoutedEventArgs e)
-        {
-            // Sync ListBox selection to ViewModel before opening
-            var mode = ViewModel.AnalysisDisplayMode;
-            // The list box is set from the view model before opening, so the popup shows the
-            // current mode even if it was changed elsewhere.
-            foreach (ListBoxItem item in AnalysisListBox.Items)
-            {
-                if (item.Tag as string == mode)
-                {
-                    AnalysisListBox.SelectedItem = item;
-                    break;
-                }
-            }
-            UiAnimationHelper.TogglePopup(AnalysisPopup);
-        }
 
         private void OnAnalysisListBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
         {

@@ -9,6 +9,8 @@ namespace UI.VisualLighting.Features.Settings.Views.Pages;
 
 public sealed partial class SettingsPage : Page
 {
+    public SettingsViewModel ViewModel { get; }
+
     public SettingsPage(SettingsViewModel viewModel, IThemeWatcherService themeWatcherService)
     {
         ViewModel = viewModel;

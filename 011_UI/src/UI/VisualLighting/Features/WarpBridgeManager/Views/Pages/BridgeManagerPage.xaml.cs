@@ -7,6 +7,8 @@ namespace UI.VisualLighting.Features.WarpBridgeManager.Views.Pages;
 
 public sealed partial class BridgeManagerPage : Page
 {
+    public WarpBridgeManagerViewModel ViewModel { get; }
+
     public BridgeManagerPage(WarpBridgeManagerViewModel viewModel, IThemeWatcherService themeWatcherService)
     {
         ViewModel = viewModel;

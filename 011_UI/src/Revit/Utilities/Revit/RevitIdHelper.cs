@@ -1,0 +1,29 @@
+using Autodesk.Revit.DB;
+
+namespace Revit.Utilities.Revit;
+
+/// <summary>
+/// Element ids as the add-in stores and compares them: the host's 64-bit value, made back into an
+/// id, and the invalid id read as -1.
+/// </summary>
+public static class RevitIdHelper
+{
+    public static long GetRevitIdValue(this ElementId id) => id.Value;
+
+    /// <summary>Null for a null or invalid id.</summary>
+    public static long? GetRevitIdValueOrNull(this ElementId? id) =>
+        id is null || id == ElementId.InvalidElementId ? null : id.Value;
+
+    /// <summary>The value, or -1 (the invalid id's) for a null id.</summary>
+    public static long GetValueOrInvalid(ElementId? id) => id?.Value ?? ElementId.InvalidElementId.Value;
+
+    public static bool TryGetId64(this ElementId? id, out long value)
+    {
+        value = GetValueOrInvalid(id);
+        return id is not null && id != ElementId.InvalidElementId;
+    }
+
+    public static ElementId FromLong(long value) => new(value);
+
+    public static ElementId FromBuiltInCategory(BuiltInCategory category) => new(category);
+}

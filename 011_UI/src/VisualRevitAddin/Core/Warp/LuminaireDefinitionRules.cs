@@ -1,0 +1,36 @@
+using System;
+using Turbolift.WarpClasses;
+
+namespace VisualRevitAddin.Core.Warp;
+
+/// <summary>How a luminaire definition or scene tells that it stands for the model's own (Revit) lighting.</summary>
+public static class LuminaireDefinitionRules
+{
+    /// <summary>The host type the exporter gives definitions made from the model's own fixtures.</summary>
+    public const string RevitHostType = "Revit";
+
+    /// <summary>The scene that shows the model's own lighting.</summary>
+    public const string RevitSceneName = "Revit";
+
+    public static bool IsRevitGeometry(WarpLuminaireDefinition definition) =>
+        definition is not null && string.Equals(definition.HostType?.Trim(), RevitHostType, StringComparison.OrdinalIgnoreCase);
+
+    public static bool IsRevitScene(WarpSceneDefinition scene) =>
+        scene is not null && string.Equals(scene.Name?.Trim(), RevitSceneName, StringComparison.OrdinalIgnoreCase);
+}
+
+/// <summary>Look-ups by Guid over a designer document's lists; the first entry of a Guid wins, null entries are skipped.</summary>
+public static class LuminaireDocumentIndex
+{
+    public static Dictionary<Guid, WarpLuminaireDefinition> BuildDefinitionLookup(IEnumerable<WarpLuminaireDefinition>? definitions) =>
+        BuildGuidLookup(definitions, definition => definition.Guid);
+
+    public static Dictionary<Guid, T> BuildGuidLookup<T>(IEnumerable<T>? items, Func<T, Guid> guidOf)
+    {
+        var lookup = new Dictionary<Guid, T>();
+        foreach (var item in items ?? Enumerable.Empty<T>())
+            if (item is not null)
+                lookup.TryAdd(guidOf(item), item);
+        return lookup;
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in for the CAD host's API: namespace markers, so that every namespace the add-in imports exists.
+namespace Autodesk.Revit.DB.Events { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.ExtensibleStorage { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Analysis { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Lighting { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Architecture { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Structure { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Electrical { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Mechanical { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Plumbing { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.Visual { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.UI { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.UI.Events { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.UI.Selection { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.Attributes { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.ApplicationServices { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.Exceptions { internal static class NamespaceMarker { } }
+namespace Autodesk.Windows { internal static class NamespaceMarker { } }
+namespace Nice3point.Revit.Toolkit { internal static class NamespaceMarker { } }
+namespace Nice3point.Revit.Toolkit.External { internal static class NamespaceMarker { } }
+namespace Nice3point.Revit.Toolkit.External.Handlers { internal static class NamespaceMarker { } }
+namespace Nice3point.Revit.Extensions { internal static class NamespaceMarker { } }

@@ -1,0 +1,100 @@
+using AddinExample;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Analysis;
+using Autodesk.Revit.UI;
+using Turbolift.WarpClasses;
+using VelreBex.Export;
+using VelreBex.Revit;
+
+// The add-in keeps its host context, services and ribbon in static state, as in the host.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UI.Tests;
+
+public sealed class AddinTests : IDisposable
+{
+    private readonly StandInHost host = new();
+    private readonly SampleProject sample;
+
+    public AddinTests()
+    {
+        Assert.Equal(Result.Succeeded, host.Start());
+        sample = host.CreateSampleProject();
+        host.Open(sample.Document);
+    }
+
+    public void Dispose() => host.Stop();
+
+    [Fact]
+    public void SceneCommand_ShowsTheScenesLuminairesAndGridsInTheActiveView()
+    {
+        host.Click("Task lighting");
+
+        var view = sample.View;
+        Assert.Equal(new[] { false, false, true, true }, sample.Luminaires.Select(view.IsElementHidden));
+        var results = SpatialFieldManager.GetSpatialFieldManager(view)!;
+        var primitive = Assert.Single(results.Primitives.Values);
+        var grid = sample.DesignerDocument.CalcGrids[0];
+        var scene = sample.DesignerDocument.SceneDefinitions[0];
+        Assert.Equal(grid.CalcPoints!.Select(p => (double)p!.Value[scene.Id.ToString()]), primitive.Values!.Values.Select(v => v.ListOfValues[0]));
+        Assert.Equal("Task lighting", VisualRevitAddin.RibbonManager.SceneDropDown.ItemText);
+    }
+
+    [Fact]
+    public void RevitSceneCommand_HidesVisualLuminairesAndClearsResults()
+    {
+        host.Click("Task lighting");
+        host.Click("Revit");
+
+        Assert.All(sample.Luminaires, l => Assert.True(sample.View.IsElementHidden(l)));
+        Assert.Empty(SpatialFieldManager.GetSpatialFieldManager(sample.View)!.Results);
+    }
+
+    [Fact]
+    public void Exporter_TurnsTheDocumentIntoTheBridgesWarpRevitDocument()
+    {
+        var warpDocument = Exporter.GetWarpDocument(sample.Document);
+
+        Assert.Equal(new[] { "Office", "Meeting" }, warpDocument.SpatialElements.Select(s => s.Name));
+        Assert.Equal(sample.View.Id.Value, warpDocument.CurrentViewId);
+        Assert.Equal(4, warpDocument.LuminaireInstances.Count);
+        Assert.Equal(2, warpDocument.LuminaireDefinitions.Count);
+        Assert.Equal(sample.DesignerDocument.SceneDefinitions[0].Id, warpDocument.SceneDefinitions.Single().Id);
+        Assert.Equal(warpDocument.Serialize(), WarpRevitDocument.Deserialize(warpDocument.Serialize()).Serialize());
+    }
+
+    [Fact]
+    public void Importer_ShowsOnlyGridsOfTheSceneAndMarksMissingValues()
+    {
+        var designerDoc = sample.DesignerDocument;
+        var scene = designerDoc.SceneDefinitions[0];
+        designerDoc.CalcGrids[0].CalcPoints![0]!.Value.Clear();
+        var other = new WarpSceneDefinition { Id = Guid.NewGuid(), Name = "Empty" };
+
+        VelreBex.Import.Importer.ViewImportCalcGrids(sample.View, designerDoc, other);
+        Assert.Empty(SpatialFieldManager.GetSpatialFieldManager(sample.View)!.Results);
+
+        VelreBex.Import.Importer.ViewImportCalcGrids(sample.View, designerDoc, scene);
+        var values = SpatialFieldManager.GetSpatialFieldManager(sample.View)!.Primitives.Values.Single().Values!.Values;
+        Assert.Equal(-1.0, values[0].ListOfValues[0]);
+    }
+
+    [Fact]
+    public void ExtensibleStorage_KeepsTheDesignerDocumentOnlyWhenStoredInATransaction()
+    {
+        var projectInfo = sample.Document.ProjectInformation;
+        Assert.False(ExtensibleStorage.StoreWarpDesignerDocument(sample.DesignerDocument, projectInfo));
+        Assert.Null(ExtensibleStorage.RetrieveWarpDesignerDocument(projectInfo));
+
+        using (var t = new Transaction(sample.Document, "Store"))
+        {
+            t.Start();
+            Assert.True(ExtensibleStorage.StoreWarpDesignerDocument(sample.DesignerDocument, projectInfo));
+            t.Commit();
+        }
+
+        var stored = ExtensibleStorage.RetrieveWarpDesignerDocument(projectInfo);
+        Assert.Equal(sample.DesignerDocument.SceneDefinitions.Select(s => s.Name), stored.SceneDefinitions.Select(s => s.Name));
+        Assert.Equal(sample.DesignerDocument.CalcGrids[0].CalcPoints!.Length, stored.CalcGrids[0].CalcPoints!.Length);
+    }
+}
