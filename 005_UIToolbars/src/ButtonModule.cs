@@ -14,13 +14,19 @@ namespace UIToolbars;
 public class ButtonModule : IModule
 {
     private Audits.ScheduleAuditService? scheduleAudits;
+    private Audit.AuditViewModel? audits;
+    private ProductSearch.Main.ProductMainViewModel? productSearch;
 
     /// <summary>
-    /// Starts the schedule audits, so the audit counts are current before any schedule is opened.
+    /// Starts the schedule audits, so the audit counts are current before any schedule is opened;
+    /// the audit list, whose counts show the (at first hidden) Audit tab; and the product search,
+    /// which opens ProductMain on OpenProductSearchEvent.
     /// </summary>
     public void OnInitialized(IContainerProvider containerProvider)
     {
         scheduleAudits = containerProvider.Resolve<Audits.ScheduleAuditService>();
+        audits = containerProvider.Resolve<Audit.AuditViewModel>();
+        productSearch = containerProvider.Resolve<ProductSearch.Main.ProductMainViewModel>();
     }
 
     public void RegisterTypes(IContainerRegistry containerRegistry)
@@ -32,17 +38,21 @@ public class ButtonModule : IModule
         ViewModelLocationProvider.Register<Notifications.NotificationView, Notifications.NotificationViewModel>();
         ViewModelLocationProvider.Register<StatusBar.StatusBar, StatusBar.StatusModel>();
 
-        // "LeftPanel" region (FileBarModel): ProjectExplorer, CalcGrids, Luminaires, CmdProperties.
+        // "LeftPanel" region (FileBarModel, DesignerViewModel's tabs): ProjectExplorer, CalcGrids, Luminaires, AuditViewTab, CmdProperties.
         containerRegistry.RegisterForNavigation<ProjectExplorer.ProjectExplorer, ProjectExplorer.ProjectExplorerModel>();
         containerRegistry.RegisterForNavigation<PropertyPanels.CalcGrids, PropertyPanels.GridsViewModel>();
         containerRegistry.RegisterForNavigation<PropertyPanels.CmdProperties, PropertyPanels.CmdPropertiesViewModel>();
         containerRegistry.RegisterForNavigation<ProjectInfo.ProjectInfoPropBased, ProjectInfo.ProjectInfoViewModel>();
+        containerRegistry.RegisterForNavigation<LuminairePanel.Luminaires, LuminairePanel.LuminairesViewModel>();
+        containerRegistry.RegisterSingleton<Audit.AuditViewModel>();
+        containerRegistry.RegisterForNavigation<Audit.AuditViewTab, Audit.AuditViewModel>();
 
         // "Right" region (RightTabsViewModel): Properties, CameraSettings, CalcPanel.
+        containerRegistry.RegisterForNavigation<PropertyPanels.Properties, PropertyPanels.PropertiesModel>();
         containerRegistry.RegisterForNavigation<CameraPane.CameraSettings, CameraPane.CameraSettingViewModel>();
         containerRegistry.RegisterForNavigation<CalcPanel.CalcPanel, PropertyPanels.CalcViewModel>();
 
-        // "Main" region (ButtonBarModel, Views.*): schedules, scenes, settings, help, debug.
+        // "Main" region (ButtonBarModel, Views.*): schedules, scenes, settings, help, debug, product search.
         containerRegistry.RegisterForNavigation<ProductSchedule.ProductScheduleView, ProductSchedule.ProductScheduleViewModel>();
         containerRegistry.RegisterForNavigation<GridSchedule.GridScheduleView, GridSchedule.GridScheduleViewModel>();
         containerRegistry.RegisterForNavigation<MaterialSchedule.MaterialScheduleView, MaterialSchedule.MaterialScheduleViewModel>();
@@ -50,7 +60,9 @@ public class ButtonModule : IModule
         containerRegistry.RegisterForNavigation<Scenes.SceneView, Scenes.SceneViewModel>();
         containerRegistry.RegisterForNavigation<HotkeySettings.HotkeySettingsView, HotkeySettings.HotkeySettingsViewModel>();
         containerRegistry.RegisterForNavigation<Help.HelpView>();
-        containerRegistry.RegisterForNavigation<Settings.Settings>();
+        containerRegistry.RegisterForNavigation<Settings.Settings, Settings.SettingsViewModel>();
+        containerRegistry.RegisterSingleton<ProductSearch.Main.ProductMainViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.ProductMain, ProductSearch.Main.ProductMainViewModel>();
         containerRegistry.RegisterForNavigation<DebugPanel.DebugView>(Views.DebugView);
 
         // Symbol designer's side panels ("LeftSymbolDesigner"/"RightSymbolDesigner", UIDrawing.SymbolDesignerViewModel).
@@ -58,10 +70,18 @@ public class ButtonModule : IModule
         containerRegistry.RegisterForNavigation<UIDrawing.SymbolDesigner.SymbolTreePanelView, UIDrawing.SymbolDesigner.SymbolTreePanelViewModel>("SymbolTreePanel");
         containerRegistry.RegisterForNavigation<UIDrawing.SymbolDesigner.ConfigureLuminairePanelView, UIDrawing.SymbolDesigner.ConfigureLuminairePanelViewModel>("ConfigureLuminairePanel");
         containerRegistry.RegisterForNavigation<SymbolProperties.SymbolPropertiesView, SymbolProperties.SymbolPropertiesViewModel>();
+        // The symbol designer sets the photometry view's DataContext itself (SymbolDesignerView).
+        containerRegistry.RegisterForNavigation<Photometry.PhotometryView>("Photometry");
 
         // "ProductRegion" (ProductMain): the product search panes.
         containerRegistry.RegisterForNavigation<ProductSearch.BrandBrowse, ProductSearch.Brands.BrandBrowseViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.JustBrands, ProductSearch.Brands.JustBrandsViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.LocalFolders, ProductSearch.Local.LocalFolderViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.WebSearchGrid, ProductSearch.SearchPanel.WebSearchViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.LocalSearchGrid, ProductSearch.Local.LocalSearchViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.WebSearchPanel, ProductSearch.SearchPanel.WebSearchPanelViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.ForYouView, ProductSearch.SearchPanel.WebSearchPanelViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.SearchOnly, ProductSearch.Search.SearchOnlyViewModel>();
+        containerRegistry.RegisterForNavigation<ProductSearch.ProductFilterOnly, ProductSearch.Filter.ProductFilterViewModel>();
     }
 }

@@ -25,8 +25,16 @@ public sealed class ProductDataServerFixture : IAsyncLifetime
     public async Task DisposeAsync() => await app.DisposeAsync();
 }
 
+/// <summary>
+/// One stand-in for every product search test: the endpoint setting is process-wide, so the
+/// classes using it share the server and do not run at the same time.
+/// </summary>
+[CollectionDefinition("ProductData")]
+public class ProductDataCollection : ICollectionFixture<ProductDataServerFixture> { }
+
 /// <summary>The product search's brand list, loaded from the product-data service.</summary>
-public class ProductSearchTests : IClassFixture<ProductDataServerFixture>
+[Collection("ProductData")]
+public class ProductSearchTests
 {
     [Fact]
     public async Task BrandPanel_ListsTheServiceBrands_AndPublishesThePickedBrand()

@@ -24,5 +24,13 @@ public enum ResultType
 {
     Luminaire,
     Control,
-    SeriesSuggestion
+    SeriesSuggestion,
+    // Names the search panels use for the same kinds: a luminaire's catalog entry (type 0) and a
+    // series' web page (type 2), which a picked suggestion puts back into the search box.
+    Product = Luminaire,
+    Catalog = Luminaire,
+    Application = SeriesSuggestion,
+    Web = SeriesSuggestion,
+    WebPage = SeriesSuggestion,
+    Generic = SeriesSuggestion
 }

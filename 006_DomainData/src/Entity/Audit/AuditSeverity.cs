@@ -11,6 +11,8 @@ namespace DomainData.Entity.Audit
 		ERROR = Error,
 		SUGGESTION = Information,
 		Advisory = Information,
-		EXCEPTION = 4
+		EXCEPTION = 4,
+		// A check that ran and found nothing; shown with the debug results.
+		Passed = 5
 	}
 }
