@@ -1,5 +1,5 @@
 // The host's part: load the add-in, open a stand-in project, run the scene commands from the ribbon and
-// print what they changed in the active view.
+// print what they changed in the active view, after importing the design as the designer returns it.
 using AddinExample;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Analysis;
@@ -12,6 +12,11 @@ host.Open(sample.Document);
 Console.WriteLine($"Opened '{sample.Document.Title}': {sample.Rooms.Count} rooms, {sample.Luminaires.Count} luminaires, active view {sample.View.Name}");
 PrintView("Before any scene");
 
+// The designer sends the design back: the add-in's importer brings its scenes and results into the project.
+Warp.Import.Importer.ImportDesignerDocument(sample.Document, sample.View, sample.DesignerDocument);
+var analysisView = new FilteredElementCollector(sample.Document).OfClass(typeof(View3D)).Cast<View3D>().Single(v => v.Name == "Visual Lighting Analysis");
+PrintView("Imported design, in its analysis view", analysisView);
+
 host.Click("Task lighting");
 PrintView("After scene 'Task lighting'");
 
@@ -20,9 +25,9 @@ PrintView("After scene 'Revit'");
 
 host.Stop();
 
-void PrintView(string heading)
+void PrintView(string heading, View? shown = null)
 {
-    var view = sample.View;
+    var view = shown ?? sample.View;
     var doc = sample.Document;
     Console.WriteLine($"-- {heading} (ribbon shows '{VisualRevitAddin.RibbonManager.SceneDropDown.ItemText}')");
     foreach (var id in view.GetFilters())

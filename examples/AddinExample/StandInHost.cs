@@ -69,6 +69,10 @@ public sealed class StandInHost
             sample.Rooms.Add(AddRoom(doc, level, "101", "Office", 0, 0, 20, 15));
             sample.Rooms.Add(AddRoom(doc, level, "102", "Meeting", 20, 0, 35, 15));
 
+            // The view types and a text type every project has.
+            foreach (var viewFamily in new[] { ViewFamily.ThreeDimensional, ViewFamily.FloorPlan, ViewFamily.CeilingPlan })
+                doc.AddElement(new ViewFamilyType { Name = viewFamily.ToString(), ViewFamily = viewFamily });
+            doc.AddElement(new TextNoteType { Name = "3/32\" Arial" });
             var view = doc.AddElement(new View3D { Name = "{3D}" });
             doc.ActiveView = view;
             sample.View = view;
@@ -132,7 +136,7 @@ public sealed class StandInHost
         var definitionB = new WarpLuminaireDefinition { Guid = Guid.NewGuid(), Label = "B", Description = "Downlight B" };
         var scene = new WarpSceneDefinition { Id = Guid.NewGuid(), Name = "Task lighting", DisplayValues = PointValueTypes.TotalIlluminance };
         scene.IncludedLuminaireDefinitionSettings[definitionA.Guid] = new WarpSceneLuminaireParameters();
-        var grid = new WarpCalcGrid { Guid = Guid.NewGuid(), Label = room.Name + " workplane" };
+        var grid = new WarpCalcGrid { Guid = Guid.NewGuid(), Label = room.Name + " workplane", CalcStatus = CalcStatus.CALCULATED, ShowPoints = true, ShowValues = true };
         grid.ValueDescriptions.Add(new WarpGridPointValueDescription { Name = "Total Illuminance", Description = "lx", Type = PointValueTypes.TotalIlluminance });
         var box = room.BoundingBox;
         var points = new List<WarpCalcPoint>();

@@ -80,6 +80,32 @@ public sealed class AddinTests : IDisposable
     }
 
     [Fact]
+    public void WarpImporter_BringsTheDesignsScenesAndGridsBackIntoTheDocument()
+    {
+        var designerDoc = sample.DesignerDocument;
+        var grid = designerDoc.CalcGrids[0];
+        var scene = designerDoc.SceneDefinitions[0];
+
+        Warp.Import.Importer.ImportDesignerDocument(sample.Document, sample.View, designerDoc);
+
+        // The design is kept in the project, and the scene gets its own analysis view.
+        Assert.Equal(scene.Id, Revit.Utilities.Warp.Storage.DocumentStorage.RetrieveDesignerDocFromDataStorage(sample.Document)!.SceneDefinitions.Single().Id);
+        var analysisView = new FilteredElementCollector(sample.Document).OfClass(typeof(View3D)).Cast<View3D>()
+            .Single(v => v.Name == "Visual Lighting Analysis");
+        Assert.Equal(Revit.Utilities.Visual.VisualLightingViewKind.AnalysisResultView, Revit.Utilities.Visual.VisualLightingViewHelper.ClassifyView(analysisView));
+        // It shows the scene's luminaires (A) through the definition filters, not B nor the Revit ones.
+        Assert.Equal(new[] { false, false, true, true }, sample.Luminaires.Select(analysisView.IsElementHidden));
+        // And the grid's calculated values for the scene.
+        var results = SpatialFieldManager.GetSpatialFieldManager(analysisView)!;
+        Assert.Equal("Office workplane - Total Illuminance", Assert.Single(results.Results).Name);
+        Assert.Equal(grid.CalcPoints!.Select(p => (double)p!.Value[scene.Id.ToString()]),
+            results.Primitives.Values.SelectMany(p => p.Values!.Values).Select(v => v.ListOfValues[0]));
+        // The user's own view is left as it was.
+        Assert.Null(SpatialFieldManager.GetSpatialFieldManager(sample.View));
+        Assert.Empty(sample.View.GetFilters());
+    }
+
+    [Fact]
     public void ExtensibleStorage_KeepsTheDesignerDocumentOnlyWhenStoredInATransaction()
     {
         var projectInfo = sample.Document.ProjectInformation;

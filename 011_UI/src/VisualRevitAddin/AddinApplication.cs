@@ -40,6 +40,9 @@ public sealed class AddinApplication : IExternalApplication
         var provider = services.BuildServiceProvider();
         Host.Start(provider);
         AddinDependencies.Logger = provider.GetRequiredService<ILogger<AddinApplication>>();
+        var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
+        Warp.Import.Importer.SetLogger(loggerFactory.CreateLogger("Warp.Import.Importer"));
+        Warp.Import.AnalysisDisplayElementCache.SetLogger(loggerFactory.CreateLogger("Warp.Import.AnalysisDisplayElementCache"));
 
         RibbonManager.Create(application);
         RevitEventPump.Start();

@@ -34,8 +34,15 @@ namespace Autodesk.Revit.DB
     public class Element : IDisposable
     {
         private static readonly Dictionary<Guid, Entity> NoEntities = new();
-        internal readonly List<Parameter> parameters = new();
-        internal readonly Dictionary<Guid, Entity> entities = new();
+        internal List<Parameter> parameters = new();
+        internal Dictionary<Guid, Entity> entities = new();
+
+        /// <summary>A copy made with MemberwiseClone gets its own parameters and stored entities.</summary>
+        internal void DetachCopiedState()
+        {
+            parameters = parameters.Select(p => p.CopyFor(this)).ToList();
+            entities = new Dictionary<Guid, Entity>(entities);
+        }
 
         public Element() { }
         public Element(Document document) { document?.AddElement(this); }
@@ -191,8 +198,9 @@ namespace Autodesk.Revit.DB
             Element = element; Definition = definition; StorageType = storageType;
             if (sharedGuid.HasValue) { IsShared = true; GUID = sharedGuid.Value; }
         }
-        public Element Element { get; }
+        public Element Element { get; private set; }
         public Definition Definition { get; }
+        internal Parameter CopyFor(Element element) { var copy = (Parameter)MemberwiseClone(); copy.Element = element; return copy; }
         public StorageType StorageType { get; }
         public bool IsShared { get; }
         public Guid GUID { get; }

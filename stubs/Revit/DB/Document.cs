@@ -500,3 +500,18 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => rules.All(r => r.Passes(element));
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
+
+    /// <summary>
+    /// Stand-in for the host's WorksharingUtils. The stand-in host has one user and no central
+    /// model, so an element of a workshared document is the current user's and nobody else's.
+    /// </summary>
+    public static class WorksharingUtils
+    {
+        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId) =>
+            document.IsWorkshared && document.GetElement(elementId) is not null ? CheckoutStatus.OwnedByCurrentUser : CheckoutStatus.NotOwned;
+    }
+}

@@ -25,15 +25,15 @@ namespace Autodesk.Revit.DB
 
     public class View : Element
     {
-        private readonly HashSet<ElementId> hiddenElements = new();
-        private readonly HashSet<ElementId> temporaryHidden = new();
-        private readonly HashSet<ElementId> hiddenCategories = new();
-        private readonly List<ElementId> filters = new();
-        private readonly Dictionary<ElementId, bool> filterVisibility = new();
-        private readonly Dictionary<ElementId, bool> filterEnabled = new();
-        private readonly Dictionary<ElementId, OverrideGraphicSettings> filterOverrides = new();
-        private readonly Dictionary<ElementId, OverrideGraphicSettings> elementOverrides = new();
-        private readonly Dictionary<ElementId, OverrideGraphicSettings> categoryOverrides = new();
+        private HashSet<ElementId> hiddenElements = new();
+        private HashSet<ElementId> temporaryHidden = new();
+        private HashSet<ElementId> hiddenCategories = new();
+        private List<ElementId> filters = new();
+        private Dictionary<ElementId, bool> filterVisibility = new();
+        private Dictionary<ElementId, bool> filterEnabled = new();
+        private Dictionary<ElementId, OverrideGraphicSettings> filterOverrides = new();
+        private Dictionary<ElementId, OverrideGraphicSettings> elementOverrides = new();
+        private Dictionary<ElementId, OverrideGraphicSettings> categoryOverrides = new();
 
         public View() { Category = null; }
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
@@ -113,6 +113,16 @@ namespace Autodesk.Revit.DB
         {
             Document.CheckModifiable();
             var copy = (View)MemberwiseClone();
+            copy.DetachCopiedState();
+            copy.hiddenElements = new(hiddenElements);
+            copy.temporaryHidden = new();
+            copy.hiddenCategories = new(hiddenCategories);
+            copy.filters = new(filters);
+            copy.filterVisibility = new(filterVisibility);
+            copy.filterEnabled = new(filterEnabled);
+            copy.filterOverrides = new(filterOverrides);
+            copy.elementOverrides = new(elementOverrides);
+            copy.categoryOverrides = new(categoryOverrides);
             copy.Id = ElementId.InvalidElementId;
             copy.UniqueId = Guid.NewGuid().ToString();
             copy.Name = Name + " Copy 1";
@@ -177,8 +187,8 @@ namespace Autodesk.Revit.DB
     public class ViewPlan : View
     {
         public ViewPlan() { ViewType = ViewType.FloorPlan; }
-        public PlanViewRange GetViewRange() => viewRange;
-        public void SetViewRange(PlanViewRange range) => viewRange = range;
+        public PlanViewRange GetViewRange() => viewRange.Copy();
+        public void SetViewRange(PlanViewRange range) => viewRange = range.Copy();
         private PlanViewRange viewRange = new();
         public ElementId GetUnderlayBaseLevel() => ElementId.InvalidElementId;
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
@@ -203,6 +213,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<PlanViewPlane, double> offsets = new() { [PlanViewPlane.TopClipPlane] = 7.5, [PlanViewPlane.CutPlane] = 4, [PlanViewPlane.BottomClipPlane] = 0, [PlanViewPlane.ViewDepthPlane] = 0 };
         public double GetOffset(PlanViewPlane plane) => offsets.TryGetValue(plane, out var v) ? v : 0;
         public void SetOffset(PlanViewPlane plane, double offset) => offsets[plane] = offset;
+        internal PlanViewRange Copy() { var copy = new PlanViewRange(); foreach (var (plane, offset) in offsets) copy.offsets[plane] = offset; return copy; }
         public ElementId GetLevelId(PlanViewPlane plane) => ElementId.InvalidElementId;
         public void SetLevelId(PlanViewPlane plane, ElementId id) { }
     }
@@ -346,6 +357,7 @@ namespace Autodesk.Revit.DB
     {
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType type, string value) { FieldId = fieldId; FilterType = type; Value = value; }
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType type) : this(fieldId, type, null) { }
+        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType type, int value) : this(fieldId, type, value.ToString()) { }
         public ScheduleFieldId FieldId { get; }
         public ScheduleFilterType FilterType { get; }
         public string Value { get; }
@@ -405,12 +417,16 @@ namespace Autodesk.Revit.DB
     public abstract class FilterRule
     {
         public abstract bool Passes(Element element);
+        internal ElementId ruleParameter = ElementId.InvalidElementId;
+        /// <summary>The parameter the rule tests (invalid for rules on no single parameter).</summary>
+        public ElementId GetRuleParameter() => ruleParameter;
     }
 
     internal class DelegateRule : FilterRule
     {
         private readonly Func<Element, bool> test;
         public DelegateRule(Func<Element, bool> test) { this.test = test; }
+        public DelegateRule(ElementId parameterId, Func<Element, bool> test) { this.test = test; ruleParameter = parameterId; }
         public override bool Passes(Element element) => test(element);
     }
 
@@ -423,22 +439,22 @@ namespace Autodesk.Revit.DB
             if (p is null && e.Document?.GetElement(e.TypeId) is Element type && type != e) p = Find(type, parameterId);
             return p;
         }
-        public static FilterRule CreateEqualsRule(ElementId parameterId, string value) => new DelegateRule(e => Find(e, parameterId)?.AsString() == value);
+        public static FilterRule CreateEqualsRule(ElementId parameterId, string value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsString() == value);
         public static FilterRule CreateEqualsRule(ElementId parameterId, string value, bool caseSensitive) => CreateEqualsRule(parameterId, value);
-        public static FilterRule CreateEqualsRule(ElementId parameterId, int value) => new DelegateRule(e => Find(e, parameterId)?.AsInteger() == value);
-        public static FilterRule CreateEqualsRule(ElementId parameterId, ElementId value) => new DelegateRule(e => Find(e, parameterId)?.AsElementId() == value);
-        public static FilterRule CreateEqualsRule(ElementId parameterId, double value, double epsilon) => new DelegateRule(e => Find(e, parameterId) is { } p && Math.Abs(p.AsDouble() - value) <= epsilon);
+        public static FilterRule CreateEqualsRule(ElementId parameterId, int value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsInteger() == value);
+        public static FilterRule CreateEqualsRule(ElementId parameterId, ElementId value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsElementId() == value);
+        public static FilterRule CreateEqualsRule(ElementId parameterId, double value, double epsilon) => new DelegateRule(parameterId, e => Find(e, parameterId) is { } p && Math.Abs(p.AsDouble() - value) <= epsilon);
         // As in the host, an element without the parameter passes no rule on it, not even a "not equals".
-        public static FilterRule CreateNotEqualsRule(ElementId parameterId, string value) => new DelegateRule(e => Find(e, parameterId) is { } p && p.AsString() != value);
-        public static FilterRule CreateNotEqualsRule(ElementId parameterId, int value) => new DelegateRule(e => Find(e, parameterId) is { } p && p.AsInteger() != value);
-        public static FilterRule CreateContainsRule(ElementId parameterId, string value) => new DelegateRule(e => Find(e, parameterId)?.AsString()?.Contains(value) == true);
+        public static FilterRule CreateNotEqualsRule(ElementId parameterId, string value) => new DelegateRule(parameterId, e => Find(e, parameterId) is { } p && p.AsString() != value);
+        public static FilterRule CreateNotEqualsRule(ElementId parameterId, int value) => new DelegateRule(parameterId, e => Find(e, parameterId) is { } p && p.AsInteger() != value);
+        public static FilterRule CreateContainsRule(ElementId parameterId, string value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsString()?.Contains(value) == true);
         public static FilterRule CreateContainsRule(ElementId parameterId, string value, bool caseSensitive) => CreateContainsRule(parameterId, value);
-        public static FilterRule CreateBeginsWithRule(ElementId parameterId, string value) => new DelegateRule(e => Find(e, parameterId)?.AsString()?.StartsWith(value) == true);
+        public static FilterRule CreateBeginsWithRule(ElementId parameterId, string value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsString()?.StartsWith(value) == true);
         public static FilterRule CreateHasValueParameterRule(ElementId parameterId) => new DelegateRule(e => Find(e, parameterId)?.HasValue == true);
         public static FilterRule CreateHasNoValueParameterRule(ElementId parameterId) => new DelegateRule(e => Find(e, parameterId)?.HasValue != true);
         public static FilterRule CreateSharedParameterApplicableRule(string parameterName) => new DelegateRule(e => e.LookupParameter(parameterName) is not null);
-        public static FilterRule CreateGreaterRule(ElementId parameterId, int value) => new DelegateRule(e => Find(e, parameterId)?.AsInteger() > value);
-        public static FilterRule CreateLessRule(ElementId parameterId, int value) => new DelegateRule(e => Find(e, parameterId)?.AsInteger() < value);
+        public static FilterRule CreateGreaterRule(ElementId parameterId, int value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsInteger() > value);
+        public static FilterRule CreateLessRule(ElementId parameterId, int value) => new DelegateRule(parameterId, e => Find(e, parameterId)?.AsInteger() < value);
     }
 
     public class Level : Element
@@ -677,4 +693,32 @@ namespace Autodesk.Revit.DB
     public class CeilingAndFloor : HostObject { }
     public class Group : Element { }
     public class AssemblyInstance : Element { }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Stand-in for the host's ParameterFilterUtilities: which parameters view filters can test.</summary>
+    public static class ParameterFilterUtilities
+    {
+        /// <summary>
+        /// The parameters that elements (and their types) of every given category carry; the type
+        /// parameter belongs to every model element.
+        /// </summary>
+        public static ICollection<ElementId> GetFilterableParametersInCommon(Document document, ICollection<ElementId> categories)
+        {
+            HashSet<ElementId> common = null;
+            foreach (var category in categories)
+            {
+                var ids = new HashSet<ElementId> { new ElementId(BuiltInParameter.ELEM_TYPE_PARAM) };
+                foreach (var element in document.Elements.Where(e => e.Category?.Id == category))
+                {
+                    var type = document.GetElement(element.TypeId);
+                    foreach (var parameter in element.parameters.Concat(type is null || type == element ? Enumerable.Empty<Parameter>() : type.parameters))
+                        ids.Add(parameter.Id);
+                }
+                if (common is null) common = ids; else common.IntersectWith(ids);
+            }
+            return (common ?? new HashSet<ElementId>()).ToList();
+        }
+    }
 }

@@ -373,9 +373,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Face> faces;
         public FaceArray(List<Face> faces) { this.faces = faces; }
+        public Face this[int index] => faces[index];
         public int Size => faces.Count;
         public bool IsEmpty => faces.Count == 0;
-        public Face get_Item(int i) => faces[i];
         public IEnumerator<Face> GetEnumerator() => faces.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -10,6 +10,7 @@ using Nice3point.Revit.Toolkit;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Warp.Storage;
+using VelreBex.Revit;
 using Turbolift.WarpClasses;
 using VisualRevitAddin.Core.Warp;
 
@@ -17,99 +18,6 @@ namespace Warp.Import
 {
     public static partial class Importer
     {
-        private sealed partial class LuminaireFilterScope
-        {
-            /// <summary>
-            /// Gives each definition in definitionsNeedingFilters a filter in result, reusing one
-            /// of the same name or creating one. The first failure logs and rethrows, so later
-            /// definitions get no filter, while entries added earlier stay in result.
-            /// </summary>
-            internal void CreateDefinitionFilters()
-            {
-                foreach (WarpLuminaireDefinition definition in definitionsNeedingFilters)
-                {
-                    Guid definitionId = definition.Guid;
-                    string filterName = definition.Label;
-                    bool isRevitGeometry = LuminaireDefinitionRules.IsRevitGeometry(definition);
-
-                    // A null label is looked up as an empty string, since a dictionary lookup
-                    // throws on a null key.
-                    if (GetFiltersByName().TryGetValue(filterName ?? string.Empty, out ParameterFilterElement existingFilter))
-                    {
-                        // A same-named filter of the other kind (Revit geometry versus visual) is
-                        // not reused. Its definition gets no entry in result.
-                        if (FilterMatchesDefinitionKind(existingFilter, isRevitGeometry))
-                        {
-                            result[definitionId] = existingFilter;
-                        }
-                        // The name is taken, so no second filter with that label is created, even
-                        // when the existing one is of the wrong kind.
-                        continue;
-                    }
-
-                    try
-                    {
-                        ParameterFilterElement filter = isRevitGeometry
-                            ? CreateRevitGeometryLuminaireFilterInTransaction(doc, filterName, definition.ID, typeParameterId, categoriesToFilter, GetGeometryFilterSource())
-                            : CreateVisualLuminaireFilterInTransaction(doc, filterName, GetVisualFilterSource(), categoriesToFilter);
-
-                        // A null result becomes an exception, so it goes through the same
-                        // log-and-rethrow path as a failed creation.
-                        if (filter == null)
-                        {
-                            throw new InvalidOperationException("The luminaire definition filter '" + filterName + "' could not be created.");
-                        }
-
-                        result[definitionId] = filter;
-
-                        // Blank labels are neither cached by name nor remembered, so each
-                        // blank-labelled definition creates its own filter.
-                        if (!string.IsNullOrWhiteSpace(filterName))
-                        {
-                            GetFiltersByName()[filterName] = filter;
-                            AnalysisDisplayElementCache.Remember<ParameterFilterElement>(doc, ParameterFilterCacheKey(filterName), filter);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger?.LogError(ex, "Luminaire definition filter '{FilterName}' not created.", filterName);
-                        throw;
-                    }
-                }
-            }
-        }
-
-        private sealed class FilterLookupScope
-        {
-            public string filterName;
-            public LuminaireFilterScope filterScope;
-
-            internal ParameterFilterElement FindCachedFilter()
-            {
-                // A null name is looked up as an empty string. It finds a filter only if one is
-                // cached under that key.
-                filterScope.GetFiltersByName().TryGetValue(filterName ?? string.Empty, out ParameterFilterElement filter);
-                return filter;
-            }
-
-            internal bool NameMatches(ParameterFilterElement filter)
-            {
-                return string.Equals(filter.Name, filterName, StringComparison.OrdinalIgnoreCase);
-            }
-        }
-
-        private sealed class FilterDeletionScope
-        {
-            public List<(string, ElementId)> deletableFilters;
-            public LuminaireFilterScope filterScope;
-
-            internal ICollection<ElementId> DeleteFilters()
-            {
-                // Deletes every collected filter in one call. The returned ids are whatever Revit
-                // removed, which can include dependent elements.
-                return filterScope.doc.Delete(deletableFilters.Select(pair => pair.Item2).ToList());
-            }
-        }
 
         private sealed class DeletedLuminaireScope
         {
@@ -419,65 +327,6 @@ namespace Warp.Import
                        && SceneVisibilityHelper.CanApplyLuminaireFilters(view)
                        && SheetPlacement.IsOnSheet(view, placed);
             }
-        }
-
-        private sealed class SceneImportScope
-        {
-            public WarpDesignerDocument designerDoc;
-            public View3D existingView3D;
-            public bool hasMultipleScenes;
-            public View mainView;
-            public Document doc;
-            public List<(Guid, View)> generatedViews;
-            public long? importPhaseElementId;
-            public Dictionary<Guid, ParameterFilterElement> visualLuminaireFilters;
-            public ParameterFilterElement revitLuminaireFilter;
-            public List<View> ceilingPlanViews;
-            public List<View> floorPlanViews;
-
-            internal bool HasSceneContent(WarpSceneDefinition def)
-            {
-                // A scene with neither luminaire settings nor calculation areas is kept only if it
-                // is the designer document's active scene.
-                if (!def.IncludedLuminaireDefinitionSettings.Any() && !def.IncludedCalcAreas.Any())
-                {
-                    return def.Id == designerDoc.ActiveScene;
-                }
-
-                return true;
-            }
-
-            internal bool IsOtherPlanOr3DView(View v)
-            {
-                return !v.IsTemplate
-                       && v.Id != mainView.Id
-                       && (v.ViewType == ViewType.ThreeD || v.ViewType == ViewType.FloorPlan || v.ViewType == ViewType.CeilingPlan);
-            }
-
-            internal ICollection<ElementId> DeleteMainView()
-            {
-                return doc.Delete(mainView.Id);
-            }
-        }
-
-        private sealed class SceneScope
-        {
-            public WarpSceneDefinition scene;
-            public SceneImportScope importScope;
-
-            internal bool IsSameScene(WarpSceneDefinition s)
-            {
-                return s.Id == scene.Id;
-            }
-        }
-
-        private sealed partial class ResultViewScope
-        {
-            public ElementId mainResultViewId;
-            public ViewFamilyType visualExportView3DType;
-            public ViewFamilyType visualExportViewCeilingPlanType;
-            public ViewFamilyType visualExportViewFloorPlanType;
-            public SceneScope sceneScope;
         }
     }
 }

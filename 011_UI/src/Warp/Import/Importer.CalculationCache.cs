@@ -11,9 +11,7 @@ using System.Linq;
 
 using Turbolift.WarpClasses;
 
-using VisualRevitAddin.Core.Input;
 using VisualRevitAddin.Core.Visual;
-using VisualRevitAddin.Services;
 
 namespace Warp.Import;
 

@@ -7,6 +7,8 @@ using Microsoft.Extensions.Logging;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Warp;
 using Revit.Utilities.Warp.Storage;
+using VelreBex.Revit;
+using VelreBex.ExtensionMethods;
 using Turbolift.WarpClasses;
 using VisualRevitAddin.Core.Warp;
 using Document = Autodesk.Revit.DB.Document;

@@ -4,7 +4,6 @@ using Autodesk.Revit.UI.Selection;
 
 using RevitView = Autodesk.Revit.DB.View;
 using Warp;
-using Warp.Controls;
 
 namespace Warp.Import
 {

@@ -42,6 +42,21 @@ public sealed class ProjectDataCache
         Interlocked.Increment(ref version);
     }
 
+    private ProjectInfo? projectInfo;
+
+    /// <summary>The project information read for the open project, or null before it is read.</summary>
+    public ProjectInfo? GetProjectInfo(bool allowCached = true) => allowCached ? projectInfo : null;
+
+    /// <summary>Keeps the project information; resetting also forgets the active view (a new project is being read).</summary>
+    public void SetProjectInfo(ProjectInfo? info, bool reset = false)
+    {
+        projectInfo = info;
+        if (reset) Interlocked.Exchange(ref activeViewId, -1);
+    }
+
+    /// <summary>The project's name from the kept project information ("" before it is read).</summary>
+    public string ProjectName => projectInfo?.Name ?? string.Empty;
+
     public void InvalidateAll()
     {
         entries.Clear();

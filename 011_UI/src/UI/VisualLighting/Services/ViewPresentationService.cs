@@ -416,7 +416,7 @@ namespace UI.VisualLighting.Services
             // Only views never asked about, and already showing visual scenes, qualify. When
             // recording fails, false is returned, so the caller hides the visual luminaires
             // instead.
-            if (ViewScenePresentationStorage.GetConsent(view) != ConsentState.Unknown || !Importer.ShowsVisualScenes(view, designerDoc))
+            if (ViewScenePresentationStorage.GetConsent(view) != ViewSceneConsent.Unspecified || !Importer.ShowsVisualScenes(view, designerDoc))
                 return false;
 
             var legacy = Detected(view, designerDoc);

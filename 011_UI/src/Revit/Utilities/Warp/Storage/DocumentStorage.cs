@@ -15,7 +15,7 @@ namespace Revit.Utilities.Warp.Storage;
 /// analysis flag and scene settings. The data storage's id is cached per document until a change
 /// touches it (<see cref="VisualDataStorageCacheInvalidationPolicy"/>). Writing needs an open transaction.
 /// </summary>
-public static class DocumentStorage
+public static partial class DocumentStorage
 {
     public const string VisualDataStorageName = "VisualExport";
 
@@ -79,11 +79,12 @@ public static class DocumentStorage
         return cleared;
     }
 
-    public static long? RetrieveAnalysisViewId(Document doc)
+    /// <summary>The analysis view kept in the data storage; -1 when none is kept.</summary>
+    public static long RetrieveAnalysisViewId(Document doc)
     {
-        if (FindVisualDataStorage(doc) is not { } storage) return null;
+        if (FindVisualDataStorage(doc) is not { } storage) return -1;
         var entity = storage.GetEntity(DataStorageSchema());
-        return entity.IsValid() ? entity.Get<long>(AnalysisViewIdField) : null;
+        return entity.IsValid() ? entity.Get<long>(AnalysisViewIdField) : -1;
     }
 
     public static bool StoreAnalysisViewId(DataStorage dataStorage, long analysisViewId)
@@ -95,6 +96,63 @@ public static class DocumentStorage
         entity.Set(AnalysisViewIdField, analysisViewId);
         dataStorage.SetEntity(entity);
         return true;
+    }
+
+    private static readonly Guid PhaseSchemaGuid = new("7DBFD85D-AC09-4134-A566-D864737CDEEB");
+    private const string LightingDesignPhaseField = "LightingDesignPhaseId";
+    private const string ExportPhaseField = "ExportPhaseId";
+
+    private static Schema PhaseSchema() => GetOrBuild(PhaseSchemaGuid, "VisualPhaseSettings", b =>
+    {
+        b.AddSimpleField(LightingDesignPhaseField, typeof(long));
+        b.AddSimpleField(ExportPhaseField, typeof(long));
+    });
+
+    /// <summary>The phase the lighting design was made in, kept in the data storage; null when none (or not set).</summary>
+    public static long? RetrieveLightingDesignPhaseIdFromDataStorage(Document doc) => RetrievePhaseId(doc, LightingDesignPhaseField);
+
+    /// <summary>The phase the project was exported in, kept in the data storage; null when none (or not set).</summary>
+    public static long? RetrieveExportPhaseIdFromDataStorage(Document doc) => RetrievePhaseId(doc, ExportPhaseField);
+
+    private static long? RetrievePhaseId(Document doc, string field)
+    {
+        if (FindVisualDataStorage(doc) is not { } storage) return null;
+        var entity = storage.GetEntity(PhaseSchema());
+        // An unset id is stored as 0 or below, which names no phase.
+        return entity.IsValid() && entity.Get<long>(field) is > 0 and var id ? id : null;
+    }
+
+    private static readonly Guid DocumentSceneSchemaGuid = new("7DBFD85D-AC09-4134-A566-D864737CDEEC");
+    private const string GlobalAnalysisDisplayModeField = "GlobalAnalysisDisplayMode";
+    private const string ActiveSceneSelectionField = "ActiveSceneSelectionJson";
+
+    private static Schema DocumentSceneSchema() => GetOrBuild(DocumentSceneSchemaGuid, "VisualDocumentSceneSettings", b =>
+    {
+        b.AddSimpleField(GlobalAnalysisDisplayModeField, typeof(string));
+        b.AddSimpleField(ActiveSceneSelectionField, typeof(string));
+    });
+
+    /// <summary>Keeps the document-wide calculation display mode in the data storage (in its own transaction when none is open).</summary>
+    public static void PersistGlobalAnalysisDisplayMode(Document doc, string mode) =>
+        PersistDocumentSceneField(doc, GlobalAnalysisDisplayModeField, mode ?? string.Empty);
+
+    /// <summary>Keeps the scenes the document's views follow in the data storage (in its own transaction when none is open).</summary>
+    public static void PersistActiveSceneSelection(Document doc, IEnumerable<Guid> sceneIds, bool includeRevit) =>
+        PersistDocumentSceneField(doc, ActiveSceneSelectionField,
+            JsonSerializer.Serialize(new ViewSceneSettings { SceneIds = sceneIds?.ToArray() ?? Array.Empty<Guid>(), IncludeRevit = includeRevit }));
+
+    private static void PersistDocumentSceneField(Document doc, string field, string value)
+    {
+        void Write()
+        {
+            var storage = GetOrCreateVisualDataStorage(doc);
+            var entity = storage.GetEntity(DocumentSceneSchema());
+            if (!entity.IsValid()) entity = new Entity(DocumentSceneSchema());
+            entity.Set(field, value);
+            storage.SetEntity(entity);
+        }
+        if (doc.IsModifiable) Write();
+        else Revit.RevitTransaction.Run(doc, "Remember Visual Lighting scenes", Write, null, false);
     }
 
     public static WarpDesignerDocument? RetrieveWarpDesignerDocument(View view) => ExtensibleStorage.RetrieveWarpDesignerDocument(view);

@@ -59,7 +59,7 @@ internal static class ExportStatusNoticeResolver
                     InfoBarSeverity.Error,
                     "Visual® Lighting Closed Unexpectedly",
                     "No recovery data is available. Any unsaved changes have been lost. Reopen Visual® Lighting to start again.",
-                    dismissRequiresFreshLaunch: true),
+                    IsClosable: false),
             UIState.ErrorGeneral or UIState.ErrorWhileImporting when surfacedFailure is not null
                 => InfoBarNotice.FromFailure(surfacedFailure, failureActions),
             _ => null
