@@ -1,8 +1,11 @@
 // The host's part: load the add-in, open a stand-in project, run the scene commands from the ribbon and
 // print what they changed in the active view, after importing the design as the designer returns it.
+// Then what the ribbon's Visual Lighting button makes before it shows the add-in's window (the window
+// itself is WPF and not shown here): the shell's view models, its landing page and licence gate.
 using AddinExample;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Analysis;
+using UI.VisualLighting.Shell;
 
 var host = new StandInHost();
 Console.WriteLine($"Add-in start-up: {host.Start()}");
@@ -23,7 +26,24 @@ PrintView("After scene 'Task lighting'");
 host.Click("Revit");
 PrintView("After scene 'Revit'");
 
+// The Visual Lighting button's first click makes the window's services and view models (AddinShell.Open
+// then shows the window). Signing in starts the bridge, which is not installed here.
+var shell = VisualRevitAddin.Host.GetService<VisualRevitAddin.AddinShell>();
+PrintShell("Visual Lighting window made (not shown)");
+await shell.Account.LogInAsync();
+PrintShell("After 'Sign in' on its Account page");
+
 host.Stop();
+
+void PrintShell(string heading)
+{
+    var account = shell.Account;
+    var open = Enum.GetValues<ShellPage>().Where(p => shell.Pages.ContainsKey(p) && shell.Navigator.CanNavigate(p)).ToList();
+    Console.WriteLine($"-- {heading}: lands on {(open.Contains(ShellPage.Export) ? ShellPage.Export : ShellPage.Account)}");
+    Console.WriteLine($"   {(account.IsSignedIn ? "signed in" : "signed out")}, licence {(!account.License.HasResult ? "none" : account.IsLicenseBlocked ? "refused" : "granted")}, pages open: {string.Join(", ", open)}");
+    if (account.HasAuthError)
+        Console.WriteLine($"   sign-in error: {account.AuthErrorMessage}");
+}
 
 void PrintView(string heading, View? shown = null)
 {

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.UI;
 using Turbolift.WarpClasses;
+using UI.VisualLighting.Shell;
 using VelreBex.Export;
 using VelreBex.Revit;
 
@@ -38,6 +39,21 @@ public sealed class AddinTests : IDisposable
         var scene = sample.DesignerDocument.SceneDefinitions[0];
         Assert.Equal(grid.CalcPoints!.Select(p => (double)p!.Value[scene.Id.ToString()]), primitive.Values!.Values.Select(v => v.ListOfValues[0]));
         Assert.Equal("Task lighting", VisualRevitAddin.RibbonManager.SceneDropDown.ItemText);
+    }
+
+    [Fact]
+    public void VisualLightingButton_HasTheShellBehindIt_GatedWhileSignedOut()
+    {
+        // What the ribbon's Visual Lighting button makes before it shows the window (which is WPF).
+        var button = host.UiApplication.GetRibbonPanels(StandInHost.TabName).SelectMany(p => p.GetItems()).OfType<PushButton>()
+            .Single(b => b.ItemText == VisualRevitAddin.AddinShell.Feature);
+        Assert.Equal(typeof(VisualRevitAddin.Commands.OpenVisualLightingCommand).FullName, button.ClassName);
+        var shell = VisualRevitAddin.Host.GetService<VisualRevitAddin.AddinShell>();
+
+        Assert.False(shell.Account.IsSignedIn);
+        Assert.Equal(new[] { ShellPage.Account, ShellPage.Settings, ShellPage.BridgeManager, ShellPage.Log }.Order(), shell.Pages.Keys.Order());
+        Assert.Equal(new[] { ShellPage.Account, ShellPage.Settings },
+            shell.Pages.Keys.Where(shell.Navigator.CanNavigate).Order());
     }
 
     [Fact]

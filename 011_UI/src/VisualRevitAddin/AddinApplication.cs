@@ -9,8 +9,10 @@ namespace VisualRevitAddin;
 
 /// <summary>
 /// The class the host loads (named in VisualRevitAddin.addin): checks that Visual's own styling
-/// assemblies are the ones bound, sets up the services <see cref="Host"/> hands out, puts the scene
-/// commands on the ribbon and lets the host's idle ticks drive the add-in's work queues.
+/// assemblies are the ones bound, sets up the services <see cref="Host"/> hands out (among them the
+/// add-in's window, <see cref="AddinShell"/>, made when its ribbon button is first clicked), puts the
+/// window's button and the scene commands on the ribbon and lets the host's idle ticks drive the
+/// add-in's work queues.
 /// </summary>
 public sealed class AddinApplication : IExternalApplication
 {
@@ -37,6 +39,7 @@ public sealed class AddinApplication : IExternalApplication
         services.AddSingleton<RevitHelper>();
         services.AddSingleton<RibbonScenePanelService>();
         services.AddSingleton<ProjectDataCache>();
+        services.AddSingleton<AddinShell>();
         var provider = services.BuildServiceProvider();
         Host.Start(provider);
         AddinDependencies.Logger = provider.GetRequiredService<ILogger<AddinApplication>>();

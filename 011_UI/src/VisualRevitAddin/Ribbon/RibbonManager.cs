@@ -1,12 +1,15 @@
 using Autodesk.Revit.UI;
+using Microsoft.Extensions.Logging;
 using Turbolift.WarpClasses;
 using VisualRevitAddin.Commands;
+using VisualRevitAddin.Ribbon;
 
 namespace VisualRevitAddin;
 
 /// <summary>
-/// The add-in's ribbon: a tab with a scenes panel whose dropdown switches the active view between
-/// the model's own lighting (Revit) and the designer document's scenes (up to ten).
+/// The add-in's ribbon: a tab with the button that opens the add-in's window, and a scenes panel whose
+/// dropdown switches the active view between the model's own lighting (Revit) and the designer
+/// document's scenes (up to ten).
 /// </summary>
 public static class RibbonManager
 {
@@ -23,6 +26,10 @@ public static class RibbonManager
     {
         var assemblyPath = typeof(RibbonManager).Assembly.Location;
         application.CreateRibbonTab(TabName);
+        var open = (PushButton)application.CreateRibbonPanel(TabName, AddinShell.Feature)
+            .AddItem(new PushButtonData("OpenVisualLighting", AddinShell.Feature, assemblyPath, typeof(OpenVisualLightingCommand).FullName));
+        RibbonDropdownClick.Route(open, AddinShell.Feature, handle => Host.GetService<AddinShell>().Open(handle),
+            Host.GetService<ILogger<AddinShell>>());
         var panel = application.CreateRibbonPanel(TabName, ScenePanelName);
 
         SceneDropDown = (PulldownButton)panel.AddItem(new PulldownButtonData("SceneDropDown", "Revit") { ToolTip = "Scene shown in the active view" });

@@ -38,7 +38,17 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             CheckState = value;
         }
 
+        public Guid Id { get; }
+
+        public string Name { get; }
+
+        public bool IsRevitScene { get; }
+
         public ObservableCollection<LuminaireDefNode> Luminaires { get; }
+
+        private readonly Action<SceneNode>? _onChanged;
+
+        private bool _suppressCheckState;
 
         [ObservableProperty]
         private ObservableCollection<LuminaireDefNode> _filteredLuminaires;
