@@ -1,6 +1,5 @@
 using DomainData.Arrangement;
 using DomainData.Entity.Audit;
-using DomainData.Interfaces;
 using DomainData.Project;
 using DomainLogic;
 using DomainLogic.Parsers.Warp;
@@ -328,7 +327,7 @@ public partial class App : PrismApplication
         // Restore project-scoped user settings from DB when starting with an existing project.
         var restoredProjectSettings = persistanceService.GetEntityType<ProjectSettings>().FirstOrDefault();
         // Project settings stored in the database take precedence over the per-user settings.
-        appState.ApplyUserSettings(restoredProjectSettings ?? (IUserSettings)userAppSettings.GetProjectSettings());
+        appState.ApplyUserSettings(restoredProjectSettings ?? userAppSettings.GetProjectSettings());
 
         // The RegisterSingleton entries always hand out the one instance built above. The plain
         // Register factories run again on every resolve, so they return whatever appState holds at

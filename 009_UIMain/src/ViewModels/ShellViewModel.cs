@@ -115,7 +115,7 @@ internal class ShellViewModel : BindableBase
         // Restores the saved left panel width in pixels; the backing field is set directly so
         // SaveSettings does not run during construction.
         leftPanelWidth = new GridLength(settings.LeftPanelWidth, GridUnitType.Pixel);
-        Version = Utilities.InstallerVersion().ToString();
+        Version = Turbolift.Utilities.InstallerVersion().ToString();
         undoState = new UndoState();
         _eventAggregator.GetEvent<UndoStateEvent>().Subscribe(OnUndoChanged);
 

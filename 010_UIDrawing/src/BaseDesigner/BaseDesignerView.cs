@@ -21,7 +21,10 @@ using UICore;
 using UICore.Events;
 using UIDrawing.Controllers;
 using UIDrawing.Designer;
-using WinFormSysColor = System.Windows.Forms.SystemColors;
+using Arc = Display.Entities.Arc;
+using Arrow = Display.Entities.Arrow;
+using Edge = Display.Entities.Edge;
+using LineStyle = Display.AttributeSystem.LineStyle;
 
 namespace UIDrawing.BaseDesigner;
 
@@ -1211,9 +1214,9 @@ public abstract class BaseDesignerView : UserControl
 
     #region Handle Command Line
 
-    private CustomPopupPlacement[] CommandLinePopupPlacementCallback(Size popupSize, Size targetSize, Point offset)
+    private CustomPopupPlacement[] CommandLinePopupPlacementCallback(Size popupSize, Size targetSize, System.Windows.Point offset)
     {
-        Point point = new Point(0.0, targetSize.Height - popupSize.Height);
+        System.Windows.Point point = new System.Windows.Point(0.0, targetSize.Height - popupSize.Height);
         return new CustomPopupPlacement[] { new CustomPopupPlacement(point, PopupPrimaryAxis.Horizontal) };
     }
 

@@ -1,8 +1,7 @@
 using DomainData.Display;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
-using DomainData.Entity.Properties;
-using DomainData.Entity.RevitProperties.Category;
+using static DomainData.Entity.RevitProperties.Category;
 using DomainData.Project;
 using DomainLogic;
 using DomainLogic.DesignCommands;
@@ -1204,7 +1203,7 @@ namespace UIDrawing.BaseDesigner
             progress.ProgressChanged += Progress_ProgressChanged;
             try
             {
-                await DrawingState.ChangeCategoryVisibility(changes, interactive: true, progress);
+                await DrawingState.ChangeCategoryVisibility(changes, undoable: true, progress);
             }
             catch (Exception ex)
             {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Display;
 using Math = Display.Math;
-using DomainLogic.Calculation.XR.PointLight.UGR;
-using DomainData.AppSettings;
 using DomainData.Calc;
 using DomainData.DrawingEntity;
 using DomainData.Project;

@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using Display;
 using Math = Display.Math;
-using DomainLogic.Calculation.XR.PointLight.UGR;
-using DomainData.AppSettings;
 using DomainData.Calc;
 using DomainData.DrawingEntity;
 using DomainData.Project;
 using Display.AttributeSystem;
+using LineStyle = Display.AttributeSystem.LineStyle;
 using Display.Entities;
 
 namespace UIDrawing.Controllers;

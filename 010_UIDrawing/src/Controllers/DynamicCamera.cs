@@ -2,6 +2,7 @@ using Display;
 using Display.Math;
 using DomainData.DrawingEntity;
 using DomainData.GeometryMath;
+using Transform = Display.Math.Transform;
 
 namespace UIDrawing.Controllers;
 /// <summary>

@@ -4,6 +4,7 @@ using Display;
 using Math = Display.Math;
 using DomainData.DrawingEntity;
 using Display.AttributeSystem;
+using LineStyle = Display.AttributeSystem.LineStyle;
 using Display.Entities;
 
 namespace UIDrawing.Controllers;

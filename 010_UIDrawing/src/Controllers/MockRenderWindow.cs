@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows;
 using Display;
 using Display.Math;
-using UIDrawing.Renderer;
 using Vector2 = Display.Math.Vector2;
 using Vector3 = Display.Math.Vector3;
 using Matrix4 = Display.Math.Matrix4;

@@ -1,4 +1,3 @@
-using UIDrawing.Mediator;
 
 namespace UIDrawing.Controllers
 {

@@ -14,7 +14,7 @@ internal sealed class Polyline3Converter : IDisplayEntityConverter
     public List<Entity> Convert(uint id, DomainData.DrawingEntity.IDrawingEntity entity, DisplayConversionContext context, int zIndex = 0)
     {
         var polyline = (DomainData.DrawingEntity.Polyline3)entity;
-        var wireAt = new WireAt(Converters.ColorToDisplay(polyline.Color), polyline.Style.Pattern, polyline.Style.Thickness);
+        var wireAt = new WireAt(Converters.ColorToDisplay(polyline.Color), Converters.LineStyleToDisplay(polyline.Style.Pattern), polyline.Style.Thickness);
         var display = new PolyLine(id, Converters.XYZToDisplay(polyline.Vertices), wireAt);
         return [display];
     }

@@ -1,4 +1,5 @@
 using Display.AttributeSystem;
+using LineStyle = Display.AttributeSystem.LineStyle;
 using Display.Entities;
 using Display.Math;
 using DomainData.Arrangement;

@@ -17,7 +17,7 @@ internal sealed class WitnessLineConverter : IDisplayEntityConverter
         var display = new List<Entity>();
 
         // Main line
-        var wireAt = new WireAt(Converters.ColorToDisplay(line.Color), line.Style.Pattern, line.Style.Thickness);
+        var wireAt = new WireAt(Converters.ColorToDisplay(line.Color), Converters.LineStyleToDisplay(line.Style.Pattern), line.Style.Thickness);
 
         // Text styles
         var textAtFill = new ScreenTextAt(

@@ -1,9 +1,7 @@
 using Prism.Ioc;
 using Prism.Mvvm;
 using UIDrawing.BaseDesigner;
-using UIDrawing.Display;
 using UIToolbars;
-using UIToolbars.ToolTip;
 
 namespace UIDrawing.Designer;
 

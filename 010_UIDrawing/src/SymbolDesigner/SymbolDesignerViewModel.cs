@@ -271,6 +271,9 @@ namespace UIDrawing.SymbolDesigner {
             _logger.LogInformation("Creating Drawing ViewModel for {Id}", productDefinition?.Id);
         }
 
+        /// <summary>The abbreviation of the project's current length unit (e.g. "ft", "m").</summary>
+        private static string GetLengthUnitAbbreviation() => Units.GetUnitAbbreviation(Units.UnitKind.Length);
+
         public override void OnNavigatedFrom(NavigationContext navigationContext) {
             // Leaving for the product search keeps the whole session alive. Nothing is saved and
             // nothing is torn down, and KeepAlive turns true so the region keeps this instance.
@@ -613,7 +616,7 @@ namespace UIDrawing.SymbolDesigner {
             if (!file.TargetProduct.HasValue || !file.TargetPhotometryId.HasValue) return;
             if (file.TargetProduct.Value != productDefinition.Id) return;
             // Only IES files replace photometry here; product packages are ignored.
-            if (string.Equals(Path.GetExtension(file.Filename), ".prodpkg", StringComparison.OrdinalIgnoreCase)) return;
+            if (string.Equals(System.IO.Path.GetExtension(file.Filename), ".prodpkg", StringComparison.OrdinalIgnoreCase)) return;
 
             var files = new ProductFiles { IesFile = file.Filename };
             var (replaced, replaceChange) = DrawingState.PreparePhotometryReplace(
