@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Turbolift.WarpClasses;
 using UI.VisualLighting.Common.Licensing;
@@ -86,6 +87,8 @@ public sealed class ShellGateTests : IDisposable
     {
         // The add-in starts the bridge through Turbolift's ProcessStarter, which finds it only in
         // an installation; here there is none, so the start fails and the sign-in reports it.
+        // (In this test host the sign-in fails even earlier: UIThread.GetBridgeCallbackDispatcher
+        // needs WPF's WindowsBase, which is not loaded here; the same error path reports it.)
         var appearance = new AppearanceService(Path.Combine(_settingsDir, "settings.json"));
         var account = new AccountService(new BridgeManagerService(NullLogger.Instance), appearance,
             NullLogger<AccountService>.Instance, new LicensingService());
@@ -97,6 +100,43 @@ public sealed class ShellGateTests : IDisposable
         Assert.True(account.HasAuthError);
         Assert.False(account.License.HasResult);
         Assert.False(account.IsLicenseBlocked);
+    }
+
+    [Fact]
+    public async Task The_bridge_of_018_started_as_the_sign_in_starts_it_ends_at_its_refusal()
+    {
+        // The setting points the add-in at the built bridge (run with dotnet). It is started with what
+        // AccountService.LogInAsync passes (debug 0, sign-in) and its pipe connected; the unsigned build
+        // is refused by the bridge's process check (exit 1) before any sign-in, and the licence request
+        // ends with that exit instead of waiting for an answer.
+        var bridgeDll = typeof(ShellGateTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(a => a.Key == "WarpBridgeDll").Value!;
+        var bridgeService = new BridgeManagerService(NullLogger.Instance);
+        BridgeManager bridge;
+        Exception? refusal;
+        Environment.SetEnvironmentVariable(BridgeProcessStarter.BridgePathVariable, bridgeDll);
+        try
+        {
+            // Another test run's bridge may hold the single instance (exit -1, 255 on Unix): try again.
+            var attempts = 0;
+            do
+            {
+                if (attempts > 0) await Task.Delay(1000);
+                bridgeService.ValidateInstallation();
+                bridge = bridgeService.EnsureBridgeManager(showConsole: false, BridgeCallbackDispatcher.Inline,
+                    debugMode: false, startupMode: BridgeStartupMode.SignIn);
+                refusal = await Record.ExceptionAsync(() => bridge.GetLicenseAsync(
+                    Turbolift.Utilities.InstallerVersion().ToString()).WaitAsync(TimeSpan.FromSeconds(40)));
+                bridgeService.CloseBridgeManager();
+            } while ((bridge.OwnedBridgeExitCode & 0xFF) == 0xFF && ++attempts < 20);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(BridgeProcessStarter.BridgePathVariable, null);
+        }
+
+        Assert.IsType<BridgeConnectionLostException>(refusal);
+        Assert.Equal(1, bridge.OwnedBridgeExitCode);
     }
 
     public void Dispose() => Directory.Delete(_settingsDir, recursive: true);

@@ -687,8 +687,14 @@ public sealed partial class AccountService : ObservableObject
             AuthWorkflowFailure = ex is BridgeInstallationException
                 ? WorkflowFailure.Describe(WorkflowOperation.Export, ex)
                 : null;
-            AuthErrorMessage = AuthWorkflowFailure?.Message ??
-                "Unable to open Visual® Lighting sign in. Close Visual® Lighting and try again.";
+            // A bridge that refused ends with its reason as exit code (WarpBridge ProcessExitCodes):
+            // 4 sign-in refused, 2 licence refused; these read as the sign-in and licence failures do.
+            AuthErrorMessage = AuthWorkflowFailure?.Message ?? (_bridgeService.BridgeManager?.OwnedBridgeExitCode) switch
+            {
+                4 => "We couldn't verify your user credentials. Please try again.",
+                2 => "Unable to verify your Visual® Lighting license.",
+                _ => "Unable to open Visual® Lighting sign in. Close Visual® Lighting and try again.",
+            };
             HasAuthError = true;
         }
         finally

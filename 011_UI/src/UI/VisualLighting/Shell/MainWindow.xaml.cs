@@ -18,7 +18,8 @@ public sealed partial class MainWindow : Window
         DataContext = viewModel;
         InitializeComponent();
 
-        _navigator.Navigated += (_, page) => PageFrame.Navigate(page);
+        EventHandler<object> showPage = (_, page) => PageFrame.Navigate(page);
+        _navigator.Navigated += showPage;
         ExportNavButton.Click += (_, _) => _navigator.Navigate(ShellPage.Export);
         ProjectNavButton.Click += (_, _) => _navigator.Navigate(ShellPage.Project);
         BridgeManagerNavButton.Click += (_, _) => _navigator.Navigate(ShellPage.BridgeManager);
@@ -34,7 +35,12 @@ public sealed partial class MainWindow : Window
             else if (!_navigator.Navigate(ShellPage.Export))
                 _navigator.Navigate(ShellPage.Account);
         };
-        Closed += (_, _) => UIThread.SetActiveWindow(null);
+        Closed += (_, _) =>
+        {
+            // The navigator outlives the window (a new window is made on it): stop showing its pages here.
+            _navigator.Navigated -= showPage;
+            UIThread.SetActiveWindow(null);
+        };
     }
 
     public MainWindowViewModel ViewModel { get; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -111,19 +112,47 @@ namespace Warp.BridgeCore.Models
         }
     }
 
-    /// <summary>Starts the bridge program (WarpBridge) that Turbolift's ProcessStarter finds, and checks it is installed.</summary>
+    /// <summary>
+    /// Starts the bridge program (WarpBridge) that Turbolift's ProcessStarter finds, and checks it is installed.
+    /// The setting <see cref="BridgePathVariable"/>, when set, names the bridge program instead of the registry.
+    /// </summary>
     public static class BridgeProcessStarter
     {
+        /// <summary>Environment variable naming the bridge program: WarpBridge.exe, or WarpBridge.dll (run with dotnet).</summary>
+        public const string BridgePathVariable = "VISUAL_WARPBRIDGE_PATH";
+
+        private static string? ConfiguredPath => Environment.GetEnvironmentVariable(BridgePathVariable) is { Length: > 0 } path ? path : null;
+
         /// <summary>Throws <see cref="BridgeInstallationException"/> when the bridge program cannot be started.</summary>
         public static void ValidateInstallation()
         {
+            if (ConfiguredPath is { } path)
+            {
+                if (!File.Exists(path))
+                    throw new BridgeInstallationException($"{path} not found.");
+                return;
+            }
             if (!OperatingSystem.IsWindows())
                 throw new BridgeInstallationException("WarpBridge is only installed on Windows.");
         }
 
-        public static Process? Start(Guid guid, bool showConsole, bool debugMode, BridgeStartupMode startupMode) =>
-            ProcessStarter.OpenDataManager(guid, debugMode, WarpComponent.REVIT, showConsole,
-                interactiveAuth: startupMode != BridgeStartupMode.Silent);
+        public static Process? Start(Guid guid, bool showConsole, bool debugMode, BridgeStartupMode startupMode)
+        {
+            var interactiveAuth = startupMode != BridgeStartupMode.Silent;
+            if (ConfiguredPath is not { } path)
+                return ProcessStarter.OpenDataManager(guid, debugMode, WarpComponent.REVIT, showConsole, interactiveAuth);
+
+            // The arguments ProcessStarter.OpenDataManager passes.
+            var arguments = $"\"{guid}\" {(debugMode ? "1" : "0")} {WarpComponent.REVIT} {(interactiveAuth ? "1" : "0")}";
+            var isDll = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
+            return Process.Start(new ProcessStartInfo
+            {
+                FileName = isDll ? "dotnet" : path,
+                Arguments = isDll ? $"\"{path}\" {arguments}" : arguments,
+                UseShellExecute = false,
+                CreateNoWindow = !showConsole,
+            });
+        }
     }
 
     /// <summary>What a caller of <see cref="BridgeManagerService.AcquireSessionAsync"/> asks for.</summary>
@@ -212,6 +241,8 @@ namespace Warp.BridgeCore.Models
         public bool IsOwnedBridgeProcessRunning => ownedProcess is { } p && !HasExited(p);
         public bool HasOwnedBridgeProcessExited => ownedProcess is { } p && HasExited(p);
         public bool DidOwnedBridgeProcessCrash => ownedProcess is { } p && HasExited(p) && p.ExitCode != 0;
+        /// <summary>The owned bridge's exit code once it has ended (its refusals: 1 unsigned build, 2 licence, 4 sign-in), else null.</summary>
+        public int? OwnedBridgeExitCode => ownedProcess is { } p && HasExited(p) ? p.ExitCode : null;
 
         public void UpdateCallbackDispatcher(BridgeCallbackDispatcher? uiDispatcher)
         {
@@ -298,7 +329,14 @@ namespace Warp.BridgeCore.Models
         public async Task<WarpLicenseResult> GetLicenseAsync(string appVersion, bool forceRefresh = false, CancellationToken ct = default)
         {
             var client = rpc ?? throw new BridgeConnectionLostException("WarpBridge is not connected.");
-            return await client.GetLicense(appVersion, forceRefresh).WaitAsync(ct).ConfigureAwait(true);
+            var license = client.GetLicense(appVersion, forceRefresh).WaitAsync(ct);
+            // A bridge that refuses sign-in or the licence exits (OwnedBridgeExitCode) and answers nothing.
+            if (ownedProcess is { } process && await Task.WhenAny(license, process.WaitForExitAsync(ct)).ConfigureAwait(true) != license)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new BridgeConnectionLostException($"WarpBridge exited with code {process.ExitCode}.");
+            }
+            return await license.ConfigureAwait(true);
         }
 
         public async Task<WarpAuthResult> SignOutAsync()
