@@ -37,11 +37,25 @@ namespace WarpBridge.Tests
             return process;
         }
 
+        // Another test project may hold the single-instance lock for a moment: start again until
+        // this bridge is the one running.
+        private async Task<Process> StartRunningBridge(Guid guid)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                var bridge = StartBridge(guid, out var started);
+                var exited = bridge.WaitForExitAsync();
+                if (await Task.WhenAny(started, exited).WaitAsync(TimeSpan.FromSeconds(60)) == started && await started)
+                    return bridge;
+                Assert.True(attempt < 30 && bridge.HasExited && (bridge.ExitCode & 0xFF) == (Program.AlreadyRunningExitCode & 0xFF));
+                await Task.Delay(1000);
+            }
+        }
+
         [Fact]
         public async Task A_second_instance_exits_at_once_with_minus_one()
         {
-            var first = StartBridge(Guid.NewGuid(), out var firstStarted);
-            Assert.True(await firstStarted.WaitAsync(TimeSpan.FromSeconds(60)));
+            var first = await StartRunningBridge(Guid.NewGuid());
 
             var second = StartBridge(Guid.NewGuid(), out _);
             Assert.True(second.WaitForExit(30_000));
@@ -54,8 +68,7 @@ namespace WarpBridge.Tests
         public async Task With_its_component_connected_the_bridge_ends_at_the_licence_gate()
         {
             var guid = Guid.NewGuid();
-            var bridge = StartBridge(guid, out var started);
-            Assert.True(await started.WaitAsync(TimeSpan.FromSeconds(60)));
+            var bridge = await StartRunningBridge(guid);
 
             // The caller (Revit) connects its pipe; the bridge then checks the process, signs in
             // (no account here, so sign-in is refused) and ends with that exit code.

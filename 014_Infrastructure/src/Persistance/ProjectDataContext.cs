@@ -181,6 +181,8 @@ namespace Infrastructure.Persistance
             modelBuilder.Entity<Mesh>().HasMany(e => e.EdgeSegments).WithOne();
 
             modelBuilder.Entity<IesPhotometricData>().Ignore(e => e.HeaderData);
+            // The definition's colour is read from and written to its luminaire bodies.
+            modelBuilder.Entity<BaseProductDefinition>().Ignore(e => e.LuminaireColor);
             modelBuilder.Entity<BaseLuminaire>().Property(e => e.LuminaireColor).HasConversion(v => v.HasValue ? v.Value.ToArgb() : (int?)null, v => v.HasValue ? Color.FromArgb(v.Value) : (Color?)null);
             modelBuilder.Entity<ProductInsert>().Property(e => e.TagOffset).HasConversion(converterXYZ);
             modelBuilder.Entity<ProductInsert>().Property(e => e.RevitLocationPoint).HasConversion(converterXYZ);
