@@ -31,7 +31,7 @@ public class ButtonModule : IModule
 
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
-        // Bars the shell places itself: their view models are found through the locator.
+        // Bars placed from XAML (the shell places ButtonBar): their view models are found through the locator.
         ViewModelLocationProvider.Register<TopBar.FileBar, TopBar.FileBarModel>();
         ViewModelLocationProvider.Register<TopBar.RightTabs, TopBar.RightTabsViewModel>();
         ViewModelLocationProvider.Register<SideBarButtons.ButtonBar, SideBarButtons.ButtonBarModel>();
@@ -65,7 +65,7 @@ public class ButtonModule : IModule
         containerRegistry.RegisterForNavigation<ProductSearch.ProductMain, ProductSearch.Main.ProductMainViewModel>();
         containerRegistry.RegisterForNavigation<DebugPanel.DebugView>(Views.DebugView);
 
-        // Symbol designer's side panels ("LeftSymbolDesigner"/"RightSymbolDesigner", UIDrawing.SymbolDesignerViewModel).
+        // Symbol designer's side panels ("SymbolLeftPanel"/"RightSymbolDesigner", UIDrawing.SymbolDesignerViewModel).
         containerRegistry.RegisterSingleton<UIDrawing.SymbolDesigner.Tree.SymbolTreeViewModel>();
         containerRegistry.RegisterForNavigation<UIDrawing.SymbolDesigner.SymbolTreePanelView, UIDrawing.SymbolDesigner.SymbolTreePanelViewModel>("SymbolTreePanel");
         containerRegistry.RegisterForNavigation<UIDrawing.SymbolDesigner.ConfigureLuminairePanelView, UIDrawing.SymbolDesigner.ConfigureLuminairePanelViewModel>("ConfigureLuminairePanel");

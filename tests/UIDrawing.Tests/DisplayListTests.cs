@@ -63,4 +63,19 @@ public class DisplayListTests
         var text = Assert.Single(all.OfType<Display.Entities.ScreenText>());
         Assert.Equal(230 / 255f, text.Attributes.Color.R, 3);
     }
+
+    [Fact]
+    public void Point_style_O_draws_a_zero_and_Circle_a_circle()
+    {
+        var drawing = Guid.NewGuid();
+        var o = new Point(drawing) { Location = new XYZ(0, 0, 0), Style = Point.PointStyle.O };
+        var circle = new Point(drawing) { Location = new XYZ(1, 0, 0), Style = Point.PointStyle.Circle };
+
+        var tracking = NewTracking();
+        tracking.RegenDisplayEntities(tracking.DisplaySettings, new List<IDrawingEntity> { o, circle });
+
+        var styles = tracking.GetAllEntities().OfType<Display.Entities.Point>()
+            .OrderBy(p => p.Origin.X).Select(p => p.Attributes.Style);
+        Assert.Equal(new[] { Display.AttributeSystem.PointStyle.Zero, Display.AttributeSystem.PointStyle.Circle }, styles);
+    }
 }

@@ -29,7 +29,8 @@ public class Point
         Direct = DirectIlluminance,
         Dlo = DirectIlluminance,
         Ifcq = IndirectIlluminance,
-        Illuminance = TotalIlluminance
+        Illuminance = TotalIlluminance,
+        IlluminanceHorizontal = TotalIlluminance // the illuminance on the (horizontal) grid plane
     }
 
     public XY Location { get; set; }

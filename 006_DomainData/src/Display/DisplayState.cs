@@ -16,7 +16,7 @@ public class DisplayState
     public XYZ? CameraPosition { get; set; }
     public XYZ? CameraDirection { get; set; }
     public XYZ? CameraUp { get; set; }
-    public CameraAction CameraAction { get; set; }
+    public CameraAction? CameraAction { get; set; }
     public PresetView? PresetView { get; set; }
     public XYZ? WindowStart { get; set; }
     public XYZ? WindowEnd { get; set; }

@@ -30,6 +30,7 @@ namespace DomainData.DrawingEntity
             SMALL_TRIANGLE_UP,
             X2,
             PlusToBase,
+            O, // its own style: the display draws it as a zero (Circle draws a circle)
             // Names other parts use for the same styles.
             Dot = DOT,
             Cross = CROSS,
@@ -39,7 +40,6 @@ namespace DomainData.DrawingEntity
             Asterisk = ASTERISK,
             Box = SQUARE,
             Circle = CIRCLE,
-            O = CIRCLE,
             Square = SQUARE,
             Triangle = TRIANGLE,
         }

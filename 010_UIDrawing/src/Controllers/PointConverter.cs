@@ -31,6 +31,7 @@ internal sealed class PointConverter : IDisplayEntityConverter
             DomainData.DrawingEntity.Point.PointStyle.X             => PointStyle.Ex,
             DomainData.DrawingEntity.Point.PointStyle.Asterisk      => PointStyle.Asterisk,
             DomainData.DrawingEntity.Point.PointStyle.Dot           => PointStyle.Dot,
+            DomainData.DrawingEntity.Point.PointStyle.O             => PointStyle.Zero,
             DomainData.DrawingEntity.Point.PointStyle.Circle        => PointStyle.Circle,
             DomainData.DrawingEntity.Point.PointStyle.Box           => PointStyle.Box,
             DomainData.DrawingEntity.Point.PointStyle.X2            => PointStyle.Ex2,

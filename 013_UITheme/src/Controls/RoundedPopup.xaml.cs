@@ -45,6 +45,10 @@ public partial class RoundedPopup : UserControl
     public static readonly DependencyProperty SlideXProperty = DependencyProperty.Register(nameof(SlideX), typeof(double), typeof(RoundedPopup), new PropertyMetadata(0.0));
     public static readonly DependencyProperty SlideYProperty = DependencyProperty.Register(nameof(SlideY), typeof(double), typeof(RoundedPopup), new PropertyMetadata(20.0));
     public static readonly DependencyProperty IsResizableProperty = DependencyProperty.Register(nameof(IsResizable), typeof(bool), typeof(RoundedPopup), new PropertyMetadata(false));
+    // ScalingDepth and DropHeight are held for the views that set them (UndoRedoButtons); the slide-in
+    // animation uses SlideX/SlideY only.
+    public static readonly DependencyProperty ScalingDepthProperty = DependencyProperty.Register(nameof(ScalingDepth), typeof(double), typeof(RoundedPopup), new PropertyMetadata(0.0));
+    public static readonly DependencyProperty DropHeightProperty = DependencyProperty.Register(nameof(DropHeight), typeof(double), typeof(RoundedPopup), new PropertyMetadata(0.0));
     public static readonly DependencyProperty IgnoreOutsideClicksProperty = DependencyProperty.Register(nameof(IgnoreOutsideClicks), typeof(bool), typeof(RoundedPopup), new PropertyMetadata(false, OnIgnoreOutsideClicksChanged));
 
     private static void OnMirrorPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -323,6 +327,8 @@ public partial class RoundedPopup : UserControl
     public double SlideX { get => (double)GetValue(SlideXProperty); set => SetValue(SlideXProperty, value); }
     public double SlideY { get => (double)GetValue(SlideYProperty); set => SetValue(SlideYProperty, value); }
     public bool IsResizable { get => (bool)GetValue(IsResizableProperty); set => SetValue(IsResizableProperty, value); }
+    public double ScalingDepth { get => (double)GetValue(ScalingDepthProperty); set => SetValue(ScalingDepthProperty, value); }
+    public double DropHeight { get => (double)GetValue(DropHeightProperty); set => SetValue(DropHeightProperty, value); }
     public bool IgnoreOutsideClicks { get => (bool)GetValue(IgnoreOutsideClicksProperty); set => SetValue(IgnoreOutsideClicksProperty, value); }
     private static void OnIgnoreOutsideClicksChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {

@@ -107,6 +107,8 @@ namespace UICore.Events
         public Guid CategoryId { get; set; }
         public string Name { get; set; }
         public bool IsVisible { get; set; }
+        /// <summary>The category's new calculation setting; null leaves it as it is.</summary>
+        public DomainData.Entity.RevitProperties.Category.CalculationSetting? CalcSetting { get; set; }
     }
 
     public class MiniMapSettingsEvent : PubSubEvent<MiniMapSettings> { }
@@ -177,11 +179,11 @@ namespace UICore.Events
     /// <summary>The node picked in the symbol tree and the ids beneath it.</summary>
     public class SymbolTreeSelection
     {
-        public SymbolTreeSelection(Guid productId, Guid? selectedPropertyId, Guid[] descendantIds)
+        public SymbolTreeSelection(Guid productId, Guid? selectedPropertyId, IEnumerable<Guid> descendantIds)
         {
             ProductId = productId;
             SelectedPropertyId = selectedPropertyId;
-            DescendantIds = descendantIds;
+            DescendantIds = descendantIds.ToArray();
         }
 
         public Guid ProductId { get; }
