@@ -27,7 +27,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 {
     public sealed partial class ExportViewModel : ObservableObject, IRequiresExternalEventInit, IExportReferenceViewStateSync, IPhasingPolicyContext, IVisualLightingDataReset, IHostDocumentClosingHandler
     {
-        public async Task ApplyAnalysisDisplayModeAsync(GlobalAnalysisDisplayMode selectedDisplayMode)
+        public async Task ApplyAnalysisDisplayModeAsync(string selectedDisplayMode)
         {
             if (document?.CalcGrids == null || document.CalcGrids.Count == 0)
                 return;

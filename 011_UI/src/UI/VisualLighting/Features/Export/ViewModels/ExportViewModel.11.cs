@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Turbolift;
+using Turbolift.WarpClasses;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.Persistence;
 using UI.VisualLighting.Services.ViewManagement;
@@ -273,7 +274,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
     }
 
     /// <summary>Transmits the capture project to Visual Lighting.</summary>
-    private async Task SendToDesignerAsync(IBridgeManager bridge, WarpRevitDocument document)
+    private async Task SendToDesignerAsync(BridgeManager bridge, WarpRevitDocument document)
     {
         // Cleared before the send so a disconnect seen during this transmission is not confused
         // with one from an earlier attempt.
@@ -341,7 +342,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         });
     }
 
-    private static async Task EnsureBridgeConnectedAsync(IBridgeManager bridge, CancellationToken cancellationToken)
+    private static async Task EnsureBridgeConnectedAsync(BridgeManager bridge, CancellationToken cancellationToken)
     {
         using var timeoutCts = new CancellationTokenSource(BridgeConnectionWaitLimit);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
@@ -360,7 +361,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         }
     }
 
-    private async Task EnsureDesignerConnectedAsync(IBridgeManager bridge, CancellationToken cancellationToken)
+    private async Task EnsureDesignerConnectedAsync(BridgeManager bridge, CancellationToken cancellationToken)
     {
         using var timeoutCts = new CancellationTokenSource(DesignerConnectionWaitLimit);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);

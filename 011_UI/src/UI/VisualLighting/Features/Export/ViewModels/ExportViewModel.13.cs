@@ -25,6 +25,7 @@ using System.Collections.ObjectModel;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB.Lighting;
 using TaskExtensions = UI.VisualLighting.Helpers.TaskExtensions;
+using Visibility = System.Windows.Visibility;
 
 namespace UI.VisualLighting.Features.Export.ViewModels;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using OfficeOpenXml;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Visual.ViewComposition;

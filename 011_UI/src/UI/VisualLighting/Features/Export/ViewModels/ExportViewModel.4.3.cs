@@ -29,6 +29,7 @@ using Wpf.Ui.Controls;
 using Wpf.Ui.Extensions;
 using Warp;
 using Warp.Import;
+using Warp.BridgeCore.Models;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -103,7 +104,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             }, default(CancellationToken));
         }
 
-        private async Task ResetVisualLightingDataAsync()
+        public async Task ResetVisualLightingDataAsync()
         {
             ContentDialogResult result = await _contentDialogService.ShowSimpleDialogAsync(new SimpleContentDialogCreateOptions
             {
@@ -291,7 +292,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             }
         }
 
-        private async Task SendDocumentToDesignerAsync(WarpBridgeManager bridge, WarpRevitDocument document)
+        private async Task SendDocumentToDesignerAsync(BridgeManager bridge, WarpRevitDocument document)
         {
             if (bridge == null || document == null)
             {

@@ -24,11 +24,11 @@ using Wpf.Ui.Controls;
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
     public sealed partial class ExportViewModel(
-        RevitExternalEventChain revit,
+        RevitEventPump revit,
         ILoginOrchestrator loginOrchestrator,
         IProfileSessionClearService profileSessionClear,
         ISessionCoordinator sessionCoordinator,
-        IAddinSettings settings,
+        IAppearanceService settings,
         IAppVersionService appVersionService,
         IUserMessageService messageService,
         ILogger<ExportViewModel> logger,

@@ -20,6 +20,7 @@ using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services;
 using System.Linq;
+using Warp.BridgeCore.Models;
 using VisualLighting.UI.ViewModels.Api;
 using VisualLighting.UI.ViewModels.Api.Contracts;
 using VisualLighting.UI.Services.Api;
@@ -43,7 +44,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
     private readonly LightingApplyService? _lightingApplyService;
     private readonly IProjectStateManager? _projectStateManager;
     private readonly IProjectStateStore _projectStateStore;
-    private readonly BridgeLaunchService _bridgeLaunchService;
+    private readonly BridgeManagerService _bridgeLaunchService;
     private readonly VisualSchemaManager _schemaManager;
     // Universal multi-document guard.
     private readonly MultiDocumentStateGuard<ExportViewModel>? _multiDocumentGuard;
@@ -67,7 +68,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         LightingApplyService? lightingApplyService,
         IProjectStateManager? projectStateManager,
         IProjectStateStore projectStateStore,
-        BridgeLaunchService bridgeLaunchService,
+        BridgeManagerService bridgeLaunchService,
         VisualSchemaManager schemaManager,
         MultiDocumentStateGuard<ExportViewModel>? multiDocumentGuard,
         ISceneState sceneState)

@@ -64,7 +64,7 @@ public sealed partial class ExportViewModel :
     private WorkingViewProvisioningService _workingViewProvisioningService;
     private IDocumentSessionService _documentSessionService;
     private RevitHelper _revitHelper;
-    private Win32IconExtractor _iconExtractor;
+    private IWin32IconExtractor _iconExtractor;
     private ProjectDataCache _projectDataCache;
     private AccountService _accountService;
     private ActiveSceneTracker _activeSceneTracker;

@@ -6,7 +6,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
     /// <summary>
     /// Результат импорта документа Designer.
     /// </summary>
-    internal sealed record ImportDesignerDocumentResult(
+    public sealed record ImportDesignerDocumentResult(
         long? AnalysisViewId,
         IReadOnlyList<ImportWarning> Warnings);
 }
