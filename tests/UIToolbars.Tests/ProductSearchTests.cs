@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
 using Prism.Events;
 using ProductSelection;
@@ -8,29 +7,11 @@ using Xunit;
 namespace UIToolbars.Tests;
 
 /// <summary>
-/// Starts the product-data stand-in on a free port of this machine and points ProductService at it
-/// through its setting (as tests/ProductSelection.Tests does).
-/// </summary>
-public sealed class ProductDataServerFixture : IAsyncLifetime
-{
-    private WebApplication app;
-
-    public async Task InitializeAsync()
-    {
-        app = ProductDataServer.StandInServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
-        await app.StartAsync();
-        Environment.SetEnvironmentVariable("PRODUCTDATA_ENDPOINT", app.Urls.First() + ProductDataServer.StandInServer.Path);
-    }
-
-    public async Task DisposeAsync() => await app.DisposeAsync();
-}
-
-/// <summary>
 /// One stand-in for every product search test: the endpoint setting is process-wide, so the
 /// classes using it share the server and do not run at the same time.
 /// </summary>
 [CollectionDefinition("ProductData")]
-public class ProductDataCollection : ICollectionFixture<ProductDataServerFixture> { }
+public class ProductDataCollection : ICollectionFixture<ProductSelection.Tests.StandInServerFixture> { }
 
 /// <summary>The product search's brand list, loaded from the product-data service.</summary>
 [Collection("ProductData")]
