@@ -61,20 +61,7 @@ Running the command without a selection clears the isolation and restores the fu
             return;
         }
 
-        BoundingBox? bbox;
-        if (entities.Count == 1)
-        {
-            bbox = entities[0].OrientedBoundingBox() ?? entities[0].BoundingBox();
-        }
-        else
-        {
-            bbox = new BoundingBox();
-            foreach (var entity in entities)
-            {
-                bbox.Add(entity.BoundingBox());
-            }
-        }
-        bbox.GrowByEpsilon(0.1);
+        BoundingBox bbox = IsolateHard.ClipBounds(entities);
         OnEnded(new DesignerCommandResult()
         {
             Status = $"Isolating {entities.Count} selected rooms",

@@ -61,26 +61,7 @@ Running the command without a selection clears the isolation and restores the fu
         }
         else
         {
-            BoundingBox? bbox;
-            if (entities.Count == 1)
-            {
-                // A single room prefers its oriented box so a rotated room is framed tightly; the
-                // axis-aligned box is the fallback when none is available.
-                bbox = entities[0].OrientedBoundingBox() ?? entities[0].BoundingBox();
-            }
-            else
-            {
-                // Several rooms are merged into one axis-aligned box, so the oriented fit is only
-                // used for a single room.
-                bbox = new BoundingBox();
-                foreach (var entity in entities)
-                {
-                    bbox.Add(entity.BoundingBox());
-                }
-            }
-            // Grows the box slightly so entities lying exactly on a room edge still count as
-            // inside the clip.
-            bbox.GrowByEpsilon(0.1);
+            BoundingBox bbox = ClipBounds(entities);
             OnStatusChanged(new DesignerCommandStatus($"Isolating {entities.Count} selected rooms", GetEntitiesInBounds(bbox, drawingId, project, true)));
             DomainData.Display.DisplayState display = new DomainData.Display.DisplayState()
             {
@@ -129,5 +110,31 @@ Running the command without a selection clears the isolation and restores the fu
         }
 
         return change;
+    }
+
+    /// <summary>The clip box around the selected rooms, as Isolate and IsolateHard frame them.</summary>
+    internal static BoundingBox ClipBounds(List<Region> entities)
+    {
+        BoundingBox bbox;
+        if (entities.Count == 1)
+        {
+            // A single room prefers its oriented box so a rotated room is framed tightly; the
+            // axis-aligned box is the fallback when none is available.
+            bbox = entities[0].OrientedBoundingBox() ?? entities[0].BoundingBox();
+        }
+        else
+        {
+            // Several rooms are merged into one axis-aligned box, so the oriented fit is only
+            // used for a single room.
+            bbox = new BoundingBox();
+            foreach (var entity in entities)
+            {
+                bbox.Add(entity.BoundingBox());
+            }
+        }
+        // Grows the box slightly so entities lying exactly on a room edge still count as
+        // inside the clip.
+        bbox.GrowByEpsilon(0.1);
+        return bbox;
     }
 }
