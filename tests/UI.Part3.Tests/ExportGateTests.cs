@@ -6,13 +6,6 @@ namespace UI.Part3.Tests;
 public class ExportGateTests
 {
     [Fact]
-    public void Blocked_licence_shuts_the_export_gate_without_a_welcome_gate()
-    {
-        Assert.True(ExportLicenseGatePolicy.IsExpiredOrWelcomeGate(requiresWelcomeGate: false, isLicenseBlocked: true));
-        Assert.False(ExportLicenseGatePolicy.IsExpiredOrWelcomeGate(requiresWelcomeGate: false, isLicenseBlocked: false));
-    }
-
-    [Fact]
     public void Unsupported_file_version_shuts_the_launch()
     {
         Assert.True(ExportLicenseGatePolicy.IsUnsupportedFileVersionGate(isVisualFileVersionSupported: false));

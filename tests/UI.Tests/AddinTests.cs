@@ -51,8 +51,8 @@ public sealed class AddinTests : IDisposable
         var shell = VisualRevitAddin.Host.GetService<VisualRevitAddin.AddinShell>();
 
         Assert.False(shell.Account.IsSignedIn);
-        Assert.Equal(new[] { ShellPage.Account, ShellPage.Settings, ShellPage.BridgeManager, ShellPage.Log }.Order(), shell.Pages.Keys.Order());
-        Assert.Equal(new[] { ShellPage.Account, ShellPage.Settings },
+        Assert.Equal(new[] { ShellPage.Export, ShellPage.Account, ShellPage.Settings, ShellPage.BridgeManager, ShellPage.Log }.Order(), shell.Pages.Keys.Order());
+        Assert.Equal(new[] { ShellPage.Export, ShellPage.Account, ShellPage.Settings },
             shell.Pages.Keys.Where(shell.Navigator.CanNavigate).Order());
     }
 

@@ -3,6 +3,11 @@ using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common.Licensing;
 using UI.VisualLighting.Features.Account.ViewModels;
 using UI.VisualLighting.Features.Account.Views.Pages;
+using UI.VisualLighting.Features.Export.Interfaces;
+using UI.VisualLighting.Features.Export.Services;
+using UI.VisualLighting.Features.Export.ViewModels;
+using UI.VisualLighting.Features.Export.Views.Pages;
+using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Features.Settings.ViewModels;
 using UI.VisualLighting.Features.Settings.Views.Pages;
@@ -46,9 +51,11 @@ public sealed class AddinShell
         Account = new AccountService(bridgeManagerService, Appearance, loggerFactory.CreateLogger<AccountService>(), new LicensingService());
         LicenseCard = new LicenseCardViewModel(Account, Appearance);
         ViewModel = new MainWindowViewModel(Appearance, Account, LicenseCard);
-        // Export and Project (issue 15) get their factories once their pages are built.
+        // Project (issue 15) gets its factory once its page is built.
+        _exportViewModel = new Lazy<ExportViewModel>(() => CreateExportViewModel(observableLogger, bridgeManagerService, loggerFactory));
         Pages = new Dictionary<ShellPage, Func<object>>
         {
+            [ShellPage.Export] = () => new ExportPage(ExportViewModel, _themeWatcher),
             [ShellPage.Account] = () => new AccountPage(new AccountViewModel(Account, Appearance, LicenseCard, _dialogService), _themeWatcher),
             [ShellPage.Settings] = () => new SettingsPage(new SettingsViewModel(Appearance, _navigationService, ViewModel, _dialogService,
                 bridgeManagerService, DocumentSession, Account, loggerFactory.CreateLogger<SettingsViewModel>(),
@@ -57,6 +64,32 @@ public sealed class AddinShell
             [ShellPage.BridgeManager] = () => new BridgeManagerPage(new WarpBridgeManagerViewModel(observableLogger, bridgeManagerService, Appearance), _themeWatcher),
         };
         Navigator = new ShellNavigator(ViewModel, Pages);
+    }
+
+    private readonly Lazy<ExportViewModel> _exportViewModel;
+
+    /// <summary>The export page's view model, made on first use (after the window's dialog and navigation services when it is open).</summary>
+    public ExportViewModel ExportViewModel => _exportViewModel.Value;
+
+    private ExportViewModel CreateExportViewModel(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
+    {
+        var logger = loggerFactory.CreateLogger<ExportViewModel>();
+        var revit = new RevitEventPump("Visual Lighting export", logger);
+        var sessions = new ExportSessionCoordinator(revit, logger);
+        return new ExportViewModel(new CoreExportSocketCoordinator(), observableLogger, new UIFrameworkExternalEventService(),
+            new ExportExternalEventHandler(), new UnifiedExternalEventHandler(), new ExportDocumentExecutionCoordinator(revit, logger),
+            new ViewportCaptureService(), thumbnailService: null, lightingApplyService: null, projectStateManager: null, projectStateStore: null,
+            bridgeManagerService, new VisualSchemaManager(), new MultiDocumentStateGuard<ExportViewModel>(),
+            new ViewLifecycleService(revit, loggerFactory.CreateLogger<ViewLifecycleService>()),
+            revit, Account, profileSessionClear: null, sessions, Appearance, appVersionService: null,
+            new UserMessageService(() => _dialogService), logger, eventBus: null,
+            new ExportPageServices(_dialogService, _navigationService,
+                new Lazy<IExportProjectContext>(() => Host.GetService<IExportProjectContext>()),
+                new Lazy<IExportMaterialContext>(() => Host.GetService<IExportMaterialContext>()),
+                Host.GetService<IExportVisibilityContext>(), LicenseCard, DocumentSession,
+                Host.GetService<ProjectDataCache>() ?? new ProjectDataCache(),
+                Host.GetService<ActiveSceneTracker>() ?? new ActiveSceneTracker(),
+                new ExportDiagnosticsLogReporter(logger)));
     }
 
     public AppearanceService Appearance { get; }

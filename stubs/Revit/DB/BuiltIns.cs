@@ -67,5 +67,6 @@ namespace Autodesk.Revit.DB
         VIEW_PHASE = -1000112,
         VIEW_PHASE_FILTER = -1000113,
         VIS_GRAPHICS_FILTERS = -1000114,
+        VIEWER_VOLUME_OF_INTEREST_CROP = -1000115,
     }
 }

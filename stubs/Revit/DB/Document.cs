@@ -95,8 +95,14 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
-        public bool Save() { IsModified = false; return true; }
-        public void SaveAs(string path) { PathName = path; IsModified = false; }
+        public bool Save() { IsModified = false; numberOfSaves++; versionGuid = Guid.NewGuid(); return true; }
+        public void SaveAs(string path) { PathName = path; IsModified = false; numberOfSaves++; versionGuid = Guid.NewGuid(); }
+
+        private int numberOfSaves;
+        private Guid versionGuid = Guid.NewGuid();
+
+        /// <summary>How many times the document was saved, and the id of its saved state (new on each save).</summary>
+        public static DocumentVersion GetDocumentVersion(Document document) => new(document.numberOfSaves, document.versionGuid);
         public bool Close(bool saveModified = false) { IsValidObject = false; return true; }
         public void Dispose() { }
 
@@ -513,5 +519,16 @@ namespace Autodesk.Revit.DB
     {
         public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId) =>
             document.IsWorkshared && document.GetElement(elementId) is not null ? CheckoutStatus.OwnedByCurrentUser : CheckoutStatus.NotOwned;
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Stands in for the host's document version: its save count and saved-state id.</summary>
+    public sealed class DocumentVersion
+    {
+        public DocumentVersion(int numberOfSaves, System.Guid versionGuid) { NumberOfSaves = numberOfSaves; VersionGUID = versionGuid; }
+        public int NumberOfSaves { get; }
+        public System.Guid VersionGUID { get; }
     }
 }

@@ -15,6 +15,9 @@ public static class RevitIdHelper
         id is null || id == ElementId.InvalidElementId ? null : id.Value;
 
     /// <summary>The value, or -1 (the invalid id's) for a null id.</summary>
+    /// <summary>The id's value, or null for a null id (the same as <see cref="GetRevitIdValueOrNull"/>).</summary>
+    public static long? GetValueOrNull(this ElementId? id) => GetRevitIdValueOrNull(id);
+
     public static long GetValueOrInvalid(ElementId? id) => id?.Value ?? ElementId.InvalidElementId.Value;
 
     public static bool TryGetId64(this ElementId? id, out long value)

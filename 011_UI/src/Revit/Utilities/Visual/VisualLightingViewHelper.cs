@@ -10,7 +10,7 @@ public static class VisualLightingViewHelper
     /// Templates and views other than 3D views and floor and ceiling plans are unsupported; a view
     /// Visual flagged as an analysis view shows results; any other is the user's own.
     /// </summary>
-    public static VisualLightingViewKind ClassifyView(View? view)
+    public static VisualLightingViewKind ClassifyView(this View? view)
     {
         if (view is null || view.IsTemplate) return VisualLightingViewKind.Unsupported;
         if (view.ViewType is not (ViewType.ThreeD or ViewType.FloorPlan or ViewType.CeilingPlan)) return VisualLightingViewKind.Unsupported;

@@ -36,6 +36,14 @@ public sealed class DocumentSessionService : IDocumentSessionService
 
     public void SetGlobalAnalysisDisplayMode(string? mode) => _globalAnalysisDisplayMode = mode;
 
+    public void UnlockUsePhasing()
+    {
+        if (_designUsePhasing is null)
+            return;
+        _designUsePhasing = null;
+        CurrentChanged?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>
     /// A new active document: its design's phasing rule (null when it has no design or the design
     /// fixes none). The display mode starts over.

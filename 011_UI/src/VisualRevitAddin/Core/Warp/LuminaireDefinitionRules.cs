@@ -17,6 +17,22 @@ public static class LuminaireDefinitionRules
 
     public static bool IsRevitScene(WarpSceneDefinition scene) =>
         scene is not null && string.Equals(scene.Name?.Trim(), RevitSceneName, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Gives each definition without a catalog number one to show: its label, else its
+    /// description, else its manufacturer (the Import page lists definitions by catalog).
+    /// </summary>
+    public static void PopulateFallbackCatalogs(IEnumerable<WarpLuminaireDefinition>? definitions)
+    {
+        foreach (var definition in definitions ?? Enumerable.Empty<WarpLuminaireDefinition>())
+        {
+            if (definition is null || !string.IsNullOrWhiteSpace(definition.Catalog))
+                continue;
+            definition.Catalog = !string.IsNullOrWhiteSpace(definition.Label) ? definition.Label
+                : !string.IsNullOrWhiteSpace(definition.Description) ? definition.Description
+                : definition.Manufacturer ?? string.Empty;
+        }
+    }
 }
 
 /// <summary>Look-ups by Guid over a designer document's lists; the first entry of a Guid wins, null entries are skipped.</summary>

@@ -25,4 +25,7 @@ public interface IDocumentSessionService
 
     /// <summary>Sets the global display mode; null clears it.</summary>
     void SetGlobalAnalysisDisplayMode(string? mode);
+
+    /// <summary>The design's phasing rule no longer applies (its design was removed): the user's default rules again.</summary>
+    void UnlockUsePhasing();
 }

@@ -1,9 +1,10 @@
 namespace UI.VisualLighting.Services.ViewManagement;
 
 /// <summary>
-/// Marks a view model that keeps the project's bounds (section box, design area) in step with the
-/// working view. No caller reaches a member through it.
+/// A view model that keeps the project's bounds (section box, design area) in step with the
+/// working view: <see cref="ViewStateSyncService"/> hands it what changed in the view.
 /// </summary>
 public interface IProjectBoundsStateSync
 {
+    void SyncBoundsStateFromCoordinator(ViewStateDiff? diff);
 }

@@ -78,5 +78,8 @@ namespace UI.VisualLighting.Features.Export.Interfaces
         void InvalidateMaterialsCache();
 
         void ReloadActiveSectionAfterReset();
+
+        /// <summary>The export switched the host's view (import, analysis view): the project page re-reads what depends on it.</summary>
+        void NotifyAfterViewSwitch();
     }
 }

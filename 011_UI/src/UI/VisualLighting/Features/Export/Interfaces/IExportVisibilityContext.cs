@@ -29,5 +29,8 @@ namespace UI.VisualLighting.Features.Export.Interfaces
         /// change.
         /// </summary>
         void OnViewChanged(long viewId, bool applyRecommendationPreset = false);
+
+        /// <summary>The document closed: drops what the visibility page loaded for it.</summary>
+        void ResetForDocumentClose();
     }
 }

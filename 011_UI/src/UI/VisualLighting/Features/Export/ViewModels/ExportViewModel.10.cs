@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VisualRevitAddin.Core.Logging;
+using Microsoft.Extensions.Logging;
 using VisualRevitAddin.Core.Visual;
 using VisualRevitAddin.Core.Warp;
 using UI.VisualLighting.Dialogs;
@@ -22,6 +23,7 @@ using Warp.Import;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Extensions;
+using UI.VisualLighting.Features.Export.Services;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -29,6 +31,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
     {
         public async Task ApplyAnalysisDisplayModeAsync(string selectedDisplayMode)
         {
+            var document = DesignerDocument;
             if (document?.CalcGrids == null || document.CalcGrids.Count == 0)
                 return;
 
@@ -70,7 +73,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 
                     // The mode passed here is the one read from the analysis settings service when
                     // the callback runs, not the selectedDisplayMode argument.
-                    Warp.Import.Importer.ApplySceneSelection(view, doc, selectedIdSet, includeRevit, useRevitScene, autoZoom: true, selectedAnalysisDisplayMode: _analysisSettingsService.GlobalAnalysisDisplayMode);
+                    Warp.Import.Importer.ApplySceneSelection(view, doc, selectedIdSet, includeRevit, useRevitScene, refreshUi: true, previewAnalysisMode: _analysisSettingsService.GlobalAnalysisDisplayMode);
                     uiDoc.RefreshActiveView();
                 }
                 catch (Exception ex)
@@ -186,7 +189,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                 _savedAnalysisViewId = -1;
                 SavedDesignDateDisplay = null;
                 ImportState = ImportState.None;
-                _importControlService.Value.ResetForDocumentClose();
+                _importControlService.Value?.ResetForDocumentClose();
                 // Clear the current scene state (no analysis results after reset)
                 _sceneStateService.CurrentSceneState = null;
 
@@ -281,7 +284,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         {
             // The Cancel command passes user_cancelled false and notify_user false, so this path
             // runs without the user-cancel handling or a notification.
-            await CancelSessionAsync(user_cancelled: false, notify_user: false);
+            await CancelSessionAsync(loadDesignerDocument: false, clearSavedSessionState: false);
         }
 
         #endregion

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using Turbolift;
 using Turbolift.WarpClasses;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Persistence;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Common.Notices;
@@ -24,6 +23,7 @@ using Warp.BridgeCore.Models;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Extensions;
+using UI.VisualLighting.Features.Export.Services;
 
 namespace UI.VisualLighting.Features.Export.ViewModels;
 
@@ -167,7 +167,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
             {
                 // _savedAnalysisViewId is excluded so a view kept for saved analysis is never
                 // staged for destructive first activation.
-                _integration.StageWorkingView(_workingViewId, _sourceViewId, destructiveFirstActivation: true);
+                _integration.StageWorkingView(_workingViewId, _sourceViewId, forceTransientStateRestore: true);
             }
 
             // Window activation is attempted twice, immediately and after 150 ms, because Revit
@@ -196,7 +196,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
                     _referenceViewCameraSync.DisableViewGeneration(doc);
                     // Navigates away first because Revit cannot delete the active view; falls back
                     // to the pre-launch view when no return target was recorded.
-                    _navigationService.ActivateLayout(returnToViewId >= 0 ? returnToViewId : preLaunchId);
+                    _referenceViewCameraSync.ActivateLayout(returnToViewId >= 0 ? returnToViewId : preLaunchId);
 
                     var t = _teardownService.ForceCleanup(refIdToDelete);
                     // Blocking wait is acceptable here: this delegate runs on the Revit worker,
@@ -324,7 +324,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         });
     }
 
-    private async Task ShowImportWarningsAsync(IReadOnlyList<string> warnings)
+    private async Task ShowImportWarningsAsync(IReadOnlyList<Warp.Import.ImportWarning> warnings)
     {
         var notice = InfoBarNotice.FromImportWarnings(warnings);
         // No dialog when the warnings produce no notice, e.g. an empty list.

@@ -15,15 +15,12 @@ using UI.VisualLighting.Common.Licensing;
 using UI.VisualLighting.Common.Notices;
 using UI.VisualLighting.Features.Export.Application;
 using UI.VisualLighting.Features.Export.Views.Pages;
-using UI.VisualLighting.Features.Import.Views.Pages;
 using UI.VisualLighting.Features.Settings.Interfaces;
-using UI.VisualLighting.Features.Settings.Models;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using VisualRevitAddin.Core.Logging;
-using VisualRevitAddin.Core.Services;
 using VisualRevitAddin.Core.Visual;
 using VisualRevitAddin.Core.Warp;
 using Wpf.Ui.Controls;
@@ -152,7 +149,7 @@ public sealed partial class ExportViewModel : ObservableObject,
     /// <summary>Export inline status (error/warning glyph), when setup cannot proceed.</summary>
     public InfoBarNotice? StatusNotice => ExportStatusNoticeResolver.Resolve(
         IsRevitProjectAvailable, CurrentState, _accountService.IsSignedIn,
-        _licenseVerificationDetail, SurfacedFailure, ActionsFor(SurfacedFailure), _visualSessions.UnsupportedVisualFileVersion);
+        _licenseVerificationDetail, SurfacedFailure, ActionsFor(SurfacedFailure), UnsupportedVisualFileVersion);
 
     private void NotifyStatusNoticeChanged()
     {
@@ -336,7 +333,7 @@ public sealed partial class ExportViewModel : ObservableObject,
         // While the owned bridge process is alive the Designer window may still be open. Only an
         // explicit DESIGNER=CLOSED ends the session here; without it the session keeps waiting for
         // a reconnect.
-        if (_bridgeOwner.IsOwnedBridgeProcessRunning)
+        if (bridge.IsOwnedBridgeProcessRunning)
         {
             if (_designerDisconnectObserved)
             {
@@ -371,7 +368,7 @@ public sealed partial class ExportViewModel : ObservableObject,
 
         // The process is gone but no exit was verified, so treat it as a crash. The error state is
         // entered first; the Designer close is only a fallback.
-        if (!_bridgeOwner.HasOwnedBridgeProcessExited)
+        if (!bridge.HasOwnedBridgeProcessExited)
         {
             // Unexpected exit without a verified exit event: report the crash, then close the
             // Designer as a fallback.

@@ -329,7 +329,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
 
 
         // Not awaited. Failures are logged by FireAndForget and never thrown here.
-        TaskExtensions.FireAndForget(_sessionRefreshService.ResetSessionAsync(), _logger, "ResetSessionAsync");
+        TaskExtensions.FireAndForget(_bridgeLaunchService.CloseActiveSessionAsync(), _logger, "ResetSessionAsync");
 
         if (!preserveSelectedView)
             SelectedView = null;

@@ -16,10 +16,7 @@ using UI.VisualLighting.Features.Settings.Views.Pages;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.ViewModels;
-using Visual;
 using VisualRevitAddin.Core;
 using VisualRevitAddin.Core.Logging;
 using VisualRevitAddin.Core.Visual;
@@ -29,10 +26,10 @@ using RevitView = Autodesk.Revit.DB.View;
 using Wpf.Ui;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using Wpf.Ui.Symbols;
 using WinMessageBox = System.Windows.MessageBox;
 using Turbolift;
 using Turbolift.WarpClasses;
+using IVisualAccountService = UI.VisualLighting.Services.AccountService;
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
     public sealed partial class ExportViewModel : ObservableObject,
@@ -311,7 +308,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         private void EmailLogsToSupport()
         {
             // A null log string is treated as empty, so the mail still opens with no logs.
-            var logText = _logger.LogEntriesString ?? string.Empty;
+            var logText = _observableLogger.LogEntriesString ?? string.Empty;
             // Truncate to 1500 chars to stay under Outlook's 2048-char mailto URL limit
             var truncated = logText.Length > 1500 ? logText.Substring(logText.Length - 1500) : logText;
             // The last exception is added after the logs and is not counted against the
@@ -392,7 +389,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                                 _pendingHiddenProjectReload = false;
                                 // The task is kept in _initTask so later code can await or check
                                 // the load this sign-in started.
-                                _initTask = InitializePageDataAsync(userTriggeredInitialization: true);
+                                _initTask = InitializePageDataAsync(loadDesignerDocument: true);
                             }
                         }
                     }
@@ -618,7 +615,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                 // InfoBar and sign-in card suppression takes effect on the Import page.
                 CurrentState = UIState.Completed;
                 // Load material swatches from the Designer DB in the background — non-blocking.
-                _importMaterialService.LoadMaterialsAsync(DesignerDocument).FireAndForget(_logger, nameof(_importMaterialService.LoadMaterialsAsync));
+                _importMaterialService.LoadFromRevitWithDesignerAsync(DesignerDocument).FireAndForget(_logger, nameof(_importMaterialService.LoadFromRevitWithDesignerAsync));
                 // Navigation comes last, after the document, import state and Completed are set
                 // for the Import page.
                 _navigationService.Navigate(typeof(ImportPage));
@@ -630,7 +627,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                 // error.
                 TearDownSession(false);
                 // Refresh to IDLE so user can try again
-                _initTask = InitializePageDataAsync(userTriggeredInitialization: false);
+                _initTask = InitializePageDataAsync(loadDesignerDocument: false);
             }
         }
 

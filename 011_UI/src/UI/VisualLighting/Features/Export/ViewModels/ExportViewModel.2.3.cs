@@ -27,6 +27,7 @@ using Environment = System.Environment;
 using Path = System.IO.Path;
 using Pipe = System.IO.Pipes.PipeTransmissionMode;
 using View = Autodesk.Revit.DB.View;
+using UI.VisualLighting.Features.Export.Services;
 #nullable enable
 
 namespace UI.VisualLighting.Features.Export.ViewModels
@@ -47,7 +48,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// <see cref="CancelSessionAsync"/>).
         /// </summary>
         public async Task HandleHostDocumentClosingAsync() =>
-            await CancelSessionAsync(clearAuthState: true, keepRefViewForLaunch: false);
+            await CancelSessionAsync(loadDesignerDocument: false, clearSavedSessionState: false);
 
         private async Task<bool> PrepareVisualLaunchFromCardAsync(CancellationToken ct = default)
         {
@@ -98,7 +99,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             // demolished-element choice.
             var applyPhaseFilter = UsePhasing && capturedEffectivePhaseId.HasValue;
             var capturedPhaseName = capturedEffectivePhaseId.HasValue
-                ? AvailablePhases?.FirstOrDefault(p => p.Id == capturedEffectivePhaseId.Value)?.Name
+                ? AvailablePhases?.FirstOrDefault(p => p.PhaseId == capturedEffectivePhaseId.Value)?.Name
                 : null;
             // Until the guided walkthrough is complete, demolished elements are always hidden when
             // phasing applies, whatever the user setting says.

@@ -28,8 +28,6 @@ using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Views;
 using VisualRevitAddin.Core.Logging;
 using Wpf.Ui.Appearance;
-using MaterialInitializationService = UI.VisualLighting.Services.Services.MaterialInitializationService;
-using ReferenceStorageManager = Revit.Utilities.Warp.Storage.ReferenceStorageManager;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -39,7 +37,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// Load/refresh the selectable 3D view list on the Export page, prepare the working view,
         /// then activate it and start loading the export settings once the active document is usable.
         /// </summary>
-        private async Task LoadExportAsync(long loadGeneration, BoundingBoxXYZ carryBounds)
+        private async Task LoadExportAsync(int loadGeneration, BoundingBoxXYZ carryBounds)
         {
             // These are set inside the Revit-thread callback and read after the await, when the
             // deferred activation and deletion are registered. -1 means nothing is pending.
@@ -146,7 +144,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                         ?? AvailableViews.FirstOrDefault(v => !v.IsSeparator);
                     selectedViewIdForActivation = SelectedView?.ElementId ?? -1L;
                     if (SelectedView != null)
-                        _materialService.InvalidateMaterialCache();
+                        _materialService.InvalidateCache();
                     // The active visual id survives only when the selection landed on that view.
                     // Otherwise it is reset to -1.
                     SetActiveVisualViewId(selectedViewIdForActivation == activeVisualViewId ? activeVisualViewId : -1L);

@@ -11,9 +11,9 @@ using UI.VisualLighting.Common.Items;
 
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Helpers;
+using TaskExtensions = UI.VisualLighting.Helpers.TaskExtensions;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Core;
 using VisualRevitAddin.Core.Visual;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
@@ -98,7 +98,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 
             // Capture the ids before rebuilding the final phases.
             long viewId   = ActiveWorkingViewId;
-            long phaseId  = value.ElementId;
+            long phaseId  = value.PhaseId;
             // BuildFinalPhases reads the newly selected phase, so it must run before the
             // demolished state is re-raised below.
             BuildFinalPhases();

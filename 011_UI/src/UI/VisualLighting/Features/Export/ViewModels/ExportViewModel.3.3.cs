@@ -1,4 +1,5 @@
 using System;
+using UIBounds = Autodesk.Revit.DB.BoundingBoxXYZ;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
@@ -12,11 +13,9 @@ using VisualRevitAddin.Core.Logging;
 using Warp.BridgeCore;
 using Warp.BridgeCore.Models;
 using Turbolift;
-using VisualRevitAddin.Core.Services;
 using VisualRevitAddin.Core.Visual;
 using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Settings.Interfaces;
-using UI.VisualLighting.Features.Settings.Models;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Models;
 using UI.VisualLighting.Services;

@@ -32,7 +32,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
     {
         // Snapshot these before enqueuing, because the work runs later on the Revit main thread
         // and the fields may have changed by then. -1 means no selection.
-        var currentSourceViewId = this.currentSourceViewId;
+        var currentSourceViewId = _sourceViewId;
         var existingSelectionId = SelectedView?.ElementId ?? -1L;
 
         SafeFireAndForget(

@@ -27,6 +27,7 @@ using Warp.Import;
 using Turbolift.WarpClasses;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
+using UI.VisualLighting.Features.Export.Services;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -90,7 +91,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         {
             UIDocument uiDoc = application.ActiveUIDocument;
             Document doc = uiDoc.Document;
-            var designerDoc = Warp.Export.Exporter.GetVisualDesignerDocument(doc);
+            var designerDoc = VelreBex.Export.Exporter.GetVisualDesignerDocument(doc);
 
             // RESTORE SETTINGS IMMEDIATELY to ensure properties are shown
             var savedSettings = DocumentStorage.RetrieveExportSettingsFromDataStorage(doc);
@@ -175,7 +176,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                     }
 
                     // Pre-load Designer's materials on the Revit UI thread.
-                    UI.VisualLighting.Helpers.TaskExtensions.FireAndForget(MaterialsViewModel.LoadMaterialsAsync(designerDoc), Logger, "LoadMaterialsAsync");
+                    UI.VisualLighting.Helpers.TaskExtensions.FireAndForget(MaterialsViewModel.LoadFromRevitWithDesignerAsync(designerDoc), Logger, "LoadMaterialsAsync");
                 }
                 else
                 {

@@ -17,19 +17,17 @@ using Turbolift.WarpClasses;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Persistence;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.ViewModels;
 using VisualRevitAddin.Core.Logging;
 using VisualRevitAddin.Core.Visual;
 using VisualRevitAddin.Core.Warp;
-using VisualRevitAppMgr;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Extensions;
 using Warp;
 using Warp.Import;
 using Warp.BridgeCore.Models;
+using UI.VisualLighting.Features.Export.Services;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -42,7 +40,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         {
             try
             {
-                await _guidedExport.RefreshGuidedBoundsSummaryAsync(isSectionBoxActive);
+                await _guidedExport.RefreshGuidedBoundsSummaryFromCurrentViewAsync(isSectionBoxActive);
             }
             catch (Exception ex)
             {
@@ -196,7 +194,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                 ImportState = ImportState.None;
                 // The guided export session is reset the same way as on document close, so the
                 // next export starts from a clean state.
-                _guidedExportSession.Value.ResetForDocumentClose();
+                _guidedExportSession.Value?.ResetForDocumentClose();
                 _sceneStateService.CurrentSceneState = null;
                 _materialsService.ReloadActiveSectionAfterReset();
             }

@@ -19,7 +19,6 @@ using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Features.Settings.ViewModels;
 using UI.VisualLighting.Features.Settings.Views;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.ViewManagement;
 
 namespace UI.VisualLighting.Features.Export.ViewModels

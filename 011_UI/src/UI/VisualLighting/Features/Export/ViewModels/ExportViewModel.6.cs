@@ -15,19 +15,20 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using VisualRevitAddin;
-using VisualRevitAddin.Core.Services;
 using VisualRevitAddin.Core.Visual;
 using UI.VisualLighting.Features.Settings.Interfaces;
+using UI.VisualLighting.Features.Export.Services;
 using Warp.Import;
 using Wpf.Ui.Controls;
+using Revit.Utilities.Revit;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
     public sealed partial class ExportViewModel(
         RevitEventPump revit,
-        ILoginOrchestrator loginOrchestrator,
+        AccountService loginOrchestrator,
         IProfileSessionClearService profileSessionClear,
-        ISessionCoordinator sessionCoordinator,
+        ExportSessionCoordinator sessionCoordinator,
         IAppearanceService settings,
         IAppVersionService appVersionService,
         IUserMessageService messageService,
@@ -38,7 +39,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         {
             // Re-applying the same document key is a no-op while a project is available, so
             // repeated activations don't reset session state or restart initialization.
-            if (IsRevitProjectAvailable && UI.VisualLighting.Revit.Utilities.Revit.ProjectDocumentIdentity.KeysEqual(_activeProjectDocumentKey, documentKey))
+            if (IsRevitProjectAvailable && global::Revit.Utilities.Revit.ProjectDocumentIdentity.KeysEqual(_activeProjectDocumentKey, documentKey))
                 return;
 
             _activeProjectDocumentKey = documentKey;
@@ -77,13 +78,13 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                     Autodesk.Revit.DB.Document? doc = app.ActiveUIDocument?.Document;
                     if (doc is null) return;
 
-                    View? createdView = doc.GetElement(UI.VisualLighting.Revit.Utilities.Revit.RevitIdHelper.FromLong(viewId)) as View;
+                    View? createdView = doc.GetElement(global::Revit.Utilities.Revit.RevitIdHelper.FromLong(viewId)) as View;
                     if (createdView is null) return;
 
-                    var document = VisualRevitAddin.Warp.Import.Services.ReferenceViewAdoptionService.GetReferenceDocument(doc);
+                    var document = global::Warp.Import.ReferenceViewAdoptionService.GetReferenceDocument(doc);
                     if (document is null) return;
 
-                    adopted = VisualRevitAddin.Warp.Import.Services.ReferenceViewAdoptionService.AdoptCreatedViewAsReference(
+                    adopted = global::Warp.Import.ReferenceViewAdoptionService.AdoptCreatedViewAsReference(
                         createdView,
                         document,
                         relocateOutOfPreferredCategory: true);
@@ -127,7 +128,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
                     Autodesk.Revit.DB.Document? doc = app.ActiveUIDocument?.Document;
                     if (doc is null) return;
 
-                    View? referenceView = doc.GetElement(UI.VisualLighting.Revit.Utilities.Revit.RevitIdHelper.FromLong(workingViewId)) as View;
+                    View? referenceView = doc.GetElement(global::Revit.Utilities.Revit.RevitIdHelper.FromLong(workingViewId)) as View;
                     if (referenceView is null) return;
 
                     Warp.Import.Importer.ApplySceneSelection(

@@ -25,6 +25,7 @@ using UI.VisualLighting.Features.Export.Application;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
+using UI.VisualLighting.Features.Export.Services;
 
 namespace UI.VisualLighting.Features.Export.ViewModels
 {
@@ -35,7 +36,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// </summary>
         public async Task InitializeSessionAsync(bool loadDesignerDocument = false)
         {
-            long loadGeneration = _pageLoadGate.CaptureGeneration();
+            int loadGeneration = _pageLoadGate.CaptureGeneration();
             await _sessionCoordinator.InitializeAsync(new ExportSessionInitializationRequest
             {
                 LoadDesignerDocument = loadDesignerDocument,
@@ -112,7 +113,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// <summary>
         /// Import the completed designer document into the active Revit session.
         /// </summary>
-        public async Task<ImportDesignerDocumentResult> ImportDesignerDocumentAsync(Document document, bool markDemolished, long importPhaseElementId, long exportPhaseElementId)
+        public async Task<ImportDesignerDocumentResult> ImportDesignerDocumentAsync(WarpDesignerDocument document, bool markDemolished, long? importPhaseElementId, long? exportPhaseElementId)
         {
             ImportDesignerDocumentResult result;
             if (WarpDocument != null && document != null)
@@ -242,7 +243,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             // been completed.
             bool usePhasing = UsePhasing && capturedEffectivePhaseId.HasValue;
             string? capturedPhaseName = capturedEffectivePhaseId.HasValue
-                ? AvailablePhases?.FirstOrDefault(p => p.Id == capturedEffectivePhaseId.Value)?.Name
+                ? AvailablePhases?.FirstOrDefault(p => p.PhaseId == capturedEffectivePhaseId.Value)?.Name
                 : null;
             bool? hideDemolishedForExport = usePhasing
                 ? (IsGuidedExportWalkthroughComplete ? HideDemolishedForExport : true)
@@ -270,6 +271,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 
                 void ExecuteSettingsTransaction(Autodesk.Revit.UI.UIApplication uiApp)
                 {
+                    Document? document = uiApp.ActiveUIDocument?.Document;
                     if (document == null)
                     {
                         return;
@@ -470,7 +472,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// </summary>
         public async Task ForceCancelSessionAsync()
         {
-            await CancelSessionAsync(forceSignIn: false, restoreCurrentDesigner: true).ConfigureAwait(true);
+            await CancelSessionAsync(loadDesignerDocument: true, clearSavedSessionState: false).ConfigureAwait(true);
         }
 
         /// <summary>
@@ -478,7 +480,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// </summary>
         public async Task CancelSessionAndForceSignInAsync()
         {
-            await CancelSessionAsync(forceSignIn: true, restoreCurrentDesigner: false).ConfigureAwait(true);
+            await CancelSessionAsync(loadDesignerDocument: false, clearSavedSessionState: false).ConfigureAwait(true);
         }
 
         /// <summary>

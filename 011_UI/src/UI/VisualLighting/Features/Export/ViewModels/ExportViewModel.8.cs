@@ -10,20 +10,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using UI.VisualLighting.Core;
 using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Settings;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Features.Settings.Models;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services;
 using System.Linq;
 using Warp.BridgeCore.Models;
-using VisualLighting.UI.ViewModels.Api;
-using VisualLighting.UI.ViewModels.Api.Contracts;
-using VisualLighting.UI.Services.Api;
+using WorkflowState = VisualRevitAddin.Core.Visual.UIState;
+using ISceneState = UI.VisualLighting.Services.Interfaces.IViewLifecycleService;
+using IRvtExportService = UI.VisualLighting.Features.Export.Services.ExportDocumentExecutionCoordinator;
 
 namespace UI.VisualLighting.Features.Export.ViewModels;
 
@@ -33,7 +31,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels;
 public sealed partial class ExportViewModel : ObservableObject, IRequiresExternalEventInit, IExportReferenceViewStateSync, IPhasingPolicyContext, IVisualLightingDataReset, UI.VisualLighting.Services.Interfaces.IHostDocumentClosingHandler
 {
     private readonly CoreExportSocketCoordinator _coreExportSocket;
-    private readonly ILogger _logger = LogService.UILogger;
+    private readonly ILogger _logger = logger;
     private readonly ObservableLogger _observableLogger;
     private readonly IUIFrameworkExternalEventService _eventService;
     private readonly ExportExternalEventHandler _exportHandler;
@@ -71,8 +69,20 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         BridgeManagerService bridgeLaunchService,
         VisualSchemaManager schemaManager,
         MultiDocumentStateGuard<ExportViewModel>? multiDocumentGuard,
-        ISceneState sceneState)
+        ISceneState sceneState,
+        RevitEventPump revit,
+        AccountService loginOrchestrator,
+        IProfileSessionClearService profileSessionClear,
+        ExportSessionCoordinator sessionCoordinator,
+        IAppearanceService settings,
+        IAppVersionService appVersionService,
+        IUserMessageService messageService,
+        ILogger<ExportViewModel> logger,
+        AddinEventBus eventBus,
+        ExportPageServices pageServices)
+        : this(revit, loginOrchestrator, profileSessionClear, sessionCoordinator, settings, appVersionService, messageService, logger, eventBus)
     {
+        AttachPageServices(pageServices);
         _coreExportSocket = coreExportSocket;
         _observableLogger = observableLogger;
         _eventService = eventService ?? throw new ArgumentNullException(nameof(eventService));
@@ -134,7 +144,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         {
             _observableLogger.LogWarning(
                 "[LAUNCH] Blocked: the open project's Visual file version {Version} is not supported",
-                _fileVersionService.UnsupportedVisualFileVersion);
+                UnsupportedVisualFileVersion);
             return false;
         }
 
@@ -280,7 +290,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         }
     }
 
-    private async Task LoadExportSettingsAsync(CancellationToken ct)
+    private async Task LoadExportSettingsAsync(CancellationToken ct = default)
     {
         if (!IsRevitProjectAvailable)
         {

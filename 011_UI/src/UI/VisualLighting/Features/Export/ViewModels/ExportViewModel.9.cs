@@ -15,6 +15,7 @@ using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Common.Failures;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Features.Settings.Interfaces;
+using UI.VisualLighting.Helpers;
 
 namespace UI.VisualLighting.Features.Export.ViewModels;
 

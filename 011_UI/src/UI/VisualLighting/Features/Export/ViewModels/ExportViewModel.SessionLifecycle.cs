@@ -60,7 +60,7 @@ public sealed partial class ExportViewModel
         try
         {
             // Errors are logged and swallowed so a bounds change never fails the caller.
-            await osk.RefreshGuidedBoundsSummaryAsync(isSectionBoxActive);
+            await osk.RefreshGuidedBoundsSummaryFromCurrentViewAsync(isSectionBoxActive);
         }
         catch (Exception ex)
         {

@@ -13,6 +13,7 @@ using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Common.Licensing;
 using UI.VisualLighting.Features.Export.Application;
 using UI.VisualLighting.Features.Export.Interfaces;
+using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Settings.Interfaces;
 using UI.VisualLighting.Services;
@@ -48,7 +49,7 @@ public sealed partial class ExportViewModel :
     private const string DesignWithVisualTitle = "Design with Visual®";
 
     private bool _welcomeGateSubscribed;
-    private readonly RevitEventPump viewDataPump;
+    private readonly RevitEventPump viewDataPump = revit;
     private BridgeManagerService _bridgeManagerService;
     private IContentDialogService _contentDialogService;
     private IAppearanceService _appearanceService;
@@ -85,8 +86,8 @@ public sealed partial class ExportViewModel :
     /// Readonly, so it is assigned once at construction and never swapped for the life of the view
     /// model.
     /// </summary>
-    private readonly ExportSessionCoordinator _sessionCoordinator;
-    private readonly ExportPageLoadGate _pageLoadGate;
+    private readonly ExportSessionCoordinator _sessionCoordinator = sessionCoordinator;
+    private readonly ExportPageLoadGate _pageLoadGate = new();
 
     // -- Lifecycle flags --
     private bool _isInitializingPageData;

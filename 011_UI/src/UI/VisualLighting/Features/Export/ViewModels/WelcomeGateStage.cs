@@ -7,5 +7,11 @@ namespace UI.VisualLighting.Features.Export.ViewModels
         /// </summary>
         None,
         NeedsSignIn,
+
+        /// <summary>
+        /// The page has not yet decided whether the gate shows (before the first sign-in check);
+        /// counts as a gate, so nothing launches before the check.
+        /// </summary>
+        Initial,
     }
 }

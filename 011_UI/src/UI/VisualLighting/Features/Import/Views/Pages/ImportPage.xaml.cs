@@ -15,6 +15,10 @@ namespace UI.VisualLighting.Features.Import.Views.Pages
     public sealed partial class ImportPage : Page
     {
         private readonly Dictionary<Guid, ToggleButton> _sceneButtons = new Dictionary<Guid, ToggleButton>();
+        /// <summary>True while a click or rebuild writes the selection, so the property change does not re-sync the buttons.</summary>
+        private bool _isSyncingTab;
+
+        public ImportViewModel ViewModel { get; }
 
         /// <summary>
         /// Scene buttons are built in code rather than XAML because their count and labels follow

@@ -2,6 +2,7 @@ using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
+using UI.VisualLighting.Views.Pages;
 using System.Windows;
 using System.Windows.Controls;
 

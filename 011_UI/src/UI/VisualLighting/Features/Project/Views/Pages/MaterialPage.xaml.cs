@@ -8,6 +8,8 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 
 public sealed partial class MaterialPage
 {
+    public MaterialViewModel ViewModel { get; }
+
     public MaterialPage(
         MaterialViewModel viewModel,
         IThemeWatcherService themeWatcherService)

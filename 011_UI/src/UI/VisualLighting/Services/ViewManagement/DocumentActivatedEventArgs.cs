@@ -1,0 +1,5 @@
+namespace UI.VisualLighting.Services.ViewManagement;
+
+public sealed class DocumentActivatedEventArgs : System.EventArgs
+{
+}
