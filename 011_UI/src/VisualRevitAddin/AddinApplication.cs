@@ -47,6 +47,7 @@ public sealed class AddinApplication : IExternalApplication
         services.AddSingleton(sp => new DocumentSessionResetService(sp.GetRequiredService<DocumentSessionService>(),
             sp.GetRequiredService<RevitDocumentSessionHydrator>(), sp.GetRequiredService<ProjectDataCache>(), () => Array.Empty<object>()));
         services.AddSingleton(_ => new ViewStateSyncService(() => null));
+        services.AddSingleton<UI.VisualLighting.Features.Settings.Interfaces.IVisualLightingDataReset>(sp => sp.GetRequiredService<AddinShell>().ExportViewModel);
         var provider = services.BuildServiceProvider();
         Host.Start(provider);
         AddinDependencies.Logger = provider.GetRequiredService<ILogger<AddinApplication>>();
