@@ -29,9 +29,9 @@ namespace VisualRevitAddin;
 /// <summary>
 /// The add-in's window and what stands behind it, made once per host session (a <see cref="Host"/>
 /// service) when the ribbon's Visual Lighting button is first clicked: the settings, the account and
-/// licence services, the shell's view model and the navigator with a factory for each page. The
-/// constructor makes no WPF object; the window, its pages and their WPF services are made by
-/// <see cref="Open"/>.
+/// licence services, the export page's view model, the shell's view model and the navigator with a
+/// factory for each page. The constructor makes no WPF object; the window, its pages and the
+/// navigation control are made by <see cref="Open"/>.
 /// </summary>
 public sealed class AddinShell
 {
@@ -39,8 +39,9 @@ public sealed class AddinShell
 
     private readonly ILogger _logger;
     private ThemeWatcherService? _themeWatcher;
-    private ContentDialogService? _dialogService;
-    private NavigationService? _navigationService;
+    private readonly ContentDialogService _dialogService = new();
+    private readonly NavigationService _navigationService = new();
+    private NavigationView? _navigationControl;
     private MainWindow? _window;
 
     public AddinShell(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
@@ -50,9 +51,9 @@ public sealed class AddinShell
         DocumentSession = new DocumentSessionService(Appearance);
         Account = new AccountService(bridgeManagerService, Appearance, loggerFactory.CreateLogger<AccountService>(), new LicensingService());
         LicenseCard = new LicenseCardViewModel(Account, Appearance);
-        ViewModel = new MainWindowViewModel(Appearance, Account, LicenseCard);
         // Project (issue 15) gets its factory once its page is built.
-        _exportViewModel = new Lazy<ExportViewModel>(() => CreateExportViewModel(observableLogger, bridgeManagerService, loggerFactory));
+        ExportViewModel = CreateExportViewModel(observableLogger, bridgeManagerService, loggerFactory);
+        ViewModel = new MainWindowViewModel(Appearance, Account, LicenseCard, ExportViewModel);
         Pages = new Dictionary<ShellPage, Func<object>>
         {
             [ShellPage.Export] = () => new ExportPage(ExportViewModel, _themeWatcher),
@@ -66,10 +67,8 @@ public sealed class AddinShell
         Navigator = new ShellNavigator(ViewModel, Pages);
     }
 
-    private readonly Lazy<ExportViewModel> _exportViewModel;
-
-    /// <summary>The export page's view model, made on first use (after the window's dialog and navigation services when it is open).</summary>
-    public ExportViewModel ExportViewModel => _exportViewModel.Value;
+    /// <summary>The export page's view model; its facts (welcome gate, safe navigation) gate the shell's pages.</summary>
+    public ExportViewModel ExportViewModel { get; }
 
     private ExportViewModel CreateExportViewModel(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -114,12 +113,8 @@ public sealed class AddinShell
 
         UIThread.Initialize();
         _themeWatcher ??= new ThemeWatcherService();
-        _dialogService ??= new ContentDialogService();
-        if (_navigationService is null)
-        {
-            _navigationService = new NavigationService();
-            _navigationService.SetNavigationControl(new NavigationView());
-        }
+        if (_navigationControl is null)
+            _navigationService.SetNavigationControl(_navigationControl = new NavigationView());
 
         _window = new MainWindow(ViewModel, Navigator);
         new WindowInteropHelper(_window).Owner = ownerHandle;
