@@ -13,6 +13,7 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.Features.Log.Views.Pages;
+using UI.VisualLighting.Features.Project.ViewModels;
 using VisualRevitAddin.Core.Logging;
 using VisualRevitAddin.Core.Threading;
 using Warp.BridgeCore.Models;
@@ -37,6 +38,7 @@ public sealed class AddinShell
     private ContentDialogService? _dialogService;
     private NavigationService? _navigationService;
     private MainWindow? _window;
+    private readonly Lazy<VisibilityViewModel> _visibility;
 
     public AddinShell(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -46,6 +48,11 @@ public sealed class AddinShell
         Account = new AccountService(bridgeManagerService, Appearance, loggerFactory.CreateLogger<AccountService>(), new LicensingService());
         LicenseCard = new LicenseCardViewModel(Account, Appearance);
         ViewModel = new MainWindowViewModel(Appearance, Account, LicenseCard);
+        // The visibility page's view model: shared by the Project page (its Visibility section) and Export
+        // (the guided recommendations page); made on first use, its host work through its own event pump.
+        var visibilityEvents = new RevitEventPump("Visibility", loggerFactory.CreateLogger<RevitEventPump>());
+        _visibility = new Lazy<VisibilityViewModel>(() => new VisibilityViewModel(new VisibilityRevitService(visibilityEvents),
+            Appearance, visibilityEvents, _dialogService!, loggerFactory.CreateLogger<VisibilityViewModel>()));
         // Export and Project (issue 15) get their factories once their pages are built.
         Pages = new Dictionary<ShellPage, Func<object>>
         {
@@ -65,6 +72,7 @@ public sealed class AddinShell
     public LicenseCardViewModel LicenseCard { get; }
     public MainWindowViewModel ViewModel { get; }
     public IReadOnlyDictionary<ShellPage, Func<object>> Pages { get; }
+    public VisibilityViewModel Visibility => _visibility.Value;
     public ShellNavigator Navigator { get; }
 
     /// <summary>
@@ -82,6 +90,8 @@ public sealed class AddinShell
         UIThread.Initialize();
         _themeWatcher ??= new ThemeWatcherService();
         _dialogService ??= new ContentDialogService();
+        // Open runs in the host's API context (the ribbon command), where external events can be made.
+        Visibility.InitializeExternalEvents();
         if (_navigationService is null)
         {
             _navigationService = new NavigationService();

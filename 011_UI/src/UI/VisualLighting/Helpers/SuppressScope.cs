@@ -19,7 +19,7 @@ public sealed class SuppressScope : IDisposable
         _set(true);
     }
 
-    public static SuppressScope Begin(Func<bool> get, Action<bool> set) => new(get, set);
+    public static SuppressScope Begin(Func<bool> suppressGet, Action<bool> suppressSet) => new(suppressGet, suppressSet);
 
     public void Dispose()
     {

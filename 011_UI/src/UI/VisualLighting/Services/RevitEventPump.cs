@@ -122,7 +122,7 @@ public sealed class RevitEventPump
         // Written on the main thread and read only after the awaited task completes; if the
         // function throws, the await rethrows instead.
         T result = default!;
-        await RunAsync(app => result = action(app), cancellationToken).ConfigureAwait(false);
+        await RunAsync(app => { result = action(app); }, cancellationToken).ConfigureAwait(false);
         return result;
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Describes a visibility mutation that can be applied to element types.
 /// </summary>
-internal sealed record VisibilityTypeMutation(
+public sealed record VisibilityTypeMutation(
     IReadOnlyCollection<long> TargetTypeIds,
     bool IsVisible,
     string DisplayName,

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
+using UI.VisualLighting.Helpers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -14,7 +15,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using RevitLinkInstance = UI.VisualLighting.Core.Selection.RevitLinkInstance;
 using RevitLinkSelection = UI.VisualLighting.Core.Selection.RevitLinkSelection;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;

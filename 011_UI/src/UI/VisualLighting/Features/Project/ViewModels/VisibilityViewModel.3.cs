@@ -18,6 +18,7 @@ using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
+using VisualRevitAddin.Core.Settings;
 using View = Autodesk.Revit.DB.View;
 using WpfApp = System.Windows.Application;
 

@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using UI.VisualLighting.Helpers;
 using Autodesk.Revit.UI;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using Autodesk.Revit.UI;
 using UI.VisualLighting.Helpers;
+using Microsoft.Extensions.Logging;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

@@ -18,7 +18,7 @@ public sealed partial class VisibilityViewModel
     #region Guided Category Scope
 
     /// <usage journey>Project guided review.</usage>
-    private async Task LoadGuidedCategoriesAsync()
+    public async Task LoadGuidedCategoriesAsync()
     {
         // With the guided page disabled, drop out of guided mode without loading anything.
         if (!_appearanceService.PluginFlags.ShowGuidedRecommendationsPage)

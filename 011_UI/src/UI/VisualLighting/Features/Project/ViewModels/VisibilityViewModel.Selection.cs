@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using UI.VisualLighting.Helpers;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Features.Export;

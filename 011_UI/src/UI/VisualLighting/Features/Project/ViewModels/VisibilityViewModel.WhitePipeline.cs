@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using UI.VisualLighting.Helpers;
+using VisualRevitAddin.Core.Settings;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

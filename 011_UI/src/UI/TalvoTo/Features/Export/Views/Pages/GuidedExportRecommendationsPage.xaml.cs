@@ -3,12 +3,15 @@ using System.Windows;
 using System.Windows.Controls;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Views.Pages;
 using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.TalvoTo.Features.Export.Views.Pages
 {
     public sealed partial class GuidedExportRecommendationsPage : Page
     {
+        public VisibilityViewModel ViewModel { get; }
+
         /// <summary>
         /// Runs the review preparation before the page binds, so the first layout already sees the
         /// prepared category state.

@@ -2,12 +2,15 @@ using System.Windows;
 using System.Windows.Controls;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Views.Pages;
 using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.VisualLighting.Features.Project.Views.Pages;
 
 public sealed partial class VisibilityPage : Page
 {
+    public VisibilityViewModel ViewModel { get; }
+
     public VisibilityPage(VisibilityViewModel viewModel, IThemeWatcherService themeWatcherService)
     {
         ViewModel = viewModel;
