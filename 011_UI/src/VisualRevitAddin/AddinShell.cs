@@ -18,6 +18,7 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.Features.Log.Views.Pages;
+using UI.VisualLighting.Features.Project.ViewModels;
 using VisualRevitAddin.Core.Logging;
 using VisualRevitAddin.Core.Threading;
 using Warp.BridgeCore.Models;
@@ -43,6 +44,7 @@ public sealed class AddinShell
     private readonly NavigationService _navigationService = new();
     private NavigationView? _navigationControl;
     private MainWindow? _window;
+    private readonly Lazy<VisibilityViewModel> _visibility;
 
     public AddinShell(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -51,6 +53,11 @@ public sealed class AddinShell
         DocumentSession = new DocumentSessionService(Appearance);
         Account = new AccountService(bridgeManagerService, Appearance, loggerFactory.CreateLogger<AccountService>(), new LicensingService());
         LicenseCard = new LicenseCardViewModel(Account, Appearance);
+        // The visibility page's view model: shared by the Project page (its Visibility section) and Export
+        // (the guided recommendations page, the export's visibility side); its host work through its own event pump.
+        var visibilityEvents = new RevitEventPump("Visibility", loggerFactory.CreateLogger<RevitEventPump>());
+        _visibility = new Lazy<VisibilityViewModel>(() => new VisibilityViewModel(new VisibilityRevitService(visibilityEvents),
+            Appearance, visibilityEvents, _dialogService, loggerFactory.CreateLogger<VisibilityViewModel>()));
         // Project (issue 15) gets its factory once its page is built.
         ExportViewModel = CreateExportViewModel(observableLogger, bridgeManagerService, loggerFactory);
         ViewModel = new MainWindowViewModel(Appearance, Account, LicenseCard, ExportViewModel);
@@ -85,7 +92,7 @@ public sealed class AddinShell
             new ExportPageServices(_dialogService, _navigationService,
                 new Lazy<IExportProjectContext>(() => Host.GetService<IExportProjectContext>()),
                 new Lazy<IExportMaterialContext>(() => Host.GetService<IExportMaterialContext>()),
-                Host.GetService<IExportVisibilityContext>(), LicenseCard, DocumentSession,
+                Visibility, LicenseCard, DocumentSession,
                 Host.GetService<ProjectDataCache>() ?? new ProjectDataCache(),
                 Host.GetService<ActiveSceneTracker>() ?? new ActiveSceneTracker(),
                 new ExportDiagnosticsLogReporter(logger)));
@@ -97,6 +104,7 @@ public sealed class AddinShell
     public LicenseCardViewModel LicenseCard { get; }
     public MainWindowViewModel ViewModel { get; }
     public IReadOnlyDictionary<ShellPage, Func<object>> Pages { get; }
+    public VisibilityViewModel Visibility => _visibility.Value;
     public ShellNavigator Navigator { get; }
 
     /// <summary>
@@ -113,6 +121,8 @@ public sealed class AddinShell
 
         UIThread.Initialize();
         _themeWatcher ??= new ThemeWatcherService();
+        // Open runs in the host's API context (the ribbon command), where external events can be made.
+        Visibility.InitializeExternalEvents();
         if (_navigationControl is null)
             _navigationService.SetNavigationControl(_navigationControl = new NavigationView());
 

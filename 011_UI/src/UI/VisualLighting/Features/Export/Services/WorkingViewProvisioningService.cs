@@ -156,4 +156,38 @@ public sealed class WorkingViewProvisioningService
             _logger?.LogWarning(ex, "[ViewMgmt] Deferred working-view activation {Id} failed", activateId);
         }
     }
+
+    /// <summary>
+    /// Makes (or finds) the working copy of a 3D view: a duplicate named with the working-view prefix and the
+    /// source view's name. <paramref name="existingWorkingViewId"/> names a working view to reuse (-1: none). The
+    /// result fails when the source is not a non-template 3D view.
+    /// </summary>
+    public Task<WorkingViewProvisionResult> ProvisionAsync(long sourceViewId, long existingWorkingViewId, ILogger logger, bool activateOpenView = false) =>
+        _revit.RunAsync(app =>
+        {
+            var uiDoc = app.ActiveUIDocument;
+            var document = uiDoc?.Document;
+            if (document?.GetElement(RevitIdHelper.FromLong(sourceViewId)) is not View3D { IsTemplate: false } source)
+                return new WorkingViewProvisionResult(false, sourceViewId);
+
+            var working = existingWorkingViewId > 0 ? document.GetElement(RevitIdHelper.FromLong(existingWorkingViewId)) as View3D : null;
+            var name = VisualLightingViewHelper.WorkingViewNamePrefix + source.Name;
+            working ??= new FilteredElementCollector(document).OfClass(typeof(View3D)).Cast<View3D>()
+                .FirstOrDefault(v => !v.IsTemplate && v.Name == name);
+            if (working is null)
+            {
+                using var transaction = new Transaction(document, "Working view");
+                transaction.Start();
+                working = (View3D)document.GetElement(source.Duplicate(ViewDuplicateOption.Duplicate));
+                working.Name = name;
+                transaction.Commit();
+                _runtimeCreatedViewId = working.Id.Value;
+            }
+
+            if (activateOpenView)
+                uiDoc.ActiveView = working;
+            _currentWorkingViewId = working.Id.Value;
+            logger?.LogDebug("[ViewMgmt] Working view {Id} provisioned for {Source}", working.Id.Value, sourceViewId);
+            return new WorkingViewProvisionResult(true, working.Id.Value);
+        });
 }
