@@ -41,11 +41,11 @@ public sealed class AddinApplication : IExternalApplication
         services.AddSingleton<ProjectDataCache>();
         services.AddSingleton<AddinShell>();
         // The document session services the host event router calls (RevitHostEventRouter). The session is the shell's;
-        // the Export and Project view models join the reset list and the bounds sync once they are built (issue 15).
+        // The Project view model joins the bounds sync once it is built (issue 15).
         services.AddSingleton(sp => sp.GetRequiredService<AddinShell>().DocumentSession);
         services.AddSingleton<RevitDocumentSessionHydrator>();
         services.AddSingleton(sp => new DocumentSessionResetService(sp.GetRequiredService<DocumentSessionService>(),
-            sp.GetRequiredService<RevitDocumentSessionHydrator>(), sp.GetRequiredService<ProjectDataCache>(), () => Array.Empty<object>()));
+            sp.GetRequiredService<RevitDocumentSessionHydrator>(), sp.GetRequiredService<ProjectDataCache>(), () => sp.GetRequiredService<AddinShell>().DocumentViewModels));
         services.AddSingleton(_ => new ViewStateSyncService(() => null));
         services.AddSingleton<UI.VisualLighting.Features.Settings.Interfaces.IVisualLightingDataReset>(sp => sp.GetRequiredService<AddinShell>().ExportViewModel);
         var provider = services.BuildServiceProvider();

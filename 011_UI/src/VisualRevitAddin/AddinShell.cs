@@ -105,6 +105,9 @@ public sealed class AddinShell
     public MainWindowViewModel ViewModel { get; }
     public IReadOnlyDictionary<ShellPage, Func<object>> Pages { get; }
     public VisibilityViewModel Visibility => _visibility.Value;
+
+    /// <summary>The view models bound to the host's active document (told and reset when it closes).</summary>
+    public IEnumerable<object> DocumentViewModels => new object[] { ExportViewModel, Visibility };
     public ShellNavigator Navigator { get; }
 
     /// <summary>
