@@ -23,7 +23,13 @@ public static class RevitIdHelper
         return id is not null && id != ElementId.InvalidElementId;
     }
 
-    public static ElementId FromLong(long value) => new(value);
+    public static ElementId FromLong(this long value) => new(value);
+
+    /// <summary>The id with this value (the same as <see cref="FromLong"/>).</summary>
+    public static ElementId ToElementId(this long value) => new(value);
 
     public static ElementId FromBuiltInCategory(BuiltInCategory category) => new(category);
+
+    /// <summary>True when the id's value is <paramref name="value"/>; false for a null id.</summary>
+    public static bool EqualsId(this ElementId? id, long value) => id is not null && id.Value == value;
 }

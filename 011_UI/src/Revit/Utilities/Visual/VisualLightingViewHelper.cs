@@ -56,4 +56,22 @@ public static class SceneVisibilityHelper
         return new FilteredElementCollector(doc).OfClass(typeof(PhaseFilter)).Cast<PhaseFilter>()
             .FirstOrDefault(filter => filter.Name == name);
     }
+
+    /// <summary>
+    /// The scene selector's text: "None" with nothing selected, the scene's name for one, "N scenes"
+    /// for several; the model's own lighting adds "Revit" ("Day + Revit", "2 scenes + Revit").
+    /// </summary>
+    public static string GetSceneSelectorText(IReadOnlyList<string> sceneNames, bool isRevitSelected)
+    {
+        var names = sceneNames?.Where(n => !string.IsNullOrWhiteSpace(n)).ToList() ?? new List<string>();
+        string scenes = names.Count switch
+        {
+            0 => null,
+            1 => names[0],
+            _ => $"{names.Count} scenes"
+        };
+        if (scenes is null)
+            return isRevitSelected ? "Revit" : "None";
+        return isRevitSelected ? scenes + " + Revit" : scenes;
+    }
 }

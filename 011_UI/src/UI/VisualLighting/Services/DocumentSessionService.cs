@@ -36,14 +36,17 @@ public sealed class DocumentSessionService : IDocumentSessionService
 
     public void SetGlobalAnalysisDisplayMode(string? mode) => _globalAnalysisDisplayMode = mode;
 
+    public DocumentSession? Current { get; private set; }
+
     /// <summary>
     /// A new active document: its design's phasing rule (null when it has no design or the design
-    /// fixes none). The display mode starts over.
+    /// fixes none). The display mode and the session (its workflow state) start over.
     /// </summary>
     public void BeginDocument(bool? designUsePhasing)
     {
         _designUsePhasing = designUsePhasing;
         _globalAnalysisDisplayMode = null;
+        Current = new DocumentSession();
         CurrentChanged?.Invoke(this, EventArgs.Empty);
     }
 }

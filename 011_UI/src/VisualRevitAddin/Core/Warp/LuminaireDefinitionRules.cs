@@ -17,6 +17,16 @@ public static class LuminaireDefinitionRules
 
     public static bool IsRevitScene(WarpSceneDefinition scene) =>
         scene is not null && string.Equals(scene.Name?.Trim(), RevitSceneName, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A definition Visual supplies itself (not made from the model's own fixtures).</summary>
+    public static bool IsVisualLuminaire(WarpLuminaireDefinition definition) =>
+        definition is not null && !IsRevitGeometry(definition);
+
+    /// <summary>
+    /// A Visual luminaire can be exported as a definition even where no instance of it stands in
+    /// the model; one made from the model's fixtures exists only through them.
+    /// </summary>
+    public static bool CanExportWithoutInstances(WarpLuminaireDefinition definition) => IsVisualLuminaire(definition);
 }
 
 /// <summary>Look-ups by Guid over a designer document's lists; the first entry of a Guid wins, null entries are skipped.</summary>

@@ -36,6 +36,10 @@ namespace UI.VisualLighting.Common.Items
         [ObservableProperty]
         private bool _isSelected;
 
-        partial void OnIsSelectedChanged(bool value) => _onChanged?.Invoke(this);
+        partial void OnIsSelectedChanged(bool value)
+        {
+            if (!_silent)
+                _onChanged?.Invoke(this);
+        }
     }
 }

@@ -25,4 +25,7 @@ public interface IDocumentSessionService
 
     /// <summary>Sets the global display mode; null clears it.</summary>
     void SetGlobalAnalysisDisplayMode(string? mode);
+
+    /// <summary>The active document's session, null before a document became active.</summary>
+    DocumentSession? Current { get; }
 }

@@ -39,5 +39,11 @@ public sealed class PhaseItem
 
     public ElementId ElementId => new(PhaseId);
 
+    /// <summary>A divider line of the phase drop-down, not a choice.</summary>
+    public bool IsSeparator { get; init; }
+
+    /// <summary>The drop-down's "create a phase" entry, an action rather than a phase.</summary>
+    public bool IsCreateAction { get; init; }
+
     public override string ToString() => Name;
 }

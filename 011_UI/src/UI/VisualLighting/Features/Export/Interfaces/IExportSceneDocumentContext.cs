@@ -8,6 +8,9 @@ namespace UI.VisualLighting.Features.Export.Interfaces
     {
         WarpDesignerDocument DesignerDocument { get; }
 
+        /// <summary>True when the open project keeps a designer document from an earlier session.</summary>
+        bool HasSavedDesignerDocument { get; }
+
         /// <summary>
         /// Returns bool?, so null is a third answer besides selected and not selected.
         /// </summary>

@@ -140,7 +140,15 @@ public sealed partial class LightingFixtureItem : ObservableObject
     /// <summary>
     /// A fixture with zero instances is never demolished, even though 0 &gt;= 0.
     /// </summary>
-    public bool IsDemolished => InstanceCount > 0 && DemolishedInstanceCount >= InstanceCount;
+    /// <summary>
+    /// All instances demolished. Setting it marks every instance demolished (or none), as the row is
+    /// updated before the host confirms the change.
+    /// </summary>
+    public bool IsDemolished
+    {
+        get => InstanceCount > 0 && DemolishedInstanceCount >= InstanceCount;
+        set => DemolishedInstanceCount = value ? InstanceCount : 0;
+    }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(StatusLabel))]

@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.DB.Lighting;
 using Autodesk.Revit.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Logging;
 using Revit.Utilities.Revit;
 using System;
@@ -20,12 +19,9 @@ using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Analysis;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.ViewModels;
-using YesNoDialogServiceImpl = RENROZA.UI.Services.YesNoDialogServiceImpl;
-using YesNoDialogShowParams = RENROZA.UI.Models.YesNoDialogShowParams;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

@@ -24,7 +24,6 @@ using UI.VisualLighting.Shell;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using Revit.Utilities.Revit;
-using VisualRevitLogger;
 using UI.VisualLighting.Features.Project.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;

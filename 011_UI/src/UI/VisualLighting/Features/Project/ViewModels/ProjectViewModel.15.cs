@@ -10,12 +10,12 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Services.Configuration;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;

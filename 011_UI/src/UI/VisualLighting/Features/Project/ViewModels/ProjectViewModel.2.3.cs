@@ -22,12 +22,8 @@ using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.Persistence;
-using Visual.Lighting.Adapters.Revit.Elements;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using Visual.Lighting.Exporter.Constants;
-using ColorPickerWPF;
-using RevitPluginMaterials = Visual.Lighting.Exporter.Materials.RevitPluginMaterials;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

@@ -6,6 +6,9 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DropdownAxis = UI.VisualLighting.Services.ViewManagement.RoomAxes;
+using Microsoft.Extensions.Logging;
+using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Project.Application;
@@ -26,7 +29,6 @@ using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using TaskExtensions = UI.VisualLighting.Helpers.TaskExtensions;
 using static Revit.Utilities.ElementCollection.LightingFixtureCollector;
-using static UI.VisualLighting.Features.Project.ViewModels.ViewPageViewModel;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

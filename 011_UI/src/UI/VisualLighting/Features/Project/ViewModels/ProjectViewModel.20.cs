@@ -22,7 +22,6 @@ using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Loading;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.DataServices;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.ViewOperations;

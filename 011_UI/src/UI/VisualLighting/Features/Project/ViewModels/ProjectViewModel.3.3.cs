@@ -23,6 +23,7 @@ using UI.VisualLighting.Views;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual.ViewComposition;
 using Microsoft.Extensions.Options;
+using AxisMask = UI.VisualLighting.Services.ViewManagement.RoomAxes;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

@@ -12,6 +12,7 @@ using VisualRevitAddin.Core.Threading;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Visual.ViewComposition;
+using ChangedDropdownAxis = UI.VisualLighting.Services.ViewManagement.RoomAxes;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
@@ -127,14 +128,14 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
                 _userCeilingChoiceValue = _deferredViewSwitchCeilingValue;
                 // Marking the axis records that the user chose this value, so it is treated as an
                 // explicit choice when bounds are computed.
-                _changedDropdownAxes |= (byte)ChangedDropdownAxis.Ceiling;
+                _changedDropdownAxes |= ChangedDropdownAxis.Ceiling;
             }
 
             if (_hasDeferredViewSwitchFloorChoice)
             {
                 _userFloorChoiceIsAuto = _deferredViewSwitchFloorIsAuto;
                 _userFloorChoiceValue = _deferredViewSwitchFloorValue;
-                _changedDropdownAxes |= (byte)ChangedDropdownAxis.Floor;
+                _changedDropdownAxes |= ChangedDropdownAxis.Floor;
             }
 
             // The options are rebuilt after the user choices are restored, so the dropdowns select
@@ -239,11 +240,11 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
 
                 // The axes are rebuilt from the fields, not from the saved state. A choice kept
                 // from before the restore still marks its axis.
-                _changedDropdownAxes = (byte)ChangedDropdownAxis.None;
+                _changedDropdownAxes = ChangedDropdownAxis.None;
                 if (_userFloorChoiceValue.HasValue || _userFloorChoiceIsAuto)
-                    _changedDropdownAxes |= (byte)ChangedDropdownAxis.Floor;
+                    _changedDropdownAxes |= ChangedDropdownAxis.Floor;
                 if (_userCeilingChoiceValue.HasValue || _userCeilingChoiceIsAuto)
-                    _changedDropdownAxes |= (byte)ChangedDropdownAxis.Ceiling;
+                    _changedDropdownAxes |= ChangedDropdownAxis.Ceiling;
 
                 // Apply if section box already exists; otherwise debounce.
                 if (_viewService.IsSectionBoxModified)
@@ -277,82 +278,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
         }
 
         return true;
-    }
-
-    /// <summary>
-    /// A pure function of the snapshot. Cancellation is checked once per level and surfaces as
-    /// OperationCanceledException.
-    /// </summary>
-    private static List<LevelFilterResult> ComputeLevelsRoomsFilter(
-        LevelsRoomsFilterSnapshot snapshot,
-        CancellationToken cancellationToken)
-    {
-        // The term is trimmed, so padding spaces do not affect matching. A blank term means no
-        // search.
-        var term = snapshot.SearchText?.Trim();
-        var hasSearch = !string.IsNullOrWhiteSpace(term);
-        var isResultsMode = snapshot.LevelFilter == "Calculation Results";
-        var isAllMode = snapshot.LevelFilter == "Project" && snapshot.SelectedLevelName == null;
-        var results = new List<LevelFilterResult>();
-
-        foreach (var level in snapshot.Levels)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-
-            if (level.Rooms.Count == 0)
-                continue;
-
-            List<ComposerRoomNode>? filteredRooms;
-            if (isResultsMode)
-            {
-                if (!level.Rooms.Any(room => snapshot.RoomsWithAnalysisResults.Contains(room.RoomId)))
-                    continue;
-                if (!MatchesLevelSearch(level, term))
-                    continue;
-
-                filteredRooms = level.Rooms
-                    .Where(room => snapshot.RoomsWithAnalysisResults.Contains(room.RoomId))
-                    .Where(room => !hasSearch || room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0)
-                    .Select(room => room.Room)
-                    .ToList();
-                if (filteredRooms.Count == 0)
-                    continue;
-            }
-            else
-            {
-                if (!isAllMode && snapshot.SelectedLevelName != null && level.Name != snapshot.SelectedLevelName)
-                    continue;
-                if (!MatchesLevelSearch(level, term))
-                    continue;
-
-                // Null means show all rooms, which is different from an empty list. If only the
-                // level name matched the search, the list can be empty.
-                filteredRooms = hasSearch
-                    ? level.Rooms
-                        .Where(room => room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0)
-                        .Select(room => room.Room)
-                        .ToList()
-                    : null;
-            }
-
-            // The search flag doubles as the expand flag for the result.
-            results.Add(new LevelFilterResult(level.Level, filteredRooms, hasSearch));
-        }
-
-        return results;
-    }
-
-    /// <summary>
-    /// A level matches when its name or any room display name contains the term, compared
-    /// case-insensitively. A blank term matches everything.
-    /// </summary>
-    private static bool MatchesLevelSearch(LevelFilterItem level, string? term)
-    {
-        if (string.IsNullOrWhiteSpace(term))
-            return true;
-
-        return level.Name.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0 ||
-               level.Rooms.Any(room => room.DisplayName.IndexOf(term!, StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
     /// <summary>

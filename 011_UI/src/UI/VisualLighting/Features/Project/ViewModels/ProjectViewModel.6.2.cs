@@ -25,7 +25,6 @@ using UI.VisualLighting.Services.Analysis;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using Wpf.Ui.Violeta.Controls;
 using Warp;
 using Warp.Import;
 
@@ -577,7 +576,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
     // Dollhouse 모드 시 숨겨진 조명 ID 목록을 JSON으로 저장할 DataStorage
     private const string PhLBrickId = "UI.VisualLighting_PhL";
     private const string DollhouseHiddenKey = "DollhouseHiddenIds";
-    private List<long> _dollhouseHiddenIds = new();
+    private IReadOnlyList<ElementId> _dollhouseHiddenIds = Array.Empty<ElementId>();
     private bool _isPreviewBlocking = false;
 
     /// <summary>

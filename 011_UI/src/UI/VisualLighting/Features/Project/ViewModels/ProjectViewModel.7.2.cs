@@ -7,7 +7,6 @@ using Autodesk.Revit.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using MaterialDesignThemes.Wpf;
 using Revit.Utilities;
 using Revit.Utilities.Revit;
 using UI.VisualLighting.Common.Filtering;
@@ -21,8 +20,6 @@ using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using UI.VisualLighting.Shell.ViewModels;
 using UI.VisualLighting.Features.Settings.ViewModels;
-using Visual.Revit.Addin;
-using Visual.Revit.Addin.Commands;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

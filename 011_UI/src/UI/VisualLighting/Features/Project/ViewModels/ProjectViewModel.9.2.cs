@@ -17,6 +17,7 @@ using Revit.Utilities.Revit;
 using Revit.Utilities.Warp.Storage;
 using Revit.Utilities.Visual.ViewComposition;
 using System.Windows.Controls;
+using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Services;
@@ -29,6 +30,7 @@ using UI.VisualLighting.Services.Interfaces;
 using IO = System.IO;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
+using VisualRevitAddin.Core.Visual;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Loading;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.DataServices;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.ViewOperations;

@@ -13,7 +13,6 @@ using UI.VisualLighting.Features.Project.Services.UI;
 using UI.VisualLighting.Features.Project.Services.Lighting;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Loading;
-using UI.VisualLighting.Services.Revit;
 using UI.VisualLighting.Services.DataServices;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.ViewOperations;

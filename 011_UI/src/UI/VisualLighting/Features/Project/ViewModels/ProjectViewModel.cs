@@ -88,7 +88,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
         }
 
         // Fire-and-forget a full reload so the schedule reflects the current data.
-        _ = LoadLightingFixturesAsync(showScanWhenNoFixtures: true)
+        LoadLightingFixturesAsync(showScanWhenNoFixtures: true)
             .FireAndForget(_logger, nameof(LoadLightingFixturesAsync));
     }
 }

@@ -12,14 +12,6 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 public sealed partial class AnalysisResultsPage : Page
 {
 
-    static AnalysisResultsPage()
-    {
-        IsGuidedHostProperty = DependencyProperty.Register(
-            nameof(IsGuidedHost),
-            typeof(bool),
-            typeof(AnalysisResultsPage),
-            new PropertyMetadata(false));
-    }
 
     public AnalysisResultsPage(ProjectViewModel viewModel, IThemeWatcherService themeWatcherService)
     {

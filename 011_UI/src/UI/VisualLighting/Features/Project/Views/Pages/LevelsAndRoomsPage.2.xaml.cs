@@ -33,12 +33,6 @@ public sealed partial class LevelsAndRoomsPage : Page, IPreparesForNavigationAwa
 
     static LevelsAndRoomsPage()
     {
-        IsGuidedHostProperty = DependencyProperty.Register(
-            nameof(IsGuidedHost),
-            typeof(bool),
-            typeof(LevelsAndRoomsPage),
-            new PropertyMetadata(false));
-
         IsTreeCacheExpandedForDragProperty = DependencyProperty.Register(
             nameof(IsTreeCacheExpandedForDrag),
             typeof(bool),

@@ -12,12 +12,4 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 public sealed partial class LightingFixturesPage : Page
 {
 
-    static LightingFixturesPage()
-    {
-        IsGuidedHostProperty = DependencyProperty.Register(
-            nameof(IsGuidedHost),
-            typeof(bool),
-            typeof(LightingFixturesPage),
-            new PropertyMetadata(false));
-    }
 }

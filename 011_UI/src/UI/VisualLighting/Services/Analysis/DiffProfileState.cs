@@ -1,0 +1,7 @@
+namespace UI.VisualLighting.Services.Analysis;
+
+/// <summary>Whether the differential work-plane profile of the zone analysis is on.</summary>
+public enum DiffProfileState
+{
+    Disabled = 0
+}
