@@ -164,6 +164,7 @@ namespace Autodesk.Revit.DB
     {
         public static class String { public static ForgeTypeId Text { get; } = new("autodesk.spec:spec.string-2.0.0"); }
         public static class Boolean { public static ForgeTypeId YesNo { get; } = new("autodesk.spec:spec.bool-1.0.0"); }
+        public static ForgeTypeId Length { get; } = new("autodesk.spec.aec:length-2.0.0");
     }
 
     public enum StorageType { None, Integer, Double, String, ElementId }

@@ -205,6 +205,7 @@ namespace Autodesk.Revit.DB
         public string ClientName { get; set; } = "";
         public string BuildingName { get; set; } = "";
         public string OrganizationName { get; set; } = "";
+        public string OrganizationDescription { get; set; } = "";
         public string Author { get; set; } = "";
         public string Status { get; set; } = "";
         public string IssueDate { get; set; } = "";

@@ -33,4 +33,11 @@ internal static class ProjectShellLoadGuard
     /// </summary>
     public static bool ShouldCancelSecondaryPhase(bool isCancellationRequested, ProjectShellLoadSnapshot? current)
         => isCancellationRequested;
+
+    /// <summary>
+    /// True when a completed load exists and the shell state <paramref name="current" /> is the one that
+    /// load was made for.
+    /// </summary>
+    public static bool MatchesCurrentShell(ProjectShellLoadSnapshot? completed, ProjectShellLoadSnapshot current)
+        => completed is { } snapshot && snapshot == current;
 }

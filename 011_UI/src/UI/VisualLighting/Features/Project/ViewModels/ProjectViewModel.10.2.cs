@@ -21,7 +21,6 @@ using UI.VisualLighting.Services.Analysis;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

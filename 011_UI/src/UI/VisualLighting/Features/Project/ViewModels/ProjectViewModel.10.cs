@@ -17,6 +17,7 @@ using UI.VisualLighting.Features.Project.Views;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
+using ArchitecturalRoom = Autodesk.Revit.DB.Architecture.Room;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
@@ -108,9 +109,9 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
                 if (document != null)
                 {
                     View3D workingView = _viewService.FindSessionWorkingView(document);
-                    if (workingView != null && dollhouseIds.Length != 0)
+                    if (workingView != null && dollhouseIds.Count != 0)
                     {
-                        workingView.UnhideElements(dollhouseIds.AsList());
+                        workingView.UnhideElements(dollhouseIds.ToList());
                     }
                 }
             });

@@ -12,8 +12,6 @@ using Turbolift.WarpClasses;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Workflow;
-using UI.VisualLighting.Features.Simulated.Application;
 using UI.VisualLighting.Features.Import.Application;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;

@@ -5,6 +5,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
+using Nice3point.Revit.Toolkit;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Serilog;
@@ -26,11 +27,9 @@ using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Features.Project.Views;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Services.Configuration;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.Shell.ViewModels;
 using VisualRevitAddin.Core.Settings;
 using Wpf.Ui.Controls;
 
@@ -348,7 +347,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             FilterLightingFixtures();
             // The view-level hide runs in the background. The list filter above has already been
             // applied synchronously.
-            ApplyHideFixturesWithoutIesToActiveViewAsync(value).FireAndForget(_logger, nameof(ApplyHideFixturesWithoutIesToActiveViewAsync));
+            ApplyNoIesFixtureFilterToActiveViewAsync(value).FireAndForget(_logger, nameof(ApplyNoIesFixtureFilterToActiveViewAsync));
         }
     }
 
@@ -421,8 +420,8 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         {
             // The worker version and bounds generation are captured before the await, so a replay
             // can be skipped if either moved on during the fast reload.
-            var fastStartWorkerVersion = Volatile.Read(ref _analysisWorkerVersion);
-            var fastStartBoundsGeneration = _activeViewBoundsCache.CurrentGeneration;
+            var fastStartWorkerVersion = Volatile.Read(ref _heatMapVersion);
+            var fastStartBoundsGeneration = _boundsCoordinator.CurrentVersion;
             if (await TryFastPathReloadAsync().ConfigureAwait(false))
             {
                 var fastUiDispatcher = UIThread.GetDispatcher();
@@ -439,7 +438,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                         // and the pending analysis is replayed. The later steps read the view
                         // state these overrides restore.
                         await _bootstrap.ReplayWorkspaceOverridesToViewAsync(_viewService.ActiveViewId, PlacementTypes);
-                        await RefreshViewElevationsAsync(Volatile.Read(ref _loadVersion));
+                        await RefreshViewElevationsAsync(_loadCoordinator.LoadVersion);
                         await EnsureAnalysisSectionLoadedAndReplayPendingAsync();
                     });
                 return;
@@ -455,8 +454,8 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         // The coordinator has allocated the generation. Until it is registered as loading, this
         // method can still return via the intentional null-document branch below.
         var loadVersion = loadToken.Version;
-        var analysisWorkerVersion = Volatile.Read(ref _analysisWorkerVersion);
-        var activeBoundsGeneration = _activeViewBoundsCache.CurrentGeneration;
+        var analysisWorkerVersion = Volatile.Read(ref _heatMapVersion);
+        var activeBoundsGeneration = _boundsCoordinator.CurrentVersion;
         // IsLoading is set before any early return. The finally block resets it, including on the
         // null-document path.
         IsLoading = true;
@@ -479,13 +478,13 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             _analysisSelection.SelectedLevelId = null;
             _analysisSelection.SelectedRoom = null;
             _analysisSelection.RoomsWithCalculationResults = [];
-            var doc = _revitDocument.Document;
+            var doc = Context.ActiveDocument;
             if (doc == null) return;
             // Length display units are initialised first, because later values are formatted with
             // them.
-            _units.Initialize(doc.GetUnits().GetFormatOptions(UnitType.UT_Length).DisplayUnits);
-            _projectDirectory = ProjectPathHelper.GetProjectDirectory();
-            _projectSettingsDirectory = ProjectPathHelper.GetProjectSettingsDirectory() ?? _projectDirectory;
+            _units.Initialize(doc.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId());
+            _projectDirectory = ProjectPathHelper.GetProjectDirectory(doc);
+            _projectSettingsDirectory = ProjectPathHelper.GetProjectSettingsDirectory(doc) ?? _projectDirectory;
             _innerVm.UpdateArtifactPaths(_projectSettingsDirectory);
             OnPropertyChanged(nameof(ProjectName)); OnPropertyChanged(nameof(ProjectModelPath)); OnPropertyChanged(nameof(ProjectFilePath));
             var siCache = _projectDataCache.GetProjectInfo(true);
@@ -640,7 +639,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                 // An empty result still assigns an empty list, so only a null value, when the
                 // scene load was stale, keeps the current PlacementTypes.
                 shellPlacementTypes = result.PlacementTypes.Count > 0 ? result.PlacementTypes : [];
-            }, token, "Propagation.OnLoad");
+            }, loadToken.Token, "Propagation.OnLoad");
             if (shellPlacementTypes is { } resolvedPlacementTypes)
                 PlacementTypes = resolvedPlacementTypes;
             if (loadToken.IsCancellationRequested) return;
@@ -691,7 +690,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                         _logger.LogDebug("[Dollhouse] Restoring dollhouse for view {ViewId}", requestedRestoreViewId);
                         await ApplyDollhouseRestoreForViewAsync(requestedRestoreViewId);
                         IsDollhouseViewEnabled = true;
-                        _documentSessionService.ActiveView.TriggerRefresh();
+                        await RunRevitAsync(app => app.ActiveUIDocument?.RefreshActiveView());
                         restoredDollhouse = true;
                         _logger.LogDebug(
                             "[Dollhouse] Restoration complete for view {ViewId}",
@@ -875,7 +874,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                         _serializedViewIdsDirty = true;
                         OnPropertyChanged(nameof(ViewName));
                         OnPropertyChanged(nameof(SerializeViewName)); OnPropertyChanged(nameof(SerializeTotalFlux)); OnPropertyChanged(nameof(IsSerializeEnabled)); OnPropertyChanged(nameof(SerializeCanDelete)); OnPropertyChanged(nameof(SerializeIsVisible));
-                    }, token, "Properties.OnLoad");
+                    }, loadToken.Token, "Properties.OnLoad");
 
                     var hasSerializePref = _serializeSelection.Restore(no_serializedFilter, restore_buildAnalysisArtifactPaths: false);
                     OnPropertyChanged(nameof(BuildAnalysisSerializeCounts));
@@ -954,7 +953,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                         var targetViewId = _pendingViewId.Value;
                         var activeViewId = initial_view >= 0
                             ? initial_view
-                            : (long)(_revitDocument.ActiveView?.Id.GetRevitIdValue() ?? 0);
+                            : (long)(Context.ActiveView?.Id.GetRevitIdValue() ?? 0);
                         _logger.LogWarning(
                             ex2,
                             "[LoadAsync] Requested view {ViewId} was rejected by Revit ({Reason}); falling back to active view {ActiveViewId}.",
@@ -1002,7 +1001,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             // Scenes are rebuilt only when additional views were just loaded and the shell state
             // diverged under the current Revit-scene preference.
             if (additionalViewsJustLoaded && !_isLightingFixtureMode
-                && !ProjectShellLoadGuard.MatchesCurrentShell(snapshotForSkip with
+                && !ProjectShellLoadGuard.MatchesCurrentShell(_loadCoordinator.CompletedSnapshot, snapshotForSkip with
                 {
                     SceneUseRevit = _appearanceService.Preferences.UseRevitScene
                 }))
@@ -1012,7 +1011,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                 {
                     if (CancelIfStale(loadVersion)) return;
                     newSceneItems = BuildSceneItems();
-                }, token, "Scenes.RefreshAfterAdditionalViews");
+                }, loadToken.Token, "Scenes.RefreshAfterAdditionalViews");
                 if (loadToken.IsCancellationRequested) return;
             }
 
@@ -1040,7 +1039,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                 {
                     UpdateFixtureListCommand.Execute(this);
                 }
-            }, token, "LoadAsync.SecondaryDataFetch");
+            }, loadToken.Token, "LoadAsync.SecondaryDataFetch");
 
             if (ProjectShellLoadGuard.ShouldCancelSecondaryPhase(loadToken.IsCancellationRequested, null))
                 return;
@@ -1063,7 +1062,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                 revitMetadataBarrier.TrySetResult(true);
             if (_backgroundMetadataRefreshTask == revitMetadataBarrier.Task)
                 _backgroundMetadataRefreshTask = null;
-            loadToken.Abort();
+            if (_loadCoordinator.IsCurrent(loadVersion)) _loadCoordinator.EndLoad();
             IsLoading = false;
         }
     }
@@ -1099,7 +1098,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     {
         try
         {
-            var data = await _revitScene.RunOnRevitContextAsync(uidoc =>
+            var data = await RunOnRevitContextAsync(uidoc =>
             {
                 // A negative navigation view id hydrates without a specific view.
                 var revitViewId = _nav.ViewId >= 0 ? RevitIdHelper.FromLong(_nav.ViewId) : null;
@@ -1138,18 +1137,18 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
     {
         if (_isNavigatedAway) return;
         // Update heavy fields on background thread, then restore UI-bound state on dispatcher
-        await _revitScene.RunOnRevitContextAsync(uidoc =>
+        await RunOnRevitContextAsync(uidoc =>
         {
             // Navigating away between the scheduling and the run skips the Revit-context work.
             if (_isNavigatedAway || uidoc == null) return false;
-            _viewService.ActiveViewId = view.ElementId.GetRevitIdValue();
-            return _fixtureService.IsLightingFixtureView(RevitIdHelper.GetRevitIdValue(view.ElementId));
+            _viewService.ActiveViewId = view.ElementId;
+            return _fixtureService.IsLightingFixtureView(view.ElementId);
         });
 
         // The active view and fixture mode are set again after the Revit-context call, because
         // that call's result is discarded.
-        _viewService.ActiveViewId = view.ElementId.GetRevitIdValue();
-        IsLightingFixtureMode = _fixtureService.IsLightingFixtureView(RevitIdHelper.GetRevitIdValue(view.ElementId));
+        _viewService.ActiveViewId = view.ElementId;
+        IsLightingFixtureMode = _fixtureService.IsLightingFixtureView(view.ElementId);
         // The completed-load snapshot is invalidated so the LoadAsync below cannot take the fast
         // path.
         _loadCoordinator.Invalidate();
@@ -1185,7 +1184,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         {
             await RunRevitSceneLoadAsync(async () =>
             {
-                var ctx = _documentSessionService.Workflow;
+                var ctx = _documentSessionService.Current?.Workflow;
                 if (ctx != null && ctx.ShouldApplySceneSelection(IsLightingFixtureMode))
                 {
                     await _sceneCoordinator.SyncSceneSelectionAsync();
@@ -1236,6 +1235,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
         // active view. A missing navigation id maps to -1.
         if (_displayedAnalysisDataZone?.TreeViewId.HasValue == true)
             return new ElementId(_displayedAnalysisDataZone.TreeViewId.Value);
-        return RevitIdHelper.FromLong(_uiState.Session.NavigationState.ActiveViewId ?? -1);
+        return RevitIdHelper.FromLong(_nav.ViewId);
     }
 }

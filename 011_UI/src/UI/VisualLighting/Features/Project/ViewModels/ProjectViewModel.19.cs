@@ -14,8 +14,6 @@ using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Import.ViewModels;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
-using UI.VisualLighting.Services.Events;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;

@@ -14,14 +14,12 @@ using Revit.Utilities.Visual;
 using Revit.Utilities.Visual.ViewComposition;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
-using UI.VisualLighting.Core;
 using UI.VisualLighting.Features.Export.ViewModels;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Services.Persistence;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using TaskExtensions = UI.VisualLighting.Helpers.TaskExtensions;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using Microsoft.Extensions.Logging;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Visual.ViewComposition;

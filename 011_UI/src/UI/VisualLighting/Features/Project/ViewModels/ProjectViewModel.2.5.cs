@@ -23,12 +23,10 @@ using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Visual.ViewComposition;
 using UI.VisualLighting.Features.Export.ViewModels;
-using UI.VisualLighting.Services.Configuration;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
 using TaskExtensions = UI.VisualLighting.Helpers.TaskExtensions;
-using static Revit.Utilities.ElementCollection.LightingFixtureCollector;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {
@@ -430,16 +428,16 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     return;
 
                 // Save outgoing page state BEFORE we mutate any search/selection fields.
-                SavePageFilterState(_previousSection ?? oldFilter);
+                if ((_previousSection ?? ProjectSections.TryFromDisplayName(oldFilter)) is { } outgoingSection) SavePageFilterState(outgoingSection);
 
                 // Visibility isolation must explicitly roll back when navigating away.
-                if (ProjectSections.TryFromDisplayName(_previousSection) == ProjectSection.Visibility)
+                if (_previousSection == ProjectSection.Visibility)
                 {
                     _visibilityVm.ResetIsolationIfNavigatingAway();
                 }
 
                 // Track new previous for next switch.
-                _previousSection = value;
+                _previousSection = ProjectSections.TryFromDisplayName(value);
                 _selectedLevelName = null;
 
                 // Restore the incoming section's state. Levels & Rooms and

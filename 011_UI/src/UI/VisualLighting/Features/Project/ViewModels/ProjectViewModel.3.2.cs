@@ -145,7 +145,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
                 return;
             state.catId = RevitIdHelper.FromBuiltInCategory(BuiltInCategory.OST_LightingFixtures);
 
-            List<Autodesk.Revit.DB.FamilyInstance> lightingFixtureInstances = ElementCollectors.GetLightingFixtureInstances(document);
+            List<Autodesk.Revit.DB.FamilyInstance> lightingFixtureInstances = ElementCollectors.GetLightingFixtureInstances(document).ToList();
 
             this.fixtureCount = lightingFixtureInstances.Count;
 
@@ -325,7 +325,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
 
             state.categoryIsHidden = state.view.GetCategoryHidden(state.catId);
 
-            state.fixtureInstances = ElementCollectors.GetLightingFixtureInstances(document);
+            state.fixtureInstances = ElementCollectors.GetLightingFixtureInstances(document).ToList();
 
             state.instanceIds = state.fixtureInstances.Where(this.IsMatchingType).Select((Autodesk.Revit.DB.FamilyInstance fi) => fi.Id).ToList();
 

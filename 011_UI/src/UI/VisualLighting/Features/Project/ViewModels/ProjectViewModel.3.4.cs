@@ -21,7 +21,6 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.Shell.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

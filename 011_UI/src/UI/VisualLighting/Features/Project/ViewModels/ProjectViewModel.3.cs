@@ -5,13 +5,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Features.Export.Application;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Configuration;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using Revit.Utilities.Revit;
@@ -151,7 +148,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
             var activeView = GetFixtureVisibilityView(uiDoc);
             if (activeView is null) return;
 
-            var catId = RevitIdHelper.FromBuiltInCategory(LuminaireLabels.LuminaireCategoryBuiltIn);
+            var catId = RevitIdHelper.FromBuiltInCategory(BuiltInCategory.OST_LightingFixtures);
             var fixtureInstances = ElementCollectors.GetLightingFixtureInstances(doc);
             var visibleTypeIds = new HashSet<long>();
             var hiddenTypeIds = new HashSet<long>();
@@ -170,13 +167,13 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
             var visualOwnedTypeCache = new Dictionary<long, bool>();
             var idsToUnhide = fixtureInstances
                 .Where(fi => UsePhasing || !IsFixtureDemolished(fi, visualOwnedTypeCache))
-                .Where(fi => visibleTypeIds.Contains(fi.GetTypeId().ToRevitIdValue()))
+                .Where(fi => visibleTypeIds.Contains(fi.GetTypeId().GetRevitIdValue()))
                 .Where(fi => fi.IsHidden(activeView))
                 .Select(fi => fi.Id)
                 .ToList();
 
             var idsToHide = fixtureInstances
-                .Where(fi => hiddenTypeIds.Contains(fi.GetTypeId().ToRevitIdValue())
+                .Where(fi => hiddenTypeIds.Contains(fi.GetTypeId().GetRevitIdValue())
                              || (!UsePhasing && IsFixtureDemolished(fi, visualOwnedTypeCache)))
                 .Where(fi => !fi.IsHidden(activeView))
                 .Select(fi => fi.Id)

@@ -24,7 +24,6 @@ using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.ViewModels;
 using WarpClasses = Turbolift.WarpClasses;
 using System.Text.Json;
 using Microsoft.Win32;

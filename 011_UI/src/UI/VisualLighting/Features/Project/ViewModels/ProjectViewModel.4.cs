@@ -26,7 +26,6 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

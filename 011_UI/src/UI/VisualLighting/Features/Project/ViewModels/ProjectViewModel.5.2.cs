@@ -1,6 +1,7 @@
 #nullable enable annotations
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
+using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using UI.VisualLighting.Common.Filtering;
@@ -138,7 +139,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         state.SelectedLevels = new List<string>();
         state.SelectedRooms = new List<string>();
         await _elements.ApplyLevelRoomSelectionAsync(state);
-        _logger.Information("Cleared all level filters from gear menu.");
+        _logger.LogInformation("Cleared all level filters from gear menu.");
     }
 
     [RelayCommand]

@@ -195,8 +195,8 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         var fixtureCount = 0;
         var hideCount = 0;
         var unhideCount = 0;
-        var selectedScenes = GetSelectedFixtureSceneNames(excludeFixtureCodes: false);
-        var hasSceneFilter = HasFixtureSceneFilter(excludeFixtureCodes: false);
+        var selectedScenes = GetSelectedFixtureSceneNames(false);
+        var hasSceneFilter = HasFixtureSceneFilter(false);
         // Both sets are built before the lock and before the Revit call, so later edits to the
         // items do not affect this pass.
         var visibleTypeIds = _allLightingFixtureItems
@@ -465,13 +465,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         await RefreshCalculationResultsAsync();
     }
     #endregion
-
-    /// <summary>
-    /// MediaServices 컨테이너 — single source of media targets for viewport + render.
-    /// 비파괴 updater drawable/propid가 갱신되면 reapply-to-active가 이 allocation을 재구성한 뒤
-    /// existing media reapply 경로로 화면에 다시 적용합니다.
-    /// </summary>
-    public Turbolift.MediaServices.MediaService? GlobalMediaService => _globalMediaService;
     #region Private Fields - Dependencies
 
     private readonly ILogger<ProjectViewModel> _logger;
@@ -625,7 +618,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
 
     #region Constructor
 
-    public ProjectViewModel(
+    private ProjectViewModel(
         IViewLifecycleService viewLifecycleService,
         ILightingFixtureService lightingFixtureService,
         IFilterService filterService,

@@ -17,13 +17,10 @@ using Revit.Utilities.Visual.ViewComposition;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Features.Settings;
-using UI.VisualLighting.Features.Settings.Models;
-using DataExchange = Revit.Utilities.DataExchange;
 using Warp.Import;
 
 namespace UI.VisualLighting.Features.Project.ViewModels

@@ -12,13 +12,11 @@ using Revit.Utilities.Revit;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.Shell.ViewModels;
 using UI.VisualLighting.Features.Settings.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels

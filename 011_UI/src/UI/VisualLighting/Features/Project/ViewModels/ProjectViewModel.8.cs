@@ -13,6 +13,7 @@ using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Helpers;
+using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
@@ -33,7 +34,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
 
             // The order matters here: stage the view, load data, apply the session's display mode,
             // then refresh for the bounds.
-            StageWorkingView(viewId, sourceViewId, forceTransientStateRestore);
+            StageWorkingView(RevitIdHelper.GetRevitIdValue(viewId), RevitIdHelper.GetRevitIdValue(sourceViewId), forceTransientStateRestore);
             await LoadAsync();
             ApplyAnalysisDisplayModeFromSession();
             await RefreshAnalysisDisplayForCurrentBoundsAsync();
@@ -149,7 +150,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 // Session fields are copied into locals before marshalling. The delegate then
                 // works on the values as they were when this call began.
                 bool dollhouseEnabled = _isDollhouseEnabled;
-                List<ElementId> currentDollhouseIds = _dollhouseHiddenIds;
+                List<ElementId> currentDollhouseIds = _dollhouseHiddenIds.ToList();
                 List<ElementId> updatedDollhouseIds = null;
                 BoundingBoxXYZ appliedBounds = null;
 
@@ -256,7 +257,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
 
             // The first grid with an exactly matching name is used.
-            WarpCalcGrid warpCalcGrid = designerDocument.CalcGrids.FirstOrDefault(g => g.Name == gridName);
+            WarpCalcGrid warpCalcGrid = designerDocument.CalcGrids.FirstOrDefault(g => g.Label == gridName);
             if (warpCalcGrid == null)
             {
                 return;

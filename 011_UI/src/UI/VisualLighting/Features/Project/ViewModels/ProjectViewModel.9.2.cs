@@ -23,7 +23,6 @@ using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Models;
 using UI.VisualLighting.Services.Analysis;
 using UI.VisualLighting.Services.Interfaces;
@@ -272,7 +271,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 OnPropertyChanged(nameof(AnalysisIsHeatMap));
                 OnPropertyChanged(nameof(AnalysisIsHideResult));
             }
-            long sourceId = view.ElementId;
+            long sourceId = view.Id.Value;
             long vlViewId = -1;
             bool useSelectedViewDirectly = false;
 

@@ -1,18 +1,9 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Extensions.Logging;
-using UI.VisualLighting.Common.Constants;
-using UI.VisualLighting.Features.Project.Services.UI;
-using UI.VisualLighting.Features.Project.Services.Lighting;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Services.Loading;
-using UI.VisualLighting.Services.DataServices;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Services.ViewOperations;
-using UI.VisualLighting.Services.Documents;
 using UI.VisualLighting.Services.Interfaces;
-using UI.VisualLighting.Interfaces;
-using UI.VisualLighting.Services.Geometry;
 using View   = Autodesk.Revit.DB.View;
 using Viewport = Autodesk.Revit.DB.Viewport;
 using wf = System.Windows.Forms;

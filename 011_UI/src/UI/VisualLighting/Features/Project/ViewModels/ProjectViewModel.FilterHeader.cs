@@ -85,6 +85,7 @@ public sealed partial class ProjectViewModel
     public void StageWorkingView(long viewId, long sourceViewId, bool forceTransientStateRestore = false)
     {
         _viewService.SessionWorkingViewId = viewId;
+        _workingViewGate.SetAdoptedWorkingView(_viewService.Get(viewId));
         _pendingViewId = viewId;
         _sourceViewId = RevitIdHelper.FromLong(sourceViewId);
         _forceTransientStateRestore = forceTransientStateRestore;

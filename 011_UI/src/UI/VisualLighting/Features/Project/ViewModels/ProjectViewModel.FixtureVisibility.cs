@@ -7,14 +7,11 @@ using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Services.Configuration;
 using UI.VisualLighting.Services.ViewManagement;
 using Revit.Utilities.Revit;
 using Revit.Utilities.Warp;
 using Revit.Utilities.Warp.Storage;
-using DimmingType = UI.VisualLighting.Common.Models.DimmingType;
 using System.Collections.Concurrent;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;

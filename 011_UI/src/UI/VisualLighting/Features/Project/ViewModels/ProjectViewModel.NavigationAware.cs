@@ -5,7 +5,6 @@ using UI.VisualLighting.Common;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;

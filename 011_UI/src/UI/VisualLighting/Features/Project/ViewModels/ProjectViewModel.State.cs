@@ -108,7 +108,7 @@ public sealed partial class ProjectViewModel
     private bool _suppressFixtureLoadWarnings;
     private bool _suppressScopeChangedScenePreference;
     private bool _importSubscribed;
-    private readonly object _fixtureVisibilityLock = new();
+    private readonly SemaphoreSlim _fixtureVisibilityLock = new(1, 1);
     private EventHandler<DocumentChangedEventArgs> _lightingFixtureDocChangedHandler;
 
     // Background work of the page

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using Turbolift.WarpClasses;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Workflow;
-using UI.VisualLighting.Features.Simulated.Application;
 using UI.VisualLighting.Features.Import.Application;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
@@ -23,7 +21,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
         /// Returns the Revit rooms that match imported calculation points and also refreshes the
         /// coordinator's result lifecycle.
         /// </summary>
-        private async Task<IReadOnlyList<(long RoomId, string Name)>> QueryNavigableAnalysisRoomsAsync()
+        public async Task<IReadOnlyList<(long, string)>> QueryNavigableAnalysisRoomsAsync()
         {
             WarpDesignerDocument designerDoc = null;
             IReadOnlyList<ViewComposerRoomItem> revitRooms = null;

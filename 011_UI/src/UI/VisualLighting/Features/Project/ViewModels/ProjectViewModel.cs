@@ -14,18 +14,14 @@ using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Interfaces;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;

@@ -5,8 +5,6 @@ using Revit.Utilities.Revit;
 using System;
 using System.Threading.Tasks;
 using Turbolift.WarpClasses;
-using UI.VisualLighting.Features.Project.Workflow;
-using UI.VisualLighting.Features.Simulated.Application;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 
