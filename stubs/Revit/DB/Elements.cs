@@ -569,6 +569,11 @@ namespace Autodesk.Revit.DB
         public bool IsShared { get; set; }
         public XYZ Position { get; set; } = XYZ.Zero;
         public XYZ SharedPosition { get; set; } = XYZ.Zero;
+        /// <summary>The coordinate frame a list of views is resolved in (the project base point's).</summary>
+        public sealed class BasePointCoordinateInfo
+        {
+        }
+
         public static BasePoint GetProjectBasePoint(Document document) => document.Elements.OfType<BasePoint>().FirstOrDefault(b => !b.IsShared);
         public static BasePoint GetSurveyPoint(Document document) => document.Elements.OfType<BasePoint>().FirstOrDefault(b => b.IsShared);
     }

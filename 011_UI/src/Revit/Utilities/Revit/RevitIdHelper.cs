@@ -32,4 +32,15 @@ public static class RevitIdHelper
 
     /// <summary>True when the id's value is <paramref name="value"/>; false for a null id.</summary>
     public static bool EqualsId(this ElementId? id, long value) => id is not null && id.Value == value;
+
+    /// <summary>
+    /// Clears the temporary hide/isolate the add-in made in the view (the dollhouse's), in its own transaction
+    /// (host thread, outside a transaction); nothing when the view has none.
+    /// </summary>
+    public static void ClearCreatedVisual(View view)
+    {
+        if (view == null || !view.IsTemporaryHideIsolateActive())
+            return;
+        RevitTransaction.Run(view.Document, "Clear Visual", () => view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate));
+    }
 }

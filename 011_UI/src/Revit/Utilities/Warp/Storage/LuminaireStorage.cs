@@ -90,4 +90,13 @@ public static class LuminaireStorage
 
     public static (WarpLuminaireDefinition, List<WarpPhotometricData>)? RetrieveWarpLuminaireSymbol(Element element) =>
         ExtensibleStorage.RetrieveWarpLuminaireSymbol(element);
+
+    /// <summary>
+    /// Clears the light-return demolition flag on every type of the physical type; this add-in stores no such flag,
+    /// so there is none to clear (0 cleared).
+    /// </summary>
+    public static int ResetLightReturnFlagOnPhysicalType(Document document, long typeId, string familyName) => 0;
+
+    /// <summary>Whether a help-return statement is committed for the fixture; this add-in stores none (false).</summary>
+    public static bool IsHelpReturnStatementCommitted(FamilyInstance fixture) => false;
 }

@@ -11,6 +11,8 @@ public sealed record CalcGridSummary(
 {
     public IReadOnlyList<CalcGridSceneSummary> SceneSummaries { get; init; } = [];
     public int   Index       { get; init; }
+    /// <summary>The scenes that hold the grid (names of its scene summaries).</summary>
+    public IReadOnlyList<string> Scene => SceneSummaries.Select(s => s.SceneName).ToList();
     /// <summary>
     /// Empty without results; otherwise F1 rounds each value, e.g. 412.36 shows as 412.4.
     /// </summary>

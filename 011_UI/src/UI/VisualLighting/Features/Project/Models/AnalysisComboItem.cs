@@ -3,7 +3,7 @@ namespace UI.VisualLighting.Features.Project.Models
     /// <summary>
     /// One row of the calculation-results combo; a level row carries its level node, a room row its room node.
     /// </summary>
-    public sealed class AnalysisComboItem
+    public sealed partial class AnalysisComboItem
     {
         private AnalysisComboItem(AnalysisComboItemKind kind, ComposerLevelNode levelNode = null, ComposerRoomNode room = null)
         {

@@ -25,6 +25,7 @@ using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using Revit.Utilities.Revit;
 using UI.VisualLighting.Features.Project.ViewModels;
+using UI.VisualLighting.Features.Import.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

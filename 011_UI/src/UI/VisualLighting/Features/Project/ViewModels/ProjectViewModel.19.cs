@@ -26,7 +26,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             var totalSw = System.Diagnostics.Stopwatch.StartNew();
             // ConfigureAwait(true) keeps the continuation on the UI context, which the bound
             // fields and notifications below require.
-            var (outOfViewBoundsData, visualOutOfViewBoundsData) =
+            var (outOfViewBoundsData, visualOutOfViewBoundsData, _, _) =
                 await ComputeLightingFixtureViewBoundsAsync().ConfigureAwait(true);
 
             _outOfViewBoundsData = outOfViewBoundsData;
@@ -45,97 +45,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                 loadVersion,
                 outOfViewBoundsData.Count,
                 visualOutOfViewBoundsData.Count);
-        }
-
-        private async Task RebuildAnalysisResultItemsAsync(bool forceFullSceneSelectionRefresh = false)
-        {
-            // The dirty flag is cleared before the first await, so a change made while this build
-            // is running can mark it dirty again.
-            _analysisSelection.IsDirty = false;
-
-            var buildVersion = _analysisResultsCoordinator.BeginResultBuild();
-            var summaries = _importVm.Value.CalcGridSummaries;
-            // With no summaries the list is cleared at once, without querying rooms and without
-            // reapplying the selection.
-            if (summaries.Count == 0)
-            {
-                AnalysisResultItems = Array.Empty<AnalysisResultItem>();
-                return;
-            }
-
-            IReadOnlyList<(long ElementId, string Name)> roomPairs = await QueryNavigableAnalysisRoomsAsync()
-                .ConfigureAwait(true);
-
-            // A newer rebuild may have started while rooms were queried; this build's token is
-            // then stale, and it stops so older results never overwrite newer ones.
-            if (!_analysisResultsCoordinator.IsCurrentResultBuild(buildVersion))
-            {
-                return;
-            }
-
-            // Room names are grouped case-insensitively, so duplicate names resolve to the first
-            // element id in the group. A summary whose room is not found gets RoomElementId 0.
-            var roomsByName = roomPairs
-                .GroupBy(r => r.Name, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
-
-            var search = SearchText;
-            var selectedScenes = GetSelectedFixtureSceneNames(true);
-            var hasSceneFilter = HasFixtureSceneFilter(true);
-
-            var query = summaries.AsEnumerable();
-            if (!string.IsNullOrWhiteSpace(search))
-            {
-                // The search matches a substring of the room or level name, ignoring case. A null
-                // name never matches.
-                query = query.Where(s =>
-                    (s.RoomName?.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0) ||
-                    (s.LevelName?.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
-            }
-
-            // DisplayOrder is 1-based and assigned after the search and scene filters but before
-            // sorting. With three surviving summaries it is 1, 2 and 3 in summary order, whatever
-            // order SortResultItems then gives.
-            var allItems = query
-                .Where(summary => !hasSceneFilter ||
-                                  AnalysisResultsCoordinator.SceneSelectionService.ValueInSelection(
-                                      summary.FixtureDescription,
-                                      selectedScenes))
-                .Select((summary, index) => new AnalysisResultItem
-                {
-                    DisplayOrder = index + 1,
-                    RevitElementId = summary.RevitElementId,
-                    Room = summary.RoomName,
-                    RoomElementId = roomsByName.TryGetValue(summary.RoomName, out var ids)
-                        ? ids.Select(p => p.ElementId).FirstOrDefault()
-                        : 0,
-                    LevelId = summary.LevelId,
-                    LevelName = summary.LevelName,
-                    AverageIlluminance = summary.AverageIlluminance,
-                    FixtureDescription = summary.FixtureDescription,
-                    CircuitName = summary.CircuitName,
-                    UtilizationFactor =
-                        UtilizationFactorParser.TryGetMax(summary.UtilizationFactor, out var utilizationMax)
-                            ? utilizationMax
-                            : null,
-                    FixturePower = summary.FixturePower,
-                    StaticElectricLoad = summary.StaticElectricLoad,
-                    Formula = UI.VisualLighting.Features.Project.Models.AnalysisResultFormulaFormatter.FormatForDisplay(
-                        summary.Formula),
-                    LuminaireLuminousFlux = summary.LuminaireLuminousFlux,
-                    EnergyConsumptionDensity = summary.EnergyConsumptionDensity,
-                    Uo = summary.Uo,
-                    Ul = summary.Ul,
-                }).ToList();
-            var orderedItems = UI.VisualLighting.Features.Project.Application.AnalysisResultsCoordinator.SortResultItems(allItems);
-            // Checked again after sorting, just before publishing, for the same reason.
-            if (!_analysisResultsCoordinator.IsCurrentResultBuild(buildVersion))
-            {
-                return;
-            }
-
-            AnalysisResultItems = orderedItems;
-            ApplyAnalysisResultSelection();
         }
 
         private async Task RefreshSectionDerivedDataAsync()
@@ -197,7 +106,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             // analysis display, and the zoom is reset.
             if (!IsGuidedWorkflowActive && _sceneItems.Count > 0)
             {
-                await ApplySceneSelectionToViewAsync(currentViewId, resetZoomOnApply: true).ConfigureAwait(true);
+                await ApplySceneSelectionToViewAsync(currentViewId, restoreAnalysisDisplay: true).ConfigureAwait(true);
                 return;
             }
 
@@ -226,7 +135,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             await RefreshAnalysisDisplayForCurrentBoundsAsync().ConfigureAwait(true);
         }
 
-        private async Task RefreshViewElevationStateAsync(long loadVersion)
+        private async Task RefreshViewElevationStateAsync(int loadVersion)
         {
             // A negative id means there is no working view, so there is nothing to read.
             var viewIdVal = _viewService.SessionWorkingViewId;

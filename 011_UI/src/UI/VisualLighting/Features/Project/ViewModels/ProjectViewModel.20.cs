@@ -21,6 +21,7 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
+using UI.VisualLighting.Features.Project.Views;
 using VisualRevitAddin.Core.Visual;
 using Turbolift.WarpClasses;
 using View = Autodesk.Revit.DB.View;
@@ -264,7 +265,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         }
         else
         {
-            popup = App.ServiceProvider.GetRequiredService<SceneVisibilityPopup>();
+            popup = new SceneVisibilityPopup();
             btn.Tag = popup;
         }
 

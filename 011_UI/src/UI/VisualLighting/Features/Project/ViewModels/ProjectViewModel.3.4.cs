@@ -368,7 +368,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IUiDocumentStat
 
         // The dropdown follows the computed Z only when that exact double appears among the option
         // values. Otherwise the current selection stays.
-        var elevOptionValues = new HashSet<double>(
+        var elevOptionValues = new HashSet<double?>(
             _floorOptions.Concat(_ceilingOptions).Select(c => c.Value));
 
         _suppressSectionBoxUpdate = true;

@@ -20,6 +20,7 @@ using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
+using UI.VisualLighting.Features.Project.Views;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;

@@ -390,7 +390,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     var viewDbTbl = repo.GetData(repo.ViewCategoryId);
                     foreach (var item in viewDbTbl)
                     {
-                        var viewIdValue = repo.GetMbr<LongStateMbr>(item.Id, SharedParams.ElementId)?.ElementIdValue;
+                        var viewIdValue = repo.GetMbr<LongStateMbr>(item.Id, SharedParams.ElementId)?.ElementIdValue ?? -1;
                         var viewElement = doc.GetElement(viewIdValue.ToElementId());
                         // Rows whose stored id no longer resolves to a view are skipped.
                         if (viewElement == null || viewElement is not Autodesk.Revit.DB.View) continue;
@@ -973,7 +973,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
 
             if (_levelFilter == "Luminaire Schedule")
             {
-                await LoadLightingFixturesAsync(triggerLightingSchedule: false);
+                await LoadLightingFixturesAsync(showScanWhenNoFixtures: false);
             }
 
             if (_viewService.SessionWorkingViewId < 0)

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Analysis;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -151,7 +152,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 DefaultFloorsHandler: OnDefaultFloorsResult,
                 CustomPointPreset: customPointPreset,
                 CustomHeatmapPreset: customHeatmapPreset);
-            await this._loadCoordinator.LoadAsync(req, this.CurrentView);
+            await LoadAsync();
             // Chain a deferred load if one arrived while we were running
             if (this._loadCoordinator.DeferredLoadPending)
             {
@@ -325,7 +326,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             {
                 return;
             }
-            bool isDarkMode = _appearanceService.CurrentTheme != AppTheme.Light;
+            bool isDarkMode = _appearanceService.CurrentTheme != ThemeOption.Light;
             System.Windows.FrameworkElement? anchorButton = senderObj as System.Windows.FrameworkElement;
             ProjectViewModel? vm = null;
             IntPtr revitHandle = IntPtr.Zero;

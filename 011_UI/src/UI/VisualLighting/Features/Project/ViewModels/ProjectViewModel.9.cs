@@ -42,7 +42,7 @@ public sealed partial class ProjectViewModel
         var viewIdValue = _viewService.SessionWorkingViewId;
         var viewId = viewIdValue >= 0L ? viewIdValue.FromLong() : null;
 
-        var currentHiddenIds = _dollhouseHiddenIds;
+        var currentHiddenIds = ToDollhouseUniqueIds(_dollhouseHiddenIds);
         string[]? newHiddenIds = null;
 
         await _revit.RunAsync(app =>
@@ -87,7 +87,7 @@ public sealed partial class ProjectViewModel
             }
         });
 
-        _dollhouseHiddenIds = newHiddenIds ?? currentHiddenIds;
+        _dollhouseHiddenIds = FromDollhouseUniqueIds(newHiddenIds ?? currentHiddenIds);
     }
 
     private async Task ApplyCurrentDollhouseModeToViewAsync(Autodesk.Revit.DB.ElementId? viewId)
@@ -97,7 +97,7 @@ public sealed partial class ProjectViewModel
 
         using var backSyncSuppression = _syncService.SuppressSyncBack();
 
-        var currentHiddenIds = _dollhouseHiddenIds;
+        var currentHiddenIds = ToDollhouseUniqueIds(_dollhouseHiddenIds);
         string[]? newHiddenIds = null;
 
         await _revit.RunAsync(app =>
@@ -120,7 +120,7 @@ public sealed partial class ProjectViewModel
         });
 
         if (newHiddenIds != null)
-            _dollhouseHiddenIds = newHiddenIds;
+            _dollhouseHiddenIds = FromDollhouseUniqueIds(newHiddenIds);
     }
 
     private async Task ApplySelectedFixtureSceneToSessionViewAsync()
@@ -217,7 +217,7 @@ public sealed partial class ProjectViewModel
         var hasSceneFilter = HasFixtureSceneFilter(false);
         var visibleTypeIds = _allLightingFixtureItems
             .Where(item => item.FamilyTypeId.HasValue &&
-                (!hasSceneFilter || (item.FixtureScene is { } scene && selectedScenes.Contains(scene))))
+                (!hasSceneFilter || item.SceneNames.Any(selectedScenes.Contains)))
             .Select(item => item.FamilyTypeId!.Value)
             .Distinct()
             .ToHashSet();

@@ -68,5 +68,8 @@ public sealed partial class ProjectViewModel
                 Path.GetFileNameWithoutExtension(doc.PathName) + "_VisualLighting");
             return Directory.Exists(folder) ? folder : null;
         }
+
+        /// <summary>The shared compute folder of a distribution install; the add-in sets up none (null).</summary>
+        public static string GetSharedComputeFolder() => null;
     }
 }

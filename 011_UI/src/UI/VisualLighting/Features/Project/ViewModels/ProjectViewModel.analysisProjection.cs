@@ -81,9 +81,9 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                                     r.BboxMinX, r.BboxMinY, r.BboxMaxX, r.BboxMaxY);
             });
 
-            Dictionary<long, string> matched = AnalysisResultsCoordinator.MatchRoomsToCalcPoints(designerDoc, revitRoomBBoxes);
+            HashSet<long> matched = AnalysisResultsCoordinator.MatchRoomsToCalcPoints(designerDoc, revitRoomBBoxes);
             return revitRooms
-                .Where(r => r.Id != null && matched.ContainsKey(RevitIdHelper.GetRevitIdValue(r.Id)))
+                .Where(r => r.Id != null && matched.Contains(RevitIdHelper.GetRevitIdValue(r.Id)))
                 .Select(r => (RoomId: RevitIdHelper.GetRevitIdValue(r.Id), Name: r.Name))
                 .ToList();
         }
@@ -122,7 +122,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 .GroupBy(r => r.Name, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
             string search = SearchText;
-            IReadOnlyList<string> selectedScenes = GetSelectedFixtureSceneNames(lowercase: true);
+            IReadOnlyList<string> selectedScenes = GetSelectedFixtureSceneNames(lowercase: true).ToList();
             bool hasSceneFilter = HasFixtureSceneFilter(lowercase: true);
             IReadOnlyList<CalcGridSummary> filteredSummaries = string.IsNullOrWhiteSpace(search)
                 ? summaries

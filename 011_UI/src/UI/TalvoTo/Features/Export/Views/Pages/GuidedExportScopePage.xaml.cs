@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
+using UI.VisualLighting.Views.Pages;
 
 namespace UI.TalvoTo.Features.Export.Views.Pages
 {

@@ -4,6 +4,7 @@ using UI.TalvoTo.Features.Project.FloorPlans;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
+using UI.VisualLighting.Views.Pages;
 
 namespace UI.VisualLighting.Features.Project.Views.Pages;
 

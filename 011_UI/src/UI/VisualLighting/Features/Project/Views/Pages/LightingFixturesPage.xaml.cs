@@ -5,6 +5,7 @@ using UI.VisualLighting.Features.Export.Views.Pages;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services.Interfaces;
+using UI.VisualLighting.Views.Pages;
 
 namespace UI.VisualLighting.Features.Project.Views.Pages;
 

@@ -1,0 +1,7 @@
+namespace UI.VisualLighting.Services;
+
+/// <summary>The add-in's modules a document session can serve.</summary>
+public enum ModuleType
+{
+    ViewComposer
+}

@@ -1,0 +1,5 @@
+namespace UI.VisualLighting.Services.ViewManagement;
+
+/// <summary>Result of <see cref="ProjectWorkingViewProvisioning.ProvisionAsync"/>: whether a working view was made
+/// (or found) and its id (the source view's id when none could be made).</summary>
+public sealed record WorkingViewProvisioningResult(bool ActivationSucceeded, long WorkingViewId);
