@@ -26,7 +26,24 @@ public static class RevitIdHelper
         return id is not null && id != ElementId.InvalidElementId;
     }
 
-    public static ElementId FromLong(long value) => new(value);
+    public static ElementId FromLong(this long value) => new(value);
+
+    /// <summary>The id with this value (the same as <see cref="FromLong"/>).</summary>
+    public static ElementId ToElementId(this long value) => new(value);
 
     public static ElementId FromBuiltInCategory(BuiltInCategory category) => new(category);
+
+    /// <summary>True when the id's value is <paramref name="value"/>; false for a null id.</summary>
+    public static bool EqualsId(this ElementId? id, long value) => id is not null && id.Value == value;
+
+    /// <summary>
+    /// Clears the temporary hide/isolate the add-in made in the view (the dollhouse's), in its own transaction
+    /// (host thread, outside a transaction); nothing when the view has none.
+    /// </summary>
+    public static void ClearCreatedVisual(View view)
+    {
+        if (view == null || !view.IsTemporaryHideIsolateActive())
+            return;
+        RevitTransaction.Run(view.Document, "Clear Visual", () => view.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate));
+    }
 }

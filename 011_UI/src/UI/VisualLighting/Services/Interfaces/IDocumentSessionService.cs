@@ -28,4 +28,7 @@ public interface IDocumentSessionService
 
     /// <summary>The design's phasing rule no longer applies (its design was removed): the user's default rules again.</summary>
     void UnlockUsePhasing();
+
+    /// <summary>The active document's session, null before a document became active.</summary>
+    DocumentSession? Current { get; }
 }

@@ -24,8 +24,8 @@ using UI.VisualLighting.Shell;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
 using Revit.Utilities.Revit;
-using VisualRevitLogger;
 using UI.VisualLighting.Features.Project.ViewModels;
+using UI.VisualLighting.Features.Import.ViewModels;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 

@@ -11,25 +11,17 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using UI.VisualLighting.Common.Constants;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Application;
-using UI.VisualLighting.Features.Project.Services.Lighting;
-using UI.VisualLighting.Features.Project.Services.UI;
 using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Features.Project.Models;
 using UI.VisualLighting.Services;
-using UI.VisualLighting.Services.Loading;
-using UI.VisualLighting.Services.Revit;
-using UI.VisualLighting.Services.DataServices;
 using UI.VisualLighting.Services.ViewManagement;
-using UI.VisualLighting.Services.ViewOperations;
-using UI.VisualLighting.Services.Documents;
-using UI.VisualLighting.Services.Geometry;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
+using UI.VisualLighting.Features.Project.Views;
 using VisualRevitAddin.Core.Visual;
 using Turbolift.WarpClasses;
 using View = Autodesk.Revit.DB.View;
@@ -273,7 +265,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         }
         else
         {
-            popup = App.ServiceProvider.GetRequiredService<SceneVisibilityPopup>();
+            popup = new SceneVisibilityPopup();
             btn.Tag = popup;
         }
 

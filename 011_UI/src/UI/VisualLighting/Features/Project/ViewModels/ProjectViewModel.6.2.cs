@@ -25,7 +25,6 @@ using UI.VisualLighting.Services.Analysis;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using Wpf.Ui.Violeta.Controls;
 using Warp;
 using Warp.Import;
 
@@ -196,8 +195,8 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         var fixtureCount = 0;
         var hideCount = 0;
         var unhideCount = 0;
-        var selectedScenes = GetSelectedFixtureSceneNames(excludeFixtureCodes: false);
-        var hasSceneFilter = HasFixtureSceneFilter(excludeFixtureCodes: false);
+        var selectedScenes = GetSelectedFixtureSceneNames(false);
+        var hasSceneFilter = HasFixtureSceneFilter(false);
         // Both sets are built before the lock and before the Revit call, so later edits to the
         // items do not affect this pass.
         var visibleTypeIds = _allLightingFixtureItems
@@ -466,13 +465,6 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
         await RefreshCalculationResultsAsync();
     }
     #endregion
-
-    /// <summary>
-    /// MediaServices 컨테이너 — single source of media targets for viewport + render.
-    /// 비파괴 updater drawable/propid가 갱신되면 reapply-to-active가 이 allocation을 재구성한 뒤
-    /// existing media reapply 경로로 화면에 다시 적용합니다.
-    /// </summary>
-    public Turbolift.MediaServices.MediaService? GlobalMediaService => _globalMediaService;
     #region Private Fields - Dependencies
 
     private readonly ILogger<ProjectViewModel> _logger;
@@ -577,7 +569,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
     // Dollhouse 모드 시 숨겨진 조명 ID 목록을 JSON으로 저장할 DataStorage
     private const string PhLBrickId = "UI.VisualLighting_PhL";
     private const string DollhouseHiddenKey = "DollhouseHiddenIds";
-    private List<long> _dollhouseHiddenIds = new();
+    private IReadOnlyList<ElementId> _dollhouseHiddenIds = Array.Empty<ElementId>();
     private bool _isPreviewBlocking = false;
 
     /// <summary>
@@ -626,7 +618,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
 
     #region Constructor
 
-    public ProjectViewModel(
+    private ProjectViewModel(
         IViewLifecycleService viewLifecycleService,
         ILightingFixtureService lightingFixtureService,
         IFilterService filterService,

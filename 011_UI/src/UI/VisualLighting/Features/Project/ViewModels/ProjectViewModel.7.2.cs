@@ -7,22 +7,17 @@ using Autodesk.Revit.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using MaterialDesignThemes.Wpf;
 using Revit.Utilities;
 using Revit.Utilities.Revit;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.Shell.ViewModels;
 using UI.VisualLighting.Features.Settings.ViewModels;
-using Visual.Revit.Addin;
-using Visual.Revit.Addin.Commands;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {

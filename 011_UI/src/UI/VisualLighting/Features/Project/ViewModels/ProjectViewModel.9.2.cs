@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Analysis;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -17,18 +18,19 @@ using Revit.Utilities.Revit;
 using Revit.Utilities.Warp.Storage;
 using Revit.Utilities.Visual.ViewComposition;
 using System.Windows.Controls;
+using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Common.Items;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Models;
 using UI.VisualLighting.Services.Analysis;
 using UI.VisualLighting.Services.Interfaces;
 using IO = System.IO;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
+using VisualRevitAddin.Core.Visual;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
 {
@@ -150,7 +152,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 DefaultFloorsHandler: OnDefaultFloorsResult,
                 CustomPointPreset: customPointPreset,
                 CustomHeatmapPreset: customHeatmapPreset);
-            await this._loadCoordinator.LoadAsync(req, this.CurrentView);
+            await LoadAsync();
             // Chain a deferred load if one arrived while we were running
             if (this._loadCoordinator.DeferredLoadPending)
             {
@@ -270,7 +272,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 OnPropertyChanged(nameof(AnalysisIsHeatMap));
                 OnPropertyChanged(nameof(AnalysisIsHideResult));
             }
-            long sourceId = view.ElementId;
+            long sourceId = view.Id.Value;
             long vlViewId = -1;
             bool useSelectedViewDirectly = false;
 
@@ -324,7 +326,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             {
                 return;
             }
-            bool isDarkMode = _appearanceService.CurrentTheme != AppTheme.Light;
+            bool isDarkMode = _appearanceService.CurrentTheme != ThemeOption.Light;
             System.Windows.FrameworkElement? anchorButton = senderObj as System.Windows.FrameworkElement;
             ProjectViewModel? vm = null;
             IntPtr revitHandle = IntPtr.Zero;

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using Turbolift.WarpClasses;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Workflow;
-using UI.VisualLighting.Features.Simulated.Application;
 using UI.VisualLighting.Features.Import.Application;
 
 namespace UI.VisualLighting.Features.Project.ViewModels
@@ -23,7 +21,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
         /// Returns the Revit rooms that match imported calculation points and also refreshes the
         /// coordinator's result lifecycle.
         /// </summary>
-        private async Task<IReadOnlyList<(long RoomId, string Name)>> QueryNavigableAnalysisRoomsAsync()
+        public async Task<IReadOnlyList<(long, string)>> QueryNavigableAnalysisRoomsAsync()
         {
             WarpDesignerDocument designerDoc = null;
             IReadOnlyList<ViewComposerRoomItem> revitRooms = null;
@@ -83,9 +81,9 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                                     r.BboxMinX, r.BboxMinY, r.BboxMaxX, r.BboxMaxY);
             });
 
-            Dictionary<long, string> matched = AnalysisResultsCoordinator.MatchRoomsToCalcPoints(designerDoc, revitRoomBBoxes);
+            HashSet<long> matched = AnalysisResultsCoordinator.MatchRoomsToCalcPoints(designerDoc, revitRoomBBoxes);
             return revitRooms
-                .Where(r => r.Id != null && matched.ContainsKey(RevitIdHelper.GetRevitIdValue(r.Id)))
+                .Where(r => r.Id != null && matched.Contains(RevitIdHelper.GetRevitIdValue(r.Id)))
                 .Select(r => (RoomId: RevitIdHelper.GetRevitIdValue(r.Id), Name: r.Name))
                 .ToList();
         }
@@ -124,7 +122,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 .GroupBy(r => r.Name, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
             string search = SearchText;
-            IReadOnlyList<string> selectedScenes = GetSelectedFixtureSceneNames(lowercase: true);
+            IReadOnlyList<string> selectedScenes = GetSelectedFixtureSceneNames(lowercase: true).ToList();
             bool hasSceneFilter = HasFixtureSceneFilter(lowercase: true);
             IReadOnlyList<CalcGridSummary> filteredSummaries = string.IsNullOrWhiteSpace(search)
                 ? summaries

@@ -14,18 +14,14 @@ using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Common;
 using UI.VisualLighting.Common.Filtering;
 using UI.VisualLighting.Features.Export.Interfaces;
-using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Features.Project.Application;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Features.Project.Models;
-using UI.VisualLighting.Features.Project.Services;
 using UI.VisualLighting.Helpers;
-using UI.VisualLighting.Interfaces;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using UI.VisualLighting.Shell;
-using UI.VisualLighting.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
@@ -88,7 +84,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
         }
 
         // Fire-and-forget a full reload so the schedule reflects the current data.
-        _ = LoadLightingFixturesAsync(showScanWhenNoFixtures: true)
+        LoadLightingFixturesAsync(showScanWhenNoFixtures: true)
             .FireAndForget(_logger, nameof(LoadLightingFixturesAsync));
     }
 }
