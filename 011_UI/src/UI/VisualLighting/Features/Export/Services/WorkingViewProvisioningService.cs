@@ -8,6 +8,7 @@ using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Warp.Storage;
 using UI.VisualLighting.Services;
+using UI.VisualLighting.Services.ViewManagement;
 
 namespace UI.VisualLighting.Features.Export.Services;
 
@@ -162,13 +163,13 @@ public sealed class WorkingViewProvisioningService
     /// source view's name. <paramref name="existingWorkingViewId"/> names a working view to reuse (-1: none). The
     /// result fails when the source is not a non-template 3D view.
     /// </summary>
-    public Task<WorkingViewProvisionResult> ProvisionAsync(long sourceViewId, long existingWorkingViewId, ILogger logger, bool activateOpenView = false) =>
+    public Task<WorkingViewProvisioningResult> ProvisionAsync(long sourceViewId, long existingWorkingViewId, ILogger logger, bool activateOpenView = false) =>
         _revit.RunAsync(app =>
         {
             var uiDoc = app.ActiveUIDocument;
             var document = uiDoc?.Document;
             if (document?.GetElement(RevitIdHelper.FromLong(sourceViewId)) is not View3D { IsTemplate: false } source)
-                return new WorkingViewProvisionResult(false, sourceViewId);
+                return new WorkingViewProvisioningResult(false, sourceViewId);
 
             var working = existingWorkingViewId > 0 ? document.GetElement(RevitIdHelper.FromLong(existingWorkingViewId)) as View3D : null;
             var name = VisualLightingViewHelper.WorkingViewNamePrefix + source.Name;
@@ -188,6 +189,6 @@ public sealed class WorkingViewProvisioningService
                 uiDoc.ActiveView = working;
             _currentWorkingViewId = working.Id.Value;
             logger?.LogDebug("[ViewMgmt] Working view {Id} provisioned for {Source}", working.Id.Value, sourceViewId);
-            return new WorkingViewProvisionResult(true, working.Id.Value);
+            return new WorkingViewProvisioningResult(true, working.Id.Value);
         });
 }

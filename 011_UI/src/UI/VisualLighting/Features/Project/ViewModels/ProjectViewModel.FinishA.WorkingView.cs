@@ -1,3 +1,4 @@
+using UI.VisualLighting.Features.Export.Services;
 using UI.VisualLighting.Services.ViewManagement;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
@@ -5,10 +6,10 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// <summary>The working-view provisioning and the guided section-box check (lifecycle.cs, 9.2).</summary>
 public sealed partial class ProjectViewModel
 {
-    private ProjectWorkingViewProvisioning? _workingViewProvisioning;
+    private WorkingViewProvisioningService? _workingViewProvisioning;
 
-    private ProjectWorkingViewProvisioning _workingViewProvisioningService =>
-        _workingViewProvisioning ??= new ProjectWorkingViewProvisioning(_revit);
+    private WorkingViewProvisioningService _workingViewProvisioningService =>
+        _workingViewProvisioning ??= new WorkingViewProvisioningService(_revit, new ExportSessionCoordinator(_revit, _logger), _logger);
 
     private readonly GuidedSectionBoxExperimentService _guidedSectionBoxExperimentService = new();
 }
