@@ -1,3 +1,4 @@
+using UI.VisualLighting.Services.Interfaces;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -24,4 +25,7 @@ public static class NavigationAwayPreparation
 
         page.Loaded += Restore;
     }
+
+    /// <summary>The page being left settles its pending work, when it has any (<see cref="IPreparesForNavigationAway"/>).</summary>
+    public static void PrepareOutgoingPage(object page) => (page as IPreparesForNavigationAway)?.PrepareForNavigationAway();
 }

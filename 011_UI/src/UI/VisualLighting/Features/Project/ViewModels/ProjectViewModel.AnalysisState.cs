@@ -21,7 +21,20 @@ public sealed partial class ProjectViewModel
     private bool _isCalculationResultsLoading;
 
     /// <summary>The analysis display mode the session applies ("Points", "Heat Map" or "Hide").</summary>
-    public string AnalysisDisplayMode => _documentSessionService.GlobalAnalysisDisplayMode;
+    public string AnalysisDisplayMode
+    {
+        get => _documentSessionService.GlobalAnalysisDisplayMode;
+        set
+        {
+            if (string.Equals(value, AnalysisDisplayMode, StringComparison.Ordinal))
+                return;
+            _documentSessionService.SetGlobalAnalysisDisplayMode(value);
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(AnalysisIsPoints));
+            OnPropertyChanged(nameof(AnalysisIsHeatMap));
+            ApplyAnalysisDisplayModeChangeAsync().FireAndForget(_logger, nameof(ApplyAnalysisDisplayModeChangeAsync));
+        }
+    }
 
     public bool AnalysisIsPoints => !AnalysisIsHeatMap && !AnalysisIsHideResult;
     public bool AnalysisIsHeatMap => string.Equals(AnalysisDisplayMode, "Heat Map", StringComparison.OrdinalIgnoreCase);

@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Microsoft.Extensions.Logging;
 using UI.VisualLighting.Features.Project.Models;
+using UI.VisualLighting.Helpers;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
@@ -16,6 +17,21 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// </summary>
 public sealed partial class ProjectViewModel
 {
+    /// <summary>The visibility page asks for the Materials section (its SwitchToMaterialsRequested event).</summary>
+    public void SwitchToMaterials() => CurrentSection = ProjectSection.Materials;
+
+    /// <summary>
+    /// Leaving Levels and Rooms: a bounds update still waiting out its debounce is applied now instead of being lost
+    /// with the page.
+    /// </summary>
+    public void FlushPendingBoundsApplyOnNavigateAway()
+    {
+        if (_boundsCoordinator.AwaitPendingResultAsync().IsCompleted)
+            return;
+        _boundsCoordinator.CancelDebounce();
+        UpdateBoundsAsync(_boundsCoordinator.CurrentVersion).FireAndForget(_logger, nameof(UpdateBoundsAsync));
+    }
+
     /// <summary>Join (IExportProjectContext): after the export switched the host's view, the active section is read again.</summary>
     public void NotifyAfterViewSwitch() => ReloadActiveSectionAfterReset();
 

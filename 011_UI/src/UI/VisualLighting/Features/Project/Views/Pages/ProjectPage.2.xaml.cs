@@ -94,7 +94,7 @@ public partial class ProjectPage : Page, IPreparesForNavigationAway
             // and without awaiting it.
             if (filterName != ProjectSections.DisplayNames.FloorPlan)
                 ViewModel.LoadDeferredProjectSessionAsync()
-                    .FireAndForget(context: nameof(ProjectViewModel.LoadDeferredProjectSessionAsync));
+                    .FireAndForget(null, nameof(ProjectViewModel.LoadDeferredProjectSessionAsync));
         }
     }
 

@@ -11,6 +11,7 @@ using UI.VisualLighting.Services.Interfaces;
 using Wpf.Ui.Abstractions;
 using UI.VisualLighting.Common.Filtering;
 using System.Windows.Media;
+using UI.VisualLighting.Views.Pages;
 
 namespace UI.VisualLighting.Features.Project.Views.Pages
 {
