@@ -175,17 +175,23 @@ public sealed partial class VisibilityViewModel : IRequiresExternalEventInit, IP
             if (_filterMode == value)
                 return;
             _filterMode = value;
-            OnPropertyChanged(nameof(FilterMode));
-            OnPropertyChanged(nameof(IsAllFilter));
-            OnPropertyChanged(nameof(IsViewFilter));
-            OnPropertyChanged(nameof(IsLightingRecommendationFilter));
-            OnPropertyChanged(nameof(IsVisualFilter));
-            OnPropertyChanged(nameof(IsVisualBadgeMode));
-            OnPropertyChanged(nameof(HasActiveFilter));
+            NotifyFilterModeChanged();
             RunFilterModeChangeSlice(nameof(FilterMode));
             RefreshFilter();
             UpdateFilterLabel();
         }
+    }
+
+    /// <summary>Raises FilterMode and every flag derived from it.</summary>
+    private void NotifyFilterModeChanged()
+    {
+        OnPropertyChanged(nameof(FilterMode));
+        OnPropertyChanged(nameof(IsAllFilter));
+        OnPropertyChanged(nameof(IsViewFilter));
+        OnPropertyChanged(nameof(IsLightingRecommendationFilter));
+        OnPropertyChanged(nameof(IsVisualFilter));
+        OnPropertyChanged(nameof(IsVisualBadgeMode));
+        OnPropertyChanged(nameof(HasActiveFilter));
     }
 
     public bool IsAllFilter => _filterMode == CategoryFilterMode.All;

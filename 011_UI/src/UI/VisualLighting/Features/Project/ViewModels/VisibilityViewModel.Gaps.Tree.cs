@@ -30,12 +30,7 @@ public sealed partial class VisibilityViewModel
 
         // A load mirrors the view as it is (no preset forced); a refresh puts the user's mode back afterwards.
         _filterMode = CategoryFilterMode.All;
-        OnPropertyChanged(nameof(FilterMode));
-        OnPropertyChanged(nameof(IsAllFilter));
-        OnPropertyChanged(nameof(IsViewFilter));
-        OnPropertyChanged(nameof(IsLightingRecommendationFilter));
-        OnPropertyChanged(nameof(IsVisualFilter));
-        OnPropertyChanged(nameof(IsVisualBadgeMode));
+        NotifyFilterModeChanged();
 
         FilteredCategories = new ObservableCollection<RevitCategoryDisplayItem>(_allCategories);
         UpdatePresetStateFromCategoryModes();
