@@ -106,7 +106,7 @@ public sealed class StandInHost
             }
 
             sample.DesignerDocument = CreateDesignerDocument(sample.Rooms[0]);
-            var storage = DataStorage.Create(doc);
+            var storage = Revit.Utilities.Warp.Storage.DocumentStorage.GetOrCreateVisualDataStorage(doc);
             ExtensibleStorage.StoreWarpDesignerDocument(sample.DesignerDocument, storage);
             t.Commit();
         }

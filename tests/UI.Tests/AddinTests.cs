@@ -51,9 +51,24 @@ public sealed class AddinTests : IDisposable
         var shell = VisualRevitAddin.Host.GetService<VisualRevitAddin.AddinShell>();
 
         Assert.False(shell.Account.IsSignedIn);
-        Assert.Equal(new[] { ShellPage.Export, ShellPage.Account, ShellPage.Settings, ShellPage.BridgeManager, ShellPage.Log }.Order(), shell.Pages.Keys.Order());
+        Assert.Equal(new[] { ShellPage.Project, ShellPage.Export, ShellPage.Account, ShellPage.Settings, ShellPage.BridgeManager, ShellPage.Log }.Order(), shell.Pages.Keys.Order());
         Assert.Equal(new[] { ShellPage.Export, ShellPage.Account, ShellPage.Settings },
             shell.Pages.Keys.Where(shell.Navigator.CanNavigate).Order());
+    }
+
+    [Fact]
+    public void HostDocumentEvents_ReachTheAddin_OpeningStartsTheSessionAndClosingEndsIt()
+    {
+        // The start subscribed the host event router: a project opened starts the session from what it keeps.
+        var other = host.CreateSampleProject().Document;
+        other.PathName = Path.ChangeExtension(other.PathName, ".annex.rvt");
+        Revit.Utilities.Warp.Storage.DocumentStorage.PersistGlobalAnalysisDisplayMode(other, "Heat Map");
+        host.Open(other);
+        var session = VisualRevitAddin.Host.GetService<VisualRevitAddin.AddinShell>().DocumentSession;
+        Assert.Equal("Heat Map", session.GlobalAnalysisDisplayMode);
+
+        Assert.True(host.Application.RaiseDocumentClosing(other));
+        Assert.Equal(string.Empty, session.GlobalAnalysisDisplayMode);
     }
 
     [Fact]

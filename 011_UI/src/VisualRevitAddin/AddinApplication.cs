@@ -1,7 +1,9 @@
 using Autodesk.Revit.UI;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using UI.VisualLighting.Features.Export.Interfaces;
 using UI.VisualLighting.Services;
+using VisualRevitAddin.Services;
 using VisualRevitAddin.Core.Logging;
 using Warp.BridgeCore.Models;
 
@@ -10,9 +12,9 @@ namespace VisualRevitAddin;
 /// <summary>
 /// The class the host loads (named in VisualRevitAddin.addin): checks that Visual's own styling
 /// assemblies are the ones bound, sets up the services <see cref="Host"/> hands out (among them the
-/// add-in's window, <see cref="AddinShell"/>, made when its ribbon button is first clicked), puts the
-/// window's button and the scene commands on the ribbon and lets the host's idle ticks drive the
-/// add-in's work queues.
+/// add-in's window, <see cref="AddinShell"/>), puts the window's button and the scene commands on the
+/// ribbon, lets the host's idle ticks drive the add-in's work queues and routes the host's document and
+/// view events (<see cref="Services.RevitHostEventRouter"/>).
 /// </summary>
 public sealed class AddinApplication : IExternalApplication
 {
@@ -41,12 +43,14 @@ public sealed class AddinApplication : IExternalApplication
         services.AddSingleton<ProjectDataCache>();
         services.AddSingleton<AddinShell>();
         // The document session services the host event router calls (RevitHostEventRouter). The session is the shell's;
-        // The Project view model joins the bounds sync once it is built (issue 15).
+        // the Project view model joins the bounds sync once it is made.
         services.AddSingleton(sp => sp.GetRequiredService<AddinShell>().DocumentSession);
+        services.AddSingleton<IExportProjectContext>(sp => sp.GetRequiredService<AddinShell>().Project);
+        services.AddSingleton<IExportMaterialContext>(sp => sp.GetRequiredService<AddinShell>().Material);
         services.AddSingleton<RevitDocumentSessionHydrator>();
         services.AddSingleton(sp => new DocumentSessionResetService(sp.GetRequiredService<DocumentSessionService>(),
             sp.GetRequiredService<RevitDocumentSessionHydrator>(), sp.GetRequiredService<ProjectDataCache>(), () => sp.GetRequiredService<AddinShell>().DocumentViewModels));
-        services.AddSingleton(_ => new ViewStateSyncService(() => null));
+        services.AddSingleton(sp => new ViewStateSyncService(() => sp.GetRequiredService<AddinShell>().CreatedProject));
         services.AddSingleton<UI.VisualLighting.Features.Settings.Interfaces.IVisualLightingDataReset>(sp => sp.GetRequiredService<AddinShell>().ExportViewModel);
         var provider = services.BuildServiceProvider();
         Host.Start(provider);
@@ -58,31 +62,42 @@ public sealed class AddinApplication : IExternalApplication
         RibbonManager.Create(application);
         RevitEventPump.Start();
         application.Idling += RevitEventPump.OnIdling;
-        application.ViewActivated += OnViewActivated;
+        Subscribe(application, provider.GetRequiredService<AddinShell>().Events, true);
         return Result.Succeeded;
     }
 
-    /// <summary>
-    /// Lists the active document's scenes on the ribbon for the newly active view. (RevitHostEventRouter,
-    /// which does this and more, is not in the build yet; see the notes.)
-    /// </summary>
-    private static void OnViewActivated(object? sender, Autodesk.Revit.UI.Events.ViewActivatedEventArgs e)
+    private static void Subscribe(UIControlledApplication application, RevitHostEventRouter router, bool subscribe)
     {
-        try
+        var host = application.ControlledApplication;
+        if (subscribe)
         {
-            Host.GetService<RibbonScenePanelService>()?.RefreshForActivatedView(
-                e.CurrentActiveView, VelreBex.Export.Exporter.GetVisualDesignerDocument(e.Document));
+            host.DocumentOpened += router.OnDocumentOpened;
+            host.DocumentClosing += router.OnDocumentClosing;
+            host.DocumentSavingAs += router.OnDocumentSavingAs;
+            host.DocumentChanged += router.OnDocumentChanged;
+            host.FailuresProcessing += router.OnFailuresProcessing;
+            application.ApplicationClosing += router.OnApplicationClosing;
+            application.Idling += router.OnIdling;
+            application.ViewActivated += router.OnViewActivated;
         }
-        catch (Exception ex)
+        else
         {
-            Host.GetService<ILogger<AddinApplication>>()?.LogError(ex, "Error in OnViewActivated");
+            host.DocumentOpened -= router.OnDocumentOpened;
+            host.DocumentClosing -= router.OnDocumentClosing;
+            host.DocumentSavingAs -= router.OnDocumentSavingAs;
+            host.DocumentChanged -= router.OnDocumentChanged;
+            host.FailuresProcessing -= router.OnFailuresProcessing;
+            application.ApplicationClosing -= router.OnApplicationClosing;
+            application.Idling -= router.OnIdling;
+            application.ViewActivated -= router.OnViewActivated;
         }
     }
 
     public Result OnShutdown(UIControlledApplication application)
     {
         application.Idling -= RevitEventPump.OnIdling;
-        application.ViewActivated -= OnViewActivated;
+        if (Host.GetService<AddinShell>() is { } shell)
+            Subscribe(application, shell.Events, false);
         RevitEventPump.StopAll();
         AppDomain.CurrentDomain.AssemblyResolve -= AddinDependencies.Resolve;
         AppDomain.CurrentDomain.AssemblyLoad -= AddinDependencies.OnAssemblyLoad;

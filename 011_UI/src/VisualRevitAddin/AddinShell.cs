@@ -17,8 +17,13 @@ using UI.VisualLighting.Helpers;
 using UI.VisualLighting.Services;
 using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Shell;
+using VisualRevitAddin.Services;
 using UI.VisualLighting.Features.Log.Views.Pages;
+using UI.VisualLighting.Features.Import.ViewModels;
 using UI.VisualLighting.Features.Project.ViewModels;
+using UI.VisualLighting.Features.Project.Views.Pages;
+using UI.TalvoTo.Features.Project.FloorPlans;
+using Wpf.Ui.Abstractions;
 using VisualRevitAddin.Core.Logging;
 using VisualRevitAddin.Core.Threading;
 using Warp.BridgeCore.Models;
@@ -29,10 +34,10 @@ namespace VisualRevitAddin;
 
 /// <summary>
 /// The add-in's window and what stands behind it, made once per host session (a <see cref="Host"/>
-/// service) when the ribbon's Visual Lighting button is first clicked: the settings, the account and
-/// licence services, the export page's view model, the shell's view model and the navigator with a
-/// factory for each page. The constructor makes no WPF object; the window, its pages and the
-/// navigation control are made by <see cref="Open"/>.
+/// service) at start-up with the settings, the account and licence services and the host event router;
+/// the export page's view model, the shell's view model and the navigator with a factory for each page
+/// are made when the ribbon's Visual Lighting button is first clicked. The constructor makes no WPF
+/// object; the window, its pages and the navigation control are made by <see cref="Open"/>.
 /// </summary>
 public sealed class AddinShell
 {
@@ -45,6 +50,12 @@ public sealed class AddinShell
     private NavigationView? _navigationControl;
     private MainWindow? _window;
     private readonly Lazy<VisibilityViewModel> _visibility;
+    private readonly Lazy<ExportViewModel> _export;
+    private readonly Lazy<MainWindowViewModel> _viewModel;
+    private readonly Lazy<ShellNavigator> _navigator;
+    private readonly Lazy<ProjectViewModel> _project;
+    private readonly Lazy<MaterialViewModel> _material;
+    private readonly Lazy<FloorPlansViewModel> _floorPlans;
 
     public AddinShell(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -58,11 +69,17 @@ public sealed class AddinShell
         var visibilityEvents = new RevitEventPump("Visibility", loggerFactory.CreateLogger<RevitEventPump>());
         _visibility = new Lazy<VisibilityViewModel>(() => new VisibilityViewModel(new VisibilityRevitService(visibilityEvents),
             Appearance, visibilityEvents, _dialogService, loggerFactory.CreateLogger<VisibilityViewModel>()));
-        // Project (issue 15) gets its factory once its page is built.
-        ExportViewModel = CreateExportViewModel(observableLogger, bridgeManagerService, loggerFactory);
-        ViewModel = new MainWindowViewModel(Appearance, Account, LicenseCard, ExportViewModel);
+        _export = new Lazy<ExportViewModel>(() => CreateExportViewModel(observableLogger, bridgeManagerService, loggerFactory));
+        // The Project page's view models (its Materials and Floor Plans sections too); their host work through one event pump.
+        var projectEvents = new RevitEventPump("Visual Lighting project", loggerFactory.CreateLogger<RevitEventPump>());
+        _material = new Lazy<MaterialViewModel>(() => new MaterialViewModel(projectEvents, loggerFactory.CreateLogger<MaterialViewModel>()));
+        _floorPlans = new Lazy<FloorPlansViewModel>(() => new FloorPlansViewModel(new FloorPlansAssistantService(projectEvents), _dialogService));
+        _project = new Lazy<ProjectViewModel>(() => CreateProjectViewModel(projectEvents, loggerFactory));
+        _viewModel = new Lazy<MainWindowViewModel>(() => new MainWindowViewModel(Appearance, Account, LicenseCard, ExportViewModel));
+        Events = new RevitHostEventRouter(loggerFactory.CreateLogger<RevitHostEventRouter>(), _export, _project);
         Pages = new Dictionary<ShellPage, Func<object>>
         {
+            [ShellPage.Project] = () => new ProjectPage(Project, Material, Visibility, _floorPlans.Value, _themeWatcher, new SectionPageProvider(this)),
             [ShellPage.Export] = () => new ExportPage(ExportViewModel, _themeWatcher),
             [ShellPage.Account] = () => new AccountPage(new AccountViewModel(Account, Appearance, LicenseCard, _dialogService), _themeWatcher),
             [ShellPage.Settings] = () => new SettingsPage(new SettingsViewModel(Appearance, _navigationService, ViewModel, _dialogService,
@@ -71,11 +88,11 @@ public sealed class AddinShell
             [ShellPage.Log] = () => new LogPage(observableLogger, _themeWatcher),
             [ShellPage.BridgeManager] = () => new BridgeManagerPage(new WarpBridgeManagerViewModel(observableLogger, bridgeManagerService, Appearance), _themeWatcher),
         };
-        Navigator = new ShellNavigator(ViewModel, Pages);
+        _navigator = new Lazy<ShellNavigator>(() => new ShellNavigator(ViewModel, Pages));
     }
 
     /// <summary>The export page's view model; its facts (welcome gate, safe navigation) gate the shell's pages.</summary>
-    public ExportViewModel ExportViewModel { get; }
+    public ExportViewModel ExportViewModel => _export.Value;
 
     private ExportViewModel CreateExportViewModel(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -98,17 +115,64 @@ public sealed class AddinShell
                 new ExportDiagnosticsLogReporter(logger)));
     }
 
+    /// <summary>
+    /// The Project page's view model with its services and sections (materials, visibility, import, views, scenes,
+    /// scope boxes), made on first use.
+    /// </summary>
+    private ProjectViewModel CreateProjectViewModel(RevitEventPump revit, ILoggerFactory loggerFactory)
+    {
+        var logger = loggerFactory.CreateLogger<ProjectViewModel>();
+        var provisioning = new WorkingViewProvisioningService(revit, new ExportSessionCoordinator(revit, logger), logger);
+        return new ProjectViewModel(new ViewLifecycleService(revit, loggerFactory.CreateLogger<ViewLifecycleService>()),
+            new LightingFixtureService(), new FilterService(), new DiagnosticService(), new ViewComposer(), new ProjectSyncService(),
+            new ScheduleService(), new FilterApplicationService(), new ProjectDataRepository(), new ProjectInitializationService(),
+            new ProjectCalculationService(), new ProjectOverrideService(DocumentSession), new IndoorCalculationResultCache(DocumentSession),
+            new ModuleContextTeardown(), new DollhouseViewService(), DocumentSession, new ProjectUnitServiceFactory(),
+            new ProjectNavigationService(), new ProjectBoundsCoordinator(), new SchedulingReport(), new AnalysisRenderCoordinator(),
+            logger, revit, Appearance, Host.GetService<ProjectDataCache>() ?? new ProjectDataCache(), Visibility, Material,
+            new ProjectScopeBoxViewModel(revit, logger), () => new ImportViewModel(ExportViewModel, Appearance),
+            () => new ProjectViewPageViewModel(ExportViewModel, revit, provisioning, logger), () => new SceneLuminaireViewModel(ExportViewModel));
+    }
+
+    /// <summary>The Materials section's view model (the export loads it too).</summary>
+    public MaterialViewModel Material => _material.Value;
+
+    /// <summary>The Project page's view model (made on first use).</summary>
+    public ProjectViewModel Project => _project.Value;
+
+    /// <summary>The Project page's view model once it was made, else null (the bounds sync reads it).</summary>
+    public ProjectViewModel? CreatedProject => _project.IsValueCreated ? _project.Value : null;
+
+    /// <summary>Routes the host's document, view and idle events to the view models made so far.</summary>
+    internal RevitHostEventRouter Events { get; }
+
+    /// <summary>Makes the Project page's section pages for its inner navigation.</summary>
+    private sealed class SectionPageProvider(AddinShell shell) : INavigationViewPageProvider
+    {
+        public object? GetPage(Type pageType) => pageType.Name switch
+        {
+            nameof(LevelsAndRoomsPage) => new LevelsAndRoomsPage(shell.Project, shell._themeWatcher),
+            nameof(AnalysisResultsPage) => new AnalysisResultsPage(shell.Project, shell._themeWatcher),
+            nameof(LightingFixturesPage) => new LightingFixturesPage(shell.Project, shell._themeWatcher),
+            nameof(MaterialPage) => new MaterialPage(shell.Material, shell._themeWatcher),
+            nameof(VisibilityPage) => new VisibilityPage(shell.Visibility, shell._themeWatcher),
+            nameof(FloorPlansPage) => new FloorPlansPage(shell._floorPlans.Value, shell.Project, shell._themeWatcher),
+            _ => null,
+        };
+    }
+
     public AppearanceService Appearance { get; }
     public DocumentSessionService DocumentSession { get; }
     public AccountService Account { get; }
     public LicenseCardViewModel LicenseCard { get; }
-    public MainWindowViewModel ViewModel { get; }
+    public MainWindowViewModel ViewModel => _viewModel.Value;
     public IReadOnlyDictionary<ShellPage, Func<object>> Pages { get; }
     public VisibilityViewModel Visibility => _visibility.Value;
 
     /// <summary>The view models bound to the host's active document (told and reset when it closes).</summary>
-    public IEnumerable<object> DocumentViewModels => new object[] { ExportViewModel, Visibility };
-    public ShellNavigator Navigator { get; }
+    public IEnumerable<object> DocumentViewModels =>
+        new object?[] { _export.IsValueCreated ? ExportViewModel : null, _visibility.IsValueCreated ? Visibility : null, CreatedProject }.OfType<object>();
+    public ShellNavigator Navigator => _navigator.Value;
 
     /// <summary>
     /// Shows the window, owned by the host's main window (on the host's UI thread); a window already

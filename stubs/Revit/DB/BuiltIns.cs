@@ -44,6 +44,7 @@ namespace Autodesk.Revit.DB
         OST_TelephoneDevices = -2000137,
         OST_Topography = -2000138,
         OST_Views = -2000139,
+        OST_VolumeOfInterest = -2006000,
         OST_WalkwaysViewOnly = -2000140,
         OST_Walls = -2000141,
         OST_Windows = -2000142,

@@ -13,6 +13,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Turbolift.WarpClasses;
 using UI.VisualLighting.Common.Filtering;
+using UI.VisualLighting.Features.Export.Interfaces;
 using UI.VisualLighting.Features.Project.Interfaces;
 using UI.VisualLighting.Services;
 using VelreBex.Revit;
@@ -27,7 +28,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// its colour, reflectance and transmittance, filtered by the header's search box. The read runs on the Revit
 /// thread through the event pump; the list is kept until the view changes or the cache is invalidated.
 /// </summary>
-public sealed partial class MaterialViewModel : ObservableObject, IProjectMaterialContext, IFilterViewModel
+public sealed partial class MaterialViewModel : ObservableObject, IProjectMaterialContext, IExportMaterialContext, IFilterViewModel
 {
     private readonly RevitEventPump _revit;
     private readonly ILogger? _logger;
@@ -94,6 +95,12 @@ public sealed partial class MaterialViewModel : ObservableObject, IProjectMateri
     /// same view is kept unless <see cref="InvalidateCache"/> was called.
     /// </summary>
     public Task LoadFromRevitAsync() => _loadTask is { IsCompleted: false } ? _loadTask : _loadTask = LoadAsync();
+
+    /// <summary>
+    /// The export's load of the list: the same read, since the values the designer wrote back onto each material
+    /// (its extensible storage) already win over the host's.
+    /// </summary>
+    public Task LoadFromRevitWithDesignerAsync(WarpDesignerDocument designerDocument) => LoadFromRevitAsync();
 
     /// <summary>Forgets the list, so the next load reads the host again.</summary>
     public void InvalidateCache()

@@ -177,6 +177,6 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
 
     private bool IsBoundsUpdateSuppressedDuringTreeRebuild() => _suppressBoundsUpdateDuringTreeRebuild;
 
-    private static readonly System.Windows.Media.Color DefaultLuminaireSymbolColor = System.Windows.Media.Color.FromRgb(0x0E, 0x8E, 0xCF);
+    private static System.Windows.Media.Color DefaultLuminaireSymbolColor => System.Windows.Media.Color.FromRgb(0x0E, 0x8E, 0xCF);
 }
 #endregion

@@ -17,8 +17,9 @@ public sealed partial class ProjectViewModel
     private readonly ResetBoundsPreferences _displayPreferences = new();
     private readonly ShellWindowHost _appShell = new();
 
-    // The "Additional" scene's bounds: none is stored by this add-in until one is drawn.
-    private Rect? _currentAdditionalRectangle;
+    // The "Additional" scene's bounds: none is stored by this add-in until one is drawn. (A Rect, boxed: a field of a
+    // WPF value type would make loading this class need WPF's assemblies, which the test hosts lack.)
+    private object? _currentAdditionalRectangle;
     private double? _currentAdditionalMinZ;
     private double? _currentAdditionalMaxZ;
     private string? _currentAdditionalLabel;

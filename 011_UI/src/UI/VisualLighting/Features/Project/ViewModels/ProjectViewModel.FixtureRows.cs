@@ -18,7 +18,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// </summary>
 public sealed partial class ProjectViewModel
 {
-    private static readonly Color RevitGeometrySymbolColor = Color.FromRgb(0x80, 0x80, 0x80);
+    private static Color RevitGeometrySymbolColor => Color.FromRgb(0x80, 0x80, 0x80);
 
     /// <summary>The phase the lighting works in: the view's phase, else the document's last phase (id, name).</summary>
     internal (long Id, string Name)? TryResolveWorkflowPhaseForLighting(Document doc, View view)
