@@ -13,7 +13,7 @@ Console.WriteLine($"Add-in start-up: {host.Start()}");
 var sample = host.CreateSampleProject();
 host.Open(sample.Document);
 Console.WriteLine($"Opened '{sample.Document.Title}': {sample.Rooms.Count} rooms, {sample.Luminaires.Count} luminaires, active view {sample.View.Name}");
-PrintView("Before any scene");
+PrintView("As opened: the project's scenes shown in its 3D view");
 
 // The designer sends the design back: the add-in's importer brings its scenes and results into the project.
 Warp.Import.Importer.ImportDesignerDocument(sample.Document, sample.View, sample.DesignerDocument);
@@ -63,6 +63,8 @@ void PrintView(string heading, View? shown = null)
     foreach (var primitive in results.Primitives.Values.Where(p => p.ResultIndex >= 0))
     {
         var values = primitive.Values.Values.Select(v => v.ListOfValues[0]).ToList();
-        Console.WriteLine($"   grid '{results.Results[primitive.ResultIndex].Name}': {values.Count} points, {values.Min():0}..{values.Max():0} lx");
+        var known = values.Where(v => !double.IsNaN(v)).ToList();
+        Console.WriteLine($"   grid '{results.Results[primitive.ResultIndex].Name}': {values.Count} points, " +
+            (known.Count == 0 ? "no value calculated for the scenes shown" : $"{known.Min():0}..{known.Max():0} lx"));
     }
 }

@@ -116,6 +116,8 @@ public sealed class AddinTests : IDisposable
         var designerDoc = sample.DesignerDocument;
         var grid = designerDoc.CalcGrids[0];
         var scene = designerDoc.SceneDefinitions[0];
+        var userFilters = sample.View.GetFilters().ToList();
+        var userResults = SpatialFieldManager.GetSpatialFieldManager(sample.View)?.Results.Count;
 
         Warp.Import.Importer.ImportDesignerDocument(sample.Document, sample.View, designerDoc);
 
@@ -132,8 +134,8 @@ public sealed class AddinTests : IDisposable
         Assert.Equal(grid.CalcPoints!.Select(p => (double)p!.Value[scene.Id.ToString()]),
             results.Primitives.Values.SelectMany(p => p.Values!.Values).Select(v => v.ListOfValues[0]));
         // The user's own view is left as it was.
-        Assert.Null(SpatialFieldManager.GetSpatialFieldManager(sample.View));
-        Assert.Empty(sample.View.GetFilters());
+        Assert.Equal(userResults, SpatialFieldManager.GetSpatialFieldManager(sample.View)?.Results.Count);
+        Assert.Equal(userFilters, sample.View.GetFilters());
     }
 
     [Fact]

@@ -41,6 +41,9 @@ public sealed class AddinApplication : IExternalApplication
         services.AddSingleton<RevitHelper>();
         services.AddSingleton<RibbonScenePanelService>();
         services.AddSingleton<ProjectDataCache>();
+        services.AddSingleton<ActiveSceneTracker>();
+        services.AddSingleton(sp => new ViewPresentationService(sp.GetRequiredService<ActiveSceneTracker>(), sp.GetRequiredService<AddinShell>().Appearance,
+            sp.GetRequiredService<AddinShell>().DocumentSession, sp.GetRequiredService<ILogger<ViewPresentationService>>()));
         services.AddSingleton<AddinShell>();
         // The document session services the host event router calls (RevitHostEventRouter). The session is the shell's;
         // the Project view model joins the bounds sync once it is made.

@@ -20,6 +20,7 @@ using UI.VisualLighting.Shell;
 using VisualRevitAddin.Services;
 using UI.VisualLighting.Features.Log.Views.Pages;
 using UI.VisualLighting.Features.Import.ViewModels;
+using UI.VisualLighting.Features.Import.Views.Pages;
 using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Features.Project.Views.Pages;
 using UI.TalvoTo.Features.Project.FloorPlans;
@@ -56,6 +57,7 @@ public sealed class AddinShell
     private readonly Lazy<ProjectViewModel> _project;
     private readonly Lazy<MaterialViewModel> _material;
     private readonly Lazy<FloorPlansViewModel> _floorPlans;
+    private readonly Lazy<ImportViewModel> _import;
 
     public AddinShell(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -74,12 +76,13 @@ public sealed class AddinShell
         var projectEvents = new RevitEventPump("Visual Lighting project", loggerFactory.CreateLogger<RevitEventPump>());
         _material = new Lazy<MaterialViewModel>(() => new MaterialViewModel(projectEvents, loggerFactory.CreateLogger<MaterialViewModel>()));
         _floorPlans = new Lazy<FloorPlansViewModel>(() => new FloorPlansViewModel(new FloorPlansAssistantService(projectEvents), _dialogService));
+        _import = new Lazy<ImportViewModel>(() => new ImportViewModel(ExportViewModel, Appearance));
         _project = new Lazy<ProjectViewModel>(() => CreateProjectViewModel(projectEvents, loggerFactory));
         _viewModel = new Lazy<MainWindowViewModel>(() => new MainWindowViewModel(Appearance, Account, LicenseCard, ExportViewModel));
         Events = new RevitHostEventRouter(loggerFactory.CreateLogger<RevitHostEventRouter>(), _export, _project);
         Pages = new Dictionary<ShellPage, Func<object>>
         {
-            [ShellPage.Project] = () => new ProjectPage(Project, Material, Visibility, _floorPlans.Value, _themeWatcher, new SectionPageProvider(this)),
+            [ShellPage.Project] = () => new ProjectPage(Project, Material, Visibility, _floorPlans.Value, _themeWatcher, new PageProvider(this)),
             [ShellPage.Export] = () => new ExportPage(ExportViewModel, _themeWatcher),
             [ShellPage.Account] = () => new AccountPage(new AccountViewModel(Account, Appearance, LicenseCard, _dialogService), _themeWatcher),
             [ShellPage.Settings] = () => new SettingsPage(new SettingsViewModel(Appearance, _navigationService, ViewModel, _dialogService,
@@ -130,7 +133,7 @@ public sealed class AddinShell
             new ModuleContextTeardown(), new DollhouseViewService(), DocumentSession, new ProjectUnitServiceFactory(),
             new ProjectNavigationService(), new ProjectBoundsCoordinator(), new SchedulingReport(), new AnalysisRenderCoordinator(),
             logger, revit, Appearance, Host.GetService<ProjectDataCache>() ?? new ProjectDataCache(), Visibility, Material,
-            new ProjectScopeBoxViewModel(revit, logger), () => new ImportViewModel(ExportViewModel, Appearance),
+            new ProjectScopeBoxViewModel(revit, logger), () => _import.Value,
             () => new ProjectViewPageViewModel(ExportViewModel, revit, provisioning, logger), () => new SceneLuminaireViewModel(ExportViewModel));
     }
 
@@ -146,8 +149,8 @@ public sealed class AddinShell
     /// <summary>Routes the host's document, view and idle events to the view models made so far.</summary>
     internal RevitHostEventRouter Events { get; }
 
-    /// <summary>Makes the Project page's section pages for its inner navigation.</summary>
-    private sealed class SectionPageProvider(AddinShell shell) : INavigationViewPageProvider
+    /// <summary>Makes the pages navigated to by type: the Project page's sections, and Import (from Export).</summary>
+    private sealed class PageProvider(AddinShell shell) : INavigationViewPageProvider
     {
         public object? GetPage(Type pageType) => pageType.Name switch
         {
@@ -157,6 +160,7 @@ public sealed class AddinShell
             nameof(MaterialPage) => new MaterialPage(shell.Material, shell._themeWatcher),
             nameof(VisibilityPage) => new VisibilityPage(shell.Visibility, shell._themeWatcher),
             nameof(FloorPlansPage) => new FloorPlansPage(shell._floorPlans.Value, shell.Project, shell._themeWatcher),
+            nameof(ImportPage) => new ImportPage(shell._import.Value, shell._themeWatcher),
             _ => null,
         };
     }
@@ -191,7 +195,10 @@ public sealed class AddinShell
         // Open runs in the host's API context (the ribbon command), where external events can be made.
         Visibility.InitializeExternalEvents();
         if (_navigationControl is null)
+        {
             _navigationService.SetNavigationControl(_navigationControl = new NavigationView());
+            _navigationControl.SetPageProviderService(new PageProvider(this));
+        }
 
         _window = new MainWindow(ViewModel, Navigator);
         new WindowInteropHelper(_window).Owner = ownerHandle;
