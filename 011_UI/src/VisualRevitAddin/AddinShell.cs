@@ -126,7 +126,7 @@ public sealed class AddinShell
     {
         var logger = loggerFactory.CreateLogger<ProjectViewModel>();
         var provisioning = new WorkingViewProvisioningService(revit, new ExportSessionCoordinator(revit, logger), logger);
-        return new ProjectViewModel(new ViewLifecycleService(revit, loggerFactory.CreateLogger<ViewLifecycleService>()),
+        var project = new ProjectViewModel(new ViewLifecycleService(revit, loggerFactory.CreateLogger<ViewLifecycleService>()),
             new LightingFixtureService(), new FilterService(), new DiagnosticService(), new ViewComposer(), new ProjectSyncService(),
             new ScheduleService(), new FilterApplicationService(), new ProjectDataRepository(), new ProjectInitializationService(),
             new ProjectCalculationService(), new ProjectOverrideService(DocumentSession), new IndoorCalculationResultCache(DocumentSession),
@@ -135,6 +135,9 @@ public sealed class AddinShell
             logger, revit, Appearance, Host.GetService<ProjectDataCache>() ?? new ProjectDataCache(), Visibility, Material,
             new ProjectScopeBoxViewModel(revit, logger), () => _import.Value,
             () => new ProjectViewPageViewModel(ExportViewModel, revit, provisioning, logger), () => new SceneLuminaireViewModel(ExportViewModel));
+        // Its host work goes through the event pump the start has running: the results the project keeps are restored.
+        project.InitializeExternalEvents();
+        return project;
     }
 
     /// <summary>The Materials section's view model (the export loads it too).</summary>
