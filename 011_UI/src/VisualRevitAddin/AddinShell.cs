@@ -58,6 +58,7 @@ public sealed class AddinShell
     private readonly Lazy<MaterialViewModel> _material;
     private readonly Lazy<FloorPlansViewModel> _floorPlans;
     private readonly Lazy<ImportViewModel> _import;
+    private readonly PageProvider _pageProvider;
 
     public AddinShell(ObservableLogger observableLogger, BridgeManagerService bridgeManagerService, ILoggerFactory loggerFactory)
     {
@@ -82,7 +83,7 @@ public sealed class AddinShell
         Events = new RevitHostEventRouter(loggerFactory.CreateLogger<RevitHostEventRouter>(), _export, _project);
         Pages = new Dictionary<ShellPage, Func<object>>
         {
-            [ShellPage.Project] = () => new ProjectPage(Project, Material, Visibility, _floorPlans.Value, _themeWatcher, new PageProvider(this)),
+            [ShellPage.Project] = () => new ProjectPage(Project, Material, Visibility, _floorPlans.Value, _themeWatcher, _pageProvider),
             [ShellPage.Export] = () => new ExportPage(ExportViewModel, _themeWatcher),
             [ShellPage.Account] = () => new AccountPage(new AccountViewModel(Account, Appearance, LicenseCard, _dialogService), _themeWatcher),
             [ShellPage.Settings] = () => new SettingsPage(new SettingsViewModel(Appearance, _navigationService, ViewModel, _dialogService,
@@ -92,6 +93,7 @@ public sealed class AddinShell
             [ShellPage.BridgeManager] = () => new BridgeManagerPage(new WarpBridgeManagerViewModel(observableLogger, bridgeManagerService, Appearance), _themeWatcher),
         };
         _navigator = new Lazy<ShellNavigator>(() => new ShellNavigator(ViewModel, Pages));
+        _pageProvider = new PageProvider(this);
     }
 
     /// <summary>The export page's view model; its facts (welcome gate, safe navigation) gate the shell's pages.</summary>
@@ -132,7 +134,7 @@ public sealed class AddinShell
             new ProjectCalculationService(), new ProjectOverrideService(DocumentSession), new IndoorCalculationResultCache(DocumentSession),
             new ModuleContextTeardown(), new DollhouseViewService(), DocumentSession, new ProjectUnitServiceFactory(),
             new ProjectNavigationService(), new ProjectBoundsCoordinator(), new SchedulingReport(), new AnalysisRenderCoordinator(),
-            logger, revit, Appearance, Host.GetService<ProjectDataCache>() ?? new ProjectDataCache(), Visibility, Material,
+            logger, revit, Appearance, Host.GetService<ProjectDataCache>(), Visibility, Material,
             new ProjectScopeBoxViewModel(revit, logger), () => _import.Value,
             () => new ProjectViewPageViewModel(ExportViewModel, revit, provisioning, logger), () => new SceneLuminaireViewModel(ExportViewModel));
         // Its host work goes through the event pump the start has running: the results the project keeps are restored.
@@ -200,7 +202,7 @@ public sealed class AddinShell
         if (_navigationControl is null)
         {
             _navigationService.SetNavigationControl(_navigationControl = new NavigationView());
-            _navigationControl.SetPageProviderService(new PageProvider(this));
+            _navigationControl.SetPageProviderService(_pageProvider);
         }
 
         _window = new MainWindow(ViewModel, Navigator);

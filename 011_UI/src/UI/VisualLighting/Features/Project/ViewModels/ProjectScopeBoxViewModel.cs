@@ -30,8 +30,9 @@ public sealed partial class ProjectScopeBoxViewModel : ObservableObject, IProjec
 
     public ObservableCollection<ScopeBoxOption> ScopeBoxOptions { get; } = new();
 
+    /// <summary>The list only changes while this is true, so its end tells the list's readers.</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsScopeBoxComboEnabled))]
+    [NotifyPropertyChangedFor(nameof(IsScopeBoxComboEnabled), nameof(IsScopeBoxComboVisible))]
     private bool _isScopeBoxLoading;
 
     [ObservableProperty]
@@ -84,8 +85,6 @@ public sealed partial class ProjectScopeBoxViewModel : ObservableObject, IProjec
         finally
         {
             IsScopeBoxLoading = false;
-            OnPropertyChanged(nameof(IsScopeBoxComboVisible));
-            OnPropertyChanged(nameof(IsScopeBoxComboEnabled));
         }
     }
 }
