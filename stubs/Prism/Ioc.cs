@@ -1,8 +1,10 @@
 // Stand-in for Prism's container abstraction (Prism.Ioc): IContainerRegistry, IContainerProvider,
 // ContainerLocator. The container hands on to Microsoft.Extensions.DependencyInjection; registrations may
 // arrive after the first resolve (modules register late), so the provider is rebuilt when the collection
-// has changed, and singletons are cached here so a rebuild keeps them.
+// has changed, and singletons are cached here so a rebuild keeps them. As Prism's DryIoc container does,
+// a concrete class nobody registered is built on request, and so is such a class a constructor asks for.
 using System.Collections.Concurrent;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Prism.Ioc;
@@ -85,13 +87,13 @@ public class ServiceCollectionContainerExtension : IContainerExtension
     public IContainerRegistry RegisterInstance(Type type, object instance) => Add(ServiceDescriptor.Singleton(type, instance));
 
     public IContainerRegistry RegisterSingleton(Type from, Type to)
-        => Add(ServiceDescriptor.Transient(from, sp => singletons.GetOrAdd(from, _ => ActivatorUtilities.CreateInstance(sp, to))));
+        => Add(ServiceDescriptor.Transient(from, _ => singletons.GetOrAdd(from, __ => Build(to))));
 
     public IContainerRegistry RegisterSingleton(Type type, Func<object> factory)
         => Add(ServiceDescriptor.Transient(type, _ => singletons.GetOrAdd(type, __ => factory())));
 
     public IContainerRegistry Register(Type from, Type to)
-        => Add(ServiceDescriptor.Transient(from, sp => ActivatorUtilities.CreateInstance(sp, to)));
+        => Add(ServiceDescriptor.Transient(from, _ => Build(to)));
 
     public IContainerRegistry Register(Type from, Type to, string name)
     {
@@ -129,8 +131,30 @@ public class ServiceCollectionContainerExtension : IContainerExtension
         if (service != null) return service;
         if (type.IsAbstract || type.IsInterface)
             throw new InvalidOperationException($"No registration for {type.FullName}.");
-        return ActivatorUtilities.CreateInstance(sp, type);
+        return Build(type);
     }
+
+    /// <summary>
+    /// Builds a concrete type through its longest public constructor whose arguments can all be had: registered,
+    /// optional, or themselves concrete classes that can be built the same way.
+    /// </summary>
+    private object Build(Type type)
+    {
+        var sp = GetProvider();
+        var known = sp.GetRequiredService<IServiceProviderIsService>();
+        var ctor = FindConstructor(type, known, 0)
+            ?? throw new InvalidOperationException($"No constructor of {type.FullName} has arguments the container can resolve.");
+        return ctor.Invoke(ctor.GetParameters()
+            .Select(p => known.IsService(p.ParameterType) ? sp.GetService(p.ParameterType)
+                : p.HasDefaultValue ? p.DefaultValue : Build(p.ParameterType))
+            .ToArray());
+    }
+
+    private static ConstructorInfo FindConstructor(Type type, IServiceProviderIsService known, int depth)
+        => depth > 16 || !type.IsClass || type.IsAbstract || type == typeof(string) || typeof(Delegate).IsAssignableFrom(type)
+            ? null
+            : type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault(c => c.GetParameters()
+                .All(p => known.IsService(p.ParameterType) || p.HasDefaultValue || FindConstructor(p.ParameterType, known, depth + 1) != null));
 
     public object Resolve(Type type, string name)
     {
