@@ -97,7 +97,6 @@ public class DialogService(IContainerExtension container) : IDialogService
         {
             Content = content,
             DataContext = viewModel,
-            Title = viewModel.Title,
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,
@@ -123,6 +122,8 @@ public class DialogService(IContainerExtension container) : IDialogService
         };
 
         viewModel.OnDialogOpened(parameters);
+        // The title is the view model's, once OnDialogOpened has set it from the parameters.
+        window.SetBinding(Window.TitleProperty, nameof(IDialogAware.Title));
         if (modal) window.ShowDialog();
         else window.Show();
     }
