@@ -41,6 +41,11 @@ public class DesignerViewModel : BaseDesignerViewModel
                 AutomationId = "LeftTabs.Luminaires",
             },
             new PanelTabDefinition {
+                Label = "Grids",
+                NavigationTarget = "CalcGrids",
+                AutomationId = "LeftTabs.Grids",
+            },
+            new PanelTabDefinition {
                 Label = "Audit",
                 NavigationTarget = "AuditViewTab",
                 AutomationId = "LeftTabs.Audit",
