@@ -248,7 +248,8 @@ namespace UIToolbars.ProductSchedule
         {
             var product = lastSelected as ProductData ?? (lastSelected as SubProductData)?.Parent;
             if (product == null) return;
-            regionManager.RequestNavigate("Main", Views.DesignerView);
+            // The symbol designer (UIDrawing.MainModule) builds the symbol's scene only while active.
+            regionManager.RequestNavigate("Main", "SymbolDesignerView");
             eventAggregator.GetEvent<ProductSymbolEditEvent>().Publish(product.Id);
         }
 
