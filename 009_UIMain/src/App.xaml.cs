@@ -296,6 +296,8 @@ public partial class App : PrismApplication
             userAppSettings = new UserAppSettings();
             ApplyInitialSettings(userAppSettings);  // only on first launch
         }
+        // Expose the favorite colors as an application resource.
+        Resources["FavoriteColors"] = userAppSettings.FavoriteColors;
 
 
             // Load hotkeys and apply defaults
@@ -767,10 +769,6 @@ public partial class App : PrismApplication
             FeatureFlags.SetFeatureSet(FeatureFlags.FeatureSets.Developer);
         else
             FeatureFlags.SetFeatureSet(FeatureFlags.FeatureSets.Standard);
-
-        // Expose the favorite colors as an application resource.
-        if (userAppSettings != null)
-            Resources["FavoriteColors"] = userAppSettings.FavoriteColors;
 
         base.OnStartup(e);
 
