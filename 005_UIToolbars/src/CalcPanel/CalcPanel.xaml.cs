@@ -1,4 +1,6 @@
 using DomainData.Schedule;
+using Prism.Ioc;
+using UICore.Tutorial;
 using UIToolbars.PropertyPanels;
 
 namespace UIToolbars.CalcPanel;
@@ -11,6 +13,16 @@ public partial class CalcPanel
     public CalcPanel()
     {
         InitializeComponent();
+    }
+
+    /// <summary>The tutorial's "Calculate" step points at the Calculate button.</summary>
+    private void CalcPanel_Loaded(object sender, System.Windows.RoutedEventArgs e)
+    {
+        try
+        {
+            ContainerLocator.Container.Resolve<ITutorialAnchorRegistry>().Register("Calculate", CalculateButton);
+        }
+        catch { }
     }
 
     /// <summary>

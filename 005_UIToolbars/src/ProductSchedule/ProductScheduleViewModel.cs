@@ -249,7 +249,7 @@ namespace UIToolbars.ProductSchedule
             var product = lastSelected as ProductData ?? (lastSelected as SubProductData)?.Parent;
             if (product == null) return;
             // The symbol designer (UIDrawing.MainModule) builds the symbol's scene only while active.
-            regionManager.RequestNavigate("Main", "SymbolDesignerView");
+            regionManager.RequestNavigate("Main", Views.SymbolDesignerView);
             eventAggregator.GetEvent<ProductSymbolEditEvent>().Publish(product.Id);
         }
 
