@@ -35,21 +35,19 @@ public static partial class Importer
         return familyDoc.AddElement(new ReferencePlane { BubbleEnd = origin, FreeEnd = origin + inPlane, Normal = normal.Normalize() });
     }
 
-    /// <summary>The shared parameter (and filter) name that flags the fixtures of one luminaire definition.</summary>
-    private static string LuminaireDefinitionFilterName(WarpLuminaireDefinition definition) => "Visual Luminaire " + definition.Label;
+    /// <summary>The shared parameter that flags the fixtures of one luminaire definition.</summary>
+    private static string LuminaireDefinitionParameterName(WarpLuminaireDefinition definition) => "Visual Luminaire " + definition.Label;
 
     /// <summary>
     /// One view filter per luminaire definition of the designer document, keyed by the definition's
-    /// Guid; a definition whose flag parameter does not exist in the model maps to null.
+    /// Guid: the filter named by the definition's label (the one the import makes and shows scenes
+    /// with), made where missing; a definition whose flag parameter does not exist in the model maps to null.
     /// </summary>
     public static Dictionary<Guid, ParameterFilterElement?> CreateLuminaireDefinitionsFilters(WarpDesignerDocument designerDoc)
     {
         var filters = new Dictionary<Guid, ParameterFilterElement?>();
         foreach (var definition in designerDoc.LuminaireDefinitions)
-        {
-            var name = LuminaireDefinitionFilterName(definition);
-            filters[definition.Guid] = CreateLuminaireFilter(name, name);
-        }
+            filters[definition.Guid] = CreateLuminaireFilter(definition.Label, LuminaireDefinitionParameterName(definition));
         return filters;
     }
 
