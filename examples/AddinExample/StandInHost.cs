@@ -1,13 +1,12 @@
 // The CAD host's part for the example and the tests: starts the add-in as the host does (its
-// IExternalApplication with a UIControlledApplication), opens a stand-in project with two rooms, a level,
-// a 3D view and four luminaires of two types, and clicks ribbon buttons. Everything the add-in does after
-// that is its own code running on stubs/Revit.
+// IExternalApplication with a UIControlledApplication), opens a stand-in project with two rooms, a level
+// and a 3D view, switches views and clicks ribbon buttons. Everything the add-in does after that is its
+// own code running on stubs/Revit.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Turbolift.WarpClasses;
-using VelreBex.Revit;
 using VisualRevitAddin;
 
 namespace AddinExample;
@@ -21,6 +20,9 @@ public sealed class StandInHost
         var folder = Directory.CreateTempSubdirectory("visual-addin-").FullName;
         SharedParameterFile = Path.Combine(folder, "SharedParameters.txt");
         File.WriteAllText(SharedParameterFile, "# This is a Revit shared parameter file.\n*META\tVERSION\tMINVERSION\nMETA\t2\t1\n");
+        // The family templates the host installs (the import makes the designer's luminaire families from them).
+        foreach (var template in new[] { "Generic Model.rft", "Lighting Fixture.rft" })
+            File.WriteAllText(Path.Combine(folder, template), string.Empty);
         Application = new Application { SharedParametersFilename = SharedParameterFile, FamilyTemplatePath = folder };
         UiApplication = new UIApplication(Application);
         Addin = new AddinApplication();
@@ -41,6 +43,9 @@ public sealed class StandInHost
     /// <summary>The user opens a document; it becomes active with its 3D view.</summary>
     public void Open(Document document) => UiApplication.OpenAndActivate(document);
 
+    /// <summary>The user switches to a view of the active document.</summary>
+    public void Activate(View view) => UiApplication.ActivateView(view);
+
     /// <summary>The user picks an entry of the add-in's dropdown, found by its text, and the host runs its command.</summary>
     public void Click(string itemText)
     {
@@ -51,11 +56,9 @@ public sealed class StandInHost
     }
 
     /// <summary>
-    /// A project with a level, two rooms, a 3D view (active) and two lighting fixture types, A and B,
-    /// two instances each. Each type carries the shared yes/no flags "Visual Luminaire" and "Visual Luminaire {label}" = 1,
-    /// defined in the host's shared parameter file, as Visual's import leaves it. The designer
-    /// document stored in the model has the two definitions, a scene showing A only, and a
-    /// calculation grid over the first room with values for that scene.
+    /// A project with a level, two rooms and a 3D view (active), and the design the designer sends
+    /// back for it (not yet imported): two luminaire definitions, A and B, two luminaires each, a
+    /// scene showing A only with a calculation grid over the first room, and a scene showing B only.
     /// </summary>
     public SampleProject CreateSampleProject()
     {
@@ -77,37 +80,7 @@ public sealed class StandInHost
             doc.ActiveView = view;
             sample.View = view;
 
-            var family = doc.AddElement(new Family { Name = "Downlight", FamilyCategory = doc.Settings.Categories.get_Item(BuiltInCategory.OST_LightingFixtures) });
-            var file = Application.OpenSharedParameterFile()!;
-            var group = file.Groups.get_Item("Visual Lighting") ?? file.Groups.Create("Visual Lighting");
-            var visualFlag = (ExternalDefinition)(group.Definitions.get_Item("Visual Luminaire")
-                ?? group.Definitions.Create(new ExternalDefinitionCreationOptions("Visual Luminaire", SpecTypeId.Boolean.YesNo)));
-            SharedParameterElement.Create(doc, visualFlag);
-            foreach (var label in new[] { "A", "B" })
-            {
-                var name = "Visual Luminaire " + label;
-                var definition = (ExternalDefinition)(group.Definitions.get_Item(name)
-                    ?? group.Definitions.Create(new ExternalDefinitionCreationOptions(name, SpecTypeId.Boolean.YesNo)));
-                SharedParameterElement.Create(doc, definition);
-                var symbol = doc.AddElement(new FamilySymbol { Name = "Downlight " + label, Family = family, FamilyId = family.Id, Category = family.FamilyCategory });
-                symbol.AddParameter("Visual Luminaire", StorageType.Integer, 1, sharedGuid: visualFlag.GUID);
-                symbol.AddParameter(name, StorageType.Integer, 1, sharedGuid: definition.GUID);
-                symbol.Activate();
-                sample.Symbols[label] = symbol;
-            }
-
-            int n = 0;
-            foreach (var (label, x, y) in new[] { ("A", 5.0, 5.0), ("A", 15.0, 10.0), ("B", 25.0, 5.0), ("B", 30.0, 10.0) })
-            {
-                var instance = doc.Create.NewFamilyInstance(new XYZ(x, y, 9), sample.Symbols[label], level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
-                instance.Name = $"Downlight {label}{++n}";
-                instance.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(x - 0.5, y - 0.5, 8.8), Max = new XYZ(x + 0.5, y + 0.5, 9) };
-                sample.Luminaires.Add(instance);
-            }
-
             sample.DesignerDocument = CreateDesignerDocument(sample.Rooms[0]);
-            var storage = Revit.Utilities.Warp.Storage.DocumentStorage.GetOrCreateVisualDataStorage(doc);
-            ExtensibleStorage.StoreWarpDesignerDocument(sample.DesignerDocument, storage);
             t.Commit();
         }
         return sample;
@@ -132,10 +105,12 @@ public sealed class StandInHost
 
     private static WarpDesignerDocument CreateDesignerDocument(Room room)
     {
-        var definitionA = new WarpLuminaireDefinition { Guid = Guid.NewGuid(), Label = "A", Description = "Downlight A" };
-        var definitionB = new WarpLuminaireDefinition { Guid = Guid.NewGuid(), Label = "B", Description = "Downlight B" };
+        var definitionA = new WarpLuminaireDefinition { Guid = Guid.NewGuid(), Label = "A", Catalog = "Downlight A", Description = "Downlight A" };
+        var definitionB = new WarpLuminaireDefinition { Guid = Guid.NewGuid(), Label = "B", Catalog = "Downlight B", Description = "Downlight B" };
         var scene = new WarpSceneDefinition { Id = Guid.NewGuid(), Name = "Task lighting", DisplayValues = PointValueTypes.TotalIlluminance };
         scene.IncludedLuminaireDefinitionSettings[definitionA.Guid] = new WarpSceneLuminaireParameters();
+        var accent = new WarpSceneDefinition { Id = Guid.NewGuid(), Name = "Accent", DisplayValues = PointValueTypes.TotalIlluminance };
+        accent.IncludedLuminaireDefinitionSettings[definitionB.Guid] = new WarpSceneLuminaireParameters();
         var grid = new WarpCalcGrid { Guid = Guid.NewGuid(), Label = room.Name + " workplane", CalcStatus = CalcStatus.CALCULATED, ShowPoints = true, ShowValues = true };
         grid.ValueDescriptions.Add(new WarpGridPointValueDescription { Name = "Total Illuminance", Description = "lx", Type = PointValueTypes.TotalIlluminance });
         var box = room.BoundingBox;
@@ -153,7 +128,10 @@ public sealed class StandInHost
         var designerDoc = new WarpDesignerDocument();
         designerDoc.LuminaireDefinitions.Add(definitionA);
         designerDoc.LuminaireDefinitions.Add(definitionB);
+        foreach (var (definition, x, y) in new[] { (definitionA, 5.0, 5.0), (definitionA, 15.0, 10.0), (definitionB, 25.0, 5.0), (definitionB, 30.0, 10.0) })
+            designerDoc.LuminaireInstances.Add(new WarpLuminaireInstance { LuminaireDefinitionGuid = definition.Guid, Transform = { Origin = new WarpXYZ(x, y, 9) } });
         designerDoc.SceneDefinitions.Add(scene);
+        designerDoc.SceneDefinitions.Add(accent);
         designerDoc.CalcGrids.Add(grid);
         return designerDoc;
     }
@@ -165,7 +143,7 @@ public sealed class SampleProject
     public Document Document { get; init; } = null!;
     public View3D View { get; set; } = null!;
     public List<Room> Rooms { get; } = new();
-    public Dictionary<string, FamilySymbol> Symbols { get; } = new();
-    public List<FamilyInstance> Luminaires { get; } = new();
+    /// <summary>The project's luminaires (the import places the design's).</summary>
+    public IList<FamilyInstance> Luminaires => Revit.Utilities.Revit.ElementCollectors.GetLightingFixtureInstances(Document);
     public WarpDesignerDocument DesignerDocument { get; set; } = null!;
 }

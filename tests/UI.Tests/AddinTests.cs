@@ -26,12 +26,21 @@ public sealed class AddinTests : IDisposable
 
     public void Dispose() => host.Stop();
 
+    /// <summary>The add-in imports the design as the designer returns it; the user opens the analysis view it made.</summary>
+    private View ImportDesign(WarpDesignerDocument? design = null)
+    {
+        Warp.Import.Importer.ImportDesignerDocument(sample.Document, sample.View, design ?? sample.DesignerDocument);
+        var analysisView = (View)sample.Document.GetElement(new ElementId(Revit.Utilities.Warp.Storage.DocumentStorage.RetrieveAnalysisViewId(sample.Document)));
+        host.Activate(analysisView);
+        return analysisView;
+    }
+
     [Fact]
     public void SceneCommand_ShowsTheScenesLuminairesAndGridsInTheActiveView()
     {
+        var view = ImportDesign();
         host.Click("Task lighting");
 
-        var view = sample.View;
         Assert.Equal(new[] { false, false, true, true }, sample.Luminaires.Select(view.IsElementHidden));
         var results = SpatialFieldManager.GetSpatialFieldManager(view)!;
         var primitive = Assert.Single(results.Primitives.Values);
@@ -39,6 +48,17 @@ public sealed class AddinTests : IDisposable
         var scene = sample.DesignerDocument.SceneDefinitions[0];
         Assert.Equal(grid.CalcPoints!.Select(p => (double)p!.Value[scene.Id.ToString()]), primitive.Values!.Values.Select(v => v.ListOfValues[0]));
         Assert.Equal("Task lighting", VisualRevitAddin.RibbonManager.SceneDropDown.ItemText);
+    }
+
+    [Fact]
+    public void SceneCommand_OnAViewThatShowsAScene_SwitchesTheImportsFilters()
+    {
+        // The analysis view shows "Task lighting" (A) through the import's filters; "Accent" is B alone.
+        var view = ImportDesign();
+        host.Click("Accent");
+
+        Assert.Equal(new[] { true, true, false, false }, sample.Luminaires.Select(view.IsElementHidden));
+        Assert.Equal(new[] { "A", "B", "Revit Lighting Fixtures" }, view.GetFilters().Select(id => sample.Document.GetElement(id).Name).Order());
     }
 
     [Fact]
@@ -74,23 +94,29 @@ public sealed class AddinTests : IDisposable
     [Fact]
     public void RevitSceneCommand_HidesVisualLuminairesAndClearsResults()
     {
+        var view = ImportDesign();
         host.Click("Task lighting");
         host.Click("Revit");
 
-        Assert.All(sample.Luminaires, l => Assert.True(sample.View.IsElementHidden(l)));
-        Assert.Empty(SpatialFieldManager.GetSpatialFieldManager(sample.View)!.Results);
+        Assert.All(sample.Luminaires, l => Assert.True(view.IsElementHidden(l)));
+        Assert.Empty(SpatialFieldManager.GetSpatialFieldManager(view)!.Results);
     }
 
     [Fact]
-    public void Exporter_TurnsTheDocumentIntoTheBridgesWarpRevitDocument()
+    public void Exporter_TurnsTheDocumentIntoTheBridgesWarpRevitDocument_WithTheImportedLuminairesAsTheDesigns()
     {
+        ImportDesign();
+        host.Activate(sample.View);
         var warpDocument = Exporter.GetWarpDocument(sample.Document);
 
         Assert.Equal(new[] { "Office", "Meeting" }, warpDocument.SpatialElements.Select(s => s.Name));
         Assert.Equal(sample.View.Id.Value, warpDocument.CurrentViewId);
-        Assert.Equal(4, warpDocument.LuminaireInstances.Count);
-        Assert.Equal(2, warpDocument.LuminaireDefinitions.Count);
-        Assert.Equal(sample.DesignerDocument.SceneDefinitions[0].Id, warpDocument.SceneDefinitions.Single().Id);
+        Assert.Equal(sample.DesignerDocument.LuminaireInstances.Select(i => i.LuminaireDefinitionGuid), warpDocument.LuminaireInstances.Select(i => i.LuminaireDefinitionGuid));
+        Assert.Equal(sample.DesignerDocument.LuminaireDefinitions.Select(d => d.Guid), warpDocument.LuminaireDefinitions.Select(d => d.Guid));
+        // Each scene names the design's definitions, which the export now carries.
+        Assert.Equal(sample.DesignerDocument.SceneDefinitions.Select(s => s.Id), warpDocument.SceneDefinitions.Select(s => s.Id));
+        Assert.All(warpDocument.SceneDefinitions.SelectMany(s => s.IncludedLuminaireDefinitionSettings.Keys),
+            guid => Assert.Contains(warpDocument.LuminaireDefinitions, d => d.Guid == guid));
         Assert.Equal(warpDocument.Serialize(), WarpRevitDocument.Deserialize(warpDocument.Serialize()).Serialize());
     }
 
@@ -119,12 +145,11 @@ public sealed class AddinTests : IDisposable
         var userFilters = sample.View.GetFilters().ToList();
         var userResults = SpatialFieldManager.GetSpatialFieldManager(sample.View)?.Results.Count;
 
-        Warp.Import.Importer.ImportDesignerDocument(sample.Document, sample.View, designerDoc);
+        var analysisView = ImportDesign();
 
-        // The design is kept in the project, and the scene gets its own analysis view.
-        Assert.Equal(scene.Id, Revit.Utilities.Warp.Storage.DocumentStorage.RetrieveDesignerDocFromDataStorage(sample.Document)!.SceneDefinitions.Single().Id);
-        var analysisView = new FilteredElementCollector(sample.Document).OfClass(typeof(View3D)).Cast<View3D>()
-            .Single(v => v.Name == "Visual Lighting Analysis");
+        // The design is kept in the project, and each scene gets its own analysis view.
+        Assert.Equal(designerDoc.SceneDefinitions.Select(s => s.Id), Revit.Utilities.Warp.Storage.DocumentStorage.RetrieveDesignerDocFromDataStorage(sample.Document)!.SceneDefinitions.Select(s => s.Id));
+        Assert.Equal("Visual Lighting Analysis (Task lighting)", analysisView.Name);
         Assert.Equal(Revit.Utilities.Visual.VisualLightingViewKind.AnalysisResultView, Revit.Utilities.Visual.VisualLightingViewHelper.ClassifyView(analysisView));
         // It shows the scene's luminaires (A) through the definition filters, not B nor the Revit ones.
         Assert.Equal(new[] { false, false, true, true }, sample.Luminaires.Select(analysisView.IsElementHidden));
@@ -136,6 +161,25 @@ public sealed class AddinTests : IDisposable
         // The user's own view is left as it was.
         Assert.Equal(userResults, SpatialFieldManager.GetSpatialFieldManager(sample.View)?.Results.Count);
         Assert.Equal(userFilters, sample.View.GetFilters());
+    }
+
+    [Fact]
+    public void WarpImporter_MakesANewDefinitionsTypeLuminairesAndFilter()
+    {
+        ImportDesign();
+        var design = sample.DesignerDocument;
+        var pendant = new WarpLuminaireDefinition { Guid = Guid.NewGuid(), Label = "C", Catalog = "Pendant C" };
+        design.LuminaireDefinitions.Add(pendant);
+        design.LuminaireInstances.Add(new WarpLuminaireInstance { LuminaireDefinitionGuid = pendant.Guid, Transform = { Origin = new WarpXYZ(10, 12, 8) } });
+
+        ImportDesign(design);
+
+        var type = Assert.IsType<FamilySymbol>(sample.Document.GetElement(new ElementId(pendant.ID)));
+        Assert.Equal(("Pendant C", 1), (type.Name, type.LookupParameter("Visual Luminaire C")!.AsInteger()));
+        // The earlier luminaires are placed once, the new one where the design has it, each with its Warp instance.
+        Assert.Equal(design.LuminaireInstances.Select(i => i.Guid), sample.Luminaires.Select(l => ExtensibleStorage.RetrieveWarpLuminaireInstance(l)!.Guid));
+        Assert.True(((LocationPoint)sample.Luminaires.Single(l => l.Symbol == type).Location).Point.IsAlmostEqualTo(new XYZ(10, 12, 8)));
+        Assert.Contains(Warp.Import.Importer.GetExistingLuminaireFilters(design), f => f.Key == pendant.Guid && f.Value.Name == "C");
     }
 
     [Fact]

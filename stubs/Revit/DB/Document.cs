@@ -135,15 +135,21 @@ namespace Autodesk.Revit.DB
         }
         public bool LoadFamily(string fileName) => LoadFamily(fileName, out _);
 
-        /// <summary>Opens a family for editing: a family document that knows its family and parameters.</summary>
+        /// <summary>
+        /// Opens a family for editing: a family document that knows its family and parameters. It stays
+        /// open until closed, and editing the family again returns it, as in the host.
+        /// </summary>
         public Document EditFamily(Family family)
         {
             if (IsModifiable) throw new InvalidOperationException("EditFamily cannot be called while a transaction is open.");
+            if (openFamilyDocuments.TryGetValue(family.Id.Value, out var open) && open.IsValidObject) return open;
             var familyDocument = new Document(family.Name, true) { Application = Application, OwnerFamily = family, SourceDocument = this };
             familyDocument.OwnerFamily = family;
             foreach (var p in family.FamilyParameters) familyDocument.FamilyManager.parameters.Add(p);
-            return familyDocument;
+            return openFamilyDocuments[family.Id.Value] = familyDocument;
         }
+
+        private readonly Dictionary<long, Document> openFamilyDocuments = new();
 
         internal Document SourceDocument { get; set; }
 
@@ -171,10 +177,22 @@ namespace Autodesk.Revit.DB
             {
                 foreach (var name in typeNames)
                 {
-                    if (family.GetFamilySymbolIds().Select(targetDocument.GetElement).Any(s => s?.Name == name)) continue;
-                    var symbol = targetDocument.AddElement(new FamilySymbol { Name = name, FamilyId = family.Id, Family = family });
-                    symbol.Category = family.FamilyCategory;
-                    family.SymbolIds.Add(symbol.Id);
+                    var symbol = family.GetFamilySymbolIds().Select(targetDocument.GetElement).OfType<FamilySymbol>().FirstOrDefault(s => s.Name == name);
+                    if (symbol is null)
+                    {
+                        symbol = targetDocument.AddElement(new FamilySymbol { Name = name, FamilyId = family.Id, Family = family });
+                        symbol.Category = family.FamilyCategory;
+                        family.SymbolIds.Add(symbol.Id);
+                    }
+                    // The type's values of the family's type parameters reach the project's type; a shared
+                    // parameter brings its parameter element into the project.
+                    var type = FamilyManager.Types.FirstOrDefault(t => t.Name == name);
+                    foreach (var p in FamilyManager.parameters.Where(p => !p.IsInstance))
+                    {
+                        if (p.Definition is ExternalDefinition shared) SharedParameterElement.Create(targetDocument, shared);
+                        var parameter = symbol.LookupParameter(p.Definition.Name) ?? symbol.AddParameter(p.Definition.Name, p.StorageType, sharedGuid: p.IsShared ? p.GUID : null);
+                        if (type is not null && type.values.TryGetValue(p, out var value)) parameter.SetValue(value);
+                    }
                 }
             }
             finally { targetDocument.openTransactions--; }

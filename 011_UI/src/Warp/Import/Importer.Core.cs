@@ -8,6 +8,7 @@ using Revit.Utilities.Revit;
 using Revit.Utilities.Visual;
 using Revit.Utilities.Warp.Storage;
 using Turbolift.WarpClasses;
+using VelreBex.ExtensionMethods;
 using VelreBex.Revit;
 using VisualRevitAddin.Core.Warp;
 
@@ -53,9 +54,11 @@ public static partial class Importer
     #region Import
 
     /// <summary>
-    /// Brings the designer document back into the project: keeps it in the Visual data storage,
-    /// marks the exported Revit luminaires as replaced, creates the luminaire filters, and makes one
-    /// analysis 3D view (and a copy of each lighting plan) per scene with its calculation results.
+    /// Brings the designer document back into the project: makes or refreshes a lighting fixture
+    /// type per Visual luminaire definition and places the design's luminaires on them, keeps the
+    /// document in the Visual data storage, marks the exported Revit luminaires as replaced, creates
+    /// the luminaire filters, and makes one analysis 3D view (and a copy of each lighting plan) per
+    /// scene with its calculation results. The definitions' index defaults to the document's own.
     /// </summary>
     public static void ImportDesignerDocument(
         Document doc,
@@ -73,12 +76,21 @@ public static partial class Importer
     {
         if (doc is null || designerDoc is null) return;
         importAction?.Invoke("Import Visual Lighting design");
+        // The family edits run in their own transactions; each definition gets its type's id.
+        VelreBex.Import.Importer.ImportLuminaireDefinitions(new WarpDesignerDocument
+        {
+            LuminaireDefinitions = designerDoc.LuminaireDefinitions.Where(LuminaireDefinitionRules.IsVisualLuminaire).ToList(),
+            AlternateLuminaireDefinitions = designerDoc.AlternateLuminaireDefinitions,
+            PhotometryDefinitions = designerDoc.PhotometryDefinitions,
+        });
+        luminaireIndex ??= LuminaireDocumentIndex.BuildDefinitionLookup(designerDoc.LuminaireDefinitions);
         InTransaction(doc, "Import Visual Lighting design", throwOnFailure: true, action: () =>
         {
             var storage = DocumentStorage.GetOrCreateVisualDataStorage(doc);
             ExtensibleStorage.StoreWarpDesignerDocument(designerDoc, storage);
             BumpVisualDataVersion(doc);
 
+            PlaceVisualLuminaires(doc, designerDoc, luminaireIndex);
             MarkReplacedLuminaires(doc, luminaireReplacementScope);
 
             var definitionFilters = CreateLuminaireDefinitionsFilters(doc, designerDoc, false);
@@ -148,6 +160,28 @@ public static partial class Importer
         !view.IsTemplate && VisualLightingViewHelper.ClassifyView(view) == VisualLightingViewKind.RevitSource &&
         new FilteredElementCollector(view.Document, view.Id).OfCategory(BuiltInCategory.OST_LightingFixtures)
             .WhereElementIsNotElementType().Any();
+
+    /// <summary>
+    /// Places the design's Visual luminaires, in place of those an earlier import placed, on their
+    /// definitions' types; each keeps its Warp instance, so the export hands it back as the design's.
+    /// </summary>
+    private static void PlaceVisualLuminaires(Document doc, WarpDesignerDocument designerDoc, IReadOnlyDictionary<Guid, WarpLuminaireDefinition> luminaireIndex)
+    {
+        var earlier = doc.GetLightingFixtureInstances().Where(light => ExtensibleStorage.RetrieveWarpLuminaireInstance(light) is not null)
+            .Select(light => light.Id).Where(id => DocumentValidation.CanDeleteElement(doc, id)).ToList();
+        if (earlier.Count > 0) doc.Delete(earlier);
+        foreach (var luminaire in designerDoc.LuminaireInstances)
+        {
+            if (!luminaireIndex.TryGetValue(luminaire.LuminaireDefinitionGuid, out var definition) || !LuminaireDefinitionRules.IsVisualLuminaire(definition) ||
+                doc.GetElement(RevitIdHelper.FromLong(definition.ID)) is not FamilySymbol symbol) continue;
+            if (!symbol.IsActive) symbol.Activate();
+            var origin = luminaire.Transform.Origin.ToXYZ();
+            var instance = doc.Create.NewFamilyInstance(origin, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            var angle = Math.Atan2(luminaire.Transform.BasisX.Y, luminaire.Transform.BasisX.X);
+            if (angle != 0) ElementTransformUtils.RotateElement(doc, instance.Id, Line.CreateUnbound(origin, XYZ.BasisZ), angle);
+            ExtensibleStorage.StoreWarpLuminaireInstance(luminaire, instance);
+        }
+    }
 
     /// <summary>Demolishes (in the lighting design phase) the exported Revit luminaires the design replaces.</summary>
     private static void MarkReplacedLuminaires(Document doc, RevitLuminaireReplacementScope scope)
