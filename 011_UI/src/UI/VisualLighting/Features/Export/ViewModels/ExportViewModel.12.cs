@@ -291,6 +291,13 @@ public sealed partial class ExportViewModel : ObservableObject,
                 _loggingService.LogInformation(
                     "[BRIDGE] Designer reported CLOSED after the project was sent; treating the session as user-canceled.");
             }
+            // The Designer closing after it sent its design back is the session's close request:
+            // the design is applied (Apply and Close), discarded, or the session kept.
+            if (!e.IsConnected && HasSessionDocument)
+            {
+                HandleCloseRequestAsync().FireAndForget(_loggingService, nameof(HandleCloseRequestAsync));
+                return;
+            }
             // Runs on both connect and disconnect: a reconnect may trigger the pending send, and a
             // disconnect may start the reconcile.
             OnDesignerStateChanged();

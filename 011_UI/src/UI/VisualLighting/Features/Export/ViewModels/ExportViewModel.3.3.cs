@@ -558,6 +558,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
             }
 
             await ExportWarpDocumentAsync(ct);
+            await ExportViewAsync(ct);
 
             // Export may have cleared the bridge; the designer is opened only when a bridge still
             // exists and its designer is not connected.

@@ -177,6 +177,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
             }
 
             await ExportWarpDocumentAsync(ct);
+            await ExportViewAsync(ct);
 
             // Checked again because the export await can clear BridgeManager, for instance when
             // the session is torn down meanwhile.
