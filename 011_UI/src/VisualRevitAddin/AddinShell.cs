@@ -203,6 +203,8 @@ public sealed class AddinShell
         {
             _navigationService.SetNavigationControl(_navigationControl = new NavigationView());
             _navigationControl.SetPageProviderService(_pageProvider);
+            // The control is not on screen: the pages it navigates to show in the window's frame.
+            _navigationControl.Navigated += (_, e) => Navigator.Show(e.Page);
         }
 
         _window = new MainWindow(ViewModel, Navigator);

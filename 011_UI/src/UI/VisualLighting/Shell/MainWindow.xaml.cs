@@ -1,4 +1,5 @@
 using System.Windows;
+using UI.VisualLighting.Features.Project.Views.Pages;
 using UI.VisualLighting.Helpers;
 
 namespace UI.VisualLighting.Shell;
@@ -18,7 +19,13 @@ public sealed partial class MainWindow : Window
         DataContext = viewModel;
         InitializeComponent();
 
-        EventHandler<object> showPage = (_, page) => PageFrame.Navigate(page);
+        EventHandler<object> showPage = (_, page) =>
+        {
+            PageFrame.Navigate(page);
+            // The Project page opens on its first section (once it is loaded, when it is not yet).
+            if (page is ProjectPage project)
+                project.NavigateToInitialSectionAfterLoadAsync().FireAndForget(null, nameof(ProjectPage.NavigateToInitialSectionAfterLoadAsync));
+        };
         _navigator.Navigated += showPage;
         ExportNavButton.Click += (_, _) => _navigator.Navigate(ShellPage.Export);
         ProjectNavButton.Click += (_, _) => _navigator.Navigate(ShellPage.Project);

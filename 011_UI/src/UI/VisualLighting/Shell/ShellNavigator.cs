@@ -71,6 +71,16 @@ public sealed class ShellNavigator
         return true;
     }
 
+    /// <summary>
+    /// Shows a page reached from the shown one (Import, from Export) in the window's frame; the
+    /// sidebar's page stays current for the gates.
+    /// </summary>
+    public void Show(object page)
+    {
+        Current = page;
+        Navigated?.Invoke(this, page);
+    }
+
     /// <summary>The page itself, or the view model its ViewModel property holds, when it wants to know.</summary>
     private static INavigationAwarePage? NavigationAwareOf(object? content) =>
         content as INavigationAwarePage

@@ -23,6 +23,7 @@ public sealed partial class ProjectViewModel
         // A rebuild asked for while the page was hidden is deferred and applied on return.
         if (pendingIndexRebuild)
             MarkProjectSourceTreeDirty();
+        RefreshOnActivateAsync().FireAndForget(_logger, nameof(RefreshOnActivateAsync));
     }
 
     /// <summary>Called when the Project section is left; clears its markers in the active view.</summary>
