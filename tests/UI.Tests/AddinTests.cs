@@ -57,6 +57,14 @@ public sealed class AddinTests : IDisposable
     }
 
     [Fact]
+    public void AddinsOwnLog_IsShownOnTheLogPage()
+    {
+        // Opening the project activated its 3D view; the host event router logged it.
+        var log = VisualRevitAddin.Host.GetService<VisualRevitAddin.Core.Logging.ObservableLogger>().LogEntriesString;
+        Assert.Contains($"[ViewActivated] view={sample.View.Id.Value} type=ThreeD", log);
+    }
+
+    [Fact]
     public void HostDocumentEvents_ReachTheAddin_OpeningStartsTheSessionAndClosingEndsIt()
     {
         // The start subscribed the host event router: a project opened starts the session from what it keeps.

@@ -35,8 +35,10 @@ public sealed class AddinApplication : IExternalApplication
         }
 
         var services = new ServiceCollection();
-        services.AddLogging(builder => builder.SetMinimumLevel(LogLevel.Debug));
-        services.AddSingleton<ObservableLogger>();
+        // The add-in's own loggers write to the log the Log page shows.
+        var observableLogger = new ObservableLogger();
+        services.AddLogging(builder => builder.SetMinimumLevel(LogLevel.Debug).AddProvider(observableLogger));
+        services.AddSingleton(observableLogger);
         services.AddSingleton(sp => new BridgeManagerService(sp.GetRequiredService<ObservableLogger>()));
         services.AddSingleton<RevitHelper>();
         services.AddSingleton<RibbonScenePanelService>();

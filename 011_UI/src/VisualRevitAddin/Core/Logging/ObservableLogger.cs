@@ -7,9 +7,10 @@ namespace VisualRevitAddin.Core.Logging;
 /// <summary>
 /// A logger whose entries the add-in's log page shows: each entry is kept (up to
 /// <see cref="MaxEntries"/>, oldest dropped first) and the text of all of them is a bindable property.
-/// Entries are also handed on to the inner logger when one is given.
+/// Entries are also handed on to the inner logger when one is given. As a logger provider it is the
+/// logger of every category, so the add-in's own loggers write here too.
 /// </summary>
-public sealed partial class ObservableLogger : ObservableObject, ILogger
+public sealed partial class ObservableLogger : ObservableObject, ILogger, ILoggerProvider
 {
     public const int MaxEntries = 2000;
 
@@ -50,6 +51,10 @@ public sealed partial class ObservableLogger : ObservableObject, ILogger
         }
         OnPropertyChanged(nameof(LogEntriesString));
     }
+
+    public ILogger CreateLogger(string categoryName) => this;
+
+    void IDisposable.Dispose() { }
 
     public void Clear()
     {
