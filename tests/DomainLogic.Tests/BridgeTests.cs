@@ -36,10 +36,13 @@ public class BridgeTests
     [Fact]
     public void A_legacy_file_is_read_and_its_geometry_sent_for_preprocessing()
     {
-        // One solid with a 10 x 8 floor, one calculation zone over it, the project title.
-        const string solids = "Solids\r\n1\r\nName\r\nOffice\r\nSurfaces\r\n1\r\n" +
+        // One solid named Office with a 10 x 8 floor and a ceiling at 3, one calculation zone in
+        // it, the project title.
+        const string solids = "Solids\r\n1\r\nName\r\nOffice\r\nSurfaces\r\n2\r\n" +
             "Polygon\r\n4\r\n0,0,0\r\n10,0,0\r\n10,8,0\r\n0,8,0\r\nNormal\r\n0,0,1\r\n" +
-            "ReflectanceFront\r\n0.2\r\nColor\r\n8421504\r\nEnd Surface\r\n[ END SOLIDS ]\r\n";
+            "ReflectanceFront\r\n0.2\r\nColor\r\n8421504\r\nEnd Surface\r\n" +
+            "Polygon\r\n4\r\n0,0,3\r\n0,8,3\r\n10,8,3\r\n10,0,3\r\nNormal\r\n0,0,-1\r\n" +
+            "ReflectanceFront\r\n0.8\r\nColor\r\n8421504\r\nEnd Surface\r\n[ END SOLIDS ]\r\n";
         const string zones = "Calc Zone\r\nName\r\nWorkplane\r\nVertices\r\n4\r\n1,1,2.5\r\n9,1,2.5\r\n9,7,2.5\r\n1,7,2.5\r\n" +
             "Center\r\n5,4,2.5\r\nNormal\r\n0,0,1\r\nColumn Spacing\r\n2\r\nRow Spacing\r\n2\r\nEnd Calc Zone\r\n[ END CALCULATION ZONES ]\r\n";
         var root = new McdfFileBuilder();
@@ -61,10 +64,13 @@ public class BridgeTests
         Assert.True(result.Success, result.Status);
         Assert.Equal("Old Office", Assert.Single(d.All<DomainData.Entity.RevitProperties.Metadata>()).ProjectName);
         WarpRevitDocument doc = Designer.Take(bridgeEnd.Server, WarpCommand.PreprocessedData).GetData();
-        // The floor goes out as a solid with one planar face.
-        var floor = Assert.Single(doc.Elements);
-        Assert.Single(floor.Geometries.Solids);
+        // Floor and ceiling go out as solids with one planar face; the named solid as its room.
+        Assert.Equal(2, doc.Elements.Count);
+        Assert.All(doc.Elements, e => Assert.Single(e.Geometries.Solids));
         Assert.Single(doc.CalcGrids);
+        var room = Assert.Single(doc.Regions);
+        Assert.Equal("Office", room.Name);
+        Assert.Equal(3, room.Height, 6);
     }
 
     internal sealed class Disposer(ServerPipeConnection server) : IDisposable

@@ -96,8 +96,12 @@ public class DesignerFlowTests
         Assert.Equal(product.Id, arrangement.Settings.ProductDefinitionId);
         Assert.Equal(room.Id, arrangement.Settings.RoomId);
         var luminaires = arrangement.GetInstances().OfType<ProductInsert>().ToArray();
-        Assert.NotEmpty(luminaires);
         Assert.All(luminaires, l => Assert.True(room.IsPointInside2D(l.Basepoint)));
+        // The lumen method's count (5 x 3 for 30 fc), on its spacing.
+        var lumen = LumenMethod.LumenMethod.Calculate(room, product, new LumenMethod.Configuration());
+        Assert.Equal(lumen.layout.FixtureCount, luminaires.Length);
+        var xs = luminaires.Select(l => Math.Round(l.Basepoint.X, 6)).Distinct().Order().ToArray();
+        Assert.Equal(lumen.layout.XFixtureOCSpacing, xs[1] - xs[0], 5);
         // A floor grid comes with the layout, for the target illuminance.
         var grid = Assert.Single(d.All<CalcGrid>());
         Assert.Equal(room.Id, grid.ParentRegionId);

@@ -47,4 +47,28 @@ public class ImportTests
         Assert.Equal(material.Id, mesh.RevitMaterialId);
         Assert.Equal("Level 1", Assert.Single(d.All<Level>()).Name);
     }
+
+    [Fact]
+    public async Task A_design_with_two_luminaire_types_comes_back_from_the_CAD_document()
+    {
+        var d = new Designer();
+        foreach (var (ies, x) in new[] { (Designer.Ies, 4.0), (Designer.Ies.Replace("0.6 0.6 0", "1.2 0.3 0"), 12.0) })
+        {
+            var path = d.WriteIes();
+            File.WriteAllText(path, ies);
+            var product = d.Drawing.AddProduct(new DomainLogic.Services.ProductFiles(path));
+            d.Drawing.StartCommand("placeluminaire", new Dictionary<string, object> { ["luminaire"] = product.Id });
+            d.Drawing.PointSelected(Designer.At(x, 5));
+            d.Drawing.PointSelected(Designer.At(x + 2, 5));
+            d.Drawing.CancelCommand();
+        }
+        // Written as the designer writes it for the CAD document, handed back as bytes.
+        var written = new DomainLogic.Serializers.WarpRevitDocumentSerializer().Serialize(d.Project, d.Drawing.DrawingId);
+
+        var back = new Designer();
+        await back.Drawing.ParseRevit(WarpRevitDocument.Deserialize(written.Serialize()));
+
+        Assert.Equal(2, back.All<DomainData.Entity.Products.BaseProductDefinition>().Length);
+        Assert.Equal(4, back.Project.GetDrawingEntityType<ProductInsert>(back.Drawing.DrawingId).Count());
+    }
 }

@@ -36,7 +36,8 @@ namespace DomainData.Arrangement
 		Radial,
 		Row,
 		Column,
-		Fixed,
-		Uniform
+		// The lumen method's layouts: it hands over row and column spacings.
+		Fixed = RectangularBySpacing,
+		Uniform = RectangularBySpacing
 	}
 }

@@ -103,17 +103,15 @@ internal static class LegacyNamedRoomInferrer
             return NoMatch;
         }
 
-        // Perimeter at the floor elevation, closed by repeating the first vertex.
-        var perimeter = floorVerts
+        // Perimeter at the floor elevation, closed by repeating the first vertex unless the floor
+        // outline already ends on it; four corners give five points.
+        var closed = floorVerts
             .Select(v => new XYZ(v.X, v.Y, floorZ))
-            .ToArray();
-        // The closed ring holds one more point than the floor outline, e.g. four corners give five
-        // points.
-        var closed = new XYZ[perimeter.Length + 1];
-        Array.Copy(perimeter, closed, perimeter.Length);
-        closed[^1] = perimeter[0];
+            .ToList();
+        if (closed[0] != closed[^1])
+            closed.Add(closed[0]);
 
-        return new RoomMatch(true, closed, height);
+        return new RoomMatch(true, closed.ToArray(), height);
     }
 
     private static bool EnclosesAnyLuminaire(

@@ -14,11 +14,11 @@ public class VisualLuminaire : BaseLuminaire
     public ProductShape Shape { get; set; } = ProductShape.RectangularBox;
 
     [DisplayName("Width")]
-    public double LuminaireWidth { get; set; }
+    public float LuminaireWidth { get; set; }
 
     [DisplayName("Length")]
-    public double LuminaireLength { get; set; }
+    public float LuminaireLength { get; set; }
 
     [DisplayName("Height")]
-    public double LuminaireHeight { get; set; }
+    public float LuminaireHeight { get; set; }
 }
