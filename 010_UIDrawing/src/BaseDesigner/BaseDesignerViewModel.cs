@@ -793,6 +793,11 @@ namespace UIDrawing.BaseDesigner
             _eventAggregator.GetEvent<UICore.Events.CommandPropertiesUpdatedEvent>().Subscribe(OnCommandPropertyUpdate, _ => ShouldHandleAppEvents);
             _eventAggregator.GetEvent<UICore.Events.SelectionFilterEvent>().Subscribe(OnSelectionFilterChanged, _ => ShouldHandleAppEvents);
             _eventAggregator.GetEvent<UICore.Events.SnapSettingsChangedEvent>().Subscribe(OnSnapChanged, _ => ShouldHandleAppEvents);
+            _eventAggregator.GetEvent<UICore.Events.CreatePlaceholderEvent>().Subscribe(OnCreatePlaceholder, _ => ShouldHandleAppEvents);
+            // The search is the active view while it is open, so a pick is taken by the designer
+            // whose command waits for it.
+            _eventAggregator.GetEvent<UICore.Events.CloudIesSelectedEvent>().Subscribe(OnProductPicked,
+                f => f.Action == UICore.Events.ProductSearchAction.ProductAction.Add && InputMode == InputMode.ProductSearch);
 
             // The exit hook is skipped when there is no WPF Application, as in tests, so nothing
             // stops the channel there.
@@ -816,6 +821,26 @@ namespace UIDrawing.BaseDesigner
             _eventAggregator.GetEvent<UICore.Events.CommandPropertiesUpdatedEvent>().Unsubscribe(OnCommandPropertyUpdate);
             _eventAggregator.GetEvent<UICore.Events.SelectionFilterEvent>().Unsubscribe(OnSelectionFilterChanged);
             _eventAggregator.GetEvent<UICore.Events.SnapSettingsChangedEvent>().Unsubscribe(OnSnapChanged);
+            _eventAggregator.GetEvent<UICore.Events.CreatePlaceholderEvent>().Unsubscribe(OnCreatePlaceholder);
+            _eventAggregator.GetEvent<UICore.Events.CloudIesSelectedEvent>().Unsubscribe(OnProductPicked);
+        }
+
+        private void OnCreatePlaceholder(UICore.Events.PlaceholderData data) =>
+            DrawingState.AddPlaceholder(data.Description, data.LuminaireShape, data.LuminaireLength, data.LuminaireWidth, data.LuminaireHeight);
+
+        /// <summary>
+        /// A product picked in the search answers the command's request for a photometric file, as
+        /// the file dialog does; a search closed without a pick cancels the command.
+        /// </summary>
+        private void OnProductPicked(UICore.Events.CloudIesFile file)
+        {
+            if (!file.Success)
+            {
+                CancelCommand();
+                return;
+            }
+            bool package = string.Equals(Path.GetExtension(file.Filename), ".prodpkg", StringComparison.OrdinalIgnoreCase);
+            FileSelected(file.Filename, new ProductFiles(file.Filename) { ProdPkgFile = package ? file.Filename : null, Website = file.SeriesUrl });
         }
 
         private protected virtual void OnWindowStateChanged(UICore.Events.AppWindowState state)

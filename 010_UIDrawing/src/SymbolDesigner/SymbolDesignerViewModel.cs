@@ -603,7 +603,7 @@ namespace UIDrawing.SymbolDesigner {
             // Leaving for this search is caught in OnNavigatedFrom, which keeps the session open
             // for the replacement.
             _eventAggregator.GetEvent<OpenProductSearchEvent>().Publish(new ProductSearchAction {
-                Action = ProductSearchAction.ProductAction.Change,
+                Action = ProductSearchAction.ProductAction.Replace,
                 TargetProduct = productDefinition?.Id ?? Guid.Empty,
             });
         }

@@ -12,7 +12,6 @@ namespace UICore.Events
         {
             // The default: the search adds a new product.
             Add,
-            Change,
             Replace,
             ReplaceIes,
             PhotometryChange
