@@ -795,9 +795,9 @@ namespace UIDrawing.BaseDesigner
             _eventAggregator.GetEvent<UICore.Events.SnapSettingsChangedEvent>().Subscribe(OnSnapChanged, _ => ShouldHandleAppEvents);
             _eventAggregator.GetEvent<UICore.Events.CreatePlaceholderEvent>().Subscribe(OnCreatePlaceholder, _ => ShouldHandleAppEvents);
             // The search is the active view while it is open, so a pick is taken by the designer
-            // whose command waits for it.
+            // whose command waits for it, or else by the one that adds picked products.
             _eventAggregator.GetEvent<UICore.Events.CloudIesSelectedEvent>().Subscribe(OnProductPicked,
-                f => f.Action == UICore.Events.ProductSearchAction.ProductAction.Add && InputMode == InputMode.ProductSearch);
+                f => f.Action == UICore.Events.ProductSearchAction.ProductAction.Add && (InputMode == InputMode.ProductSearch || AddsPickedProducts));
 
             // The exit hook is skipped when there is no WPF Application, as in tests, so nothing
             // stops the channel there.
@@ -830,17 +830,32 @@ namespace UIDrawing.BaseDesigner
 
         /// <summary>
         /// A product picked in the search answers the command's request for a photometric file, as
-        /// the file dialog does; a search closed without a pick cancels the command.
+        /// the file dialog does; a search closed without a pick cancels the command. With no command
+        /// waiting, the pick is added to the project.
         /// </summary>
         private void OnProductPicked(UICore.Events.CloudIesFile file)
         {
+            if (InputMode != InputMode.ProductSearch)
+            {
+                if (file.Success) DrawingState.AddProduct(PickedFiles(file));
+                return;
+            }
             if (!file.Success)
             {
                 CancelCommand();
                 return;
             }
+            FileSelected(file.Filename, PickedFiles(file));
+        }
+
+        /// <summary>True where a product picked while no command waits enters the project as a luminaire type.</summary>
+        private protected virtual bool AddsPickedProducts => false;
+
+        /// <summary>The files of a product picked in the search: a .prodpkg is a package.</summary>
+        private static ProductFiles PickedFiles(UICore.Events.CloudIesFile file)
+        {
             bool package = string.Equals(Path.GetExtension(file.Filename), ".prodpkg", StringComparison.OrdinalIgnoreCase);
-            FileSelected(file.Filename, new ProductFiles(file.Filename) { ProdPkgFile = package ? file.Filename : null, Website = file.SeriesUrl });
+            return new ProductFiles(file.Filename) { ProdPkgFile = package ? file.Filename : null, Website = file.SeriesUrl };
         }
 
         private protected virtual void OnWindowStateChanged(UICore.Events.AppWindowState state)

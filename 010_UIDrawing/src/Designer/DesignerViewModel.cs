@@ -85,6 +85,9 @@ public class DesignerViewModel : BaseDesignerViewModel
             defaultNavigationTarget: "CameraSettings");
     }
 
+    /// <summary>A product picked while no command waits for a file enters the project.</summary>
+    private protected override bool AddsPickedProducts => true;
+
     /// <summary>True while the designer view is an active view of the main region.</summary>
     public override bool ShouldHandleAppEvents =>
         _mainRegion?.ActiveViews.Any(v => v is DesignerView) == true;

@@ -605,6 +605,8 @@ namespace UIDrawing.SymbolDesigner {
             _eventAggregator.GetEvent<OpenProductSearchEvent>().Publish(new ProductSearchAction {
                 Action = ProductSearchAction.ProductAction.Replace,
                 TargetProduct = productDefinition?.Id ?? Guid.Empty,
+                // The calculable IES photometry the panel names (IESFileName).
+                TargetPhotometryId = photoDataList.OfType<IesPhotometricData>().Where(p => p.CanCalculate).Select(p => (Guid?)p.Id).FirstOrDefault(),
             });
         }
 
