@@ -11,7 +11,6 @@ namespace Turbolift
     REVIT,
     ALL,
     ENGINE,
-    None,
 
     // Other spellings the callers use for the same endpoints (same value, no new number).
     Bridge = BRIDGE,
@@ -24,8 +23,10 @@ namespace Turbolift
     Revit = REVIT,
     Broadcast = ALL,
     Engine = ENGINE,
-    DesignerEngine = ENGINE,
-    EngineInputParser = ENGINE,
-    Render = ENGINE
+    // The designer's engine-bound commands (calculate, render, save, import) are done by the bridge.
+    DesignerEngine = BRIDGE,
+    EngineInputParser = BRIDGE,
+    Render = BRIDGE,
+    None = BRIDGE
   }
 }

@@ -73,7 +73,7 @@ internal sealed class Designer
     public ServerPipeConnection ConnectBridge()
     {
         var guid = Guid.NewGuid();
-        var server = new ServerPipeConnection(guid, WarpComponent.Engine);
+        var server = new ServerPipeConnection(guid, WarpComponent.Designer);
         App.StartPipes(guid, wait: true);
         Assert.True(App.BridgeService.IsConnected);
         return server;
@@ -90,7 +90,11 @@ internal sealed class Designer
                 {
                     var next = server.ReadQueue.Dequeue();
                     if (next.Command == command)
+                    {
+                        // The bridge does only what is addressed to it (WarpBridge.Worker_ProcessCommand).
+                        Assert.Equal(WarpComponent.Bridge, next.Target);
                         return next;
+                    }
                 }
             }
             Thread.Sleep(20);

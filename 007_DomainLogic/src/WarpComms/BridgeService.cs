@@ -7,7 +7,7 @@ using Turbolift.WarpClasses;
 namespace DomainLogic.WarpComms
 {
     /// <summary>
-    /// Links the engine to the bridge process: wires pipe events, attaches RPC, pings every 30
+    /// Links the designer to the bridge process: wires pipe events, attaches RPC, pings every 30
     /// seconds and raises BridgeCrashed after 3 consecutive non-connected status replies.
     /// </summary>
     internal class BridgeService : IBridgeService
@@ -31,7 +31,7 @@ namespace DomainLogic.WarpComms
         /// bridge traffic resets the count to zero.
         /// </summary>
         private const int MissedHeartbeatsBeforeCrash = 3;
-        private static readonly WarpComponent ThisComponent = WarpComponent.Engine;
+        private static readonly WarpComponent ThisComponent = WarpComponent.Designer;
         private static readonly TimeSpan BridgeRpcTimeout = TimeSpan.FromMinutes(4);
 
         private System.Threading.Timer? _heartbeatTimer;
