@@ -127,14 +127,15 @@ namespace WarpBridge.Engine
         {
             return new Dictionary<EngineAction, List<MMFEngineStatus>>
             {
-                { EngineAction.Status, [MMFEngineStatus.EngineNotStarted]},
+                { EngineAction.Start, [MMFEngineStatus.EngineNotStarted]},
                 { EngineAction.IsBusy, [MMFEngineStatus.EngineIdle]},
                 { EngineAction.Ping, [MMFEngineStatus.EngineIdle]},
+                { EngineAction.InitalizeProject, [MMFEngineStatus.EngineIdle] },
                 { EngineAction.Calculate, [MMFEngineStatus.EngineIdle] },
                 { EngineAction.Run, [MMFEngineStatus.EngineIdle] },
                 { EngineAction.Preprocess, [MMFEngineStatus.EngineIdle] },
-                { EngineAction.Wait, [MMFEngineStatus.EnginePreprocessing, MMFEngineStatus.EngineCalculating, MMFEngineStatus.EngineUpdatingMaterials, MMFEngineStatus.EngineRendering] },
-                { EngineAction.Materials, [MMFEngineStatus.EngineIdle] }
+                { EngineAction.Cancel, [MMFEngineStatus.EnginePreprocessing, MMFEngineStatus.EngineCalculating, MMFEngineStatus.EngineUpdatingMaterials, MMFEngineStatus.EngineRendering] },
+                { EngineAction.UpdateMaterials, [MMFEngineStatus.EngineIdle] }
             };
         }
 

@@ -89,10 +89,7 @@ namespace WarpBridge.Engine
         Cancel, // Terminates current operation without stopping engine
         Close, // Closes engine
         Run,
-        Status,
         IsBusy,
-        Ping,
-        Wait,
-        Materials
+        Ping
     }
 }

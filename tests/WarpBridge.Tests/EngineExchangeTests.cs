@@ -56,6 +56,8 @@ namespace WarpBridge.Tests
         {
             var manager = new EngineManager(new RunningEngineProcess(), _service, new RealFileSystem(), Path.GetTempPath(), false);
             var engine = new EngineStandIn(_engineView);
+            // The bridge's StartEngineComms starts the engine only where its state table allows Start.
+            Assert.True(manager.IsActionAllowed(EngineAction.Start));
 
             // Engine -> bridge: the EngineManager answers the handshake with the engine's value.
             string reply = engine.SendEngineCommand(EngineStandIn.EngineHandshake, 4242, TimeSpan.FromSeconds(5));
@@ -65,6 +67,7 @@ namespace WarpBridge.Tests
             // Bridge -> engine: SendCommand blocks until the engine writes Done.
             engine.SetStatus(EngineStandIn.StatusIdle, "Idle");
             Assert.True(SpinWait.SpinUntil(() => _service.ReadEngineStatus() == MMFEngineStatus.EngineIdle, 2000));
+            Assert.True(manager.IsActionAllowed(EngineAction.InitalizeProject));
             using var cts = new CancellationTokenSource();
             var engineLoop = Task.Run(() => { while (!cts.IsCancellationRequested) { engine.AnswerBridgeCommand(); Thread.Sleep(10); } });
             Assert.True(_service.SendCommand((int)EngineCommandCodes.CommandCodeInitializeProject, "PROJECT-MAP"));
