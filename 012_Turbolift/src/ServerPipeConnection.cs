@@ -168,6 +168,9 @@ namespace Turbolift
 
             Log.Debug("[" + Environment.CurrentManagedThreadId + $"] ServerPipe [{pipeName}]: Closed");
 
+            // The component went away (not a Close here): the NULL marker tells the bridge's reader.
+            if (_serverReadConnected && !_cancelToken.IsCancellationRequested)
+                lock (_readLock) { _readQueue.Enqueue(new PipeCommand(WarpCommand.NULL, _endPoint, WarpComponent.BRIDGE)); }
             _readThreadDone = true;
         }
 

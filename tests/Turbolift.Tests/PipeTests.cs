@@ -58,6 +58,25 @@ public class PipeTests
     }
 
     [Fact]
+    public void AClientThatClosesItsPipeLeavesTheEndOfStreamMarkerForTheBridge()
+    {
+        var guid = Guid.NewGuid();
+        var server = new ServerPipeConnection(guid, WarpComponent.DESIGNER);
+        var client = new ClientPipeConnection(guid, WarpComponent.DESIGNER);
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => server.IsConnected, Wait));
+            client.Close();
+            // The bridge's reading worker closes the pipe on NULL (WarpBridge.StartReadingWorker).
+            Assert.Equal(WarpComponent.DESIGNER, Take(server, WarpCommand.NULL).Source);
+        }
+        finally
+        {
+            server.Close();
+        }
+    }
+
+    [Fact]
     public async Task SendCommandAsyncReturnsTheStatusTheBridgeAcknowledges()
     {
         var guid = Guid.NewGuid();
