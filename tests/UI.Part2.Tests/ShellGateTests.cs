@@ -107,13 +107,14 @@ public sealed class ShellGateTests : IDisposable
     {
         // The setting points the add-in at the built bridge (run with dotnet). It is started with what
         // AccountService.LogInAsync passes (debug 0, sign-in) and its pipe connected; the unsigned build
-        // is refused by the bridge's process check (exit 1) before any sign-in, and the licence request
-        // ends with that exit instead of waiting for an answer.
+        // is refused by the bridge's process check (exit 1), and the licence request is answered with a
+        // refusal (when the bridge ends before it answers, the request ends with that exit: try again).
         var bridgeDll = typeof(ShellGateTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "WarpBridgeDll").Value!;
         var bridgeService = new BridgeManagerService(NullLogger.Instance);
         BridgeManager bridge;
         Exception? refusal;
+        WarpLicenseResult? answer = null;
         Environment.SetEnvironmentVariable(BridgeProcessStarter.BridgePathVariable, bridgeDll);
         try
         {
@@ -125,17 +126,19 @@ public sealed class ShellGateTests : IDisposable
                 bridgeService.ValidateInstallation();
                 bridge = bridgeService.EnsureBridgeManager(showConsole: false, BridgeCallbackDispatcher.Inline,
                     debugMode: false, startupMode: BridgeStartupMode.SignIn);
-                refusal = await Record.ExceptionAsync(() => bridge.GetLicenseAsync(
+                refusal = await Record.ExceptionAsync(async () => answer = await bridge.GetLicenseAsync(
                     Turbolift.Utilities.InstallerVersion().ToString()).WaitAsync(TimeSpan.FromSeconds(40)));
+                for (var i = 0; i < 100 && bridge.OwnedBridgeExitCode is null; i++) await Task.Delay(100);
                 bridgeService.CloseBridgeManager();
-            } while ((bridge.OwnedBridgeExitCode & 0xFF) == 0xFF && ++attempts < 20);
+            } while (((bridge.OwnedBridgeExitCode & 0xFF) == 0xFF || refusal is BridgeConnectionLostException) && ++attempts < 20);
         }
         finally
         {
             Environment.SetEnvironmentVariable(BridgeProcessStarter.BridgePathVariable, null);
         }
 
-        Assert.IsType<BridgeConnectionLostException>(refusal);
+        Assert.Null(refusal);
+        Assert.False(answer!.IsSuccess);
         Assert.Equal(1, bridge.OwnedBridgeExitCode);
     }
 

@@ -279,7 +279,7 @@ namespace Warp.BridgeCore.Models
             lock (gate)
             {
                 connection = client;
-                rpc = WarpRPC.Attach(client, WarpComponent.BRIDGE);
+                rpc = WarpRPC.Attach(client, WarpComponent.REVIT);
                 rpcHandler = WarpRPCHandler.Attach(client, WarpComponent.REVIT);
                 foreach (var register in rpcRegistrations) register(rpcHandler);
             }
@@ -391,7 +391,9 @@ namespace Warp.BridgeCore.Models
         /// <summary>Asks the bridge to shut down, closes the pipe, and waits a little for the process to end.</summary>
         public async Task CloseBridgeAsync()
         {
-            SendCommand(WarpCommand.SHUTDOWN, WarpComponent.BRIDGE);
+            // Awaited to its acknowledgement: closing the pipe at once would drop the queued request.
+            if (connection is { } client)
+                await client.SendCommandAsync(WarpCommand.CLOSEAPP, WarpComponent.BRIDGE, timeout: TimeSpan.FromSeconds(2)).ConfigureAwait(true);
             CloseConnection();
             if (ownedProcess is { } process && !HasExited(process))
                 await Task.Run(() => process.WaitForExit(2000)).ConfigureAwait(true);
