@@ -24,8 +24,16 @@ public class TutorialTests
     {
         foreach (var step in TutorialSteps.DesignerTour.Where(s => s.AnchorKey != null && (s.LeftTabTarget ?? s.RightTabTarget) != null))
         {
-            if (step.AnchorKey is "Revit") continue; // the return button, shown with the project tab behind it
+            if (step.AnchorKey is "Revit" or "Calculate") continue; // buttons shown with their tab behind them
             Assert.Equal(step.LeftTabTarget ?? step.RightTabTarget, step.AnchorKey);
         }
+    }
+
+    // The Calculate button sits in the right panel's tab registered under "CalcPanel"; step 4 leaves
+    // the Camera tab open, which hides it.
+    [Fact]
+    public void CalculateStepOpensTheTabHoldingItsButton()
+    {
+        Assert.Equal("CalcPanel", TutorialSteps.DesignerTour.Single(s => s.AnchorKey == "Calculate").RightTabTarget);
     }
 }

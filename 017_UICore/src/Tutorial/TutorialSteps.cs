@@ -34,6 +34,7 @@ public static class TutorialSteps
             anchorKey: "Calculate",
             title: "Calculate",
             description: "Use the Calculate button to perform lighting calculations.",
+            rightTabTarget: "CalcPanel",
             mainViewTarget: "DesignerView"),
 
         new(
