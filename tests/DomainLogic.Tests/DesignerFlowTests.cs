@@ -2,6 +2,7 @@ using DomainData.Arrangement;
 using DomainData.DrawingEntity;
 using DomainData.Entity.Products;
 using DomainData.Project;
+using DomainLogic.DesignCommands.Properties;
 using DomainLogic.Services;
 
 namespace DomainLogic.Tests;
@@ -105,6 +106,26 @@ public class DesignerFlowTests
         // A floor grid comes with the layout, for the target illuminance.
         var grid = Assert.Single(d.All<CalcGrid>());
         Assert.Equal(room.Id, grid.ParentRegionId);
+    }
+
+    [Fact]
+    public async Task The_auto_layout_lays_out_the_type_its_Add_loads()
+    {
+        var d = new Designer();
+        d.Run("createroomrectangular", null, (0, 0), (30, 20));
+        var room = Assert.Single(d.All<UserRegion>());
+        var first = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var added = Path.Combine(Directory.CreateTempSubdirectory().FullName, "t2.ies");
+        File.WriteAllText(added, Designer.Ies.Replace("T1", "T2").Replace("1 3000 1 5", "1 6000 2 5"));
+
+        d.Select(room.Id);
+        d.Drawing.StartCommand("autolayout", null);
+        ((AutoLayoutProps)d.Drawing.ActiveCommandProperties).AddNewLuminiare.OnClick();
+        Assert.True(await d.Drawing.FileSelected(added));
+        d.Drawing.StepCompleted();
+
+        var second = Assert.Single(d.All<BaseProductDefinition>(), p => p.Id != first.Id);
+        Assert.Equal(second.Id, Assert.Single(d.All<Arrangement>()).Settings.ProductDefinitionId);
     }
 
     [Fact]

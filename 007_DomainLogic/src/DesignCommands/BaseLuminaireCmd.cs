@@ -107,6 +107,10 @@ namespace DomainLogic.DesignCommands
                     {
                         props.ProductDefinitionId = definition.Id;
                     }
+                    else if (DefaultProperties is DesignCommands.Properties.AutoLayoutProps layoutProps)
+                    {
+                        layoutProps.ProductDefinitionId = definition.Id;
+                    }
                 });
 
                 OnStatusChanged(new DesignerCommandStatus("Luminaire created"));

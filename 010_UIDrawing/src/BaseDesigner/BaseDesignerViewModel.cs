@@ -795,9 +795,11 @@ namespace UIDrawing.BaseDesigner
             _eventAggregator.GetEvent<UICore.Events.SnapSettingsChangedEvent>().Subscribe(OnSnapChanged, _ => ShouldHandleAppEvents);
             _eventAggregator.GetEvent<UICore.Events.CreatePlaceholderEvent>().Subscribe(OnCreatePlaceholder, _ => ShouldHandleAppEvents);
             // The search is the active view while it is open, so a pick is taken by the designer
-            // whose command waits for it, or else by the one that adds picked products.
+            // whose command waits for it, or else by the one that adds picked products; that one
+            // also takes the replacements asked by the schedule, symbol properties and audit.
             _eventAggregator.GetEvent<UICore.Events.CloudIesSelectedEvent>().Subscribe(OnProductPicked,
-                f => f.Action == UICore.Events.ProductSearchAction.ProductAction.Add && (InputMode == InputMode.ProductSearch || AddsPickedProducts));
+                f => f.Action == UICore.Events.ProductSearchAction.ProductAction.Add ? InputMode == InputMode.ProductSearch || AddsPickedProducts
+                    : AddsPickedProducts && f.Action != UICore.Events.ProductSearchAction.ProductAction.Replace);
 
             // The exit hook is skipped when there is no WPF Application, as in tests, so nothing
             // stops the channel there.
@@ -831,10 +833,21 @@ namespace UIDrawing.BaseDesigner
         /// <summary>
         /// A product picked in the search answers the command's request for a photometric file, as
         /// the file dialog does; a search closed without a pick cancels the command. With no command
-        /// waiting, the pick is added to the project.
+        /// waiting, the pick is added to the project. A pick under ReplaceIes replaces the target
+        /// product; under PhotometryChange it replaces the named photometry, or the product where
+        /// none is named.
         /// </summary>
         private void OnProductPicked(UICore.Events.CloudIesFile file)
         {
+            if (file.Action != UICore.Events.ProductSearchAction.ProductAction.Add)
+            {
+                if (!file.Success) return;
+                if (file.Action == UICore.Events.ProductSearchAction.ProductAction.PhotometryChange && file.TargetPhotometryId.HasValue)
+                    DrawingState.ReplacePhotometryInstance(file.TargetProduct.GetValueOrDefault(), file.TargetPhotometryId.Value, PickedFiles(file));
+                else
+                    DrawingState.ReplaceProduct(file.TargetProduct.GetValueOrDefault(), PickedFiles(file));
+                return;
+            }
             if (InputMode != InputMode.ProductSearch)
             {
                 if (file.Success) DrawingState.AddProduct(PickedFiles(file));
@@ -848,7 +861,7 @@ namespace UIDrawing.BaseDesigner
             FileSelected(file.Filename, PickedFiles(file));
         }
 
-        /// <summary>True where a product picked while no command waits enters the project as a luminaire type.</summary>
+        /// <summary>True where a product picked while no command waits enters the project as a luminaire type (or replaces its target).</summary>
         private protected virtual bool AddsPickedProducts => false;
 
         /// <summary>The files of a product picked in the search: a .prodpkg is a package.</summary>
