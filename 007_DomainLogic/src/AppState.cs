@@ -426,10 +426,9 @@ namespace DomainLogic
                             var result = ByteArrayConverters.ToWarpAuthResult(msg.Payload);
                             Logger?.LogInformation("Auth Message: {Message}", result.Message);
                             Logger?.LogInformation("Auth Token: {HasToken}", !string.IsNullOrEmpty(result.Token));
-                            // The user id is parsed from Token here, while the AUTH_RESULT data
-                            // path parses UserId; a token that is not an integer only logs and
-                            // raises no event.
-                            if (int.TryParse(result.Token, out int userId))
+                            // The user id is parsed from UserId, as on the AUTH_RESULT data
+                            // path; one that is not an integer only logs and raises no event.
+                            if (int.TryParse(result.UserId, out int userId))
                             {
                                 OnVisualUserIdReceived?.Invoke(this, userId);
                             }
@@ -635,8 +634,8 @@ namespace DomainLogic
             UpdateBridge(null, new BridgeCommand()
             {
                 Label = "Request Authorization Info",
-                Command = WarpCommand.STATUS,
-                Target = WarpComponent.DESIGNER,
+                Command = WarpCommand.REQUESTDATA,
+                Target = WarpComponent.Bridge,
                 PayloadType = WarpPayloadType.AUTH_RESULT
             });
         }

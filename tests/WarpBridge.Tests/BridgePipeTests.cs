@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using DomainLogic;
+using Infrastructure.Persistance;
+using Microsoft.Extensions.Logging.Abstractions;
 using Turbolift;
 using Turbolift.WarpClasses;
 
@@ -5,7 +9,7 @@ namespace WarpBridge.Tests
 {
     /// <summary>
     /// The bridge with its own server pipes and the components' client pipes (Turbolift), in one
-    /// process. Nothing here signs in, so the bridge stays unauthorized throughout.
+    /// process. Nothing here signs in: the bridge stays unauthorized unless a test sets what sign-in sets.
     /// </summary>
     public sealed class BridgePipeTests : IDisposable
     {
@@ -80,6 +84,25 @@ namespace WarpBridge.Tests
 
             var relayed = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal("hello designer", (string)relayed.GetData());
+        }
+
+        [Fact]
+        public void Signed_in_the_bridge_tells_the_designer_who_signed_in()
+        {
+            // Behind the gate: what a sign-in with a licence sets (Validate_Authenticate_Authorize).
+            _bridge.Authorized = true;
+            _bridge.AuthResult = new WarpAuthResult { Status = AuthStatus.Authorized, UserId = "4711", LoggedIn = true };
+            var designer = new AppState(new InMemory(), NullLogger.Instance, false);
+            var userIds = new BlockingCollection<int>();
+            designer.OnVisualUserIdReceived += (_, id) => userIds.Add(id);
+            Task.Run(() => designer.StartPipes(_guid, wait: true)).Wait();
+            Assert.True(_bridge.WaitForClientConnection(WarpComponent.Designer));
+
+            // Asked (answered as data), and broadcast as the bridge's status (read as a command).
+            designer.RequestAuthorizationInfo();
+            Assert.True(userIds.TryTake(out var asked, TimeSpan.FromSeconds(10)) && asked == 4711);
+            _bridge.BroadcastBridgeStatus(_bridge.AuthResult);
+            Assert.True(userIds.TryTake(out var broadcast, TimeSpan.FromSeconds(10)) && broadcast == 4711);
         }
 
         public void Dispose()

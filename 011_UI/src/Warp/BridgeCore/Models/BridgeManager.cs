@@ -441,6 +441,9 @@ namespace Warp.BridgeCore.Models
                 SetConnected(command.Source, true);
             else if (command.Command is WarpCommand.CLOSEPIPE or WarpCommand.END)
                 SetConnected(command.Source, false);
+            // A component's STATUS (the designer's open and close) comes relayed as a command: read as data.
+            else if (command.Command is WarpCommand.STATUS)
+                OnReceiveData((object)command.GetData(), new ReceiveDataEventArgs(command.Source, command.PayloadType.GetValueOrDefault()));
         }
 
         private bool Is(WarpComponent component)
