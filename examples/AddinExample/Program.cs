@@ -40,7 +40,8 @@ foreach (var scene in exported.SceneDefinitions)
     Console.WriteLine($"   scene '{scene.Name}': " + string.Join(", ", scene.IncludedLuminaireDefinitionSettings.Keys.Select(g => exportedLabels.TryGetValue(g, out var label) ? label : "unresolved")));
 
 // The Visual Lighting button's first click makes the window's services and view models (AddinShell.Open
-// then shows the window). Signing in starts the bridge, which is not installed here.
+// then shows the window). Signing in asks for WPF's dispatcher before it starts the bridge; WPF
+// (WindowsBase) is not loaded here, so no bridge starts and the add-in stays signed out.
 var shell = VisualRevitAddin.Host.GetService<VisualRevitAddin.AddinShell>();
 PrintShell("Visual Lighting window made (not shown)");
 await shell.Account.LogInAsync();

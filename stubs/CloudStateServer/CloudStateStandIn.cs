@@ -2,8 +2,6 @@
 // client, SOAP 1.1, namespace http://tempuri.org/). It answers on this machine only and keeps what
 // it is sent: application sessions, errors, logs, uploaded photometric files and project
 // schedules. Calls it does not serve (content and licence-file transfer) get a SOAP fault.
-// It also stands in for the activation (licence) server that AzureHelper posts to after sign-in
-// (/Services/Auth/...): every activation is refused with 403, so no licence check is passed.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -33,7 +31,6 @@ public sealed class CloudStateStandIn : IDisposable
     public ConcurrentQueue<ServiceCall> Logs { get; } = new();
     public ConcurrentQueue<ServiceCall> Projects { get; } = new();
     public ConcurrentQueue<ServiceCall> Uploads { get; } = new();
-    public ConcurrentQueue<ServiceCall> Activations { get; } = new();
 
     /// <summary>Listens on http://127.0.0.1:{port}/ (the client's address is .../Service.asmx).</summary>
     public CloudStateStandIn(int port)
@@ -69,12 +66,6 @@ public sealed class CloudStateStandIn : IDisposable
 
     private void Handle(HttpListenerContext context)
     {
-        if (context.Request.Url?.AbsolutePath.StartsWith("/Services/Auth/", StringComparison.OrdinalIgnoreCase) == true)
-        {
-            Refuse(context);
-            return;
-        }
-
         string reply;
         int status = 200;
         try
@@ -97,18 +88,6 @@ public sealed class CloudStateStandIn : IDisposable
         var bytes = Encoding.UTF8.GetBytes(reply);
         context.Response.StatusCode = status;
         context.Response.ContentType = "text/xml; charset=utf-8";
-        context.Response.ContentLength64 = bytes.Length;
-        context.Response.OutputStream.Write(bytes);
-        context.Response.Close();
-    }
-
-    /// <summary>The activation stand-in: always 403, with the error body the client reads.</summary>
-    private void Refuse(HttpListenerContext context)
-    {
-        Activations.Enqueue(new ServiceCall("Activate", new Dictionary<string, string>(), DateTime.Now));
-        var bytes = Encoding.UTF8.GetBytes("{\"StatusCode\":403,\"Message\":\"Activation is not available: no licence is granted by the stand-in.\"}");
-        context.Response.StatusCode = 403;
-        context.Response.ContentType = "application/json";
         context.Response.ContentLength64 = bytes.Length;
         context.Response.OutputStream.Write(bytes);
         context.Response.Close();

@@ -49,10 +49,7 @@ namespace UICore.Auth
                     TenantName = "examplelogin";
                     break;
             }
-            // The activation server cannot be had: VISUAL_ACTIVATION_URL points the client at the
-            // stand-in on this machine (stubs/CloudStateServer), which refuses every activation.
-            ActivationUrl = Environment.GetEnvironmentVariable("VISUAL_ACTIVATION_URL")
-                ?? $"https://www{env}.activation-service.example/Services/Auth/VisualLighting3Beta.ashx";
+            ActivationUrl = $"https://www{env}.activation-service.example/Services/Auth/VisualLighting3Beta.ashx";
 
             // Tenant drives the scope, redirect host and authority, so changing TenantName changes
             // all of them together.
