@@ -129,6 +129,22 @@ public class DesignerFlowTests
     }
 
     [Fact]
+    public void The_auto_layout_lays_out_the_product_clicked_in_the_list()
+    {
+        var d = new Designer();
+        d.Run("createroomrectangular", null, (0, 0), (30, 20));
+        var room = Assert.Single(d.All<UserRegion>());
+        var clicked = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+
+        // The luminaires panel's click after "Auto Layout" (LuminairesViewModel.ProductSelected).
+        d.Select(room.Id);
+        var layout = d.Run("autolayout", new Dictionary<string, object> { ["luminaire"] = clicked.Id });
+        Assert.True(layout.Success, layout.Status);
+        Assert.Equal(clicked.Id, Assert.Single(d.All<Arrangement>()).Settings.ProductDefinitionId);
+    }
+
+    [Fact]
     public void Erase_removes_the_selection_and_explode_frees_an_arrangements_luminaires()
     {
         var d = new Designer();

@@ -50,12 +50,16 @@ namespace DomainLogic.DesignCommands
                 // Only a boxed Guid is accepted. A string id is ignored silently.
                 if (definitionId is not Guid) return;
                 var id = (Guid)definitionId;
-                // The definition changes only when DefaultProperties are PlaceLuminaireProps, so
-                // the stored id and the definition stay in step.
+                // Placement loads the definition here; the auto layout loads it from its sheet's
+                // id when it runs.
                 if (DefaultProperties is DesignCommands.Properties.PlaceLuminaireProps prop)
                 {
                     prop.ProductDefinitionId = id;
                     definition = project.GetEntity<BaseProductDefinition>(prop.ProductDefinitionId);
+                }
+                else if (DefaultProperties is DesignCommands.Properties.AutoLayoutProps layoutProps)
+                {
+                    layoutProps.ProductDefinitionId = id;
                 }
             }
         }
