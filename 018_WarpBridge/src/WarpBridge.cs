@@ -1125,6 +1125,7 @@ namespace WarpBridge
                     // AuthResult is replaced only on success. After a failed licence check it
                     // keeps whatever was last assigned to it.
                     AuthResult = MapToAuthResult(LicenseResult);
+                    BroadcastBridgeStatus(AuthResult);
                 }
 
                 if (!Authorized) {
