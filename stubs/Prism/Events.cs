@@ -121,13 +121,13 @@ public abstract class EventBase
         lock (subscriptions) return subscriptions.Any(s => s.Action.Matches(action));
     }
 
-    /// <summary>Calls every live subscriber whose filter passes, on the thread it asked for; dead weak ones are dropped.</summary>
+    /// <summary>Calls every live subscriber whose filter passes, newest first as Prism does, on the thread it asked for; dead weak ones are dropped.</summary>
     protected void InternalPublish(object[] args)
     {
         List<(Delegate action, Delegate filter, ThreadOption option)> live = new();
         lock (subscriptions)
         {
-            foreach (var s in subscriptions.ToList())
+            foreach (var s in Enumerable.Reverse(subscriptions).ToList())
             {
                 var action = s.Action.Target;
                 var filter = s.Filter?.Target;

@@ -272,7 +272,7 @@ namespace UIToolbars.SymbolProperties
                     {
                         _eventAggregator.GetEvent<OpenProductSearchEvent>().Publish(new ProductSearchAction
                         {
-                            Action = ProductSearchAction.ProductAction.PhotometryChange,
+                            Action = ProductSearchAction.ProductAction.Replace,
                             TargetProduct = capturedProductId,
                             TargetPhotometryId = capturedPhotometryId,
                             TargetIsSubProduct = targetIsSubProduct

@@ -796,7 +796,8 @@ namespace UIDrawing.BaseDesigner
             _eventAggregator.GetEvent<UICore.Events.CreatePlaceholderEvent>().Subscribe(OnCreatePlaceholder, _ => ShouldHandleAppEvents);
             // The search is the active view while it is open, so a pick is taken by the designer
             // whose command waits for it, or else by the one that adds picked products; that one
-            // also takes the replacements asked by the schedule, symbol properties and audit.
+            // also takes the replacements asked by the schedule and audit (the symbol designer's
+            // top row and right panel ask theirs under Replace, which the symbol designer takes).
             _eventAggregator.GetEvent<UICore.Events.CloudIesSelectedEvent>().Subscribe(OnProductPicked,
                 f => f.Action == UICore.Events.ProductSearchAction.ProductAction.Add ? InputMode == InputMode.ProductSearch || AddsPickedProducts
                     : AddsPickedProducts && f.Action != UICore.Events.ProductSearchAction.ProductAction.Replace);
