@@ -367,11 +367,11 @@ namespace Warp.BridgeCore.Models
         public void SendWarpDocument(WarpComponent target, WarpRevitDocument document) =>
             connection?.SendData(document, target);
 
-        /// <summary>Sends the document to the bridge; false when no bridge is connected.</summary>
+        /// <summary>Sends the document to the designer through the bridge; false when no bridge is connected.</summary>
         public bool SendWarpRevitDocument(WarpRevitDocument document)
         {
             if (!IsBridgeConnected) return false;
-            SendWarpDocument(WarpComponent.BRIDGE, document);
+            SendWarpDocument(WarpComponent.DESIGNER, document);
             return true;
         }
 
