@@ -87,6 +87,26 @@ namespace WarpBridge.Tests
         }
 
         [Fact]
+        public async Task Return_to_Revit_hands_the_designers_document_to_revit()
+        {
+            // Behind the gate: what a sign-in with a licence sets.
+            _bridge.Authorized = true;
+            var revit = Connect(WarpComponent.Revit);
+            var returned = new TaskCompletionSource<WarpDesignerDocument>(TaskCreationOptions.RunContinuationsAsynchronously);
+            revit.ReceiveData += (data, _) => { if (data is WarpDesignerDocument document) returned.TrySetResult(document); };
+            var designer = new AppState(new InMemory(), NullLogger.Instance, false);
+            await Task.Run(() => designer.StartPipes(_guid, wait: true));
+            Assert.True(_bridge.WaitForClientConnection(WarpComponent.Designer));
+            designer.drawingState.StartCommand("createroomrectangular");
+            foreach (var (x, y) in new[] { (0, 0), (20, 10) })
+                designer.drawingState.PointSelected(new(new(x, y, 0), new(x, y, 100), new(0, 0, -1), [], 100));
+
+            // What "Return to Revit" runs before it closes the designer.
+            designer.drawingState.StartCommand("sendtobridge");
+            Assert.NotEmpty((await returned.Task.WaitAsync(TimeSpan.FromSeconds(10))).Regions);
+        }
+
+        [Fact]
         public void Signed_in_the_bridge_tells_the_designer_who_signed_in()
         {
             // Behind the gate: what a sign-in with a licence sets (Validate_Authenticate_Authorize).

@@ -51,10 +51,10 @@ namespace DomainLogic.DesignCommands
             // here.
             OnUpdateBridge(new BridgeCommand()
             {
-                Command = WarpCommand.SaveWarpDocument,
+                Command = WarpCommand.WARPDATA,
                 Data = document,
                 Label = DisplayName,
-                Target = WarpComponent.Warp
+                Target = WarpComponent.Revit
             });
 
             OnEnded(new DesignerCommandResult() { Status = "Warp Designer Document sent", Success = true });
