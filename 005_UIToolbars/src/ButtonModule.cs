@@ -16,17 +16,21 @@ public class ButtonModule : IModule
     private Audits.ScheduleAuditService? scheduleAudits;
     private Audit.AuditViewModel? audits;
     private ProductSearch.Main.ProductMainViewModel? productSearch;
+    private ProductSearch.SearchPanel.WebSearchViewModel? webResults;
+    private ProductSearch.Local.LocalSearchViewModel? localResults;
 
     /// <summary>
     /// Starts the schedule audits, so the audit counts are current before any schedule is opened;
     /// the audit list, whose counts show the (at first hidden) Audit tab; and the product search,
-    /// which opens ProductMain on OpenProductSearchEvent.
+    /// which opens ProductMain on OpenProductSearchEvent, and its result panes, which hear it too.
     /// </summary>
     public void OnInitialized(IContainerProvider containerProvider)
     {
         scheduleAudits = containerProvider.Resolve<Audits.ScheduleAuditService>();
         audits = containerProvider.Resolve<Audit.AuditViewModel>();
         productSearch = containerProvider.Resolve<ProductSearch.Main.ProductMainViewModel>();
+        webResults = containerProvider.Resolve<ProductSearch.SearchPanel.WebSearchViewModel>();
+        localResults = containerProvider.Resolve<ProductSearch.Local.LocalSearchViewModel>();
     }
 
     public void RegisterTypes(IContainerRegistry containerRegistry)
@@ -77,7 +81,9 @@ public class ButtonModule : IModule
         containerRegistry.RegisterForNavigation<ProductSearch.BrandBrowse, ProductSearch.Brands.BrandBrowseViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.JustBrands, ProductSearch.Brands.JustBrandsViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.LocalFolders, ProductSearch.Local.LocalFolderViewModel>();
+        containerRegistry.RegisterSingleton<ProductSearch.SearchPanel.WebSearchViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.WebSearchGrid, ProductSearch.SearchPanel.WebSearchViewModel>();
+        containerRegistry.RegisterSingleton<ProductSearch.Local.LocalSearchViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.LocalSearchGrid, ProductSearch.Local.LocalSearchViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.WebSearchPanel, ProductSearch.SearchPanel.WebSearchPanelViewModel>();
         containerRegistry.RegisterForNavigation<ProductSearch.ForYouView, ProductSearch.SearchPanel.WebSearchPanelViewModel>();
