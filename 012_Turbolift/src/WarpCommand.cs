@@ -63,7 +63,6 @@ namespace Turbolift
     StopRequested = CANCELOPERATION,
     OpenArchive = OPENPROJECT,
     SaveArchive = SAVEPROJECT,
-    SaveWarpDocument = UPDATEPROJECT,
     PreprocessedData = PREPROCESS,
     CreateEngineInput = CALCULATEDATA,
     SendWarpDesignerDocument = CALCULATE

@@ -16,7 +16,6 @@ namespace Turbolift
     Bridge = BRIDGE,
     WarpBridge = BRIDGE,
     DesignerBridge = BRIDGE,
-    Warp = BRIDGE,
     Viewer = VIEWER,
     Designer = DESIGNER,
     VISUAL = DESIGNER,
