@@ -275,7 +275,6 @@ namespace Display.IO.Tools
             SelmeVex.Math.Vector3* vectorPtr1;
             SelmeVex.Math.Vector3* vectorPtr2;
             SelmeVex.Math.Vector3* vectorPtr3;
-            double scaleValue;
 
             writer.WriteStartElement(name);
             vectorPtr1 = Module1.uno(plane);
@@ -284,10 +283,9 @@ namespace Display.IO.Tools
             xml_Vector3.To_XML_Element(writer, "Direction_X", vectorPtr2);
             vectorPtr3 = Module1.unn(plane);
             xml_Vector3.To_XML_Element(writer, "Direction_Y", vectorPtr3);
-            // The element form writes only the first double of the scale as one number;
-            // From_XML_Element reads that back as a uniform scale.
-            scaleValue = *(double*)Module1.unp(plane);
-            xml_Double.To_XML_Element(writer, "Scale", scaleValue);
+            // The element form writes the scale as a full X/Y/Z vector;
+            // From_XML_Element recognises it by its X child.
+            xml_Vector3.To_XML_Element(writer, "Scale", Module1.unp(plane));
             writer.WriteEndElement();
         }
 
@@ -305,7 +303,7 @@ namespace Display.IO.Tools
             xml_Vector3.To_XML_Attribute(writer, "Direction_X", vectorPtr2);
             vectorPtr3 = Module1.unn(plane);
             xml_Vector3.To_XML_Attribute(writer, "Direction_Y", vectorPtr3);
-            // The attribute form writes the scale as a full X/Y/Z vector, unlike the element form.
+            // The attribute form writes the scale as a full X/Y/Z vector, as the element form does.
             vectorPtr4 = Module1.unp(plane);
             xml_Vector3.To_XML_Attribute(writer, "Scale", vectorPtr4);
             writer.WriteEndElement();
@@ -322,9 +320,9 @@ namespace Display.IO.Tools
             double scaleValue;
             Plane result;
 
-            // It always looks up a child called "Plane", whatever name is passed; a missing child
+            // It looks up the child with the given name; a missing child
             // makes node null and the reads below throw.
-            node = xmlNode.SelectSingleNode("Plane");
+            node = xmlNode.SelectSingleNode(name);
             origin = xml_Vector3.From_XML_Element(node, "Origin");
             dirX = xml_Vector3.From_XML_Element(node, "Direction_X");
             dirY = xml_Vector3.From_XML_Element(node, "Direction_Y");
