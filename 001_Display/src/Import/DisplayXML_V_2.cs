@@ -465,10 +465,10 @@ namespace Display.Import
                     if (fileNameNode != null)
                     {
                         string pixelDataFileName = fileNameNode.InnerText;
-                        // This cuts at the first dot anywhere in the path, not at the extension.
-                        // For example, "plan.v2.xml" gives "plan", and "C:\a.b\plan.xml" gives
-                        // "C:\a".
-                        int idx = fileName.IndexOf('.');
+                        // This cuts off only the extension of the file name. For example,
+                        // "plan.v2.xml" gives "plan.v2", and "C:\a.b\plan.xml" gives
+                        // "C:\a.b\plan".
+                        int idx = fileName.Length - Path.GetExtension(fileName).Length;
                         string? ext = null;
                         string shortFileName;
                         if (idx != -1)
@@ -785,7 +785,7 @@ namespace Display.Import
                     string pixelDataFileName = node.SelectSingleNode("FileName").InnerText;
                     // The stem is derived the same way as for image symbols, so texture files
                     // follow the same naming rule beside the drawing.
-                    int idx = fileName.IndexOf('.');
+                    int idx = fileName.Length - Path.GetExtension(fileName).Length;
                     string? ext = null;
                     string shortFileName;
                     if (idx != -1)
