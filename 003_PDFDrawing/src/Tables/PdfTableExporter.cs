@@ -50,6 +50,10 @@ public sealed class PdfTableExporter
 
         Section section = document.AddSection();
         section.PageSetup.PageFormat = MapPageFormat(settings.PageSize);
+        // The exact page dimensions follow settings.PageSize, in portrait order, as ResolvePageWidth assumes.
+        XSize pageSize = PdfSharp.PageSizeConverter.ToSize(settings.PageSize);
+        section.PageSetup.PageWidth = Unit.FromPoint(Math.Min(pageSize.Width, pageSize.Height));
+        section.PageSetup.PageHeight = Unit.FromPoint(Math.Max(pageSize.Width, pageSize.Height));
         section.PageSetup.Orientation = settings.Orientation == PdfSharp.PageOrientation.Landscape
             ? Orientation.Landscape
             : Orientation.Portrait;

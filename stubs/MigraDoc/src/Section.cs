@@ -30,6 +30,9 @@ public class PageSetup
 {
     public PageFormat PageFormat { get; set; } = PageFormat.A4;
     public Orientation Orientation { get; set; } = Orientation.Portrait;
+    /// <summary>Exact page size in portrait order; when both are set it overrides PageFormat.</summary>
+    public Unit PageWidth { get; set; }
+    public Unit PageHeight { get; set; }
     public Unit TopMargin { get; set; } = Unit.FromMillimeter(25);
     public Unit BottomMargin { get; set; } = Unit.FromMillimeter(20);
     public Unit LeftMargin { get; set; } = Unit.FromMillimeter(25);

@@ -60,7 +60,9 @@ public class PdfDocumentRenderer
 
     private static XSize PageSize(PageSetup setup)
     {
-        XSize size = setup.PageFormat == PageFormat.P11x17
+        XSize size = setup.PageWidth.Point > 0 && setup.PageHeight.Point > 0
+            ? new XSize(setup.PageWidth.Point, setup.PageHeight.Point)
+            : setup.PageFormat == PageFormat.P11x17
             ? new XSize(11 * 72, 17 * 72)
             : PdfSharp.PageSizeConverter.ToSize(Enum.Parse<PdfSharp.PageSize>(setup.PageFormat.ToString()));
         double wide = Math.Max(size.Width, size.Height);
