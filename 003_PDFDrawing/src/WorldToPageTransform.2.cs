@@ -42,12 +42,12 @@ namespace PDFDrawing
             var worldH = worldBounds.IsValid ? worldBounds.Length : 0.0;
 
             // An invalid or zero-area box skips fitting. World units then map 1:1 to points, and
-            // world 0,0 maps to margin,margin, so the page result is pageY = margin − worldY.
+            // world 0,0 maps to the bottom-left margin corner, so pageY = pageH − margin − worldY.
             if (worldW <= 0 || worldH <= 0)
             {
                 _scale = 1.0;
                 _offsetX = marginPt;
-                _offsetY = marginPt;
+                _offsetY = pageH - marginPt;
                 return;
             }
 
