@@ -89,7 +89,7 @@ namespace ProductSelection
 
                 if (parts.Length >= 3 && int.TryParse(parts[2].Trim(), out int quantity))
                 {
-                    var cleanCatalog = parts[1].Split(' ')[0].Trim();
+                    var cleanCatalog = parts[1].Trim().Split(' ')[0].Trim();
                     data.Add((parts[0].Trim(), cleanCatalog, quantity));
                 }
             }
