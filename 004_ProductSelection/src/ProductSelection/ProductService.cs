@@ -8,8 +8,7 @@ using ProductSelection.Models;
 namespace ProductSelection
 {
     /// <summary>
-    /// Wraps the generated SOAP client. Each public call returns a Result, not an exception, except
-    /// where a catch covers only WebException, in which case other failures still reach the caller.
+    /// Wraps the generated SOAP client. Each public call returns a Result, not an exception.
     /// </summary>
     public class ProductService
     {
@@ -236,7 +235,7 @@ namespace ProductSelection
 
                 return Result<byte[]>.Failure("Error getting IES file data", new Exception("No file data returned"));
             }
-            catch (WebException ex)
+            catch (Exception ex)
             {
                 return Result<byte[]>.Failure("Error getting IES file data", ex);
             }
@@ -261,8 +260,7 @@ namespace ProductSelection
                     }
 
                     // Attributes is read with no null check, so a response that has a blob but no
-                    // attribute array throws. That exception is not a WebException, so it escapes
-                    // this method.
+                    // attribute array throws. The catch below reports that as a failure.
                     var revit = res.Attributes.FirstOrDefault(x => x.Name == "BIMModelURL");
                     if (revit != null)
                     {
@@ -291,7 +289,7 @@ namespace ProductSelection
 
                 return Result<ProductResult>.Failure("Error getting IES file data", new Exception("No file data returned"));
             }
-            catch (WebException ex)
+            catch (Exception ex)
             {
                 return Result<ProductResult>.Failure("Error getting IES file data", ex);
             }
