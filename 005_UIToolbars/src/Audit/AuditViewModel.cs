@@ -412,9 +412,9 @@ class AuditViewModel : BindableNaviableBase
 
         foreach (var pi in unaffected)
         {
-            // Cleared against the previous set, so only arrangement members flagged before are
-            // reset.
-            ApplyAuditWarning(pi, warning: false, markedLuminaires, inArrangements, allArrangements, change);
+            // Cleared against the previous set minus the current one, so only arrangement members
+            // flagged before and no longer audited are reset.
+            ApplyAuditWarning(pi, warning: false, new HashSet<Guid>(markedLuminaires.Except(toMark)), inArrangements, allArrangements, change);
         }
 
         if (change.HasChanges)
