@@ -646,7 +646,7 @@ namespace UIToolbars.CameraPane
                 {
                     IsOrthographic = false;
                 }
-                AllowOrbit = !(bool)state.IsPlan;
+                AllowOrbit = !(bool)state.IsPlan && state.IsRCP != true;
                 RaisePropertyChanged(nameof(AllowOrbit));
                 RaisePropertyChanged(nameof(ShowViewLocked));
             }
