@@ -12,11 +12,13 @@ namespace UIToolbars.GridSchedule
     public partial class GridScheduleView : UserControl
     {
         private bool _exportPopupJustClosed;
+        private Window? _hostWindow;
 
         public GridScheduleView()
         {
             InitializeComponent();
             Loaded += GridScheduleView_Loaded;
+            Unloaded += GridScheduleView_Unloaded;
         }
 
         private void GridScheduleView_Loaded(object sender, RoutedEventArgs e)
@@ -24,14 +26,24 @@ namespace UIToolbars.GridSchedule
             Window win = Window.GetWindow(this);
             if (win != null)
             {
+                win.KeyDown -= Window_PreviewKeyDown;
                 win.KeyDown += Window_PreviewKeyDown;
+                _hostWindow = win;
+            }
+        }
+
+        private void GridScheduleView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (_hostWindow != null)
+            {
+                _hostWindow.KeyDown -= Window_PreviewKeyDown;
+                _hostWindow = null;
             }
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // The window handler is never removed, so key presses are ignored while this view is
-            // unloaded.
+            // Key presses are ignored while this view is unloaded.
             if (IsLoaded)
             {
                 if (DataContext is GridScheduleViewModel viewModel)
