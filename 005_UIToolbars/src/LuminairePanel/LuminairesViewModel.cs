@@ -444,6 +444,14 @@ namespace UIToolbars.LuminairePanel
 
     var result = await client.GetFuzzyCatalogSearchResults(searchText, 50);
 
+    if (Search != searchText)
+    {
+        // a newer search owns the results; clear loading only if it sends no request
+        if (!(Search?.Length >= 3))
+            IsLoading = false;
+        return;
+    }
+
     IsLoading = false;
 
     if (result.IsSuccess && result.Data is not null)
