@@ -19,6 +19,7 @@ public partial class MaterialScheduleView : UserControl
     {
         InitializeComponent();
         Loaded += MaterialScheduleView_Loaded;
+        Unloaded += MaterialScheduleView_Unloaded;
         DataContextChanged += MaterialScheduleView_DataContextChanged;
 
         // Wire up Scroll to selected
@@ -43,7 +44,17 @@ public partial class MaterialScheduleView : UserControl
         var window = Window.GetWindow(this);
         // Attached to the window's bubbling KeyDown, so keys already handled by a focused control
         // never reach the view model.
+        if (_keyWindow != null) _keyWindow.KeyDown -= Window_PreviewKeyDown;
+        _keyWindow = window;
         if (window != null) window.KeyDown += Window_PreviewKeyDown;
+    }
+
+    private Window? _keyWindow;
+
+    private void MaterialScheduleView_Unloaded(object sender, RoutedEventArgs e)
+    {
+        if (_keyWindow != null) _keyWindow.KeyDown -= Window_PreviewKeyDown;
+        _keyWindow = null;
     }
 
     private void Window_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
