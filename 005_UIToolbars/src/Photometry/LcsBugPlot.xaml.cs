@@ -257,9 +257,9 @@ public partial class LcsBugPlot : UserControl, INotifyPropertyChanged
                 continue;
             }
 
-            // The sine is taken at the lower edge v1. A band starting at 0 gives a sine of 0 and
-            // adds nothing. A v1 above 180 gives a negative sine and is skipped.
-            var sinTheta = Math.Sin(v1 * degToRad);
+            // The sine is taken at the band midpoint, so a band starting at 0 still adds its
+            // share. A midpoint above 180 gives a negative sine and is skipped.
+            var sinTheta = Math.Sin((v1 + v2) / 2.0 * degToRad);
             if (sinTheta <= 0)
             {
                 continue;
@@ -321,7 +321,7 @@ public partial class LcsBugPlot : UserControl, INotifyPropertyChanged
                 }
 
                 // This is candela times the solid-angle element dθ·dφ·sinθ. For example, 100 cd
-                // over a 10°×10° cell at v1 = 30 gives 100 · 0.1745 · 0.1745 · 0.5 ≈ 1.52 lm.
+                // over a 10°×10° cell with a midpoint of 30 gives 100 · 0.1745 · 0.1745 · 0.5 ≈ 1.52 lm.
                 var lumens = candelas[hIndex, i] * dOmega * dpsiRad * sinTheta;
                 if (!double.IsFinite(lumens) || lumens <= 0)
                 {
