@@ -75,7 +75,7 @@ namespace UIToolbars.ProductSearch.Filter
                 // Matching is case-sensitive, so "in" or "ft" in lower case falls to the
                 // remainder.
                 WebFilterValue[] ins = options.Where(x => x.Name.Contains("IN")).OrderBy(x => x.Name, new CompoundStringCompare()).ToArray();
-                WebFilterValue[] mms = options.Where(x => x.Name.Contains("x")).OrderBy(x => x.Name, new CompoundStringCompare()).ToArray();
+                WebFilterValue[] mms = options.Where(x => !x.Name.Contains("IN") && x.Name.Contains("x")).OrderBy(x => x.Name, new CompoundStringCompare()).ToArray();
                 WebFilterValue[] fts = options.Where(x => x.Name.Contains("FT")).OrderBy(x => x.Name, new CompoundStringCompare()).ToArray();
                 WebFilterValue[] others = options.Except(ins).Except(mms).Except(fts).ToArray();
 
