@@ -1030,8 +1030,8 @@ internal class ProductFilterViewModel : BindableNaviableBase
 
         if (result.IsSuccess && result.Data != null)
         {
-            // Results are appended, not replaced, so successive refinements accumulate rows until
-            // another panel item is selected.
+            // Results replace the rows of the previous refinement.
+            SearchResult.Clear();
             SearchResult.AddRange(result.Data.Select(x => new SearchResultItem
             {
                 Id = x.Id,
