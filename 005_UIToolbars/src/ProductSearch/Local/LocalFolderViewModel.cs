@@ -206,7 +206,7 @@ namespace UIToolbars.ProductSearch.Local
             {
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime
             };
-            _fileWatcher.Changed += OnIesFileCreated;
+            _fileWatcher.Created += OnIesFileCreated;
             _fileWatcher.Renamed += OnIesFileCreated;
             _fileWatcher.EnableRaisingEvents = true;
         }
@@ -290,9 +290,10 @@ namespace UIToolbars.ProductSearch.Local
 
                         // Keep directory selection summary/panel data current for imported files.
                         CreatePanelData([directory], ShowZeros: false);
-                        if (PanelData.Count > 0)
+                        var match = PanelData.FirstOrDefault(x => x.Path == directory);
+                        if (match is not null)
                         {
-                            PanelItemSelected(PanelData.Last());
+                            PanelItemSelected(match);
                         }
                     }
                 }
