@@ -75,9 +75,8 @@ namespace UIToolbars.ProductSearch.Local
 			timer = new Timer(10000);
 			timer.Elapsed += Timer_Elapsed;
 
-			// ProductSearchEvent is subscribed here and again through ListenForEvents(true). Prism
-			// keys subscriptions by delegate, so one Unsubscribe(HandleEvent) may leave the other
-			// in place.
+			// ProductSearchEvent is subscribed here, and ListenForEvents(true) subscribes only when
+			// HandleEvent is not already subscribed, so one Unsubscribe(HandleEvent) removes it.
 			this.eventAggregator.GetEvent<ProductSearchEvent>().Subscribe(HandleEvent);
 			eventAggregator.GetEvent<OpenProductSearchEvent>().Subscribe(Open);
 			ListenForEvents(true);
@@ -88,7 +87,10 @@ namespace UIToolbars.ProductSearch.Local
 		{
 			if (listen)
 			{
-				eventAggregator.GetEvent<ProductSearchEvent>().Subscribe(HandleEvent);
+				if (!eventAggregator.GetEvent<ProductSearchEvent>().Contains(HandleEvent))
+				{
+					eventAggregator.GetEvent<ProductSearchEvent>().Subscribe(HandleEvent);
+				}
 			}
 			else
 			{
