@@ -186,8 +186,9 @@ namespace UIToolbars.ProductSearch.SearchPanel
             // No groups: nothing to animate, flip IsLoading and return.
             if (groups.Length == 0)
             {
-                TotalResultCount = items.Length;
-                FilteredResultCount = items.Length;
+                AvailableFilters.Clear();
+                GroupedFilters.Clear();
+                ApplyAndNotify();
                 IsLoading = false;
                 return;
             }
@@ -345,7 +346,8 @@ namespace UIToolbars.ProductSearch.SearchPanel
                 // The filter runs off the UI thread, but the results are applied after the await,
                 // back on the caller's context. A newer toggle cancels this one, so only the
                 // latest selection's results get published.
-                var (results, totalUnfiltered) = await Task.Run(() => ApplyOptionGroupClientFilters(), ct);
+                var selected = AvailableFilters.Where(f => f.IsSelected).ToList();
+                var (results, totalUnfiltered) = await Task.Run(() => ApplyOptionGroupClientFilters(selected), ct);
                 // The token may be cancelled after Task.Run has already finished. This check stops
                 // stale results from overwriting newer ones.
                 if (ct.IsCancellationRequested) return;
@@ -407,13 +409,14 @@ namespace UIToolbars.ProductSearch.SearchPanel
 
         // AND logic across groups (different types must ALL match),
         // OR logic within a group (values of the same type are alternatives).
-        private (List<SearchResultItem> results, int totalUnfiltered) ApplyOptionGroupClientFilters()
+        private (List<SearchResultItem> results, int totalUnfiltered) ApplyOptionGroupClientFilters() =>
+            ApplyOptionGroupClientFilters(AvailableFilters.Where(f => f.IsSelected).ToList());
+
+        private (List<SearchResultItem> results, int totalUnfiltered) ApplyOptionGroupClientFilters(List<CatalogFilterToken> selectedTokens)
         {
             // Before InitializeFromOptionGroups has run, this yields no results and a total of 0.
             if (allItems == null)
                 return (new List<SearchResultItem>(), 0);
-
-            var selectedTokens = AvailableFilters.Where(f => f.IsSelected).ToList();
 
             IEnumerable<SearchResult> filtered = allItems;
             if (selectedTokens.Count > 0)
