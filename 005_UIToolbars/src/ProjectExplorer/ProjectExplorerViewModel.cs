@@ -104,10 +104,10 @@ public class ExplorerInfo : BindableBase {
 		foreach (var child in Children) {
 			if (child.Search(s)) {
 
-				if (!Visible) {
+				if (!Visible)
 					Visible = true;
+				if (!string.IsNullOrEmpty(s))
 					Expanded = true;
-				}
 			}
 		}
 		return Visible;
@@ -289,7 +289,13 @@ public class ExplorerInfoCategory : ExplorerInfoGuid {
 		// is kept.
 		get => Displayed ? calcSetting : CombinedSetting.Hidden;
 		set {
-			calcSetting = value;
+			if (value == CombinedSetting.Hidden)
+				SetProperty(ref displayed, false, nameof(Displayed));
+			else {
+				calcSetting = value;
+				if (value.HasValue)
+					SetProperty(ref displayed, true, nameof(Displayed));
+			}
 			// Hidden sends displayed=false to the model; every other mode sends displayed=true.
 			// Nothing is sent while Id is null.
 			if (Id != null && value.HasValue) {
