@@ -363,9 +363,9 @@ internal class PropertyController
     /// </summary>
     private static bool IsInitOnlyProperty(PropertyDescriptor propDesc)
     {
-        // Lookup by name alone can throw AmbiguousMatchException when a derived type hides the
-        // property with new.
-        var setMethod = propDesc.ComponentType.GetProperty(propDesc.Name)?.SetMethod;
+        // Lookup by name and property type, so a property hidden with new resolves to the most
+        // derived declaration.
+        var setMethod = propDesc.ComponentType.GetProperty(propDesc.Name, propDesc.PropertyType)?.SetMethod;
         if (setMethod == null) return false;
 
         return setMethod.ReturnParameter.GetRequiredCustomModifiers()
