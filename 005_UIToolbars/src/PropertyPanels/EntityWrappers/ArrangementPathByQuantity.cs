@@ -97,13 +97,11 @@ namespace UIToolbars.PropertyPanels.EntityWrappers
         [Category("Arrangement")]
         public ArrangementMode Mode
         {
-            // The getter returns a constant, not the current layout, so the displayed type never
-            // reflects the stored setting.
-            get => ArrangementMode.Rectangle;
+            // This wrapper always represents a path-by-quantity layout, which maps to Linear.
+            get => ArrangementMode.Linear;
             set
             {
-                // Linear selects PathByQuantity and every other value selects PathBySpacing, so
-                // even re-choosing the displayed value switches this arrangement to spacing.
+                // Linear selects PathByQuantity and every other value selects PathBySpacing.
                 LayoutKind selectedLayout = value == ArrangementMode.Linear
                     ? LayoutKind.PathByQuantity
                     : LayoutKind.PathBySpacing;
