@@ -97,10 +97,10 @@ namespace UIToolbars.PropertyPanels.EntityWrappers
         [Category("Arrangement")]
         public ArrangementMode Mode
         {
-            // The getter is constant Linear, and the setter maps Rectangle to spacing and Linear
-            // to quantity, the reverse of the path-by-quantity wrapper; choosing the displayed
-            // Linear value switches to PathByQuantity.
-            get => ArrangementMode.Linear;
+            // This wrapper always represents a path-by-spacing layout, which maps to Rectangle.
+            // The setter maps Rectangle to spacing and Linear to quantity, matching the
+            // path-by-quantity wrapper; choosing the displayed Rectangle value keeps PathBySpacing.
+            get => ArrangementMode.Rectangle;
             set
             {
                 LayoutKind selectedLayout = value == ArrangementMode.Rectangle
