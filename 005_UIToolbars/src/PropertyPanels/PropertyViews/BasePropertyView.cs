@@ -124,6 +124,15 @@ public class BasePropertyView : UserControl, INotifyPropertyChanged
 
     private void InputTimer_Elapsed( object? sender, ElapsedEventArgs? e )
     {
+        if ( !Dispatcher.CheckAccess( ) )
+        {
+            Dispatcher.BeginInvoke( new System.Action( ( ) => InputTimer_Elapsed( sender, e ) ) );
+            return;
+        }
+        if ( !inputTimer.Enabled )
+        {// Already written by EndTimer or an earlier tick
+            return;
+        }
         inputTimer.Stop( );
         // Nothing is written if no edit has been queued yet.
         if ( timerInputValue != null )
