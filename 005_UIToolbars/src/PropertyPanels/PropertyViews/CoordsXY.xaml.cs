@@ -105,7 +105,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
     {
       foreach (PropertyContainer propertyContainer in (IEnumerable<PropertyContainer>) PropertyInfo.GetPropertyContainers())
       {
-        if (propertyContainer.GetValue() is XYZ xyz)
+        if (propertyContainer.GetValue() is XY xyz)
         {
           if (component == 0 && Math.Abs(xyz.X - fieldValue.X) > 1E-05)
             return true;
