@@ -36,7 +36,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
             {
                 return;
             }
-            DataContext = this;
+            DataContext = null;
 
             if (PropertyInfo.OriginalValue is Guid)
             {
@@ -65,6 +65,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                 }
                 Items = new BindingList<DisplayItem>(itemsList);
             }
+            DataContext = this;
         }
 
         public DisplayItem? SelectedValue
