@@ -28,7 +28,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
             if (PropertyInfo == null)
                 return;
 
-            DataContext = this;
+            DataContext = null;
 
             // The list is built only when the value is a product; anything else leaves Items
             // unchanged.
@@ -56,6 +56,8 @@ namespace UIToolbars.PropertyPanels.PropertyViews
 
                 Items = new BindingList<DisplayItem>(properties);
             }
+
+            DataContext = this;
         }
 
         public DisplayItem SelectedValue
