@@ -97,6 +97,8 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                     }
                 }                
                 Items = new BindingList<DisplayItem>(properties);
+                DataContext = null;
+                DataContext = this;
             }
         }
 
