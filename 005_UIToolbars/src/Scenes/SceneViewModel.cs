@@ -298,6 +298,7 @@ internal class SceneViewModel : BindableNaviableBase
         }
         catch (Exception ex)
         {
+            isUpdatingTable = false;
             foreach (var lum in Lums)
             {
                 lum.PropertyChanged -= OnLumPropertyChanged;
