@@ -159,10 +159,10 @@ namespace UIToolbars.ShapeTransformInput
                     : DefaultShapeTypes;
                 SelectedShape = visualLuminaire.Shape;
 
-                // If the current shape is not in the list, default to cube
+                // If the current shape is not in the list, default to cube, or to the first listed shape when cube is not offered
                 if (!ShapeTypes.Contains(SelectedShape))
                 {
-                    SelectedShape = ProductShape.Cube;
+                    SelectedShape = ShapeTypes.Contains(ProductShape.Cube) ? ProductShape.Cube : ShapeTypes.First();
                 }
 
                 Width = visualLuminaire.LuminaireWidth;
