@@ -705,6 +705,9 @@ namespace DomainData.Arrangement
             {
                 Perimeter[i] += displacement;
             }
+
+            if (_bounds != null && _bounds.IsValid)
+                _bounds = new BoundingBox(new[] { _bounds.Min + displacement, _bounds.Max + displacement });
         }
 
         // @NOTE The semantics of rotating an arrangement aren't very clear since it is
