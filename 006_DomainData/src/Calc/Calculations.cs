@@ -104,7 +104,7 @@ public class Result
 	/// target.
 	/// </summary>
 	public bool MaxMinRatioAboveTarget => Target != null && Target.MaxMinRatioEnabled && (Minimum <= 0 || Target.MaxMinRatio < MaxMinRatio);
-	public bool AveMinAboveTarget => Target != null && Target.AveMinRatioEnabled && (Minimum <= 0 || Target.AveMinRatio > Average);
+	public bool AveMinAboveTarget => Target != null && Target.AveMinRatioEnabled && (Minimum <= 0 || Target.AveMinRatio < AveMinRatio);
 	/// <summary>
 	/// Missing values and an uncalculated grid both show "--"; stale results stay visible but are
 	/// wrapped in angle brackets, e.g. "&lt;12.35 lx&gt;".
