@@ -27,11 +27,12 @@ namespace DomainData.DrawingEntity
         public override void Move(XYZ displacement)
         {
             Location = Location + displacement;
+            _bounds = null;
         }
 
         /// <summary>
-        /// The box is cached after the first call, and Move does not clear the cache. After a move,
-        /// the cached box still shows the old position.
+        /// The box is cached after the first call, and Move clears the cache so the next call
+        /// reflects the new position.
         /// </summary>
         public override BoundingBox BoundingBox()
         {
