@@ -89,8 +89,8 @@ namespace DomainData.DrawingEntity
 
         /// <summary>
         /// Not cached between calls; it is always recomputed. The symbol's local box corners are
-        /// rotated to world space around Basepoint and then scaled about the box centre. For a
-        /// symbol of 0..2 on X with scale 2 and no rotation, the result spans -1..3.
+        /// scaled and then rotated to world space around Basepoint. For a
+        /// symbol of 0..2 on X with scale 2 and no rotation, the result spans 0..4 from Basepoint.
         /// </summary>
         public override BoundingBox BoundingBox()
         {
@@ -101,10 +101,9 @@ namespace DomainData.DrawingEntity
                 var unRotatedCorners = _blockDefinition.BoundingBox().GetBoxCorners();
                 foreach (var item in unRotatedCorners)
                 {
-                    _bounds.Add(OrientationMatrix.TransformLocalLocationToWorld(item, Basepoint));
+                    _bounds.Add(OrientationMatrix.TransformLocalLocationToWorld(new XYZ(item.X * Transform.Scale.X, item.Y * Transform.Scale.Y, item.Z * Transform.Scale.Z), Basepoint));
                 }
 
-                _bounds.Scale(Transform.Scale);
                 return _bounds;
             }
 
