@@ -101,7 +101,7 @@ namespace DomainData.DrawingEntity
 
         public override List<XYZ> GetBoxCorners()
         {
-            return _nintyFivePercent == null ? base.GetBoxCorners() : _nintyFivePercent.GetBoxCorners();
+            return _nintyFivePercent == null || !DoSampling ? base.GetBoxCorners() : _nintyFivePercent.GetBoxCorners();
         }
 
         static XYZ[] Filter_Threshold(List<XYZ> points, XYZ center, double threshold = 0.95)
