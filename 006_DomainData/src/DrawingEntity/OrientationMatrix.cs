@@ -174,8 +174,8 @@ namespace DomainData.DrawingEntity
         ///   Roll  (γ) = acos(K.Z / cos(τ)), negated when I.Z is negative
         /// 
         /// Gimbal lock (J nearly vertical):
-        ///   Tilt is set to π/2 and Roll to 0.
-        ///   Orientation (α) = acos(K.Y), taken as 2π - α when K.X is negative.
+        ///   Tilt is set to -π/2 when J.Z is near +1, else π/2, and Roll to 0.
+        ///   Orientation (α) = acos(K.Y), taken as 2π - α when K.X is negative (K negated when J.Z is near +1).
         /// </summary>
         void SetAnglesFromMatrix()
         {
@@ -185,17 +185,21 @@ namespace DomainData.DrawingEntity
             const double twoPi = 2 * Math.PI;
 
             // When |J.Z| is within 1e-6 of 1, cos(tilt) is about zero and the usual divisions
-            // below would blow up. Tilt is therefore forced to +π/2 even when J.Z is near +1, and
-            // roll is forced to 0.
+            // below would blow up. Tilt is therefore forced to -π/2 when J.Z is near +1 and to
+            // +π/2 when J.Z is near -1, and roll is forced to 0.
             if (J.Z < -gimbalLockThreshold || J.Z > gimbalLockThreshold)
             {
-                _tilt = pi2;
+                bool jUp = J.Z > 0;
+                _tilt = jUp ? -pi2 : pi2;
                 _roll = 0;
 
-                if (K.X < -1e-7)
-                    _orientation = twoPi - Math.Acos(Math.Round(K.Y, 10));
+                double kx = jUp ? -K.X : K.X;
+                double ky = jUp ? -K.Y : K.Y;
+
+                if (kx < -1e-7)
+                    _orientation = twoPi - Math.Acos(Math.Round(ky, 10));
                 else
-                    _orientation = Math.Acos(Math.Round(K.Y, 10));
+                    _orientation = Math.Acos(Math.Round(ky, 10));
                 return;
             }
 
