@@ -20,9 +20,9 @@ namespace DomainData.DrawingEntity
         /// </summary>
         public XYZ Normal => OrientationMatrix.TransformLocalToWorld(_normal, Transform.Rotation);
 
-        public XYZ Basepoint { get => Transform.Basepoint; set => Transform.Basepoint = value; }
+        public XYZ Basepoint { get => Transform.Basepoint; set { _bounds = null; Transform.Basepoint = value; } }
 
-        public OrientationMatrix Orientation { get => Transform.Rotation; set => Transform.Rotation = value; }
+        public OrientationMatrix Orientation { get => Transform.Rotation; set { _bounds = null; Transform.Rotation = value; } }
 
         public Transform Transform { get; set; }
 
