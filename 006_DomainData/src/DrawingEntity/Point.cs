@@ -60,10 +60,9 @@ namespace DomainData.DrawingEntity
         public bool IsUIDrawingEntity { get; set; }
 
         /// <summary>
-        /// Moving does not clear the cached bounds, so a BoundingBox already computed keeps the old
-        /// location.
+        /// Moving clears the cached bounds, so the next BoundingBox reflects the new location.
         /// </summary>
-        public override void Move(XYZ displacement) => Location += displacement;
+        public override void Move(XYZ displacement) { Location += displacement; _bounds = null; }
 
         public override BoundingBox BoundingBox()
         {
@@ -85,6 +84,7 @@ namespace DomainData.DrawingEntity
         {
             // Only the basepoint translation is applied and the rotation is ignored.
             Location += transform.Basepoint;
+            _bounds = null;
         }
     }
 }
