@@ -9,7 +9,7 @@ namespace DomainData.DrawingEntity
     public class Region : BaseDrawingEntity
     {
         /// <summary>
-        /// Cached triangles; AddFace and ClearFaces leave this cache and the bounds as they were.
+        /// Cached triangles; AddFace and ClearFaces reset this cache and the bounds.
         /// </summary>
         private XYZ[][] boundaryMesh;
 
@@ -38,9 +38,16 @@ namespace DomainData.DrawingEntity
         public void AddFace(Mesh mesh)
         {
             Faces.Add(mesh);
+            _bounds = null;
+            boundaryMesh = null;
         }
 
-        internal void ClearFaces() => Faces.Clear();
+        internal void ClearFaces()
+        {
+            Faces.Clear();
+            _bounds = null;
+            boundaryMesh = null;
+        }
 
         public override BoundingBox BoundingBox()
         {
