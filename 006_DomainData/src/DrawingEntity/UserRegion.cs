@@ -51,18 +51,17 @@ public class UserRegion : Region {
     }
 
     /// <summary>
-    /// Shifts the perimeter, the face vertices and the edge segment vertices in place.
+    /// Shifts the perimeter, the face vertices and the edge segment vertices in place. The faces
+    /// are re-added, so the cached bounds and triangles of the region and its faces are reset.
     /// </summary>
     public override void Move(XYZ displacement) {
         for (int i = 0; i < Perimeter.Length; i++)
             Perimeter[i] += displacement;
-        foreach (var face in Faces) {
-            for (int i = 0; i < face.Vertices.Length; i++)
-                face.Vertices[i] += displacement;
-            foreach (var edge in face.EdgeSegments) {
-                for (int i = 0; i < edge.Vertices.Length; i++)
-                    edge.Vertices[i] += displacement;
-            }
+        var faces = Faces.ToArray();
+        ClearFaces();
+        foreach (var face in faces) {
+            face.Move(displacement);
+            AddFace(face);
         }
     }
 
