@@ -11,7 +11,10 @@ public class Workplane : BaseDrawingEntity {
     public Color Color { get; set; }
     public double Size { get; set; }
 
-    public override void Move(XYZ displacement) => Location += displacement;
+    public override void Move(XYZ displacement) {
+        Location += displacement;
+        _bounds = null;
+    }
 
     /// <summary>
     /// Size must be positive and Direction non-zero, or CreateRectangle throws here.
