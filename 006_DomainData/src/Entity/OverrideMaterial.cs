@@ -62,7 +62,7 @@ public class OverrideMaterial : BaseEntity, IMaterial
 
     public static int ReflectanceFromColorBasic(Color c, int transmittance)
     {
-        return (int)Math.Round((((double)c.R) / 255 + ((double)c.G) / 255 + ((double)c.B) / 255) / 3 * (1 - transmittance), 0);
+        return (int)Math.Round((((double)c.R) / 255 + ((double)c.G) / 255 + ((double)c.B) / 255) / 3 * (100 - transmittance), 0);
     }
 
     /// <summary>
