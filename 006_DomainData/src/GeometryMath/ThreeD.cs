@@ -25,9 +25,11 @@ public static class ThreeD
 		XYZ anchorPoint = points[0];
 		XYZ anchorDirection1 = points[1] - anchorPoint;
 		XYZ anchorDirection2 = points[2] - anchorPoint;
-		// If the first three points are collinear this normal is zero, so every later point passes
-		// and the set is reported coplanar.
+		// If the first three points are collinear this normal is zero, so a later point that is not
+		// on that line is used to span the plane instead.
 		XYZ anchorNormal = XYZ.CrossProduct(anchorDirection1, anchorDirection2);
+		for (var k = 3; anchorNormal.Magnitude < Epsilon && k < points.Count; ++k)
+			anchorNormal = XYZ.CrossProduct(anchorDirection1, points[k] - anchorPoint);
 
 		// Check if the remaining points are coplanar with the plane formed by the first three points
 		for (var i = 3; i < points.Count; ++i)
@@ -158,11 +160,10 @@ public static class ThreeD
 		double d1 = (d.X * d.X + d.Y * d.Y + d.Z * d.Z) * vv - vd * vd;
 		double e = uv * vd - ud * vv;
 
-		// d1 equals |d × v|², so it grows with the squared lengths of both directions. With
-		// d=(1,0,0) and v=(0,1,0), d1=1 and the lines are accepted. With d=(0.1,0,0) and
-		// v=(0,0.1,0), d1=1e-4 and the call returns false, so short inputs are treated like
-		// parallel ones.
-		if (System.Math.Abs(d1) < 1E-2) return false;
+		// d1 equals |d × v|², so it grows with the squared lengths of both directions. Where
+		// |d|²|v|² is below 1 the limit shrinks with it, so short lines are judged by their angle
+		// alone, e.g. two perpendicular lines 0.1 long are accepted.
+		if (System.Math.Abs(d1) < 1E-2 * System.Math.Min(1, (d.X * d.X + d.Y * d.Y + d.Z * d.Z) * vv)) return false;
 
 		// s1 and t are not clamped, so the inputs act as infinite lines rather than segments.
 		double s1 = e / d1;
@@ -583,10 +584,9 @@ public static class ThreeD
 		{
 			XYZ vertex0 = mesh.Vertices[mesh.Indices[i]];
 
-			// The per-vertex normal of each face's first index defines its plane. The first
-			// non-parallel plane wins, and the hit point is not checked against the triangle's
-			// edges.
-			if (ProjectRayOntoPlane(rayOrigin, rayDirection, vertex0, mesh.Normals[mesh.Indices[i]], out intersectionPoint))
+			// Each face is tested as a triangle, so the hit must lie inside it and ahead of the
+			// ray origin. The first face hit wins.
+			if (RayIntersectsTriangle(rayOrigin, rayDirection, vertex0, mesh.Vertices[mesh.Indices[i + 1]], mesh.Vertices[mesh.Indices[i + 2]], out intersectionPoint))
 			{
 				return true;
 			}
@@ -744,7 +744,7 @@ public static class ThreeD
 		var min = pts[0];
 		foreach (var p in pts)
 		{
-			if (p.Y < min.Y || ((p.X + XYZ.Epsilon.X) < min.X))
+			if (p.Y < min.Y || (p.Y == min.Y && (p.X + XYZ.Epsilon.X) < min.X))
 			{
 				min = p;
 			}
