@@ -27,6 +27,7 @@ internal class LuminaireDefinitionAudits : BaseAuditLogic
     /// </summary>
     public override void ExecuteAudit()
     {
+        AuditResults.Clear();
         var productService = new ProductSchedule(_projectData);
 
         var scheduleItems = productService.GetActiveSceneSchedule();
