@@ -192,7 +192,9 @@ internal class OverlapAudit : BaseAuditLogic
             }
             else if (entity is PlanerPolygon pp)
             {
-                var verts = pp.Get3DVerticies(false);
+                var verts = pp.Get3DVerticies(false).Select(v =>
+                    transform.Rotation.TransformLocalLocationToWorld(v, transform.Basepoint)
+                ).ToArray();
                 result.Add(verts);
             }
         }
