@@ -434,7 +434,6 @@ public class GridStateCoordinator : IChangeCoordinator
                 if (region.IsPointInside2D(pt))
                 {
                     gridsAffected.Add(grid);
-                    regionlist.Remove(region);
                     break;
                 }
             }
