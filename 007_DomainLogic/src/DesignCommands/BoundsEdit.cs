@@ -396,7 +396,7 @@ internal class BoundsEdit : BaseDesignCmd
 
     /// <summary>
     /// Returns b only if b lies strictly in the direction of `direction` from a, otherwise a. The
-    /// check is exact equality of unit vectors, so rounding can make it fall back to a.
+    /// check uses the sign of the dot product of the unit offset with direction.
     /// </summary>
     private static XYZ Max(XYZ a, XYZ b, XYZ direction)
     {
@@ -404,7 +404,7 @@ internal class BoundsEdit : BaseDesignCmd
 	    if (delta.Magnitude > 0)
 	    {
             delta.Normalize();
-	        if (delta == direction)
+	        if (XYZ.DotProduct(delta, direction) > 0)
 	            return b;
         }
 
