@@ -65,10 +65,8 @@ namespace DomainLogic.DesignCommands
                         // the original and drops the copy together.
                         change.TrackRemoved(new List<DomainData.Entity.IEntity> { toCopy });
 
-                        // Only the first arrangement pointing at this room is retargeted; any
-                        // others keep the old id.
-                        var arrangement = arrangements.FirstOrDefault(x => x.Settings.RoomId == toCopy.Id);
-                        if (arrangement != null)
+                        // Every arrangement pointing at this room is retargeted to the new room.
+                        foreach (var arrangement in arrangements.Where(x => x.Settings.RoomId == toCopy.Id).ToList())
                         {
                             arrangement.Settings.RoomId = newRegion.Id;
                             change.TrackChanged(arrangement);
