@@ -58,8 +58,8 @@ namespace DomainLogic.DesignCommands
 			{
 				// Only the first selected arrangement is edited.
 				toEdit = SelectedEntities?.OfType<Arrangement>().FirstOrDefault();
-				// OnEnded does not return here, so toEdit stays set and the code below still runs
-				// for rejected strategies.
+				// Rejected strategies end the command and clear toEdit, so the code below does not
+				// run for them.
 				if (toEdit != null && toEdit.StrategyTypeName == "SmartLayoutEngine")
 				{
 					OnEnded(new DesignerCommandResult()
@@ -67,6 +67,8 @@ namespace DomainLogic.DesignCommands
 						Success = false,
 						Status = "Cannot edit room based arrangements"
 					});
+					toEdit = null;
+					return false;
 				}
 				if (toEdit != null)
 				{
@@ -77,6 +79,8 @@ namespace DomainLogic.DesignCommands
 							Success = false,
 							Status = "Path arrangements must be edited with the editarrangementpath command"
 						});
+						toEdit = null;
+						return false;
 					}
 				}
 				if (toEdit != null)
@@ -88,6 +92,8 @@ namespace DomainLogic.DesignCommands
 							Success = false,
 							Status = "Arc arrangements must be edited with the editarrangementarc command"
 						});
+						toEdit = null;
+						return false;
 					}
 				}
 				if (toEdit != null)
@@ -99,6 +105,8 @@ namespace DomainLogic.DesignCommands
 							Success = false,
 							Status = "Circle arrangements must be edited with the editarrangementcircle command"
 						});
+						toEdit = null;
+						return false;
 					}
 				}
 			}
@@ -307,6 +315,11 @@ namespace DomainLogic.DesignCommands
 			if(toEdit == null)
 			{
 				return false;
+			}
+
+			if(editStart == null && previewArrangement != null)
+			{
+				verticies = previewArrangement.Perimeter;
 			}
 
 			var editPoint = GetEditPoint(point);
