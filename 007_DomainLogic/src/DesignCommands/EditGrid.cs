@@ -282,8 +282,8 @@ namespace DomainLogic.DesignCommands {
         // Any snap that is not an end point, such as a midpoint, counts as a side edit.
         editingSide = snap.PointType != PickPointType.END; // if not an end point, try to edit the whole side not just the end point
         // Store which side is picked to localize the edit
-        for (int i = 0; i < verticies.Length - 1; i++) {
-          if (ThreeD.OnSegment(verticies[i], snap.Point, verticies[i + 1])) {
+        for (int i = 0; i < verts.Length - 1; i++) {
+          if (ThreeD.OnSegment(verts[i], snap.Point, verts[i + 1])) {
             sideIndex = i;
             break;
           }
