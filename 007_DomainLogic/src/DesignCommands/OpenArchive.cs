@@ -41,7 +41,7 @@ namespace DomainLogic.DesignCommands
             {
                 OnStatusChanged(new DesignerCommandStatus("Sending to bridge..."));
                 var output = new EntityChange("Open Archive");
-                await Task.Run(() =>
+                var opened = await Task.Run(() =>
                 {
                     try
                     {
@@ -60,16 +60,18 @@ namespace DomainLogic.DesignCommands
                             Label = DisplayName,
                             Target = WarpComponent.DesignerBridge
                         });
+                        return true;
                     }
                     catch (Exception ex)
                     {
-                        // Returning here only leaves the lambda, so OnEnded is also called again
-                        // after the await, reporting success. A failure therefore raises two
-                        // results.
+                        // Returning false tells the code after the await not to report success,
+                        // so a failure raises a single result.
                         OnEnded(new DesignerCommandResult() { Entities = null, Status = "Open failed", Success = false, Exception = ex });
-                        return;
+                        return false;
                     }
                 });
+                if (!opened)
+                    return true;
 
                 // Success only means the request reached the bridge. The archive content itself
                 // arrives separately.
