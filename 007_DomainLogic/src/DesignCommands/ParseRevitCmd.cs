@@ -62,7 +62,7 @@ namespace DomainLogic.DesignCommands
 
 		public override bool CanStart()
 		{
-			return project.PreviewUndo().Count > 0;
+			return true;
 		}
 
 		public override void Start()
