@@ -44,8 +44,8 @@ namespace DomainLogic.DesignCommands
 
 		public override bool CanStart()
 		{
-			// Only available while the project has at least one change to undo.
-			return project.PreviewUndo().Count > 0;
+			// Available regardless of the project's undo history.
+			return true;
 		}
 
 		public override void Start()
