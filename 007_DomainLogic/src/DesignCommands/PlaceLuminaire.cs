@@ -79,7 +79,7 @@ namespace DomainLogic.DesignCommands
             // forces the next preview to rebuild from the new definition.
             if (DefaultProperties is PlaceLuminaireProps newLuminaireProps &&
                 newLuminaireProps.ProductDefinitionId != Guid.Empty &&
-                    definition is not null && definition.Id != newLuminaireProps.ProductDefinitionId)
+                    (definition is null || definition.Id != newLuminaireProps.ProductDefinitionId))
             {
                 previewDefinition = null;
                 definition = project.GetEntity<BaseProductDefinition>(newLuminaireProps.ProductDefinitionId);
@@ -241,7 +241,7 @@ namespace DomainLogic.DesignCommands
                 }
             }
             // rcp ceiling grid detection
-            if (lastRegion is not null && ObjectSnap.Settings.ObjectSnap && gridSpacing || gridOrientation)
+            if (lastRegion is not null && ObjectSnap.Settings.ObjectSnap && (gridSpacing || gridOrientation))
             {
                 AddCeilingGridSnap(GridLines, lastRegion);
                 if (gridOrientation)
