@@ -55,7 +55,7 @@ namespace DomainLogic.DesignCommands
 
             if (DefaultProperties is PlaceOnCenterProps newLuminaireProps &&
                 newLuminaireProps.ProductDefinitionId != Guid.Empty &&
-                    definition is not null && definition.Id != newLuminaireProps.ProductDefinitionId)
+                    (definition is null || definition.Id != newLuminaireProps.ProductDefinitionId))
             {
                 previewDefinition = null;
                 definition = project.GetEntity<BaseProductDefinition>(newLuminaireProps.ProductDefinitionId);
@@ -198,7 +198,7 @@ namespace DomainLogic.DesignCommands
 
                     if (previewDefinition is null)
                     {
-                        if (definition is not null)
+                        if (definition is not null && definition.Symbol is not null)
                         {
                             var symbol = definition.Symbol.Symbol.ToArray();
 
