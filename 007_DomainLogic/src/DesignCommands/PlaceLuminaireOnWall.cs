@@ -102,8 +102,8 @@ namespace DomainLogic.DesignCommands
             }
             // When the restored properties name a different product, both the loaded definition
             // and the cached preview block are reloaded.
-            if (DefaultProperties is PlaceOnWall p && (p.ProductDefinitionId != Guid.Empty && definition is not null) 
-                && definition.Id != p.ProductDefinitionId)
+            if (DefaultProperties is PlaceOnWall p && p.ProductDefinitionId != Guid.Empty
+                && (definition is null || definition.Id != p.ProductDefinitionId))
             {
                 previewDefinition = null;
                 definition = project.GetEntity<Entity.Products.BaseProductDefinition>(p.ProductDefinitionId);
