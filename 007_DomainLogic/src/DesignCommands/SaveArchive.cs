@@ -43,6 +43,7 @@ namespace DomainLogic.DesignCommands
                 OnStatusChanged(new DesignerCommandStatus("Sending to bridge..."));
                 // The bridge send runs on a worker thread; a failure there ends the command with
                 // the exception attached.
+                var failed = false;
                 await Task.Run(() => 
                 {
                     try
@@ -57,13 +58,14 @@ namespace DomainLogic.DesignCommands
                     }
                     catch (Exception exc)
                     {
+                        failed = true;
                         OnEnded(new DesignerCommandResult() { Entities = null, Status = "Save failed", Success = false, Exception = exc });
                     }
                 });
 
-                // This runs even after the inner catch has already ended the command, so the
-                // command can end twice, once as a failure and once as a success.
-                OnEnded(new DesignerCommandResult() { Entities = null, Status = "Asked for archive", Success = true });
+                // The success ending is skipped when the inner catch has already ended the command.
+                if (!failed)
+                    OnEnded(new DesignerCommandResult() { Entities = null, Status = "Asked for archive", Success = true });
             } 
             catch (Exception exc)
             {
