@@ -44,9 +44,9 @@ namespace DomainLogic.ObjectSnap
             {
                 var dir = XYZ.Normalize(line.Vertices[1] - line.Vertices[0]);
 
-                // A dot product above 0.99 keeps only lines running the same way; lines pointing
-                // the opposite way fall through to the perpendicular test and are dropped.
-                if (XYZ.DotProduct(dir, mainDir) > 0.99)
+                // An absolute dot product above 0.99 keeps lines running either way along the
+                // main direction.
+                if (Math.Abs(XYZ.DotProduct(dir, mainDir)) > 0.99)
                 {
                     mainDirParallelLine.Add(line);
                 }
@@ -65,8 +65,10 @@ namespace DomainLogic.ObjectSnap
             //Grids are almost always either 2x2 or 4x2 (4' x 2') - but there are exceptions and we should respect each.
             //We can work this out using the spacing
             //Find ortho dir
+            var firstPerpendicularDir = XYZ.Normalize(mainDirPerpendicularLine[0].Vertices[1] - mainDirPerpendicularLine[0].Vertices[0]);
             var perpendicularDir = mainDirPerpendicularLine
                 .Select(l => XYZ.Normalize(l.Vertices[1] - l.Vertices[0]))
+                .Select(d => XYZ.DotProduct(d, firstPerpendicularDir) < 0 ? d * -1 : d)
                 .Aggregate((a, b) => a + b) / mainDirPerpendicularLine.Count;
 
             perpendicularDir.Normalize();
@@ -358,7 +360,7 @@ namespace DomainLogic.ObjectSnap
                 for (int j = 0; j < v; j++)
                 {
                     // Compute center of this grid cell
-                    XYZ center = result.Origin + (i * result.U) + (j * result.V);
+                    XYZ center = result.Origin + (i * result.U) + (j * result.V) + (result.U + result.V) / 2;
                     centers.Add(center);
                 }
             }
