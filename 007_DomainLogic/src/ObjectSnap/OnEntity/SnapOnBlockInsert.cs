@@ -168,27 +168,39 @@ namespace DomainLogic.ObjectSnap.OnEntity
             
         }
         /// <summary>
-        /// Returns the first triangle hit in index order, not the nearest; trailing indices that do
+        /// Returns the nearest triangle hit, preferring hits along the ray over hits behind its
+        /// origin; trailing indices that do
         /// not form a full triangle are ignored.
         /// </summary>
         private static bool TryRayHitMesh(XYZ rayOrigin, XYZ rayDirection, Mesh mesh, out XYZ hitPoint, out XYZ normal)
         {
+            hitPoint = default;
+            normal = default;
+            bool found = false;
+            bool foundForward = false;
+            double bestDist = double.MaxValue;
             for (int i = 0; i <= mesh.Indices.Length - 3; i += 3)
             {
                 XYZ v0 = mesh.Vertices[mesh.Indices[i]];
                 XYZ v1 = mesh.Vertices[mesh.Indices[i + 1]];
                 XYZ v2 = mesh.Vertices[mesh.Indices[i + 2]];
                 // The reversed ray also counts, so geometry behind the pick origin can be hit.
-                if (ThreeD.RayIntersectsTriangle(rayOrigin, rayDirection, v0, v1, v2, out hitPoint) ||
-                    ThreeD.RayIntersectsTriangle(rayOrigin, -rayDirection, v0, v1, v2, out hitPoint))
+                bool forward = ThreeD.RayIntersectsTriangle(rayOrigin, rayDirection, v0, v1, v2, out XYZ p);
+                if (!forward && !ThreeD.RayIntersectsTriangle(rayOrigin, -rayDirection, v0, v1, v2, out p))
                 {
+                    continue;
+                }
+                double dist = (p - rayOrigin).Magnitude;
+                if (!found || (forward && !foundForward) || (forward == foundForward && dist < bestDist))
+                {
+                    found = true;
+                    foundForward = forward;
+                    bestDist = dist;
+                    hitPoint = p;
                     normal = ThreeD.ComputeNormal(new[] { v0, v1, v2 });
-                    return true;
                 }
             }
-            hitPoint = default;
-            normal = default;
-            return false;
+            return found;
         }
 
         /// <summary>
