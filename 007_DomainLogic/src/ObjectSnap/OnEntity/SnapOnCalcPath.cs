@@ -10,13 +10,14 @@ namespace DomainLogic.ObjectSnap.OnEntity
         {
             if (ent is CalcPath calcPath)
             {
-                // Only the first Polyline3 in the paths is considered; the method returns on it
-                // whether or not a snap was found.
+                // Each Polyline3 in the paths is tried in turn; the first snap found is returned.
                 foreach (var seg in calcPath.Paths)
                 {
                     if (seg is Polyline3 poly)
                     {
-                        return SnapOnVertexArray.GetSnap(point, pickOrigin, pickDirection, poly.Id, poly.Vertices, datas, points, settings);
+                        var snap = SnapOnVertexArray.GetSnap(point, pickOrigin, pickDirection, poly.Id, poly.Vertices, datas, points, settings);
+                        if (snap != null)
+                            return snap;
                     }
                 }
             }
