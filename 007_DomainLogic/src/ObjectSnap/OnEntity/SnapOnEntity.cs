@@ -133,9 +133,9 @@ namespace DomainLogic.ObjectSnap.OnEntity
                     {
                         foreach (var line in ptsLines)
                         {
-                            // The modulo closes the other line, so its last-to-first segment is
-                            // also tested.
-                            for (int j = 0; j < line.Length; j++)
+                            // Each consecutive segment of the other line is tested; the line is
+                            // treated as open.
+                            for (int j = 0; j < line.Length - 1; j++)
                             {
                                 if (ThreeD.DoSegmentsIntersect(vertices[i], vertices[(i + 1) % vertices.Length],
                                                                line[j], line[(j + 1) % line.Length]))
