@@ -14,7 +14,7 @@ namespace DomainLogic.ObjectSnap.OnEntity
             if (ent is not Mesh mesh) return null;
 
             // Edge and vertex snaps
-            if (settings.EndPoint || settings.MidPoint || settings.Perpendicular || settings.Intersection || settings.OnEdge)
+            if (mesh.EdgeSegments != null && (settings.EndPoint || settings.MidPoint || settings.Perpendicular || settings.Intersection || settings.OnEdge))
             {
                 double minDistance = double.MaxValue;
                 PickPointData closest = null;
