@@ -599,8 +599,7 @@ namespace DomainLogic.ObjectSnap
                 {
                     //get the closest two lines first to do the intersection
                     DirectionMatch closest1 = new DirectionMatch();
-                    // smallest is never updated, so each loop below keeps the last candidate
-                    // within infinity, not the closest one.
+                    // Each loop below keeps the candidate whose point is nearest the cursor.
                     double smallest = double.PositiveInfinity;
                     for (int m = 0; m < directionMatches.Count; m++)
                     {
@@ -613,10 +612,12 @@ namespace DomainLogic.ObjectSnap
                         else if ((position - points[directionMatches[m].PointId]).Magnitude < smallest)
                         {
                             closest1 = directionMatches[m];
+                            smallest = (position - points[directionMatches[m].PointId]).Magnitude;
                         }
                     }
 
                     DirectionMatch closest2 = new DirectionMatch();
+                    smallest = double.PositiveInfinity;
                     for (int m = 0; m < directionMatches.Count; m++)
                     {
                         if (directionMatches[m] != closest1)
@@ -624,6 +625,7 @@ namespace DomainLogic.ObjectSnap
                             if ((position - points[directionMatches[m].PointId]).Magnitude < smallest)
                             {
                                 closest2 = directionMatches[m];
+                                smallest = (position - points[directionMatches[m].PointId]).Magnitude;
                             }
                         }
                     }
