@@ -14,14 +14,14 @@ namespace DomainLogic.ObjectSnap
             // Returns null for any entity that is not a CalcPath.
             if (ent is CalcPath calcPath)
             {
-                // Only the first Polyline3 among the paths is asked, and its result is returned
-                // even when null, so later paths are never checked.
+                // Each Polyline3 among the paths is asked in turn, and the first non-null result
+                // is returned.
                 foreach (var path in calcPath.Paths)
                 {
                     if (path is Polyline3 polyline)
                     {
                         // The snap reports the polyline's Id, not the CalcPath's Id.
-                        return SnapOnVertexArray.GetSnap(
+                        var snap = SnapOnVertexArray.GetSnap(
                             point,
                             pickOrigin,
                             pickDirection,
@@ -30,6 +30,10 @@ namespace DomainLogic.ObjectSnap
                             datas,
                             points,
                             settings);
+                        if (snap != null)
+                        {
+                            return snap;
+                        }
                     }
                 }
             }
