@@ -2374,9 +2374,10 @@ internal class WarpParser : IFileParser
 					{
 						tempies[normal].Vertices.Add(point);
 						temp = tempies[normal].Vertices.Count - 1;
-						// This stores the untransformed source normal, while the grouping key at
-						// 2152 uses the transformed one.
-						tempies[normal].Normals.Add(WarpUtils.ToXYZ(mesh.Normals[i]));
+						// This stores the transformed normal direction: the grouping key is the
+						// normal transformed as a point, so the origin is taken off again and the
+						// result normalized.
+						tempies[normal].Normals.Add(XYZ.Normalize(normal - WarpUtils.ToXYZ(transform.Origin)));
 					}
 					tempies[normal].Indices.Add(temp);
 					faceIndices.Add((uint)temp);
