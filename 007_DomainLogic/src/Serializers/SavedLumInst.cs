@@ -22,7 +22,7 @@ namespace DomainLogic.Serializers
 
         public SavedLumInst(ProductInsert lumInst)
         {
-            Id = lumInst.DrawingId;
+            Id = lumInst.Id;
             SymbolGuid = lumInst.ProductDefinitionId;
             Basepoint = lumInst.Basepoint;
             OrientationI = lumInst.OrientationMatrix.I;
