@@ -624,7 +624,10 @@ namespace DomainLogic.Serializers
                         PhotometricType = -1
                     };
 
-                    designerDoc.PhotometryDefinitions.Add(photoDataDef);
+                    if (!designerDoc.PhotometryDefinitions.Any(pd => pd.Guid == photoDataDef.Guid))
+                    {
+                        designerDoc.PhotometryDefinitions.Add(photoDataDef);
+                    }
 
                     var warpPhotometricInstance = new WarpPhotometryInstance()
                     {
@@ -692,7 +695,8 @@ namespace DomainLogic.Serializers
 
             // `?? []` covers a definition with no AlternateProductOptions. Every alternate,
             // including a self-reference, is listed on this definition. Only the others are
-            // converted, and they go into AlternateLuminaireDefinitions. A definition that is both
+            // converted, and only for a non-alternate definition, so alternates listing each other
+            // do not recurse. They go into AlternateLuminaireDefinitions. A definition that is both
             // a project definition and an alternate therefore appears in both lists.
             foreach (BaseProductDefinition alternateDefinition in alternateProductOptions?.AlternateProducts ?? [])
             {
@@ -700,7 +704,7 @@ namespace DomainLogic.Serializers
                 warpLuminaireDef.AlternateDefinitions.Add(alternateDefinition.Id);
 
                 // detect if this definition already in list, if not... add it 
-                if (productDefinition.Id != alternateDefinition.Id)
+                if (productDefinition.Id != alternateDefinition.Id && !alternate)
                 {
                     AddLuminaireDefinition(designerDoc, alternateDefinition, true);
                 }
