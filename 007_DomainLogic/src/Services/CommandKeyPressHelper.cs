@@ -64,7 +64,7 @@ namespace DomainLogic.Services
                     var segment = lastCommaIndex >= 0 ? cmdString.Substring(lastCommaIndex + 1) : cmdString;
 
                     segment = ApplyNumericKey(segment, digit);
-                    cmdString = prefix + segment;
+                    cmdString = IsValidCoordinateSegment(segment, allowIntermediate: true) ? prefix + segment : original;
                     return true;
                 }
             }
@@ -218,7 +218,7 @@ namespace DomainLogic.Services
             if (IsIntermediateNumericInput(cmdString!))
                 return handled;
 
-            if (int.TryParse(cmdString!, out var value) && Math.Abs(value) < MaxAbsoluteValue)
+            if (int.TryParse(cmdString!, out var value) && Math.Abs((double)value) < MaxAbsoluteValue)
                 cmdString = value.ToString();
             else
                 cmdString = original;
