@@ -38,9 +38,9 @@ namespace DomainLogic.Services
                     {
                         string value = dr[i]?.ToString() ?? string.Empty;
 
-                        // Only values that contain a comma go through SanitizeTextForCSVExport,
-                        // which wraps them in quotes. All other values are written as they are.
-                        if (value.Contains(','))
+                        // Only values that contain a comma, a double quote or a line break go through
+                        // SanitizeTextForCSVExport. All other values are written as they are.
+                        if (value.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
                         {
                             value = SanitizeTextForCSVExport(value);
                             sw.Write(value);
@@ -89,7 +89,7 @@ namespace DomainLogic.Services
                     {
                         string value = dr[i]?.ToString() ?? string.Empty;
 
-                        if (value.Contains(','))
+                        if (value.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
                         {
                             value = SanitizeTextForCSVExport(value);
                             sb.Append(value);
