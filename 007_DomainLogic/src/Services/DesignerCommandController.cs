@@ -265,6 +265,10 @@ namespace DomainLogic.Services
                 if (selected != null)
                 {
                     cmdInstance.EntitiesSelected(selected);
+                    if (activeCommand != cmdInstance)
+                    {
+                        return;
+                    }
                 }
                 _commandCts = new CancellationTokenSource();
                 // Fire-and-forget call. Exceptions are handled inside RunCommandAsync, and the
