@@ -227,10 +227,12 @@ public static class LuminaireConfigurationComposer
 
         foreach (var head in heads)
         {
-            // The direction is read back from the current position. A head at the origin gives
-            // Atan2(0, 0) = 0, so after the arm is disabled and enabled again every head lies
-            // along +X.
-            var angle = Math.Atan2(head.Transform.Basepoint.Y, head.Transform.Basepoint.X);
+            // The direction is read back from the current position. A head at the origin has no
+            // position direction, so it is taken from Orientation, whose sign ComposePoleBased
+            // negates for the position.
+            var angle = head.Transform.Basepoint.X == 0 && head.Transform.Basepoint.Y == 0
+                ? -head.Transform.Orientation * (Math.PI / 180d)
+                : Math.Atan2(head.Transform.Basepoint.Y, head.Transform.Basepoint.X);
             // The radius matches ComposePoleBased: arm length plus half the head length, or zero
             // when arm length is disabled.
             var radius = armLengthEnabled ? armLength + head.LuminaireLength / 2d : 0d;
