@@ -38,7 +38,17 @@ namespace DomainLogic.Services
 		{
 			if (!string.IsNullOrEmpty(files.ProdPkgFile))
 			{
-				return CreateFromProdPkg(files.ProdPkgFile);
+				BaseProductDefinition prodPkgDef = CreateFromProdPkg(files.ProdPkgFile);
+				if (commitToProject)
+				{
+					EntityChange prodPkgChange = new EntityChange
+					{
+						Label = "Define Luminaire",
+					};
+					prodPkgChange.TrackAdded(prodPkgDef);
+					data.CommitChange(prodPkgChange);
+				}
+				return prodPkgDef;
 			}
 
 			BaseProductDefinition productDef = CreateBaseLuminaire();
@@ -266,7 +276,7 @@ namespace DomainLogic.Services
 							altProductDef.Properties.Add(subProduct);
 							alternateParentMapping[altPhotomData.Guid] = subProduct.Id;
 						}
-						else if (string.IsNullOrEmpty(altPhotomData.Catalog) || altPhotomData.Catalog != productDef.Catalog || altPhotomData.ShowInBOM)
+						else if (string.IsNullOrEmpty(altPhotomData.Catalog) || altPhotomData.Catalog != altProductDef.Catalog || altPhotomData.ShowInBOM)
 						{
 							SubProduct subProduct = CreateSubProductFromWarpData(altPhotomData, altProductDef.Id);
 							altProductDef.Properties.Add(subProduct);
@@ -603,12 +613,6 @@ namespace DomainLogic.Services
 				productAlternate.AlternateProducts.Add(defCopy);
 			}
 
-			EntityChange change = new EntityChange
-			{
-				Label = "Define Luminaire",
-			};
-			change.TrackAdded(productDef);
-			data.CommitChange(change);
 			return productDef;
 		}
 
@@ -1344,10 +1348,10 @@ namespace DomainLogic.Services
 				LuminaireColor = SymbolFactory.PlaceholderLuminaireColor
 			};
 
-			// Width is passed first and length second here, the reverse of the order used for
-			// other luminaires.
+			// Length is passed first and width second here, the same order used for other
+			// luminaires.
 			luminaire.LuminaireBlock = SymbolFactory.CreateSymbol(luminaire.Id, luminaire.Shape,
-				new DomainData.DrawingEntity.XYZ(luminaire.LuminaireWidth, luminaire.LuminaireLength, luminaire.LuminaireHeight),
+				new DomainData.DrawingEntity.XYZ(luminaire.LuminaireLength, luminaire.LuminaireWidth, luminaire.LuminaireHeight),
 				luminaire.LuminaireColor.Value);
 
 			productDef.Properties.Add(luminaire);
