@@ -168,8 +168,8 @@ namespace DomainLogic.SymbolCommands
             // never block an erase.
             int luminaireCount = luminaires.Count(property => data.GetEntity<DomainData.DrawingEntity.BlockInsert>(property.Id) is not null);
             int photometricCount = photometricData.Count(property => data.GetEntity<DomainData.DrawingEntity.BlockInsert>(property.Id) is not null);
-            int luminaireRemovals = luminaires.Count(property => removedIds.Contains(property.Id));
-            int photometricRemovals = photometricData.Count(property => removedIds.Contains(property.Id));
+            int luminaireRemovals = luminaires.Count(property => removedIds.Contains(property.Id) && data.GetEntity<DomainData.DrawingEntity.BlockInsert>(property.Id) is not null);
+            int photometricRemovals = photometricData.Count(property => removedIds.Contains(property.Id) && data.GetEntity<DomainData.DrawingEntity.BlockInsert>(property.Id) is not null);
 
             // A zero count never refuses, so a product with no placed luminaires can still lose
             // all of them.
