@@ -42,6 +42,10 @@ internal class RegionWrapperService : IRegionWrapperService
 		// --- Step 1: Rasterise regions into voxel grid ---
 		bool[] occupied = new bool[nx * ny * nz];
 
+		(Region region, BoundingBox box)[] regionBoxes = regions
+			.Select(r => (r, ((BaseDrawingEntity)r).BoundingBox()))
+			.ToArray();
+
 		// Parallelise over z-slices
 		Parallel.For(0, nz, iz =>
 		{
@@ -54,11 +58,12 @@ internal class RegionWrapperService : IRegionWrapperService
 						ymin + (iy + 0.5) * vs,
 						zmin + (iz + 0.5) * vs);
 
-					foreach (Region region in regions)
+					foreach ((Region region, BoundingBox box) in regionBoxes)
 					{
 						// The test is two-dimensional, so every z-slice covered by the region's
 						// box is marked, not only the region's own plane.
-						if (region.IsPointInside2D(worldPt))
+						if (box.Min.Z <= worldPt.Z + 0.5 * vs && box.Max.Z >= worldPt.Z - 0.5 * vs
+							&& region.IsPointInside2D(worldPt))
 						{
 							// Each z-slice writes only its own cells, so the parallel writes never
 							// overlap.
