@@ -305,7 +305,7 @@ public class ArrangementEngine
             // NumRows, because the division uses the reduced row count.
             if ((NumRows - 1) * Yspacing >= roomY)
             {
-                NumRows = (int)(roomY / Yspacing);
+                NumRows = Math.Max((int)(roomY / Yspacing), 1);
             }
 
             if (FixtureCount > 0)
@@ -331,7 +331,7 @@ public class ArrangementEngine
 
             if ((NumCols - 1) * Xspacing >= roomX)
             {
-                NumCols = (int)(roomX / Xspacing);
+                NumCols = Math.Max((int)(roomX / Xspacing), 1);
             }
 
             if (FixtureCount > 0)
@@ -642,7 +642,7 @@ public class ArrangementEngine
         }
         if (NumRows > 0)
         {
-            if (NumRows > (int)RoomSide2 / GridSide2)
+            if (NumRows > (int)(RoomSide2 / GridSide2))
             {
                 NumRows = (int)(RoomSide2 / GridSide2);
             }
