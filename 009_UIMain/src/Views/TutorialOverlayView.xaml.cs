@@ -144,7 +144,8 @@ namespace UIMain.Views
             Rect highlightBounds = new Rect(anchorBounds.X - 6, anchorBounds.Y - 6, anchorBounds.Width + 12, anchorBounds.Height + 12);
 
             Point highlightTopLeftInScreen = PointToScreen(highlightBounds.TopLeft);
-            CurrentHighlightScreenBounds = new Rect(highlightTopLeftInScreen, new Size(highlightBounds.Width, highlightBounds.Height));
+            Point highlightBottomRightInScreen = PointToScreen(highlightBounds.BottomRight);
+            CurrentHighlightScreenBounds = new Rect(highlightTopLeftInScreen, highlightBottomRightInScreen);
 
             CombinedGeometry holed = new CombinedGeometry(GeometryCombineMode.Exclude, overlayGeometry, new RectangleGeometry(highlightBounds, 6, 6));
             DimPath.Data = holed;
