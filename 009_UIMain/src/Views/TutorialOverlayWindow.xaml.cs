@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Interop;
+using System.Runtime.InteropServices;
 
 namespace UIMain.Views
 {
@@ -98,8 +99,18 @@ namespace UIMain.Views
         /// </summary>
         private void SyncBoundsToOwner()
         {
-            Left = _owner.Left;
-            Top = _owner.Top;
+            // A maximized window reports its restore position in Left and Top, so the real
+            // position is read from the native window instead.
+            if (_owner.WindowState == WindowState.Maximized && TryGetOwnerTopLeft(out Point ownerTopLeft))
+            {
+                Left = ownerTopLeft.X;
+                Top = ownerTopLeft.Y;
+            }
+            else
+            {
+                Left = _owner.Left;
+                Top = _owner.Top;
+            }
             // ActualWidth and ActualHeight are used because the overlay has to cover the owner's
             // real rendered size.
             Width = System.Math.Max(_owner.ActualWidth, 0);
@@ -143,5 +154,41 @@ namespace UIMain.Views
         /// </summary>
         private static int GetXLParam(System.IntPtr lParam) => (short)(long)lParam;
         private static int GetYLParam(System.IntPtr lParam) => (short)((long)lParam >> 16);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RECT
+        {
+            public int Left;
+            public int Top;
+            public int Right;
+            public int Bottom;
+        }
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GetWindowRect(System.IntPtr hWnd, out RECT lpRect);
+
+        /// <summary>
+        /// Reads the owner's actual top-left corner from its native window and converts it to
+        /// device-independent units.
+        /// </summary>
+        private bool TryGetOwnerTopLeft(out Point topLeft)
+        {
+            topLeft = default;
+            System.IntPtr hwnd = new WindowInteropHelper(_owner).Handle;
+            if (hwnd == System.IntPtr.Zero || !GetWindowRect(hwnd, out RECT rect))
+            {
+                return false;
+            }
+
+            Point point = new Point(rect.Left, rect.Top);
+            if (PresentationSource.FromVisual(_owner)?.CompositionTarget is { } target)
+            {
+                point = target.TransformFromDevice.Transform(point);
+            }
+
+            topLeft = point;
+            return true;
+        }
     }
 }
