@@ -221,6 +221,7 @@ public abstract class BaseDesignerView : UserControl
                 // Paint enters this method again and retries. This happens only while
                 // _canRestartDisplay stays true.
                 _model?.HandleDisplayExpception(ex);
+                if (ex is StartUpException) _canRestartDisplay = false;
                 _renderWindow?.Dispose();
                 _renderWindow = null;
                 _camera = null;
@@ -1234,6 +1235,7 @@ public abstract class BaseDesignerView : UserControl
     private void HandleException(Exception ex)
     {
         // The startup error needs to show one time and at startup
+        bool notifyModel = _canRestartDisplay;
         if (ex is StartUpException) _canRestartDisplay = false;
         if (ex is WarningException || ex is BadDataException || ex is ShaderException)
             return;
@@ -1245,10 +1247,10 @@ public abstract class BaseDesignerView : UserControl
         _camera = null;
 
         // Clearing and reinitialising here retries the display. After a StartUpException the same
-        // call hides the host instead, and the model is not notified.
+        // call hides the host instead, and the model is notified only the first time.
         InitializeOpenGl();
 
-        if (_canRestartDisplay)
+        if (notifyModel)
         {
             _model?.HandleDisplayExpception(ex);
         }
