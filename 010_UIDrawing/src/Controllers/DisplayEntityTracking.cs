@@ -20,7 +20,9 @@ namespace UIDrawing.Controllers
         private Dictionary<uint, List<Display.Entities.Entity>> PartialUpdateAuxAdds { get; set; } = [];
         private List<uint> PartialUpdateRemoves { get; set; } = [];
         private readonly IDisplayIdMap idMap;
-        private readonly DisplayEntityFactory entityFactory;
+        private readonly IDisplayIdMap previewMap;
+        private readonly IProgress<ProgressData>? factoryProgress;
+        private DisplayEntityFactory entityFactory;
         internal DisplaySettings DisplaySettings { get; set; } = new DisplaySettings();
         /// <summary>
         /// Number of queued removes at which partial updates give way to a full redraw.
@@ -30,12 +32,15 @@ namespace UIDrawing.Controllers
         public DisplayEntityTracking(IDisplayIdMap displayIdMap, IDisplayIdMap previewIdMap)
         {
             idMap = displayIdMap;
+            previewMap = previewIdMap;
             entityFactory = new DisplayEntityFactory(idMap, previewIdMap, DisplaySettings, null);
         }
 
         public DisplayEntityTracking(IDisplayIdMap displayIdMap, IDisplayIdMap previewIdMap, IProgress<ProgressData>? progress)
         {
             idMap = displayIdMap;
+            previewMap = previewIdMap;
+            factoryProgress = progress;
             entityFactory = new DisplayEntityFactory(idMap, previewIdMap, DisplaySettings, progress);
         }
 
@@ -215,6 +220,7 @@ namespace UIDrawing.Controllers
             uint[] calculatedDisplayIds = idMap.AllTrackedDisplayIds();
             idMap.ResetSeed();
             entityFactory.Reset();
+            entityFactory = new DisplayEntityFactory(idMap, previewMap, DisplaySettings, factoryProgress);
 
             PartialUpdateMainAdds.Clear();
             PartialUpdateWorkingAdds.Clear();
