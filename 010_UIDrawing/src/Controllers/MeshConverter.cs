@@ -33,8 +33,8 @@ internal sealed class MeshConverter : IDisplayEntityConverter
 
             foreach (var edge in mesh.EdgeSegments)
             {
-                // Edges with two or fewer vertices are skipped.
-                if (edge.Vertices.Length > 2)
+                // Edges with fewer than two vertices are skipped.
+                if (edge.Vertices.Length >= 2)
                 {
                     var verts = Converters.XYZToDisplay(edge.Vertices);
                     var wire = new Display.Entities.Edge(id, verts, polyEdgeStyle);
