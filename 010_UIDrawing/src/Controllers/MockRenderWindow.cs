@@ -60,9 +60,9 @@ namespace UIDrawing.Controllers
 
                 float tanHalfFov = MathF.Tan(fov / 2);
                 float top = zNear * tanHalfFov;
-                // Width follows from height times AspectRatio, which is height over width, so a
-                // 0.75 ratio gives a frustum narrower than it is tall.
-                float right = top * AspectRatio;
+                // Width follows from height divided by AspectRatio, which is height over width, so a
+                // 0.75 ratio gives a frustum wider than it is tall.
+                float right = top / AspectRatio;
 
 
                 return Frustum(-right, right, -top, top, zNear,
