@@ -82,7 +82,7 @@ namespace UIDrawing.Controllers
 
             // IsInside is captured once at the press, so the choice between orbit and look stays
             // fixed for the whole drag.
-            if ((e.Button == System.Windows.Forms.MouseButtons.Middle ) || (_isTrackpadMode && e.Button == System.Windows.Forms.MouseButtons.Right))
+            if ((e.Button == System.Windows.Forms.MouseButtons.Middle ) || (_isTrackpadMode && (e.Button == System.Windows.Forms.MouseButtons.Right || e.Button == System.Windows.Forms.MouseButtons.Left)))
                 cameraStartedInside = camera.IsInside;
         }
 
