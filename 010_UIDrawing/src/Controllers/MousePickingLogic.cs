@@ -164,6 +164,7 @@ namespace UIDrawing.Controllers
                     if (model.SupportsFocusMode && model.IsBlockInsert(hitID))
                     {
                         // ── Block-insert focus mode ───────────────────────────────
+                        LeaveFocusMode();
                         allowWindowSelect = false;
 
                         // Visually fade out the top-level selection highlight while
