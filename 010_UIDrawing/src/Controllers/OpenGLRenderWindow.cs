@@ -26,7 +26,7 @@ namespace UIDrawing.Controllers
                     value.UpDirection,
                     value.Extents_X,
                     isOrthogonal: false,
-                    flipX: value.Flip_X);
+                    flipX: false);
 
                 renderWindow.View.View_Set_Active("View_Minimap");
                 renderWindow.View.Set_Camera_NoDraw(cameraNoHorizontalFlip);
