@@ -68,6 +68,8 @@ namespace UIDrawing.Dialogs.CalcProgress
 			_eventAggregator.GetEvent<CalculationProgressEvent>().Unsubscribe(CalculationProgress);
 			_eventAggregator.GetEvent<CalculationCompleteEvent>().Unsubscribe(CalculationCompleted);
 			_eventAggregator.GetEvent<EngineReadyEvent>().Unsubscribe(EngineReadied);
+			_timer.Stop();
+			_timer.Elapsed -= Timer_Elapsed;
 		}
 		public void OnDialogOpened(IDialogParameters parameters)
 		{
