@@ -232,7 +232,9 @@ namespace UIDrawing.SymbolDesigner
                         bindingInvalidate.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
                         SetBinding(InvalidateDisplayProperty, bindingInvalidate);
 
+                        model.ViewChanged -= Model_ViewChanged;
                         model.ViewChanged += Model_ViewChanged;
+                        model.OnPreviewUpdated -= Model_OnPreviewUpdated;
                         model.OnPreviewUpdated += Model_OnPreviewUpdated;
 
                         model.UpdateBounds();
@@ -244,7 +246,15 @@ namespace UIDrawing.SymbolDesigner
                     renderWindow?.Dispose();
                     renderWindow = null;
                     camera = null;
-                    HandleException(ex);
+                    if (ex is WarningException || ex is BadDataException || ex is ShaderException)
+                    {
+                        HandleException(ex);
+                    }
+                    else
+                    {
+                        canRestartDisplay = false;
+                        winformsHost.Visibility = Visibility.Hidden;
+                    }
                 }
             }
             else
