@@ -57,9 +57,9 @@ public static class ViewSyncPolicy
             return ViewSceneRole.RevitOnly;
         }
 
-        // Session-capable kinds get document scenes regardless of the setting, consent or sheet
-        // placement.
-        if (VisualViewKindPolicy.CanHostSession(kind))
+        // Session-capable kinds other than Revit source views get document scenes regardless of the
+        // setting, consent or sheet placement.
+        if (kind != VisualLightingViewKind.RevitSource && VisualViewKindPolicy.CanHostSession(kind))
         {
             return ViewSceneRole.DocumentScenes;
         }
