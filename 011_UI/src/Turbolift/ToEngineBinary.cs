@@ -327,7 +327,7 @@ namespace Turbolift
             // Encoding.ASCII turns every non-ASCII character into '?', so names are not kept byte
             // for byte. A null value throws here, which is why callers pass "" for an optional
             // path.
-            var stringBytes = System.Text.Encoding.ASCII.GetBytes(value);
+            var stringBytes = System.Text.Encoding.ASCII.GetBytes(value.Replace('"', '\''));
             writer.Write(stringBytes);
             writer.Write(doubleQuote);
         }
