@@ -50,7 +50,7 @@ namespace Turbolift
 				}
 				else
 				{
-					string filePath = Path.Combine( directory, "LocalizedCalcData.bin" );
+					string filePath = Path.Combine( directory, "LocalizedCalcData.txt" );
 					if( File.Exists( filePath ) )
 					{
 						File.Delete( filePath );
@@ -551,7 +551,7 @@ namespace Turbolift
 			else
 			{
 				// Else, 0 faces.
-				writer.Write( 0 );
+				writer.WriteLine( 0 );
 			}
 		}
 
