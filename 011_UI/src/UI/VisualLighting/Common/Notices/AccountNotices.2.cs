@@ -28,7 +28,7 @@ internal static class AccountNotices
 			return InfoBarNotice.FromFailure(workflowFailure, actions);
 		// On the Account page a null auth message yields an empty description rather than the
 		// generic text.
-		if (surface == NoticeSurface.Account)
+		if (surface == NoticeSurface.AccountPage)
 			return new InfoBarNotice(InfoBarSeverity.Error, "Sign-in failed",
 				authErrorMessage ?? string.Empty, true);
 
@@ -51,7 +51,7 @@ internal static class AccountNotices
 		if (!hasLicenseError) return null;
 		// Every surface other than Account gets the wording that points the user to Account.
 		return new InfoBarNotice(InfoBarSeverity.Warning, "License Unavailable",
-			surface != NoticeSurface.Account
+			surface != NoticeSurface.AccountPage
 				? "The licensing server could not validate your license. Go to Account to sign out and sign back in to retry."
 				: "The licensing server could not be reached or rejected the request. Sign out and sign back in to retry.",
 			false);
