@@ -215,6 +215,8 @@ public sealed partial class AccountViewModel : ObservableObject
                 OnPropertyChanged(nameof(SignInTitle));
                 OnPropertyChanged(nameof(IsSignedIn));
                 OnPropertyChanged(nameof(ShowSignInCard));
+                OnPropertyChanged(nameof(ShowDaysRemaining));
+                LogOutCommand.NotifyCanExecuteChanged();
                 break;
             case nameof(AccountService.LicenseInfo):
                 OnPropertyChanged(nameof(LicenseName));
