@@ -94,9 +94,9 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
                 _initCts = new CancellationTokenSource();
                 var initToken = _initCts.Token;
 
-                // This is the full reset, so the selected view is cleared and the reference view
-                // is navigated away from.
-                ResetSession();
+                // This reset keeps the selected view, and the reference view is navigated away
+                // from.
+                ResetForPageReload();
 
                 if (loadDesignerDocument)
                     await LoadDesignerDocumentAsync(initToken);
