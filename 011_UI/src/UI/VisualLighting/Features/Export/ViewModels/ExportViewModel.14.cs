@@ -661,6 +661,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             //
             // The dialog itself is the primary loading indicator — it tells the user
             // Visual is opening and typically takes 30–40 seconds.
+            _sendToDesignerInFlight = true;
             bool dialogWasShown = await _visualLaunchDialog.ShowAndWaitAsync(TimeSpan.FromSeconds(75)).ConfigureAwait(true);
 
             // The dialog is closed only when it was actually shown, as ShowAndWaitAsync reports.
@@ -673,6 +674,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             // Guard against a race: the user may have cancelled while we waited.
             if (CurrentState is UIState.Reset or UIState.CancelRequested)
             {
+                _sendToDesignerInFlight = false;
                 return;
             }
 
@@ -680,6 +682,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
             if (!bridge.IsDesignerConnected && BridgeManager?.IsConnected != true)
             {
                 _logger.LogWarning("[BRIDGE] WarpDesigner not connected after wait; aborting send.");
+                _sendToDesignerInFlight = false;
                 return;
             }
 
