@@ -57,7 +57,7 @@ namespace UI.VisualLighting.Features.Export.ViewModels
 
             // With no explicit scene selection, every non-Revit scene from the imported document
             // is shown and the Revit scene is included as well.
-            if (!_sceneSelectionService.TryGetSelection(out IReadOnlyList<Guid> sceneIds, out bool includeRevit) || sceneIds.Count == 0)
+            if (!_sceneSelectionService.TryGetSelection(out IReadOnlyList<Guid> sceneIds, out bool includeRevit))
             {
                 sceneIds = document.SceneDefinitions?
                     .Where(s => !LuminaireDefinitionRules.IsRevitScene(s))
