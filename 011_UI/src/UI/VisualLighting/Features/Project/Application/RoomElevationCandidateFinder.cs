@@ -58,7 +58,7 @@ internal static class RoomElevationCandidateFinder
                 if (below < nearestBelow)
                 {
                     nearestBelow = below;
-                    belowElevation = box.MinZ;
+                    belowElevation = box.MaxZ;
                 }
             }
             else if (box.MinZ > coplanarUpBolt)
