@@ -426,7 +426,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
             {
                 var fastUiDispatcher = UIThread.GetDispatcher();
                 if (fastUiDispatcher != null)
-                    await fastUiDispatcher.InvokeAsync(async () =>
+                    await await fastUiDispatcher.InvokeAsync(async () =>
                     {
                         if (!IsAnalysisRelevantUiStillCurrent(
                                 fastStartWorkerVersion,
@@ -710,11 +710,11 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                     {
                         OpenLuminaireScheduleView = _nav.ShowLuminaireSchedule;
                         // The calculation-results import always opens results. Otherwise the
-                        // schedule flag picks the section, with results when it is set and the
-                        // schedule when it is not.
+                        // schedule flag picks the section, with the schedule when it is set and
+                        // results when it is not.
                         var requestedSection = _nav.ShowCalculationResultsImport
                             ? ProjectSection.CalculationResults
-                            : !_nav.ShowLuminaireSchedule ? ProjectSection.LuminaireSchedule : ProjectSection.CalculationResults;
+                            : _nav.ShowLuminaireSchedule ? ProjectSection.LuminaireSchedule : ProjectSection.CalculationResults;
                         EnterFixtureLoadingState();
                         _currentSection = requestedSection;
                         OnPropertyChanged(nameof(CurrentSection));
