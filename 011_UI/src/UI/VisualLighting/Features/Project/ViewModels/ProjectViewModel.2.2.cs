@@ -363,10 +363,10 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
 
                 // Phasing demolished info
                 var demolishedPhaseName = (string?)null;
-                // Demolition counting skips the instances' own ids, which are never invalid for
-                // placed elements, and only keeps those equal to the current phase id.
+                // Demolition counting reads each instance's demolished phase, skips missing or
+                // invalid ids, and only keeps those equal to the current phase id.
                 var visualDemolishedCount = instances.Count(LuminaireEligibility.IsMarkedDeletedByVisual);
-                var demolishedIds = instances.Select(fi => fi.Id).ToList();
+                var demolishedIds = instances.Select(fi => fi.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED)?.AsElementId()).ToList();
                 var unfilteredDemolishedCount = currentViewPhaseId.HasValue
                     ? demolishedIds.Count(id => id is not null
                         && id != ElementId.InvalidElementId
