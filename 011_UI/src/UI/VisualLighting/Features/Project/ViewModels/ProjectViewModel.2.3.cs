@@ -99,7 +99,10 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 // the token and the version stamp are checked so a stale result never overwrites a
                 // newer one.
                 if (token.IsCancellationRequested || _calculationVersions.Summary != version)
+                {
+                    RunOnUiThread(() => { if (_calculationVersions.Summary == version) EndUiUpdate(); });
                     return;
+                }
 
                 RunOnUiThread(() =>
                 {
@@ -108,7 +111,11 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     // background check and this callback running; in that case EndUiUpdate is left
                     // to the newer request.
                     if (resultToken.IsCancellationRequested || _calculationVersions.Summary != version)
+                    {
+                        if (_calculationVersions.Summary == version)
+                            EndUiUpdate();
                         return;
+                    }
 
                     ApplyReadyBoundsSummaryResult(result);
                     EndUiUpdate();
@@ -117,10 +124,12 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             catch (OperationCanceledException)
             {
                 // Expected during debounce
+                RunOnUiThread(() => { if (_calculationVersions.Summary == version) EndUiUpdate(); });
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "ScheduleBoundsUpdate failed");
+                RunOnUiThread(() => { if (_calculationVersions.Summary == version) EndUiUpdate(); });
             }
         }
 
