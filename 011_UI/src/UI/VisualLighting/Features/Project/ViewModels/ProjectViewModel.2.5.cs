@@ -222,16 +222,16 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 clearSectionBoxGraphics: true,
                 resetIsolationState: false,
                 resetDynamicViewState: false);
-            // The summary refresh runs with the section box treated as inactive, since the box
-            // graphics were just cleared above.
-            await RefreshGuidedBoundsSummaryFromCurrentViewAsync(
-                sectionBoxActive: false);
-
             // User explicitly chose Full Project; clear the manual-adjust flag.
             ClearGuidedDesignAreaManualAdjustment();
             // The preserving setter is used after the explicit clear so the flag is cleared
             // exactly once.
             SetOrRefreshGuidedScopePreservingDesignAreaAdjustment(GuidedExportScope.FullProject);
+
+            // The summary refresh runs with the section box treated as inactive, since the box
+            // graphics were just cleared above.
+            await RefreshGuidedBoundsSummaryFromCurrentViewAsync(
+                sectionBoxActive: false);
         }
 
         [RelayCommand]
@@ -277,7 +277,12 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 // A new derived view is only built when there is none or it belongs to another
                 // source view, so repeated clicks reuse the existing one and keep its edited box.
                 bool needsNewDerivedView = !_viewService.WorkingViewExists ||
-                    _viewService.SessionWorkingViewId != selectedSourceViewId;
+                    (_viewService.SessionWorkingViewId != selectedSourceViewId &&
+                     !string.Equals(
+                        (doc.GetElement(Revit.Utilities.Revit.RevitIdHelper.FromLong(
+                            _viewService.SessionWorkingViewId)) as Autodesk.Revit.DB.View3D)?.Name,
+                        "Visual Lighting — " + selectedSourceView.Name,
+                        StringComparison.Ordinal));
 
                 if (needsNewDerivedView)
                 {
