@@ -460,7 +460,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectSection
 
                 string demolishedPhaseName = null;
                 int liveInstanceCount = symbolInstanceList.Count(Revit.Utilities.Warp.LuminaireEligibility.IsMarkedDeletedByVisual);
-                var instanceIds = symbolInstanceList.Select(fi => fi.Id).ToList();
+                var instanceIds = symbolInstanceList.Select(fi => fi.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED)?.AsElementId()).ToList();
                 int existingInThisPhaseCount = currentViewPhaseId.HasValue
                     ? instanceIds.Count(id => id != null && id != ElementId.InvalidElementId
                         && RevitIdHelper.GetRevitIdValueOrNull(id) == currentViewPhaseId.Value)
