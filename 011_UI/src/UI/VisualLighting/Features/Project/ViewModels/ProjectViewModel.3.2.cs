@@ -473,7 +473,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
                         HideExcludedState hideState = new HideExcludedState();
                         hideState.demolishState = state;
                         hideState.visualOwnedTypeCache = new Dictionary<long, bool>();
-                        hideState.demolishedIds = ElementCollectors.GetLightingFixtureInstances(document).Where((Autodesk.Revit.DB.FamilyInstance fi) => ProjectViewModel.IsFixtureDemolished(fi, hideState.visualOwnedTypeCache)).Where((Autodesk.Revit.DB.FamilyInstance fi) => !state.activeView.IsHidden(fi)).Select((Autodesk.Revit.DB.FamilyInstance fi) => fi.Id).ToList();
+                        hideState.demolishedIds = ElementCollectors.GetLightingFixtureInstances(document).Where((Autodesk.Revit.DB.FamilyInstance fi) => ProjectViewModel.IsFixtureDemolished(fi, hideState.visualOwnedTypeCache)).Where(state.IsShownInActiveView).Select((Autodesk.Revit.DB.FamilyInstance fi) => fi.Id).ToList();
 
                         if (hideState.demolishedIds.Count > 0)
                             RevitTransaction.Run(document, "Hide Excluded Lighting Fixtures", new System.Action(hideState.HideDemolished), this.owner._logger);
