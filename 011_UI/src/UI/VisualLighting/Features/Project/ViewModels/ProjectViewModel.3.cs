@@ -56,6 +56,9 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
             }
         }
 
+        // A type that any qualifying row shows stays visible.
+        hiddenTypeIds.ExceptWith(visibleTypeIds);
+
         // The sets are built now and captured. The Revit work runs later inside the external
         // event.
         ExternalEvents.ExternalEvents.FixtureVisibilityHide.SetWork(application =>
