@@ -480,7 +480,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     processingSuppressionLease?.SuppressElementIds(
                         TemporaryViewPreviewCoordinator.PreviewElementIds);
                     var fixtures = BuildLightingFixtures(doc);
-                    result = await Task.Run(() =>
+                    result = new Func<System.ValueTuple<Dictionary<long, LightingFixtureViewBoundsCount>, Dictionary<Guid, LightingFixtureViewBoundsCount>, Dictionary<Guid, Guid>, int>>(() =>
                     {
                         var currentRevit = ProjectLightingFixtureFilter.BuildRevitIdentitySnapshot(
                             fixtures,
@@ -529,7 +529,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                         externalEvent.Raise();
 
                         return (typeResults, definitionResults, identityMappings, definitionCount);
-                    }).ConfigureAwait(false);
+                    })();
 
                     // The temporary transaction is always rolled back, so nothing done during
                     // classification, including the processing suppression, is committed to the
