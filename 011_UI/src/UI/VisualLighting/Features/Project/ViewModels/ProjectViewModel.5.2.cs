@@ -178,35 +178,42 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
     [RelayCommand]
     private async void SelectRevitView(object? parameter)
     {
-        // Persist the designer intent on the requested Revit view record and also treat it as the
-        // current Project View Context selection until another visible Lighting Composer workflow changes it.
-        var state = EnsureWorkflowState();
-        // A null result means no view could be resolved from the parameter, so the selection is
-        // left unchanged.
-        var requested = await PersistActiveViewContextAsync(parameter);
-        if (requested == null)
-            return;
+        try
+        {
+            // Persist the designer intent on the requested Revit view record and also treat it as the
+            // current Project View Context selection until another visible Lighting Composer workflow changes it.
+            var state = EnsureWorkflowState();
+            // A null result means no view could be resolved from the parameter, so the selection is
+            // left unchanged.
+            var requested = await PersistActiveViewContextAsync(parameter);
+            if (requested == null)
+                return;
 
-        // An existing context linked to the active view takes priority; the requested one is
-        // remembered only when no link exists.
-        var linked = _project.FindViewContextForActiveView(requested);
-        if (linked == null)
-            _project.RememberNewViewContext(requested);
+            // An existing context linked to the active view takes priority; the requested one is
+            // remembered only when no link exists.
+            var linked = _project.FindViewContextForActiveView(requested);
+            if (linked == null)
+                _project.RememberNewViewContext(requested);
 
-        var target = linked ?? requested;
-        state.SelectedViewContextGuid = target.Guid;
+            var target = linked ?? requested;
+            state.SelectedViewContextGuid = target.Guid;
 
-        // The context is applied before the scope and view choices are refreshed, since both read
-        // the active context.
-        _project.ApplyViewContextSelection(target);
-        ApplyProjectScopeFromActiveViewContext();
-        RefreshViewsContextChoices();
+            // The context is applied before the scope and view choices are refreshed, since both read
+            // the active context.
+            _project.ApplyViewContextSelection(target);
+            ApplyProjectScopeFromActiveViewContext();
+            RefreshViewsContextChoices();
 
-        // The Revit view is switched last, using the session's active view rather than the command
-        // parameter.
-        var view = _documentSessionService.Current?.Project.ActiveView;
-        if (view != null)
-            await _viewContext.SelectRevitViewAsync(view);
+            // The Revit view is switched last, using the session's active view rather than the command
+            // parameter.
+            var view = _documentSessionService.Current?.Project.ActiveView;
+            if (view != null)
+                await _viewContext.SelectRevitViewAsync(view);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to select the Revit view.");
+        }
     }
 }
 #endregion Project UI ViewModel
