@@ -112,7 +112,7 @@ public sealed partial class ProjectViewModel : ObservableObject,
             return;
         }
 
-        var referenceBounds = fallbackBounds.CloneBoundingBox()!;
+        var referenceBounds = fallbackBounds.CloneBoundingBox();
         // A live, active section box on the session view takes precedence over the fallback
         // bounds.
         if (sessionElementId != null)
@@ -122,6 +122,11 @@ public sealed partial class ProjectViewModel : ObservableObject,
             {
                 referenceBounds = view3DLive.GetSectionBox().CloneBoundingBox()!;
             }
+        }
+
+        if (referenceBounds == null)
+        {
+            return;
         }
 
         // The selected floor and ceiling options override the reference Z range; an invalid range
