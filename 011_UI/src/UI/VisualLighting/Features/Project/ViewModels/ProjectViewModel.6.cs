@@ -66,13 +66,16 @@ namespace UI.VisualLighting.Features.Project.ViewModels
 
                 var ids = e.GetModifiedElementIds();
                 if (ids == null) return;
-                // Only modified IDs that still resolve in the document are examined. Added and
-                // deleted IDs are used only for the log counts.
-                var existing = ids.Where(id => doc.GetElement(id) != null).ToList();
-                if (existing.Count == 0) return;
+                var added = e.GetAddedElementIds();
+                var deleted = e.GetDeletedElementIds();
+                bool anyDeleted = deleted != null && deleted.Count > 0;
+                // Modified and added IDs that still resolve in the document are examined. Any
+                // deletion is treated as a possible fixture change.
+                var existing = ids.Concat(added ?? new List<ElementId>()).Where(id => doc.GetElement(id) != null).ToList();
+                if (existing.Count == 0 && !anyDeleted) return;
 
                 bool touchesTrackedGeometry =
-                    existing.Any(id =>
+                    existing.Concat(deleted ?? new List<ElementId>()).Any(id =>
                         trackedSlabIds.Contains(RevitIdHelper.GetRevitIdValue(id)) ||
                         trackedRoomIds.Contains(RevitIdHelper.GetRevitIdValue(id)));
 
@@ -81,7 +84,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     existing.Any(id => IsRoomCandidateDependencyElement(doc.GetElement(id)));
 
                 bool touchesLightingFixtureDocElement =
-                    existing.Any(id => IsLightingFixtureDocumentElement(doc.GetElement(id)));
+                    anyDeleted || existing.Any(id => IsLightingFixtureDocumentElement(doc.GetElement(id)));
 
                 if (!touchesRoomCandidateDependency && !touchesLightingFixtureDocElement)
                     return;
@@ -147,7 +150,6 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             if (category != null)
             {
                 if (category.Id == new ElementId(BuiltInCategory.OST_LightingDevices) ||
-                    category.Id == new ElementId(BuiltInCategory.OST_LightingFixtures) ||
                     category.Id == new ElementId(BuiltInCategory.OST_Lines) ||
                     category.Id == new ElementId(BuiltInCategory.OST_Levels) ||
                     category.Id == new ElementId(BuiltInCategory.OST_Views) ||
