@@ -183,6 +183,11 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                     {
                         DollhouseViewService.HideExternalReferences(view, doc, currentDollhouseIds);
                     }
+
+                    if (view is View3D view3D && view3D.IsSectionBoxActive)
+                    {
+                        appliedBounds = view3D.GetSectionBox();
+                    }
                 });
 
                 // When lambdaRan is false, RunAsync never executed the delegate. The isolation
