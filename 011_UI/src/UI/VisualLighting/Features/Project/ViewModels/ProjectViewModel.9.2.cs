@@ -286,7 +286,15 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 }
                 // Revit link instances are hidden on the source view itself, before a working view
                 // is provisioned from it.
-                existingSourceView?.SetCategoryHidden(new ElementId(BuiltInCategory.OST_RvtLinks), true);
+                if (existingSourceView != null)
+                {
+                    using (Transaction t = new Transaction(doc, "Hide Revit Links"))
+                    {
+                        t.Start();
+                        existingSourceView.SetCategoryHidden(new ElementId(BuiltInCategory.OST_RvtLinks), true);
+                        t.Commit();
+                    }
+                }
             });
             // useSelectedViewDirectly is always false here, so a working view is always
             // provisioned and the direct activation branch below does not run.
@@ -300,6 +308,11 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             if (useSelectedViewDirectly)
             {
                 await this._lifecycleService.ActivateVisualWorkingViewAsync(sourceId, this._logger);
+            }
+            // A newer view switch owns the active version; this one stops here.
+            if (version != _activeViewSelectionRequestVersion)
+            {
+                return;
             }
             // A non-negative id means a working view was provisioned; the pending view is then
             // that working view, and the source view is remembered separately. Otherwise the load
