@@ -51,12 +51,12 @@ public sealed partial class ProjectViewModel
             cancellationToken)
             .ContinueWith(task =>
             {
-                // The continuation runs only on RanToCompletion, so reading Result here cannot
-                // throw for a faulted or cancelled snapshot.
-                var snapshot = task.Result;
+                // A faulted or cancelled snapshot rethrows its original exception here, so the
+                // returned task carries it to the caller.
+                var snapshot = task.GetAwaiter().GetResult();
                 return WorkerTask(task, ct => ProjectLightingFixtureFilter.Compute(snapshot, ct),
                     cancellationToken);
-            }, cancellationToken, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion, System.Threading.Tasks.TaskScheduler.Current)
+            }, cancellationToken, System.Threading.Tasks.TaskContinuationOptions.None, System.Threading.Tasks.TaskScheduler.Current)
             .Unwrap();
     }
 
@@ -127,7 +127,8 @@ public sealed partial class ProjectViewModel
             // A type id of -1 never matches a real type, so instances without a type are left
             // alone.
             var idsToUnhide = fixtures
-                .Where(fi => visibleTypeIds.Contains(fi.GetTypeId()?.GetRevitIdValue() ?? -1L))
+                .Where(fi => visibleTypeIds.Contains(fi.GetTypeId()?.GetRevitIdValue() ?? -1L)
+                    && !hiddenTypeIds.Contains(fi.GetTypeId()?.GetRevitIdValue() ?? -1L))
                 .Where(fi => UsePhasing || !IsFixtureDemolished(fi, visualOwnedTypeCache))
                 .Where(fi => fi.IsHidden(view))
                 .Select(fi => fi.Id)
