@@ -38,7 +38,7 @@ public sealed partial class ProjectViewModel
                 () => _suppressFixtureVisibilityToggle,
                 v => _suppressFixtureVisibilityToggle = v))
             {
-                item.IsVisible = !target;
+                item.IsVisible = target;
             }
 
             // When showing a family while other families are hidden or demolished, remember
