@@ -51,7 +51,7 @@ public sealed partial class VisibilityViewModel : ObservableObject, IFilterViewM
             // document's current state.
             var overrides = await _visibilityService.GetVisualCategoryOverridesAsync(ActiveSessionDesignerDocument);
             _visualOverrides = overrides.Overrides;
-            await LoadCategoriesAsync(false, true);
+            await LoadCategoriesAsync(true, true);
 
             var docOverrides = overrides.Overrides;
             // Rebuilt so that exactly the loaded categories have an entry: a category with no
