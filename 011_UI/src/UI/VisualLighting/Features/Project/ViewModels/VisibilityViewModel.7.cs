@@ -303,7 +303,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                             .Select(e => e.Id.Value)
                             .ToList();
 
-                        foreach (var matId in doc.GetElement(activeViewId)?.GetMaterialIds(false) ?? new List<ElementId>())
+                        foreach (var matId in elementIds.SelectMany(id => doc.GetElement(new ElementId(id))?.GetMaterialIds(false) ?? new List<ElementId>()))
                         {
                             if (doc.GetElement(matId) is Material m && !string.IsNullOrWhiteSpace(m.Name))
                             {
