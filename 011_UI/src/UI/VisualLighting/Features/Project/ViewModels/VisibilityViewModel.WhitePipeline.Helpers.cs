@@ -38,7 +38,7 @@ public sealed partial class VisibilityViewModel
         // Writing is worthwhile only when the item still stores Hidden, or when it already has
         // stored gray elements.
         bool changesSomething = !isFilterAncestorExpansion
-            && (candidateMode == VisibilityMode.Hidden || item.HasStoredGrayElements);
+            && (item.StorageMode == VisibilityMode.Hidden || item.HasStoredGrayElements);
         // Null tells callers to skip the item entirely: do not select it, count it or write it.
         return changesSomething ? candidateMode : null;
     }
