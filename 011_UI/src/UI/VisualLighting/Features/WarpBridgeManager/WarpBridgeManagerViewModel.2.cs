@@ -488,6 +488,11 @@ public sealed partial class WarpBridgeManagerViewModel : ObservableObject, IRequ
             var folderPath = SelectFolder("Select Engine Input Folder");
             if (folderPath == null)
                 return;
+            if (BridgeManager == null)
+            {
+                Logger?.Log(LogLevel.Warning, "WriteEngineInput skipped: no bridge is open.");
+                return;
+            }
             // The directory is set before the document is sent, so it applies to this send.
             BridgeManager.SendSetDirectoryCommand(folderPath);
             BridgeManager.SendWarpDocument(WarpComponent.BRIDGE, WarpRevitDocument);
