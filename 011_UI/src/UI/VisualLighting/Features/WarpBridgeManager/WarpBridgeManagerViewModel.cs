@@ -542,8 +542,14 @@ namespace UI.VisualLighting.Features.WarpBridgeManager
                 var folder = SelectFolder("Select Engine Input Folder");
                 if (folder == null) return;
 
+                if (BridgeManager == null)
+                {
+                    Logger?.LogWarning("WriteEngineInput skipped: BridgeManager is null.");
+                    return;
+                }
+
                 // The directory command is sent before the document.
-                BridgeManager!.SendSetDirectoryCommand(folder);
+                BridgeManager.SendSetDirectoryCommand(folder);
                 BridgeManager.SendWarpDocument(WarpComponent.BRIDGE, WarpRevitDocument!);
 
                 Logger?.LogInformation("Engine Input File Written");
