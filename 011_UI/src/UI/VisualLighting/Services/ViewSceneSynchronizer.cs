@@ -37,9 +37,10 @@ internal sealed class ViewSceneSynchronizer
         var result = ApplyScene(view, doc, designerDoc);
 
         if (result != SceneApplyResult.RestoredSavedUiState
-            && result != SceneApplyResult.AppliedSelection)
+            && result != SceneApplyResult.AppliedSelection
+            && result != SceneApplyResult.NotApplicable)
         {
-            // Only outcomes that neither restored saved state nor applied a selection get the
+            // Only applicable outcomes that neither restored saved state nor applied a selection get the
             // global analysis display mode here, so it is not laid over the display state those
             // two paths set.
             analysisDisplayService.ApplyGlobalDisplayModeToView(view, doc, designerDoc);
