@@ -503,7 +503,7 @@ namespace VelreBex.Export
             }
         }
         /// <summary>
-        /// Reads the room colour fill scheme of the legend's owner view and returns the colour of
+        /// Reads the colour fill scheme for the legend's category in its owner view and returns the colour of
         /// the first entry whose value is contained in the text. With no scheme or no match it
         /// returns a default WarpColor.
         /// </summary>
@@ -512,7 +512,7 @@ namespace VelreBex.Export
             var category = colorFillLegend.ColorFillCategoryId;
             var viewId = colorFillLegend.OwnerViewId;
             var view = Context.ActiveDocument.GetElement(viewId) as View;
-            var colorFillId = view.GetColorFillSchemeId(Category.GetCategory(Context.ActiveDocument, BuiltInCategory.OST_Rooms).Id);
+            var colorFillId = view.GetColorFillSchemeId(category);
             var colorFillScheme = Context.ActiveDocument.GetElement(colorFillId) as ColorFillScheme;
             if ((colorFillScheme != null))
             {
