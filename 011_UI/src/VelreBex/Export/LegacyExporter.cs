@@ -242,7 +242,10 @@ namespace VelreBex.Export
 
                         var linkTransform = linkInstance.GetTransform();
 
-                        var revitLinkOverride = mainView.GetLinkOverrides(rvtLink.Id).LinkVisibilityType;
+                        if (doc.Equals(mainView.Document))
+                        {
+                            var revitLinkOverride = mainView.GetLinkOverrides(rvtLink.Id).LinkVisibilityType;
+                        }
 
                         // Each instance's transform is passed so the linked model's metadata
                         // records its placement in the host.
