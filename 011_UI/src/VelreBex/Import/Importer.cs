@@ -269,9 +269,9 @@ public static partial class Importer
 			}
 			else
 			{
-				// Old extrusions and nested "Light Sources" families are deleted first, so that
-				// repeated imports rebuild the body instead of stacking copies. Only extrusions
-				// are collected, so revolutions from spherical components stay in place.
+				// Old extrusions, revolutions and nested "Light Sources" families are deleted first, so that
+				// repeated imports rebuild the body instead of stacking copies. Revolutions from
+				// spherical components are collected along with the extrusions.
 				using (Transaction trx = new Transaction(familyDoc, "Delete Existing geometry"))
 				{
 					trx.Start();
@@ -282,6 +282,7 @@ public static partial class Importer
 					trx.SetFailureHandlingOptions(failOpt);
 
 					List<ElementId> toDelete = new FilteredElementCollector(familyDoc).OfClass(typeof(Extrusion)).Select(e => e.Id).ToList();
+					toDelete.AddRange(new FilteredElementCollector(familyDoc).OfClass(typeof(Revolution)).Select(e => e.Id));
 					familyDoc.Delete(toDelete);
 
 					List<ElementId> GroupstoDelete = new FilteredElementCollector(familyDoc).OfClass(typeof(Family))
@@ -535,6 +536,7 @@ public static partial class Importer
 						// category.
 						familyDoc.OwnerFamily.FamilyCategoryId = new ElementId(BuiltInCategory.OST_LightingFixtures);
 					}
+					familyDoc.FamilyManager.CurrentType = famtype;
 					SetParameter(familyDoc.OwnerFamily, BuiltInParameter.ELECTRICAL_LIGHTING_HOST_BASED, Convert.ToInt32(true));
 					SetParameter(familyDoc.OwnerFamily, BuiltInParameter.ELECTRICAL_LIGHTING_IS_BLOCK, Convert.ToInt32(false));
 					SetParameter(familyDoc.FamilyManager, BuiltInParameter.ALL_MODEL_MANUFACTURER, manufacturer);
@@ -693,9 +695,9 @@ public static partial class Importer
 							// The edited light family is loaded back into the luminaire family.
 							// The returned Family replaces the variable, so the symbol lookup
 							// below sees the reloaded types.
-							nestedFamily = document.LoadFamily(familyDoc, new FamilyLoadOptions());
-
 							trx.Commit();
+
+							nestedFamily = document.LoadFamily(familyDoc, new FamilyLoadOptions());
 						}
 						nestedFamilyInstance = nestedFamily.GetFamilySymbolIds()
 							.Select(id => familyDoc.GetElement(id) as FamilySymbol)
@@ -774,8 +776,8 @@ public static partial class Importer
 
 					// Loading into the project replaces the existing family by name, using
 					// FamilyLoadOptions.
-					family = familyDoc.LoadFamily(Context.ActiveDocument, new FamilyLoadOptions());
 					trx.Commit();
+					family = familyDoc.LoadFamily(Context.ActiveDocument, new FamilyLoadOptions());
 				}
 
 				// Store the luminaire type and delete "Generic Model" type if it exists in the document
