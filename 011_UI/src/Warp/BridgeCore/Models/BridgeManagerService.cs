@@ -139,22 +139,27 @@ namespace Warp.BridgeCore.Models
             if (ClearStaleSharedBridgeIfNeeded())
                 return null;
 
-            // Only one connection is allowed, so a running manager or process, including one
-            // started outside this service, makes this caller lose the race and receive null.
-            if (HasActiveBridge || IsBridgeProcessRunning)
+            BridgeManager manager;
+            BridgeSession session;
+            lock (_bridgeLock)
             {
-                return null;
-            }
+                // Only one connection is allowed, so a running manager or process, including one
+                // started outside this service, makes this caller lose the race and receive null.
+                if (HasActiveBridge || IsBridgeProcessRunning)
+                {
+                    return null;
+                }
 
-            var manager = EnsureBridgeManager(
-                options.ShowConsole,
-                options.UIDispatcher,
-                options.DebugMode,
-                options.StartupMode);
-            var session = new BridgeSession(this, manager, options.CloseOnDispose);
-            // The session is recorded before the connect wait so that CloseActiveSessionAsync can
-            // reach it while the wait is still pending.
-            lock (_bridgeLock) _activeSession = session;
+                manager = EnsureBridgeManager(
+                    options.ShowConsole,
+                    options.UIDispatcher,
+                    options.DebugMode,
+                    options.StartupMode);
+                session = new BridgeSession(this, manager, options.CloseOnDispose);
+                // The session is recorded before the connect wait so that CloseActiveSessionAsync can
+                // reach it while the wait is still pending.
+                _activeSession = session;
+            }
 
             if (options.IsSuperseded?.Invoke() == true)
             {
