@@ -180,9 +180,9 @@ namespace Warp.Import
                     defFile, group, markerName, new ExternalDefinitionCreationOptions(markerName, SpecTypeId.String.Text), _logger);
                 RevitContext.ActiveDocument.ParameterBindings.Insert(markerDefinition, binding, GroupTypeId.Data);
 
-                // Returns -1 when no header is exactly "Room". Every row is then placed from the
+                // Returns -1 when no trimmed header is exactly "Room". Every row is then placed from the
                 // origin.
-                int roomColumn = headers.ToList().IndexOf("Room");
+                int roomColumn = headers.Select(h => h.Trim()).ToList().IndexOf("Room");
 
                 foreach (string[] row in dataRows)
                 {
@@ -198,7 +198,7 @@ namespace Warp.Import
                     Room room = null;
                     if (roomColumn >= 0)
                     {
-                        string roomName = row[roomColumn];
+                        string roomName = row[roomColumn].Trim();
                         room = new FilteredElementCollector(RevitContext.ActiveDocument)
                             .OfCategory(BuiltInCategory.OST_Rooms)
                             .WhereElementIsNotElementType()
@@ -206,9 +206,9 @@ namespace Warp.Import
                             .FirstOrDefault(r => r.Name.Equals(roomName));
                     }
 
-                    if (room != null)
+                    if (room?.Location is LocationPoint roomLocation)
                     {
-                        XYZ roomPoint = (room.Location as LocationPoint).Point;
+                        XYZ roomPoint = roomLocation.Point;
                         // Offsets each instance along Y by the running index so instances do not
                         // stack. With index 2, the point is the room point plus (0, 2, 0).
                         location = roomPoint + new XYZ(0d, rowCounter.rowIndex++, 0d);
@@ -260,7 +260,7 @@ namespace Warp.Import
                         continue;
                     }
 
-                    if (headers.Contains(fieldName) || fieldName == markerName)
+                    if (headers.Any(h => h.Trim() == fieldName) || fieldName == markerName)
                     {
                         ScheduleField field = definition.AddField(schedulableField);
                         addedFieldNames.Add(fieldName);
