@@ -47,7 +47,7 @@ namespace Warp.Import
                         continue;
 
                     string valueName;
-                    switch (viewScene.DisplayValues)
+                    switch (viewScene?.DisplayValues ?? PointValueTypes.TotalIlluminance)
                     {
                         case PointValueTypes.TotalIlluminance: valueName = "Total Illuminance"; break;
                         case PointValueTypes.DirectIlluminance: valueName = "Direct Illuminance"; break;
@@ -86,9 +86,9 @@ namespace Warp.Import
                     var multipliers = new List<double> { displayUnit.MultiplierFromFootcandles };
                     sfmResultSchema.SetUnits(revitUnitDisplays, multipliers);
 
-                    // This sets IsVisible in every case, so it decides the final visibility. Only
-                    // the schema whose value type matches the scene's display values is shown.
-                    if (valueDescription.Type == viewScene.DisplayValues)
+                    // A grid hidden above stays hidden. Otherwise only the schema whose value
+                    // type matches the scene's display values (total illuminance without a scene) is shown.
+                    if ((calcGrid.ShowPoints || calcGrid.ShowValues) && valueDescription.Type == (viewScene?.DisplayValues ?? PointValueTypes.TotalIlluminance))
                         sfmResultSchema.IsVisible = true;
                     else
                         sfmResultSchema.IsVisible = false;
@@ -177,7 +177,7 @@ namespace Warp.Import
                         {
                             // Without source scenes, the value is looked up by the view scene's id
                             // first, then by the value description's name.
-                            if (p.Value.TryGetValue(viewScene.Id.ToString(), out float v))
+                            if (viewScene != null && p.Value.TryGetValue(viewScene.Id.ToString(), out float v))
                             {
                                 value = Convert.ToDouble(v);
                             }
@@ -205,7 +205,7 @@ namespace Warp.Import
                     }
                     else
                     {
-                        if (calcGrid.CalcStatusSceneMap.TryGetValue(viewScene.Id, out CalcStatus calcStatus))
+                        if (viewScene != null && calcGrid.CalcStatusSceneMap.TryGetValue(viewScene.Id, out CalcStatus calcStatus))
                         {
                             calculateValues = calcStatus == CalcStatus.CALCULATED && calcGrid.ShowValues;
                         }
