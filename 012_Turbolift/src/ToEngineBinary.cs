@@ -236,11 +236,12 @@ namespace Turbolift
         /// <summary>
         /// Strings are ASCII bytes wrapped in double-quote bytes, with no length prefix, so the
         /// reader finds the end by the closing quote. Characters outside ASCII are encoded as '?'.
+        /// Double quotes inside the value are written as single quotes.
         /// </summary>
         private static void WriteString(BinaryWriter writer, string value)
         {
             writer.Write(doubleQuote);
-            byte[] arr = Encoding.ASCII.GetBytes(value);
+            byte[] arr = Encoding.ASCII.GetBytes(value.Replace('"', '\''));
             writer.Write(arr);
             writer.Write(doubleQuote);
         }
