@@ -34,7 +34,7 @@ namespace Turbolift
             }
             else
             {
-                var filePath = Path.Combine(directory, "LocalizedCalcData.bin");
+                var filePath = Path.Combine(directory, "LocalizedCalcData.txt");
                 if (File.Exists(filePath)) File.Delete(filePath);
             }
         }
