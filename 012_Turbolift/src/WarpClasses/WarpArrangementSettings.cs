@@ -122,9 +122,9 @@ public class WarpArrangementSettings
     /// <summary>
     /// Both path flags start true, so a message lacking them reads as true.
     /// </summary>
-    [ProtoMember(29)]
+    [ProtoMember(29, IsRequired = true)]
     public bool CenterAlongPath { get; set; } = true;
 
-    [ProtoMember(30)]
+    [ProtoMember(30, IsRequired = true)]
     public bool OrientToPath { get; set; } = true;
 }
