@@ -61,7 +61,7 @@ namespace Turbolift.WarpClasses
         /// <summary>
         /// Gets or sets a value indicating whether the calculation grid is visible.
         /// </summary>
-        [ProtoMember(10)] public bool IsVisible { get; set; } = true;
+        [ProtoMember(10, IsRequired = true)] public bool IsVisible { get; set; } = true;
 
         /// <summary>
         /// Gets or sets the extensible data blob
