@@ -97,9 +97,9 @@ namespace Turbolift.WarpClasses
 
       // Inverse translation
       var invOrigin = new WarpXYZ(
-          -(invBasisX.X * Origin.X + invBasisX.Y * Origin.Y + invBasisX.Z * Origin.Z),
-          -(invBasisY.X * Origin.X + invBasisY.Y * Origin.Y + invBasisY.Z * Origin.Z),
-          -(invBasisZ.X * Origin.X + invBasisZ.Y * Origin.Y + invBasisZ.Z * Origin.Z)
+          -(BasisX.X * Origin.X + BasisX.Y * Origin.Y + BasisX.Z * Origin.Z),
+          -(BasisY.X * Origin.X + BasisY.Y * Origin.Y + BasisY.Z * Origin.Z),
+          -(BasisZ.X * Origin.X + BasisZ.Y * Origin.Y + BasisZ.Z * Origin.Z)
       );
 
       var transform = new WarpTransform
