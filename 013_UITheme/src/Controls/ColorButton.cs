@@ -327,7 +327,9 @@ namespace UITheme.Controls
                 colorEditorPopup.DataContext = this;
                 colorEditorPopup.PlacementTarget = this;
                 // Backing fields load the current color without the grayscale sync in the setters.
-                // Alpha is not reloaded here and keeps its last edited value.
+                // Alpha is reloaded too, so the editor starts from the current transparency.
+                _alpha = SelectedColor.A;
+                OnPropertyChanged(nameof(Alpha));
                 _red = SelectedColor.R;
                 _green = SelectedColor.G;
                 _blue = SelectedColor.B;
