@@ -94,6 +94,15 @@ public partial class RoundedPopup : UserControl
         PreviewKeyDown += OnPreviewKeyDown;
     }
 
+    private bool _captureReleasedToTarget;
+
+    private void OnTargetMouseUp(object sender, MouseButtonEventArgs e)
+    {
+        ((UIElement)sender).RemoveHandler(Mouse.PreviewMouseUpEvent, new MouseButtonEventHandler(OnTargetMouseUp));
+        _captureReleasedToTarget = false;
+        Dispatcher.BeginInvoke(() => { if (IsOpen && StaysOpen && !IgnoreOutsideClicks && Mouse.Captured != PopupBorder) Mouse.Capture(PopupBorder, CaptureMode.SubTree); }, DispatcherPriority.Input);
+    }
+
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Escape closes the popup even when StaysOpen is set.
@@ -136,6 +145,7 @@ public partial class RoundedPopup : UserControl
         // equal by target and method.
         PopupBorder.RemoveHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, new MouseButtonEventHandler(OnMouseDownOutside));
         PopupBorder.RemoveHandler(Mouse.LostMouseCaptureEvent, new MouseEventHandler(OnLostCapture));
+        _captureReleasedToTarget = false;
         // Capture is released only when the border holds it, so capture owned by another element
         // is left alone.
         if (Mouse.Captured == PopupBorder) Mouse.Capture(null);
@@ -162,6 +172,9 @@ public partial class RoundedPopup : UserControl
             }
             else
             {
+                _captureReleasedToTarget = true;
+                // The button may be let go anywhere in the window, not only over the target.
+                (Window.GetWindow(pt) ?? pt).AddHandler(Mouse.PreviewMouseUpEvent, new MouseButtonEventHandler(OnTargetMouseUp), true);
                 if (Mouse.Captured == PopupBorder) Mouse.Capture(null);
             }
         }
@@ -204,6 +217,9 @@ public partial class RoundedPopup : UserControl
         // Nothing happens when the popup is closed, StaysOpen is off, or the border still holds
         // capture.
         if (!IsOpen || !StaysOpen || Mouse.Captured == PopupBorder) return;
+
+        // Capture handed to the placement target is taken back once its mouse-up arrives.
+        if (_captureReleasedToTarget) return;
 
         // If capture moved to a child of the popup, don't re-capture -
         // the child needs exclusive capture to process the click.
