@@ -48,7 +48,7 @@ namespace UITheme
                 return;
             if (drawingImage.Drawing is not DrawingGroup drawingGroup)
                 return;
-            SetColorInDrawingGroup(drawingGroup, replace);
+            img.Source = new DrawingImage(SetColorInDrawingGroup(drawingGroup, replace));
         }
         /// <summary>
         /// Walks the whole subtree depth-first and lists each parent before its descendants. depObj
