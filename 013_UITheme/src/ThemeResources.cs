@@ -16,6 +16,9 @@ public sealed class ThemeResourceDictionary : ResourceDictionary
 /// <summary>Markup extension for referencing theme brushes. Usage: <c>Fill="{tr:ThemeResource Background}"</c></summary>
 public sealed class ThemeResourceExtension : DynamicResourceExtension
 {
+    public ThemeResourceExtension() { }
+
+    public ThemeResourceExtension(ThemeResourceKey resourceKey) => ResourceKey = resourceKey;
     /// <summary>The resource key to look up in the theme dictionary.</summary>
     public new ThemeResourceKey ResourceKey
     {
