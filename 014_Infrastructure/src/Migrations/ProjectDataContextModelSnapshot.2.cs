@@ -13,7 +13,7 @@ namespace Infrastructure.Migrations
     /// ProjectDataContext that the migrations target.
     /// </summary>
     [DbContext(typeof(ProjectDataContext))]
-    class ProjectDataContextModelSnapshot : ModelSnapshot
+    partial class ProjectDataContextModelSnapshot : ModelSnapshot
     {
         /// <summary>
         /// This is the latest model EF Core knows about; the next migration is generated from the
