@@ -15,6 +15,7 @@ namespace Infrastructure.Persistance
         private readonly int _capacity;
         private int _fileCounter;
         private bool _disposed;
+        private readonly bool _ownsDirectory;
         private readonly List<string> _fileList = new();
         private readonly object _lock = new object();
 
@@ -23,6 +24,7 @@ namespace Infrastructure.Persistance
             _capacity = capacity;
             // Without a directory, each instance gets its own new folder under the temp path,
             // which Dispose deletes with everything in it.
+            _ownsDirectory = directory == null;
             _directory = directory ?? Path.Combine(Path.GetTempPath(), $"UndoStack_{Guid.NewGuid()}");
             Directory.CreateDirectory(_directory);
         }
@@ -71,7 +73,7 @@ namespace Infrastructure.Persistance
                 _fileList.RemoveAt(_fileList.Count - 1);
 
                 // The path is removed from the list before the read. If the read fails, the entry
-                // is gone but its file stays on disk until Dispose deletes the directory.
+                // is gone but its file stays on disk until Dispose deletes a directory it created.
                 var bytes = File.ReadAllBytes(filePath);
                 File.Delete(filePath);
                 return MockSerializer.ToObject<UndoItem>(bytes);
@@ -94,11 +96,11 @@ namespace Infrastructure.Persistance
             _disposed = true;
 
             // Files are removed one by one first, so a shared directory passed in by the caller
-            // loses only this stack's files if the recursive delete fails.
+            // loses only this stack's files; only a directory this stack created is deleted.
             Clear();
             try
             {
-                if (Directory.Exists(_directory))
+                if (_ownsDirectory && Directory.Exists(_directory))
                 {
                     Directory.Delete(_directory, recursive: true);
                 }
