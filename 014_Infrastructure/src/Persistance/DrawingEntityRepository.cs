@@ -249,10 +249,9 @@ public class DrawingEntityRepository : IDisposable
             }
             catch
             {
-                // Any failure rolls back the whole batch and returns 0, so a failed save of valid
-                // entities returns the same result as an empty input.
+                // Any failure rolls back the whole batch and the exception reaches the caller.
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
     }
@@ -787,9 +786,9 @@ public class DrawingEntityRepository : IDisposable
         }
         catch
         {
-            // On failure nothing is deleted and 0 is returned, the same as for an empty input.
+            // On failure nothing is deleted and the exception reaches the caller.
             transaction.Rollback();
-            return 0;
+            throw;
         }
     }
 
