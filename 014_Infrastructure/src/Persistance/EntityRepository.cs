@@ -298,7 +298,7 @@ namespace Infrastructure.Persistance
             catch
             {
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
         
