@@ -81,10 +81,13 @@ public class Hybrid : IProjectData, IDisposable
         }
     }    public void ResetDatabase()
     {
-        using var cmd = _connection.CreateCommand();
-        cmd.CommandText = @"DELETE FROM DrawingEntities;
+        lock (_dbLock)
+        {
+            using var cmd = _connection.CreateCommand();
+            cmd.CommandText = @"DELETE FROM DrawingEntities;
                             DELETE FROM Entities;";
-        cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
+        }
         ClearUndoHistory();
     }
 
