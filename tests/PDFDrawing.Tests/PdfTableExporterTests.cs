@@ -43,4 +43,17 @@ public class PdfTableExporterTests
         Assert.Equal(1, pdf.PageCount);
         Assert.Single(PdfReadBack.Operators(pdf.Pages[0]), op => op.Name == "Do");
     }
+
+    [Fact]
+    public void PageSizeWithoutSameNamedFormat_PageHasThatSize()
+    {
+        var table = new DataTable();
+        table.Columns.Add("Tag");
+        table.Rows.Add("L1");
+
+        PdfDocument pdf = PdfReadBack.SaveAndOpen(new PdfTableExporter().Export(table, new PdfTableSettings { PageSize = PdfSharp.PageSize.B4 }));
+
+        var size = PdfSharp.PageSizeConverter.ToSize(PdfSharp.PageSize.B4);
+        Assert.Equal(Math.Min(size.Width, size.Height), pdf.Pages[0].Width.Point, 1);
+    }
 }
