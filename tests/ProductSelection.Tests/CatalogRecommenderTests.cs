@@ -46,4 +46,12 @@ public class CatalogRecommenderTests : IDisposable
         // B: 2 with A + 1 with C; D: 1 with A + 1 with C.
         Assert.Equal(new[] { "B", "D" }, result);
     }
+
+    [Fact]
+    public void RowsWithASpaceAfterEachComma_AreRead()
+    {
+        File.WriteAllLines(csv, new[] { "Project, Catalog, Quantity", "P1, A 4FT, 2", "P1, B, 1" });
+
+        Assert.Equal(new[] { "B" }, new CatalogRecommender(csv).RecommendProducts("A"));
+    }
 }

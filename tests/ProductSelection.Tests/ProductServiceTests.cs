@@ -47,6 +47,19 @@ public class ProductServiceTests : IClassFixture<StandInServerFixture>
     }
 
     [Fact]
+    public async Task IesDownload_FromAnUnreachableHost_IsAFailure()
+    {
+        string endpoint = Environment.GetEnvironmentVariable("PRODUCTDATA_ENDPOINT");
+        Environment.SetEnvironmentVariable("PRODUCTDATA_ENDPOINT", "http://127.0.0.1:1/ProductData.asmx");
+        ProductService unreachable;
+        try { unreachable = new ProductService(); }
+        finally { Environment.SetEnvironmentVariable("PRODUCTDATA_ENDPOINT", endpoint); }
+
+        Assert.False((await unreachable.GetIesFile(1)).IsSuccess);
+        Assert.False((await unreachable.GetProductData(1)).IsSuccess);
+    }
+
+    [Fact]
     public async Task Brands_KeepOnlyThoseAvailableInVisual()
     {
         Result<List<Brand>> brands = await service.GetBrands();
