@@ -134,4 +134,14 @@ public class LumenMethodTests
         Assert.Equal(byCount.XFixtureOCSpacing, layout.XFixtureOCSpacing);
         Assert.Throws<ArgumentOutOfRangeException>(() => ArrangementEngine.LayoutWithUserConstraints(12, 0, 30, 2, 2, 2, 2));
     }
+
+    [Fact]
+    public void UserRowsOrColumnsWithASpacingWiderThanTheRoom_KeepOneLine()
+    {
+        var rows = ArrangementEngine.LayoutWithUserConstraints(6, 40, 5, 1, 1, 0.5, 0.5, NumRows: 2, Yspacing: 8);
+        var cols = ArrangementEngine.LayoutWithUserConstraints(6, 5, 30, 1, 1, 0.5, 0.5, NumCols: 2, Xspacing: 8);
+
+        Assert.Equal(6, rows.FixtureCount);
+        Assert.Equal(6, cols.FixtureCount);
+    }
 }
