@@ -549,7 +549,7 @@ namespace Infrastructure.Persistance
             catch
             {
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
         
