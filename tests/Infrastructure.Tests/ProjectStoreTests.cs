@@ -145,6 +145,25 @@ public class ProjectStoreTests
     }
 
     [Fact]
+    public void DiskBackedUndoStack_InACallerDirectory_LeavesOtherFilesOnDispose()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var other = Path.Combine(directory, "other.txt");
+        File.WriteAllText(other, "kept");
+        try
+        {
+            using (var stack = new DiskBackedUndoStack(2, directory))
+                stack.Push(new UndoItem { Name = "a" });
+
+            Assert.Equal(["other.txt"], Directory.GetFiles(directory).Select(Path.GetFileName));
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
     public void LimitedStack_DropsOldestWhenFull()
     {
         var stack = new LimitedStack<int>(2);
