@@ -125,21 +125,21 @@ namespace DomainData.DrawingEntity
 
         /// <summary>
         /// Returns 6 quads representing the OBB faces.
-        /// Face ordering matches AxisBasedBounds (back, front, top, bottom, left, right)
+        /// Face ordering matches AxisBasedBounds (back, front, bottom, top, left, right)
         /// so BoundingBoxExtensions face routing produces identical roof / wall results.
         /// </summary>
         public override List<List<XYZ>> GetPolygons()
         {
             // The face order must match AxisBasedBounds, because face routing elsewhere assumes
-            // the back, front, top, bottom, left, right order.
+            // the back, front, bottom, top, left, right order.
             XYZ[] c = ComputeCorners();
             return new List<List<XYZ>>
             {
                 //          BL      BR      TR      TL
                 new() { c[0], c[2], c[6], c[4] }, // back  (+u side)
                 new() { c[1], c[5], c[7], c[3] }, // front (−u side)
-                new() { c[4], c[6], c[7], c[5] }, // top   (−w)
-                new() { c[0], c[1], c[3], c[2] }, // bottom(+w)
+                new() { c[4], c[6], c[7], c[5] }, // bottom(−w)
+                new() { c[0], c[1], c[3], c[2] }, // top   (+w)
                 new() { c[0], c[4], c[5], c[1] }, // left  (+v)
                 new() { c[2], c[3], c[7], c[6] }, // right (−v)
             };
@@ -147,7 +147,7 @@ namespace DomainData.DrawingEntity
 
         /// <summary>
         /// Returns the 6 face-center points in standard order
-        /// [backCenter, frontCenter, topCenter, bottomCenter, leftCenter, rightCenter],
+        /// [backCenter, frontCenter, bottomCenter, topCenter, leftCenter, rightCenter],
         /// consistent with how BoundingBoxExtensions uses AxisBasedBounds.
         /// </summary>
         public override XYZ[] GetFaceCenterPoints()
