@@ -25,6 +25,7 @@ internal class OverlapAudit : BaseAuditLogic
     /// </summary>
     public override void ExecuteAudit()
     {
+        AuditResults.Clear();
         var locations = ProductSchedule.GetAllCalcableLocations(_projectData);
         // Each value is a group of insert ids joined by overlaps. One result is reported per
         // group.
