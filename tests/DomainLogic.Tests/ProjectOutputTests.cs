@@ -103,4 +103,25 @@ public class ProjectOutputTests
         Assert.Equal(keys.Order(), d.Drawing.GetCommandInfos().Select(i => i.Name).Order());
         Assert.All(d.Drawing.GetDefaultHotKeys(), h => Assert.Contains(h.CommandName, keys));
     }
+
+    [Fact]
+    public void Running_the_audits_again_reports_each_finding_once()
+    {
+        var (d, productId) = RoomWithTwoLuminairesAndAGrid(secondX: 5.2);
+        // A second type under the first one's label, placed apart from the others.
+        var second = d.Project.GetEntity<DomainData.Entity.Products.BaseProductDefinition>(d.Drawing.AddProduct(new ProductFiles(d.WriteIes())).Id)!;
+        second.Label = d.Project.GetEntity<DomainData.Entity.Products.BaseProductDefinition>(productId)!.Label;
+        var relabel = new DomainData.Project.EntityChange();
+        relabel.TrackChanged(second);
+        d.Project.CommitChange(relabel);
+        d.Drawing.StartCommand("placeluminaire", new Dictionary<string, object> { ["luminaire"] = second.Id });
+        d.Drawing.PointSelected(Designer.At(15, 5));
+        d.Drawing.CancelCommand();
+        var audits = new AuditManager(d.Project);
+        var first = audits.ExecuteAudits().Select(f => f.Category + ": " + f.Message).Order().ToArray();
+        Assert.Contains(first, m => m.Contains("overlapping"));
+        Assert.Contains(first, m => m.Contains("Duplicate luminaire label"));
+
+        Assert.Equal(first, audits.ExecuteAudits().Select(f => f.Category + ": " + f.Message).Order().ToArray());
+    }
 }
