@@ -179,4 +179,30 @@ public class DesignerFlowTests
         Assert.ThrowsAny<Exception>(() => d.Drawing.AddProduct(new ProductFiles(path)));
         Assert.Empty(d.All<BaseProductDefinition>());
     }
+
+    [Fact]
+    public void A_luminaire_placed_in_a_room_makes_every_calculated_grid_there_stale()
+    {
+        var d = new Designer();
+        d.Run("createroomrectangular", null, (0, 0), (20, 10));
+        d.Run("createroomrectangular", null, (30, 0), (50, 10));
+        d.Run("rectangularcalcgrid", null, (1, 1), (9, 9));
+        d.Run("rectangularcalcgrid", null, (11, 1), (19, 9));
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        // Both grids, in the first room, hold current results.
+        var calculated = new DomainData.Project.EntityChange();
+        foreach (var g in d.All<CalcGrid>())
+        {
+            g.SetAllScenesState(CalcGrid.CalculationState.StaleClean);
+            calculated.TrackChanged(g);
+        }
+        d.Project.CommitChange(calculated);
+        Assert.All(d.All<CalcGrid>(), g => Assert.Equal(CalcGrid.CalculationState.StaleClean, g.State));
+
+        d.Drawing.StartCommand("placeluminaire", new Dictionary<string, object> { ["luminaire"] = product.Id });
+        Assert.True(d.Drawing.PointSelected(Designer.At(5, 5)));
+        d.Drawing.CancelCommand();
+
+        Assert.All(d.All<CalcGrid>(), g => Assert.Equal(CalcGrid.CalculationState.StaleDirty, g.State));
+    }
 }
