@@ -205,4 +205,44 @@ public class DesignerFlowTests
 
         Assert.All(d.All<CalcGrid>(), g => Assert.Equal(CalcGrid.CalculationState.StaleDirty, g.State));
     }
+
+    [Fact]
+    public void A_grid_side_edited_after_its_neighbour_moves_itself()
+    {
+        var d = new Designer();
+        d.Run("rectangularcalcgrid", null, (0, 0), (10, 10));
+        d.Select(Assert.Single(d.All<CalcGrid>()).Id);
+
+        // The right side goes out to x = 25, then the bottom side, whose midpoint is now
+        // (12.5, 0), goes down to y = -5.
+        var edited = d.Run("editgrid", null, (10, 5), (25, 5), (12.5, 0), (12.5, -5));
+        Assert.True(edited.Success, edited.Status);
+
+        var corners = Assert.Single(d.All<CalcGrid>()).Get3DVerticies(false).Select(v => (Math.Round(v.X, 6), Math.Round(v.Y, 6)));
+        Assert.Equal([(0.0, -5.0), (0.0, 10.0), (25.0, -5.0), (25.0, 10.0)], corners.Order());
+    }
+
+    [Fact]
+    public void An_arrangement_side_edited_after_its_neighbour_moves_itself()
+    {
+        var d = new Designer();
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        d.Run("placearrangement", new Dictionary<string, object> { ["luminaire"] = product.Id }, (0, 0), (20, 0), (20, 10));
+        d.Select(Assert.Single(d.All<Arrangement>()).Id);
+
+        // The right side goes out to x = 50, then the bottom side, whose midpoint is now
+        // (25, 0), goes down to y = -5. The cursor passes each point before it is picked.
+        d.Drawing.StartCommand("editarrangement", null);
+        foreach (var (x, y) in new[] { (20.0, 5.0), (50.0, 5.0), (25.0, 0.0), (25.0, -5.0) })
+        {
+            d.Drawing.GetCurrentPreview(Designer.At(x, y));
+            d.Drawing.PointSelected(Designer.At(x, y));
+        }
+        d.Drawing.StepCompleted();
+        Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
+
+        var perimeter = Assert.Single(d.All<Arrangement>()).Perimeter;
+        Assert.Equal(-5, perimeter.Min(v => v.Y), 6);
+        Assert.Equal(50, perimeter.Max(v => v.X), 6);
+    }
 }
