@@ -245,4 +245,19 @@ public class DesignerFlowTests
         Assert.Equal(-5, perimeter.Min(v => v.Y), 6);
         Assert.Equal(50, perimeter.Max(v => v.X), 6);
     }
+
+    [Fact]
+    public void A_luminaire_chosen_in_the_properties_after_the_start_is_placed()
+    {
+        var d = new Designer();
+        d.Drawing.StartCommand("placeluminaire", null);
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var props = Assert.IsType<PlaceLuminaireProps>(d.Drawing.ActiveCommandProperties);
+        props.ProductDefinitionId = product.Id;
+        d.Drawing.ActiveCommandProperties = props;
+
+        d.Drawing.PointSelected(Designer.At(5, 5));
+        d.Drawing.CancelCommand();
+        Assert.Equal(product.Id, Assert.Single(d.All<ProductInsert>()).ProductDefinitionId);
+    }
 }
