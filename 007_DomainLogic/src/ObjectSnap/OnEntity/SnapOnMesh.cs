@@ -36,8 +36,10 @@ namespace DomainLogic.ObjectSnap.OnEntity
                 if (closest != null) return closest;
             }
 
-            // Surface snap: first triangle hit by the pick ray
-            XYZ hitPoint = default;
+            // Surface snap: nearest triangle hit by the pick ray, preferring hits along the ray
+            // over hits behind its origin
+            PickPointData surface = null;
+            bool surfaceForward = false;
             if (settings.SurfaceSnap)
             {
                 for (int i = 0; i <= mesh.Indices.Length - 3; i += 3)
@@ -45,21 +47,24 @@ namespace DomainLogic.ObjectSnap.OnEntity
                     XYZ v0 = mesh.Vertices[mesh.Indices[i]];
                     XYZ v1 = mesh.Vertices[mesh.Indices[i + 1]];
                     XYZ v2 = mesh.Vertices[mesh.Indices[i + 2]];
-                    if (ThreeD.RayIntersectsTriangle(pickOrigin, pickDirection, v0, v1, v2, out hitPoint) ||
-                        ThreeD.RayIntersectsTriangle(pickOrigin, -pickDirection, v0, v1, v2, out hitPoint))
+                    bool forward = ThreeD.RayIntersectsTriangle(pickOrigin, pickDirection, v0, v1, v2, out XYZ hitPoint);
+                    if (!forward && !ThreeD.RayIntersectsTriangle(pickOrigin, -pickDirection, v0, v1, v2, out hitPoint))
+                        continue;
+                    double dist = (hitPoint - pickOrigin).Magnitude;
+                    if (surface == null || (forward && !surfaceForward) || (forward == surfaceForward && dist < surface.MatchDistance))
                     {
-                        XYZ normal = ThreeD.ComputeNormal([v0, v1, v2]);
-                        return new PickPointData(hitPoint, PickPointType.ON_SURFACE, [mesh.Id])
+                        surfaceForward = forward;
+                        surface = new PickPointData(hitPoint, PickPointType.ON_SURFACE, [mesh.Id])
                         {
-                            SurfaceNormal = normal,
+                            SurfaceNormal = ThreeD.ComputeNormal([v0, v1, v2]),
                             SurfaceEntityId = mesh.Id,
-                            MatchDistance = (hitPoint - pickOrigin).Magnitude
+                            MatchDistance = dist
                         };
                     }
                 }
             }
 
-            return null;
+            return surface;
         }
     }
 }
