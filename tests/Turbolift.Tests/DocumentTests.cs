@@ -75,4 +75,42 @@ public class DocumentTests
         Assert.Equal(WarpCategoryCalcOverride.BlockingOnly, back.CategoryCalcOverrides[category]);
         Assert.Equal("A;B", back.Schedules["Luminaires"]);
     }
+
+    [Fact]
+    public void FalseFlagsThatDefaultToTrueSurviveProtobufRoundTrip()
+    {
+        static T RoundTrip<T>(T value)
+        {
+            using var stream = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(stream, value);
+            stream.Position = 0;
+            return ProtoBuf.Serializer.Deserialize<T>(stream);
+        }
+
+        Assert.False(RoundTrip(new WarpCalcGrid { IsVisible = false }).IsVisible);
+        var settings = RoundTrip(new WarpArrangementSettings { CenterAlongPath = false, OrientToPath = false });
+        Assert.False(settings.CenterAlongPath);
+        Assert.False(settings.OrientToPath);
+        // A message written without the flags still reads them as true.
+        Assert.True(ProtoBuf.Serializer.Deserialize<WarpCalcGrid>(new MemoryStream()).IsVisible);
+    }
+
+    [Fact]
+    public void InverseUndoesARotatedAndMovedTransform()
+    {
+        var transform = new WarpTransform
+        {
+            BasisX = new WarpXYZ(0, 1, 0),
+            BasisY = new WarpXYZ(-1, 0, 0),
+            BasisZ = new WarpXYZ(0, 0, 1),
+            Origin = new WarpXYZ(5, 2, 1),
+            Determinant = 1,
+        };
+
+        var origin = transform.Multiply(transform.Inverse()).Origin;
+
+        Assert.Equal(0, origin.X, 9);
+        Assert.Equal(0, origin.Y, 9);
+        Assert.Equal(0, origin.Z, 9);
+    }
 }

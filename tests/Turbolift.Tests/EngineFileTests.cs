@@ -116,4 +116,21 @@ public class EngineFileTests : IDisposable
         Assert.Equal(text.SkipWhile(l => l != "Revit").Skip(3).Take(3).Select(l => int.Parse(l.Split(' ')[0])), codes);
         Assert.Equal(new[] { 1, 2, 2 }, codes);
     }
+
+    [Fact]
+    public void AQuoteInTheTitleLeavesTheFollowingFieldsInPlace()
+    {
+        var doc = new WarpRevitDocument();
+        doc.Metadata.Title = "Office \"B\"";
+        doc.Metadata.Units = WarpUnits.METERS;
+
+        ToEngineBinary.WriteRevitEngineInputBinFiles(doc, _dir);
+
+        using var bin = new BinaryReader(File.OpenRead(Path.Combine(_dir, "Geometry.bin")));
+        Assert.Equal("Revit", ReadQuoted(bin));
+        ReadQuoted(bin);
+        Assert.Equal("Office 'B'", ReadQuoted(bin));
+        bin.ReadInt32();
+        Assert.Equal(2, bin.ReadInt32());
+    }
 }
