@@ -198,7 +198,9 @@ namespace UIDrawing.SymbolDesigner
                     model = DataContext as SymbolDesignerViewModel;
                     if (model != null)
                     {
+                        model.SymbolChanged -= Model_SymbolChanged;
                         model.SymbolChanged += Model_SymbolChanged;
+                        model.ThemeChanged -= Model_ThemeChanged;
                         model.ThemeChanged += Model_ThemeChanged;
                         // Without a model, the default ColorRGBA is used as the background.
                         backgroundColor = new ColorRGBA(model.BackgroundColor[0], model.BackgroundColor[1],
