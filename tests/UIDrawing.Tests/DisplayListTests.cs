@@ -78,4 +78,28 @@ public class DisplayListTests
             .OrderBy(p => p.Origin.X).Select(p => p.Attributes.Style);
         Assert.Equal(new[] { Display.AttributeSystem.PointStyle.Zero, Display.AttributeSystem.PointStyle.Circle }, styles);
     }
+
+    [Fact]
+    public void Regen_uses_the_settings_it_is_given_and_draws_two_point_mesh_edges()
+    {
+        var drawing = Guid.NewGuid();
+        var label = new ScreenAlignedText("A", new XYZ(0, 0, 0), drawing);
+        var mesh = new Mesh(drawing)
+        {
+            Vertices = [new(0, 0, 0), new(1, 0, 0), new(0, 1, 0)],
+            Normals = [new(0, 0, 1), new(0, 0, 1), new(0, 0, 1)],
+            Indices = [0, 1, 2],
+            EdgeSegments = [new Edge([new XYZ(0, 0, 0), new XYZ(1, 0, 0)])],
+        };
+
+        var tracking = NewTracking();
+        // A light background gives dark edges (20, 20, 20).
+        var settings = new DisplaySettings { BackgroundColor = [200, 200, 200] };
+        tracking.RegenDisplayEntities(settings, new List<IDrawingEntity> { label, mesh });
+
+        var all = tracking.GetAllEntities();
+        var text = Assert.Single(all.OfType<Display.Entities.ScreenText>());
+        Assert.Equal(20 / 255f, text.Attributes.Color.R, 3);
+        Assert.Equal(2, Assert.Single(all.OfType<Display.Entities.Edge>()).Points.Length);
+    }
 }
