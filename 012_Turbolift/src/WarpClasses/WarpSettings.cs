@@ -25,9 +25,9 @@ namespace Turbolift.WarpClasses
         /// <summary>
         /// GridShowPoints and GridShowValues default to true, the other flags to false.
         /// </summary>
-        [ProtoMember(3)]
+        [ProtoMember(3, IsRequired = true)]
         public bool GridShowPoints { get; set; } =true;
-        [ProtoMember(4)]
+        [ProtoMember(4, IsRequired = true)]
         public bool GridShowValues { get; set; } = true;
         [ProtoMember(5)]
         public bool GridShowHeatmap { get; set; }
@@ -51,7 +51,7 @@ namespace Turbolift.WarpClasses
     [ProtoContract]
     public class WarpUserAppSettings
     {
-        [ProtoMember(1)]
+        [ProtoMember(1, IsRequired = true)]
         public bool ThemeIsDark { get; set; } = true;
     }
 }
