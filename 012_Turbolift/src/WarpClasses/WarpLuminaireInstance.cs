@@ -39,7 +39,7 @@ namespace Turbolift.WarpClasses
         /// </summary>
         [ProtoMember(6)]
         public Guid LuminaireDefinitionGuid { get; set; }
-        [ProtoMember(7)]
+        [ProtoMember(7, IsRequired = true)]
         public bool IsVisible { get; set; } = true;
         /// <summary>
         /// Can be used to store custom data in buffer which will be returned when querying this instance.
