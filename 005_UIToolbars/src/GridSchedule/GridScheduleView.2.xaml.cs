@@ -22,7 +22,10 @@ namespace UIToolbars.GridSchedule
         {
             var window = Window.GetWindow(this);
             if (window != null)
+            {
+                window.KeyDown -= Window_PreviewKeyDown;
                 window.KeyDown += Window_PreviewKeyDown;
+            }
         }
 
         /// <summary>
