@@ -248,12 +248,12 @@ namespace Display.Export
         }
 
         /// <summary>
-        /// The name the importer finds the image under, beside the XML file (the file's name up to
-        /// its first dot, an underscore, then this name); an image read from a file is copied there.
+        /// The name the importer finds the image under, beside the XML file (the file's name without
+        /// its extension, an underscore, then this name); an image read from a file is copied there.
         /// </summary>
         private static string PixelDataFile(string fileName, PixelData pixelData)
         {
-            int idx = fileName.IndexOf('.');
+            int idx = fileName.Length - Path.GetExtension(fileName).Length;
             string stem = idx != -1 ? fileName.Substring(0, idx) : fileName;
             string target = stem + "_" + pixelData.Name;
             if (pixelData.SourcePath != null && File.Exists(pixelData.SourcePath)
