@@ -118,6 +118,29 @@ public class DisplayTests
         }
     }
 
+    [Fact]
+    public void ImageOfADrawingSavedUnderADottedNameLiesWhereTheImporterLooks()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string image = Path.Combine(dir, "logo.png");
+            File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
+            using (RenderWindow source = PlanWindow())
+            {
+                source.Scene.Model_Main_Add(new ImageSymbol(6, new PixelData(image), new Vector3(1, 2, 0), 1));
+                source.Debug_Tools.DisplayXML_Export(Path.Combine(dir, "plan.v2.xml"));
+            }
+
+            // The importer takes the drawing's path without its extension, an underscore, then the stored name.
+            Assert.True(File.Exists(Path.Combine(dir, "plan.v2_logo.png")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static List<uint> PickAt(RenderWindow window, Vector3 point)
     {
         Vector2 pixel = window.ModelLocationTo2D(point).Value;
