@@ -34,13 +34,13 @@ internal sealed class WorldToPageTransform
         double worldW = worldBounds.IsValid ? worldBounds.Width : 0;
         double worldH = worldBounds.IsValid ? worldBounds.Length : 0;
 
-        // Empty or invalid bounds use 1 pt per world unit, with the world origin at the top-left
+        // Empty or invalid bounds use 1 pt per world unit, with the world origin at the bottom-left
         // margin corner.
         if (worldW <= 0 || worldH <= 0)
         {
             _scale = 1.0;
             _offsetX = marginPt;
-            _offsetY = marginPt;
+            _offsetY = pageHeightPt - marginPt;
             return;
         }
 
