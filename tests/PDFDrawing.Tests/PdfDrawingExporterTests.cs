@@ -48,4 +48,15 @@ public class PdfDrawingExporterTests
         Assert.Equal(842 / 2.0, (lowerLeft.Y + upperRight.Y) / 2, 3);
         Assert.Equal(printableW / 100, transform.WorldUnitsToPoints(1), 6);
     }
+
+    [Fact]
+    public void Transform_KeepsASingleHorizontalLineAtPositiveYOnThePage()
+    {
+        var bounds = new BoundingBox(new List<XYZ> { new(0, 50, 0), new(100, 50, 0) });
+
+        var transform = new WorldToPageTransform(bounds, new PageSetup()); // A4 portrait
+
+        // Zero height skips fitting; the line still lies between the page's top and bottom.
+        Assert.InRange(transform.Transform(100, 50).Y, 0, 842);
+    }
 }
