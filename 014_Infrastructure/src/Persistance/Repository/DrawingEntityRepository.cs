@@ -246,8 +246,8 @@ namespace Infrastructure.Persistance.Repository
                     _blockDefCache.Remove(bd.Id);
 
             var count = 0;
-            // The whole batch is one transaction. Any exception rolls back every row and the
-            // method returns 0.
+            // The whole batch is one transaction. Any exception rolls back every row and
+            // reaches the caller.
             using var transaction = _connection.BeginTransaction();
             try
             {
@@ -327,7 +327,7 @@ namespace Infrastructure.Persistance.Repository
             catch
             {
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
 
@@ -1174,7 +1174,7 @@ namespace Infrastructure.Persistance.Repository
                 _blockDefCache.Remove(id);
 
             // All batches share one transaction. A failure in any batch undoes the earlier ones
-            // and returns 0.
+            // and reaches the caller.
             using var transaction = _connection.BeginTransaction();
             try
             {
@@ -1203,7 +1203,7 @@ namespace Infrastructure.Persistance.Repository
             catch
             {
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
 
