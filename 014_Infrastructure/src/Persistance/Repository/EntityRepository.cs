@@ -233,7 +233,7 @@ namespace Infrastructure.Persistance.Repository
             catch
             {
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
 
@@ -620,7 +620,7 @@ namespace Infrastructure.Persistance.Repository
             catch
             {
                 transaction.Rollback();
-                return 0;
+                throw;
             }
         }
         #endregion
