@@ -113,7 +113,7 @@ internal class PlaceArrangement : BaseLuminaireCmd
 
         // Follows a product change in the panel. The cached preview block is dropped so the next
         // preview rebuilds it from the new symbol.
-        if (DefaultProperties is PlaceLuminaireProps plProps2 && plProps2.ProductDefinitionId != Guid.Empty && definition != null && definition.Id != plProps2.ProductDefinitionId)
+        if (DefaultProperties is PlaceLuminaireProps plProps2 && plProps2.ProductDefinitionId != Guid.Empty && (definition == null || definition.Id != plProps2.ProductDefinitionId))
         {
             previewDefinition = null;
 
