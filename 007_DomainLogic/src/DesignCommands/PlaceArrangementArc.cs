@@ -83,13 +83,11 @@ class PlaceArrangementArc : BaseLuminaireCmd {
             newOldProps.AddNewLuminiare.Clicked += AddNewLuminiare_Clicked;
         }
 
-        // The definition is swapped only when a definition already exists and the chosen id
-        // differs. Clearing previewDefinition forces the preview block to be rebuilt from the new
-        // symbol.
+        // The definition is swapped when none is loaded yet or the chosen id differs. Clearing
+        // previewDefinition forces the preview block to be rebuilt from the new symbol.
         if(DefaultProperties is PlaceLuminaireProps newProps &&
            newProps.ProductDefinitionId != Guid.Empty &&
-           definition != null &&
-           definition.Id != newProps.ProductDefinitionId) {
+           (definition == null || definition.Id != newProps.ProductDefinitionId)) {
             previewDefinition = null;
             // If the id does not resolve to a product definition, the previous definition stays in
             // use.
