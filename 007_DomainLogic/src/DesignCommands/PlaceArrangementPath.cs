@@ -82,8 +82,7 @@ namespace DomainLogic.DesignCommands
             // If the properties specify a different product, swap the definition
             if (DefaultProperties is PlaceLuminaireProps defaults &&
                 defaults.ProductDefinitionId != Guid.Empty &&
-                definition != null &&
-                definition.Id != defaults.ProductDefinitionId)
+                (definition == null || definition.Id != defaults.ProductDefinitionId))
             {
                 previewDefinition = null;
                 if (project.GetEntity(defaults.ProductDefinitionId) is BaseProductDefinition def)
