@@ -59,8 +59,7 @@ namespace DomainLogic.DesignCommands
             // product and clear the cached preview so it gets rebuilt from the new symbol.
             if (DefaultProperties is PlaceOnSurface currentProps &&
                 currentProps.ProductDefinitionId != Guid.Empty &&
-                definition != null &&
-                definition.Id != currentProps.ProductDefinitionId)
+                (definition == null || definition.Id != currentProps.ProductDefinitionId))
             {
                 previewDefinition = null;
                 definition = project.GetEntity<BaseProductDefinition>(currentProps.ProductDefinitionId);
