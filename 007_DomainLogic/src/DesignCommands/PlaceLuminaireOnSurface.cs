@@ -82,7 +82,7 @@ namespace DomainLogic.DesignCommands
 			// preview is dropped so it is rebuilt from the new symbol.
 			if (DefaultProperties is PlaceOnSurface placement &&
 				placement.ProductDefinitionId != Guid.Empty &&
-				definition is not null && definition.Id != placement.ProductDefinitionId)
+				(definition is null || definition.Id != placement.ProductDefinitionId))
 			{
 				previewDefinition = null;
 				definition = project.GetEntity<BaseProductDefinition>(placement.ProductDefinitionId);
