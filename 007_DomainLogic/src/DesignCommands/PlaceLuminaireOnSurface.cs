@@ -396,8 +396,8 @@ namespace DomainLogic.DesignCommands
 		/// <summary>
 		/// Performs ray-triangle intersection tests against all triangles in the target surface mesh to determine
 		/// if the ray hits the surface. Iterates through the mesh triangles, testing
-		/// both ray directions to account for surface orientation. Returns the first intersection point and
-		/// computed surface normal if a hit is found.
+		/// both ray directions to account for surface orientation. Returns the nearest intersection point,
+		/// preferring hits along the ray over hits behind its origin, and its triangle's normal if a hit is found.
 		/// </summary>
 		/// <param name="targetSurface">The mesh surface to test for ray intersection, containing vertex and index data.</param>
 		/// <param name="targetNormal">The fallback normal vector to use if no triangle is hit. Should be normalized and point outward.</param>
@@ -417,23 +417,31 @@ namespace DomainLogic.DesignCommands
 		// Indices are read as consecutive triples; a trailing remainder of one or two indices is
 		// ignored, and fewer than three indices means no triangle is tested and the result is
 		// false.
+		var found = false;
+		var foundForward = false;
+		var bestDist = double.MaxValue;
 		for (var i = 0; i <= targetSurface.Indices.Length - 3; i += 3)
 		{
 			var a = targetSurface.Vertices[targetSurface.Indices[i]];
 			var b = targetSurface.Vertices[targetSurface.Indices[i + 1]];
 			var c = targetSurface.Vertices[targetSurface.Indices[i + 2]];
 
-			// Try the forward ray first
-			if (ThreeD.RayIntersectsTriangle(point.PickOrigin, point.PickDirection, a, b, c, out hitPoint) ||
-				ThreeD.RayIntersectsTriangle(point.PickOrigin, -point.PickDirection, a, b, c, out hitPoint))
+			// A forward hit beats a hit behind the pick origin; otherwise the nearer hit wins
+			var forward = ThreeD.RayIntersectsTriangle(point.PickOrigin, point.PickDirection, a, b, c, out var p);
+			if (!forward && !ThreeD.RayIntersectsTriangle(point.PickOrigin, -point.PickDirection, a, b, c, out p))
+				continue;
+			var dist = (p - point.PickOrigin).Magnitude;
+			if (!found || (forward && !foundForward) || (forward == foundForward && dist < bestDist))
 			{
+				found = true;
+				foundForward = forward;
+				bestDist = dist;
+				hitPoint = p;
 				// Use the normal of the intersected triangle
 				hitNormal = ThreeD.ComputeNormal([a, b, c]);
-
-				return true;
 			}
 		}
-		return false;
+		return found;
 		}
 
 		private void ResetSnapSettings()
