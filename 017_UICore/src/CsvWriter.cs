@@ -37,9 +37,9 @@ namespace UICore
                     if (!Convert.IsDBNull(dr[i]))
                     {
                         string txt = dr[i]?.ToString() ?? string.Empty;
-                        // Only values holding a comma are sanitized; a value with a quote or line
-                        // break but no comma is written unchanged and can split the record.
-                        if(txt.Contains(','))
+                        // Only values holding a comma, a quote or a line break are sanitized; all
+                        // others are written unchanged.
+                        if(txt.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
                         {
                             
                             txt = SanitizeTextForCSVExport(txt);
@@ -87,9 +87,9 @@ namespace UICore
                     if (!Convert.IsDBNull(dr[i]))
                     {
                         string txt = dr[i]?.ToString() ?? string.Empty;
-                        // Same rule as the file writer: only comma-bearing values are quoted and
-                        // stripped of line breaks.
-                        if (txt.Contains(','))
+                        // Same rule as the file writer: only values holding a comma, a quote or a
+                        // line break are sanitized.
+                        if (txt.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
                         {
                             txt = SanitizeTextForCSVExport(txt);
                             sb.Append(txt);
