@@ -260,4 +260,25 @@ public class DesignerFlowTests
         d.Drawing.CancelCommand();
         Assert.Equal(product.Id, Assert.Single(d.All<ProductInsert>()).ProductDefinitionId);
     }
+
+    [Theory]
+    [InlineData("placearrangement")]
+    [InlineData("placearrangementarc")]
+    [InlineData("placearrangementpath")]
+    public void An_arrangement_of_a_luminaire_chosen_in_the_properties_after_the_start_is_placed(string command)
+    {
+        var d = new Designer();
+        d.Drawing.StartCommand(command, null);
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var props = Assert.IsAssignableFrom<PlaceLuminaireProps>(d.Drawing.ActiveCommandProperties);
+        props.ProductDefinitionId = product.Id;
+        d.Drawing.ActiveCommandProperties = props;
+
+        d.Drawing.PointSelected(Designer.At(0, 0));
+        d.Drawing.PointSelected(Designer.At(20, 0));
+        d.Drawing.PointSelected(Designer.At(20, 10));
+        if (d.Ended.Count == 0) d.Drawing.StepCompleted();
+        Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
+        Assert.Equal(product.Id, Assert.IsType<ProductInsert>(Assert.Single(d.All<Arrangement>()).Source).ProductDefinitionId);
+    }
 }
