@@ -179,4 +179,106 @@ public class DesignerFlowTests
         Assert.ThrowsAny<Exception>(() => d.Drawing.AddProduct(new ProductFiles(path)));
         Assert.Empty(d.All<BaseProductDefinition>());
     }
+
+    [Fact]
+    public void A_luminaire_placed_in_a_room_makes_every_calculated_grid_there_stale()
+    {
+        var d = new Designer();
+        d.Run("createroomrectangular", null, (0, 0), (20, 10));
+        d.Run("createroomrectangular", null, (30, 0), (50, 10));
+        d.Run("rectangularcalcgrid", null, (1, 1), (9, 9));
+        d.Run("rectangularcalcgrid", null, (11, 1), (19, 9));
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        // Both grids, in the first room, hold current results.
+        var calculated = new DomainData.Project.EntityChange();
+        foreach (var g in d.All<CalcGrid>())
+        {
+            g.SetAllScenesState(CalcGrid.CalculationState.StaleClean);
+            calculated.TrackChanged(g);
+        }
+        d.Project.CommitChange(calculated);
+        Assert.All(d.All<CalcGrid>(), g => Assert.Equal(CalcGrid.CalculationState.StaleClean, g.State));
+
+        d.Drawing.StartCommand("placeluminaire", new Dictionary<string, object> { ["luminaire"] = product.Id });
+        Assert.True(d.Drawing.PointSelected(Designer.At(5, 5)));
+        d.Drawing.CancelCommand();
+
+        Assert.All(d.All<CalcGrid>(), g => Assert.Equal(CalcGrid.CalculationState.StaleDirty, g.State));
+    }
+
+    [Fact]
+    public void A_grid_side_edited_after_its_neighbour_moves_itself()
+    {
+        var d = new Designer();
+        d.Run("rectangularcalcgrid", null, (0, 0), (10, 10));
+        d.Select(Assert.Single(d.All<CalcGrid>()).Id);
+
+        // The right side goes out to x = 25, then the bottom side, whose midpoint is now
+        // (12.5, 0), goes down to y = -5.
+        var edited = d.Run("editgrid", null, (10, 5), (25, 5), (12.5, 0), (12.5, -5));
+        Assert.True(edited.Success, edited.Status);
+
+        var corners = Assert.Single(d.All<CalcGrid>()).Get3DVerticies(false).Select(v => (Math.Round(v.X, 6), Math.Round(v.Y, 6)));
+        Assert.Equal([(0.0, -5.0), (0.0, 10.0), (25.0, -5.0), (25.0, 10.0)], corners.Order());
+    }
+
+    [Fact]
+    public void An_arrangement_side_edited_after_its_neighbour_moves_itself()
+    {
+        var d = new Designer();
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        d.Run("placearrangement", new Dictionary<string, object> { ["luminaire"] = product.Id }, (0, 0), (20, 0), (20, 10));
+        d.Select(Assert.Single(d.All<Arrangement>()).Id);
+
+        // The right side goes out to x = 50, then the bottom side, whose midpoint is now
+        // (25, 0), goes down to y = -5. The cursor passes each point before it is picked.
+        d.Drawing.StartCommand("editarrangement", null);
+        foreach (var (x, y) in new[] { (20.0, 5.0), (50.0, 5.0), (25.0, 0.0), (25.0, -5.0) })
+        {
+            d.Drawing.GetCurrentPreview(Designer.At(x, y));
+            d.Drawing.PointSelected(Designer.At(x, y));
+        }
+        d.Drawing.StepCompleted();
+        Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
+
+        var perimeter = Assert.Single(d.All<Arrangement>()).Perimeter;
+        Assert.Equal(-5, perimeter.Min(v => v.Y), 6);
+        Assert.Equal(50, perimeter.Max(v => v.X), 6);
+    }
+
+    [Fact]
+    public void A_luminaire_chosen_in_the_properties_after_the_start_is_placed()
+    {
+        var d = new Designer();
+        d.Drawing.StartCommand("placeluminaire", null);
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var props = Assert.IsType<PlaceLuminaireProps>(d.Drawing.ActiveCommandProperties);
+        props.ProductDefinitionId = product.Id;
+        d.Drawing.ActiveCommandProperties = props;
+
+        d.Drawing.PointSelected(Designer.At(5, 5));
+        d.Drawing.CancelCommand();
+        Assert.Equal(product.Id, Assert.Single(d.All<ProductInsert>()).ProductDefinitionId);
+    }
+
+    [Theory]
+    [InlineData("placearrangement")]
+    [InlineData("placearrangementarc")]
+    [InlineData("placearrangementpath")]
+    public void An_arrangement_of_a_luminaire_chosen_in_the_properties_after_the_start_is_placed(string command)
+    {
+        var d = new Designer();
+        d.Drawing.StartCommand(command, null);
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var props = Assert.IsAssignableFrom<PlaceLuminaireProps>(d.Drawing.ActiveCommandProperties);
+        props.ProductDefinitionId = product.Id;
+        d.Drawing.ActiveCommandProperties = props;
+
+        d.Drawing.PointSelected(Designer.At(0, 0));
+        d.Drawing.PointSelected(Designer.At(20, 0));
+        d.Drawing.PointSelected(Designer.At(20, 10));
+        if (d.Ended.Count == 0) d.Drawing.StepCompleted();
+        Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
+        Assert.Equal(product.Id, Assert.IsType<ProductInsert>(Assert.Single(d.All<Arrangement>()).Source).ProductDefinitionId);
+    }
 }

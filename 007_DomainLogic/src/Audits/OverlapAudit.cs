@@ -25,6 +25,7 @@ internal class OverlapAudit : BaseAuditLogic
     /// </summary>
     public override void ExecuteAudit()
     {
+        AuditResults.Clear();
         var locations = ProductSchedule.GetAllCalcableLocations(_projectData);
         // Each value is a group of insert ids joined by overlaps. One result is reported per
         // group.
@@ -192,7 +193,9 @@ internal class OverlapAudit : BaseAuditLogic
             }
             else if (entity is PlanerPolygon pp)
             {
-                var verts = pp.Get3DVerticies(false);
+                var verts = pp.Get3DVerticies(false).Select(v =>
+                    transform.Rotation.TransformLocalLocationToWorld(v, transform.Basepoint)
+                ).ToArray();
                 result.Add(verts);
             }
         }

@@ -198,7 +198,9 @@ namespace UIDrawing.SymbolDesigner
                     model = DataContext as SymbolDesignerViewModel;
                     if (model != null)
                     {
+                        model.SymbolChanged -= Model_SymbolChanged;
                         model.SymbolChanged += Model_SymbolChanged;
+                        model.ThemeChanged -= Model_ThemeChanged;
                         model.ThemeChanged += Model_ThemeChanged;
                         // Without a model, the default ColorRGBA is used as the background.
                         backgroundColor = new ColorRGBA(model.BackgroundColor[0], model.BackgroundColor[1],
@@ -232,7 +234,9 @@ namespace UIDrawing.SymbolDesigner
                         bindingInvalidate.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
                         SetBinding(InvalidateDisplayProperty, bindingInvalidate);
 
+                        model.ViewChanged -= Model_ViewChanged;
                         model.ViewChanged += Model_ViewChanged;
+                        model.OnPreviewUpdated -= Model_OnPreviewUpdated;
                         model.OnPreviewUpdated += Model_OnPreviewUpdated;
 
                         model.UpdateBounds();
@@ -244,7 +248,15 @@ namespace UIDrawing.SymbolDesigner
                     renderWindow?.Dispose();
                     renderWindow = null;
                     camera = null;
-                    HandleException(ex);
+                    if (ex is WarningException || ex is BadDataException || ex is ShaderException)
+                    {
+                        HandleException(ex);
+                    }
+                    else
+                    {
+                        canRestartDisplay = false;
+                        winformsHost.Visibility = Visibility.Hidden;
+                    }
                 }
             }
             else
