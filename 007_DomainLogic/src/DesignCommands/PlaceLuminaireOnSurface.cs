@@ -5,6 +5,7 @@ using DomainData.GeometryMath;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
 using DomainLogic.ObjectSnap;
+using DomainLogic.ObjectSnap.OnEntity;
 using DomainLogic.Services;
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -417,31 +418,11 @@ namespace DomainLogic.DesignCommands
 		// Indices are read as consecutive triples; a trailing remainder of one or two indices is
 		// ignored, and fewer than three indices means no triangle is tested and the result is
 		// false.
-		var found = false;
-		var foundForward = false;
-		var bestDist = double.MaxValue;
-		for (var i = 0; i <= targetSurface.Indices.Length - 3; i += 3)
-		{
-			var a = targetSurface.Vertices[targetSurface.Indices[i]];
-			var b = targetSurface.Vertices[targetSurface.Indices[i + 1]];
-			var c = targetSurface.Vertices[targetSurface.Indices[i + 2]];
-
-			// A forward hit beats a hit behind the pick origin; otherwise the nearer hit wins
-			var forward = ThreeD.RayIntersectsTriangle(point.PickOrigin, point.PickDirection, a, b, c, out var p);
-			if (!forward && !ThreeD.RayIntersectsTriangle(point.PickOrigin, -point.PickDirection, a, b, c, out p))
-				continue;
-			var dist = (p - point.PickOrigin).Magnitude;
-			if (!found || (forward && !foundForward) || (forward == foundForward && dist < bestDist))
-			{
-				found = true;
-				foundForward = forward;
-				bestDist = dist;
-				hitPoint = p;
-				// Use the normal of the intersected triangle
-				hitNormal = ThreeD.ComputeNormal([a, b, c]);
-			}
-		}
-		return found;
+		if (!SnapOnBlockInsert.TryRayHitMesh(point.PickOrigin, point.PickDirection, targetSurface, out hitPoint, out var triangleNormal))
+			return false;
+		// Use the normal of the intersected triangle
+		hitNormal = triangleNormal;
+		return true;
 		}
 
 		private void ResetSnapSettings()

@@ -172,7 +172,7 @@ namespace DomainLogic.ObjectSnap.OnEntity
         /// origin; trailing indices that do
         /// not form a full triangle are ignored.
         /// </summary>
-        private static bool TryRayHitMesh(XYZ rayOrigin, XYZ rayDirection, Mesh mesh, out XYZ hitPoint, out XYZ normal)
+        internal static bool TryRayHitMesh(XYZ rayOrigin, XYZ rayDirection, Mesh mesh, out XYZ hitPoint, out XYZ normal)
         {
             hitPoint = default;
             normal = default;

@@ -38,33 +38,17 @@ namespace DomainLogic.ObjectSnap.OnEntity
 
             // Surface snap: nearest triangle hit by the pick ray, preferring hits along the ray
             // over hits behind its origin
-            PickPointData surface = null;
-            bool surfaceForward = false;
-            if (settings.SurfaceSnap)
+            if (settings.SurfaceSnap && SnapOnBlockInsert.TryRayHitMesh(pickOrigin, pickDirection, mesh, out XYZ hitPoint, out XYZ normal))
             {
-                for (int i = 0; i <= mesh.Indices.Length - 3; i += 3)
+                return new PickPointData(hitPoint, PickPointType.ON_SURFACE, [mesh.Id])
                 {
-                    XYZ v0 = mesh.Vertices[mesh.Indices[i]];
-                    XYZ v1 = mesh.Vertices[mesh.Indices[i + 1]];
-                    XYZ v2 = mesh.Vertices[mesh.Indices[i + 2]];
-                    bool forward = ThreeD.RayIntersectsTriangle(pickOrigin, pickDirection, v0, v1, v2, out XYZ hitPoint);
-                    if (!forward && !ThreeD.RayIntersectsTriangle(pickOrigin, -pickDirection, v0, v1, v2, out hitPoint))
-                        continue;
-                    double dist = (hitPoint - pickOrigin).Magnitude;
-                    if (surface == null || (forward && !surfaceForward) || (forward == surfaceForward && dist < surface.MatchDistance))
-                    {
-                        surfaceForward = forward;
-                        surface = new PickPointData(hitPoint, PickPointType.ON_SURFACE, [mesh.Id])
-                        {
-                            SurfaceNormal = ThreeD.ComputeNormal([v0, v1, v2]),
-                            SurfaceEntityId = mesh.Id,
-                            MatchDistance = dist
-                        };
-                    }
-                }
+                    SurfaceNormal = normal,
+                    SurfaceEntityId = mesh.Id,
+                    MatchDistance = (hitPoint - pickOrigin).Magnitude
+                };
             }
 
-            return surface;
+            return null;
         }
     }
 }
