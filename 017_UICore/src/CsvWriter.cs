@@ -11,6 +11,9 @@ namespace UICore
     /// </summary>
     public static class CsvWriter
     {
+        /// <summary>A value holding any of these goes through SanitizeTextForCSVExport.</summary>
+        private static readonly char[] CharsToSanitize = { ',', '"', '\n', '\r' };
+
         public static void DataTableToCSV(DataTable dtDataTable, string strFilePath)
         {
             using StreamWriter sw = new(strFilePath, false);
@@ -39,7 +42,7 @@ namespace UICore
                         string txt = dr[i]?.ToString() ?? string.Empty;
                         // Only values holding a comma, a quote or a line break are sanitized; all
                         // others are written unchanged.
-                        if(txt.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
+                        if(txt.IndexOfAny(CharsToSanitize) >= 0)
                         {
                             
                             txt = SanitizeTextForCSVExport(txt);
@@ -89,7 +92,7 @@ namespace UICore
                         string txt = dr[i]?.ToString() ?? string.Empty;
                         // Same rule as the file writer: only values holding a comma, a quote or a
                         // line break are sanitized.
-                        if (txt.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
+                        if (txt.IndexOfAny(CharsToSanitize) >= 0)
                         {
                             txt = SanitizeTextForCSVExport(txt);
                             sb.Append(txt);

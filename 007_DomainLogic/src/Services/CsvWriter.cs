@@ -11,6 +11,9 @@ namespace DomainLogic.Services
     /// </summary>
     public static class CsvWriter
     {
+        /// <summary>A value holding any of these goes through SanitizeTextForCSVExport.</summary>
+        private static readonly char[] CharsToSanitize = { ',', '"', '\n', '\r' };
+
         /// <summary>
         /// Overwrites the file at strFilePath instead of appending to it.
         /// </summary>
@@ -40,7 +43,7 @@ namespace DomainLogic.Services
 
                         // Only values that contain a comma, a double quote or a line break go through
                         // SanitizeTextForCSVExport. All other values are written as they are.
-                        if (value.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
+                        if (value.IndexOfAny(CharsToSanitize) >= 0)
                         {
                             value = SanitizeTextForCSVExport(value);
                             sw.Write(value);
@@ -89,7 +92,7 @@ namespace DomainLogic.Services
                     {
                         string value = dr[i]?.ToString() ?? string.Empty;
 
-                        if (value.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0)
+                        if (value.IndexOfAny(CharsToSanitize) >= 0)
                         {
                             value = SanitizeTextForCSVExport(value);
                             sb.Append(value);
