@@ -219,7 +219,6 @@ namespace UIDrawing.Controllers
             // removes so the renderer drops everything drawn before the regeneration.
             uint[] calculatedDisplayIds = idMap.AllTrackedDisplayIds();
             idMap.ResetSeed();
-            entityFactory.Reset();
             entityFactory = new DisplayEntityFactory(idMap, previewMap, DisplaySettings, factoryProgress);
 
             PartialUpdateMainAdds.Clear();
