@@ -281,7 +281,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                      !string.Equals(
                         (doc.GetElement(Revit.Utilities.Revit.RevitIdHelper.FromLong(
                             _viewService.SessionWorkingViewId)) as Autodesk.Revit.DB.View3D)?.Name,
-                        "Visual Lighting — " + selectedSourceView.Name,
+                        VisualLightingViewHelper.WorkingViewNamePrefix + selectedSourceView.Name,
                         StringComparison.Ordinal));
 
                 if (needsNewDerivedView)
