@@ -97,10 +97,10 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                 if (!IsLightingFixtureMode)
                     return;
 
-                int addedCount = e.GetAddedElementIds()?.Count ?? 0;
+                int addedCount = added?.Count ?? 0;
                 // This counts every modified ID, including those filtered out above.
                 int modifiedCount = ids.Count;
-                int deletedCount = e.GetDeletedElementIds()?.Count ?? 0;
+                int deletedCount = deleted?.Count ?? 0;
                 // The snapshot is read from the document here, inside the DocumentChanged event,
                 // rather than in the dispatched callback.
                 var liveSnapshot = CaptureLiveLightingFixtureSnapshot(doc);
