@@ -306,9 +306,10 @@ public class InMemory : IProjectData
   {
     lock (drawingEntityLock)
     {
-      // Unlike the other queries, this one returns the stored instances and not copies.
+      // Like the other queries, this one returns copies and not the stored instances.
       return this.drawingEntityLookup.Values
           .Where(x => x.DrawingId == drawingId)
+          .Select(x => x.Copy())
           .ToArray();
     }
   }
