@@ -48,8 +48,8 @@ public class InSqlite : IProjectData, IDisposable
             // Ensure the database directory exists
             var dir = Path.GetDirectoryName(dbPath);
             // A bare file name gives an empty directory string, and Directory.Exists("") is false,
-            // so CreateDirectory would be called with an empty path.
-            if (dir != null && !Directory.Exists(dir))
+            // so an empty string is skipped just like null.
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
         }
 
@@ -201,7 +201,7 @@ VALUES ($started_at, NULL, 0, $schema_version, NULL);";
                 // Deleting files can leave the directory missing, so it is recreated before
                 // reopening.
                 var dir = Path.GetDirectoryName(dbPath);
-                if (dir != null && !Directory.Exists(dir))
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
             }
 
