@@ -709,13 +709,11 @@ namespace Infrastructure.Persistance.Repository
                 }
             }
 
-            // If no arrangement has a BlockInsert source or BlockInsert instance, this returns
-            // before photometric webs are collected, so ProductInsert webs are not attached on
-            // this path.
-            if (blockDefIds.Count == 0)
-                return;
-
-            var blockDefs = GetBlockDefinitionsByIds(blockDefIds);
+            // If no arrangement has a BlockInsert source or BlockInsert instance, no block
+            // definitions are fetched, but photometric webs are still collected below.
+            var blockDefs = blockDefIds.Count > 0
+                ? GetBlockDefinitionsByIds(blockDefIds)
+                : new Dictionary<Guid, BlockDefinition>();
 
             // Collect all PhotometricWeb BlockDefinition IDs
             var photometricWebIds = new HashSet<Guid>();
