@@ -210,6 +210,7 @@ namespace Infrastructure.Persistance.Repository
                 foreach (var entity in entities)
                 {
                     if (entity == null) continue;
+                    if (entity is BaseProductDefinition cachedDef) _productDefCache.Remove(cachedDef.Id);
 
                     var entityType = entity.GetType();
                     // Only the exact runtime type is checked, so a subclass of a supported type is
