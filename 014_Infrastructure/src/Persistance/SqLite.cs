@@ -96,7 +96,10 @@ public class SqLite : IProjectData
                 // state. With no stored row, nothing is recorded for undo.
                 object previous = context.Find(item.GetType(), item.Id);
                 if (((IEntity)previous) != null)
+                {
                     undo.Undo.TrackChanged([(IEntity)previous]);
+                    context.Entry(previous).State = EntityState.Detached;
+                }
                 context.Update(item);
             }
         }
@@ -109,8 +112,12 @@ public class SqLite : IProjectData
                 // version is kept so undo can restore it, as well as removing the added one.
                 object previous = context.Find(item.GetType(), item.Id);
                 if (((IEntity)previous) != null)
+                {
                     undo.Undo.TrackChanged([(IEntity)previous]);
-                context.Add(item);
+                    context.Entry(previous).State = EntityState.Detached;
+                    context.Update(item);
+                }
+                else context.Add(item);
             }
         }
 
