@@ -165,7 +165,7 @@ namespace LC.VL2X.EngineInputParser
                     // Only the first line is used, and it must hold a single number for
                     // Convert.ToSingle. An empty file gives a null line, which becomes 0.
                     var gdLine = _geometricDiscretizationReader.ReadLine();
-                    _MaxAllowableEdgeLength = System.Convert.ToSingle(gdLine);
+                    _MaxAllowableEdgeLength = System.Convert.ToSingle(gdLine, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {
