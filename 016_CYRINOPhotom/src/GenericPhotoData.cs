@@ -1079,7 +1079,7 @@ namespace CYRINO.Photom
         }
 
         /// <summary>
-        /// This returns true whether or not anything was written, including when the name is empty
+        /// This returns false when nothing was written, including when the name is empty
         /// or building the XML fails.
         /// </summary>
         public bool SaveToFile(string fileName)
@@ -1093,7 +1093,7 @@ namespace CYRINO.Photom
                     return true;
                 }
             }
-            return true;
+            return false;
         }
 
         public string SaveToString()
@@ -1237,7 +1237,8 @@ namespace CYRINO.Photom
                         default:
                             // Unknown keys are written under their key with the brackets trimmed.
                             // HeaderFromNode stores them back under that trimmed name as
-                            // user-defined data.
+                            // user-defined data, except FILEGENERATIONTYPE, which goes back to
+                            // FileGenerationType.
                             XMLHelper.ToNode(headerNode, xmlDoc, PhotomCommon.TrimBrackets(pair.Key), pair.Value);
                             break;
 
@@ -1449,6 +1450,9 @@ namespace CYRINO.Photom
                             break;
                         case "LampCRI":
                             LampCRI = headerNode.InnerText;
+                            break;
+                        case "FILEGENERATIONTYPE":
+                            FileGenerationType = headerNode.InnerText;
                             break;
                         default:
                             if (!String.IsNullOrEmpty(headerNode.Name))
@@ -1759,8 +1763,8 @@ namespace CYRINO.Photom
         }
 
         /// <summary>
-        /// This only widens the vertical angles and never touches the intensities. The added
-        /// columns come from the resize in NumVertAngles and start at zero.
+        /// This widens the vertical angles. For a web starting at 90, the intensities are moved to
+        /// follow their angles. The added columns start at zero.
         /// </summary>
         public void FillVerticalAngles()
         {
@@ -1787,6 +1791,7 @@ namespace CYRINO.Photom
                 var originalAngles = vertAngles.ToArray();
                 var originalLength = originalAngles.Length;
                 var originalLastIndex = originalLength - 1;
+                var originalIntensities = intensities;
                 NumVertAngles = originalLength * 2 - 1;
 
                 for (var i = 0; i < originalLength; i++)
@@ -1803,6 +1808,10 @@ namespace CYRINO.Photom
                     // 135 and 180.
                     VertAngle(originalLength + i - 1, originalAngles[i]);
                 }
+
+                for (var h = 0; h < NumHorizAngles; h++)
+                    for (var i = 0; i < NumVertAngles; i++)
+                        Intensity(h, i, i < originalLastIndex ? 0 : originalIntensities[h, i - originalLastIndex]);
             }
         }
 
