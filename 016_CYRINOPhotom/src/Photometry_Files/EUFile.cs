@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -353,17 +354,17 @@ namespace CYRINO.Photom.Photometry_Files
             List<string> lines = FileReadInLines(sr, 9);
 
             // Line 16: Luminaire length, width, and height (in mm)
-            if (!float.TryParse(lines[0], out float luminaireLength))
+            if (!float.TryParse(lines[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float luminaireLength))
             {
                 throw new InvalidPhotometryDataException("Luminaire Length must be a float");
             }
 
-            if (!float.TryParse(lines[1], out float luminaireWidth))
+            if (!float.TryParse(lines[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float luminaireWidth))
             {
                 throw new InvalidPhotometryDataException("Luminaire Width must be a float");
             }
 
-            if (!float.TryParse(lines[2], out float luminaireHeight))
+            if (!float.TryParse(lines[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float luminaireHeight))
             {
                 throw new InvalidPhotometryDataException("Luminaire Height must be a float");
             }
@@ -378,12 +379,12 @@ namespace CYRINO.Photom.Photometry_Files
             photoData.SetFixtureDimensions(luminaireLength, luminaireWidth, luminaireHeight);
 
             // Line 17: Luminous area length (in mm)
-            if (!float.TryParse(lines[3], out this.luminousLength))
+            if (!float.TryParse(lines[3], NumberStyles.Float, CultureInfo.InvariantCulture, out this.luminousLength))
             {
                 throw new InvalidPhotometryDataException("Luminous Length must be a float");
             }
 
-            if (!float.TryParse(lines[4], out this.luminousWidth))
+            if (!float.TryParse(lines[4], NumberStyles.Float, CultureInfo.InvariantCulture, out this.luminousWidth))
             {
                 throw new InvalidPhotometryDataException("Luminous Width must be a float");
             }
@@ -396,22 +397,22 @@ namespace CYRINO.Photom.Photometry_Files
             }
 
             // Line 19: Luminous area heights at C0, C90, C180, C270 (in mm)
-            if (!float.TryParse(lines[5], out this.luminousHeight0))
+            if (!float.TryParse(lines[5], NumberStyles.Float, CultureInfo.InvariantCulture, out this.luminousHeight0))
             {
                 throw new InvalidPhotometryDataException("Luminous Height must be a float");
             }
 
-            if (!float.TryParse(lines[6], out this.luminousHeight90))
+            if (!float.TryParse(lines[6], NumberStyles.Float, CultureInfo.InvariantCulture, out this.luminousHeight90))
             {
                 throw new InvalidPhotometryDataException("Luminous Height must be a float");
             }
 
-            if (!float.TryParse(lines[7], out this.luminousHeight180))
+            if (!float.TryParse(lines[7], NumberStyles.Float, CultureInfo.InvariantCulture, out this.luminousHeight180))
             {
                 throw new InvalidPhotometryDataException("Luminous Height must be a float");
             }
 
-            if (!float.TryParse(lines[8], out this.luminousHeight270))
+            if (!float.TryParse(lines[8], NumberStyles.Float, CultureInfo.InvariantCulture, out this.luminousHeight270))
             {
                 throw new InvalidPhotometryDataException("Luminous Height must be a float");
             }
@@ -438,7 +439,7 @@ namespace CYRINO.Photom.Photometry_Files
 
             // Line 22: Measurement Report Number (ignored)
             // Line 23: Conversion factor
-            if (float.TryParse(lines[2], out float convFactor))
+            if (float.TryParse(lines[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float convFactor))
             {
                 this.conversionFactor = convFactor;
             }
@@ -448,7 +449,7 @@ namespace CYRINO.Photom.Photometry_Files
             }
 
             // Line 24: Tilt
-            if (float.TryParse(lines[3], out float tilt))
+            if (float.TryParse(lines[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float tilt))
             {
                 this.tilt = tilt;
             }
@@ -482,7 +483,7 @@ namespace CYRINO.Photom.Photometry_Files
             photoData.LampDescription = lines[6];
 
             // Line 27: Total lumens
-            if (float.TryParse(lines[7], out float lumens))
+            if (float.TryParse(lines[7], NumberStyles.Float, CultureInfo.InvariantCulture, out float lumens))
             {
                 photoData.RatedLumens = lumens;
             }
@@ -498,7 +499,7 @@ namespace CYRINO.Photom.Photometry_Files
             photoData.LampCRI = lines[9];
 
             // Line 29: Luminaire wattage
-            if (float.TryParse(lines[10], out float inputWatts))
+            if (float.TryParse(lines[10], NumberStyles.Float, CultureInfo.InvariantCulture, out float inputWatts))
             {
                 photoData.InputWatts = inputWatts;
             }
@@ -506,6 +507,9 @@ namespace CYRINO.Photom.Photometry_Files
             {
                 throw new InvalidPhotometryDataException("Luminaire Length must be a float");
             }
+
+            // Further lamp sets, six lines each, are skipped
+            FileReadInLines(sr, 6 * (this.numStandardLamps - 1));
         }
 
         /// <summary>
@@ -539,7 +543,7 @@ namespace CYRINO.Photom.Photometry_Files
             // Parse each line as a float
             for (int i = 0; i < lines.Count; i++)
             {
-                if (float.TryParse(lines[i], out float angle))
+                if (float.TryParse(lines[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float angle))
                 {
                     // The loop writes into HorizAngles by index, so that array must already be at
                     // least NumHorizAngles long once the count is set.
@@ -576,7 +580,7 @@ namespace CYRINO.Photom.Photometry_Files
             // Parse each line as a float
             for (int i = 0; i < lines.Count; i++)
             {
-                if (float.TryParse(lines[i], out float angle))
+                if (float.TryParse(lines[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float angle))
                 {
                     // Same rule as for horizontal angles: VertAngles must already be sized to
                     // NumVertAngles.
@@ -616,7 +620,7 @@ namespace CYRINO.Photom.Photometry_Files
                 for (int g = 0; g < photoData.NumVertAngles; g++)
                 {
                     // Only positive values are stored
-                    if (double.TryParse(lines[lineIndex], out double dbIntensity) && dbIntensity > 0)
+                    if (double.TryParse(lines[lineIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out double dbIntensity) && dbIntensity > 0)
                     {
                         // Apply conversion factor to all intensity values
                         dbIntensity = dbIntensity * this.conversionFactor;
