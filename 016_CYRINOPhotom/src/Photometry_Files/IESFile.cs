@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Numerics;
 using System.Text;
 
@@ -204,9 +205,9 @@ public class IESFile : PhotometryFile
         while (currentLine != null && !currentLine.ToUpper().StartsWith("TILT") && !sr.EndOfStream)
         {
             lineNum++;
-            currentLine = currentLine[startIndex..];
+            currentLine = currentLine[Math.Min(startIndex, currentLine.TakeWhile(c => c == ' ').Count())..];
             string[] splitLine = currentLine.Split(["      ", "\t", ":", "="], StringSplitOptions.RemoveEmptyEntries);
-            if (currentLine[0] == ' ')
+            if (currentLine.Length > 0 && currentLine[0] == ' ')
             {
                 if (lastLabel != "")
                 {
@@ -309,7 +310,7 @@ public class IESFile : PhotometryFile
     {
         string[] recordData = FileReadInValues(sr, 10);
 
-        if (float.TryParse(recordData[0], out float fltValue))
+        if (float.TryParse(recordData[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float fltValue))
         {
             int intValue = (int)Math.Round(fltValue, 0);
             if (intValue < 0)
@@ -323,7 +324,7 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Number of Lamps needs to be an integer");
         }
 
-        if (float.TryParse(recordData[1], out fltValue))
+        if (float.TryParse(recordData[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             if ((fltValue < 0) && (fltValue != -1))
             {
@@ -337,7 +338,7 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Lamp Lumens field must be a number");
         }
 
-        if (float.TryParse(recordData[2], out candelaMultiplier))
+        if (float.TryParse(recordData[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out candelaMultiplier))
         {
             if (candelaMultiplier < 0)
             {
@@ -349,7 +350,7 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Candela Multiplier field must be a positive number");
         }
 
-        if (float.TryParse(recordData[3], out fltValue))
+        if (float.TryParse(recordData[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             int intValue = (int)Math.Round(fltValue, 0);
             if (intValue < 0)
@@ -363,7 +364,7 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Number of Vertical Angles must be a positive integer");
         }
 
-        if (float.TryParse(recordData[4], out fltValue))
+        if (float.TryParse(recordData[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             int intValue = (int)Math.Round(fltValue, 0);
             if (intValue < 0)
@@ -377,7 +378,7 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Number of Horizontal Angles must be a positive integer");
         }
 
-        if (float.TryParse(recordData[5], out fltValue))
+        if (float.TryParse(recordData[5], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             int intValue = (int)Math.Round(fltValue, 0);
             if ((intValue < 1) || (intValue > 3))
@@ -391,7 +392,7 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Photometric Type must be a 1 (Type C), 2 (Type B) or 3 (Type A)");
         }
 
-        if (float.TryParse(recordData[6], out fltValue))
+        if (float.TryParse(recordData[6], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             unitsType = (int)Math.Round(fltValue, 0);
             if (unitsType == 1)
@@ -412,16 +413,16 @@ public class IESFile : PhotometryFile
             throw new InvalidPhotometryDataException("The Units Type must be a 1 (Imperial) or 2 (Metric)");
         }
 
-        if (!float.TryParse(recordData[7], out luminousWidth))
+        if (!float.TryParse(recordData[7], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out luminousWidth))
         {
             throw new InvalidPhotometryDataException("The Luminous Width must be a number");
         }
 
-        if (!float.TryParse(recordData[8], out luminousLength))
+        if (!float.TryParse(recordData[8], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out luminousLength))
         {
             throw new InvalidPhotometryDataException("The Luminous Length must be a number");
         }
-        if (!float.TryParse(recordData[9], out luminousHeight))
+        if (!float.TryParse(recordData[9], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out luminousHeight))
         {
             throw new InvalidPhotometryDataException("The Luminous Height must be a number");
         }
@@ -429,7 +430,7 @@ public class IESFile : PhotometryFile
         ProcessDimensions();            //convert those to proper dimensions
 
         recordData = FileReadInValues(sr, 3);
-        if (float.TryParse(recordData[0], out fltValue))
+        if (float.TryParse(recordData[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             if (fltValue < 0)
             {
@@ -444,7 +445,7 @@ public class IESFile : PhotometryFile
 
         if (lm63Version == Version.mcl_1986 || lm63Version == Version.mcl_1991)
         {
-            if (float.TryParse(recordData[1], out fltValue))
+            if (float.TryParse(recordData[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
             {
                 if (fltValue < 0)
                 {
@@ -459,7 +460,7 @@ public class IESFile : PhotometryFile
         }
         else if (lm63Version == Version.mcl_2019)
         {
-            if (float.TryParse(recordData[1], out fltValue))
+            if (float.TryParse(recordData[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
             {
                 switch (fltValue)
                 {
@@ -520,7 +521,7 @@ public class IESFile : PhotometryFile
             recordData[2] = recordData[2][..^1];
         }
 
-        if (float.TryParse(recordData[2], out fltValue))
+        if (float.TryParse(recordData[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
         {
             if (fltValue < 0)
             {
@@ -615,7 +616,7 @@ public class IESFile : PhotometryFile
 
         for (int index = 0; index < recordData.Length; index++)
         {
-            if (float.TryParse(recordData[index], out float value))
+            if (float.TryParse(recordData[index], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float value))
             {
                 photoData.VertAngle(index, value);
             }
@@ -636,7 +637,7 @@ public class IESFile : PhotometryFile
 
         for (int index = 0; index < recordData.Length; index++)
         {
-            if (float.TryParse(recordData[index], out float value))
+            if (float.TryParse(recordData[index], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float value))
             {
                 photoData.HorizAngle(index, value);
             }
@@ -660,7 +661,7 @@ public class IESFile : PhotometryFile
         {
             for (int vertIndex = 0; vertIndex < photoData.NumVertAngles; vertIndex++)
             {
-                if (double.TryParse(recordData[index], out double value))
+                if (double.TryParse(recordData[index], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value))
                 {
                     if (value > 0)
                     {
@@ -719,7 +720,7 @@ public class IESFile : PhotometryFile
         recordData = FileReadInValues(sr, photoData.NumTiltAngles);
         for (int index = 0; index < recordData.Length; index++)
         {
-            if (float.TryParse(recordData[index], out fltValue))
+            if (float.TryParse(recordData[index], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
             {
                 photoData.TiltAngle(index, fltValue);
             }
@@ -733,7 +734,7 @@ public class IESFile : PhotometryFile
         recordData = FileReadInValues(sr, photoData.NumTiltAngles);
         for (int index = 0; index < recordData.Length; index++)
         {
-            if (float.TryParse(recordData[index], out fltValue))
+            if (float.TryParse(recordData[index], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fltValue))
             {
                 if (fltValue < 0)
                 {
