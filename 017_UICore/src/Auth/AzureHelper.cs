@@ -244,9 +244,12 @@ namespace UICore.Auth
         public void ClearCredentials()
         {
             LoggedIn = false;
+            webClient.DefaultRequestHeaders.Authorization = null;
+            UserEmail = null;
             // Rebuilding the settings and the app drops in-memory accounts, and deleting the cache
             // file stops the next silent sign-in from finding the old user.
             settings = new AuthenticationSettings(EnvironmentId);
+            activePort = ports[0];
             app = BuildApp(settings, RedirectBuilder(ports[0]));
             var cacheFile = System.IO.Path.Combine(cacheDirectory, cacheFilename);
             if (System.IO.File.Exists(cacheFile))
@@ -268,6 +271,7 @@ namespace UICore.Auth
             // The new settings take the incremented id, so the next sign-in uses the new client
             // and tenant.
             settings = new AuthenticationSettings(EnvironmentId);
+            activePort = ports[0];
             app = BuildApp(settings, RedirectBuilder(ports[0]));
         }
 
@@ -284,13 +288,14 @@ namespace UICore.Auth
             var user = ParseIdToken(authResult.IdToken);
             TokenInfo = "";
 
-            // GetProperty throws when a claim is absent (name, oid, jobTitle, signInName, iss),
+            // GetProperty throws when a claim is absent (name, oid, signInName, iss),
             // which aborts the rest of the parse and leaves SetToken to report it.
             TokenInfo += "Name: " + user.GetProperty("name").GetString() + Environment.NewLine;
             UserName = user.GetProperty("name").GetString();
             TokenInfo += "User Identifier: " + user.GetProperty("oid").GetString() + Environment.NewLine;   // GUID
             UserId = user.GetProperty("oid").GetString();
-            TokenInfo += "Job Title: " + user.GetProperty("jobTitle").GetString() + Environment.NewLine;
+            if (user.TryGetProperty("jobTitle", out JsonElement jobTitle))
+                TokenInfo += "Job Title: " + jobTitle.GetString() + Environment.NewLine;
 
             UserEmail = user.GetProperty("signInName").GetString();
 
