@@ -7,6 +7,7 @@ using Turbolift.ServiceConnections.Service;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Hosting;
 
 namespace WarpBridge.ServiceConnections;
 
@@ -49,9 +50,18 @@ public class GrpcServer
         builder.Services.AddCodeFirstGrpc();
         server = builder.Build();
         server.MapGrpcService<AuthService>();
-        // RunAsync is not awaited, so this thread returns right after startup and the log below
-        // runs before shutdown; the server lives on until cts is cancelled or StopAsync is called.
-        server.RunAsync(cts.Token);
+        // Startup is waited on, but the shutdown wait is not awaited, so this thread returns right
+        // after startup; the server lives on until cts is cancelled or StopAsync is called.
+        try
+        {
+            server.StartAsync(cts.Token).GetAwaiter().GetResult();
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, $"[{Environment.CurrentManagedThreadId}] gRPC: Error starting server");
+            return;
+        }
+        _ = server.WaitForShutdownAsync(cts.Token);
         Log.Information($"[{Environment.CurrentManagedThreadId}] gRPC: server started on port {Port}");
     }
 
@@ -61,7 +71,7 @@ public class GrpcServer
         {
             try
             {
-                // Cancelling the token first ends the RunAsync started on the server thread before
+                // Cancelling the token first ends the shutdown wait started on the server thread before
                 // the host is stopped and disposed.
                 cts.Cancel();
                 await server.StopAsync();
@@ -76,7 +86,7 @@ public class GrpcServer
         
         if (serverThread != null && serverThread.IsAlive)
         {
-            // Join returns quickly because ServerThread ends once RunAsync has been started.
+            // Join returns quickly because ServerThread ends once the server has been started.
             serverThread.Join();
             serverThread = null;
         }
