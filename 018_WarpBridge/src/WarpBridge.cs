@@ -955,7 +955,6 @@ namespace WarpBridge
                     // clearAutosave is false so the autosave survives until the recovery data has
                     // been sent to Revit. It is cleared just after.
                     ClosePipe(WarpComponent.Designer, false);
-                    BroadcastCommand(new PipeCommand(WarpCommand.STATUS, WarpComponent.Designer, WarpComponent.Broadcast, WarpPayloadType.StatusPayload, ByteArrayConverters.ToBytes(WarpStatus.Closed)));
                     if (DesignerDocument != null) {
                         Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: Sending Designer autosave data to Revit");
                         _revitPipe?.SendCommand(WarpCommand.WARPDATA, WarpPayloadType.DesignerDocument, ByteArrayConverters.ToBytes(DesignerDocument));
@@ -967,6 +966,7 @@ namespace WarpBridge
                         _revitPipe?.SendCommand(WarpCommand.WARPDATA, WarpPayloadType.NULL, null);
                     }
 
+                    BroadcastCommand(new PipeCommand(WarpCommand.STATUS, WarpComponent.Designer, WarpComponent.Broadcast, WarpPayloadType.StatusPayload, ByteArrayConverters.ToBytes(WarpStatus.Closed)));
                     // Clear autosave tracking after recovery data has been shared
                     _projectManager.ClearAutosave();
                 }
@@ -1491,9 +1491,11 @@ namespace WarpBridge
                         await Task.Delay(200);
                         if (!materialsResult) {
                             Log.Error($"[{Environment.CurrentManagedThreadId}] Bridge: Update materials failed, cannot calculate");
+                            _inCalcOperation = false;
+                            TransitionState(BridgeState.Idle);
                             BroadcastEngineReady();
-                            // This early return leaves _inCalcOperation true and the state
-                            // Processing. The ENGINEREADY broadcast just before it is what
+                            // This early return clears the calculation state and returns to
+                            // Idle. The ENGINEREADY broadcast just before it is what
                             // releases the Designer in this path.
                             return;
                         }
@@ -1516,6 +1518,9 @@ namespace WarpBridge
                     if (!IsEngineActionAllowed(EngineAction.Calculate)) {
                         Log.Debug($"[{Environment.CurrentManagedThreadId}] Bridge: CALCULATE command not allowed in current engine state {_engineManager.CurrentEngineStatus}");
                         _designerPipe?.SendCommand(WarpCommand.STATUS, WarpPayloadType.String, ByteArrayConverters.ToBytes("Calculate command not allowed in current engine mode"));
+                        _inCalcOperation = false;
+                        TransitionState(BridgeState.Idle);
+                        BroadcastEngineReady();
                         return;
                     }
                     _designerPipe?.SendCommand(WarpCommand.STATUS, WarpPayloadType.String, ByteArrayConverters.ToBytes("Starting Calc"));
