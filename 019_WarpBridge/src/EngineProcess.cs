@@ -91,11 +91,13 @@ namespace WarpBridge
 				string portStr = port.ToString();
 				if (File.Exists(exePath))
 				{
-					var arguments = $"\"{workingDirectory}\" {portStr} {mmf}";
+					string dirArg = workingDirectory ?? string.Empty;
+					dirArg += new string('\\', dirArg.Length - dirArg.TrimEnd('\\').Length);
+					var arguments = $"\"{dirArg}\" {portStr} {mmf}";
 					Log.Debug($"[{Environment.CurrentManagedThreadId}] {GetType().Name}: Starting Engine: {exePath} {arguments}", exePath, arguments);
 					Process process = Process.Start(new ProcessStartInfo()
 					{
-						Arguments = $"\"{workingDirectory}\" {portStr} {mmf}",
+						Arguments = arguments,
 						FileName = exePath,
 						UseShellExecute = debug,
 						CreateNoWindow = !debug
