@@ -224,7 +224,7 @@ namespace WarpBridge
                         case "TIMESTAMPUTC":
                             // Without DateTimeStyles.RoundtripKind, TryParse turns the stored UTC
                             // time into local time.
-                            if (DateTime.TryParse(value, out DateTime ts))
+                            if (DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime ts))
                                 metadata.TimestampUtc = ts;
                             break;
                         case "REVITPROJECTID":
@@ -727,7 +727,7 @@ namespace WarpBridge
                 // Goes through the RevitDocument setter, so the version check and change tracking
                 // apply to archives as well.
                 RevitDocument = WarpRevitDocument.Deserialize(System.IO.File.ReadAllBytes(System.IO.Path.Combine(WorkingDirectory, "geometry.rwarp")));
-                return true;
+                return RevitDocument != null;
             }
             else
             {
