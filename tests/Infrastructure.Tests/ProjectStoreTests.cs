@@ -126,6 +126,22 @@ public class ProjectStoreTests
     }
 
     [Fact]
+    public void SqLite_AddOfAStoredId_OverwritesIt()
+    {
+        var project = new SqLite();
+        var line = new Polyline3([new XYZ(0, 0, 0), new XYZ(1, 0, 0)], drawingId);
+        Commit(project, "add", c => c.TrackAdded(line));
+        line.Vertices = [new XYZ(0, 0, 0), new XYZ(2, 0, 0)];
+        Commit(project, "change", c => c.TrackChanged(line));
+
+        line.Vertices = [new XYZ(0, 0, 0), new XYZ(3, 0, 0)];
+        Commit(project, "add again", c => c.TrackAdded(line));
+
+        Assert.Equal(3, project.GetEntity<Polyline3>(line.Id).Vertices[1].X);
+        Assert.Single(project.GetDrawingEntities(drawingId));
+    }
+
+    [Fact]
     public void DiskBackedUndoStack_KeepsNewestItems_WithTheirEntities()
     {
         using var stack = new DiskBackedUndoStack(2);
