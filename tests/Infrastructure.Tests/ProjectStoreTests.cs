@@ -1,3 +1,4 @@
+using DomainData.Arrangement;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.RevitProperties;
@@ -85,6 +86,31 @@ public class ProjectStoreTests
                 reopened.Undo(3);
                 Assert.Null(reopened.GetEntity(levelId));
             }
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void InSqlite_DrawingLoad_AttachesTheWebOfAnArrangedProductWithoutSymbol()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            using var project = new InSqlite(Path.Combine(dir.FullName, "project.db"));
+            var web = new BlockDefinition(drawingId) { Name = "web" };
+            var arrangement = new Arrangement(null, drawingId)
+            {
+                Source = new ProductInsert(drawingId) { BlockDefinition = null, PhotometricWeb = web },
+            };
+            Commit(project, "add", c => c.TrackAdded(arrangement));
+
+            var loaded = Assert.Single(project.GetDrawingEntities(drawingId).OfType<Arrangement>());
+
+            Assert.Equal("web", Assert.IsType<ProductInsert>(loaded.Source).PhotometricWeb?.Name);
         }
         finally
         {
