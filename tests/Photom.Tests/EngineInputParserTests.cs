@@ -120,6 +120,15 @@ public class EngineInputParserTests
     }
 
     [Fact]
+    public void LoadFromWorkingFolder_EdgeLengthReadUnderCommaCulture()
+    {
+        var dir = WriteWorkingFolder(daylight: false, discretization: true);
+        var project = PhotomTests.UnderGermanCulture(() => EngineInputParser.LoadFromWorkingFolder(dir));
+
+        Assert.Equal(0.5f, project.Settings.MaxAllowableEdgeLength);
+    }
+
+    [Fact]
     public void LoadFromWorkingFolder_DaylightBlockAndNoDiscretization()
     {
         var project = EngineInputParser.LoadFromWorkingFolder(WriteWorkingFolder(daylight: true, discretization: false));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using CYRINO.Photom;
 using VelsaZo.CalcPrimitives;
@@ -19,6 +20,32 @@ public class PhotomTests
         return path;
     }
 
+    // Runs a read under a culture whose decimal separator is a comma.
+    internal static T UnderGermanCulture<T>(Func<T> read)
+    {
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { return read(); }
+        finally { CultureInfo.CurrentCulture = saved; }
+    }
+
+    // EULUMDAT: 4 C planes, gamma 0, 22.5, 45, conversion factor 1.5; lampSets repeats the lamp set.
+    private static byte[] Ldt(int lampSets)
+    {
+        var lines = new List<string>
+        {
+            "Test company", "1", "0", "4", "90", "3", "22.5",
+            "R-1", "Panel", "CAT-1", "panel.ldt", "08-Jun-2012 MF",
+            "600", "600", "80", "500", "500", "0", "0", "0", "0",
+            "10", "100", "1.5", "0", lampSets.ToString(),
+        };
+        for (int i = 0; i < lampSets; i++) lines.AddRange(new[] { "1", "LED", "3000", "4000K", "80", "25" });
+        for (int i = 0; i < 10; i++) lines.Add("0.5");
+        lines.AddRange(new[] { "0", "90", "180", "270", "0", "22.5", "45",
+            "100", "80.5", "10", "200", "150", "20", "100", "80", "10", "200", "150", "20" });
+        return Encoding.ASCII.GetBytes(string.Join("\n", lines) + "\n");
+    }
+
     [Fact]
     public void Ies_ParsesAnglesAndCandelaIntoFullVerticalRange()
     {
@@ -34,6 +61,18 @@ public class PhotomTests
         Assert.Equal(800, data.Intensity(0, 1));
         // Metres in the file, feet out: 0.6 m is 1.9685 ft.
         Assert.Equal(1.9685f, data.GetLuminousBoxDimensions().X, 3);
+    }
+
+    [Fact]
+    public void Ies_OldStyleIndentedHeaderWithBlankLineIsRead()
+    {
+        // A 1986 file: no IESNA line, the header indented by two spaces, then a blank line.
+        var oldStyle = "  MANUFAC: Acme\n\n" + SymmetricIes[SymmetricIes.IndexOf("TILT")..];
+        var data = new GenericPhotoData(Units.Meters, 0.1f);
+
+        Assert.True(data.FileRead(WriteTemp("old.ies", oldStyle)));
+        Assert.Equal("ACME", data.Manufacturer);
+        Assert.Equal(1000, data.Intensity(0, 0));
     }
 
     [Fact]
@@ -75,6 +114,61 @@ public class PhotomTests
         Assert.Equal("CAT-1", data.LumCatNumber);
         Assert.Equal("08-Jun-2012", data.TestDate);
         Assert.Equal("MF", data.TestLab);
+    }
+
+    [Fact]
+    public void Ldt_SecondLampSetIsSkippedBeforeTheDirectRatios()
+    {
+        var data = new GenericPhotoData(Ldt(lampSets: 2), Units.Meters, 0.1f);
+
+        Assert.Equal(new float[] { 0, 90, 180, 270 }, data.HorizAngles);
+        Assert.Equal(new float[] { 0, 22.5f, 45 }, data.VertAngles);
+        Assert.Equal(300, data.Intensity(1, 0));
+        Assert.Equal(25f, data.InputWatts);
+    }
+
+    [Fact]
+    public void Ldt_DotDecimalsReadUnderCommaCulture()
+    {
+        var data = UnderGermanCulture(() => new GenericPhotoData(Ldt(lampSets: 1), Units.Meters, 0.1f));
+
+        Assert.Equal(new float[] { 0, 22.5f, 45 }, data.VertAngles);
+        Assert.Equal(300, data.Intensity(1, 0));     // 200 times the conversion factor 1.5
+        Assert.Equal(120.75, data.Intensity(0, 1));  // 80.5 times 1.5
+    }
+
+    [Fact]
+    public void Ies_DotDecimalsReadUnderCommaCulture()
+    {
+        var data = UnderGermanCulture(() => new GenericPhotoData(WriteTemp("lum.ies", SymmetricIes)));
+
+        Assert.Equal(new float[] { 0, 22.5f, 45, 67.5f, 90, 112.5f, 135, 157.5f, 180 }, data.VertAngles);
+        Assert.Equal(1.9685f, data.GetLuminousBoxDimensions().X, 3);
+    }
+
+    [Fact]
+    public void Ies_UpperHemisphereKeepsCandelaWithItsAngles()
+    {
+        // Vertical angles 90..180 are filled out from 0; the candela stays with 90, 135 and 180.
+        const string upward = "IESNA:LM-63-2002\nTILT=NONE\n1 -1 1 3 1 1 2 0.6 0.6 0\n1 1 30\n" +
+            "90 135 180\n0\n300 200 100\n";
+        var data = new GenericPhotoData(WriteTemp("up.ies", upward));
+
+        Assert.Equal(new float[] { 0, 45, 90, 135, 180 }, data.VertAngles);
+        Assert.Equal(new double[] { 0, 0, 300, 200, 100 }, Enumerable.Range(0, 5).Select(v => data.Intensity(0, v)));
+    }
+
+    [Fact]
+    public void FileGenerationType_SurvivesXmlRoundTrip()
+    {
+        var data = new GenericPhotoData(WriteTemp("lum.ies", SymmetricIes));
+        data.FileGenerationType = "1.10000 - Accredited Lab";
+
+        var back = new GenericPhotoData(Units.Feet, 0.1f);
+        Assert.True(back.LoadFromString(data.SaveToString()));
+
+        Assert.Equal("1.10000 - Accredited Lab", back.FileGenerationType);
+        Assert.Equal("Acme", back.Manufacturer);
     }
 
     [Fact]
