@@ -1,4 +1,6 @@
 using System.IO.MemoryMappedFiles;
+using Turbolift;
+using Turbolift.WarpClasses;
 using WarpBridge;
 using WarpBridge.Engine;
 using WarpEngineStandIn;
@@ -33,6 +35,19 @@ namespace WarpBridge.Tests
         {
             public bool EngineIsRunning => true;
             public bool StartEngine(IIPC_MMF_Service mmfService, bool connectToExistingProcess, bool debug) => true;
+            public event EventHandler EngineProcessExited { add { } remove { } }
+            public void Dispose() { }
+        }
+
+        // The engine reports Idle once it is started.
+        private sealed class StartingEngineProcess(EngineStandIn engine) : IEngineProcess
+        {
+            public bool EngineIsRunning => true;
+            public bool StartEngine(IIPC_MMF_Service mmfService, bool connectToExistingProcess, bool debug)
+            {
+                engine.SetStatus(EngineStandIn.StatusIdle, "Idle");
+                return true;
+            }
             public event EventHandler EngineProcessExited { add { } remove { } }
             public void Dispose() { }
         }
@@ -80,6 +95,29 @@ namespace WarpBridge.Tests
             Assert.Equal(MMFBridgeCommand.Close, engine.AnsweredCommands.Last().Code);
             cts.Cancel();
             engineLoop.Wait();
+        }
+
+        [Fact]
+        public async Task A_calculate_the_engine_refuses_leaves_the_bridge_ready_for_the_next_one()
+        {
+            string workDir = Directory.CreateTempSubdirectory("bridge-calc-").FullName;
+            var bridge = new WarpBridge(Guid.NewGuid(), _service, null, new RealFileSystem(), workDir);
+            var manager = new EngineManager(new StartingEngineProcess(new EngineStandIn(_engineView)), _service, new RealFileSystem(), workDir, false);
+            Assert.True(bridge.StartEngineComms(manager));
+            bridge.RevitDocument = new WarpRevitDocument();
+            // Preprocessing passed, but the engine holds no initialized model, so it refuses Calculate.
+            manager.ForcePassingFlagsForEngineStatus(MMFEngineStatus.EnginePreprocessing);
+            PipeCommand Calculate(WarpDesignerDocument document) =>
+                new PipeCommand(WarpCommand.CALCULATE, WarpComponent.Designer, WarpComponent.Bridge, WarpPayloadType.DesignerDocument, document.ToBytes());
+
+            await bridge.DoCommand(Calculate(new WarpDesignerDocument()));
+            Assert.Equal(BridgeState.Idle, bridge.CurrentState);
+
+            // The next CALCULATE is a new calculation of its own document, not a retry of the refused one.
+            var next = new WarpDesignerDocument();
+            await bridge.DoCommand(Calculate(next));
+            Assert.Equal(next.ID, bridge.DesignerDocument.ID);
+            try { Directory.Delete(workDir, true); } catch (IOException) { }
         }
 
         public void Dispose()
