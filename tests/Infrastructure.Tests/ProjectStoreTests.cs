@@ -1,3 +1,4 @@
+using DomainData.Arrangement;
 using DomainData.DrawingEntity;
 using DomainData.Entity;
 using DomainData.Entity.RevitProperties;
@@ -94,6 +95,31 @@ public class ProjectStoreTests
     }
 
     [Fact]
+    public void InSqlite_DrawingLoad_AttachesTheWebOfAnArrangedProductWithoutSymbol()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            using var project = new InSqlite(Path.Combine(dir.FullName, "project.db"));
+            var web = new BlockDefinition(drawingId) { Name = "web" };
+            var arrangement = new Arrangement(null, drawingId)
+            {
+                Source = new ProductInsert(drawingId) { BlockDefinition = null, PhotometricWeb = web },
+            };
+            Commit(project, "add", c => c.TrackAdded(arrangement));
+
+            var loaded = Assert.Single(project.GetDrawingEntities(drawingId).OfType<Arrangement>());
+
+            Assert.Equal("web", Assert.IsType<ProductInsert>(loaded.Source).PhotometricWeb?.Name);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
     public void NonUndoableCommit_ClearsUndoHistory()
     {
         var project = new InMemory();
@@ -123,6 +149,22 @@ public class ProjectStoreTests
         Assert.Contains("Drawings", tables);
         Assert.Contains("BlockDefinitions", tables);
         Assert.Contains("Materials", tables);
+    }
+
+    [Fact]
+    public void SqLite_AddOfAStoredId_OverwritesIt()
+    {
+        var project = new SqLite();
+        var line = new Polyline3([new XYZ(0, 0, 0), new XYZ(1, 0, 0)], drawingId);
+        Commit(project, "add", c => c.TrackAdded(line));
+        line.Vertices = [new XYZ(0, 0, 0), new XYZ(2, 0, 0)];
+        Commit(project, "change", c => c.TrackChanged(line));
+
+        line.Vertices = [new XYZ(0, 0, 0), new XYZ(3, 0, 0)];
+        Commit(project, "add again", c => c.TrackAdded(line));
+
+        Assert.Equal(3, project.GetEntity<Polyline3>(line.Id).Vertices[1].X);
+        Assert.Single(project.GetDrawingEntities(drawingId));
     }
 
     [Fact]
