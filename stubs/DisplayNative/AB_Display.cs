@@ -1,6 +1,6 @@
 // Stand-in for the native OpenGL renderer's own types (AB_Display.*): the math values, attribute
 // blocks, entity records, face materials, pixel data and render service that the managed glue in
-// 001_Display points at. No pixels are rendered; a record holds only what the glue writes into it
+// Display points at. No pixels are rendered; a record holds only what the glue writes into it
 // (an entity's id, the count of frames drawn), the others nothing.
 using System.Runtime.InteropServices;
 

@@ -1,5 +1,5 @@
 // Stand-in for the native renderer's obfuscated helper structs (allocators, holders, owner types and
-// placement-new tags) that the managed glue in 001_Display (Module1, NativeObject, NativeBlock) names.
+// placement-new tags) that the managed glue in Display (Module1, NativeObject, NativeBlock) names.
 // The renderer is not rebuilt: each struct only reserves the storage the glue reads through a pointer.
 using System.Runtime.InteropServices;
 

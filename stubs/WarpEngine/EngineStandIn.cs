@@ -1,6 +1,6 @@
 // Stand-in for the native calculation engine (WarpEngine), which is not rebuilt here.
 // It speaks only the engine's side of the shared-memory protocol that the bridge's
-// IPC_MMF_Service (020_WarpBridgeEngine) reads and writes: the 4096-byte map with the engine
+// IPC_MMF_Service (WarpBridgeEngine) reads and writes: the 4096-byte map with the engine
 // command region (0), the bridge command region (264), the status region (528) and the model
 // state (664). It hands its process id over in a handshake, reports Idle, and answers every
 // bridge command with Done, marking the model initialized / preprocessed on those commands.
