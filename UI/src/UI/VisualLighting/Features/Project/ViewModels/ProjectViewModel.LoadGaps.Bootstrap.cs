@@ -9,7 +9,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// <summary>
 /// The host reads of the project shell's start that LoadAsync (ProjectViewModel.17) makes through
 /// <c>_bootstrap</c>: the active view and the check of a requested view. (The serialized-view, layout and
-/// workspace-override members LoadAsync also calls on it are not written: see /work/notes/015_proj3.md.)
+/// workspace-override members LoadAsync also calls on it are not written.)
 /// </summary>
 public sealed partial class ProjectViewModel
 {
