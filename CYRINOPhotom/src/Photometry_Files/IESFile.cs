@@ -553,12 +553,12 @@ public class IESFile : PhotometryFile
     /// </summary>
     void ConvertLuminousDimensions1995to2000()
     {
-        if ((luminousWidth < -1E-6f) && (Math.Abs(luminousLength) < TOLERANCE))
+        if ((luminousWidth < -TOLERANCE) && (Math.Abs(luminousLength) < TOLERANCE))
         {
             luminousLength = luminousWidth;            //1995 stored this in negative width when Length is zero
         }
         else
-        if (luminousHeight < -1E-6f)
+        if (luminousHeight < -TOLERANCE)
         {
             if (Math.Abs(luminousWidth) < TOLERANCE)
             {
@@ -572,13 +572,13 @@ public class IESFile : PhotometryFile
                 }
                 else
                 {
-                    if ((luminousWidth < -1E-6f) && (luminousLength > TOLERANCE))
+                    if ((luminousWidth < -TOLERANCE) && (luminousLength > TOLERANCE))
                     {
                         luminousLength *= -1;           //this is indicating radial orientation
                     }
                     else
                     {
-                        if ((luminousLength < -1E-6f) && (luminousWidth > TOLERANCE))
+                        if ((luminousLength < -TOLERANCE) && (luminousWidth > TOLERANCE))
                         {
                             luminousWidth *= -1;        //this is indicating radial orientation
                         }
@@ -590,13 +590,13 @@ public class IESFile : PhotometryFile
         {
             if (luminousHeight > TOLERANCE)
             {
-                if ((luminousWidth < -1E-6f) && (luminousLength > TOLERANCE))
+                if ((luminousWidth < -TOLERANCE) && (luminousLength > TOLERANCE))
                 {
                     luminousLength *= -1;        //this is indicating radial orientation
                 }
                 else
                 {
-                    if ((luminousLength < -1E-6f) && (luminousWidth > TOLERANCE))
+                    if ((luminousLength < -TOLERANCE) && (luminousWidth > TOLERANCE))
                     {
                         luminousWidth *= -1;     //this is indicating radial orientation
                     }
