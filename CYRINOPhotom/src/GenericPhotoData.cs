@@ -990,8 +990,8 @@ namespace CYRINO.Photom
                 {
                     return retVal;
                 }
-                var lmklph = new EUFile(this);
-                retVal = lmklph.ByteArrayRead(byteArray);
+                var euFile = new EUFile(this);
+                retVal = euFile.ByteArrayRead(byteArray);
             }
             catch (Exception _)
             {
@@ -1774,12 +1774,12 @@ namespace CYRINO.Photom
                 var originalNumber = NumVertAngles;
                 float vAngle180 = 180;
                 NumVertAngles = originalNumber * 2 - 1;
-                var originalLastAngle = NumVertAngles - 1;
-                // Angles past the original count are reflected about 180 using originalLastAngle -
+                var lastIndex = NumVertAngles - 1;
+                // Angles past the original count are reflected about 180 using lastIndex -
                 // i, which indexes back into the original half. For example, 0, 45 and 90 with
                 // originalNumber 3 give a new size of 5, so index 3 gets 180 - 45 = 135 and index
                 // 4 gets 180 - 0 = 180.
-                for (var i = originalNumber; i < NumVertAngles; i++) VertAngle(i, vAngle180 - VertAngle(originalLastAngle - i));
+                for (var i = originalNumber; i < NumVertAngles; i++) VertAngle(i, vAngle180 - VertAngle(lastIndex - i));
                 return;
             }
 
@@ -1830,12 +1830,12 @@ namespace CYRINO.Photom
                 int originalNumber = NumHorizAngles;
                 float hAngle180 = 180;
                 NumHorizAngles = originalNumber * 2 - 1;
-                int originalLastAngle = NumHorizAngles - 1;
+                int lastIndex = NumHorizAngles - 1;
                 for (int i = originalNumber; i < NumHorizAngles; i++)
                 {
-                    HorizAngle(i, hAngle180 - HorizAngle(originalLastAngle - i));
+                    HorizAngle(i, hAngle180 - HorizAngle(lastIndex - i));
                     for (int j = 0; j < NumVertAngles; j++)
-                        Intensity(i, j, Intensity(originalLastAngle - i, j));
+                        Intensity(i, j, Intensity(lastIndex - i, j));
                 }
             }
             // This is checked after the 0-to-90 block has run, so a 0-to-90 web is mirrored twice,
@@ -1845,12 +1845,12 @@ namespace CYRINO.Photom
                 int originalNumber = NumHorizAngles;
                 float hAngle360 = 360;
                 NumHorizAngles = originalNumber * 2 - 1;
-                int originalLastAngle = NumHorizAngles - 1;
+                int lastIndex = NumHorizAngles - 1;
                 for (int i = originalNumber; i < NumHorizAngles; i++)
                 {
-                    HorizAngle(i, hAngle360 - HorizAngle(originalLastAngle - i));
+                    HorizAngle(i, hAngle360 - HorizAngle(lastIndex - i));
                     for (int j = 0; j < NumVertAngles; j++)
-                        Intensity(i, j, Intensity(originalLastAngle - i, j));
+                        Intensity(i, j, Intensity(lastIndex - i, j));
                 }
             }
         }

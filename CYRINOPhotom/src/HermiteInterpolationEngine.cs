@@ -126,13 +126,11 @@ namespace CYRINO.Photom
         }
       }
 
-      // Here pH walks target vertical indices and pV target horizontal ones, matching the
-      // SetIntensity(horizontal, vertical) order.
-      for (int pH = 0; pH < this.targetVertAngles.Length; pH++)
+      for (int pV = 0; pV < this.targetVertAngles.Length; pV++)
       {
-        for (int pV = 0; pV < targetHorizAngles.Length; pV++)
+        for (int pH = 0; pH < targetHorizAngles.Length; pH++)
         {
-          float horiz = targetHorizAngles[pV];
+          float horiz = targetHorizAngles[pH];
 
           // don't interpolate past the bottom of a polar plot
           if (horiz < paddedHorizAngles[1] || horiz > paddedHorizAngles[paddedHorizAngles.Length - 2])
@@ -147,12 +145,12 @@ namespace CYRINO.Photom
           {
             // Rows lID - 1 .. lID + 2 exist because tempResValues covers the padded horizontal
             // planes, including both wrap rows.
-            localData[xx] = tempResValues[(lID + xx - 1), pH];
+            localData[xx] = tempResValues[(lID + xx - 1), pV];
           }
 
           float resultValue = InterpolateIntensity(scaledAngle, localData);
           resultValue = (resultValue < 0.0f) ? 0.0f : resultValue;
-          radiometricPrimitive.Intensity.SetIntensity(pV, pH, resultValue);
+          radiometricPrimitive.Intensity.SetIntensity(pH, pV, resultValue);
         }
       }
     }

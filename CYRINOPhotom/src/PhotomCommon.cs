@@ -167,27 +167,27 @@ namespace CYRINO.Photom
 
       var DegreesToRadians = System.Math.PI / 180.0;
       var RadiansToDegrees = 180.0 / System.Math.PI;
-      float halfAngle = 90;
+      float smallestStep = 90;
 
       // find smallest angular step in vert & horiz
       for (int i = 1; i < photoData.NumVertAngles; i++)
       {
         // The smallest source step, capped at 90, picks the output grid resolution so the C grid
         // is at least as fine as the B data.
-        halfAngle = System.Math.Min(halfAngle, photoData.VertAngle(i) - photoData.VertAngle(i - 1));
+        smallestStep = System.Math.Min(smallestStep, photoData.VertAngle(i) - photoData.VertAngle(i - 1));
       }
 
       for (int i = 1; i < photoData.NumHorizAngles; i++)
       {
-        halfAngle = System.Math.Min(halfAngle, photoData.HorizAngle(i) - photoData.HorizAngle(i - 1));
+        smallestStep = System.Math.Min(smallestStep, photoData.HorizAngle(i) - photoData.HorizAngle(i - 1));
       }
 
       float stepSize;
-      if (halfAngle < 2.5f)
+      if (smallestStep < 2.5f)
       {
         stepSize = 1.0f;
       }
-      else if (halfAngle < 5.0f)
+      else if (smallestStep < 5.0f)
       {
         stepSize = 2.5f;
       }
@@ -422,10 +422,10 @@ namespace CYRINO.Photom
           float thetaB0 = thetaB + (i * dTheta);
           float thetaE0 = thetaB0 + (dTheta);
           double l0 = 2.0 * System.Math.PI * ((System.Math.Cos((thetaB0 * System.Math.PI) / 180.0)) - (System.Math.Cos((thetaE0 * System.Math.PI) / 180.0))) * avgInts[v];
-          int hold = (int)(((thetaB0 + thetaE0) / 2.0f) / 10); // puts accumulate lumens in ten degree cells
+          int cell = (int)(((thetaB0 + thetaE0) / 2.0f) / 10); // puts accumulate lumens in ten degree cells
           try
           {
-            tempLZonalLumens[hold] = tempLZonalLumens[hold] + l0;
+            tempLZonalLumens[cell] = tempLZonalLumens[cell] + l0;
           }
           catch (Exception e)
           {
@@ -452,31 +452,31 @@ namespace CYRINO.Photom
 
       // Downward share in percent selects the CIE class: over 90 direct, over 60 semi-direct, over
       // 40 general diffuse, over 10 semi-indirect, otherwise indirect.
-      double temp = (genericPhotoData.ZonalLumensDown / genericPhotoData.TotalLumens) * 100;
-      if (temp > 90.0)
+      double downwardPercent = (genericPhotoData.ZonalLumensDown / genericPhotoData.TotalLumens) * 100;
+      if (downwardPercent > 90.0)
       {
         genericPhotoData.CIEClass = "Direct";
       }
-      else if (temp > 60.0)
+      else if (downwardPercent > 60.0)
       {
         genericPhotoData.CIEClass = "Semi-Direct";
       }
-      else if (temp > 40.0)
+      else if (downwardPercent > 40.0)
       {
         genericPhotoData.CIEClass = "General Diffuse";
       }
-      else if (temp > 10.0)
+      else if (downwardPercent > 10.0)
       {
         genericPhotoData.CIEClass = "Semi-Indirect";
       }
-      else if (temp <= 10.0)
+      else if (downwardPercent <= 10.0)
       {
         genericPhotoData.CIEClass = "Indirect";
       }
 
       // With 1 percent or less going down there is no useful downward beam, so spacing criteria
       // are zeroed.
-      if (temp <= 1.0)   // exit if luminaire is indirect
+      if (downwardPercent <= 1.0)   // exit if luminaire is indirect
       {
         genericPhotoData.SpacingCriteria0 = 0.0;
         genericPhotoData.SpacingCriteria90 = 0.0;
@@ -560,26 +560,26 @@ namespace CYRINO.Photom
       var vertBands = new double[4][];
       vertBands[0] = new double[genericPhotoData.NumVertAngles];
 
-      int vert0 = -1;
-      int vert90 = -1;
-      int vert180 = -1;
+      int plane90Index = -1;
+      int plane180Index = -1;
+      int plane270Index = -1;
       for (int i = 0; i < genericPhotoData.NumHorizAngles; i++)
       {
         // Each band takes the last horizontal index before the angle passes 90, 180 or 270, i.e.
         // the plane at or just below it.
-        if (genericPhotoData.HorizAngle(i) > 90 && vert0 < 0)
+        if (genericPhotoData.HorizAngle(i) > 90 && plane90Index < 0)
         {
-          vert0 = i - 1;
+          plane90Index = i - 1;
           continue;
         }
-        else if (genericPhotoData.HorizAngle(i) > 180 && vert90 < 0)
+        else if (genericPhotoData.HorizAngle(i) > 180 && plane180Index < 0)
         {
-          vert90 = i - 1;
+          plane180Index = i - 1;
           continue;
         }
-        else if (genericPhotoData.HorizAngle(i) > 270 && vert180 < 0)
+        else if (genericPhotoData.HorizAngle(i) > 270 && plane270Index < 0)
         {
-          vert180 = i - 1;
+          plane270Index = i - 1;
           continue;
         }
       }
@@ -591,30 +591,30 @@ namespace CYRINO.Photom
 
       // Index 0 would repeat band 0, so only positive indices create a band; missing bands stay
       // null.
-      if (vert0 > 0) // yes, this is a bit odd, but otherwise the layout is incorrect
+      if (plane90Index > 0) // yes, this is a bit odd, but otherwise the layout is incorrect
       {
         vertBands[1] = new double[genericPhotoData.NumVertAngles];
         for (int i = 0; i < genericPhotoData.NumVertAngles; i++)
         {
-          vertBands[1][i] = genericPhotoData.Intensity(vert0, i);
+          vertBands[1][i] = genericPhotoData.Intensity(plane90Index, i);
         }
       }
 
-      if (vert90 > 0) // yes, this is a bit odd, but otherwise the layout is incorrect
+      if (plane180Index > 0) // yes, this is a bit odd, but otherwise the layout is incorrect
       {
         vertBands[2] = new double[genericPhotoData.NumVertAngles];
         for (int i = 0; i < genericPhotoData.NumVertAngles; i++)
         {
-          vertBands[2][i] = genericPhotoData.Intensity(vert90, i);
+          vertBands[2][i] = genericPhotoData.Intensity(plane180Index, i);
         }
       }
 
-      if (vert180 > 0) // yes, this is a bit odd, but otherwise the layout is incorrect
+      if (plane270Index > 0) // yes, this is a bit odd, but otherwise the layout is incorrect
       {
         vertBands[3] = new double[genericPhotoData.NumVertAngles];
         for (int i = 0; i < genericPhotoData.NumVertAngles; i++)
         {
-          vertBands[3][i] = genericPhotoData.Intensity(vert180, i);
+          vertBands[3][i] = genericPhotoData.Intensity(plane270Index, i);
         }
       }
 

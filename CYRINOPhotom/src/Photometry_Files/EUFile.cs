@@ -469,10 +469,10 @@ namespace CYRINO.Photom.Photometry_Files
             }
 
             // Line 26: Lamp count and description
-            if (int.TryParse(lines[5], out int wattage))
+            if (int.TryParse(lines[5], out int lampCount))
             {
                 // Negative counts are stored as their magnitude, so -2 and 2 both give 2.
-                photoData.NumberLamps = Math.Abs(wattage); // Use absolute value to handle negative signs for linear arrays
+                photoData.NumberLamps = Math.Abs(lampCount); // Use absolute value to handle negative signs for linear arrays
             }
             else
             {
