@@ -149,7 +149,7 @@ namespace CYRINO.Photom
         {
             // The result is not kept. Any effect on the primitive comes from the
             // HermiteInterpolationEngine constructor.
-            var radialGridData = new HermiteInterpolationEngine(this, primitive);
+            new HermiteInterpolationEngine(this, primitive);
         }
         
         //initializes a luminous geometry primitive for the radiometric calcs
@@ -1500,8 +1500,7 @@ namespace CYRINO.Photom
             if (typeNode == null)
                 throw new XMLMissingDataException("The required <PhotometricType> tag is missing from <Photometrics> tag");
 
-            int photTypeValue = XMLHelper.GetNumberFromAttribute<int>(typeNode, "value");
-            PhotoType = photTypeValue;
+            PhotoType = XMLHelper.GetNumberFromAttribute<int>(typeNode, "value");
             // This checks the enum mapped by the PhotoType setter, so any value other than 1, 2 or
             // 3 becomes Unknown and is rejected here.
             if (photoType == WebTypes.Unknown)
