@@ -723,15 +723,15 @@ namespace LC.VL2X.EngineInputParser
         {
             // The first char is always consumed. If it is not a quote, "" is returned and that
             // char is lost, so the field must start with a quote.
-            var item = inputStream.ReadChar();
+            var firstChar = inputStream.ReadChar();
             
             //
             // Convert quoted strings in engine input file to phase Illum strings
             //
 
-            if (item == '"')
+            if (firstChar == '"')
             {
-                char item1;
+                char nextChar;
 
                 var sb = new StringBuilder();
 
@@ -739,12 +739,12 @@ namespace LC.VL2X.EngineInputParser
                 // closing quote reads to end of stream and throws.
                 do
                 {
-                    item1 = inputStream.ReadChar();
+                    nextChar = inputStream.ReadChar();
 
-                    if (item1 != '"')
-                        sb.Append(item1);
+                    if (nextChar != '"')
+                        sb.Append(nextChar);
 
-                } while (item1 != '"');
+                } while (nextChar != '"');
 
                 return sb.ToString();
             }
