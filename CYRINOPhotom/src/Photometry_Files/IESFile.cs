@@ -754,15 +754,15 @@ public class IESFile : PhotometryFile
     /// </summary>
     private string[] FileReadInValues(StreamReader sr, int numValues)
     {
-        List<string> stuff = [];
+        List<string> values = [];
 
-        string[] readStuff;
+        string[] readValues;
         if (holdovers.Count > 0)
         {
-            stuff.AddRange(holdovers);
+            values.AddRange(holdovers);
             holdovers.Clear();
         }
-        while (stuff.Count < numValues && !sr.EndOfStream)
+        while (values.Count < numValues && !sr.EndOfStream)
         {
             string? line = sr.ReadLine();
             if (!string.IsNullOrEmpty(line))
@@ -779,47 +779,47 @@ public class IESFile : PhotometryFile
                     delimitor = '\t';
                 }
 
-                readStuff = line.Split(delimitor);
-                if (readStuff.Length > 1)
+                readValues = line.Split(delimitor);
+                if (readValues.Length > 1)
                 {
-                    foreach (string item in readStuff)
+                    foreach (string item in readValues)
                     {
                         if (!string.IsNullOrEmpty(item))
                         {
-                            stuff.Add(PhotomCommon.SuperTrim(item));
+                            values.Add(PhotomCommon.SuperTrim(item));
                         }
                     }
                 }
                 else
                 {
-                    stuff.Add(line);
+                    values.Add(line);
                 }
             }
         }
 
-        if (stuff.Count > numValues)
+        if (values.Count > numValues)
         {
             //we are not going to use these in this read, but they may have been part of the last read
-            readStuff = new string[numValues];
-            for (int i = 0; i < stuff.Count; i++)
+            readValues = new string[numValues];
+            for (int i = 0; i < values.Count; i++)
             {
-                if (i < readStuff.Length)
+                if (i < readValues.Length)
                 {
-                    readStuff[i] = stuff[i];
+                    readValues[i] = values[i];
                 }
                 else
                 {
                     //these dont have a home just yet
-                    holdovers.Add(stuff[i]);
+                    holdovers.Add(values[i]);
                 }
             }
         }
         else
         {
-            readStuff = [.. stuff];
+            readValues = [.. values];
         }
 
-        return readStuff;
+        return readValues;
     }
 
     enum Version
