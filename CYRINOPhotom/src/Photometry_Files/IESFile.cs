@@ -553,12 +553,12 @@ public class IESFile : PhotometryFile
     /// </summary>
     void ConvertLuminousDimensions1995to2000()
     {
-        if ((luminousWidth < -1E-6f) && (Math.Abs(luminousLength) < TOLERANCE))
+        if ((luminousWidth < -TOLERANCE) && (Math.Abs(luminousLength) < TOLERANCE))
         {
             luminousLength = luminousWidth;            //1995 stored this in negative width when Length is zero
         }
         else
-        if (luminousHeight < -1E-6f)
+        if (luminousHeight < -TOLERANCE)
         {
             if (Math.Abs(luminousWidth) < TOLERANCE)
             {
@@ -572,13 +572,13 @@ public class IESFile : PhotometryFile
                 }
                 else
                 {
-                    if ((luminousWidth < -1E-6f) && (luminousLength > TOLERANCE))
+                    if ((luminousWidth < -TOLERANCE) && (luminousLength > TOLERANCE))
                     {
                         luminousLength *= -1;           //this is indicating radial orientation
                     }
                     else
                     {
-                        if ((luminousLength < -1E-6f) && (luminousWidth > TOLERANCE))
+                        if ((luminousLength < -TOLERANCE) && (luminousWidth > TOLERANCE))
                         {
                             luminousWidth *= -1;        //this is indicating radial orientation
                         }
@@ -590,13 +590,13 @@ public class IESFile : PhotometryFile
         {
             if (luminousHeight > TOLERANCE)
             {
-                if ((luminousWidth < -1E-6f) && (luminousLength > TOLERANCE))
+                if ((luminousWidth < -TOLERANCE) && (luminousLength > TOLERANCE))
                 {
                     luminousLength *= -1;        //this is indicating radial orientation
                 }
                 else
                 {
-                    if ((luminousLength < -1E-6f) && (luminousWidth > TOLERANCE))
+                    if ((luminousLength < -TOLERANCE) && (luminousWidth > TOLERANCE))
                     {
                         luminousWidth *= -1;     //this is indicating radial orientation
                     }
@@ -754,15 +754,15 @@ public class IESFile : PhotometryFile
     /// </summary>
     private string[] FileReadInValues(StreamReader sr, int numValues)
     {
-        List<string> stuff = [];
+        List<string> values = [];
 
-        string[] readStuff;
+        string[] readValues;
         if (holdovers.Count > 0)
         {
-            stuff.AddRange(holdovers);
+            values.AddRange(holdovers);
             holdovers.Clear();
         }
-        while (stuff.Count < numValues && !sr.EndOfStream)
+        while (values.Count < numValues && !sr.EndOfStream)
         {
             string? line = sr.ReadLine();
             if (!string.IsNullOrEmpty(line))
@@ -779,47 +779,47 @@ public class IESFile : PhotometryFile
                     delimitor = '\t';
                 }
 
-                readStuff = line.Split(delimitor);
-                if (readStuff.Length > 1)
+                readValues = line.Split(delimitor);
+                if (readValues.Length > 1)
                 {
-                    foreach (string item in readStuff)
+                    foreach (string item in readValues)
                     {
                         if (!string.IsNullOrEmpty(item))
                         {
-                            stuff.Add(PhotomCommon.SuperTrim(item));
+                            values.Add(PhotomCommon.SuperTrim(item));
                         }
                     }
                 }
                 else
                 {
-                    stuff.Add(line);
+                    values.Add(line);
                 }
             }
         }
 
-        if (stuff.Count > numValues)
+        if (values.Count > numValues)
         {
             //we are not going to use these in this read, but they may have been part of the last read
-            readStuff = new string[numValues];
-            for (int i = 0; i < stuff.Count; i++)
+            readValues = new string[numValues];
+            for (int i = 0; i < values.Count; i++)
             {
-                if (i < readStuff.Length)
+                if (i < readValues.Length)
                 {
-                    readStuff[i] = stuff[i];
+                    readValues[i] = values[i];
                 }
                 else
                 {
                     //these dont have a home just yet
-                    holdovers.Add(stuff[i]);
+                    holdovers.Add(values[i]);
                 }
             }
         }
         else
         {
-            readStuff = [.. stuff];
+            readValues = [.. values];
         }
 
-        return readStuff;
+        return readValues;
     }
 
     enum Version
