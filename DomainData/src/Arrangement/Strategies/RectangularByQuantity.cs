@@ -24,22 +24,22 @@ namespace DomainData.Arrangement.Strategies
 				Warning = "Invalid settings";
 				return Array.Empty<ArrangementInstance>();
 			}
-			Settings settings2 = settings.Settings;
+			Settings s = settings.Settings;
 
-			DrawingEntity.XYZ width = settings2.Pt1 - settings2.Pt2;
-			DrawingEntity.XYZ length = settings2.Pt3 - settings2.Pt2;
+			DrawingEntity.XYZ width = s.Pt1 - s.Pt2;
+			DrawingEntity.XYZ length = s.Pt3 - s.Pt2;
 
-			DrawingEntity.XYZ basepoint = settings2.Pt2;
+			DrawingEntity.XYZ basepoint = s.Pt2;
 			// The vectors are swapped here: the grid method names its first axis width but
 			// receives the length edge, Pt3 minus Pt2.
 			DrawingEntity.XYZ u = length;
 			DrawingEntity.XYZ v = width;
 
-			DrawingEntity.XYZ[] locations = GenerateCenteredGrid(basepoint, u, v, settings2.QuantityRow ?? 0, settings2.QuantityColumn ?? 0, settings2.MountingHeight, settings2.Positioning, sourceBounds, sourceOrientation);
-			double orientation = settings2.Orientation ?? 0.0;
-			double tilt = settings2.Tilt ?? 0.0;
-			double roll = settings2.Roll ?? 0.0;
-			Guid productId = settings2.ProductDefinitionId ?? Guid.Empty;
+			DrawingEntity.XYZ[] locations = GenerateCenteredGrid(basepoint, u, v, s.QuantityRow ?? 0, s.QuantityColumn ?? 0, s.MountingHeight, s.Positioning, sourceBounds, sourceOrientation);
+			double orientation = s.Orientation ?? 0.0;
+			double tilt = s.Tilt ?? 0.0;
+			double roll = s.Roll ?? 0.0;
+			Guid productId = s.ProductDefinitionId ?? Guid.Empty;
 			return locations.Select((DrawingEntity.XYZ loc) => new ArrangementInstance(loc, orientation, tilt, roll, productId)).ToArray();
 		}
 
@@ -54,8 +54,8 @@ namespace DomainData.Arrangement.Strategies
 				bounds.Add(new DrawingEntity.XYZ());
 			}
 			List<DrawingEntity.XYZ> list = new List<DrawingEntity.XYZ>();
-			double magnitude = width.Magnitude;
-			double magnitude2 = length.Magnitude;
+			double widthMagnitude = width.Magnitude;
+			double lengthMagnitude = length.Magnitude;
 			DrawingEntity.XYZ u = DrawingEntity.XYZ.Normalize(width);
 			DrawingEntity.XYZ v = DrawingEntity.XYZ.Normalize(length);
 			// Raises the grid off the rectangle along the normal of the two axes. The sign of that
@@ -68,58 +68,58 @@ namespace DomainData.Arrangement.Strategies
 			// Centred spacing divides the side by the count, not the count minus one. For example,
 			// a side of 10 with 4 columns gives a spacing of 2.5 and an offset of (10 - 10) / 2 =
 			// 0, which then falls back to 1.25.
-			double num = ((numColumns > 1) ? (magnitude / (double)numColumns) : 0.0);
-			double num2 = ((numRows > 1) ? (magnitude2 / (double)numRows) : 0.0);
-			double num3 = GetCenteredOffset(magnitude, num, numColumns);
-			double num4 = GetCenteredOffset(magnitude2, num2, numRows);
+			double columnSpacing = ((numColumns > 1) ? (widthMagnitude / numColumns) : 0.0);
+			double rowSpacing = ((numRows > 1) ? (lengthMagnitude / numRows) : 0.0);
+			double columnStart = GetCenteredOffset(widthMagnitude, columnSpacing, numColumns);
+			double rowStart = GetCenteredOffset(lengthMagnitude, rowSpacing, numRows);
 			if (position == PositionKind.Centered)
 			{
-				num3 = GetCenteredOffset(magnitude, num, numColumns);
-				num4 = GetCenteredOffset(magnitude2, num2, numRows);
+				columnStart = GetCenteredOffset(widthMagnitude, columnSpacing, numColumns);
+				rowStart = GetCenteredOffset(lengthMagnitude, rowSpacing, numRows);
 			}
 			else if (position == PositionKind.Inset)
 			{
 				// The source footprint is rotated into world space and projected onto each axis.
 				// Half of each projection insets the first and last rows and columns so the source
 				// stays inside the rectangle.
-				DrawingEntity.XYZ p = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
-				DrawingEntity.XYZ p2 = DomainData.GeometryMath.ThreeD.Project(p, width);
-				DrawingEntity.XYZ p3 = DomainData.GeometryMath.ThreeD.Project(p, length);
+				DrawingEntity.XYZ footprint = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
+				DrawingEntity.XYZ footprintAlongWidth = DomainData.GeometryMath.ThreeD.Project(footprint, width);
+				DrawingEntity.XYZ footprintAlongLength = DomainData.GeometryMath.ThreeD.Project(footprint, length);
 				if (numColumns > 1)
 				{
-					num3 = p2.Magnitude / 2.0;
+					columnStart = footprintAlongWidth.Magnitude / 2.0;
 				}
 				if (numRows > 1)
 				{
-					num4 = p3.Magnitude / 2.0;
+					rowStart = footprintAlongLength.Magnitude / 2.0;
 				}
 				// Inset spreads what is left of the side over count minus one gaps. For example, a
 				// side of 10 with a half-footprint of 1 and 5 columns gives (10 - 2) / 4 = 2.
-				num = ((numColumns > 1) ? ((magnitude - num3 * 2.0) / (double)(numColumns - 1)) : 0.0);
-				num2 = ((numRows > 1) ? ((magnitude2 - num4 * 2.0) / (double)(numRows - 1)) : 0.0);
+				columnSpacing = ((numColumns > 1) ? ((widthMagnitude - columnStart * 2.0) / (numColumns - 1)) : 0.0);
+				rowSpacing = ((numRows > 1) ? ((lengthMagnitude - rowStart * 2.0) / (numRows - 1)) : 0.0);
 			}
 			else
 			{
 				// On-edge places the ends on the boundary. For example, a side of 10 with 3
 				// columns gives positions 0, 5 and 10.
-				num = ((numColumns > 1) ? (magnitude / (double)(numColumns - 1)) : 0.0);
-				num2 = ((numRows > 1) ? (magnitude2 / (double)(numRows - 1)) : 0.0);
+				columnSpacing = ((numColumns > 1) ? (widthMagnitude / (numColumns - 1)) : 0.0);
+				rowSpacing = ((numRows > 1) ? (lengthMagnitude / (numRows - 1)) : 0.0);
 				if (numColumns > 1)
 				{
-					num3 = 0.0;
+					columnStart = 0.0;
 				}
 				if (numRows > 1)
 				{
-					num4 = 0.0;
+					rowStart = 0.0;
 				}
 			}
 			for (int i = 0; i < numColumns; i++)
 			{
-				double num5 = num3 + (double)i * num;
+				double columnOffset = columnStart + i * columnSpacing;
 				for (int j = 0; j < numRows; j++)
 				{
-					double num6 = num4 + (double)j * num2;
-					list.Add(num5 * u + num6 * v + origin);
+					double rowOffset = rowStart + j * rowSpacing;
+					list.Add(columnOffset * u + rowOffset * v + origin);
 				}
 			}
 			return list.ToArray();
@@ -131,12 +131,12 @@ namespace DomainData.Arrangement.Strategies
 		/// </summary>
 		private static double GetCenteredOffset(double side, double spacing, int count)
 		{
-			double num = ((count > 1) ? ((side - spacing * (double)count) / 2.0) : (side / 2.0));
-			if (num < 1E-05)
+			double offset = ((count > 1) ? ((side - spacing * count) / 2.0) : (side / 2.0));
+			if (offset < 1E-05)
 			{
-				num = (side - spacing * (double)(count - 1)) / 2.0;
+				offset = (side - spacing * (count - 1)) / 2.0;
 			}
-			return num;
+			return offset;
 		}
 
 		/// <summary>

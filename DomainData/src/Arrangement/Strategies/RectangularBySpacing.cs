@@ -22,25 +22,25 @@ namespace DomainData.Arrangement.Strategies
 				Warning = "Invalid settings";
 				return Array.Empty<ArrangementInstance>();
 			}
-			Settings settings2 = settings.Settings;
-			DrawingEntity.XYZ width = settings2.Pt1 - settings2.Pt2;
-			DrawingEntity.XYZ length = settings2.Pt3 - settings2.Pt2;
+			Settings s = settings.Settings;
+			DrawingEntity.XYZ width = s.Pt1 - s.Pt2;
+			DrawingEntity.XYZ length = s.Pt3 - s.Pt2;
 
-			DrawingEntity.XYZ origin = settings2.Pt2;
+			DrawingEntity.XYZ origin = s.Pt2;
 			DrawingEntity.XYZ u = length;
 			DrawingEntity.XYZ v = width;
 
-			DrawingEntity.XYZ[] locations = GetLocations(origin, u, v, settings2.SpacingRow ?? 0.0, settings2.SpacingColumn ?? 0.0, settings2.MountingHeight, settings2.Positioning, sourceBounds, sourceOrientation, settings2.OutsideSpacingX, settings2.OutsideSpacingY);
+			DrawingEntity.XYZ[] locations = GetLocations(origin, u, v, s.SpacingRow ?? 0.0, s.SpacingColumn ?? 0.0, s.MountingHeight, s.Positioning, sourceBounds, sourceOrientation, s.OutsideSpacingX, s.OutsideSpacingY);
 			// Only Auto shifts the grid here. AutoCentered and the fixed grid sizes leave the
 			// locations as they are.
-			if (settings2.CeilingGrid == CeilingGridKind.Auto)
+			if (s.CeilingGrid == CeilingGridKind.Auto)
 			{
-				locations = ShiftForCeiling(locations, settings2.GridIntersection, settings2.GridX, settings2.GridY, sourceBounds, sourceOrientation);
+				locations = ShiftForCeiling(locations, s.GridIntersection, s.GridX, s.GridY, sourceBounds, sourceOrientation);
 			}
-			double orientation = settings2.Orientation ?? 0.0;
-			double tilt = settings2.Tilt ?? 0.0;
-			double roll = settings2.Roll ?? 0.0;
-			Guid productId = settings2.ProductDefinitionId ?? Guid.Empty;
+			double orientation = s.Orientation ?? 0.0;
+			double tilt = s.Tilt ?? 0.0;
+			double roll = s.Roll ?? 0.0;
+			Guid productId = s.ProductDefinitionId ?? Guid.Empty;
 			return locations.Select((DrawingEntity.XYZ loc) => new ArrangementInstance(loc, orientation, tilt, roll, productId)).ToArray();
 		}
 
@@ -51,83 +51,83 @@ namespace DomainData.Arrangement.Strategies
 				bounds.Add(new DrawingEntity.XYZ());
 			}
 			List<DrawingEntity.XYZ> list = new List<DrawingEntity.XYZ>();
-			double magnitude = widthVector.Magnitude;
+			double widthMagnitude = widthVector.Magnitude;
 			DrawingEntity.XYZ u = DrawingEntity.XYZ.Normalize(widthVector);
-			double magnitude2 = lengthVector.Magnitude;
+			double lengthMagnitude = lengthVector.Magnitude;
 			DrawingEntity.XYZ v = DrawingEntity.XYZ.Normalize(lengthVector);
 			origin = (DrawingEntity.XYZ.CrossProduct(u, v) * mountingHeight) + origin;
-			double num = 0.0;
-			double num2 = 0.0;
-			double num3 = 0.0;
-			double num4 = 0.0;
+			double columnStart = 0.0;
+			double rowStart = 0.0;
+			double columnEndMargin = 0.0;
+			double rowEndMargin = 0.0;
 			// The loop limits are the side minus half the source size. Setting outside spacing
 			// replaces them.
-			double num5 = magnitude - bounds.Length / 2.0;
-			double num6 = magnitude2 - bounds.Width / 2.0;
+			double columnLimit = widthMagnitude - bounds.Length / 2.0;
+			double rowLimit = lengthMagnitude - bounds.Width / 2.0;
 			if (position == PositionKind.Centered)
 			{
-				int num7 = 1;
+				int columnCount = 1;
 				if (columnSpacing > 0.0)
 				{
 					// The count is rounded from the usable side over the spacing, with a minimum
 					// of one. The grid is then centred. For example, a side of 10 with a source
 					// length of 2 and spacing 3 gives round(9 / 3) = 3, so the first offset is (10
 					// - 6) / 2 = 2.
-					num7 = Math.Max(1, (int)Math.Round((magnitude - bounds.Length / 2.0) / columnSpacing));
+					columnCount = Math.Max(1, (int)Math.Round((widthMagnitude - bounds.Length / 2.0) / columnSpacing));
 				}
-				int num8 = 1;
+				int rowCount = 1;
 				if (rowSpacing > 0.0)
 				{
-					num8 = Math.Max(1, (int)Math.Round((magnitude2 - bounds.Width / 2.0) / rowSpacing));
+					rowCount = Math.Max(1, (int)Math.Round((lengthMagnitude - bounds.Width / 2.0) / rowSpacing));
 				}
-				double num9 = (double)(num7 - 1) * columnSpacing;
-				double num10 = (double)(num8 - 1) * rowSpacing;
-				num = (magnitude - num9) / 2.0;
-				num2 = (magnitude2 - num10) / 2.0;
+				double columnsSpan = (columnCount - 1) * columnSpacing;
+				double rowsSpan = (rowCount - 1) * rowSpacing;
+				columnStart = (widthMagnitude - columnsSpan) / 2.0;
+				rowStart = (lengthMagnitude - rowsSpan) / 2.0;
 			}
 			else if (position == PositionKind.Inset)
 			{
-				DrawingEntity.XYZ p = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
-				DrawingEntity.XYZ p2 = DomainData.GeometryMath.ThreeD.Project(p, widthVector);
-				DrawingEntity.XYZ p3 = DomainData.GeometryMath.ThreeD.Project(p, lengthVector);
+				DrawingEntity.XYZ footprint = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
+				DrawingEntity.XYZ footprintAlongWidth = DomainData.GeometryMath.ThreeD.Project(footprint, widthVector);
+				DrawingEntity.XYZ footprintAlongLength = DomainData.GeometryMath.ThreeD.Project(footprint, lengthVector);
 
-				num = p2.Magnitude / 2.0;
-				num2 = p3.Magnitude / 2.0;
+				columnStart = footprintAlongWidth.Magnitude / 2.0;
+				rowStart = footprintAlongLength.Magnitude / 2.0;
 			}
 			// Outside spacing applies only when both X and Y are set, and it overrides any offsets
 			// set by the positioning above. The limit goes slightly past the side, by 1E-06, so an
 			// item that lands exactly on the far margin is still placed.
 			if (outsideSpacingX.HasValue && outsideSpacingY.HasValue)
 			{
-				DrawingEntity.XYZ p = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
-				DrawingEntity.XYZ p2 = DomainData.GeometryMath.ThreeD.Project(p, widthVector);
-				DrawingEntity.XYZ p3 = DomainData.GeometryMath.ThreeD.Project(p, lengthVector);
-				num = (double)outsideSpacingX.Value + p2.Magnitude / 2.0;
-				num2 = (double)outsideSpacingY.Value + p3.Magnitude / 2.0;
-				num3 = (double)outsideSpacingX.Value + p2.Magnitude / 2.0;
-				num4 = (double)outsideSpacingY.Value + p3.Magnitude / 2.0;
-				num5 = magnitude + 1E-06;
-				num6 = magnitude2 + 1E-06;
+				DrawingEntity.XYZ footprint = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
+				DrawingEntity.XYZ footprintAlongWidth = DomainData.GeometryMath.ThreeD.Project(footprint, widthVector);
+				DrawingEntity.XYZ footprintAlongLength = DomainData.GeometryMath.ThreeD.Project(footprint, lengthVector);
+				columnStart = outsideSpacingX.Value + footprintAlongWidth.Magnitude / 2.0;
+				rowStart = outsideSpacingY.Value + footprintAlongLength.Magnitude / 2.0;
+				columnEndMargin = outsideSpacingX.Value + footprintAlongWidth.Magnitude / 2.0;
+				rowEndMargin = outsideSpacingY.Value + footprintAlongLength.Magnitude / 2.0;
+				columnLimit = widthMagnitude + 1E-06;
+				rowLimit = lengthMagnitude + 1E-06;
 			}
 			// A spacing of zero or less falls back to half the side. Without this the loops below
 			// would never move forward.
 			if (rowSpacing <= 0.0)
 			{
-				rowSpacing = magnitude2 / 2.0;
+				rowSpacing = lengthMagnitude / 2.0;
 			}
 			if (columnSpacing <= 0.0)
 			{
-				columnSpacing = magnitude / 2.0;
+				columnSpacing = widthMagnitude / 2.0;
 			}
 			// The flag makes sure at least one location is produced even when the start is already
 			// past the limit.
-			bool flag = true;
-			for (double num11 = num; num11 < num5 - num3 || flag; num11 += columnSpacing)
+			bool first = true;
+			for (double columnOffset = columnStart; columnOffset < columnLimit - columnEndMargin || first; columnOffset += columnSpacing)
 			{
-				for (double num12 = num2; num12 < num6 - num4 || flag; num12 += rowSpacing)
+				for (double rowOffset = rowStart; rowOffset < rowLimit - rowEndMargin || first; rowOffset += rowSpacing)
 				{
-					flag = false;
-					list.Add(num11 * u + num12 * v + origin);
+					first = false;
+					list.Add(columnOffset * u + rowOffset * v + origin);
 				}
 			}
 			return list.ToArray();
@@ -154,18 +154,18 @@ namespace DomainData.Arrangement.Strategies
 		{
 			// The snap reference defaults to the centre of the first grid cell. If the source is
 			// bigger than a cell, the half-footprint is used as the offset instead.
-			DrawingEntity.XYZ p = origin + u * 0.5 + v * 0.5;
+			DrawingEntity.XYZ reference = origin + u * 0.5 + v * 0.5;
 			if (bounds.Width > u.Magnitude || bounds.Length > v.Magnitude)
 			{
-				DrawingEntity.XYZ p2 = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
-				DrawingEntity.XYZ p3 = DomainData.GeometryMath.ThreeD.Project(p2, u);
-				DrawingEntity.XYZ p4 = DomainData.GeometryMath.ThreeD.Project(p2, v);
-				p = origin + p3 * 0.5 + p4 * 0.5;
+				DrawingEntity.XYZ footprint = DrawingEntity.OrientationMatrix.TransformLocalToWorld(new DrawingEntity.XYZ(bounds.Width, bounds.Length, 0.0), sourceOrientation);
+				DrawingEntity.XYZ footprintAlongU = DomainData.GeometryMath.ThreeD.Project(footprint, u);
+				DrawingEntity.XYZ footprintAlongV = DomainData.GeometryMath.ThreeD.Project(footprint, v);
+				reference = origin + footprintAlongU * 0.5 + footprintAlongV * 0.5;
 			}
-			DrawingEntity.XYZ xYZ = DomainData.GeometryMath.ThreeD.SnapToGrid(pt, p, u, v) - pt;
+			DrawingEntity.XYZ shift = DomainData.GeometryMath.ThreeD.SnapToGrid(pt, reference, u, v) - pt;
 			// Only the horizontal part of the shift is kept, so the mounting height does not
 			// change.
-			return new DrawingEntity.XYZ(xYZ.X, xYZ.Y, 0.0);
+			return new DrawingEntity.XYZ(shift.X, shift.Y, 0.0);
 		}
 
 		/// <summary>
@@ -183,12 +183,12 @@ namespace DomainData.Arrangement.Strategies
 			{
 				return locations;
 			}
-			DrawingEntity.XYZ p = FindGridShift(locations[0], origin.Value, u.Value, v.Value, bounds, sourceOrientation);
+			DrawingEntity.XYZ shift = FindGridShift(locations[0], origin.Value, u.Value, v.Value, bounds, sourceOrientation);
 			for (int i = 0; i < locations.Length; i++)
 			{
 				// locations[i] is reassigned, not mutated through the indexer, so this also works
 				// if XYZ is a struct.
-				locations[i] += p;
+				locations[i] += shift;
 			}
 			return locations;
 		}
