@@ -149,11 +149,11 @@ namespace DomainData.Arrangement.Strategies
 			{
 				return false;
 			}
-			if ((settings.Settings.QuantityRow.HasValue ? new int?(settings.Settings.QuantityRow.HasValue ? settings.Settings.QuantityRow.GetValueOrDefault() : 0) : null) > 0 && settings.Settings.Width <= 0.0)
+			if (settings.Settings.QuantityRow > 0 && settings.Settings.Width <= 0.0)
 			{
 				return false;
 			}
-			if ((settings.Settings.QuantityColumn.HasValue ? new int?(settings.Settings.QuantityColumn.HasValue ? settings.Settings.QuantityColumn.GetValueOrDefault() : 0) : null) > 0 && settings.Settings.Length <= 0.0)
+			if (settings.Settings.QuantityColumn > 0 && settings.Settings.Length <= 0.0)
 			{
 				return false;
 			}

@@ -139,11 +139,11 @@ namespace DomainData.Arrangement.Strategies
 			{
 				return false;
 			}
-			if ((settings.Settings.SpacingRow.HasValue ? new double?(settings.Settings.SpacingRow.HasValue ? settings.Settings.SpacingRow.GetValueOrDefault() : 0.0) : null) > 0.0 && settings.Settings.Width <= 0.0)
+			if (settings.Settings.SpacingRow > 0.0 && settings.Settings.Width <= 0.0)
 			{
 				return false;
 			}
-			if ((settings.Settings.SpacingColumn.HasValue ? new double?(settings.Settings.SpacingColumn.HasValue ? settings.Settings.SpacingColumn.GetValueOrDefault() : 0.0) : null) > 0.0 && settings.Settings.Length <= 0.0)
+			if (settings.Settings.SpacingColumn > 0.0 && settings.Settings.Length <= 0.0)
 			{
 				return false;
 			}
