@@ -157,21 +157,21 @@ public class Result
 		if (!Array.Exists(CalcPoints, x => x.Included))
 		{ return 0f; }
 		float average = CalcPoints.Where(x => x.Included).Select(x => x.GetValue(scene)).Average();
-		return (float)MathF.Round(average, DisplayPrecision);
+		return MathF.Round(average, DisplayPrecision);
 	}
 	private static float CalcMinimum(Point[] CalcPoints, Guid scene, int DisplayPrecision)
 	{
 		if (!Array.Exists(CalcPoints, x => x.Included))
 		{ return 0f; }
 		float minimum = CalcPoints.Where(x => x.Included).Select(x => x.GetValue(scene)).Min();
-		return (float)MathF.Round(minimum, DisplayPrecision);
+		return MathF.Round(minimum, DisplayPrecision);
 	}
 	private static float CalcMaximum(Point[] CalcPoints, Guid scene, int DisplayPrecision)
 	{
 		if (!Array.Exists(CalcPoints, x => x.Included))
 		{ return 0f; }
 		float maximum = CalcPoints.Where(x => x.Included).Select(x => x.GetValue(scene)).Max();
-		return (float)MathF.Round(maximum, DisplayPrecision);
+		return MathF.Round(maximum, DisplayPrecision);
 	}
 	/// <summary>
 	/// Returns -1 when the minimum is zero or below, avoiding division by zero; with min 10 and max
@@ -181,13 +181,13 @@ public class Result
 	{
 		float min = CalcMinimum(CalcPoints, scene, DisplayPrecision);
 		float max = CalcMaximum(CalcPoints, scene, DisplayPrecision);
-		return min <= 0 ? -1 : (float)MathF.Round(max / min, DisplayPrecision);
+		return min <= 0 ? -1 : MathF.Round(max / min, DisplayPrecision);
 	}
 	private static float CalcAveMinRatio(Point[] CalcPoints, Guid scene, int DisplayPrecision)
 	{
 		float min = CalcMinimum(CalcPoints, scene, DisplayPrecision);
 		float ave = CalcAverage(CalcPoints, scene, DisplayPrecision);
-		return min <= 0 ? -1 : (float)MathF.Round(ave / min, DisplayPrecision);
+		return min <= 0 ? -1 : MathF.Round(ave / min, DisplayPrecision);
 	}
 }
 

@@ -499,7 +499,7 @@ public static class TwoD
     private static int Orientation(XY p, XY q, XY r)
     {
         // The value of the cross product of vectors (pq) and (qr)
-        double val = (double)((q.Y - p.Y) * (r.X - q.X) - (q.X - p.X) * (r.Y - q.Y));
+        double val = (q.Y - p.Y) * (r.X - q.X) - (q.X - p.X) * (r.Y - q.Y);
 
         // Collinear points
         if (FloatMath.NearlyEqual(val, 0.0))
