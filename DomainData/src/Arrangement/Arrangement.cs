@@ -584,8 +584,7 @@ namespace DomainData.Arrangement
 
         public IDrawingEntity[] GetInstances()
         {
-            var array = _instances.ToArray();
-            return array;
+            return _instances.ToArray();
         }
 
         //To avoid retrieving photometric webs for every product insert (which are shared) they are

@@ -94,7 +94,6 @@ public class Tessellation
         // from a previous polygon.
         tess.Tessellate();
 
-        var retval = new Tessellation(tess, XyzToTess(polygon.Normal));
-        return retval;
+        return new Tessellation(tess, XyzToTess(polygon.Normal));
     }
 }

@@ -92,8 +92,7 @@ namespace Utilities.Strings
         {
             // Runs are never empty, so the first character decides whether the whole run is
             // digits.
-            char chr1 = s[0];
-            return char.IsDigit(chr1);
+            return char.IsDigit(s[0]);
         }
     }
 }
