@@ -107,9 +107,9 @@ namespace Utilities.IO
             invalidChars.Add('/');
             string[] catalogParts = catalog.Split(invalidChars.ToArray());
             // Invalid characters are dropped, not replaced, so "A/B" is saved as "AB.ies".
-            var guidStr = string.Join("", catalogParts);
+            var fileName = string.Join("", catalogParts);
 
-            var newFile = Path.Combine(dataFolderPath, guidStr + ".ies");
+            var newFile = Path.Combine(dataFolderPath, fileName + ".ies");
 
             // A trailing byte of value 26 is removed before writing; an empty array skips the
             // check.

@@ -21,18 +21,18 @@ namespace Utilities.Strings
         /// <summary>
         /// Return the column number corresponding to a number.
         /// </summary>
-        /// <param name="num">the column number.</param>
+        /// <param name="column">the column number.</param>
         /// <returns>Return the column corresponding to a number</returns>
-        public static string ConvertInttoAlpha(this int num)
+        public static string ConvertInttoAlpha(this int column)
         {
             StringBuilder result = new StringBuilder();
             // Columns count from 1 with no zero digit, so each step subtracts 1 before taking the
             // remainder: 28 gives 27, giving "B", then 1 gives 0, giving "A", so "AB". Zero or
             // negatives return an empty string.
-            for (; num > 0; num /= 26)
+            for (; column > 0; column /= 26)
             {
-                --num;
-                result.Insert(0, (char)(65 + num % 26));
+                --column;
+                result.Insert(0, (char)(65 + column % 26));
             }
 
             return result.ToString();
@@ -50,17 +50,17 @@ namespace Utilities.Strings
                 return -1;
             if (!value.All(char.IsLetter))
                 return -1;
-            int listitemRowIndex = 0;
-            int alphaPosCountForumla = 1;
+            int column = 0;
+            int placeValue = 1;
             value = value.ToUpperInvariant();
             for (int i = value.Length - 1; i >= 0; i--)
             {
                 // Each letter counts A=1 to Z=26, weighted by powers of 26 from the right: "AB" is
                 // 1*26 + 2 = 28. Long inputs can overflow int.
-                listitemRowIndex += (value[i] - 64) * alphaPosCountForumla;
-                alphaPosCountForumla *= 26;
+                column += (value[i] - 64) * placeValue;
+                placeValue *= 26;
             }
-            return listitemRowIndex;
+            return column;
         }
 
         /// <summary>
