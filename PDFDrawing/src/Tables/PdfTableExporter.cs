@@ -75,20 +75,20 @@ public sealed class PdfTableExporter
         // PageFormat set above.
         Unit writable = ResolvePageWidth(settings) - section.PageSetup.LeftMargin - section.PageSetup.RightMargin;
 
-        MigraDoc.DocumentObjectModel.Tables.Table table2 = section.AddTable();
-        table2.Style = TableStyle;
+        MigraDoc.DocumentObjectModel.Tables.Table pdfTable = section.AddTable();
+        pdfTable.Style = TableStyle;
 
         int columnCount = table.Columns.Count;
         // The widths always add up to the writable width.
         Unit[] widths = ResolveColumnWidths(columnCount, settings.ColumnWidthRatios, writable);
         for (int i = 0; i < columnCount; i++)
         {
-            Column? column = table2.AddColumn(widths[i]);
+            Column? column = pdfTable.AddColumn(widths[i]);
             column.Format.Alignment = ParagraphAlignment.Left;
         }
 
         string[] headers = ResolveColumnHeaders(table, settings.ColumnHeaders);
-        Row headerRow = table2.AddRow();
+        Row headerRow = pdfTable.AddRow();
         // A HeadingFormat row is repeated at the top of every page the table continues onto.
         headerRow.HeadingFormat = true;
         headerRow.Style = HeaderStyle;
@@ -103,7 +103,7 @@ public sealed class PdfTableExporter
 
         foreach (DataRow row in table.Rows)
         {
-            Row pdfRow = table2.AddRow();
+            Row pdfRow = pdfTable.AddRow();
             pdfRow.Borders.Bottom.Visible = true;
             pdfRow.Borders.Bottom.Width = RowBorderWidth;
             pdfRow.Borders.Bottom.Color = RowBorderColor;
