@@ -132,20 +132,20 @@ public class SqLite : IProjectData
         var list = new List<IDrawingEntity>();
 
         var surfaces = context.Set<Surface>().Where(x => x.DrawingId == drawingId);
-        var mesh3 = context.Set<Mesh>().Where(x => x.DrawingId == drawingId).Include(x => x.EdgeSegments);
-        var polyline3 = context.Set<Polyline3>().Where(x => x.DrawingId == drawingId);
+        var meshes = context.Set<Mesh>().Where(x => x.DrawingId == drawingId).Include(x => x.EdgeSegments);
+        var polylines = context.Set<Polyline3>().Where(x => x.DrawingId == drawingId);
         var calcGrid = context.Set<CalcGrid>().Where(x => x.DrawingId == drawingId);
-        var meshingInsert = context.Set<ProductInsert>().Where(x => x.DrawingId == drawingId);
+        var products = context.Set<ProductInsert>().Where(x => x.DrawingId == drawingId);
         // Symbol is loaded along with each block definition.
         var blocks = context.Set<BlockDefinition>().Include("Symbol")
         .Where(x => x.DrawingId == drawingId);
 
         list.AddRange(blocks);
         list.AddRange(surfaces);
-        list.AddRange(mesh3);
-        list.AddRange(polyline3);
+        list.AddRange(meshes);
+        list.AddRange(polylines);
         list.AddRange(calcGrid);
-        list.AddRange(meshingInsert);
+        list.AddRange(products);
 
         return list;
     }
@@ -155,8 +155,8 @@ public class SqLite : IProjectData
         var list = new List<IDrawingEntity>();
 
         var surfaces = context.Set<Surface>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id));
-        var mesh3 = context.Set<Mesh>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id)).Include(x => x.EdgeSegments);
-        var polyline3 = context.Set<Polyline3>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id));
+        var meshes = context.Set<Mesh>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id)).Include(x => x.EdgeSegments);
+        var polylines = context.Set<Polyline3>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id));
         var calcGrid = context.Set<CalcGrid>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id));
         var products = context.Set<ProductInsert>().Where(x => x.DrawingId == drawingId && Ids.Contains(x.Id));
         var blocks = context.Set<BlockDefinition>().Include("Symbol")
@@ -164,8 +164,8 @@ public class SqLite : IProjectData
 
         list.AddRange(blocks);
         list.AddRange(surfaces);
-        list.AddRange(mesh3);
-        list.AddRange(polyline3);
+        list.AddRange(meshes);
+        list.AddRange(polylines);
         list.AddRange(calcGrid);
         list.AddRange(products);
 

@@ -665,9 +665,9 @@ namespace Infrastructure.Persistance.Repository
             }
 
             var photometricWebIds = new HashSet<Guid>();
-            if (arrangement.Source is ProductInsert productInsert1)
+            if (arrangement.Source is ProductInsert sourceInsert)
             {
-                if (productInsert1.PhotometricWebBlockDefinitionId is { } idValue && idValue != Guid.Empty)
+                if (sourceInsert.PhotometricWebBlockDefinitionId is { } idValue && idValue != Guid.Empty)
                     photometricWebIds.Add(idValue);
             }
 
@@ -719,8 +719,8 @@ namespace Infrastructure.Persistance.Repository
             var photometricWebIds = new HashSet<Guid>();
             foreach (var arrangement in arrangementList)
             {
-                if (arrangement.Source is ProductInsert pi1 && pi1.PhotometricWebBlockDefinitionId is not null && pi1.PhotometricWebBlockDefinitionId != Guid.Empty)
-                    photometricWebIds.Add(pi1.PhotometricWebBlockDefinitionId!.Value);
+                if (arrangement.Source is ProductInsert sourceInsert && sourceInsert.PhotometricWebBlockDefinitionId is not null && sourceInsert.PhotometricWebBlockDefinitionId != Guid.Empty)
+                    photometricWebIds.Add(sourceInsert.PhotometricWebBlockDefinitionId!.Value);
                 foreach (var instance in arrangement.GetInstances())
                 {
                     if (instance is ProductInsert pi && pi.PhotometricWebBlockDefinitionId is not null && pi.PhotometricWebBlockDefinitionId != Guid.Empty)
