@@ -1094,7 +1094,7 @@ public class ArrangementEngine
         int n4 = 1;
         int n5 = 1;
         // Integer percent: a count below 10 gives 0, which is raised to 1 next.
-        int roominess = Math.Min((10 * Fixture) / 100, (int)range);
+        int roominess = Math.Min((10 * Fixture) / 100, range);
         if (roominess == 0)
         {
             roominess++;

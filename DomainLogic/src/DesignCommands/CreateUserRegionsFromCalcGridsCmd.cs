@@ -61,7 +61,7 @@ namespace DomainLogic.DesignCommands
 
                     // The grid outline is flattened onto the floor Z so the room sits on the floor
                     // found for it, not at grid height.
-                    var gridVerticies = ((PlanerPolygon)grid).Get3DVerticies(true);
+                    var gridVerticies = grid.Get3DVerticies(true);
                     var floorVerticies = new XYZ[gridVerticies.Length];
                     for (int i = 0; i < gridVerticies.Length; i++)
                     {

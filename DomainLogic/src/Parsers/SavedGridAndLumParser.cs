@@ -166,7 +166,7 @@ namespace DomainLogic.Parsers
         CalcGrid ParseCalcGrid(SavedCalcGrid grid, WarpCalcGrid warpGrid)
         {
             var gridEntity = new CalcGrid(grid.Verts, drawingId);
-            ((PlanerPolygon)gridEntity).Transform = new Transform(grid.Basepoint, new OrientationMatrix(grid.OrientationI, grid.OrientationJ, grid.OrientationK));
+            gridEntity.Transform = new Transform(grid.Basepoint, new OrientationMatrix(grid.OrientationI, grid.OrientationJ, grid.OrientationK));
             gridEntity.ColumnSpacing = grid.ColSpacing;
             gridEntity.RowSpacing = grid.RowSpacing;
             gridEntity.DisplayPrecision = grid.DispPrecision;

@@ -740,7 +740,7 @@ internal class WarpParser : IFileParser
 					region.Height,
 					this.drawingId,
 					region.Name);
-				results.Entities.Add(userRegion as Region);
+				results.Entities.Add(userRegion);
 				results.ProcessedCount++;
 			}
 			catch

@@ -11,7 +11,7 @@ internal class RegionWrapperService : IRegionWrapperService
 
 		BoundingBox bbox = new BoundingBox();
 		foreach (Region region in regions)
-			bbox.Add(((BaseDrawingEntity)region).BoundingBox());
+			bbox.Add(region.BoundingBox());
 		if (!bbox.IsValid)
 			return ClosedVolumeMeshResult.Empty;
 
@@ -43,7 +43,7 @@ internal class RegionWrapperService : IRegionWrapperService
 		bool[] occupied = new bool[nx * ny * nz];
 
 		(Region region, BoundingBox box)[] regionBoxes = regions
-			.Select(r => (r, ((BaseDrawingEntity)r).BoundingBox()))
+			.Select(r => (r, r.BoundingBox()))
 			.ToArray();
 
 		// Parallelise over z-slices

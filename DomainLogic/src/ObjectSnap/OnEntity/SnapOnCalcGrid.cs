@@ -11,7 +11,7 @@ namespace DomainLogic.ObjectSnap.OnEntity
             // The grid's vertices are snapped as one vertex chain under the grid's id.
             if (ent is CalcGrid grid)
             {
-                var vert = ((PlanerPolygon)grid).Get3DVerticies();
+                var vert = grid.Get3DVerticies();
                 return SnapOnVertexArray.GetSnap(point, pickOrigin, pickDirection, grid.Id, vert, datas, points, settings);
             }
             return null;
