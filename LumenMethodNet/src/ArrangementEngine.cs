@@ -913,10 +913,10 @@ public class ArrangementEngine
     /// </summary>
     private static double SpacingOCFixtures(double Side, double FixtureSide, double GridSide, double NumFixture)
     {
-        double s2 = 0;
+        double spacing = 0;
         if (NumFixture == 1)
         {
-            return s2;
+            return spacing;
         }
 
         // A zero or negative grid is treated as 0.01 so the division below stays finite.
@@ -926,23 +926,23 @@ public class ArrangementEngine
         }
 
         double Difference;
-        double n = (int)(Side / GridSide);
-        double s1, d1;
+        double modules = (int)(Side / GridSide);
+        double fixturesPerModule, modulesPerFixture;
         // Fixture smaller than the module: i fixtures may share one module, with a spacing of
         // GridSide / i. The smallest i that yields enough positions is used.
         if (FixtureSide < GridSide)
         {
-            s1 = (int)(GridSide / FixtureSide);
-            if (n * s1 < NumFixture)
+            fixturesPerModule = (int)(GridSide / FixtureSide);
+            if (modules * fixturesPerModule < NumFixture)
             {
-                return s2 = FixtureSide;
+                return spacing = FixtureSide;
             }
 
-            for (int i = 1; i <= s1; i++)
+            for (int i = 1; i <= fixturesPerModule; i++)
             {
-                if (n * i >= NumFixture)
+                if (modules * i >= NumFixture)
                 {
-                    Difference = n * i - NumFixture;
+                    Difference = modules * i - NumFixture;
                     if ((Difference / i + NumFixture / i) * GridSide < Side)
                     {
                         Difference++;
@@ -950,35 +950,35 @@ public class ArrangementEngine
 
                     if (Difference <= NumFixture - 1)
                     {
-                        return s2 = GridSide / i;
+                        return spacing = GridSide / i;
                     }
                     else if (Difference > NumFixture - 1)
                     {
-                        return s2 = (int)(Difference / NumFixture) * GridSide / i + GridSide / i;
+                        return spacing = (int)(Difference / NumFixture) * GridSide / i + GridSide / i;
                     }
                 }
             }
         }
 
-        // Fixture at least one module long: it takes d1 whole modules, rounded up, and n / d1 is
+        // Fixture at least one module long: it takes modulesPerFixture whole modules, rounded up, and modules / modulesPerFixture is
         // how many fit side by side.
         if (FixtureSide >= GridSide)
         {
-            d1 = (int)Math.Ceiling(FixtureSide / GridSide);
+            modulesPerFixture = (int)Math.Ceiling(FixtureSide / GridSide);
 
-            if (n / d1 < NumFixture)
+            if (modules / modulesPerFixture < NumFixture)
             {
-                return s2 = FixtureSide;
+                return spacing = FixtureSide;
             }
 
             // Difference is the number of spare fixture slots. Up to NumFixture - 1 spare slots
-            // are shared out evenly: a side of 6 on a 0.5 grid with 1-wide fixtures gives n = 12
-            // and d1 = 2. For 4 fixtures that is 1 + (int)((12 - 8) / 4) * 0.5 = 1.5.
-            Difference = n / d1 - NumFixture;
+            // are shared out evenly: a side of 6 on a 0.5 grid with 1-wide fixtures gives modules = 12
+            // and modulesPerFixture = 2. For 4 fixtures that is 1 + (int)((12 - 8) / 4) * 0.5 = 1.5.
+            Difference = modules / modulesPerFixture - NumFixture;
 
             if (Difference <= NumFixture - 1)
             {
-                return s2 = GridSide * d1 + (int)((n - NumFixture * d1) / NumFixture) * GridSide;
+                return spacing = GridSide * modulesPerFixture + (int)((modules - NumFixture * modulesPerFixture) / NumFixture) * GridSide;
             }
             else if (Difference > NumFixture - 1)
             {
@@ -987,37 +987,37 @@ public class ArrangementEngine
                     if (NumFixture > 2)
                     {
                         // With more spare slots, the spacing grows by whole modules. A side of 10
-                        // on a 0.5 grid with 1-wide fixtures gives n = 20, d1 = 2 and Difference =
+                        // on a 0.5 grid with 1-wide fixtures gives modules = 20, modulesPerFixture = 2 and Difference =
                         // 6. For 4 fixtures that is 1 + (int)(12 / 4) * 0.5 = 2.5. Since 2.5*3+1 =
                         // 8.5 < 9, it is kept.
-                        s2 = GridSide * d1 + (int)(Difference * d1 / NumFixture) * GridSide;
+                        spacing = GridSide * modulesPerFixture + (int)(Difference * modulesPerFixture / NumFixture) * GridSide;
 
-                        if (s2 * (NumFixture - 1) + FixtureSide < Side - FixtureSide)
+                        if (spacing * (NumFixture - 1) + FixtureSide < Side - FixtureSide)
                         {
-                            return s2;
+                            return spacing;
                         }
                         else
                         {
                             // When the row would come within one fixture length of the far wall,
                             // the spacing drops back one module, but never below the fixture size.
-                            return Math.Max(s2 - GridSide, FixtureSide);
+                            return Math.Max(spacing - GridSide, FixtureSide);
                         }
                     }
                     else
                     {
-                        return s2 = (int)(Difference / NumFixture) * GridSide * d1 + GridSide * d1;
+                        return spacing = (int)(Difference / NumFixture) * GridSide * modulesPerFixture + GridSide * modulesPerFixture;
                     }
                 }
                 else
                 {
                     // Grids of 0.4 or less skip the module arithmetic and snap Side / NumFixture
                     // down to the grid.
-                    return s2 = (int)(Side / NumFixture / GridSide) * GridSide;
+                    return spacing = (int)(Side / NumFixture / GridSide) * GridSide;
                 }
             }
         }
 
-        return s2 = -1;
+        return spacing = -1;
     }
 
     /// <summary>
@@ -1027,45 +1027,45 @@ public class ArrangementEngine
     /// </summary>
     private static double[] Arrangement(double side1, double side2, int MaxSide1, int MaxSide2, int Fixture, int OtherMax)
     {
-        int n = 1;
-        int n1 = 1;
+        int columns = 1;
+        int rows = 1;
 
         if (MaxSide1 > 0 && MaxSide2 == 0)
         {
             if ((MaxSide1 - 1) > 0 && (Fixture / (MaxSide1 - 1)) < OtherMax)
             {
-                n = MaxSide1 - 1;
-                n1 = (int)Math.Round(Fixture / (double)n, 0, MidpointRounding.AwayFromZero);
+                columns = MaxSide1 - 1;
+                rows = (int)Math.Round(Fixture / (double)columns, 0, MidpointRounding.AwayFromZero);
             }
             else
             {
-                n = MaxSide1;
-                n1 = Fixture / MaxSide1;
+                columns = MaxSide1;
+                rows = Fixture / MaxSide1;
             }
         }
         else if (MaxSide2 > 0 && MaxSide1 == 0)
         {
             if (((Fixture / MaxSide2) + 1 < OtherMax) && (MaxSide2 - 1) > 0)
             {
-                n1 = MaxSide2 - 1;
-                n = (int)Math.Round(Fixture / (double)n1, 0, MidpointRounding.AwayFromZero);
+                rows = MaxSide2 - 1;
+                columns = (int)Math.Round(Fixture / (double)rows, 0, MidpointRounding.AwayFromZero);
             }
             else
             {
-                n1 = MaxSide2;
-                n = Fixture / MaxSide2;
+                rows = MaxSide2;
+                columns = Fixture / MaxSide2;
             }
         }
         else
         {
-            n = MaxSide1;
-            n1 = MaxSide2;
+            columns = MaxSide1;
+            rows = MaxSide2;
         }
 
         return
         [
-        n,
-            n1
+        columns,
+            rows
         ];
 
     }
@@ -1077,22 +1077,22 @@ public class ArrangementEngine
     /// </summary>
     private static double[] Arrangement(double side1, double side2, int Fixture, int range)
     {
-        double n = 1;
+        double roomRatio = 1;
         if (side1 >= side2)
         {
-            n = side1 / side2;
+            roomRatio = side1 / side2;
         }
         else
         {
-            n = side2 / side1;
+            roomRatio = side2 / side1;
         }
 
-        double n2 = 0;
-        double n3 = Math.Abs(n - Fixture);
+        double pairRatio = 0;
+        double bestGap = Math.Abs(roomRatio - Fixture);
         int MaxDifferenceFlag = 0;
         double i;
-        int n4 = 1;
-        int n5 = 1;
+        int columns = 1;
+        int rows = 1;
         // Integer percent: a count below 10 gives 0, which is raised to 1 next.
         int roominess = Math.Min((10 * Fixture) / 100, range);
         if (roominess == 0)
@@ -1105,13 +1105,13 @@ public class ArrangementEngine
         {
             if (side1 > side2)
             {
-                n4 = Fixture;
-                n5 = 1;
+                columns = Fixture;
+                rows = 1;
             }
             else
             {
-                n5 = Fixture;
-                n4 = 1;
+                rows = Fixture;
+                columns = 1;
             }
         }
         else
@@ -1120,31 +1120,31 @@ public class ArrangementEngine
             {
                 i = Fixture + x;
                 List<double> FactorArray = [];
-                int n6 = (int)Math.Sqrt(i);
-                for (int j = 1; j <= n6; j++)
+                int maxFactor = (int)Math.Sqrt(i);
+                for (int j = 1; j <= maxFactor; j++)
                 {
                     if (i % j == 0)
                     {
                         FactorArray.Add(j);
                         FactorArray.Add(i / j);
                         // i / j / j is the long/short ratio of the factor pair j x i/j, compared
-                        // against the room's ratio n. Ties go to the later, more square pair
+                        // against the room's roomRatio. Ties go to the later, more square pair
                         // because of the <=.
-                        n2 = i / j / j;
-                        if (Math.Abs(n - n2) <= n3)
+                        pairRatio = i / j / j;
+                        if (Math.Abs(roomRatio - pairRatio) <= bestGap)
                         {
                             MaxDifferenceFlag += 1;
-                            n3 = Math.Abs(n - n2);
+                            bestGap = Math.Abs(roomRatio - pairRatio);
 
                             if (side1 > side2)
                             {
-                                n4 = (int)i / j;
-                                n5 = j;
+                                columns = (int)i / j;
+                                rows = j;
                             }
                             else
                             {
-                                n5 = (int)i / j;
-                                n4 = j;
+                                rows = (int)i / j;
+                                columns = j;
 
                             }
 
@@ -1155,18 +1155,18 @@ public class ArrangementEngine
 
                 // MaxDifferenceFlag is never reset between candidate counts. This fallback to a
                 // single line applies only while no candidate so far has beaten the starting gap
-                // |n - Fixture|.
+                // |roomRatio - Fixture|.
                 if (MaxDifferenceFlag == 0)
                 {
                     if (side1 > side2)
                     {
-                        n4 = Fixture;
-                        n5 = 1;
+                        columns = Fixture;
+                        rows = 1;
                     }
                     else
                     {
-                        n5 = Fixture;
-                        n4 = 1;
+                        rows = Fixture;
+                        columns = 1;
                     }
                 }
             }
@@ -1175,8 +1175,8 @@ public class ArrangementEngine
 
         return
         [
-        n4,
-            n5
+        columns,
+            rows
         ];
 
     }
