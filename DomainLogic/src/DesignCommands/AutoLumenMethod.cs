@@ -92,8 +92,8 @@ namespace DomainLogic.DesignCommands {
                         // status rather than continuing without a product.
                         throw new InvalidOperationException("No photometric data found");
                     }
-                } catch (Exception ex3) {
-                    OnEnded(new DesignerCommandResult() { Status = "Unable to read photometric data", Success = false, Entities = null, Exception = ex3 });
+                } catch (Exception ex) {
+                    OnEnded(new DesignerCommandResult() { Status = "Unable to read photometric data", Success = false, Entities = null, Exception = ex });
                     return;
                 }
 
@@ -171,11 +171,11 @@ namespace DomainLogic.DesignCommands {
                         }
                         var calcResults = LumenMethod.LumenMethod.Calculate(space, lmLums, configuration);
                         computeResults[space.Id] = (calcResults, configuration, ceilingGridResult);
-                    } catch (Exception ex3) {
+                    } catch (Exception ex) {
                         // Each failure overwrites the previous one, so only the last exception is
                         // reported. It is reported only if the command ends without adding
                         // anything.
-                        exception = ex3;
+                        exception = ex;
                     }
                 });
 
@@ -293,8 +293,8 @@ namespace DomainLogic.DesignCommands {
                             }
                         }
 
-                    } catch (Exception ex2) {
-                        exception = ex2;
+                    } catch (Exception ex) {
+                        exception = ex;
                     }
                 }
             }

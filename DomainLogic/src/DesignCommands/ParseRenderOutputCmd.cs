@@ -69,7 +69,7 @@ namespace DomainLogic.DesignCommands
 					{
 						output = RenderOutputParser.ParseFile(filePath, drawingId, progress);
 					}
-					catch ( Exception ex2 )
+					catch ( Exception ex )
 					{
 						parseFailed = true;
 						OnEnded( new DesignerCommandResult()
@@ -77,7 +77,7 @@ namespace DomainLogic.DesignCommands
 							Entities = null,
 							Status = "Import failed",
 							Success = false,
-							Exception = ex2
+							Exception = ex
 						} );
 					}
 				});

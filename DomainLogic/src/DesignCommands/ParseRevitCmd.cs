@@ -93,13 +93,13 @@ namespace DomainLogic.DesignCommands
 				EntityChange output = new EntityChange( "Import rWarp" );
 				// Holds the parsed change whatever the mode; it is the source of the camera bounds
 				// even when it is not committed.
-				EntityChange temp = new EntityChange() {Label = "Revit Data"};
+				EntityChange parsed = new EntityChange() {Label = "Revit Data"};
 				bool parseFailed = false;
 				await Task.Run( () =>
 					               {
 						               try
 						               {
-							               temp = parser.ParseFile( "Revit Doc",
+							               parsed = parser.ParseFile( "Revit Doc",
 								               filePath, drawingId );
 
 							               if( preprocessRevitData )
@@ -110,14 +110,14 @@ namespace DomainLogic.DesignCommands
 										}
 										else
 							               {
-								               output = temp;
+								               output = parsed;
 								               OnUpdateBridge( new BridgeCommand() {Command = WarpCommand.RevitData, Data = parser.RevitDocument
 									                                                   , Label = this.DisplayName, Target = WarpComponent.None} ); 
 										}
 										
 
 						               }
-						               catch ( Exception ex2 )
+						               catch ( Exception ex )
 						               {
 							               // The failure path ends the command itself; the outer
 							               // code only returns.
@@ -127,7 +127,7 @@ namespace DomainLogic.DesignCommands
 								               Entities = null,
 								               Status = "Import failed",
 								               Success = false,
-								               Exception = ex2
+								               Exception = ex
 							               } );
 						               }
 						               finally
@@ -143,7 +143,7 @@ namespace DomainLogic.DesignCommands
 				OnStatusChanged( new DesignerCommandStatus( "Loading..." ) );
 				var drawingExtent = new BoundingBox();
 
-				foreach( var entity in temp.GetAdded() )
+				foreach( var entity in parsed.GetAdded() )
 				{
 					if( entity is BaseDrawingEntity {IsVisible: true} drawingEntity )
 					{

@@ -179,9 +179,9 @@ internal class WarpParser : IFileParser
 		// First we parse the elements, including the definitions.
 
 		float updates = 12;
-		int num = 0;
+		int step = 0;
 
-		UpdateProgress("Dictionaries...", num++, updates);
+		UpdateProgress("Dictionaries...", step++, updates);
 		Warp.Result<EntityChange> results = new() { Name = "Scenes" };
 		WarpSceneDefinition? firstSceneDefinition = null;
 		// Scene parsing needs both scenes and an active id. Without them, a SceneCoordinator is
@@ -197,36 +197,36 @@ internal class WarpParser : IFileParser
 			coordinators.Add(new SceneCoordinator(projectData));
 		}
 
-		UpdateProgress("Scenes...", num++, updates);
+		UpdateProgress("Scenes...", step++, updates);
 		foreach (WarpElement element in document.Elements)
 		{
 			ParseElement(element);
 		}
 
-		UpdateProgress("Elements...", num++, updates);
+		UpdateProgress("Elements...", step++, updates);
 		ParseViews(document.Views, document.CurrentViewId);
 
-		UpdateProgress("Views...", num++, updates);
+		UpdateProgress("Views...", step++, updates);
 		Warp.Results<Region> rooms = ParseSpatialElements(document.SpatialElements, document.EngineSpatialElements);
 		addedEntities.AddRange(rooms.Entities);
 
-		UpdateProgress("Rooms...", num++, updates);
+		UpdateProgress("Rooms...", step++, updates);
 		ParseLinkedDocuments(document.LinkDocuments);
 
-		UpdateProgress("Linked Docs...", num++, updates);
+		UpdateProgress("Linked Docs...", step++, updates);
 		Warp.Results<CalcGrid> grids = ParseGrids(document.CalcGrids, firstSceneDefinition);
 		addedEntities.AddRange(grids.Entities);
 
-		UpdateProgress("Calc Grids...", num++, updates);
+		UpdateProgress("Calc Grids...", step++, updates);
 		Warp.Result<Dictionary<Guid, BaseProductDefinition>> lumDefinitions =
 			ParseLuminaireDefinitions(document.LuminaireDefinitions, document.PhotometryDefinitions, document.AlternateLuminaireDefinitions, fileCategories);
 		Dictionary<Guid, BaseProductDefinition> luminaireDefinitions = lumDefinitions.Entity ?? [];
 
-		UpdateProgress("Lum Definitions...", num++, updates);
+		UpdateProgress("Lum Definitions...", step++, updates);
 		Warp.Results<Region> userRegions = ParseUserRegions(document.Regions);
 		addedEntities.AddRange(userRegions.Entities);
 
-		UpdateProgress("User Rooms...", num++, updates);
+		UpdateProgress("User Rooms...", step++, updates);
 		var ps = projectData.GetEntityType<ProjectSettings>().FirstOrDefault();
 		(Warp.Results<Arrangement> area, List<Guid> perimeterGuids) arrangements = ParseArrangements(
 			document.Arrangements,
@@ -238,7 +238,7 @@ internal class WarpParser : IFileParser
 			firstSceneDefinition);
 		addedEntities.AddRange(arrangements.area.Entities);
 
-		UpdateProgress("Arrangements...", num++, updates);
+		UpdateProgress("Arrangements...", step++, updates);
 		var instances = ParseLuminaireInstances(
 			document.LuminaireInstances,
 			arrangements.perimeterGuids,
@@ -250,7 +250,7 @@ internal class WarpParser : IFileParser
 			firstSceneDefinition);
 		addedEntities.AddRange(instances.Entities);
 
-		UpdateProgress("Instances...", num++, updates);
+		UpdateProgress("Instances...", step++, updates);
 
 		// Settings
 		ps = ParseProjectSettings(ps, document.Settings);
@@ -259,7 +259,7 @@ internal class WarpParser : IFileParser
 			change.TrackChanged(ps);
 		}
 
-		UpdateProgress("Settings...", num++, updates);
+		UpdateProgress("Settings...", step++, updates);
 
 		// Building geometry is tracked only after all parsing, because the dictionaries fill
 		// across the main and linked documents.
@@ -1668,10 +1668,10 @@ internal class WarpParser : IFileParser
 		{
 			foreach (IWarpCurve curve in viewElement.Curves)
 			{
-				RevitPolyline3? temp = ParseCurveStatic(curve, transform, drawingId);
-				if (temp != null)
+				RevitPolyline3? polyline = ParseCurveStatic(curve, transform, drawingId);
+				if (polyline != null)
 				{
-					added.Add(temp);
+					added.Add(polyline);
 				}
 			}
 			foreach (WarpText textData in viewElement.Texts)
@@ -2347,20 +2347,20 @@ internal class WarpParser : IFileParser
 			// over Keys reuses an existing key that compares equal with ==, so the dictionary key
 			// follows XYZ equality rather than hash identity. Without it, nearly equal normals
 			// could form separate groups.
-			Dictionary<XYZ, TempMesh> tempies = new Dictionary<XYZ, TempMesh>();
+			Dictionary<XYZ, TempMesh> meshesByNormal = new Dictionary<XYZ, TempMesh>();
 			for (int i = 0; i < mesh.Triangles.Count; i++)
 			{
 				var normal = WarpUtils.ToXYZ(mesh.Normals[i].TransformBy(transform));
-				foreach (var key in tempies.Keys.ToList())
+				foreach (var key in meshesByNormal.Keys.ToList())
 				{
 					if (key == normal)
 					{
 						normal = key; break;
 					}
 				}
-				if (!tempies.ContainsKey(normal))
+				if (!meshesByNormal.ContainsKey(normal))
 				{
-					tempies[normal] = new TempMesh();
+					meshesByNormal[normal] = new TempMesh();
 				}
 				var faceIndices = new List<uint>();
 				foreach (var index in mesh.Triangles[i].Indices)
@@ -2369,33 +2369,33 @@ internal class WarpParser : IFileParser
 					// corners get one index. This is a linear search, giving quadratic cost in the
 					// group's vertex count.
 					var point = WarpUtils.ToXYZ(mesh.Vertices[(int)index].TransformBy(transform));
-					int temp = tempies[normal].Vertices.IndexOf(point);
-					if (temp < 0)
+					int vertexIndex = meshesByNormal[normal].Vertices.IndexOf(point);
+					if (vertexIndex < 0)
 					{
-						tempies[normal].Vertices.Add(point);
-						temp = tempies[normal].Vertices.Count - 1;
+						meshesByNormal[normal].Vertices.Add(point);
+						vertexIndex = meshesByNormal[normal].Vertices.Count - 1;
 						// This stores the transformed normal direction: the grouping key is the
 						// normal transformed as a point, so the origin is taken off again and the
 						// result normalized.
-						tempies[normal].Normals.Add(XYZ.Normalize(normal - WarpUtils.ToXYZ(transform.Origin)));
+						meshesByNormal[normal].Normals.Add(XYZ.Normalize(normal - WarpUtils.ToXYZ(transform.Origin)));
 					}
-					tempies[normal].Indices.Add(temp);
-					faceIndices.Add((uint)temp);
+					meshesByNormal[normal].Indices.Add(vertexIndex);
+					faceIndices.Add((uint)vertexIndex);
 				}
-				tempies[normal].Faces.Add(faceIndices.ToArray());
+				meshesByNormal[normal].Faces.Add(faceIndices.ToArray());
 			}
-			foreach (var temp in tempies.Values)
+			foreach (var meshGroup in meshesByNormal.Values)
 			{
-				if (temp.Faces.Any())
+				if (meshGroup.Faces.Any())
 				{
-					List<int> perimeter = FindBoundaryLoop(temp.Faces);
-					var eGeo = GetEdgePoints(temp.Vertices.ToList(), perimeter.ToList());
+					List<int> perimeter = FindBoundaryLoop(meshGroup.Faces);
+					var eGeo = GetEdgePoints(meshGroup.Vertices.ToList(), perimeter.ToList());
 					if (eGeo.Vertices.Any())
 					{
-						temp.EdgeSegments.Add(eGeo);
+						meshGroup.EdgeSegments.Add(eGeo);
 					}
 				}
-				results.Add(temp);
+				results.Add(meshGroup);
 			}
 		}
 		return results;
