@@ -43,7 +43,7 @@ namespace DomainLogic.ChangeCoordinator
 			var addChange = change.GetAdded();
 			addChange.AddRange(change.GetChanged());
 			var inserts = addChange.OfType<BlockInsert>();
-            var inserts2 = inserts.OfType<ProductInsert>();
+            var productInserts = inserts.OfType<ProductInsert>();
 			var changedPDefs = addChange.OfType<BaseProductDefinition>().ToArray();
 			var pDefs = data.GetEntityType<BaseProductDefinition>();
             // Seeds the cache with every definition in the project first, so inserts pointing at
@@ -52,19 +52,19 @@ namespace DomainLogic.ChangeCoordinator
 			var removeChange = change.GetRemoved();
 			// Re-reads the added set because addChange now also holds the changed entities; only
 			// genuinely added definitions go in as "added" here.
-			var addChange2 = change.GetAdded();
-			var addChangeDef = addChange2.OfType<BaseProductDefinition>();
+			var addedOnly = change.GetAdded();
+			var addChangeDef = addedOnly.OfType<BaseProductDefinition>();
 			var removeChangeDef = removeChange.OfType<BaseProductDefinition>();
 			// Removals are applied last, so a definition that appears as both changed and removed
 			// ends up out of the cache.
 			LocalDefLookup(addChangeDef, changedPDefs, removeChangeDef);
-            SynchronizeProductInserts(inserts2);
+            SynchronizeProductInserts(productInserts);
 
             if (changedPDefs.Any())
             {
 				// Inserts already carried by this change were synchronized just above and are
 				// skipped inside, so each insert is updated once.
-				var changedInserts = SynchronizeDefinitionChanges(changedPDefs, inserts2);
+				var changedInserts = SynchronizeDefinitionChanges(changedPDefs, productInserts);
 				change.TrackChanged(changedInserts);
 			}
             return change;

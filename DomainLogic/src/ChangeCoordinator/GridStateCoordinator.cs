@@ -88,10 +88,10 @@ public class GridStateCoordinator : IChangeCoordinator
             {
                 foreach (var scene in scenedefs)
                 {
-                    var arr = Services.ProductSchedule.GetAllSceneLocations(data, scene.Id);
+                    var sceneLocations = Services.ProductSchedule.GetAllSceneLocations(data, scene.Id);
                     // Only inserts placed in this scene count, so an edit to a product the scene
                     // does not use dirties nothing here.
-                    pts = GetProductChangeLocations(change, arr);
+                    pts = GetProductChangeLocations(change, sceneLocations);
 
                     if (pts.Length == 0)
                         continue;

@@ -197,9 +197,9 @@ namespace DomainLogic.DesignCommands
                 if (previewMesh == null) return null;
                 if (previewMesh.RayIntersectsMesh(pt.PickOrigin, pt.PickDirection, out var intersect))
                 {
-                    var previewMesh2 = previewMesh.Copy();
-                    previewMesh2.Color = Color.Yellow;
-                    lastHitEntity.Add(previewMesh2);
+                    var highlight = previewMesh.Copy();
+                    highlight.Color = Color.Yellow;
+                    lastHitEntity.Add(highlight);
                     return intersect;
                 }
             }

@@ -56,14 +56,14 @@ namespace DomainLogic.DesignCommands
 				polyVerts.AddRange(vertices);
 				// The cursor point is flattened to the first vertex's elevation, so every room
 				// outline lies in one horizontal plane.
-				var project3 = new XYZ(snapPt.Point.X, snapPt.Point.Y, vertices[0].Z);
+				var cursorPoint = new XYZ(snapPt.Point.X, snapPt.Point.Y, vertices[0].Z);
 				// The cursor point is left out when it equals the last vertex, so the preview
 				// never has a zero-length edge.
-				if (project3 != vertices.Last())
-					polyVerts.Add(project3);
+				if (cursorPoint != vertices.Last())
+					polyVerts.Add(cursorPoint);
 				// The preview closes back to the first vertex only once there are at least three
 				// vertices.
-				if (project3 != vertices[0] && vertices.Count > 2)
+				if (cursorPoint != vertices[0] && vertices.Count > 2)
 					polyVerts.Add(vertices[0]);
 
 				var previewEnts = new List<IDrawingEntity>();

@@ -97,20 +97,20 @@ namespace DomainLogic.DesignCommands
                 entities.AddRange(slicedLines);
             }
 
-            var products = project.GetDrawingEntityType<CalcGrid>(drawingId).ToList();
-            foreach (var product in products)
+            var grids = project.GetDrawingEntityType<CalcGrid>(drawingId).ToList();
+            foreach (var grid in grids)
             {
                 // Only grids whose normal is nearly straight up (Z above 0.99) are exported, which
                 // leaves out vertical grids such as the perimeter trespass panels.
-                if (this.ClipBoundary.Overlaps(product.BoundingBox()))
-                    if (product.Normal.Z > 0.99)
-                        entities.Add(product);
+                if (this.ClipBoundary.Overlaps(grid.BoundingBox()))
+                    if (grid.Normal.Z > 0.99)
+                        entities.Add(grid);
             }
 
 
             var fullLocationList = ProductSchedule.GetAllLocations(project);
             // Add ProductInserts
-            var products2 = project.GetEntityType<BaseProductDefinition>();
+            var definitions = project.GetEntityType<BaseProductDefinition>();
             foreach (var product in fullLocationList)
             {
                 if (this.ClipBoundary.Overlaps(product.BoundingBox()))
@@ -119,7 +119,7 @@ namespace DomainLogic.DesignCommands
                     // the web display turned on but holds no web of its own; this sets the value
                     // on the location object itself, not on a copy made for export.
                     if (product.ShowPhotometricWeb && product.PhotometricWeb == null)
-                        product.PhotometricWeb = products2.FirstOrDefault(p => p.Id == product.ProductDefinitionId)?.PhotometricWeb;
+                        product.PhotometricWeb = definitions.FirstOrDefault(p => p.Id == product.ProductDefinitionId)?.PhotometricWeb;
                     entities.Add(product);
                 }
             }
