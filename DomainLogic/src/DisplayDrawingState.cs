@@ -1334,16 +1334,14 @@ public class DisplayDrawingState
     public BaseProductDefinition AddProduct(ProductFiles files)
     {
         var factory = new ProductDefinitionFactory(projectData);
-        var product = factory.CreateLuminaire(files, true);
-        return product;
+        return factory.CreateLuminaire(files, true);
     }
 
     public BaseProductDefinition AddPlaceholder(string description, ProductShape shape,
         float length, float width, float height)
     {
         var factory = new ProductDefinitionFactory(projectData);
-        var product = factory.CreatePlaceholder(description, "Placeholder", shape, length, width, height);
-        return product;
+        return factory.CreatePlaceholder(description, "Placeholder", shape, length, width, height);
     }
 
     public BaseProductDefinition ReplaceProduct(BaseProductDefinition productDefinition, ProductFiles files)

@@ -289,9 +289,7 @@ namespace DomainLogic.DesignCommands
             // The pick is stored after the comparison, so the next call compares against this
             // pick.
             lastPickPt = pt;
-            var result = ObjectSnap.PickGetPointData(pt.Point, pt.PickOrigin, pt.PickDirection, lastUnderCursorEntities, alignmentPoints, null, grid, FixedSnapPoints);
-
-            return result;
+            return ObjectSnap.PickGetPointData(pt.Point, pt.PickOrigin, pt.PickDirection, lastUnderCursorEntities, alignmentPoints, null, grid, FixedSnapPoints);
         }
         internal void UpdateWorkplane(PickPointData snapPoint, RawPickData pt)
         {

@@ -344,8 +344,7 @@ Click a circle to start rotating around that axis, then drag to set the angle. T
         static double SnapAngle(double angle, double increment)
         {
             increment = increment * (System.Math.PI / 180);
-            double snapped = System.Math.Round(angle / increment) * increment;
-            return snapped;
+            return System.Math.Round(angle / increment) * increment;
         }
 
         /// <summary>

@@ -346,9 +346,7 @@ internal class PlaceArrangement : BaseLuminaireCmd
             perp.Normalize();
 
             // Step 3: project point onto the line C-perp
-            XYZ proj = ThreeD.ProjectPointOntoLine(current, b, perp);
-
-            return proj;
+            return ThreeD.ProjectPointOntoLine(current, b, perp);
         }
 
         return current;

@@ -241,8 +241,7 @@ namespace DomainLogic.DesignCommands
                 var pickPoint = GetSnap(point);
                 AddSnapPreview(ref output, pickPoint);
             }
-            var preview = new DesignerCommandPreview("Left click to place more luminaires", [.. output]);
-            return preview;
+            return new DesignerCommandPreview("Left click to place more luminaires", [.. output]);
         }
 
         public override bool StepComplete()

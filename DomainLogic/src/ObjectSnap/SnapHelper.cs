@@ -377,9 +377,7 @@ namespace DomainLogic.ObjectSnap
                 return null;
             }
 
-            PickPointData? x = snapOnEntity.GetSnapOnEntity(point, cameraOrigin, cameraDirection, ent, datas, points, Settings);
-
-            return x;
+            return snapOnEntity.GetSnapOnEntity(point, cameraOrigin, cameraDirection, ent, datas, points, Settings);
         }
 
         /// <summary>

@@ -2060,8 +2060,7 @@ internal class WarpParser : IFileParser
 	{
 		left = NearZero(left);
 		right = NearZero(right);
-		var wtf = left.Multiply(right);
-		return wtf;
+		return left.Multiply(right);
 	}
 
 	/// <summary>
