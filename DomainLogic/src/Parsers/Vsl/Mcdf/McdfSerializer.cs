@@ -47,8 +47,8 @@ internal sealed class McdfSerializer
         rootEntry.StartSector = this.AllocateChain(miniStream);
         rootEntry.StreamSize = (ulong)miniStream.Length;
 
-        const uint endOfChain = unchecked((uint)-2);
-        const uint freeSect = unchecked((uint)-1);
+        const uint endOfChain = CfbConstants.EndOfChain;
+        const uint freeSect = CfbConstants.FreeSect;
 
         // MiniFAT
         uint firstMiniFatSector = endOfChain;
@@ -74,10 +74,10 @@ internal sealed class McdfSerializer
         int numFatSectors = ComputeFatSectorCount(sectorData.Count);
         // The header's DIFAT array has exactly 109 slots and no DIFAT sectors are written, so more
         // FAT sectors cannot be addressed.
-        if (numFatSectors > 109)
+        if (numFatSectors > CfbConstants.HeaderDifatCount)
         {
             throw new NotSupportedException(
-                $"McdfSerializer only supports files small enough to need no more than {109} FAT sectors (needed {numFatSectors}). "
+                $"McdfSerializer only supports files small enough to need no more than {CfbConstants.HeaderDifatCount} FAT sectors (needed {numFatSectors}). "
                 + "This writer is for test fixtures only.");
         }
 
@@ -86,7 +86,7 @@ internal sealed class McdfSerializer
         {
             fatSectorIndices[fatIndex] = (uint)sectorData.Count;
             // FAT sectors are marked as FAT-owned in the FAT itself, not chained to each other.
-            fatLinks.Add(unchecked((uint)-3)); // FATSECT
+            fatLinks.Add(CfbConstants.FatSect);
             sectorData.Add(new byte[SectorSize]);
         }
 
@@ -159,7 +159,7 @@ internal sealed class McdfSerializer
     /// </summary>
     private uint BuildSiblingBst(List<(string Name, uint EntryId)> children)
     {
-        const uint noSibling = unchecked((uint)-1);
+        const uint noSibling = CfbConstants.NoStream;
 
         // Sort order is shorter name first, then case-insensitive ordinal, e.g. "Zz" sorts before
         // "Abc".
@@ -192,7 +192,7 @@ internal sealed class McdfSerializer
     /// </summary>
     private uint AllocateChain(byte[] data)
     {
-        const uint endOfChain = unchecked((uint)-2);
+        const uint endOfChain = CfbConstants.EndOfChain;
         if (data.Length == 0)
         {
             return endOfChain;
@@ -220,7 +220,7 @@ internal sealed class McdfSerializer
     /// </summary>
     private uint AllocateMiniChain(byte[] data)
     {
-        const uint endOfChain = unchecked((uint)-2);
+        const uint endOfChain = CfbConstants.EndOfChain;
         if (data.Length == 0)
         {
             return endOfChain;
@@ -289,22 +289,22 @@ internal sealed class McdfSerializer
 
     private byte[] SerializeDirectoryEntries()
     {
-        const int entriesPerSector = SectorSize / 128;
-        const uint noStream = unchecked((uint)-1);
+        const int entriesPerSector = SectorSize / CfbConstants.DirectoryEntrySize;
+        const uint noStream = CfbConstants.NoStream;
         int sectorCount = (entries.Count + entriesPerSector - 1) / entriesPerSector;
         int totalEntries = sectorCount * entriesPerSector;
-        byte[] bytes = new byte[totalEntries * 128];
+        byte[] bytes = new byte[totalEntries * CfbConstants.DirectoryEntrySize];
 
         for (int index = 0; index < entries.Count; index++)
         {
-            WriteDirectoryEntry(bytes, index * 128, entries[index]);
+            WriteDirectoryEntry(bytes, index * CfbConstants.DirectoryEntrySize, entries[index]);
         }
 
         // Unused slots in the last directory sector get no-stream in all three link fields so they
         // are not read as links to entry 0.
         for (int index = entries.Count; index < totalEntries; index++)
         {
-            int offset = index * 128;
+            int offset = index * CfbConstants.DirectoryEntrySize;
             BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 68), noStream); // left sibling
             BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 72), noStream); // right sibling
             BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 76), noStream); // child
@@ -351,8 +351,8 @@ internal sealed class McdfSerializer
         int numMiniFatSectors,
         uint[] fatSectorIndices)
     {
-        const uint endOfChain = unchecked((uint)-2);
-        const uint freeSect = unchecked((uint)-1);
+        const uint endOfChain = CfbConstants.EndOfChain;
+        const uint freeSect = CfbConstants.FreeSect;
         const ushort minorVersion = 0x3E;
         const ushort majorVersion = 4;
         const ushort byteOrder = 0xFFFE;
@@ -376,7 +376,7 @@ internal sealed class McdfSerializer
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x48), 0); // numDifat
 
         // DIFAT slots past the FAT sector count are filled with free markers.
-        for (int difatIndex = 0; difatIndex < 109; difatIndex++)
+        for (int difatIndex = 0; difatIndex < CfbConstants.HeaderDifatCount; difatIndex++)
         {
             uint fatSectorIndex = difatIndex < fatSectorIndices.Length ? fatSectorIndices[difatIndex] : freeSect;
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x4C + (difatIndex * 4)), fatSectorIndex);
