@@ -32,11 +32,11 @@ public class GridStateCoordinator : IChangeCoordinator
         {
             var regions = Services.RoomSchedule.GetAllRooms(data).ToList();
             regions.AddRange(change.GetAdded().OfType<Region>().ToList());
-            var l = new List<ICalcArea>();
-            l.AddRange(change.GetAdded().OfType<CalcGrid>().ToList());
-            l.AddRange(change.GetAdded().OfType<CalcPath>().ToList());
-            var calcengines = UpdateParentRegion([.. l], [.. regions]);
-            change.TrackAdded([.. calcengines.Cast<IEntity>()]);
+            var addedAreas = new List<ICalcArea>();
+            addedAreas.AddRange(change.GetAdded().OfType<CalcGrid>().ToList());
+            addedAreas.AddRange(change.GetAdded().OfType<CalcPath>().ToList());
+            var affectedAreas = UpdateParentRegion([.. addedAreas], [.. regions]);
+            change.TrackAdded([.. affectedAreas.Cast<IEntity>()]);
         }
 
         if (!HasChange(change))
