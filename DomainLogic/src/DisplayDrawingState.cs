@@ -764,7 +764,7 @@ public class DisplayDrawingState
         await Task.Run(() =>
         {
             //potentially modified entities
-            var blockInserts = projectData.GetDrawingEntityType<Mesh>(DrawingId);
+            var meshes = projectData.GetDrawingEntityType<Mesh>(DrawingId);
 
             var renderLines = projectData.GetDrawingEntityType<RevitPolyline3>(DrawingId);
 
@@ -776,7 +776,7 @@ public class DisplayDrawingState
 
             List<BaseDrawingEntity> drawingEntities = [];
 
-            drawingEntities.AddRange(blockInserts);
+            drawingEntities.AddRange(meshes);
             drawingEntities.AddRange(blockInst);
             drawingEntities.AddRange(renderLines);
             drawingEntities.AddRange(texts);
@@ -819,7 +819,7 @@ public class DisplayDrawingState
                             renderMeshIds[ent.Id] = block.RevitCategoryId;
                         }
                     }
-                    foreach (var mesh in blockInserts)
+                    foreach (var mesh in meshes)
                     {
                         renderMeshIds[mesh.Id] = mesh.RevitCategoryId;
                     }
