@@ -245,9 +245,9 @@ namespace DomainLogic.DesignCommands
         /// </summary>
         public override void ApplyParameters(Dictionary<string, object> parameters)
         {
-            if (parameters != null && parameters.TryGetValue("basepoint", out object value) && value is XYZ p1)
+            if (parameters != null && parameters.TryGetValue("basepoint", out object value) && value is XYZ basePoint)
             {
-                pt1 = p1;
+                pt1 = basePoint;
             }
         }
 

@@ -165,17 +165,17 @@ namespace DomainLogic.DesignCommands
                 gridOrientation = newProps.GridOrientation;
                 gridHeight = newProps.GridHeight;
             }
-            else if (DefaultProperties is PlaceLuminaireProps props2)
+            else if (DefaultProperties is PlaceLuminaireProps props)
             {
-                mountingHeightOffset.Z = props2.MountingHeight;
-                orientation = props2.Orientation;
-                tilt = props2.Tilt;
-                roll = props2.Roll;
-                gridSpacing = props2.GridSpacing;
-                gridOrientation = props2.GridOrientation;
-                gridHeight = props2.GridHeight;
+                mountingHeightOffset.Z = props.MountingHeight;
+                orientation = props.Orientation;
+                tilt = props.Tilt;
+                roll = props.Roll;
+                gridSpacing = props.GridSpacing;
+                gridOrientation = props.GridOrientation;
+                gridHeight = props.GridHeight;
 
-                if (props2.MountingHeight > 0)
+                if (props.MountingHeight > 0)
                 {
                     isPlacedAboveFloor = true;
                 }
@@ -399,13 +399,13 @@ namespace DomainLogic.DesignCommands
                 orientation = newProps.Orientation;
                 gridOrientation = newProps.GridOrientation;
             }
-            else if (DefaultProperties is PlaceLuminaireProps props2)
+            else if (DefaultProperties is PlaceLuminaireProps props)
             {
-                mountingHeightOffset.Z = props2.MountingHeight;
-                orientation = props2.Orientation;
-                tilt = props2.Tilt;
-                roll = props2.Roll;
-                gridOrientation = props2.GridOrientation;
+                mountingHeightOffset.Z = props.MountingHeight;
+                orientation = props.Orientation;
+                tilt = props.Tilt;
+                roll = props.Roll;
+                gridOrientation = props.GridOrientation;
             }
             if (point.PointType == PickPointType.CEILINGGRID)
             {

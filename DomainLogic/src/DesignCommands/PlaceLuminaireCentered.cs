@@ -109,12 +109,12 @@ namespace DomainLogic.DesignCommands
             double tilt = 0;
             double roll = 0;
 
-            if (DefaultProperties is PlaceOnCenterProps props2)
+            if (DefaultProperties is PlaceOnCenterProps props)
             {
-                mountingHeightOffset.Z = props2.MountingHeight;
-                orientation = props2.Orientation;
-                tilt = props2.Tilt;
-                roll = props2.Roll;
+                mountingHeightOffset.Z = props.MountingHeight;
+                orientation = props.Orientation;
+                tilt = props.Tilt;
+                roll = props.Roll;
             }
 
             if (definition is not null && definition.Symbol is not null)
@@ -166,12 +166,12 @@ namespace DomainLogic.DesignCommands
                 // marker is still shown either way.
                 if (Polyline3.ValidVerticies(verts))
                 {
-                    if (DefaultProperties is PlaceOnCenterProps props2)
+                    if (DefaultProperties is PlaceOnCenterProps props)
                     {
-                        mountingHeightOffset.Z = props2.MountingHeight;
-                        orientation = props2.Orientation;
-                        tilt = props2.Tilt;
-                        roll = props2.Roll;
+                        mountingHeightOffset.Z = props.MountingHeight;
+                        orientation = props.Orientation;
+                        tilt = props.Tilt;
+                        roll = props.Roll;
                     }
                     var l = new Polyline3([.. verts], drawingId)
                     {

@@ -116,14 +116,14 @@ public class SmartLayoutEngine : IArrangementStrategy
                 // dropped.
                 foreach (var inst in arrangement.GetInstances())
                 {
-                    if (inst is ProductInsert inst2)
+                    if (inst is ProductInsert productInsert)
                     {
                         instances.Add(new ArrangementInstance(
-                            inst2.Basepoint,
-                            inst2.Orientation,
-                            inst2.Tilt,
-                            inst2.Roll,
-                            inst2.ProductDefinitionId
+                            productInsert.Basepoint,
+                            productInsert.Orientation,
+                            productInsert.Tilt,
+                            productInsert.Roll,
+                            productInsert.ProductDefinitionId
                         ));
                     }
                 }
