@@ -75,8 +75,8 @@ public class SmartLayoutEngine : IArrangementStrategy
             var polylines = new List<Polyline3>();
             foreach (var x in resultLayout)
             {
-                if (x is Polyline3 p3)
-                    polylines.Add(p3);
+                if (x is Polyline3 polyline)
+                    polylines.Add(polyline);
             }
             // Boundary lines are replaced only when the layout contains some, otherwise the
             // previous ones stay.
