@@ -317,7 +317,6 @@ namespace Turbolift
 
                         foreach (IWarpCurve curve in loop.Curves)
                         {
-                            int val = (int)curve.Type;
                             writer.Write((int)curve.Type);
                             // A bound curve writes 1 and an unbound one writes 2. Endpoints follow
                             // only for bound curves, so an unbound line writes nothing after this
@@ -502,7 +501,6 @@ namespace Turbolift
 
                     foreach (IWarpCurve curve in loop.Curves)
                     {
-                        int val = (int)curve.Type;
                         writer.Write((int)curve.Type);
                         // A bound curve writes 1 and an unbound one writes 2. Endpoints follow
                         // only for bound curves.

@@ -146,8 +146,7 @@ namespace Turbolift.WarpClasses
         /// </summary>
         public static WarpRevitDocument? Deserialize(Stream stream)
         {
-            var warpRevitDocument = ProtoBuf.Serializer.Deserialize<WarpRevitDocument>(stream);
-            return warpRevitDocument;
+            return ProtoBuf.Serializer.Deserialize<WarpRevitDocument>(stream);
         }
         /// <summary>
         /// Symbol ids referenced by any instance that no element definition carries; result has no

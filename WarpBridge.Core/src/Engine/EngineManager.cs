@@ -47,8 +47,7 @@ namespace WarpBridge.Engine
         public MMFEngineStatus CurrentEngineStatus
         {
             get {
-                var engineStatus = _ipcMMF.ReadEngineStatus();
-                return engineStatus;
+                return _ipcMMF.ReadEngineStatus();
             }
         }
 
