@@ -50,7 +50,7 @@ public static class FromEngineBinary
                 var max = binaryReader.ReadSingle();
                 var avg = binaryReader.ReadSingle();
 
-                var pvds = calcGrid.CalcType.GetPointValueDescriptions();
+                var pointValueDescriptions = calcGrid.CalcType.GetPointValueDescriptions();
 
 				// The file must hold exactly as many points as the grid, or the reads that follow
 				// would be misaligned.
@@ -66,7 +66,7 @@ public static class FromEngineBinary
 	                for (var j = 0; j < calcGrid.ValueDescriptions.Count; j++)
 	                {
 		                var result = binaryReader.ReadSingle();
-		                calcGrid.CalcPoints[i].SetValue(pvds[j].Name, result);
+		                calcGrid.CalcPoints[i].SetValue(pointValueDescriptions[j].Name, result);
 	                }
                     
                     

@@ -25,10 +25,10 @@ internal class MaterialMap
         _visualToEngine = new Dictionary<Guid, long>();
 		_revitToVisual = new Dictionary<long, Guid>();
 
-		var dm =  WarpUtilities.DefaultMaterial;
+		var defaultMaterial =  WarpUtilities.DefaultMaterial;
 		// The default material's engine id is its own InternalID, or -1 when that is unset, so it
 		// is never renumbered here.
-		_visualToEngine.Add(dm.VisualId, dm.InternalID ?? -1);
+		_visualToEngine.Add(defaultMaterial.VisualId, defaultMaterial.InternalID ?? -1);
 
 		foreach (var mat in WarpMaterials)
 		{
@@ -55,9 +55,9 @@ internal class MaterialMap
 
 	public long GetEngineIdFromVisualId(Guid id)
 	{
-        if (_visualToEngine.TryGetValue(id, out var ret))
+        if (_visualToEngine.TryGetValue(id, out var engineId))
 		{
-			return ret;
+			return engineId;
 		}
 
 		// -1 marks an unknown visual id.
@@ -66,9 +66,9 @@ internal class MaterialMap
 
     public Guid GetVisualIdFromRevitId( long id)
 	{
-        if (_revitToVisual.TryGetValue(id, out var ret))
+        if (_revitToVisual.TryGetValue(id, out var visualId))
 		{
-			return ret;
+			return visualId;
 		}
 
 		// Guid.Empty marks an unknown design-model id.

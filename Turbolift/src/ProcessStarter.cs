@@ -21,7 +21,7 @@ namespace Turbolift
         {
             try
             {
-                string dir = "";
+                string exePath = "";
                 string debug = debugMode ? "1" : "0";
                 // When showConsole is not given, the console is shown exactly when debug mode is
                 // on.
@@ -46,21 +46,21 @@ namespace Turbolift
                                 // must already end in one.
                                 if (!val.EndsWith(".exe"))
                                     val = val + "WarpBridge.exe";
-                                dir = val;
+                                exePath = val;
                             }
                         }
                     }
                 }
-                // Off Windows, dir stays empty, File.Exists fails, and a ProcessStartException is
+                // Off Windows, exePath stays empty, File.Exists fails, and a ProcessStartException is
                 // thrown.
-                if (File.Exists(dir))
+                if (File.Exists(exePath))
                 {
                     // Arguments are passed by position: guid in quotes, debug flag, caller,
                     // interactive-auth flag, then the optional path options.
                     var processStartInfo = new ProcessStartInfo
                     {
                         Arguments = $"\"{guid}\" {debug} {caller} {(interactiveAuth ? "1" : "0")}{testDirArgument}{engineArgument}",
-                        FileName = dir,
+                        FileName = exePath,
                         UseShellExecute = false,
                         CreateNoWindow = !showWindow,
                     };
@@ -78,7 +78,7 @@ namespace Turbolift
                     return process;
                 }
                 else
-                    throw new ProcessStartException($"{dir} not found");
+                    throw new ProcessStartException($"{exePath} not found");
             }
             catch (Exception ex)
             {
@@ -99,7 +99,7 @@ namespace Turbolift
         {
             try
             {
-                string dir = "";
+                string exePath = "";
                 string regKey = debugMode ? Utilities.DataManagerRegKeyDebug : Utilities.DataManagerRegKey;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
@@ -112,7 +112,7 @@ namespace Turbolift
                             {
                                 if (!val.EndsWith(".exe"))
                                     val = val + "WarpViewerWPF.exe";
-                                dir = val;
+                                exePath = val;
                             }
                         }
                     }
@@ -130,19 +130,19 @@ namespace Turbolift
                 }
 
 
-                if (File.Exists(dir))
+                if (File.Exists(exePath))
                 {
-                    var ret = Process.Start(new ProcessStartInfo
+                    var process = Process.Start(new ProcessStartInfo
                     {
                         Arguments = args,
-                        FileName = dir,
+                        FileName = exePath,
                         UseShellExecute = false
                     });
 
-                    return ret;
+                    return process;
                 }
                 else
-                    throw new ProcessStartException($"{dir} not found");
+                    throw new ProcessStartException($"{exePath} not found");
             }
             catch (Exception ex)
             {
@@ -161,7 +161,7 @@ namespace Turbolift
         {
             try
             {
-                string dir = "";
+                string exePath = "";
 
                 string regKey = debugMode ? Utilities.DataManagerRegKeyDebug : Utilities.DataManagerRegKey;
 
@@ -176,7 +176,7 @@ namespace Turbolift
                             {
                                 if (!val.EndsWith(".exe"))
                                     val = val + "UIMain.exe";
-                                dir = val;
+                                exePath = val;
                             }
                         }
                     }
@@ -191,21 +191,21 @@ namespace Turbolift
                     args = $"\"{guid}\" 0";
                 }
 
-                if (File.Exists(dir))
+                if (File.Exists(exePath))
                 {
-                    var ret = Process.Start(new ProcessStartInfo
+                    var process = Process.Start(new ProcessStartInfo
                     {
                         Arguments = args,
-                        FileName = dir,
+                        FileName = exePath,
                         UseShellExecute = false,
                     });
                     // Lets callers subscribe to the designer's Exited event.
-                    ret.EnableRaisingEvents = true;
+                    process.EnableRaisingEvents = true;
 
-                    return ret;
+                    return process;
                 }
                 else
-                    throw new ProcessStartException($"{dir} not found");
+                    throw new ProcessStartException($"{exePath} not found");
             }
             catch (Exception ex)
             {

@@ -241,8 +241,8 @@ namespace Turbolift
         private static void WriteString(BinaryWriter writer, string value)
         {
             writer.Write(doubleQuote);
-            byte[] arr = Encoding.ASCII.GetBytes(value.Replace('"', '\''));
-            writer.Write(arr);
+            byte[] bytes = Encoding.ASCII.GetBytes(value.Replace('"', '\''));
+            writer.Write(bytes);
             writer.Write(doubleQuote);
         }
 

@@ -21,10 +21,10 @@ public static class Utilities
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            using var rk = Registry.LocalMachine.OpenSubKey(DataManagerRegKey);
-            if (rk != null)
+            using var key = Registry.LocalMachine.OpenSubKey(DataManagerRegKey);
+            if (key != null)
             {
-                var installerVersion = rk.GetValue("InstallerVersion") as string;
+                var installerVersion = key.GetValue("InstallerVersion") as string;
 
                 if (installerVersion != null)
                 {

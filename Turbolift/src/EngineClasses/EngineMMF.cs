@@ -355,9 +355,9 @@ namespace Turbolift.EngineClasses
                     try
                     {
                         using (var ms = new MemoryStream())
-                        using (var writer2 = new BinaryWriter(ms, Encoding.Default, true))
+                        using (var definitionWriter = new BinaryWriter(ms, Encoding.Default, true))
                         {
-                            var uuid = WriteLuminaireDefinition(writer2, luminaire);
+                            var uuid = WriteLuminaireDefinition(definitionWriter, luminaire);
                             // Keyed by GUID, so a duplicate definition overwrites the earlier
                             // buffer and is counted only once.
                             filteredData[uuid] = ms.ToArray();
@@ -456,12 +456,12 @@ namespace Turbolift.EngineClasses
 
 			// The intensities are copied in their stored order, so the array must be theta-major,
 			// with psi varying fastest.
-			int li = 0;
+			int intensityIndex = 0;
 			for (int i = 0; i < warpPhotometricData.ThetaAngles.Length; i++)
 			{
 				for (int j = 0; j < warpPhotometricData.PsiAngles.Length; j++)
 				{
-					writer.Write(warpPhotometricData.LuminousIntensityData[li++]);
+					writer.Write(warpPhotometricData.LuminousIntensityData[intensityIndex++]);
 				}
 			}
 		}

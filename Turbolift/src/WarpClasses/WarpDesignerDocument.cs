@@ -118,13 +118,13 @@ namespace Turbolift.WarpClasses
         /// </summary>
         public byte[] Serialize()
         {
-            byte[] d;
-            using (MemoryStream m = new())
+            byte[] bytes;
+            using (MemoryStream stream = new())
             {
-                Serializer.Serialize(m, this);
-                d = m.ToArray();
+                Serializer.Serialize(stream, this);
+                bytes = stream.ToArray();
             }
-            return d;
+            return bytes;
         }
         
         /// <summary>
@@ -134,12 +134,12 @@ namespace Turbolift.WarpClasses
         /// </summary>
         public static WarpDesignerDocument Deserialize(byte[] streambuffer)
         {
-            WarpDesignerDocument d;
-            using (MemoryStream m = new(streambuffer))
+            WarpDesignerDocument document;
+            using (MemoryStream stream = new(streambuffer))
             {
-                d = Serializer.Deserialize<WarpDesignerDocument>(m);
+                document = Serializer.Deserialize<WarpDesignerDocument>(stream);
             }
-            return d;
+            return document;
         }
         
     }
