@@ -405,14 +405,14 @@ namespace WarpBridge
         {
             try
             {
-                foreach (var pd in designerDoc.PhotometryDefinitions)
+                foreach (var photometryDefinition in designerDoc.PhotometryDefinitions)
                 {
-                    if (pd.IESFilepath != null)
+                    if (photometryDefinition.IESFilepath != null)
                     {
-                        if (_fileSystem?.FileExists(pd.IESFilepath) == true)
+                        if (_fileSystem?.FileExists(photometryDefinition.IESFilepath) == true)
                         {
                             //File was saved seperately in the visual working files directory
-                            var iesFileInfo = new System.IO.FileInfo(pd.IESFilepath);
+                            var iesFileInfo = new System.IO.FileInfo(photometryDefinition.IESFilepath);
                             string newFilename = System.IO.Path.Combine(newDirectory, iesFileInfo.Name);
                             // An existing file with the same name is left alone, so photometry
                             // with matching names from different folders keeps the first copy.

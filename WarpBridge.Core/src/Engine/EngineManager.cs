@@ -283,22 +283,22 @@ namespace WarpBridge.Engine
             }
 
             var rgb = new float[3];
-            var def = 0f;
-            var refl = def;
+            var defaultReflectance = 0f;
+            var reflectance = defaultReflectance;
             foreach (var mat in materials) {
                 // Each 0–255 channel is scaled to 0–1. For example, 128 becomes 128/255 ≈ 0.502.
                 rgb[0] = mat.Color.Red / 255f;
                 rgb[1] = mat.Color.Green / 255f;
                 rgb[2] = mat.Color.Blue / 255f;
                 try {
-                    WarpEngineUtilities.WarpEngineUtilities.ConvertRGBToReflectance(rgb, out refl);
-                    mat.CalculatedReflectance = refl;
+                    WarpEngineUtilities.WarpEngineUtilities.ConvertRGBToReflectance(rgb, out reflectance);
+                    mat.CalculatedReflectance = reflectance;
                 }
                 catch (Exception ex) {
-                    Log.Error(ex, $"[{Environment.CurrentManagedThreadId}] EngineManager: Error calculating material reflectance, setting to {def} (default) : {mat.VisualId}:{mat.Name}");
+                    Log.Error(ex, $"[{Environment.CurrentManagedThreadId}] EngineManager: Error calculating material reflectance, setting to {defaultReflectance} (default) : {mat.VisualId}:{mat.Name}");
                     // A material whose conversion throws gets reflectance 0. The loop carries on,
                     // so one bad color does not stop the rest.
-                    mat.CalculatedReflectance = def;
+                    mat.CalculatedReflectance = defaultReflectance;
                 }
             }
             return true;
