@@ -15,7 +15,7 @@ namespace Turbolift.WarpClasses
         /// <summary>
         /// Gets or sets the version of the warp operation.
         /// </summary>
-        [ProtoMember(1)] public string Version { get; private set; } = "3.1.0";
+        [ProtoMember(1)] public string Version { get; private set; } = CurrentVersion;
         
         /// <summary>
         /// Gets or sets the collection of photometry definitions.
@@ -108,8 +108,8 @@ namespace Turbolift.WarpClasses
         [ProtoMember(19)] public Guid ID { get; set; } = Guid.NewGuid();
 
         /// <summary>
-        /// This constant matches the initializer of Version. The two must be kept equal by hand,
-        /// since Version is not assigned from this constant.
+        /// Version starts as this constant unless protobuf overwrites it with the value read from
+        /// the stream.
         /// </summary>
         public const string CurrentVersion = "3.1.0";
         /// <summary>
