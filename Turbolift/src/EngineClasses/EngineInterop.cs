@@ -307,7 +307,7 @@ public static class EngineInterop
         var luminaireDefinitions = warpPhotometryDefinitions.ToDictionary(x => x.Guid, x => x);
         // Definitions are keyed by their Guid after the round trip through Uuid. A duplicate Guid
         // among the mapped definitions makes ToDictionary throw.
-        var idx = scenario.luminaireDefinitions.luminaireDefinitions.ToDictionary(x => MapUuid(x.Id), x => x);
+        var mappedDefinitions = scenario.luminaireDefinitions.luminaireDefinitions.ToDictionary(x => MapUuid(x.Id), x => x);
         var result = new LuminaireList();
         foreach (var warpLuminaireInstance in warpLuminaireInstances)
         {
@@ -329,7 +329,7 @@ public static class EngineInterop
                         // are skipped. This includes definitions that failed in
                         // MapLuminaireDefinitions, so no instance points at a definition the
                         // engine never received.
-                        if (idx.ContainsKey(warpPhotometryInstance.PhotometryGuid))
+                        if (mappedDefinitions.ContainsKey(warpPhotometryInstance.PhotometryGuid))
                             result.Luminaires.Add(MapLuminaire(warpLuminaireInstance, warpPhotometryInstance, sceneMultiplier ));
                     }
                 }
@@ -343,13 +343,13 @@ public static class EngineInterop
     static LuminaireList MapLuminaires_v1_0_2(CalculationScenario scenario, List<WarpLuminaireInstance> luminaireInstances)
     {
         // check for a match in the instances
-        var idx = scenario.luminaireDefinitions.luminaireDefinitions.ToDictionary(x => MapUuid(x.Id), x => x);
+        var mappedDefinitions = scenario.luminaireDefinitions.luminaireDefinitions.ToDictionary(x => MapUuid(x.Id), x => x);
         var result = new LuminaireList();
         foreach (var luminaireInstance in luminaireInstances)
         {
-            if (idx.ContainsKey(luminaireInstance.LuminaireDefinitionGuid))
+            if (mappedDefinitions.ContainsKey(luminaireInstance.LuminaireDefinitionGuid))
             {
-                var luminaireDefinition = idx[luminaireInstance.LuminaireDefinitionGuid];
+                var luminaireDefinition = mappedDefinitions[luminaireInstance.LuminaireDefinitionGuid];
                 // Older documents have no photometry instances. One is synthesized with an
                 // identity transform, so the luminaire transform is used unchanged.
                 var warpPhotometryInstance = new WarpPhotometryInstance
@@ -691,15 +691,15 @@ public static class EngineInterop
         var result = new SpatialElementList();
         foreach (var warpSpatialElement in warpSpatialElements)
         {
-            var temp = new SpatialElement
+            var spatialElement = new SpatialElement
             {
                 Id = warpSpatialElement.Id,
                 levelID = warpSpatialElement.RevitLevelId,
                 spatialElementType = MapSpatialElementType(warpSpatialElement.Type)
             };
-            foreach (var warpPlanarFace in warpSpatialElement.Faces) temp.Faces.Add(MapSpatialFace(warpPlanarFace));
-            temp.numFaces = temp.Faces.Count;
-            result.spatialElements.Add(temp);
+            foreach (var warpPlanarFace in warpSpatialElement.Faces) spatialElement.Faces.Add(MapSpatialFace(warpPlanarFace));
+            spatialElement.numFaces = spatialElement.Faces.Count;
+            result.spatialElements.Add(spatialElement);
         }
 
         result.numSpatialElements = result.spatialElements.Count;
