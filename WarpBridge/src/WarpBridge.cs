@@ -224,7 +224,7 @@ namespace WarpBridge
                 // ReadQueue from its own thread. Commands are marshalled through ReportProgress,
                 // so they are handled by the ProgressChanged handler rather than on this loop's
                 // thread.
-                while (!(pipe as IBasePipeConnection).CancelToken.IsCancellationRequested) {
+                while (!pipe.CancelToken.IsCancellationRequested) {
                     if (_isClosed)
                     {
                         Log.Warning($"[{Environment.CurrentManagedThreadId}] Bridge Read Pipe [{pipe.EndPoint}]: Bridge is closed, exiting ReadingWorker");
@@ -252,9 +252,9 @@ namespace WarpBridge
                     // Close is called outside ReadLock so the pipe's own close logic cannot
                     // contend with the lock held while dequeuing.
                     if (hadError) {
-                        (pipe as IBasePipeConnection).Close();
+                        pipe.Close();
                     }
-                    (pipe as IBasePipeConnection).CancelToken.WaitHandle.WaitOne(100);
+                    pipe.CancelToken.WaitHandle.WaitOne(100);
                 }
 
                 return;
@@ -278,7 +278,7 @@ namespace WarpBridge
                 return;
             }
             Log.Information($"[{Environment.CurrentManagedThreadId}] Bridge: Reading worker for pipe [{pipe.EndPoint}] exited; treating pipe as disconnected.");
-            (pipe as IBasePipeConnection).Close();
+            pipe.Close();
             CheckIfAllPipesAreClosed();
         }
 
@@ -908,9 +908,9 @@ namespace WarpBridge
                     EndSession().GetAwaiter().GetResult();
                     _engineManager?.Dispose();
                     _engineManager = null;
-                    ((IDisposable)_ipcMMF)?.Dispose();
+                    _ipcMMF?.Dispose();
                     _ipcMMF = null;
-                    ((IDisposable)_engineProcess)?.Dispose();
+                    _engineProcess?.Dispose();
                     _engineProcess = null;
                     _authClient?.Dispose();
                     _authClient = null;
