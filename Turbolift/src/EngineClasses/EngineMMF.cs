@@ -487,9 +487,9 @@ namespace Turbolift.EngineClasses
         {
             // Version parsing throws if the document's version string is not a valid version.
             var revitDocVersion = new Version(doc.Version);
-            var luaminerInstanceRestructureVersion = new Version("1.0.2");
+            var luminaireInstanceRestructureVersion = new Version("1.0.2");
 
-            if (revitDocVersion > luaminerInstanceRestructureVersion)
+            if (revitDocVersion > luminaireInstanceRestructureVersion)
             {
                 WriteLuminairesInScene(writer, luminaireDefs, doc);
             }
