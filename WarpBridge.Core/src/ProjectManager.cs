@@ -808,27 +808,27 @@ namespace WarpBridge
             var originalMaterials = revitDoc.Materials.ToDictionary(m => m.VisualId);
 
             // Handle reflectance values
-            foreach (var rMaterial in designerDoc.Materials)
+            foreach (var designerMaterial in designerDoc.Materials)
             {
                 // The matched object is the Revit document's own material. It is updated in place,
                 // keeping its identity and any fields not copied below.
-                if (originalMaterials.TryGetValue(rMaterial.VisualId, out var designerMaterial))
+                if (originalMaterials.TryGetValue(designerMaterial.VisualId, out var revitMaterial))
                 {
                     // Material exists in both - update the values
-                    if (designerMaterial != null)
+                    if (revitMaterial != null)
                     {
-                        designerMaterial.Reflectance = rMaterial.Reflectance;
-                        designerMaterial.CalculatedReflectance = rMaterial.CalculatedReflectance;
-                        designerMaterial.Transmittance = rMaterial.Transmittance;
-                        designerMaterial.IsImagePreserving = rMaterial.IsImagePreserving;
-                        designerMaterial.Name = rMaterial.Name;
-                        designerMaterial.Color = rMaterial.Color;
+                        revitMaterial.Reflectance = designerMaterial.Reflectance;
+                        revitMaterial.CalculatedReflectance = designerMaterial.CalculatedReflectance;
+                        revitMaterial.Transmittance = designerMaterial.Transmittance;
+                        revitMaterial.IsImagePreserving = designerMaterial.IsImagePreserving;
+                        revitMaterial.Name = designerMaterial.Name;
+                        revitMaterial.Color = designerMaterial.Color;
                     }
                 }
                 else
                 {
                     // Not present in the Revit document, add it
-                    revitDoc.Materials.Add(rMaterial);
+                    revitDoc.Materials.Add(designerMaterial);
                 }
             }
 
