@@ -28,7 +28,7 @@ internal class MaterialMap
 		var defaultMaterial =  WarpUtilities.DefaultMaterial;
 		// The default material's engine id is its own InternalID, or -1 when that is unset, so it
 		// is never renumbered here.
-		_visualToEngine.Add(defaultMaterial.VisualId, defaultMaterial.InternalID ?? -1);
+		_visualToEngine.Add(defaultMaterial.VisualId, defaultMaterial.InternalID ?? EngineHelpers.DefaultMaterialID);
 
 		foreach (var mat in WarpMaterials)
 		{
@@ -61,7 +61,7 @@ internal class MaterialMap
 		}
 
 		// -1 marks an unknown visual id.
-		return -1;
+		return EngineHelpers.DefaultMaterialID;
 	}
 
     public Guid GetVisualIdFromRevitId( long id)

@@ -143,7 +143,7 @@ public static class EngineInterop
                 var thisMap = new SurfaceMapEntry
                 {
                     surfaceID = kvp.Key,
-                    materialID = materials.FirstOrDefault(m => m.VisualId == kvp.Value)?.InternalID ?? -1
+                    materialID = materials.FirstOrDefault(m => m.VisualId == kvp.Value)?.InternalID ?? EngineHelpers.DefaultMaterialID
                 };
                 result.surfaceMaps.Add(thisMap);
             }
