@@ -42,7 +42,7 @@ namespace Turbolift
         #region WriteRevitInputFiles
 
         /*
-         * Write a geometry input file that has the required materials from all the elements - DONE SECOND
+         * Write a geometry input file that has the required materials from all the elements
          *      - Adjust the material IDs to be ASSIGNED
         */
         private static void WriteGeometryInputFile(WarpRevitDocument warpRevitDocument, string directory)
@@ -81,7 +81,7 @@ namespace Turbolift
         }
 
         /*
-         * Materials Input File: - DONE FIRST
+         * Materials Input File:
          * Save our own Material library that works off of our material ID schema (so we can sort by Building Category)
          * Save the default material (Concrete + 99)
          * The engine has a library of materials that correspond to those same IDs that you don't need to send
@@ -100,7 +100,7 @@ namespace Turbolift
         }
 
         /*
-         * Write a spatial element input file - DONE THIRD
+         * Write a spatial element input file
          * The plan is we just send the bounding box to the Engine and that can actually return an immutable room
          * object that has everything the engine needs to keep track of the room within the scene
          */
