@@ -34,7 +34,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       PropertyInfo = OverrideLogicToForceReadOnly(PropertyInfo);
       if (PropertyInfo != null && PropertyInfo.OriginalValue is XYZ xyz)
         fieldValue = xyz;
-      base.DataContext = (object) this;
+      base.DataContext = this;
     }
 
     /// <summary>
@@ -61,8 +61,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         }
         else
         {
-          XYZ xyz = fieldValue;
-          xvalue = new double?(ShowValue(xyz.X, UnitKind.Length));
+          xvalue = ShowValue(fieldValue.X, UnitKind.Length);
         }
         return xvalue;
       }
@@ -72,14 +71,9 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         // value.
         if (!value.HasValue)
           return;
-        ref XYZ local = ref fieldValue;
-        double? nullable = value;
-        double num = (double) nullable.Value;
-        UnitKind unitKind = UnitKind.Length;
-        double x = ReadValue(num, unitKind);
-        local.X = x;
+        fieldValue.X = ReadValue(value.Value, UnitKind.Length);
         // Only the changed component's index and new value are sent, not the whole XYZ.
-        StartInputTimer((object) new CoordEdit(0, fieldValue.X));
+        StartInputTimer(new CoordEdit(0, fieldValue.X));
         EndTimer();
       }
     }
@@ -95,8 +89,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         }
         else
         {
-          XYZ xyz = fieldValue;
-          yvalue = new double?(ShowValue(xyz.Y, UnitKind.Length));
+          yvalue = ShowValue(fieldValue.Y, UnitKind.Length);
         }
         return yvalue;
       }
@@ -104,13 +97,8 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       {
         if (!value.HasValue)
           return;
-        ref XYZ local = ref fieldValue;
-        double? nullable = value;
-        double num = (double) nullable.Value;
-        UnitKind unitKind = UnitKind.Length;
-        double y = ReadValue(num, unitKind);
-        local.Y = y;
-        StartInputTimer((object) new CoordEdit(1, fieldValue.Y));
+        fieldValue.Y = ReadValue(value.Value, UnitKind.Length);
+        StartInputTimer(new CoordEdit(1, fieldValue.Y));
         EndTimer();
       }
     }
@@ -126,8 +114,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         }
         else
         {
-          XYZ xyz = fieldValue;
-          zvalue = new double?(ShowValue(xyz.Z, UnitKind.Length));
+          zvalue = ShowValue(fieldValue.Z, UnitKind.Length);
         }
         return zvalue;
       }
@@ -135,13 +122,8 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       {
         if (!value.HasValue)
           return;
-        ref XYZ local = ref fieldValue;
-        double? nullable = value;
-        double num = (double) nullable.Value;
-        UnitKind unitKind = UnitKind.Length;
-        double z = ReadValue(num, unitKind);
-        local.Z = z;
-        StartInputTimer((object) new CoordEdit(2, fieldValue.Z));
+        fieldValue.Z = ReadValue(value.Value, UnitKind.Length);
+        StartInputTimer(new CoordEdit(2, fieldValue.Z));
         EndTimer();
       }
     }
@@ -190,8 +172,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
             // With no level found, the box shows absolute Z, and the setter writes the typed value
             // back as absolute Z.
             ShowMountingHeight = Visibility.Collapsed;
-            XYZ xyz = fieldValue;
-            aboveFloor = new double?(ShowValue(xyz.Z, UnitKind.Length));
+            aboveFloor = ShowValue(fieldValue.Z, UnitKind.Length);
           }
         }
         return aboveFloor;
@@ -202,27 +183,15 @@ namespace UIToolbars.PropertyPanels.PropertyViews
           return;
         if (ClosestLevel != null)
         {
-          ref XYZ local = ref fieldValue;
-          double num = ClosestLevel.Elevation;
-          double? nullable = value;
-          double sourceUnits = (double) nullable.Value;
-          UnitKind unitKind = UnitKind.Length;
-          double num1 = ReadValue(sourceUnits, unitKind);
           // The typed height is added to the level elevation. Example: elevation 3.0 and a typed
           // 1.5 store Z = 4.5.
-          double z = num + num1;
-          local.Z = z;
+          fieldValue.Z = ClosestLevel.Elevation + ReadValue(value.Value, UnitKind.Length);
         }
         else
         {
-          ref XYZ local = ref fieldValue;
-          double? nullable = value;
-          double num = (double) nullable.Value;
-          UnitKind unitKind = UnitKind.Length;
-          double z = ReadValue(num, unitKind);
-          local.Z = z;
+          fieldValue.Z = ReadValue(value.Value, UnitKind.Length);
         }
-        StartInputTimer((object) new CoordEdit(2, fieldValue.Z));
+        StartInputTimer(new CoordEdit(2, fieldValue.Z));
         EndTimer();
       }
     }
@@ -233,7 +202,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
     /// </summary>
     private bool HasMixedValuesOnComponent(int component)
     {
-      foreach (PropertyContainer propertyContainer in (IEnumerable<PropertyContainer>) PropertyInfo.GetPropertyContainers())
+      foreach (PropertyContainer propertyContainer in PropertyInfo.GetPropertyContainers())
       {
         if (propertyContainer.GetValue() is XYZ xyz)
         {

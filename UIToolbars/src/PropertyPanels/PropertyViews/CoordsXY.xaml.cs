@@ -29,7 +29,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         return;
       if (PropertyInfo.OriginalValue is XY xy)
         fieldValue = xy;
-      base.DataContext = (object) this;
+      base.DataContext = this;
     }
 
     public double? XValue
@@ -45,8 +45,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         }
         else
         {
-          XY xy = fieldValue;
-          xvalue = new double?(ShowValue(xy.X, UnitKind.Length));
+          xvalue = ShowValue(fieldValue.X, UnitKind.Length);
         }
         return xvalue;
       }
@@ -55,14 +54,9 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         // A cleared box is ignored, so the coordinate keeps its last value.
         if (!value.HasValue)
           return;
-        ref XY local = ref fieldValue;
-        double? nullable = value;
-        double num = (double) nullable.Value;
-        UnitKind unitKind = UnitKind.Length;
-        double x = ReadValue(num, unitKind);
-        local.X = x;
+        fieldValue.X = ReadValue(value.Value, UnitKind.Length);
         // This shares Coords.CoordEdit, using index 0 for X and 1 for Y.
-        StartInputTimer((object) new Coords.CoordEdit(0, fieldValue.X));
+        StartInputTimer(new Coords.CoordEdit(0, fieldValue.X));
         EndTimer();
       }
     }
@@ -78,8 +72,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         }
         else
         {
-          XY xy = fieldValue;
-          yvalue = new double?(ShowValue(xy.Y, UnitKind.Length));
+          yvalue = ShowValue(fieldValue.Y, UnitKind.Length);
         }
         return yvalue;
       }
@@ -87,13 +80,8 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       {
         if (!value.HasValue)
           return;
-        ref XY local = ref fieldValue;
-        double? nullable = value;
-        double num = (double) nullable.Value;
-        UnitKind unitKind = UnitKind.Length;
-        double y = ReadValue(num, unitKind);
-        local.Y = y;
-        StartInputTimer((object) new Coords.CoordEdit(1, fieldValue.Y));
+        fieldValue.Y = ReadValue(value.Value, UnitKind.Length);
+        StartInputTimer(new Coords.CoordEdit(1, fieldValue.Y));
         EndTimer();
       }
     }
@@ -103,13 +91,13 @@ namespace UIToolbars.PropertyPanels.PropertyViews
     /// </summary>
     private bool HasMixedValuesOnComponent(int component)
     {
-      foreach (PropertyContainer propertyContainer in (IEnumerable<PropertyContainer>) PropertyInfo.GetPropertyContainers())
+      foreach (PropertyContainer propertyContainer in PropertyInfo.GetPropertyContainers())
       {
-        if (propertyContainer.GetValue() is XY xyz)
+        if (propertyContainer.GetValue() is XY xy)
         {
-          if (component == 0 && Math.Abs(xyz.X - fieldValue.X) > 1E-05)
+          if (component == 0 && Math.Abs(xy.X - fieldValue.X) > 1E-05)
             return true;
-          if (component == 1 && Math.Abs(xyz.Y - fieldValue.Y) > 1E-05)
+          if (component == 1 && Math.Abs(xy.Y - fieldValue.Y) > 1E-05)
             return true;
         }
       }

@@ -24,14 +24,14 @@ namespace UIToolbars.PropertyPanels.PropertyViews
         return;
       // The value is kept only when OriginalValue is a double. Visibility of "Elevation from
       // Level" is taken from the first container's parent only.
-      if (PropertyInfo.OriginalValue is double num)
+      if (PropertyInfo.OriginalValue is double originalValue)
       {
         PropertyContainer propertyContainer = PropertyInfo.GetPropertyContainers().FirstOrDefault<PropertyContainer>();
         if (PropertyInfo.Name == "Elevation from Level" && propertyContainer?.Parent is IRevitHostInsert parent)
           Visible = parent.ElevationFromLevelVisible;
-        fieldValue = num;
+        fieldValue = originalValue;
       }
-      base.DataContext = (object) this;
+      base.DataContext = this;
     }
 
     public double? FieldValue
@@ -40,34 +40,22 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       {
         if (PropertyInfo != null && PropertyInfo.HasMixedValues() && !MixedValuesEdited)
           return new double?();
-        double num = fieldValue;
-        PropertyInfo? propertyInfo = PropertyInfo;
         // With no PropertyInfo the unit kind is None.
-        UnitKind unitKind = propertyInfo != null ? propertyInfo.UnitType : UnitKind.None;
-        return new double?(ShowValue(num, unitKind));
+        UnitKind unitKind = PropertyInfo != null ? PropertyInfo.UnitType : UnitKind.None;
+        return ShowValue(fieldValue, unitKind);
       }
       set
       {
         if (!value.HasValue)
           return;
-        double? nullable1 = value;
-        PropertyInfo? propertyInfo = PropertyInfo;
-        double? nullable2 = nullable1;
-        double num1 = (double) nullable2.Value;
-        UnitKind unitKind = propertyInfo != null ? propertyInfo.UnitType : UnitKind.None;
-        double sourceUnits = ReadValue(num1, unitKind);
-        double fieldValue = this.fieldValue;
+        UnitKind unitKind = PropertyInfo != null ? PropertyInfo.UnitType : UnitKind.None;
+        double sourceUnits = ReadValue(value.Value, unitKind);
         // A value nearly equal to the stored one is dropped, so retyping the same number starts no
         // input timer.
         if (FloatMath.NearlyEqual(sourceUnits, fieldValue))
           return;
-        double? nullable3 = value;
-        double num3 = (double) nullable3.Value;
-        PropertyInfo? propertyInfo1 = PropertyInfo;
-        UnitKind unitKind1 = propertyInfo1 != null ? propertyInfo1.UnitType : UnitKind.None;
-        double num4 = ReadValue(num3, unitKind1);
-        this.fieldValue = num4;
-        StartInputTimer((object) this.fieldValue);
+        fieldValue = ReadValue(value.Value, unitKind);
+        StartInputTimer(fieldValue);
         EndTimer();
       }
     }

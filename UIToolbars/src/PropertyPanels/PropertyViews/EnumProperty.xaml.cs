@@ -23,31 +23,31 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       base.SetPropertyInfo(PropertyInfo);
       if (PropertyInfo == null)
         return;
-      this.DataContext = (object) this;
+      this.DataContext = this;
       if (PropertyInfo.OriginalValue is Enum originalValue)
       {
         this.EnumType = originalValue.GetType();
-        List<Enum> list1 = new List<Enum>();
-        foreach (object obj in Enum.GetValues(PropertyInfo.OriginalValue.GetType()))
-          list1.Add((Enum) obj);
+        List<Enum> enumValues = new List<Enum>();
+        foreach (object enumValue in Enum.GetValues(PropertyInfo.OriginalValue.GetType()))
+          enumValues.Add((Enum) enumValue);
         List<EnumProperty.DisplayItem> displayItemList = new List<EnumProperty.DisplayItem>();
         // The mixed entry goes first and has a null Value, so selecting it is ignored by the
         // setter. It is also the initial selection.
         if (PropertyInfo.HasMixedValues())
         {
-          displayItemList.Add(new EnumProperty.DisplayItem(MixedValues, (object) null));
+          displayItemList.Add(new EnumProperty.DisplayItem(MixedValues, null));
           this.fieldValue = displayItemList[0];
         }
         // Items are sorted by description, falling back to the name. The current value is matched
         // by name to find its item.
-        foreach (Enum enumData in list1.OrderBy<Enum, string>((Func<Enum, string>) (x => x.GetDescription() ?? x.ToString())))
+        foreach (Enum enumData in enumValues.OrderBy(x => x.GetDescription() ?? x.ToString()))
         {
           string description = enumData.GetDescription();
-          displayItemList.Add(new EnumProperty.DisplayItem(description ?? enumData.ToString(), (object) enumData));
+          displayItemList.Add(new EnumProperty.DisplayItem(description ?? enumData.ToString(), enumData));
           if (PropertyInfo.OriginalValue.ToString() == enumData.ToString())
-            this.fieldValue = displayItemList.Last<EnumProperty.DisplayItem>();
+            this.fieldValue = displayItemList.Last();
         }
-        this.Items = new BindingList<EnumProperty.DisplayItem>((IList<EnumProperty.DisplayItem>) displayItemList);
+        this.Items = new BindingList<EnumProperty.DisplayItem>(displayItemList);
       }
     }
 

@@ -20,9 +20,9 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       if (PropertyInfo == null)
         return;
       // If OriginalValue is not a float, fieldValue stays null and the box shows empty.
-      if (PropertyInfo.OriginalValue is float num)
-        fieldValue = new float?(num);
-      base.DataContext = (object) this;
+      if (PropertyInfo.OriginalValue is float originalValue)
+        fieldValue = originalValue;
+      base.DataContext = this;
     }
 
     public double? FieldValue
@@ -31,10 +31,9 @@ namespace UIToolbars.PropertyPanels.PropertyViews
       {
         if (PropertyInfo != null && PropertyInfo.HasMixedValues() && !MixedValuesEdited)
           return new double?();
-        float? nullable = fieldValue;
         // Widening a float to double can show extra digits. Example: 0.1f displays as
         // 0.100000001490116.
-        return !nullable.HasValue ? new double?() : new double?((double) nullable.GetValueOrDefault());
+        return fieldValue;
       }
       set
       {
@@ -43,8 +42,8 @@ namespace UIToolbars.PropertyPanels.PropertyViews
           return;
         // The value is narrowed to float, which drops precision. No unit conversion is applied,
         // unlike DoubleProperty.
-        fieldValue = new float?((float) value.Value);
-        StartInputTimer((object) fieldValue);
+        fieldValue = (float) value.Value;
+        StartInputTimer(fieldValue);
         EndTimer();
       }
     }

@@ -28,12 +28,9 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                 return;
             }
 
-            double doubleValue;
-
             if (PropertyInfo.OriginalValue is float)
             {
-                doubleValue = (float)PropertyInfo.OriginalValue;
-                fieldValue = (float)doubleValue;
+                fieldValue = (float)PropertyInfo.OriginalValue;
             }
             DataContext = this;
         }

@@ -31,7 +31,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
             if (PropertyInfo.OriginalValue is int)
             {
                 intValue = (int)PropertyInfo.OriginalValue;
-                fieldValue = (int)intValue;
+                fieldValue = intValue;
             }
             DataContext = this;
         }
