@@ -145,15 +145,15 @@ namespace UITheme
         /// </summary>
         internal static bool DrawingGroupHasOnlyColors(DrawingGroup drawingGroup, Brush search1, Brush search2)
         {
-            string str1 = search1.ToString();
-            string str2 = search2.ToString();
+            string search1Text = search1.ToString();
+            string search2Text = search2.ToString();
             foreach (Drawing d in drawingGroup.Children)
             {
                 if (d is GeometryDrawing geom)
                 {
-                    if (geom.Brush is not null && geom.Brush.ToString() != str1 && geom.Brush.ToString() != str2)
+                    if (geom.Brush is not null && geom.Brush.ToString() != search1Text && geom.Brush.ToString() != search2Text)
                         return false;
-                    if (geom.Pen is not null && geom.Pen.Brush.ToString() != str1 && geom.Pen.Brush.ToString() != str2)
+                    if (geom.Pen is not null && geom.Pen.Brush.ToString() != search1Text && geom.Pen.Brush.ToString() != search2Text)
                         return false;
                 }
                 else if (d is DrawingGroup g)

@@ -259,7 +259,7 @@ internal class SceneViewModel : BindableNaviableBase
 
             // Both joins are left outer joins. A grid or path with no region, or in a region with
             // no level, is still listed, with a null room or floor name.
-            var grids2 = grids.Cast<ICalcArea>().Concat(pathGrids.Cast<ICalcArea>())
+            var gridRows = grids.Cast<ICalcArea>().Concat(pathGrids.Cast<ICalcArea>())
                 .GroupJoin(regions,
                     grid => grid.ParentRegionId,
                     room => room.Id,
@@ -283,7 +283,7 @@ internal class SceneViewModel : BindableNaviableBase
                         IsActive = displayedScene != null && displayedScene.IncludedCalcAreas.Contains(a.a.a.grid.Id)
                     });
 
-            Grids.AddRange(grids2);
+            Grids.AddRange(gridRows);
 
             foreach (var grid in Grids)
             {

@@ -74,17 +74,17 @@ namespace UIToolbars.ProductSearch.SearchPanel
 			// Ignores events for local folders and events not aimed at the panel, including the
 			// ones PanelItemSelected publishes itself.
 			if (!data.Panel || data.Local) return;
-			var temp = ConvertItems(data.Items);
-			await GetSeriesHintImages(temp);
+			var panelItems = ConvertItems(data.Items);
+			await GetSeriesHintImages(panelItems);
 			// A single catalogue hit skips the panel and goes straight to its page results.
-			if (temp.Count == 1)
+			if (panelItems.Count == 1)
 			{
-				await PanelItemSelected(temp.Values.First());
+				await PanelItemSelected(panelItems.Values.First());
 			}
 			else
 			{
 				regionManager.Regions["ProductRegion"].RequestNavigate(nameof(WebSearchPanel));
-				PanelData = [.. temp.Values];
+				PanelData = [.. panelItems.Values];
 			}
 		}
 
@@ -117,9 +117,9 @@ namespace UIToolbars.ProductSearch.SearchPanel
 		// Search More Button uses this
 		public async Task ShowResults(ProductSearchData data)
 		{
-			var temp = ConvertItems(data.Items);
-			await GetSeriesHintImages(temp);
-			PanelData = [.. temp.Values];
+			var panelItems = ConvertItems(data.Items);
+			await GetSeriesHintImages(panelItems);
+			PanelData = [.. panelItems.Values];
 		}
 
 		// List for left side panel display

@@ -28,9 +28,9 @@ public partial class ButtonProperty : BasePropertyView
         {
             return;
         }
-        if ( PropertyInfo.OriginalValue is DomainLogic.DesignCommands.Properties.ButtonProperty bValue )
+        if ( PropertyInfo.OriginalValue is DomainLogic.DesignCommands.Properties.ButtonProperty buttonValue )
         {
-            buttonProp = bValue;
+            buttonProp = buttonValue;
         }
         DataContext = this;
     }

@@ -28,13 +28,13 @@ public partial class CommandProperty : BasePropertyView
             return;
         }
 
-        if ( PropertyInfo.OriginalValue is DomainLogic.DesignCommands.Properties.CommandProperty bValue )
+        if ( PropertyInfo.OriginalValue is DomainLogic.DesignCommands.Properties.CommandProperty commandValue )
         {
-            buttonProp = bValue;
+            buttonProp = commandValue;
 
             // Without an icon key, the "Icon_design" resource is used. SetResourceReference
             // follows the resource if it is replaced later.
-            string iconKey = bValue.IconKey ?? "Icon_design";
+            string iconKey = commandValue.IconKey ?? "Icon_design";
 
             ActionButton.SetResourceReference( UITheme.Controls.ImageButton.ImageSourceProperty, iconKey );
         }

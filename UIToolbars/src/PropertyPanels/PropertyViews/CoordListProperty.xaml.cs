@@ -35,9 +35,9 @@ public partial class CoordListProperty : BasePropertyView
         {
             return;
         }
-        if ( PropertyInfo.OriginalValue is IList<DomainData.DrawingEntity.XYZ> bValue )
+        if ( PropertyInfo.OriginalValue is IList<DomainData.DrawingEntity.XYZ> points )
         {
-            fieldValue = bValue;
+            fieldValue = points;
         }
         DataContext = this;
     }
