@@ -638,8 +638,7 @@ public partial class App : PrismApplication
 
     private static string GetSettingsPath()
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Jalrotra Brands", @"Visual Lighting", @"3.0", "DesignerSettings.json");
-        return dir;
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Jalrotra Brands", @"Visual Lighting", @"3.0", "DesignerSettings.json");
     }
 
     private UserAppSettings LoadSettings()

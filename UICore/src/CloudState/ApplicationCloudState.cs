@@ -142,8 +142,7 @@ namespace UICore.CloudState
                     {
                         otherInfo = FormatOtherInfo(ex.Data);
                     }
-                    var results = await errorLogger.SendApplicationError(message, ex, source, otherInfo, sessionID);
-                    return results;
+                    return await errorLogger.SendApplicationError(message, ex, source, otherInfo, sessionID);
                 }
             }
             catch { }
