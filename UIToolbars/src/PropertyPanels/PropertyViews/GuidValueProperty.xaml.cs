@@ -51,7 +51,6 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                     fieldValue = itemsList[0];
                 }
 
-                int index = 0;
                 foreach (var item in Entities.OrderBy(x => x.ToString()))
                 {
                     itemsList.Add(new DisplayItem(item.ToString() ?? "", item.Id));
@@ -61,7 +60,6 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                     {
                         fieldValue = itemsList.Last();
                     }
-                    index++;
                 }
                 Items = new BindingList<DisplayItem>(itemsList);
             }

@@ -56,7 +56,6 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                     fieldValue = itemsList[0];
                 }
 
-                int index = 0;
                 // Products carrying the RevitLuminaire property are left out of the list, which is
                 // ordered by Label.
                 foreach (var item in Luminaires.Where(x => !x.HasProperty<DomainData.Entity.Products.Luminaire.RevitLuminaire>()).OrderBy(x => x.Label))
@@ -66,7 +65,6 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                     {
                         fieldValue = itemsList.Last();
                     }
-                    index++;
                 }
                 // If the current product was left out by that filter, it is appended last so the
                 // combo can still show it.

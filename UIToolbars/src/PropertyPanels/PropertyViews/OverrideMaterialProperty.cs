@@ -36,14 +36,14 @@ namespace UIToolbars.PropertyPanels.PropertyViews
             // The list is built only for Guid values; any other value leaves Items as it was.
             if (PropertyInfo.OriginalValue is Guid value)
             {
-                List<DisplayItem> properties = new List<DisplayItem>();
+                List<DisplayItem> itemsList = new List<DisplayItem>();
                 if (PropertyInfo.HasMixedValues())
                 {
                     // The mixed placeholder has a null Value and sits at index 0. SelectedValue
                     // returns it while values are mixed, and its setter ignores it, so picking it
                     // never writes.
-                    properties.Add(new DisplayItem(MixedValues, null));
-                    fieldValue = properties[0];
+                    itemsList.Add(new DisplayItem(MixedValues, null));
+                    fieldValue = itemsList[0];
                 }
                 else if(value == Guid.Empty)
                 {
@@ -86,7 +86,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
 
                 // "None" is added after any mixed placeholder, so that placeholder stays at index
                 // 0. Choosing "None" writes Guid.Empty.
-                properties.Add(new DisplayItem("None", Guid.Empty));
+                itemsList.Add(new DisplayItem("None", Guid.Empty));
                 foreach (var entity in Entities)
                 {
                     // Only a Mesh source with SwapLogic is filtered. Each candidate is checked
@@ -102,15 +102,15 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                             continue;
                     }
 
-                    properties.Add(new DisplayItem(entity.ToString() ?? "", entity.Id));
+                    itemsList.Add(new DisplayItem(entity.ToString() ?? "", entity.Id));
                     // Matches on the string form of the Guid.
                     if(PropertyInfo.OriginalValue.ToString() == entity.Id.ToString())
                     {
-                        fieldValue = properties.Last();
+                        fieldValue = itemsList.Last();
                     }
                 }
 
-                Items = new BindingList<DisplayItem>(properties);
+                Items = new BindingList<DisplayItem>(itemsList);
             }
         }
 

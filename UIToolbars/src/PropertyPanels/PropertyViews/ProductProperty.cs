@@ -34,27 +34,27 @@ namespace UIToolbars.PropertyPanels.PropertyViews
             // unchanged.
             if (PropertyInfo.OriginalValue is BaseProductDefinition value)
             {
-                List<DisplayItem> properties = new List<DisplayItem>();
+                List<DisplayItem> itemsList = new List<DisplayItem>();
                 if (PropertyInfo.HasMixedValues())
                 {
                     // A null product keeps the "..." defaults and a null Value. It shows as a
                     // placeholder and the setter ignores it.
-                    properties.Add(new DisplayItem(null));
-                    fieldValue = properties[0];
+                    itemsList.Add(new DisplayItem(null));
+                    fieldValue = itemsList[0];
                 }
 
                 // Products are listed by Label. The match is by Id, so a different instance of the
                 // same product is still selected.
                 foreach (var entity in Luminaires.OrderBy(x => x.Label))
                 {
-                    properties.Add(new DisplayItem(entity));
+                    itemsList.Add(new DisplayItem(entity));
                     if(PropertyInfo.OriginalValue is BaseProductDefinition p && p.Id == entity.Id)
                     {
-                        fieldValue = properties.Last();
+                        fieldValue = itemsList.Last();
                     }
                 }
 
-                Items = new BindingList<DisplayItem>(properties);
+                Items = new BindingList<DisplayItem>(itemsList);
             }
 
             DataContext = this;

@@ -50,13 +50,13 @@ namespace UIToolbars.PropertyPanels.PropertyViews
 
             if (PropertyInfo.OriginalValue is Guid value)
             {
-                List<DisplayItem> properties = new List<DisplayItem>();
+                List<DisplayItem> itemsList = new List<DisplayItem>();
                 // The mixed placeholder has a null Value and stays at index 0, where the
                 // SelectedValue getter expects it.
                 if (PropertyInfo.HasMixedValues())
                 {
-                    properties.Add(new DisplayItem(MixedValues, null));
-                    fieldValue = properties[0];
+                    itemsList.Add(new DisplayItem(MixedValues, null));
+                    fieldValue = itemsList[0];
                 }
                 else
                 {
@@ -89,14 +89,14 @@ namespace UIToolbars.PropertyPanels.PropertyViews
                 // can be swapped but not cleared from this list.
                 foreach (var entity in Entities.OrderBy(x=>x.ToString()))
                 {
-                    properties.Add(new DisplayItem(entity.ToString() ?? "", entity.Id));
+                    itemsList.Add(new DisplayItem(entity.ToString() ?? "", entity.Id));
                     // Matches on the string form of the Guid.
                     if (PropertyInfo.OriginalValue.ToString() == entity.Id.ToString())
                     {
-                        fieldValue = properties.Last();
+                        fieldValue = itemsList.Last();
                     }
                 }                
-                Items = new BindingList<DisplayItem>(properties);
+                Items = new BindingList<DisplayItem>(itemsList);
                 DataContext = null;
                 DataContext = this;
             }
