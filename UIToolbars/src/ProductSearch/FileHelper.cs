@@ -40,8 +40,8 @@ public static class FileHelper
         // On Windows, "AB/12:X" becomes "AB12X.ies". Names that differ only in removed characters
         // share one file, and the later write replaces the earlier one. A catalog made only of
         // invalid characters gives ".ies".
-        var newf = new string(catalog.Where(c => !invalidChars.Contains(c)).ToArray());
-        var filePath = Path.Combine(_tempDir, newf + ".ies");
+        var fileName = new string(catalog.Where(c => !invalidChars.Contains(c)).ToArray());
+        var filePath = Path.Combine(_tempDir, fileName + ".ies");
         // Write the file
         await File.WriteAllBytesAsync(filePath, fileData);
         return filePath;
