@@ -74,9 +74,9 @@ public class PropertyContainer
             }
             else if (propDesc.PropertyType == typeof(DomainData.DrawingEntity.XYZ)
                 && value is NormalProperty.FlipNormal flipNormal
-                && Parent is PlanerPolygon plan)
+                && Parent is PlanerPolygon polygon)
             {
-                plan.FlipNormal();
+                polygon.FlipNormal();
             }
             else if (propDesc.PropertyType == typeof(DomainData.DrawingEntity.XYZ)
                 && value is NormalProperty.FlipNormal flipGrid
@@ -86,21 +86,21 @@ public class PropertyContainer
             }
             else if (propDesc.PropertyType == typeof(Guid) && value is DomainData.Entity.RevitProperties.Level level)
             {
-                if (Parent is ProductInsert p0)
+                if (Parent is ProductInsert insert)
                 {
-                    p0.LevelGuid = level.Id;
+                    insert.LevelGuid = level.Id;
                 }
-                else if (Parent is ArrangmentRectangularByQuantity p1)
+                else if (Parent is ArrangmentRectangularByQuantity byQuantity)
                 {
-                    p1.LevelGuid = level.Id;
+                    byQuantity.LevelGuid = level.Id;
                 }
-                else if (Parent is ArrangementRectangularBySpacing p2)
+                else if (Parent is ArrangementRectangularBySpacing bySpacing)
                 {
-                    p2.LevelGuid = level.Id;
+                    bySpacing.LevelGuid = level.Id;
                 }
-                else if (Parent is ArrangementLumenMethod p3)
+                else if (Parent is ArrangementLumenMethod lumenMethod)
                 {
-                    p3.LevelGuid = level.Id;
+                    lumenMethod.LevelGuid = level.Id;
                 }                
             }
             else
