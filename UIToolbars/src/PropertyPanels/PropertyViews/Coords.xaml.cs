@@ -165,7 +165,7 @@ namespace UIToolbars.PropertyPanels.PropertyViews
           if (ClosestLevel != null)
           {
             ShowMountingHeight = Visibility.Visible;
-            aboveFloor = new double?(ShowValue(fieldValue.Z - ClosestLevel.Elevation, UnitKind.Length));
+            aboveFloor = ShowValue(fieldValue.Z - ClosestLevel.Elevation, UnitKind.Length);
           }
           else
           {
