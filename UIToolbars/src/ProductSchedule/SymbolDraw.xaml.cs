@@ -17,7 +17,7 @@ namespace UIToolbars.ProductSchedule
         /// <summary>
         /// Drawing uses the canvas's actual size, so every resize redraws.
         /// </summary>
-        public SymbolDraw() { InitializeComponent(); this.SizeChanged += PolarPlot_SizeChanged; }
+        public SymbolDraw() { InitializeComponent(); this.SizeChanged += SymbolDraw_SizeChanged; }
 
         public BlockDefinition Data
         {
@@ -41,7 +41,7 @@ namespace UIToolbars.ProductSchedule
             }
         }
 
-        private void PolarPlot_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void SymbolDraw_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             UpdateSymbol();
         }
@@ -91,7 +91,7 @@ namespace UIToolbars.ProductSchedule
         {
             // Clearing first makes every redraw replace the earlier shapes. Each early return
             // below leaves the canvas empty.
-            PolarPlotCanvas.Children.Clear();
+            SymbolCanvas.Children.Clear();
             if (data == null || data.Symbol == null) return;
 
             // Only polygons and polylines are drawn, so a symbol with neither shows nothing.
@@ -99,8 +99,8 @@ namespace UIToolbars.ProductSchedule
             bool hasPolylines = data.Symbol.OfType<Polyline3>().Any();
             if (!hasPolygons && !hasPolylines) return;
 
-            double centerX = PolarPlotCanvas.ActualWidth / 2;
-            double centerY = PolarPlotCanvas.ActualHeight / 2;
+            double centerX = SymbolCanvas.ActualWidth / 2;
+            double centerY = SymbolCanvas.ActualHeight / 2;
             double radius = Math.Min(centerX, centerY);
             // The radius is zero until layout has given the canvas a size.
             if (radius <= 0) return;
@@ -189,7 +189,7 @@ namespace UIToolbars.ProductSchedule
                     polygon.Points.Add(p1);
                     polygon.Points.Add(p2);
 
-                    PolarPlotCanvas.Children.Add(polygon);
+                    SymbolCanvas.Children.Add(polygon);
                 }
             }
         }
@@ -213,7 +213,7 @@ namespace UIToolbars.ProductSchedule
                 {
                     polyline.Points.Add(ScalePoint(zp.Vertices[i], centerX, centerY, scale, symbolCenter));
                 }
-                PolarPlotCanvas.Children.Add(polyline);
+                SymbolCanvas.Children.Add(polyline);
             }
         }
 
@@ -232,7 +232,7 @@ namespace UIToolbars.ProductSchedule
                 {
                     polyline.Points.Add(ScalePoint(zp.Vertices[i], centerX, centerY, scale, symbolCenter));
                 }
-                PolarPlotCanvas.Children.Add(polyline);
+                SymbolCanvas.Children.Add(polyline);
             }
         }
 
@@ -272,7 +272,7 @@ namespace UIToolbars.ProductSchedule
                 Stroke = Brushes.Gray,
                 StrokeThickness = 1
             };
-            PolarPlotCanvas.Children.Add(dimensionLine);
+            SymbolCanvas.Children.Add(dimensionLine);
 
             double length = Math.Abs(maxX - minX);
             // The span is converted by Units.ShowValue as fractional inch and shown with at most
@@ -291,7 +291,7 @@ namespace UIToolbars.ProductSchedule
             double textY = yOffset - 6;
             Canvas.SetLeft(textBlock, textX);
             Canvas.SetTop(textBlock, textY);
-            PolarPlotCanvas.Children.Add(textBlock);
+            SymbolCanvas.Children.Add(textBlock);
         }
 
         private void DrawVerticalDimensionLine(BlockDefinition data, double centerX, double centerY, double scale, XYZ symbolCenter)
@@ -320,7 +320,7 @@ namespace UIToolbars.ProductSchedule
                 Stroke = Brushes.Gray,
                 StrokeThickness = 1
             };
-            PolarPlotCanvas.Children.Add(dimensionLine);
+            SymbolCanvas.Children.Add(dimensionLine);
 
             var text = Units.ShowValue(length, Units.UnitKind.FractionalInch).ToString("0.#");
             var textBlock = new TextBlock
@@ -334,7 +334,7 @@ namespace UIToolbars.ProductSchedule
             double textY = (y1 + y2) / 2 - 7;
             Canvas.SetLeft(textBlock, textX);
             Canvas.SetTop(textBlock, textY);
-            PolarPlotCanvas.Children.Add(textBlock);
+            SymbolCanvas.Children.Add(textBlock);
         }
 
         /// <summary>
