@@ -9,7 +9,7 @@ public sealed class WorkflowState
 {
     public bool IsGuidedWorkflowActive { get; set; }
 
-    /// <summary>The level and room names the guided Levels/Rooms scope selected (ProjectViewModel.5.2).</summary>
+    /// <summary>The level and room names the guided Levels/Rooms scope selected (ProjectViewModel.Options).</summary>
     public List<string> SelectedLevels { get; set; } = new();
 
     public List<string> SelectedRooms { get; set; } = new();

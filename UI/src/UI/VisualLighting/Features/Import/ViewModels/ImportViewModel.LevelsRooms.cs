@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 namespace UI.VisualLighting.Features.Import.ViewModels;
 
 /// <summary>
-/// The import panel's level/room tree as the project page's reset reads it (ProjectViewModel.13). The import of
+/// The import panel's level/room tree as the project page's reset reads it (ProjectViewModel.Reset). The import of
 /// this add-in brings a Visual® design, not levels or rooms, so the tree is empty and no scene item carries a
 /// level/room batch; the forgotten selection the page commits is kept here.
 /// </summary>

@@ -3,7 +3,7 @@ using Revit.Utilities.Revit;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The applied design area's facts that ProjectViewModel.12 stores with the working view.</summary>
+/// <summary>The applied design area's facts that ProjectViewModel.Persistence stores with the working view.</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>A design area was applied to the working view (a mode, rooms or levels).</summary>

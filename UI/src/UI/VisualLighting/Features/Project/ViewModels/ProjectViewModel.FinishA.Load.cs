@@ -14,7 +14,7 @@ using Warp.Import;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// What LoadAsync (ProjectViewModel.17) reads that no file declared: the scene restore sources, the displayed
+/// What LoadAsync (ProjectViewModel.Load) reads that no file declared: the scene restore sources, the displayed
 /// analysis zone of a view, the placement types of the active view, and the state of features the add-in does not
 /// write (serialized views, checkpoints, distribution versions, additional views): their reads find none.
 /// </summary>

@@ -9,7 +9,7 @@ using UI.VisualLighting.Features.Project.Views;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The scene selector popup's host and the view selector's refresh after a load (ProjectViewModel.20).</summary>
+/// <summary>The scene selector popup's host and the view selector's refresh after a load (ProjectViewModel.PageProperties).</summary>
 public sealed partial class ProjectViewModel
 {
     private readonly ScenePopupHost _popupHost = new();

@@ -13,7 +13,7 @@ using VisualRevitAddin.Core.Warp;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// Helpers of the luminaire schedule's host read (FixtureLoadState.LoadFixtures, ProjectViewModel.2.2)
+/// Helpers of the luminaire schedule's host read (FixtureLoadState.LoadFixtures, ProjectViewModel.FixtureLoad)
 /// that no file declared: phase, definition fallbacks, images, photometry, labels and scene names of a row.
 /// </summary>
 public sealed partial class ProjectViewModel

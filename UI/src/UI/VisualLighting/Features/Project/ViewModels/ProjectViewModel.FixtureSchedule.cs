@@ -105,7 +105,7 @@ public sealed partial class ProjectViewModel
     }
 
     // Joins: the items' events are wired to these names; the handlers are OnFixtureItemPropertyChanged and
-    // ToggleFixtureDemolishedAsync (ProjectViewModel.11), the commands' targets DemolishFixtureFamilyAsync /
+    // ToggleFixtureDemolishedAsync (ProjectViewModel.Demolition), the commands' targets DemolishFixtureFamilyAsync /
     // UndemolishFixtureFamilyAsync.
     private void OnFixtureItemVisibilityChanged(object sender, PropertyChangedEventArgs e) => OnFixtureItemPropertyChanged(sender, e);
 

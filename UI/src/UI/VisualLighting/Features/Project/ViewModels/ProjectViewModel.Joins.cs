@@ -13,7 +13,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 public sealed partial class ProjectViewModel
 {
     // The elevation options are [ObservableProperty] fields named floorOptions / ceilingOptions (5.2);
-    // ProjectViewModel.3.4 reads them as _floorOptions / _ceilingOptions.
+    // ProjectViewModel.UserViewSwitch reads them as _floorOptions / _ceilingOptions.
     private ObservableCollection<CeilingElevOption> _floorOptions => FloorOptions;
     private ObservableCollection<CeilingElevOption> _ceilingOptions => CeilingOptions;
 
@@ -22,7 +22,7 @@ public sealed partial class ProjectViewModel
 
     /// <summary>
     /// Join: the bounds updates fetch room floor/ceiling candidates under this name; the fetch is
-    /// LoadRoomElevationCandidatesAsync (ProjectViewModel.10), false when the result must be dropped.
+    /// LoadRoomElevationCandidatesAsync (ProjectViewModel.ViewBounds), false when the result must be dropped.
     /// </summary>
     private Task<bool> FetchCandidatesForRoomsAsync(List<ComposerRoomNode> rooms, Func<bool> canApply) =>
         LoadRoomElevationCandidatesAsync(rooms, canApply);

@@ -10,9 +10,9 @@ using View = Autodesk.Revit.DB.View;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The analysis display steps ProjectViewModel.17 runs (display-mode change, fast-path replay) that no
+/// The analysis display steps ProjectViewModel.Load runs (display-mode change, fast-path replay) that no
 /// file declared; they draw through the importer's calculation display and the view model's own
-/// analysis display (ProjectViewModel.8, ProjectViewModel.AnalysisDisplay).
+/// analysis display (ProjectViewModel.AnalysisSelection, ProjectViewModel.AnalysisDisplay).
 /// </summary>
 public sealed partial class ProjectViewModel
 {

@@ -7,7 +7,7 @@ using Autodesk.Revit.DB;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The host reads of the project shell's start that LoadAsync (ProjectViewModel.17) makes through
+/// The host reads of the project shell's start that LoadAsync (ProjectViewModel.Load) makes through
 /// <c>_bootstrap</c>: the active view and the check of a requested view. (The serialized-view, layout and
 /// workspace-override members LoadAsync also calls on it are not written.)
 /// </summary>

@@ -12,7 +12,7 @@ using UI.VisualLighting.Helpers;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// Names ProjectViewModel.17 uses for members other files declare under another name (joins), and the
+/// Names ProjectViewModel.Load uses for members other files declare under another name (joins), and the
 /// plain state it sets that no file declared.
 /// </summary>
 public sealed partial class ProjectViewModel
@@ -51,11 +51,11 @@ public sealed partial class ProjectViewModel
     /// <summary>Join: the fixture schedule load (ProjectViewModel.FixtureSchedule).</summary>
     private Task LoadFixtureDataAsync() => LoadLightingFixturesAsync(showScanWhenNoFixtures: false);
 
-    /// <summary>Join: the levels/rooms load (ProjectViewModel.8.2), skipped once the project load is stale.</summary>
+    /// <summary>Join: the levels/rooms load (ProjectViewModel.LevelsRoomsLoad), skipped once the project load is stale.</summary>
     private Task LoadLevelsAndRoomsAsync(int loadVersion) =>
         CancelIfStale(loadVersion) ? Task.CompletedTask : LoadLevelsRoomsDataAsync();
 
-    /// <summary>Join: dropping the previous view's fixture data is the fixture load state's reset (ProjectViewModel.4.2).</summary>
+    /// <summary>Join: dropping the previous view's fixture data is the fixture load state's reset (ProjectViewModel.LightingFixtures).</summary>
     private void ClearLightingFixtureViewData() => ResetLightingFixtureLoadState();
 
     /// <summary>Join: results are displayed while the results section shows and results are not hidden.</summary>
@@ -121,7 +121,7 @@ public sealed partial class ProjectViewModel
 
 public sealed partial class ProjectViewModel
 {
-    /// <summary>Join: restoring the dollhouse of a view is enabling it there (ProjectViewModel.10.2).</summary>
+    /// <summary>Join: restoring the dollhouse of a view is enabling it there (ProjectViewModel.ViewRestore).</summary>
     private Task ApplyDollhouseRestoreForViewAsync(long viewId) => EnableDollhouseForViewAsync(viewId);
 
     /// <summary>Join: the dollhouse toggle (ProjectViewModel.Sections).</summary>

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The load steps of LoadAsync (ProjectViewModel.17) that no file declared: the host-thread runner of a
+/// The load steps of LoadAsync (ProjectViewModel.Load) that no file declared: the host-thread runner of a
 /// load step, the scene operation's cancellation, and the small state the load keeps between its steps.
 /// </summary>
 public sealed partial class ProjectViewModel

@@ -10,7 +10,7 @@ using VisualRevitAddin.Core.Warp;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The scene list LoadAsync and ApplySceneSelectionAsync (ProjectViewModel.17) build: the Revit scene first,
+/// The scene list LoadAsync and ApplySceneSelectionAsync (ProjectViewModel.Load) build: the Revit scene first,
 /// then the document's VisualLighting scenes, each checked as the restored selection says.
 /// </summary>
 public sealed partial class ProjectViewModel
@@ -61,7 +61,7 @@ public sealed partial class ProjectViewModel
 
         public SceneSelectionSync(ProjectViewModel owner) => _owner = owner;
 
-        /// <summary>Join: the scene apply of the active view (ProjectViewModel.9), the analysis display redrawn with it.</summary>
+        /// <summary>Join: the scene apply of the active view (ProjectViewModel.ActiveViewFilters), the analysis display redrawn with it.</summary>
         public Task SyncSceneSelectionAsync() =>
             _owner.ApplySceneSelectionToViewAsync(RevitIdHelper.FromLong(_owner._viewService.ActiveViewId), restoreAnalysisDisplay: true);
     }

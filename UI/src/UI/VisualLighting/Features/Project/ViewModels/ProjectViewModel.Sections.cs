@@ -8,7 +8,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// <summary>
 /// Which section of the project page is shown, which sections the menu offers, and the section flags the
 /// page, the guided export and <see cref="Application.IProjectSectionContext" /> read. NotifySectionChanged
-/// (ProjectViewModel.2.5) raises them all when the section changes.
+/// (ProjectViewModel.GuidedScope) raises them all when the section changes.
 /// </summary>
 public sealed partial class ProjectViewModel
 {

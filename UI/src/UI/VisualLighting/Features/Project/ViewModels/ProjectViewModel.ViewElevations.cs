@@ -51,7 +51,7 @@ public sealed partial class ProjectViewModel
         return (floors, ceilings, hasFixtures, active ? view3D.GetSectionBox() : null, active);
     }
 
-    /// <summary>The same read, handed back through the caller's variables (ProjectViewModel.10.2).</summary>
+    /// <summary>The same read, handed back through the caller's variables (ProjectViewModel.ViewRestore).</summary>
     private static void ReadViewElevationContext(UIApplication app, long viewId, ref double[] floorElevs, ref double[] ceilElevs,
         ref bool hasFixtures, ref BoundingBoxXYZ liveSectionBox, ref bool liveSectionBoxActive)
     {

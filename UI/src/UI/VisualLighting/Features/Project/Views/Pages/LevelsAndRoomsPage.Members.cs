@@ -6,7 +6,7 @@ namespace UI.VisualLighting.Features.Project.Views.Pages;
 
 public sealed partial class LevelsAndRoomsPage
 {
-    /// <summary>Registered in the static constructor (LevelsAndRoomsPage.2).</summary>
+    /// <summary>Registered in the static constructor (LevelsAndRoomsPage.TreeCache).</summary>
     public static readonly DependencyProperty IsTreeCacheExpandedForDragProperty;
 
     /// <summary>Set by the right-button press on a row; the next context-menu opening reads and clears it.</summary>
