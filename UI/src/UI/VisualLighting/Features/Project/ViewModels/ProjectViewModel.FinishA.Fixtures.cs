@@ -5,7 +5,7 @@ using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>Fixture-scene categories (6.cs), the bounds writer's geometry source (10.cs), the isolation's view (8.cs).</summary>
+/// <summary>Fixture-scene categories (DocumentTracking.cs), the bounds writer's geometry source (ViewBounds.cs), the isolation's view (AnalysisSelection.cs).</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>Which element categories a fixture scene takes its elements from.</summary>
@@ -46,7 +46,7 @@ public sealed partial class ProjectViewModel
             uiDoc.ActiveView = working;
     }
 
-    /// <summary>Elevations of the view's section box (7.2): how far below the floor (mm) the box reaches; the
+    /// <summary>Elevations of the view's section box (SectionBoxEditing.cs): how far below the floor (mm) the box reaches; the
     /// add-in sets none, so the box starts at the floor.</summary>
     private static class ViewportElevationMetres
     {

@@ -3,7 +3,7 @@ using UI.VisualLighting.Services.ViewManagement;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The working-view provisioning and the guided section-box check (lifecycle.cs, 9.2).</summary>
+/// <summary>The working-view provisioning and the guided section-box check (lifecycle.cs, ViewSelectionRefresh.cs).</summary>
 public sealed partial class ProjectViewModel
 {
     private WorkingViewProvisioningService? _workingViewProvisioning;

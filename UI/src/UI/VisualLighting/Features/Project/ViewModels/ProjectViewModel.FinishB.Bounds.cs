@@ -13,7 +13,7 @@ using UI.VisualLighting.Services;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What the levels/rooms bounds update (3.4) reads: the bounds computation, section-box reads and writes,
+/// <summary>What the levels/rooms bounds update (UserViewSwitch.cs) reads: the bounds computation, section-box reads and writes,
 /// the isolated-elevation display and the room candidates query.</summary>
 public sealed partial class ProjectViewModel
 {

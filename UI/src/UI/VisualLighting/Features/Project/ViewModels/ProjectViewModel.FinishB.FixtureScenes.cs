@@ -7,7 +7,7 @@ using UI.VisualLighting.Services;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What the scene/dollhouse visibility of the fixtures (9.cs) reads.</summary>
+/// <summary>What the scene/dollhouse visibility of the fixtures (ActiveViewFilters.cs) reads.</summary>
 public sealed partial class ProjectViewModel
 {
     private readonly FixtureViewContentModeProvider _fixtureViewContentModeProvider = new();
@@ -16,7 +16,7 @@ public sealed partial class ProjectViewModel
 
     private FixtureSceneFilter _sceneService => _sceneServiceInstance ??= new FixtureSceneFilter(this);
 
-    /// <summary>The dollhouse's hidden fixtures as the text keys 9.cs compares.</summary>
+    /// <summary>The dollhouse's hidden fixtures as the text keys ActiveViewFilters.cs compares.</summary>
     private static string[] ToDollhouseUniqueIds(IReadOnlyList<ElementId> ids) => ids.Select(id => id.ToUniqueId()).ToArray();
 
     private static IReadOnlyList<ElementId> FromDollhouseUniqueIds(IEnumerable<string> uniqueIds) =>

@@ -12,7 +12,7 @@ using UI.VisualLighting.Services;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What the guided workflow commands (5.2) read: the level menu, the tree selection from the workflow
+/// <summary>What the guided workflow commands (Options.cs) read: the level menu, the tree selection from the workflow
 /// state, and the Project view contexts.</summary>
 public sealed partial class ProjectViewModel
 {

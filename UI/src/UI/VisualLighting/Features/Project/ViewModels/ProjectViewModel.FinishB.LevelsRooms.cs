@@ -9,7 +9,7 @@ using UI.VisualLighting.Services;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What the levels/rooms load (8.2) reads beside the fields other files declare.</summary>
+/// <summary>What the levels/rooms load (LevelsRoomsLoad.cs) reads beside the fields other files declare.</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>Scenes visible in the working view from the start (-1), by scene id; synced on each load.</summary>

@@ -17,7 +17,7 @@ using UI.VisualLighting.Services.Analysis;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What 9.2 reads: results progress, bound-change replay, reference levels, the load request, the review
+/// <summary>What ViewSelectionRefresh.cs reads: results progress, bound-change replay, reference levels, the load request, the review
 /// window and the applied design area.</summary>
 public sealed partial class ProjectViewModel
 {

@@ -11,7 +11,7 @@ using UI.VisualLighting.Services;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What the bounds reset and the fixture bounds classification (4.2) read.</summary>
+/// <summary>What the bounds reset and the fixture bounds classification (LightingFixtures.cs) read.</summary>
 public sealed partial class ProjectViewModel
 {
     private readonly ResetBoundsPreferences _displayPreferences = new();

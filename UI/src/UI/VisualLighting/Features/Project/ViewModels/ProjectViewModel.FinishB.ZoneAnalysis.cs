@@ -11,7 +11,7 @@ using UI.VisualLighting.Services.Analysis;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The zone-analysis state 6.2 reads (workbook inputs, document reset, external-event start). This add-in runs no
+/// The zone-analysis state Construction.cs reads (workbook inputs, document reset, external-event start). This add-in runs no
 /// zone calculation itself: the calculated spaces stay empty until one is read.
 /// </summary>
 public sealed partial class ProjectViewModel

@@ -6,7 +6,7 @@ using UI.VisualLighting.Features.Project.Models;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The calculation-results selection joined to the results coordinator (3.3).</summary>
+/// <summary>The calculation-results selection joined to the results coordinator (LevelsRoomsFilter.cs).</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>

@@ -8,7 +8,7 @@ using UI.VisualLighting.Features.Project.Models;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The guided bounds summary (<see cref="RefreshGuidedBoundsSummaryFromCurrentViewAsync" />, 2.3): the fixtures of
+/// The guided bounds summary (<see cref="RefreshGuidedBoundsSummaryFromCurrentViewAsync" />, GuidedSummary.cs): the fixtures of
 /// the active document classified against the current section box, published as the rows' in-bounds counts.
 /// </summary>
 public sealed partial class ProjectViewModel

@@ -9,7 +9,7 @@ using UI.VisualLighting.Services.Interfaces;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// The view model's one public constructor: 6.2's services (its constructor wires them) joined with what the other
+/// The view model's one public constructor: Construction.cs's services (its constructor wires them) joined with what the other
 /// partial files read and no constructor set — the host pump, appearance, project data cache, the child view models
 /// of the sections (made on first use where the files read them through a Lazy) and the results' state.
 /// </summary>

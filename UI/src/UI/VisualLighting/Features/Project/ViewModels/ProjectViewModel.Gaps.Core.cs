@@ -4,7 +4,7 @@ using UI.VisualLighting.Features.Export.Services;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>State flags and the working-view gate the core partial files (6.2, 4.2, 8) read and no file declared.</summary>
+/// <summary>State flags and the working-view gate the core partial files (Construction.cs, LightingFixtures.cs, AnalysisSelection.cs) read and no file declared.</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>Set while the fixture filter is changed programmatically, so the change is not written back to the view.</summary>

@@ -7,7 +7,7 @@ using UI.VisualLighting.Helpers;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The floor/ceiling dropdowns following the live section box (3.3, 2.3) and the page's dispatcher.</summary>
+/// <summary>The floor/ceiling dropdowns following the live section box (LevelsRoomsFilter.cs, GuidedSummary.cs) and the page's dispatcher.</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>The WPF dispatcher the page's view model posts its UI work to.</summary>

@@ -8,7 +8,7 @@ using Warp.Import;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The phase picked in the page's phase menu, applied to the session working view (20.cs, 10.cs).</summary>
+/// <summary>The phase picked in the page's phase menu, applied to the session working view (PageProperties.cs, ViewBounds.cs).</summary>
 public sealed partial class ProjectViewModel
 {
     private Task ApplySelectedPhaseAsync(PhaseItem phase) => ApplyPhaseAsync(phase);

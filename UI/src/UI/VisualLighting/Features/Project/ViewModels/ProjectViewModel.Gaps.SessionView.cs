@@ -7,7 +7,7 @@ using UI.VisualLighting.Services.ViewManagement;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The host side of restoring the session working view to its original state (10.2).</summary>
+/// <summary>The host side of restoring the session working view to its original state (ViewRestore.cs).</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>

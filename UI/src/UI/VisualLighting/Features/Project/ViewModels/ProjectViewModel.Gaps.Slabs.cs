@@ -4,7 +4,7 @@ using Revit.Utilities.Visual.ViewComposition;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>The slabs around the rooms whose floor/ceiling elevation candidates are loaded (10.cs).</summary>
+/// <summary>The slabs around the rooms whose floor/ceiling elevation candidates are loaded (ViewBounds.cs).</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>The floors, ceilings and roofs of the active document around <paramref name="region" />.</summary>

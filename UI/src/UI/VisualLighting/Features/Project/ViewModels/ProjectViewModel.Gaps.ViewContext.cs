@@ -3,7 +3,7 @@ using Revit.Utilities.Revit;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>Getting the working view ready for a guided scope (2.5's Full Project scope).</summary>
+/// <summary>Getting the working view ready for a guided scope (GuidedScope.cs's Full Project scope).</summary>
 public sealed partial class ProjectViewModel
 {
     /// <summary>

@@ -6,7 +6,7 @@ using Revit.Utilities.Revit;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>Host-side visibility operations of the page (13.cs: fixture isolation, dollhouse off).</summary>
+/// <summary>Host-side visibility operations of the page (Reset.cs: fixture isolation, dollhouse off).</summary>
 public sealed partial class ProjectViewModel
 {
     private ProjectVisibilityOperations? _visibilityService_;

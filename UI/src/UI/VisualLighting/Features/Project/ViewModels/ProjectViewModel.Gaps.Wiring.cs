@@ -12,16 +12,16 @@ using UI.VisualLighting.Services.Interfaces;
 
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
-/// <summary>What the constructor (6.2) wires: bounds events, command availability, host document tracking, the schedule report.</summary>
+/// <summary>What the constructor (Construction.cs) wires: bounds events, command availability, host document tracking, the schedule report.</summary>
 public sealed partial class ProjectViewModel
 {
-    /// <summary>The host application whose DocumentChanged event the fixture schedule tracks (6.cs).</summary>
+    /// <summary>The host application whose DocumentChanged event the fixture schedule tracks (DocumentTracking.cs).</summary>
     private static Autodesk.Revit.ApplicationServices.Application _revitEvents => Context.Application;
 
     /// <summary>Bumped whenever the fixture document tracking is dropped, so work of an older registration can tell.</summary>
     private int _lightingFixtureInstanceSyncGeneration;
 
-    /// <summary>The slabs and rooms the rooms' elevation candidates came from (10.cs tracks them); a change to one refreshes them.</summary>
+    /// <summary>The slabs and rooms the rooms' elevation candidates came from (ViewBounds.cs tracks them); a change to one refreshes them.</summary>
     private HashSet<long>? _lightingFixtureRoomCandidateSlabElementIds => Volatile.Read(ref _roomCandidateSlabElementIds);
 
     private HashSet<long>? _lightingFixtureTrackedRoomElementIds => Volatile.Read(ref _roomCandidateRoomElementIds);

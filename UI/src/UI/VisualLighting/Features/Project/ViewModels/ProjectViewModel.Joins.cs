@@ -12,7 +12,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 /// </summary>
 public sealed partial class ProjectViewModel
 {
-    // The elevation options are [ObservableProperty] fields named floorOptions / ceilingOptions (5.2);
+    // The elevation options are [ObservableProperty] fields named floorOptions / ceilingOptions (Options.cs);
     // ProjectViewModel.UserViewSwitch reads them as _floorOptions / _ceilingOptions.
     private ObservableCollection<CeilingElevOption> _floorOptions => FloorOptions;
     private ObservableCollection<CeilingElevOption> _ceilingOptions => CeilingOptions;
