@@ -244,7 +244,7 @@ public sealed partial class ProjectViewModel
                     var viewIdNonNull = viewId >= 0L ? viewId.FromLong() : null;
                     var view = (viewIdNonNull is not null
                         ? doc.GetElement(viewIdNonNull) as View
-                        : null) ?? doc.ActiveView as View;
+                        : null) ?? doc.ActiveView;
 
                     if (view is null ||
                         IsUnsupportedFixtureView(view) ||
@@ -315,7 +315,7 @@ public sealed partial class ProjectViewModel
             var viewIdNonNull = viewId;
             var view = (viewIdNonNull is not null
                 ? doc.GetElement(viewIdNonNull) as View
-                : null) ?? doc.ActiveView as View;
+                : null) ?? doc.ActiveView;
 
             if (view is null || IsUnsupportedFixtureView(view))
                 return;

@@ -818,7 +818,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
                     // current, so a newer change is not overwritten. Without one, the write is
                     // applied directly.
                     if (expectedSequence is { } sequence)
-                        ((ZoneState)item._zoneState).WriteIfCurrent(
+                        item._zoneState.WriteIfCurrent(
                             sequence,
                             writer => writer.Reset(
                                 target.SelectedGrid,
@@ -828,7 +828,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
                                 target.DiffMode,
                                 target.DiffPivotSlot));
                     else
-                        ((ZoneState)item._zoneState).Reset(
+                        item._zoneState.Reset(
                             target.SelectedGrid,
                             target.SortedGrids,
                             target.DesignGrid,

@@ -953,7 +953,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                         var targetViewId = _pendingViewId.Value;
                         var activeViewId = initial_view >= 0
                             ? initial_view
-                            : (long)(Context.ActiveView?.Id.GetRevitIdValue() ?? 0);
+                            : Context.ActiveView?.Id.GetRevitIdValue() ?? 0;
                         _logger.LogWarning(
                             ex2,
                             "[LoadAsync] Requested view {ViewId} was rejected by Revit ({Reason}); falling back to active view {ActiveViewId}.",

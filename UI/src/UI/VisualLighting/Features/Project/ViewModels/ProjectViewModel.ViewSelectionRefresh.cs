@@ -75,7 +75,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             }
             // The bounds apply is completed only after the fixture list has been updated.
             _boundsCoordinator.CompleteApply(valueDirty,
-                () => ((IAsyncRelayCommand)SetReferenceLevelsCommand).NotifyCanExecuteChanged());
+                () => SetReferenceLevelsCommand.NotifyCanExecuteChanged());
         }
         private void ApplyPendingChangesToUi()
         {
@@ -88,7 +88,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             // level height is left as shown.
             if (changes.Count == 0)
             {
-                ((IAsyncRelayCommand)this.SetReferenceLevelsCommand).NotifyCanExecuteChanged();
+                this.SetReferenceLevelsCommand.NotifyCanExecuteChanged();
                 return;
             }
             foreach (PendingBoundsChange change in changes)
@@ -121,7 +121,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             // The level height is refreshed once, after all changes are applied, not once per
             // change.
             this.DisplayReferencedLevelHeight();
-            ((IAsyncRelayCommand)this.SetReferenceLevelsCommand).NotifyCanExecuteChanged();
+            this.SetReferenceLevelsCommand.NotifyCanExecuteChanged();
         }
 
         #endregion

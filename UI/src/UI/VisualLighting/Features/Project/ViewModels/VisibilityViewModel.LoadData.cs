@@ -553,7 +553,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             // Every tree image's found flag is reset before the walk so marks from an earlier pass
             // do not persist.
             foreach (var item in _treeData)
-                (item.Image! as UI.VisualLighting.Helpers.SvgCheckerPaintDrawing)
+                item.Image
                     .LastFoundId = false;
 
             foreach (var cat in _allCategories)
@@ -606,7 +606,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
             // 3. Recurse through all locked! state to check their state
             bool isVisible = false;
             foreach (var item in _treeData)
-                (item.Image! as UI.VisualLighting.Helpers.SvgCheckerPaintDrawing).LastFoundId = false;
+                item.Image.LastFoundId = false;
 
             foreach (var cat in _allCategories)
             {
