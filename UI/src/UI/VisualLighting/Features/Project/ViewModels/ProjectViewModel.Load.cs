@@ -929,9 +929,9 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                     _loadCoordinator.Commit(loadVersion, loadToken);
                     return true;  // UI finalize complete
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    _loadCoordinator.AbortLoading(loadToken, ex2);
+                    _loadCoordinator.AbortLoading(loadToken, ex);
                     // Clear the cached metadata too — anything cached so far in this
                     // attempt was deserialized against a now-known-bad view and the
                     // next navigation could otherwise serve stale fixtures or
@@ -942,7 +942,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
 
                     // A rejected view would be requested again on the next reload; fall back
                     // to the active view so the shell still opens against the user's current view.
-                    var failureMessage = ex2.Message ?? string.Empty;
+                    var failureMessage = ex.Message ?? string.Empty;
                     // An invalid view is detected by matching the exception message text. Any
                     // message containing "invalid" counts.
                     var isInvalidViewError = failureMessage.IndexOf("View Not Valid", StringComparison.OrdinalIgnoreCase) >= 0
@@ -955,7 +955,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                             ? initial_view
                             : Context.ActiveView?.Id.GetRevitIdValue() ?? 0;
                         _logger.LogWarning(
-                            ex2,
+                            ex,
                             "[LoadAsync] Requested view {ViewId} was rejected by Revit ({Reason}); falling back to active view {ActiveViewId}.",
                             targetViewId, failureMessage, activeViewId);
 
@@ -978,7 +978,7 @@ public sealed partial class ProjectViewModel : ObservableObject, INotifyProperty
                     }
 
                     _loadCoordinator.CancelCurrent();
-                    HandleException(ex2);
+                    HandleException(ex);
                     NotifyFixtures(s =>
                     {
                         s.StopLightingFixtureLoadingTimer();
