@@ -279,9 +279,7 @@ public sealed partial class ProjectViewModel : ObservableObject, IFilterViewMode
                 View3D session3DView = _viewService.FindSessionWorkingView(document);
                 BoundsData boundsData = _viewService.ResolveBoundsData(document);
 
-                var (inBoundsData2, visualInBoundsData2) = RoomBoundsCoordinator.ComputeLightingFixtureViewBounds(document, session3DView, boundsData);
-                inBoundsData = inBoundsData2;
-                visualInBoundsData = visualInBoundsData2;
+                (inBoundsData, visualInBoundsData) = RoomBoundsCoordinator.ComputeLightingFixtureViewBounds(document, session3DView, boundsData);
             }
 
             if (shouldBuildAliasGroups)
