@@ -331,7 +331,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels
         }
 
         #region NEW IMPLEMENTATION
-        public async Task ToggleVisibility2(RevitCategoryDisplayItem item, bool target)
+        public async Task ToggleCategoryVisibility(RevitCategoryDisplayItem item, bool target)
         {
             var categoryId = item.CategoryId;
 

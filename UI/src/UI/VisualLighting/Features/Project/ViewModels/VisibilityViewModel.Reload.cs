@@ -167,9 +167,9 @@ public sealed partial class VisibilityViewModel : ObservableObject, IFilterViewM
         else if (_filterMode == CategoryFilterMode.Visual)
         {
             // Only the visual overrides are reloaded from the project document.
-            var override_ = await _complexityService.GetVisualCategoryOverridesAsync(ActiveSessionDesignerDocument);
-            HasVisualDesignerDocument = override_.HasDesignerDocument;
-            _visualOverrides = override_.Overrides;
+            var overrideResult = await _complexityService.GetVisualCategoryOverridesAsync(ActiveSessionDesignerDocument);
+            HasVisualDesignerDocument = overrideResult.HasDesignerDocument;
+            _visualOverrides = overrideResult.Overrides;
             var (toShow, toHide) = ResolvePresetCategories(CategoryFilterMode.Visual);
             await UIThread.GetDispatcher().InvokeAsync(() =>
             {
