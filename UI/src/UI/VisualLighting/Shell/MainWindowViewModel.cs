@@ -8,7 +8,7 @@ namespace UI.VisualLighting.Shell
     /// </summary>
     public sealed partial class MainWindowViewModel : ObservableObject
     {
-        // The members this file shared with MainWindowViewModel.2.cs are built from there.
+        // The members this file shared with MainWindowViewModel.Navigation.cs are built from there.
 
         /// <summary>
         /// Only AccentTextBrush is raised, because it is the only accent brush that depends on the
