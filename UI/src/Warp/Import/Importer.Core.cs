@@ -676,15 +676,15 @@ public static partial class Importer
         private Dictionary<string, SharedParameterElement> sharedParameters;
 
         /// <summary>The document's filters by name.</summary>
-        internal Dictionary<string, ParameterFilterElement> rsw() => filtersByName ??=
+        internal Dictionary<string, ParameterFilterElement> GetFiltersByName() => filtersByName ??=
             new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>()
                 .GroupBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The shared parameters a Visual luminaire filter tests.</summary>
-        internal Dictionary<string, SharedParameterElement> rta() => sharedParameters ??= SharedParametersByName(doc);
+        internal Dictionary<string, SharedParameterElement> GetSharedParametersByName() => sharedParameters ??= SharedParametersByName(doc);
 
         /// <summary>The shared parameters, also for Revit-geometry filters (which test the type).</summary>
-        internal Dictionary<string, SharedParameterElement> rtb() => rta();
+        internal Dictionary<string, SharedParameterElement> GetRevitGeometrySharedParameters() => GetSharedParametersByName();
     }
 
     private static Dictionary<string, SharedParameterElement> SharedParametersByName(Document doc) =>

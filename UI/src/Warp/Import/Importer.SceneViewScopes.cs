@@ -29,7 +29,7 @@ public static partial class Importer
                 ParameterFilterElement existing;
                 // Filters are cached by label; a null label is looked up as the empty string, so
                 // every unlabeled definition probes the same key.
-                if (rsw().TryGetValue(label ?? string.Empty, out existing))
+                if (GetFiltersByName().TryGetValue(label ?? string.Empty, out existing))
                 {
                     // A cached filter of the other kind (visual versus Revit geometry) is left
                     // unassigned rather than reused, so that definition ends up with no filter in
@@ -47,8 +47,8 @@ public static partial class Importer
                         // take the definition ID and type parameter, so one label can back either
                         // kind depending on the definition.
                         ParameterFilterElement filter = isRevitGeometry ? CreateRevitGeometryLuminaireFilterInTransaction(
-                            doc, label, definition.ID, typeParameterId, categoriesToFilter, rtb()) : CreateVisualLuminaireFilterInTransaction(
-                            doc, label, rta(), categoriesToFilter);
+                            doc, label, definition.ID, typeParameterId, categoriesToFilter, GetRevitGeometrySharedParameters()) : CreateVisualLuminaireFilterInTransaction(
+                            doc, label, GetSharedParametersByName(), categoriesToFilter);
                         if ((object)filter != null)
                         {
                             result[definitionId] = filter;
@@ -57,7 +57,7 @@ public static partial class Importer
                             // never found again by name.
                             if (!string.IsNullOrWhiteSpace(label))
                             {
-                                rsw()[label] = filter;
+                                GetFiltersByName()[label] = filter;
                                 AnalysisDisplayElementCache.Remember<ParameterFilterElement>(doc,
                                     ParameterFilterCacheKey(label), filter);
                             }
@@ -84,7 +84,7 @@ public static partial class Importer
             ParameterFilterElement filter;
             // A null filter name is looked up as the empty string; on a miss the out value is
             // null, which is what the caller receives.
-            filterScope.rsw().TryGetValue(filterName ?? string.Empty, out filter);
+            filterScope.GetFiltersByName().TryGetValue(filterName ?? string.Empty, out filter);
             return filter;
         }
 

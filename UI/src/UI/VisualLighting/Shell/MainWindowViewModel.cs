@@ -14,7 +14,7 @@ namespace UI.VisualLighting.Shell
         /// Only AccentTextBrush is raised, because it is the only accent brush that depends on the
         /// theme.
         /// </summary>
-        private void kak(Wpf.Ui.Appearance.ApplicationTheme theme, System.Windows.Media.Color accent) => OnPropertyChanged(nameof(AccentTextBrush));
+        private void OnApplicationThemeChanged(Wpf.Ui.Appearance.ApplicationTheme theme, System.Windows.Media.Color accent) => OnPropertyChanged(nameof(AccentTextBrush));
 
     }
 }
