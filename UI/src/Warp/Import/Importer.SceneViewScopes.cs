@@ -49,7 +49,7 @@ public static partial class Importer
                         ParameterFilterElement filter = isRevitGeometry ? CreateRevitGeometryLuminaireFilterInTransaction(
                             doc, label, definition.ID, typeParameterId, categoriesToFilter, GetRevitGeometrySharedParameters()) : CreateVisualLuminaireFilterInTransaction(
                             doc, label, GetSharedParametersByName(), categoriesToFilter);
-                        if ((object)filter != null)
+                        if (filter != null)
                         {
                             result[definitionId] = filter;
                             // Only labeled filters go into the name cache and the document cache;
@@ -92,7 +92,7 @@ public static partial class Importer
         {
             // Filter names are compared without regard to case, unlike the exact-case match used
             // for schedule names.
-            return string.Equals(((Element) filter).Name, filterName, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(filter.Name, filterName, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -105,7 +105,7 @@ public static partial class Importer
         {
             // Every listed filter is deleted in a single call; the Id list is built before the
             // call, so the collection is not read during deletion.
-            return filterScope.doc.Delete((ICollection<ElementId>) deletableFilters.Select(
+            return filterScope.doc.Delete(deletableFilters.Select(
                 (pair => pair.Id)).ToList<ElementId>());
         }
     }
@@ -144,14 +144,14 @@ public static partial class Importer
         {
             // Templates and the main view are excluded; only 3D, floor plan and ceiling plan views
             // qualify as sources.
-            return !v.IsTemplate && ((Element) v).Id != ((Element) mainView).Id && (v.ViewType == ViewType.ThreeD ||
-                                                                                    v.ViewType == ViewType.FloorPlan ||
-                                                                                    v.ViewType == ViewType.CeilingPlan);
+            return !v.IsTemplate && v.Id != mainView.Id && (v.ViewType == ViewType.ThreeD ||
+                                                            v.ViewType == ViewType.FloorPlan ||
+                                                            v.ViewType == ViewType.CeilingPlan);
         }
 
         internal ICollection<ElementId> DeleteMainView()
         {
-            return this.doc.Delete(((Element) this.mainView).Id);
+            return this.doc.Delete(this.mainView.Id);
         }
     }
 
@@ -184,7 +184,7 @@ public static partial class Importer
             if (reuseExistingView)
             {
                 view3D = sceneScope.viewScope.existingView3D;
-                mainResultViewId = ((Element) sceneScope.viewScope.existingView3D).Id;
+                mainResultViewId = sceneScope.viewScope.existingView3D.Id;
             }
             else
             {
@@ -211,7 +211,7 @@ public static partial class Importer
                     if (sceneScope.viewScope.hasMultipleScenes)
                         name = name + " (" + sceneScope.scene.Name + ")";
 
-                    ((Element) view3D).Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, name, ViewType.ThreeD);
+                    view3D.Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, name, ViewType.ThreeD);
                 }
             }
             catch (Exception ex)
@@ -221,21 +221,21 @@ public static partial class Importer
                     logger.LogDebug(ex, "Failed to prepare 3D analysis view {ViewName}", new object[] {view3D?.Name});
             }
 
-            ((Element) view3D).ChangeTypeId(((Element) visualExportView3DType).Id);
-            sceneScope.viewScope.generatedViews.Add((sceneScope.scene.Id, (View) view3D));
+            view3D.ChangeTypeId(visualExportView3DType.Id);
+            sceneScope.viewScope.generatedViews.Add((sceneScope.scene.Id, view3D));
             long? phaseElementId;
             // The phase is set only when an import phase is known; otherwise the view keeps the
             // phase copied from its source.
             if (sceneScope.viewScope.importPhaseElementId.HasValue)
             {
                 phaseElementId = sceneScope.viewScope.importPhaseElementId;
-                Parameter parameter = ((Element) view3D).get_Parameter(BuiltInParameter.VIEW_PHASE);
+                Parameter parameter = view3D.get_Parameter(BuiltInParameter.VIEW_PHASE);
                 if (parameter != null)
                     parameter.Set(RevitIdHelper.FromLong(phaseElementId.Value));
             }
 
             WarpSceneDefinition sceneDefinition = sceneScope.viewScope.designerDoc.SceneDefinitions.FirstOrDefault<WarpSceneDefinition>(
-                (Func<WarpSceneDefinition, bool>) (sceneScope.sceneMatcher ??= (s => s.Id == sceneScope.scene.Id)));
+                (sceneScope.sceneMatcher ??= (s => s.Id == sceneScope.scene.Id)));
             bool isRevitScene = LuminaireDefinitionRules.IsRevitScene(sceneScope.scene);
 
             HashSet<Guid> visibleVlDefIds = Importer.ComputeVisibleLuminaireDefIds(sceneScope.viewScope.designerDoc,
@@ -245,7 +245,7 @@ public static partial class Importer
             // Revit geometry and the scene is a Revit scene.
             Func<Guid, bool> luminaireFilter = (luminaireDefId => {
                 WarpLuminaireDefinition definition = sceneScope.viewScope.designerDoc?.LuminaireDefinitions.FirstOrDefault<WarpLuminaireDefinition>(
-                    (Func<WarpLuminaireDefinition, bool>)(d => d.Guid == luminaireDefId));
+                    (d => d.Guid == luminaireDefId));
                 bool isRevitGeometry = Importer.IsRevitGeometryDefinition(definition);
                 return (visibleVlDefIds != null && visibleVlDefIds.Contains(luminaireDefId)) || (isRevitGeometry & isRevitScene);
             });
@@ -271,9 +271,9 @@ public static partial class Importer
                 View view = sceneScope.viewScope.doc.GetElement(viewId) as View;
                 try
                 {
-                    string baseViewName = Importer.GetBaseViewName(((Element) view).Name);
+                    string baseViewName = Importer.GetBaseViewName(view.Name);
                     string str = !sceneScope.viewScope.hasMultipleScenes ? baseViewName + " (Visual Lighting Analysis)" : baseViewName + " (" + sceneScope.scene.Name + ")";
-                    ((Element) view).Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, str, ViewType.CeilingPlan);
+                    view.Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, str, ViewType.CeilingPlan);
                 }
                 catch (Exception ex)
                 {
@@ -282,13 +282,13 @@ public static partial class Importer
                         logger.LogDebug(ex, "Failed to rename ceiling analysis view {ViewName}", new object[] {view?.Name});
                 }
 
-                ((Element) view).ChangeTypeId(((Element) visualExportViewCeilingPlanType).Id);
+                view.ChangeTypeId(visualExportViewCeilingPlanType.Id);
                 sceneScope.viewScope.generatedViews.Add((sceneScope.scene.Id, view));
                 long phaseId;
                 if (sceneScope.viewScope.importPhaseElementId.HasValue)
                 {
                     phaseId = sceneScope.viewScope.importPhaseElementId.Value;
-                    Parameter parameter = ((Element) view).get_Parameter(BuiltInParameter.VIEW_PHASE);
+                    Parameter parameter = view.get_Parameter(BuiltInParameter.VIEW_PHASE);
                     if (parameter != null)
                         parameter.Set(RevitIdHelper.FromLong(phaseId));
                 }
@@ -314,11 +314,11 @@ public static partial class Importer
                 Importer.SetViewRange(view);
                 try
                 {
-                    string baseViewName = Importer.GetBaseViewName(((Element) view).Name);
+                    string baseViewName = Importer.GetBaseViewName(view.Name);
                     string str1 = !sceneScope.viewScope.hasMultipleScenes ? baseViewName + " (Visual Lighting Analysis)" : baseViewName + " (" + sceneScope.scene.Name + ")";
                     Document doc = sceneScope.viewScope.doc;
                     string str2 = str1;
-                    ((Element) view).Name = Importer.GetUniqueViewName(doc, str2, ViewType.FloorPlan);
+                    view.Name = Importer.GetUniqueViewName(doc, str2, ViewType.FloorPlan);
                 }
                 catch (Exception ex)
                 {
@@ -330,13 +330,13 @@ public static partial class Importer
                     }
                 }
 
-                ((Element) view).ChangeTypeId(((Element) visualExportViewFloorPlanType).Id);
+                view.ChangeTypeId(visualExportViewFloorPlanType.Id);
                 sceneScope.viewScope.generatedViews.Add((sceneScope.scene.Id, view));
                 long phaseId;
                 if (sceneScope.viewScope.importPhaseElementId.HasValue)
                 {
                     phaseId = sceneScope.viewScope.importPhaseElementId.Value;
-                    Parameter parameter = ((Element) view).get_Parameter(BuiltInParameter.VIEW_PHASE);
+                    Parameter parameter = view.get_Parameter(BuiltInParameter.VIEW_PHASE);
                     if (parameter != null)
                         parameter.Set(RevitIdHelper.FromLong(phaseId));
                 }
@@ -398,13 +398,13 @@ public static partial class Importer
         {
             // Looks for a type already created for this import by family and name, so that
             // duplicates are not made on every run.
-            return x.ViewFamily == this.viewFamilyType && ((Element) x).Name == this.viewTypeName;
+            return x.ViewFamily == this.viewFamilyType && x.Name == this.viewTypeName;
         }
 
         internal ViewFamilyType DuplicateViewType()
         {
             // The duplicate is stored as the visual type, so later lookups use it.
-            return this.visualViewType = ((ElementType) this.anyViewType).Duplicate(this.viewTypeName) as ViewFamilyType;
+            return this.visualViewType = this.anyViewType.Duplicate(this.viewTypeName) as ViewFamilyType;
         }
     }
 
