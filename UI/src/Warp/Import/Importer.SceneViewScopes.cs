@@ -65,9 +65,7 @@ public static partial class Importer
                     }
                     catch (Exception ex)
                     {
-                        ILogger logger = _logger;
-                        if (logger != null)
-                            logger.LogError(ex, "Luminaire definition filter '{FilterName}' not created.", new object[] {label});
+                        _logger?.LogError(ex, "Luminaire definition filter '{FilterName}' not created.", new object[] {label});
                     }
                 }
             }
@@ -216,9 +214,7 @@ public static partial class Importer
             }
             catch (Exception ex)
             {
-                ILogger logger = Importer._logger;
-                if (logger != null)
-                    logger.LogDebug(ex, "Failed to prepare 3D analysis view {ViewName}", new object[] {view3D?.Name});
+                Importer._logger?.LogDebug(ex, "Failed to prepare 3D analysis view {ViewName}", new object[] {view3D?.Name});
             }
 
             view3D.ChangeTypeId(visualExportView3DType.Id);
@@ -272,14 +268,12 @@ public static partial class Importer
                 try
                 {
                     string baseViewName = Importer.GetBaseViewName(view.Name);
-                    string str = !sceneScope.viewScope.hasMultipleScenes ? baseViewName + " (Visual Lighting Analysis)" : baseViewName + " (" + sceneScope.scene.Name + ")";
-                    view.Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, str, ViewType.CeilingPlan);
+                    string viewName = !sceneScope.viewScope.hasMultipleScenes ? baseViewName + " (Visual Lighting Analysis)" : baseViewName + " (" + sceneScope.scene.Name + ")";
+                    view.Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, viewName, ViewType.CeilingPlan);
                 }
                 catch (Exception ex)
                 {
-                    ILogger logger = Importer._logger;
-                    if (logger != null)
-                        logger.LogDebug(ex, "Failed to rename ceiling analysis view {ViewName}", new object[] {view?.Name});
+                    Importer._logger?.LogDebug(ex, "Failed to rename ceiling analysis view {ViewName}", new object[] {view?.Name});
                 }
 
                 view.ChangeTypeId(visualExportViewCeilingPlanType.Id);
@@ -315,19 +309,12 @@ public static partial class Importer
                 try
                 {
                     string baseViewName = Importer.GetBaseViewName(view.Name);
-                    string str1 = !sceneScope.viewScope.hasMultipleScenes ? baseViewName + " (Visual Lighting Analysis)" : baseViewName + " (" + sceneScope.scene.Name + ")";
-                    Document doc = sceneScope.viewScope.doc;
-                    string str2 = str1;
-                    view.Name = Importer.GetUniqueViewName(doc, str2, ViewType.FloorPlan);
+                    string viewName = !sceneScope.viewScope.hasMultipleScenes ? baseViewName + " (Visual Lighting Analysis)" : baseViewName + " (" + sceneScope.scene.Name + ")";
+                    view.Name = Importer.GetUniqueViewName(sceneScope.viewScope.doc, viewName, ViewType.FloorPlan);
                 }
                 catch (Exception ex)
                 {
-                    ILogger logger = Importer._logger;
-                    if (logger != null)
-                    {
-                        object[] args = new object[1] { view?.Name };
-                        logger.LogDebug(ex, "Failed to rename floor analysis view {ViewName}", args);
-                    }
+                    Importer._logger?.LogDebug(ex, "Failed to rename floor analysis view {ViewName}", new object[] {view?.Name});
                 }
 
                 view.ChangeTypeId(visualExportViewFloorPlanType.Id);
