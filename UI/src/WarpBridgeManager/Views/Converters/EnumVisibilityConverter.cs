@@ -19,14 +19,14 @@ namespace WarpBridgeManager.Views.Converters
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-      if (value is TEnum enum1)
+      if (value is TEnum enumValue)
       {
-        if (!(parameter is TEnum enum2))
-          throw new ArgumentException(string.Format("{0} is not type: {1}", (object) "parameter", (object) typeof (TEnum)));
+        if (!(parameter is TEnum parameterValue))
+          throw new ArgumentException(string.Format("{0} is not type: {1}", "parameter", typeof (TEnum)));
         // A mismatch gives Hidden, not Collapsed, so the element still takes up layout space.
-        return EqualityComparer<TEnum>.Default.Equals(enum1, enum2) ? (object) Visibility.Visible : (object) Visibility.Hidden;
+        return EqualityComparer<TEnum>.Default.Equals(enumValue, parameterValue) ? Visibility.Visible : Visibility.Hidden;
       }
-      throw new ArgumentException(string.Format("{0} is not type: {1}", (object) "value", (object) typeof (TEnum)));
+      throw new ArgumentException(string.Format("{0} is not type: {1}", "value", typeof (TEnum)));
     }
 
 
@@ -38,6 +38,6 @@ namespace WarpBridgeManager.Views.Converters
     /// Returns itself so the converter can be used as a markup extension in XAML, without being
     /// declared as a resource.
     /// </summary>
-    public override object ProvideValue(IServiceProvider serviceProvider) => (object) this;
+    public override object ProvideValue(IServiceProvider serviceProvider) => this;
   }
 }
