@@ -424,16 +424,16 @@ namespace VelreBex.Revit
                 if (entity != null && entity.IsValid())
                 {
                     Field materialField = schema.GetField(luminaireDefinitionField);
-                    var streambuffer1 = entity.Get<IList<byte>>(materialField).ToArray();
+                    var luminaireSymbolBytes = entity.Get<IList<byte>>(materialField).ToArray();
 
                     Field photometricDataListField = schema.GetField(ExtensibleStorage.photometricDataListField);
-                    var streambuffer2 = entity.Get<IList<byte>>(photometricDataListField).ToArray();
+                    var photometricDataBytes = entity.Get<IList<byte>>(photometricDataListField).ToArray();
 
                     // The check is "either non-empty", not "both", so an entity holding only one
                     // of the two fields still yields a tuple.
-                    if (streambuffer1.Count() > 0 || streambuffer2.Count() > 0)
+                    if (luminaireSymbolBytes.Count() > 0 || photometricDataBytes.Count() > 0)
                     {
-                        return (DeserializeLuminaireSymbol(streambuffer1), DeserializePhotometricDataList(streambuffer2));
+                        return (DeserializeLuminaireSymbol(luminaireSymbolBytes), DeserializePhotometricDataList(photometricDataBytes));
                     }
                     else
                     {
