@@ -62,32 +62,32 @@ namespace VelreBex.Import {
             // built. If the creation below fails, the old filter stays deleted and the method
             // returns null.
             if (forceRecreate && filter is not null) {
-                using var transaction1 = new Transaction(Context.ActiveDocument, "Delete existing Revit Luminaire Filter");
-                transaction1.Start();
+                using var deleteTransaction = new Transaction(Context.ActiveDocument, "Delete existing Revit Luminaire Filter");
+                deleteTransaction.Start();
 
                 // The preprocessor plus non-modal handling keeps Revit warnings from opening
                 // dialogs mid-command. ClearAfterRollback discards pending failures if the
                 // transaction rolls back.
-                FailureHandlingOptions failOpt1 = transaction1.GetFailureHandlingOptions();
-                failOpt1.SetClearAfterRollback(true);
-                failOpt1.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-                failOpt1.SetForcedModalHandling(false);
-                transaction1.SetFailureHandlingOptions(failOpt1);
+                FailureHandlingOptions deleteFailOpt = deleteTransaction.GetFailureHandlingOptions();
+                deleteFailOpt.SetClearAfterRollback(true);
+                deleteFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+                deleteFailOpt.SetForcedModalHandling(false);
+                deleteTransaction.SetFailureHandlingOptions(deleteFailOpt);
 
                 Context.ActiveDocument.Delete(filter.Id);
                 filter = null;
 
-                transaction1.Commit();
+                deleteTransaction.Commit();
             }
 
-            using var transaction2 = new Transaction(Context.ActiveDocument, "Create Revit Luminaire Filter");
-            transaction2.Start();
+            using var createTransaction = new Transaction(Context.ActiveDocument, "Create Revit Luminaire Filter");
+            createTransaction.Start();
 
-            FailureHandlingOptions failOpt2 = transaction2.GetFailureHandlingOptions();
-            failOpt2.SetClearAfterRollback(true);
-            failOpt2.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-            failOpt2.SetForcedModalHandling(false);
-            transaction2.SetFailureHandlingOptions(failOpt2);
+            FailureHandlingOptions createFailOpt = createTransaction.GetFailureHandlingOptions();
+            createFailOpt.SetClearAfterRollback(true);
+            createFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+            createFailOpt.SetForcedModalHandling(false);
+            createTransaction.SetFailureHandlingOptions(createFailOpt);
 
             try {
                 var lightingFixtureCategories = new List<ElementId> { new(BuiltInCategory.OST_LightingFixtures) };
@@ -124,11 +124,11 @@ namespace VelreBex.Import {
                         filterRules);
                 }
 
-                transaction2.Commit();
+                createTransaction.Commit();
 
             } catch(Exception ex) {
                 _logger?.LogError(ex, "Revit filter not created. Transaction rollback");
-                transaction2.RollBack();
+                createTransaction.RollBack();
             }
 
             return filter;
@@ -151,29 +151,29 @@ namespace VelreBex.Import {
             }
 
             if(forceRecreate && filter is not null) {
-                using var transaction1 = new Transaction(Context.ActiveDocument, $"Delete existing Luminaire Filter");
-                transaction1.Start();
+                using var deleteTransaction = new Transaction(Context.ActiveDocument, $"Delete existing Luminaire Filter");
+                deleteTransaction.Start();
 
-                FailureHandlingOptions failOpt1 = transaction1.GetFailureHandlingOptions();
-                failOpt1.SetClearAfterRollback(true);
-                failOpt1.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-                failOpt1.SetForcedModalHandling(false);
-                transaction1.SetFailureHandlingOptions(failOpt1);
+                FailureHandlingOptions deleteFailOpt = deleteTransaction.GetFailureHandlingOptions();
+                deleteFailOpt.SetClearAfterRollback(true);
+                deleteFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+                deleteFailOpt.SetForcedModalHandling(false);
+                deleteTransaction.SetFailureHandlingOptions(deleteFailOpt);
 
                 Context.ActiveDocument.Delete(filter.Id);
                 filter = null;
 
-                transaction1.Commit();
+                deleteTransaction.Commit();
             }
 
-            using var transaction2 = new Transaction(Context.ActiveDocument, $"Create Visual Luminaire Filter");
-            transaction2.Start();
+            using var createTransaction = new Transaction(Context.ActiveDocument, $"Create Visual Luminaire Filter");
+            createTransaction.Start();
 
-            FailureHandlingOptions failOpt2 = transaction2.GetFailureHandlingOptions();
-            failOpt2.SetClearAfterRollback(true);
-            failOpt2.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-            failOpt2.SetForcedModalHandling(false);
-            transaction2.SetFailureHandlingOptions(failOpt2);
+            FailureHandlingOptions createFailOpt = createTransaction.GetFailureHandlingOptions();
+            createFailOpt.SetClearAfterRollback(true);
+            createFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+            createFailOpt.SetForcedModalHandling(false);
+            createTransaction.SetFailureHandlingOptions(createFailOpt);
 
             try {
                 // Defines the shared parameter first so that its SharedParameterElement exists
@@ -193,11 +193,11 @@ namespace VelreBex.Import {
                 // commits empty, and null is returned.
                 if(warpSharedParameters.Any()) {
                     var paramRuleFilters = new List<ElementFilter>();
-                    foreach(SharedParameterElement sharedParameter2 in warpSharedParameters) {
+                    foreach(SharedParameterElement sharedParameterElement in warpSharedParameters) {
                         // Equals 1 selects fixtures flagged with the parameter set to 1.
-                        FilterRule paramRule2 = ParameterFilterRuleFactory
-                            .CreateEqualsRule(sharedParameter2.Id, 1);
-                        paramRuleFilters.Add(new ElementParameterFilter(paramRule2));
+                        FilterRule paramRule = ParameterFilterRuleFactory
+                            .CreateEqualsRule(sharedParameterElement.Id, 1);
+                        paramRuleFilters.Add(new ElementParameterFilter(paramRule));
                     }
 
                     ElementFilter filterRules;
@@ -219,11 +219,11 @@ namespace VelreBex.Import {
                         filterRules);
                 }
 
-                transaction2.Commit();
+                createTransaction.Commit();
 
             } catch(Exception ex) {
                 _logger?.LogError(ex, $"{filterName} not created. Transaction rollback");
-                transaction2.RollBack();
+                createTransaction.RollBack();
             }
 
             return filter;
@@ -245,29 +245,29 @@ namespace VelreBex.Import {
             }
 
             if(forceRecreate && filter is not null) {
-                using var transaction1 = new Transaction(Context.ActiveDocument, "Delete existing Visual Luminaire Filter");
-                transaction1.Start();
+                using var deleteTransaction = new Transaction(Context.ActiveDocument, "Delete existing Visual Luminaire Filter");
+                deleteTransaction.Start();
 
-                FailureHandlingOptions failOpt1 = transaction1.GetFailureHandlingOptions();
-                failOpt1.SetClearAfterRollback(true);
-                failOpt1.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-                failOpt1.SetForcedModalHandling(false);
-                transaction1.SetFailureHandlingOptions(failOpt1);
+                FailureHandlingOptions deleteFailOpt = deleteTransaction.GetFailureHandlingOptions();
+                deleteFailOpt.SetClearAfterRollback(true);
+                deleteFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+                deleteFailOpt.SetForcedModalHandling(false);
+                deleteTransaction.SetFailureHandlingOptions(deleteFailOpt);
 
                 Context.ActiveDocument.Delete(filter.Id);
                 filter = null;
 
-                transaction1.Commit();
+                deleteTransaction.Commit();
             }
 
-            using var transaction2 = new Transaction(Context.ActiveDocument, "Create Visual Luminaire Filter");
-            transaction2.Start();
+            using var createTransaction = new Transaction(Context.ActiveDocument, "Create Visual Luminaire Filter");
+            createTransaction.Start();
 
-            FailureHandlingOptions failOpt2 = transaction2.GetFailureHandlingOptions();
-            failOpt2.SetClearAfterRollback(true);
-            failOpt2.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-            failOpt2.SetForcedModalHandling(false);
-            transaction2.SetFailureHandlingOptions(failOpt2);
+            FailureHandlingOptions createFailOpt = createTransaction.GetFailureHandlingOptions();
+            createFailOpt.SetClearAfterRollback(true);
+            createFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+            createFailOpt.SetForcedModalHandling(false);
+            createTransaction.SetFailureHandlingOptions(createFailOpt);
 
             try {
                 var lightingFixtureCategories = new List<ElementId> { new(BuiltInCategory.OST_LightingFixtures) };
@@ -306,11 +306,11 @@ namespace VelreBex.Import {
                         filterRules);
                 }
 
-                transaction2.Commit();
+                createTransaction.Commit();
 
             } catch(Exception ex) {
                 _logger?.LogError(ex, "Visual filter not created. Transaction rollback");
-                transaction2.RollBack();
+                createTransaction.RollBack();
             }
 
             return filter;
@@ -338,14 +338,14 @@ namespace VelreBex.Import {
                 .ToList();
 
             //delete lighting views
-            using var transaction1 = new Transaction(Context.ActiveDocument, "Deleting Visual Luminaires and Visual Lighting Views");
-            transaction1.Start();
+            using var deleteTransaction = new Transaction(Context.ActiveDocument, "Deleting Visual Luminaires and Visual Lighting Views");
+            deleteTransaction.Start();
 
-            FailureHandlingOptions failOpt1 = transaction1.GetFailureHandlingOptions();
-            failOpt1.SetClearAfterRollback(true);
-            failOpt1.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-            failOpt1.SetForcedModalHandling(false);
-            transaction1.SetFailureHandlingOptions(failOpt1);
+            FailureHandlingOptions deleteFailOpt = deleteTransaction.GetFailureHandlingOptions();
+            deleteFailOpt.SetClearAfterRollback(true);
+            deleteFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+            deleteFailOpt.SetForcedModalHandling(false);
+            deleteTransaction.SetFailureHandlingOptions(deleteFailOpt);
 
             try {
                 // All ids are removed in one call. The transaction is committed even after an
@@ -355,7 +355,7 @@ namespace VelreBex.Import {
                 _logger?.Log(LogLevel.Error, "DeleteVisualLightingAnalysisViews Exception: " + ex.Message);
             }
 
-            transaction1.Commit();
+            deleteTransaction.Commit();
         }
 
         //not required as we drag settings in 3d view, but maybe useful for cleanup?
@@ -377,14 +377,14 @@ namespace VelreBex.Import {
                 .Where(id => DocumentValidation.CanDeleteElement(Context.ActiveDocument, id))
                 .ToList();
 
-            using var transaction1 = new Transaction(Context.ActiveDocument, "Deleting Visual Luminaires and Visual Analysis Views");
-            transaction1.Start();
+            using var deleteTransaction = new Transaction(Context.ActiveDocument, "Deleting Visual Luminaires and Visual Analysis Views");
+            deleteTransaction.Start();
 
-            FailureHandlingOptions failOpt1 = transaction1.GetFailureHandlingOptions();
-            failOpt1.SetClearAfterRollback(true);
-            failOpt1.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-            failOpt1.SetForcedModalHandling(false);
-            transaction1.SetFailureHandlingOptions(failOpt1);
+            FailureHandlingOptions deleteFailOpt = deleteTransaction.GetFailureHandlingOptions();
+            deleteFailOpt.SetClearAfterRollback(true);
+            deleteFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+            deleteFailOpt.SetForcedModalHandling(false);
+            deleteTransaction.SetFailureHandlingOptions(deleteFailOpt);
 
             try {
                 // Instances are deleted before their families. Ids that cannot be deleted were
@@ -397,7 +397,7 @@ namespace VelreBex.Import {
                 _logger?.Log(LogLevel.Error, "DeleteVisualLuminaires Exception: " + ex.Message);
             }
 
-            transaction1.Commit();
+            deleteTransaction.Commit();
         }
 
         /// <summary>
