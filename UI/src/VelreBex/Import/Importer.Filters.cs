@@ -473,14 +473,14 @@ namespace VelreBex.Import {
             }
 
             //this should be a separate request in existing materials, but it is harmless here too. Maybe add more logic to the form
-            using var transactionM2 = new Transaction(Context.ActiveDocument, "Set Reflectance and Transmittance");
-            transactionM2.Start();
+            using var materialTransaction = new Transaction(Context.ActiveDocument, "Set Reflectance and Transmittance");
+            materialTransaction.Start();
 
-            FailureHandlingOptions failOptM2 = transactionM2.GetFailureHandlingOptions();
-            failOptM2.SetClearAfterRollback(true);
-            failOptM2.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
-            failOptM2.SetForcedModalHandling(false);
-            transactionM2.SetFailureHandlingOptions(failOptM2);
+            FailureHandlingOptions materialFailOpt = materialTransaction.GetFailureHandlingOptions();
+            materialFailOpt.SetClearAfterRollback(true);
+            materialFailOpt.SetFailuresPreprocessor(new UniversalFailureSwallower(_logger));
+            materialFailOpt.SetForcedModalHandling(false);
+            materialTransaction.SetFailureHandlingOptions(materialFailOpt);
 
             // All materials are written in one transaction, so a failure affects the whole batch.
             foreach(WarpMaterial warpMaterial in wMaterials) {
@@ -496,7 +496,7 @@ namespace VelreBex.Import {
                     ExtensibleStorage.StoreWarpMaterial(warpMaterial, revitMaterial);
                 }
             }
-            transactionM2.Commit();
+            materialTransaction.Commit();
         }
     }
 }

@@ -338,26 +338,26 @@ public static partial class Importer
 									break;
 								case "Length":
 									{
-										if (parameter.Value is float length1)
-											length = length1;
+										if (parameter.Value is float lengthValue)
+											length = lengthValue;
 									}
 									break;
 								case "Width":
 									{
-										if (parameter.Value is float width1)
-											width = width1;
+										if (parameter.Value is float widthValue)
+											width = widthValue;
 									}
 									break;
 								case "Height":
 									{
-										if (parameter.Value is float height1)
-											height = height1;
+										if (parameter.Value is float heightValue)
+											height = heightValue;
 									}
 									break;
 								case "Color":
 									{
-										if (parameter.Value is string string1)
-											color = Utils.ColorFromString(string1);
+										if (parameter.Value is string colorText)
+											color = Utils.ColorFromString(colorText);
 									}
 									break;
 							}
@@ -502,15 +502,15 @@ public static partial class Importer
 							XYZ mid = new XYZ(0, radius, 0);    // Top
 
 							Arc arc = Arc.Create(start, end, mid);
-							Line line1 = Line.CreateBound(end, start);
-							Line line2 = Line.CreateBound(start, end);
+							Line closingLine = Line.CreateBound(end, start);
+							Line revolutionAxis = Line.CreateBound(start, end);
 
 							curveArray.Append(arc);
-							curveArray.Append(line1);
+							curveArray.Append(closingLine);
 							curveArrArray.Append(curveArray);
 
 							SketchPlane sketch = SketchPlane.Create(familyDoc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero));
-							Revolution rev = familyDoc.FamilyCreate.NewRevolution(true, curveArrArray, sketch, line2, 0, 2 * Math.PI);
+							Revolution rev = familyDoc.FamilyCreate.NewRevolution(true, curveArrArray, sketch, revolutionAxis, 0, 2 * Math.PI);
 
 							if (rev is not null)
 							{

@@ -302,8 +302,8 @@ public static partial class Importer
 
             foreach (View floorPlanView in sceneScope.viewScope.floorPlanViews)
             {
-                ElementId viewId1 = floorPlanView.Duplicate(ViewDuplicateOption.WithDetailing);
-                View view = sceneScope.viewScope.doc.GetElement(viewId1) as View;
+                ElementId floorPlanViewId = floorPlanView.Duplicate(ViewDuplicateOption.WithDetailing);
+                View view = sceneScope.viewScope.doc.GetElement(floorPlanViewId) as View;
                 // The view range is set before the rename, so a rename failure does not skip it.
                 Importer.SetViewRange(view);
                 try
