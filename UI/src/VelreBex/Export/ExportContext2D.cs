@@ -111,8 +111,7 @@ namespace VelreBex.Export
 
         public RenderNodeAction OnElementBegin(ElementId elementId)
         {
-            var action = RenderNodeAction.Skip;
-            return action;
+            return RenderNodeAction.Skip;
         }
 
         /// <summary>
@@ -322,8 +321,7 @@ namespace VelreBex.Export
 
         public RenderNodeAction OnInstanceBegin(InstanceNode node)
         {
-            var action = RenderNodeAction.Proceed;
-            return action;
+            return RenderNodeAction.Proceed;
         }
 
         public void OnInstanceEnd(InstanceNode node)
@@ -347,8 +345,7 @@ namespace VelreBex.Export
             var linkDoc = node.GetDocument();
             documentStack.Push(linkDoc);
 
-            var action = RenderNodeAction.Proceed;
-            return action;
+            return RenderNodeAction.Proceed;
         }
 
         public void OnLinkEnd(LinkNode node)
@@ -467,8 +464,7 @@ namespace VelreBex.Export
         public RenderNodeAction OnViewBegin(ViewNode node)
         {
             currentViewId = Exporter.ConvertId(node.ViewId);
-            var action = RenderNodeAction.Proceed;
-            return action;
+            return RenderNodeAction.Proceed;
         }
 
         public void OnViewEnd(ElementId elementId)
