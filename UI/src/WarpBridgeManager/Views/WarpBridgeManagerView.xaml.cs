@@ -10,7 +10,7 @@ namespace WarpBridgeManager.Views
     {
       // DataContext is set before InitializeComponent so bindings made while the XAML loads
       // already see the view model.
-      DataContext = (object) viewModel;
+      DataContext = viewModel;
       InitializeComponent();
     }
 
