@@ -81,7 +81,7 @@ namespace Warp.Import
             public Family family;
             public string modelFile;
             public FamilySymbol symbol;
-            public ViewSchedule existingSchedules;
+            public ViewSchedule existingSchedule;
             public List<Element> exElements;
             public DefinitionFile defFile;
             public string[] headers;
@@ -142,11 +142,11 @@ namespace Warp.Import
             {
                 // Old instances in exElements are removed only when a previous schedule with this
                 // name was found.
-                if (existingSchedules != null)
+                if (existingSchedule != null)
                 {
-                    if (existingSchedules.Id.CanBeDeleted(RevitContext.ActiveDocument))
+                    if (existingSchedule.Id.CanBeDeleted(RevitContext.ActiveDocument))
                     {
-                        RevitContext.ActiveDocument.Delete(existingSchedules.Id);
+                        RevitContext.ActiveDocument.Delete(existingSchedule.Id);
                     }
 
                     if (exElements != null)
