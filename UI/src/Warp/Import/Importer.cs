@@ -391,13 +391,13 @@ namespace Warp.Import
                         {
                             // The phase is cleared only when the parameter exists, is writable and
                             // currently holds a valid id.
-                            Parameter designConnectionNumber = light.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
-                            if (designConnectionNumber is not null
-                                && !designConnectionNumber.IsReadOnly
-                                && designConnectionNumber.AsElementId() is ElementId designConnectionId
-                                && designConnectionId != ElementId.InvalidElementId)
+                            Parameter phaseDemolished = light.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
+                            if (phaseDemolished is not null
+                                && !phaseDemolished.IsReadOnly
+                                && phaseDemolished.AsElementId() is ElementId demolishedPhaseId
+                                && demolishedPhaseId != ElementId.InvalidElementId)
                             {
-                                designConnectionNumber.Set(ElementId.InvalidElementId);
+                                phaseDemolished.Set(ElementId.InvalidElementId);
                             }
 
                             LuminaireStorage.StoreExportedStatusForLightingFixtureFamily(light, false);
@@ -454,10 +454,10 @@ namespace Warp.Import
                     foreach (FamilyInstance li in toDemolish)
                     {
                         LuminaireStorage.StoreExportedStatus(li, true);
-                        Parameter designConnectionNumber = li.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
-                        if (designConnectionNumber is not null && !designConnectionNumber.IsReadOnly)
+                        Parameter phaseDemolished = li.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
+                        if (phaseDemolished is not null && !phaseDemolished.IsReadOnly)
                         {
-                            designConnectionNumber.Set(phaseId);
+                            phaseDemolished.Set(phaseId);
                         }
                     }
                 }
