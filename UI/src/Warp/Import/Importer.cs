@@ -451,10 +451,10 @@ namespace Warp.Import
             {
                 try
                 {
-                    foreach (FamilyInstance li in toDemolish)
+                    foreach (FamilyInstance luminaire in toDemolish)
                     {
-                        LuminaireStorage.StoreExportedStatus(li, true);
-                        Parameter phaseDemolished = li.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
+                        LuminaireStorage.StoreExportedStatus(luminaire, true);
+                        Parameter phaseDemolished = luminaire.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
                         if (phaseDemolished is not null && !phaseDemolished.IsReadOnly)
                         {
                             phaseDemolished.Set(phaseId);
