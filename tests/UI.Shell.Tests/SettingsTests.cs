@@ -1,7 +1,7 @@
 using UI.VisualLighting.Services;
 using VisualRevitAddin.Core.Settings;
 
-namespace UI.Part2.Tests;
+namespace UI.Shell.Tests;
 
 public class SettingsTests
 {

@@ -5,7 +5,7 @@ using UI.VisualLighting.Features.Project.ViewModels;
 using VelreBex.Revit;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class MaterialViewModelTests
 {

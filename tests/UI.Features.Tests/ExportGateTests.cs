@@ -1,7 +1,7 @@
 using UI.TalvoTo.Features.Export.Application;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class ExportGateTests
 {

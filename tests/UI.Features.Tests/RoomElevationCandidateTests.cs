@@ -2,7 +2,7 @@ using Revit.Utilities.Visual.ViewComposition;
 using UI.VisualLighting.Features.Project.Application;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class RoomElevationCandidateTests
 {

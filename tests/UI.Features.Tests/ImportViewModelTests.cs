@@ -9,7 +9,7 @@ using UI.VisualLighting.Features.Import.ViewModels;
 using UI.VisualLighting.Services;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class ImportViewModelTests
 {

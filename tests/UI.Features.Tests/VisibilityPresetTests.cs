@@ -3,7 +3,7 @@ using UI.VisualLighting.Features.Project.ViewModels;
 using Xunit;
 using Modes = UI.VisualLighting.Features.Project.Application.VisibilityPresetMatcher.CategoryModes;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class VisibilityPresetTests
 {

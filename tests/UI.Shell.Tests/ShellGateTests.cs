@@ -6,7 +6,7 @@ using UI.VisualLighting.Services;
 using UI.VisualLighting.Shell;
 using Warp.BridgeCore.Models;
 
-namespace UI.Part2.Tests;
+namespace UI.Shell.Tests;
 
 /// <summary>
 /// The licence the bridge reports, applied through the account service, gives the shell's gate,

@@ -5,7 +5,7 @@ using Turbolift.WarpClasses;
 using UI.VisualLighting.Features.Import.Application;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class AnalysisSummaryTests
 {

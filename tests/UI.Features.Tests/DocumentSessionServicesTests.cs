@@ -9,7 +9,7 @@ using UI.VisualLighting.Services.Interfaces;
 using UI.VisualLighting.Services.ViewManagement;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class DocumentSessionServicesTests
 {

@@ -7,7 +7,7 @@ using UI.VisualLighting.Features.Project.ViewModels;
 using Xunit;
 using F = UI.VisualLighting.Features.Project.Application.LevelsRoomsFilterCoordinator;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class LevelsRoomsFilterTests
 {

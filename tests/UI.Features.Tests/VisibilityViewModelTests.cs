@@ -11,7 +11,7 @@ using UI.VisualLighting.Features.Project.ViewModels;
 using UI.VisualLighting.Services;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 // The host stand-in keeps its running application in a static (external events go to the last one
 // made), so these tests run alone, not beside other tests that make a host application.

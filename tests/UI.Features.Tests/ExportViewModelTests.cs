@@ -5,7 +5,7 @@ using UI.VisualLighting.Features.Export.ViewModels;
 using VisualRevitAddin;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 /// <summary>
 /// The export page's view model as the add-in's start makes it (the stand-in host starts the

@@ -1,7 +1,7 @@
 using Turbolift.WarpClasses;
 using UI.VisualLighting.Common.Licensing;
 
-namespace UI.Part2.Tests;
+namespace UI.Shell.Tests;
 
 /// <summary>
 /// The licence the bridge reports becomes the add-in's licence state; these are the facts the

@@ -5,7 +5,7 @@ using Turbolift;
 using Turbolift.WarpClasses;
 using Warp.BridgeCore.Models;
 
-namespace UI.Part2.Tests;
+namespace UI.Shell.Tests;
 
 /// <summary>The add-in's bridge manager on its own pipe client, with Turbolift's server pipe playing the bridge.</summary>
 public sealed class BridgeManagerTests : IAsyncLifetime

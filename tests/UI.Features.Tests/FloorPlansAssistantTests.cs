@@ -5,7 +5,7 @@ using Autodesk.Revit.UI;
 using UI.TalvoTo.Features.Project.FloorPlans;
 using Xunit;
 
-namespace UI.Part3.Tests;
+namespace UI.Features.Tests;
 
 public class FloorPlansAssistantTests
 {
