@@ -5,7 +5,7 @@ using Xunit;
 namespace UICore.Tests;
 
 // The designer's schedules are written with DomainLogic.Services.CsvWriter (017 keeps a copy of
-// the same class out of its build; see notes/ui_core.md).
+// the same class out of its build).
 public class CsvWriterTests
 {
     private static DataTable Schedule()
