@@ -196,11 +196,11 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         catch (OperationCanceledException)
         {
             // User navigated away mid-flight - cleanup already ran, just stop.
-            osc.LogInformation("Session cancelled by user");
+            _logger.LogInformation("Session cancelled by user");
         }
         catch (ExportViewUnavailableException ex)
         {
-            osc.LogWarning(ex, "[EXPORT] Selected export view became unavailable.");
+            _logger.LogWarning(ex, "[EXPORT] Selected export view became unavailable.");
             // The bridge is closed before the dialog so the retry after reset does not meet a live
             // manager; init is then restarted to reload the view list.
             CloseLaunchBridgeForRetry();
@@ -210,21 +210,21 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         }
         catch (Autodesk.Revit.Exceptions.ExternalApplicationException ex)
         {
-            osc.LogError(ex, "Add-In Exception");
+            _logger.LogError(ex, "Add-In Exception");
             await osz.ReportExportExceptionAsync(ex);
             CloseLaunchBridgeForRetry();
             EnterFailureState(WorkflowOperation.Export, ex);
         }
         catch (Autodesk.Revit.Exceptions.ApplicationException ex)
         {
-            osc.LogError(ex, "Revit Exception");
+            _logger.LogError(ex, "Revit Exception");
             await osz.ReportExportExceptionAsync(ex);
             CloseLaunchBridgeForRetry();
             EnterFailureState(WorkflowOperation.Export, ex);
         }
         catch (Exception ex)
         {
-            osc.LogError(ex, "Exception");
+            _logger.LogError(ex, "Exception");
             await osz.ReportExportExceptionAsync(ex);
             CloseLaunchBridgeForRetry();
             EnterFailureState(WorkflowOperation.Export, ex);
@@ -246,7 +246,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
 
         if (IsLicenseGate)
         {
-            osc.LogWarning("[LAUNCH] Launch blocked: license gate is active");
+            _logger.LogWarning("[LAUNCH] Launch blocked: license gate is active");
             return false;
         }
 
@@ -284,7 +284,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         var currentSourceViewId = _sourceViewId;
         try
         {
-            await osr.RunAsync(uiapp =>
+            await revit.RunAsync(uiapp =>
             {
                 var doc = uiapp.ActiveUIDocument.Document;
                 var resolvedView = ResolveActiveView(doc, existingSelectionId);
@@ -294,7 +294,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
                     (existingSelectionId != resolvedView.Id.Value ||
                      currentSourceViewId != resolvedView.Id.Value))
                 {
-                    osc.LogInformation(
+                    _logger.LogInformation(
                         "Active view changed from Revit {ActiveViewId} ({ActiveViewName}) to {ResolvedViewId} ({ResolvedViewName}). Reconciling view/sun state.",
                         existingSelectionId,
                         SelectedView?.Name ?? "Revit active view",
@@ -310,7 +310,7 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         {
             // Failures are only logged, so a failed refresh never breaks the launch flow that
             // awaits this method.
-            osc?.LogError(ex, "Failed to refresh view dropdowns from Revit");
+            _logger?.LogError(ex, "Failed to refresh view dropdowns from Revit");
         }
     }
 }

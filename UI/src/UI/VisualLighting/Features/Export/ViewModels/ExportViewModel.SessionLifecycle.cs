@@ -32,7 +32,7 @@ public sealed partial class ExportViewModel
             bridge.HasOwnedBridgeProcessExited,
             bridge.DidOwnedBridgeProcessCrash);
 
-        osc.LogDebug(
+        _logger.LogDebug(
             $"[BRIDGE] Disconnect reconciliation: designerClosed={_designerDisconnectObserved}, " +
             $"processExited={bridge.HasOwnedBridgeProcessExited}, " +
             $"processCrashed={bridge.DidOwnedBridgeProcessCrash}, cancelSession={cancelSessionForMissingOutcome}.");
@@ -45,7 +45,7 @@ public sealed partial class ExportViewModel
 
         // Designer closed without sending objects - user opted out of export.
         // No payload to send back; just reset state and tear down the session.
-        osc.LogInformation("[BRIDGE] Designer closed without returning a WarpDesignerDocument; treating session as canceled.");
+        _logger.LogInformation("[BRIDGE] Designer closed without returning a WarpDesignerDocument; treating session as canceled.");
         // A canceled session tears down and reloads page data, unlike the lost-connection path,
         // which keeps the error state on screen.
         TearDownSession(false);
@@ -64,7 +64,7 @@ public sealed partial class ExportViewModel
         }
         catch (Exception ex)
         {
-            osc?.LogError(ex, "[GuidedExport] Failed to refresh summary after bounds change");
+            _logger?.LogError(ex, "[GuidedExport] Failed to refresh summary after bounds change");
         }
     }
 

@@ -8,7 +8,7 @@ using UI.VisualLighting.Features.Project.Models;
 namespace UI.VisualLighting.Features.Project.ViewModels;
 
 /// <summary>
-/// Names some partial files read for members that stand under another name (joins).
+/// Names some partial files read for members that stand under another name.
 /// </summary>
 public sealed partial class ProjectViewModel
 {

@@ -17,7 +17,6 @@ namespace UI.VisualLighting.Features.Export.ViewModels;
 public sealed partial class ExportViewModel
 {
     // The log: ILogger.
-    private ILogger osc => _logger;
     private ILogger _loggingService => _logger;
 
     // The host's request queue (RunAsync on the Revit thread): one RevitEventPump.
@@ -26,7 +25,6 @@ public sealed partial class ExportViewModel
     private RevitEventPump _externalEventRunner => revit;
     private RevitEventPump _requestHandler => revit;
     private RevitEventPump _revitExternalEvent => revit;
-    private RevitEventPump osr => revit;
     private RevitEventPump _exportExternalEvent => revit;
 
     // Sign-in, licence and login-bridge state: the account service.
