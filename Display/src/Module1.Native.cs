@@ -1,5 +1,5 @@
 // Stand-in for the native renderer's side of Module1: the allocator, the holder releases and the
-// entity initialisers that the managed glue in MODULE1.cs, NativeObject and NativeBlock call. The
+// entity initialisers that the managed glue in Module1.Managed.cs, NativeObject and NativeBlock call. The
 // renderer is not rebuilt: memory is taken from and given back to the process heap, a holder
 // release frees the block its first 8 bytes point to, and an initialiser records the entity's id
 // in the native record it is given. Nothing is drawn.
