@@ -13,10 +13,10 @@ namespace Display.Import
 		internal static bool Bool(XmlNode xmlNode, string name, [MarshalAs(UnmanagedType.U1)] bool defaultValue)
 		{
 			bool result;
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode(name);
-			if (xmlNode2 != null)
+			XmlNode node = xmlNode.SelectSingleNode(name);
+			if (node != null)
 			{
-				result = Convert.ToBoolean(xmlNode2.InnerText);
+				result = Convert.ToBoolean(node.InnerText);
 			}
 			else
 			{
@@ -26,37 +26,37 @@ namespace Display.Import
 		}
 		internal static Display.Math.ColorRGBA Color(XmlNode xmlNode)
 		{
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode("Color");
-			XmlAttributeCollection attributes = xmlNode2.Attributes;
+			XmlNode colorNode = xmlNode.SelectSingleNode("Color");
+			XmlAttributeCollection attributes = colorNode.Attributes;
 			// Components are read as double and narrowed to float, so values beyond float range
 			// become infinity and precision beyond about seven digits is lost.
-			double num = Convert.ToDouble(attributes.GetNamedItem("R").InnerText);
-			XmlAttributeCollection attributes2 = xmlNode2.Attributes;
-			double num2 = Convert.ToDouble(attributes2.GetNamedItem("G").InnerText);
-			XmlAttributeCollection attributes3 = xmlNode2.Attributes;
-			double num3 = Convert.ToDouble(attributes3.GetNamedItem("B").InnerText);
-			XmlAttributeCollection attributes4 = xmlNode2.Attributes;
-			double num4 = Convert.ToDouble(attributes4.GetNamedItem("A").InnerText);
-			return new Display.Math.ColorRGBA((float)num, (float)num2, (float)num3, (float)num4);
+			double red = Convert.ToDouble(attributes.GetNamedItem("R").InnerText);
+			XmlAttributeCollection attributes2 = colorNode.Attributes;
+			double green = Convert.ToDouble(attributes2.GetNamedItem("G").InnerText);
+			XmlAttributeCollection attributes3 = colorNode.Attributes;
+			double blue = Convert.ToDouble(attributes3.GetNamedItem("B").InnerText);
+			XmlAttributeCollection attributes4 = colorNode.Attributes;
+			double alpha = Convert.ToDouble(attributes4.GetNamedItem("A").InnerText);
+			return new Display.Math.ColorRGBA((float)red, (float)green, (float)blue, (float)alpha);
 		}
 		internal static int DepthLevel(XmlNode xmlNode)
 		{
 			// A missing DepthLevel element yields 0 instead of throwing, unlike Id and Style.
-			int num = 0;
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode("DepthLevel");
-			if (xmlNode2 != null)
+			int depthLevel = 0;
+			XmlNode node = xmlNode.SelectSingleNode("DepthLevel");
+			if (node != null)
 			{
-				num = Convert.ToInt32(xmlNode2.InnerText);
+				depthLevel = Convert.ToInt32(node.InnerText);
 			}
-			return num;
+			return depthLevel;
 		}
 		internal static double Double(XmlNode xmlNode, string name, double defaultValue)
 		{
 			double result;
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode(name);
-			if (xmlNode2 != null)
+			XmlNode node = xmlNode.SelectSingleNode(name);
+			if (node != null)
 			{
-				result = Convert.ToDouble(xmlNode2.InnerText);
+				result = Convert.ToDouble(node.InnerText);
 			}
 			else
 			{
@@ -71,59 +71,59 @@ namespace Display.Import
 		}
 		internal static Display.Math.Vector3 Normal(XmlNode xmlNode)
 		{
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode("Normal");
-			XmlAttributeCollection attributes = xmlNode2.Attributes;
+			XmlNode normalNode = xmlNode.SelectSingleNode("Normal");
+			XmlAttributeCollection attributes = normalNode.Attributes;
 			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes2 = normalNode.Attributes;
 			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes3 = normalNode.Attributes;
 			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
 			return new Display.Math.Vector3(x, y, z);
 		}
 		internal static Display.Math.Vector3 Origin(XmlNode xmlNode)
 		{
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode("Origin");
-			XmlAttributeCollection attributes = xmlNode2.Attributes;
+			XmlNode originNode = xmlNode.SelectSingleNode("Origin");
+			XmlAttributeCollection attributes = originNode.Attributes;
 			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes2 = originNode.Attributes;
 			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes3 = originNode.Attributes;
 			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
 			return new Display.Math.Vector3(x, y, z);
 		}
 		internal static Display.Math.Plane Plane(XmlNode xmlNode)
 		{
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode("Plane");
+			XmlNode planeNode = xmlNode.SelectSingleNode("Plane");
 			// Origin is looked up under the Plane element, so it reads the plane's own Origin, not
 			// a sibling Origin of the outer node.
-			Display.Math.Vector3 origin = Import.DisplayXMLData.Origin(xmlNode2);
-			XmlNode xmlNode3 = xmlNode2.SelectSingleNode("Direction_X");
-			XmlAttributeCollection attributes = xmlNode3.Attributes;
+			Display.Math.Vector3 origin = Import.DisplayXMLData.Origin(planeNode);
+			XmlNode directionXNode = planeNode.SelectSingleNode("Direction_X");
+			XmlAttributeCollection attributes = directionXNode.Attributes;
 			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = xmlNode3.Attributes;
+			XmlAttributeCollection attributes2 = directionXNode.Attributes;
 			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = xmlNode3.Attributes;
+			XmlAttributeCollection attributes3 = directionXNode.Attributes;
 			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
-			Display.Math.Vector3 vector = new Display.Math.Vector3(x, y, z);
-			XmlNode xmlNode4 = xmlNode2.SelectSingleNode("Direction_Y");
-			XmlAttributeCollection attributes4 = xmlNode4.Attributes;
+			Display.Math.Vector3 directionX = new Display.Math.Vector3(x, y, z);
+			XmlNode directionYNode = planeNode.SelectSingleNode("Direction_Y");
+			XmlAttributeCollection attributes4 = directionYNode.Attributes;
 			double x2 = Convert.ToDouble(attributes4.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes5 = xmlNode4.Attributes;
+			XmlAttributeCollection attributes5 = directionYNode.Attributes;
 			double y2 = Convert.ToDouble(attributes5.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes6 = xmlNode4.Attributes;
+			XmlAttributeCollection attributes6 = directionYNode.Attributes;
 			double z2 = Convert.ToDouble(attributes6.GetNamedItem("Z").InnerText);
-			Display.Math.Vector3 vector2 = new Display.Math.Vector3(x2, y2, z2);
+			Display.Math.Vector3 directionY = new Display.Math.Vector3(x2, y2, z2);
 			// This Scale is the plane's X/Y/Z attribute vector, distinct from the single-value
 			// Scale element read by Scale().
-			XmlNode xmlNode5 = xmlNode2.SelectSingleNode("Scale");
-			XmlAttributeCollection attributes7 = xmlNode5.Attributes;
+			XmlNode scaleNode = planeNode.SelectSingleNode("Scale");
+			XmlAttributeCollection attributes7 = scaleNode.Attributes;
 			double x3 = Convert.ToDouble(attributes7.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes8 = xmlNode5.Attributes;
+			XmlAttributeCollection attributes8 = scaleNode.Attributes;
 			double y3 = Convert.ToDouble(attributes8.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes9 = xmlNode5.Attributes;
+			XmlAttributeCollection attributes9 = scaleNode.Attributes;
 			double z3 = Convert.ToDouble(attributes9.GetNamedItem("Z").InnerText);
-			Display.Math.Vector3 vector3 = new Display.Math.Vector3(x3, y3, z3);
-			return new Display.Math.Plane(origin, vector, vector2, vector3);
+			Display.Math.Vector3 scale = new Display.Math.Vector3(x3, y3, z3);
+			return new Display.Math.Plane(origin, directionX, directionY, scale);
 		}
 		internal static int Style(XmlNode xmlNode)
 		{
@@ -144,21 +144,21 @@ namespace Display.Import
 		internal static Display.Math.Vector2 Vector2(XmlNode xmlNode, string name)
 		{
 			// All of X and Y must be present as attributes; any missing one throws.
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode(name);
-			XmlAttributeCollection attributes = xmlNode2.Attributes;
+			XmlNode node = xmlNode.SelectSingleNode(name);
+			XmlAttributeCollection attributes = node.Attributes;
 			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes2 = node.Attributes;
 			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
 			return new Display.Math.Vector2(x, y);
 		}
 		internal static Display.Math.Vector3 Vector3(XmlNode xmlNode, string name)
 		{
-			XmlNode xmlNode2 = xmlNode.SelectSingleNode(name);
-			XmlAttributeCollection attributes = xmlNode2.Attributes;
+			XmlNode node = xmlNode.SelectSingleNode(name);
+			XmlAttributeCollection attributes = node.Attributes;
 			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes2 = node.Attributes;
 			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = xmlNode2.Attributes;
+			XmlAttributeCollection attributes3 = node.Attributes;
 			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
 			return new Display.Math.Vector3(x, y, z);
 		}

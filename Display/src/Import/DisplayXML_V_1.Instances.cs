@@ -17,9 +17,9 @@ namespace Display.Import
             {
                 int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
                 Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-                int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-                Math.Vector3[] element = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
-                Entities.Face face = new Entities.Face((uint)decId, new Math.VertexData(element), new AttributeSystem.FaceAt(colorRGBA, num));
+                int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+                Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
+                Entities.Face face = new Entities.Face((uint)decId, new Math.VertexData(points), new AttributeSystem.FaceAt(colorRGBA, depthLevel));
                 if (addToScene)
                 {
                     scene.Model_Working_Add(face);

@@ -46,15 +46,15 @@ internal partial class DisplayXML_V_1
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
             // A missing DepthLevel defaults to 1, and a missing Style defaults to 0. The Style
             // integer is cast to LineStyle unchecked.
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
-            double num3 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
             Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
             double radius = IO.Tools.xml_Double.From_XML_Element(childNode, "Radius", 0.0);
             // A missing StartAngle and EndAngle default to 0 and 360, which gives a full circle.
-            double num4 = IO.Tools.xml_Double.From_XML_Element(childNode, "StartAngle", 0.0);
-            double num5 = IO.Tools.xml_Double.From_XML_Element(childNode, "EndAngle", 360.0);
-            arc = new Entities.Arc((uint)decId, plane, radius, num4, num5, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)num2, num3, num));
+            double startAngle = IO.Tools.xml_Double.From_XML_Element(childNode, "StartAngle", 0.0);
+            double endAngle = IO.Tools.xml_Double.From_XML_Element(childNode, "EndAngle", 360.0);
+            arc = new Entities.Arc((uint)decId, plane, radius, startAngle, endAngle, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)style, thickness, depthLevel));
 			// The entity goes either to the scene's working model or to the caller's list, never
 			// both.
 			if (addToScene)
@@ -73,21 +73,21 @@ internal partial class DisplayXML_V_1
         foreach (XmlNode childNode in xmlNode.SelectNodes("Arrow"))
         {
 			Entities.Arrow arrow;
-			Math.Vector3 vector;
+			Math.Vector3 origin;
 			Math.Vector3 vector3;
-			Math.Vector2 item;
+			Math.Vector2 scale;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            Math.Vector3 vector2 = vector = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            Math.Vector3 vector2 = origin = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
             Math.Vector3 direction = vector3 = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Direction");
             // Scale for an arrow is a two-component vector.
-            Math.Vector2 item2 = item = IO.Tools.xml_Vector2.From_XML_Element(childNode, "Scale");
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            Math.Vector2 item2 = scale = IO.Tools.xml_Vector2.From_XML_Element(childNode, "Scale");
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
             // FlatShade defaults to true, and RespectDollHouse defaults to false.
             bool flatShade = IO.Tools.xml_Bool.From_XML_Element(childNode, "FlatShade", true);
             bool respectDollHouse = IO.Tools.xml_Bool.From_XML_Element(childNode, "RespectDollHouse", false);
-            arrow = new Entities.Arrow((uint)decId, vector, direction, new AttributeSystem.ArrowAt(colorRGBA, (AttributeSystem.ArrowStyle)num2, item, flatShade, respectDollHouse, num));
+            arrow = new Entities.Arrow((uint)decId, origin, direction, new AttributeSystem.ArrowAt(colorRGBA, (AttributeSystem.ArrowStyle)style, scale, flatShade, respectDollHouse, depthLevel));
 			if (addToScene)
 			{
 				scene.Model_Working_Add(arrow);
@@ -117,19 +117,19 @@ internal partial class DisplayXML_V_1
             if (overrideAttributes)
             {
                 Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-                int num = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
-                double num2 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-                attributeAt = new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)num, num2);
+                int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+                double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+                attributeAt = new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)style, thickness);
             }
             // The capacity of 10 is only an initial size; the list grows as needed.
-            List<Entity> list = new List<Entity>(10);
+            List<Entity> blockEntities = new List<Entity>(10);
             // Children are always collected into the block's own list and never added to the scene
             // directly, whatever addToScene is for the block itself. Adding them to the scene here
             // would place them there twice, loose and inside the block.
-            Add_Entity(renderService, scene, childNode, addToScene: false, list);
+            Add_Entity(renderService, scene, childNode, addToScene: false, blockEntities);
             // Without OverrideAttributes the constructor without attributes is used, so the
             // colour, style and thickness elements are ignored even if present.
-            block = ((!overrideAttributes) ? new Entities.Block((uint)decId, list) : new Entities.Block((uint)decId, list, attributeAt));
+            block = ((!overrideAttributes) ? new Entities.Block((uint)decId, blockEntities) : new Entities.Block((uint)decId, blockEntities, attributeAt));
 			if (addToScene)
 			{
 				scene.Model_Working_Add(block);
@@ -149,13 +149,13 @@ internal partial class DisplayXML_V_1
 			Math.Plane plane;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            bool flag3 = IO.Tools.xml_Bool.From_XML_Element(childNode, "Wipeout", false);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            bool wipeout = IO.Tools.xml_Bool.From_XML_Element(childNode, "Wipeout", false);
             // MatchBackground defaults to the Wipeout value, so a wipeout without an explicit
             // MatchBackground also matches the background.
-            bool matchBackground = IO.Tools.xml_Bool.From_XML_Element(childNode, "MatchBackground", flag3);
-            bool flag4 = IO.Tools.xml_Bool.From_XML_Element(childNode, "NonPickable", false);
-            AttributeSystem.FillAt attributeAt = new AttributeSystem.FillAt(colorRGBA, flag3, matchBackground, flag4, num);
+            bool matchBackground = IO.Tools.xml_Bool.From_XML_Element(childNode, "MatchBackground", wipeout);
+            bool nonPickable = IO.Tools.xml_Bool.From_XML_Element(childNode, "NonPickable", false);
+            AttributeSystem.FillAt attributeAt = new AttributeSystem.FillAt(colorRGBA, wipeout, matchBackground, nonPickable, depthLevel);
             Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
             double radius = IO.Tools.xml_Double.From_XML_Element(childNode, "Radius", 0.0);
             circleFill = new Entities.CircleFill((uint)decId, plane, radius, attributeAt);
@@ -177,13 +177,13 @@ internal partial class DisplayXML_V_1
 			Entities.Edge edge;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
-            double num3 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
             // Edge points come from every "Point" child in order. The count is passed through
             // unchecked.
-            Math.Vector3[] array = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
-            edge = new Entities.Edge((uint)decId, array, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)num2, num3, num));
+            Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
+            edge = new Entities.Edge((uint)decId, points, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)style, thickness, depthLevel));
 			if (addToScene)
 			{
 				scene.Model_Working_Add(edge);
@@ -203,13 +203,13 @@ internal partial class DisplayXML_V_1
 			Entities.Fill fill;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            bool flag3 = IO.Tools.xml_Bool.From_XML_Element(childNode, "Wipeout", false);
-            bool matchBackground = IO.Tools.xml_Bool.From_XML_Element(childNode, "MatchBackground", flag3);
-            bool flag4 = IO.Tools.xml_Bool.From_XML_Element(childNode, "NonPickable", false);
-            AttributeSystem.FillAt attributeAt = new AttributeSystem.FillAt(colorRGBA, flag3, matchBackground, flag4, num);
-            Math.Vector3[] element = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
-            Math.VertexData item = new Math.VertexData(element);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            bool wipeout = IO.Tools.xml_Bool.From_XML_Element(childNode, "Wipeout", false);
+            bool matchBackground = IO.Tools.xml_Bool.From_XML_Element(childNode, "MatchBackground", wipeout);
+            bool nonPickable = IO.Tools.xml_Bool.From_XML_Element(childNode, "NonPickable", false);
+            AttributeSystem.FillAt attributeAt = new AttributeSystem.FillAt(colorRGBA, wipeout, matchBackground, nonPickable, depthLevel);
+            Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
+            Math.VertexData item = new Math.VertexData(points);
             Math.VertexData vertexData = item;
             fill = new Entities.Fill((uint)decId, vertexData, attributeAt);
 			if (addToScene)
@@ -230,15 +230,15 @@ internal partial class DisplayXML_V_1
 			Entities.PolyLine polyLine;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
-            double num3 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-            Math.Vector3[] array = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+            Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
             // A "Line" with fewer than two Point elements is skipped silently and produces no
             // entity. PolyLine below has no such check.
-            if (array.Length > 1)
+            if (points.Length > 1)
             {
-				polyLine = new Entities.PolyLine((uint)decId, array, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)num2, num3, num));
+				polyLine = new Entities.PolyLine((uint)decId, points, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)style, thickness, depthLevel));
 				if (addToScene)
 				{
 					scene.Model_Working_Add(polyLine);
@@ -257,16 +257,16 @@ internal partial class DisplayXML_V_1
         foreach (XmlNode childNode in xmlNode.SelectNodes("PointEnt"))
         {
 			Entities.Point point;
-			Math.Vector3 vector;
+			Math.Vector3 origin;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
             // Scale here is a single double, unlike the Vector2 Scale read for arrows.
-            double num3 = IO.Tools.xml_Double.From_XML_Element(childNode, "Scale", 1.0);
-            double num4 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-            Math.Vector3 item = vector = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
-            point = new Entities.Point((uint)decId, vector, new AttributeSystem.PointAt(colorRGBA, (AttributeSystem.PointStyle)num2, num3, num4, num));
+            double scale = IO.Tools.xml_Double.From_XML_Element(childNode, "Scale", 1.0);
+            double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+            Math.Vector3 item = origin = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
+            point = new Entities.Point((uint)decId, origin, new AttributeSystem.PointAt(colorRGBA, (AttributeSystem.PointStyle)style, scale, thickness, depthLevel));
 			if (addToScene)
 			{
 				scene.Model_Working_Add(point);
@@ -285,12 +285,12 @@ internal partial class DisplayXML_V_1
 			Entities.PolyLine polyLine;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
-            double num3 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-            bool num4 = IO.Tools.xml_Bool.From_XML_Element(childNode, "Closed", false);
-            Math.Vector3[] array = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
-            polyLine = new Entities.PolyLine((uint)decId, array, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)num2, num3, num));
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+            bool closed = IO.Tools.xml_Bool.From_XML_Element(childNode, "Closed", false);
+            Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
+            polyLine = new Entities.PolyLine((uint)decId, points, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)style, thickness, depthLevel));
 			if (addToScene)
 			{
 				scene.Model_Working_Add(polyLine);
@@ -309,12 +309,12 @@ internal partial class DisplayXML_V_1
 			Entities.Spline spline;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            int num2 = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
-            double num3 = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-            bool num4 = IO.Tools.xml_Bool.From_XML_Element(childNode, "Closed", false);
-            Math.Vector3[] array = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
-            spline = new Entities.Spline((uint)decId, array, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)num2, num3, num));
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
+            double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
+            bool closed = IO.Tools.xml_Bool.From_XML_Element(childNode, "Closed", false);
+            Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
+            spline = new Entities.Spline((uint)decId, points, new AttributeSystem.WireAt(colorRGBA, (AttributeSystem.LineStyle)style, thickness, depthLevel));
 			if (addToScene)
 			{
 				scene.Model_Working_Add(spline);
@@ -334,27 +334,25 @@ internal partial class DisplayXML_V_1
 			Math.Plane plane;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
             // FontName, HorizontalJustify, VerticalJustify and TextString are required.
             // SelectSingleNode returns null when the element is absent, so reading InnerText then
             // throws NullReferenceException.
-            string innerText = childNode.SelectSingleNode("FontName").InnerText;
-            // Convert.ToInt32 throws FormatException when the text is not an integer. Despite the
-            // local names, the HorizontalJustify element ends up in the HorizontalJustify argument
-            // of TextAt, and the VerticalJustify element ends up in the VerticalJustify argument.
-            int verticalJust = Convert.ToInt32(childNode.SelectSingleNode("HorizontalJustify").InnerText);
-            int horizontalJust = Convert.ToInt32(childNode.SelectSingleNode("VerticalJustify").InnerText);
+            string fontName = childNode.SelectSingleNode("FontName").InnerText;
+            // Convert.ToInt32 throws FormatException when the text is not an integer.
+            int horizontalJustify = Convert.ToInt32(childNode.SelectSingleNode("HorizontalJustify").InnerText);
+            int verticalJustify = Convert.ToInt32(childNode.SelectSingleNode("VerticalJustify").InnerText);
             bool bold = IO.Tools.xml_Bool.From_XML_Element(childNode, "Bold", false);
             bool italic = IO.Tools.xml_Bool.From_XML_Element(childNode, "Italic", false);
             bool strikeOut = IO.Tools.xml_Bool.From_XML_Element(childNode, "Strikeout", false);
             bool underline = IO.Tools.xml_Bool.From_XML_Element(childNode, "Underline", false);
-            string innerText2 = childNode.SelectSingleNode("TextString").InnerText;
+            string textString = childNode.SelectSingleNode("TextString").InnerText;
             // A missing Width defaults to 0.0, and a missing Height defaults to 1.0.
             double width = IO.Tools.xml_Double.From_XML_Element(childNode, "Width", 0.0);
             double height = IO.Tools.xml_Double.From_XML_Element(childNode, "Height", 1.0);
             Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
-            AttributeSystem.TextAt attributeAt = new AttributeSystem.TextAt(colorRGBA, innerText, (AttributeSystem.VerticalJustify)horizontalJust, (AttributeSystem.HorizontalJustify)verticalJust, bold, italic, strikeOut, underline, num);
-            text = new Entities.Text((uint)decId, innerText2, plane, width, height, attributeAt);
+            AttributeSystem.TextAt attributeAt = new AttributeSystem.TextAt(colorRGBA, fontName, (AttributeSystem.VerticalJustify)verticalJustify, (AttributeSystem.HorizontalJustify)horizontalJustify, bold, italic, strikeOut, underline, depthLevel);
+            text = new Entities.Text((uint)decId, textString, plane, width, height, attributeAt);
 			if (addToScene)
 			{
 				scene.Model_Working_Add(text);
@@ -374,25 +372,24 @@ internal partial class DisplayXML_V_1
 			Math.Plane plane;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
-            int num = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
+            int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
             // The required elements are the same as for Text. A missing FontName,
             // HorizontalJustify, VerticalJustify or TextString throws instead of falling back to a
             // default.
-            string innerText = childNode.SelectSingleNode("FontName").InnerText;
-            // As in Add_Text, the crossed local names cancel out in the casts below, so each
-            // justify element maps to the enum of the same name.
-            int verticalJust = Convert.ToInt32(childNode.SelectSingleNode("HorizontalJustify").InnerText);
-            int horizontalJust = Convert.ToInt32(childNode.SelectSingleNode("VerticalJustify").InnerText);
+            string fontName = childNode.SelectSingleNode("FontName").InnerText;
+            // As in Add_Text, each justify element maps to the enum of the same name.
+            int horizontalJustify = Convert.ToInt32(childNode.SelectSingleNode("HorizontalJustify").InnerText);
+            int verticalJustify = Convert.ToInt32(childNode.SelectSingleNode("VerticalJustify").InnerText);
             bool bold = IO.Tools.xml_Bool.From_XML_Element(childNode, "Bold", false);
             bool italic = IO.Tools.xml_Bool.From_XML_Element(childNode, "Italic", false);
             bool strikeOut = IO.Tools.xml_Bool.From_XML_Element(childNode, "Strikeout", false);
             bool underline = IO.Tools.xml_Bool.From_XML_Element(childNode, "Underline", false);
-            string innerText2 = childNode.SelectSingleNode("TextString").InnerText;
+            string textString = childNode.SelectSingleNode("TextString").InnerText;
             double width = IO.Tools.xml_Double.From_XML_Element(childNode, "Width", 0.0);
             double height = IO.Tools.xml_Double.From_XML_Element(childNode, "Height", 1.0);
             Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
-            AttributeSystem.TextAt attributeAt = new AttributeSystem.TextAt(colorRGBA, innerText, (AttributeSystem.VerticalJustify)horizontalJust, (AttributeSystem.HorizontalJustify)verticalJust, bold, italic, strikeOut, underline, num);
-            textFill = new Entities.TextFill((uint)decId, innerText2, plane, width, height, attributeAt);
+            AttributeSystem.TextAt attributeAt = new AttributeSystem.TextAt(colorRGBA, fontName, (AttributeSystem.VerticalJustify)verticalJustify, (AttributeSystem.HorizontalJustify)horizontalJustify, bold, italic, strikeOut, underline, depthLevel);
+            textFill = new Entities.TextFill((uint)decId, textString, plane, width, height, attributeAt);
 			if (addToScene)
 			{
 				scene.Model_Working_Add(textFill);

@@ -12,30 +12,30 @@ internal class xml_ClippingDatum
 	/// </summary>
 	internal static List<ClippingDatum> From_XML(int version, XmlNode xmlNode)
 	{
-		int num = 0;
-		List<ClippingDatum> list = new List<ClippingDatum>();
-		XmlNode xmlNode2 = xmlNode.SelectSingleNode("ClippingDatum");
-		if (xmlNode2 != null)
+		int index = 0;
+		List<ClippingDatum> clippingDatums = new List<ClippingDatum>();
+		XmlNode clippingDatumNode = xmlNode.SelectSingleNode("ClippingDatum");
+		if (clippingDatumNode != null)
 		{
-			XmlNodeList xmlNodeList = xmlNode2.SelectNodes("Id");
-			if (num < xmlNodeList.Count)
+			XmlNodeList xmlNodeList = clippingDatumNode.SelectNodes("Id");
+			if (index < xmlNodeList.Count)
 			{
 				do
 				{
-					XmlAttributeCollection attributes = xmlNodeList[num].Attributes;
+					XmlAttributeCollection attributes = xmlNodeList[index].Attributes;
 					// Value and Display attributes must both exist; a missing one fails on the
 					// null lookup before the entry is added.
 					int value = System.Convert.ToInt32(attributes.GetNamedItem("Value").InnerText);
-					XmlAttributeCollection attributes2 = xmlNodeList[num].Attributes;
-					bool flag = System.Convert.ToBoolean(attributes2.GetNamedItem("Display").InnerText);
-					Datum datum = xml_Datum.From_XML(version, xmlNodeList[num]);
-					ClippingDatum item = new ClippingDatum(value, datum, flag);
-					list.Add(item);
-					num++;
+					XmlAttributeCollection attributes2 = xmlNodeList[index].Attributes;
+					bool display = System.Convert.ToBoolean(attributes2.GetNamedItem("Display").InnerText);
+					Datum datum = xml_Datum.From_XML(version, xmlNodeList[index]);
+					ClippingDatum item = new ClippingDatum(value, datum, display);
+					clippingDatums.Add(item);
+					index++;
 				}
-				while (num < xmlNodeList.Count);
+				while (index < xmlNodeList.Count);
 			}
 		}
-		return list;
+		return clippingDatums;
 	}
 }

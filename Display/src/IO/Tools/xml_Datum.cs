@@ -11,13 +11,13 @@ internal class xml_Datum
 	/// </summary>
 	internal static Datum From_XML(int version, XmlNode xmlNode)
 	{
-		XmlNode xmlNode2 = xmlNode.SelectSingleNode("Datum");
-		double num = xml_Double.From_XML_Attribute(xmlNode2, "A", 0.0);
-		double num2 = xml_Double.From_XML_Attribute(xmlNode2, "B", 0.0);
-		double num3 = xml_Double.From_XML_Attribute(xmlNode2, "C", 0.0);
-		double num4 = xml_Double.From_XML_Attribute(xmlNode2, "D", 0.0);
-		Vector3 normal = new Vector3(num, num2, num3);
-		Datum result = new Datum(normal, num4);
+		XmlNode datumNode = xmlNode.SelectSingleNode("Datum");
+		double a = xml_Double.From_XML_Attribute(datumNode, "A", 0.0);
+		double b = xml_Double.From_XML_Attribute(datumNode, "B", 0.0);
+		double c = xml_Double.From_XML_Attribute(datumNode, "C", 0.0);
+		double d = xml_Double.From_XML_Attribute(datumNode, "D", 0.0);
+		Vector3 normal = new Vector3(a, b, c);
+		Datum result = new Datum(normal, d);
 		return result;
 	}
 }
