@@ -9,8 +9,7 @@ namespace Display.Export
 		/// </summary>
 		internal static void DepthLevel(XmlTextWriter writer, int depthLevel)
 		{
-			string text = depthLevel.ToString();
-			writer.WriteElementString("DepthLevel", text);
+			writer.WriteElementString("DepthLevel", depthLevel.ToString());
 		}
 		internal unsafe static void Direction(XmlTextWriter writer, SelmeVex.Math.Vector3* direction)
 		{
@@ -18,8 +17,7 @@ namespace Display.Export
 		}
 		internal static void Id(XmlTextWriter writer, int id)
 		{
-			string text = id.ToString();
-			writer.WriteElementString("Id", text);
+			writer.WriteElementString("Id", id.ToString());
 		}
 		internal unsafe static void Normal(XmlTextWriter writer, SelmeVex.Math.Vector3* normal)
 		{
@@ -35,32 +33,25 @@ namespace Display.Export
 			// Plane children are written in the fixed order Origin, Direction_X, Direction_Y,
 			// Scale; import selects them by name, so order matters only to other readers of the
 			// file.
-			SelmeVex.Math.Vector3* ptr = NativePlane.GetOrigin(plane);
-			Export.DisplayXMLData.Vector3(writer, "Origin", ptr);
-			SelmeVex.Math.Vector3* ptr2 = NativePlane.GetDirectionX(plane);
-			Export.DisplayXMLData.Vector3(writer, "Direction_X", ptr2);
-			SelmeVex.Math.Vector3* ptr3 = NativePlane.GetDirectionY(plane);
-			Export.DisplayXMLData.Vector3(writer, "Direction_Y", ptr3);
-			SelmeVex.Math.Vector3* ptr4 = NativePlane.GetScale(plane);
-			Export.DisplayXMLData.Vector3(writer, "Scale", ptr4);
+			Export.DisplayXMLData.Vector3(writer, "Origin", NativePlane.GetOrigin(plane));
+			Export.DisplayXMLData.Vector3(writer, "Direction_X", NativePlane.GetDirectionX(plane));
+			Export.DisplayXMLData.Vector3(writer, "Direction_Y", NativePlane.GetDirectionY(plane));
+			Export.DisplayXMLData.Vector3(writer, "Scale", NativePlane.GetScale(plane));
 			writer.WriteEndElement();
 		}
 		internal static void Style(XmlTextWriter writer, int style)
 		{
-			string text = style.ToString();
-			writer.WriteElementString("Style", text);
+			writer.WriteElementString("Style", style.ToString());
 		}
 		internal static void Thickness(XmlTextWriter writer, double thickness)
 		{
 			// ToString uses the current culture, so a comma decimal separator can be written and
 			// then misread on a machine with a different culture.
-			string text = thickness.ToString();
-			writer.WriteElementString("Thickness", text);
+			writer.WriteElementString("Thickness", thickness.ToString());
 		}
 		internal static void Scale(XmlTextWriter writer, double scale)
 		{
-			string text = scale.ToString();
-			writer.WriteElementString("Scale", text);
+			writer.WriteElementString("Scale", scale.ToString());
 		}
 	}
 }

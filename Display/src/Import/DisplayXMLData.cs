@@ -27,16 +27,12 @@ namespace Display.Import
 		internal static Display.Math.ColorRGBA Color(XmlNode xmlNode)
 		{
 			XmlNode colorNode = xmlNode.SelectSingleNode("Color");
-			XmlAttributeCollection attributes = colorNode.Attributes;
 			// Components are read as double and narrowed to float, so values beyond float range
 			// become infinity and precision beyond about seven digits is lost.
-			double red = Convert.ToDouble(attributes.GetNamedItem("R").InnerText);
-			XmlAttributeCollection attributes2 = colorNode.Attributes;
-			double green = Convert.ToDouble(attributes2.GetNamedItem("G").InnerText);
-			XmlAttributeCollection attributes3 = colorNode.Attributes;
-			double blue = Convert.ToDouble(attributes3.GetNamedItem("B").InnerText);
-			XmlAttributeCollection attributes4 = colorNode.Attributes;
-			double alpha = Convert.ToDouble(attributes4.GetNamedItem("A").InnerText);
+			double red = Convert.ToDouble(colorNode.Attributes.GetNamedItem("R").InnerText);
+			double green = Convert.ToDouble(colorNode.Attributes.GetNamedItem("G").InnerText);
+			double blue = Convert.ToDouble(colorNode.Attributes.GetNamedItem("B").InnerText);
+			double alpha = Convert.ToDouble(colorNode.Attributes.GetNamedItem("A").InnerText);
 			return new Display.Math.ColorRGBA((float)red, (float)green, (float)blue, (float)alpha);
 		}
 		internal static int DepthLevel(XmlNode xmlNode)
@@ -72,23 +68,17 @@ namespace Display.Import
 		internal static Display.Math.Vector3 Normal(XmlNode xmlNode)
 		{
 			XmlNode normalNode = xmlNode.SelectSingleNode("Normal");
-			XmlAttributeCollection attributes = normalNode.Attributes;
-			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = normalNode.Attributes;
-			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = normalNode.Attributes;
-			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
+			double x = Convert.ToDouble(normalNode.Attributes.GetNamedItem("X").InnerText);
+			double y = Convert.ToDouble(normalNode.Attributes.GetNamedItem("Y").InnerText);
+			double z = Convert.ToDouble(normalNode.Attributes.GetNamedItem("Z").InnerText);
 			return new Display.Math.Vector3(x, y, z);
 		}
 		internal static Display.Math.Vector3 Origin(XmlNode xmlNode)
 		{
 			XmlNode originNode = xmlNode.SelectSingleNode("Origin");
-			XmlAttributeCollection attributes = originNode.Attributes;
-			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = originNode.Attributes;
-			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = originNode.Attributes;
-			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
+			double x = Convert.ToDouble(originNode.Attributes.GetNamedItem("X").InnerText);
+			double y = Convert.ToDouble(originNode.Attributes.GetNamedItem("Y").InnerText);
+			double z = Convert.ToDouble(originNode.Attributes.GetNamedItem("Z").InnerText);
 			return new Display.Math.Vector3(x, y, z);
 		}
 		internal static Display.Math.Plane Plane(XmlNode xmlNode)
@@ -98,30 +88,21 @@ namespace Display.Import
 			// a sibling Origin of the outer node.
 			Display.Math.Vector3 origin = Import.DisplayXMLData.Origin(planeNode);
 			XmlNode directionXNode = planeNode.SelectSingleNode("Direction_X");
-			XmlAttributeCollection attributes = directionXNode.Attributes;
-			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = directionXNode.Attributes;
-			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = directionXNode.Attributes;
-			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
+			double x = Convert.ToDouble(directionXNode.Attributes.GetNamedItem("X").InnerText);
+			double y = Convert.ToDouble(directionXNode.Attributes.GetNamedItem("Y").InnerText);
+			double z = Convert.ToDouble(directionXNode.Attributes.GetNamedItem("Z").InnerText);
 			Display.Math.Vector3 directionX = new Display.Math.Vector3(x, y, z);
 			XmlNode directionYNode = planeNode.SelectSingleNode("Direction_Y");
-			XmlAttributeCollection attributes4 = directionYNode.Attributes;
-			double x2 = Convert.ToDouble(attributes4.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes5 = directionYNode.Attributes;
-			double y2 = Convert.ToDouble(attributes5.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes6 = directionYNode.Attributes;
-			double z2 = Convert.ToDouble(attributes6.GetNamedItem("Z").InnerText);
+			double x2 = Convert.ToDouble(directionYNode.Attributes.GetNamedItem("X").InnerText);
+			double y2 = Convert.ToDouble(directionYNode.Attributes.GetNamedItem("Y").InnerText);
+			double z2 = Convert.ToDouble(directionYNode.Attributes.GetNamedItem("Z").InnerText);
 			Display.Math.Vector3 directionY = new Display.Math.Vector3(x2, y2, z2);
 			// This Scale is the plane's X/Y/Z attribute vector, distinct from the single-value
 			// Scale element read by Scale().
 			XmlNode scaleNode = planeNode.SelectSingleNode("Scale");
-			XmlAttributeCollection attributes7 = scaleNode.Attributes;
-			double x3 = Convert.ToDouble(attributes7.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes8 = scaleNode.Attributes;
-			double y3 = Convert.ToDouble(attributes8.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes9 = scaleNode.Attributes;
-			double z3 = Convert.ToDouble(attributes9.GetNamedItem("Z").InnerText);
+			double x3 = Convert.ToDouble(scaleNode.Attributes.GetNamedItem("X").InnerText);
+			double y3 = Convert.ToDouble(scaleNode.Attributes.GetNamedItem("Y").InnerText);
+			double z3 = Convert.ToDouble(scaleNode.Attributes.GetNamedItem("Z").InnerText);
 			Display.Math.Vector3 scale = new Display.Math.Vector3(x3, y3, z3);
 			return new Display.Math.Plane(origin, directionX, directionY, scale);
 		}
@@ -145,21 +126,16 @@ namespace Display.Import
 		{
 			// All of X and Y must be present as attributes; any missing one throws.
 			XmlNode node = xmlNode.SelectSingleNode(name);
-			XmlAttributeCollection attributes = node.Attributes;
-			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = node.Attributes;
-			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
+			double x = Convert.ToDouble(node.Attributes.GetNamedItem("X").InnerText);
+			double y = Convert.ToDouble(node.Attributes.GetNamedItem("Y").InnerText);
 			return new Display.Math.Vector2(x, y);
 		}
 		internal static Display.Math.Vector3 Vector3(XmlNode xmlNode, string name)
 		{
 			XmlNode node = xmlNode.SelectSingleNode(name);
-			XmlAttributeCollection attributes = node.Attributes;
-			double x = Convert.ToDouble(attributes.GetNamedItem("X").InnerText);
-			XmlAttributeCollection attributes2 = node.Attributes;
-			double y = Convert.ToDouble(attributes2.GetNamedItem("Y").InnerText);
-			XmlAttributeCollection attributes3 = node.Attributes;
-			double z = Convert.ToDouble(attributes3.GetNamedItem("Z").InnerText);
+			double x = Convert.ToDouble(node.Attributes.GetNamedItem("X").InnerText);
+			double y = Convert.ToDouble(node.Attributes.GetNamedItem("Y").InnerText);
+			double z = Convert.ToDouble(node.Attributes.GetNamedItem("Z").InnerText);
 			return new Display.Math.Vector3(x, y, z);
 		}
 	}

@@ -49,7 +49,7 @@ internal partial class DisplayXML_V_1
             int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
             int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
             double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-            Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
+            plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
             double radius = IO.Tools.xml_Double.From_XML_Element(childNode, "Radius", 0.0);
             // A missing StartAngle and EndAngle default to 0 and 360, which gives a full circle.
             double startAngle = IO.Tools.xml_Double.From_XML_Element(childNode, "StartAngle", 0.0);
@@ -74,15 +74,14 @@ internal partial class DisplayXML_V_1
         {
 			Entities.Arrow arrow;
 			Math.Vector3 origin;
-			Math.Vector3 vector3;
 			Math.Vector2 scale;
 			int decId = IO.Tools.xml_Int.From_XML_Element(childNode, "Id", 0);
             Math.ColorRGBA colorRGBA = IO.Tools.xml_ColorRGBA.From_XML_Element(childNode, "Color");
             int depthLevel = IO.Tools.xml_Int.From_XML_Element(childNode, "DepthLevel", 1);
-            Math.Vector3 vector2 = origin = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
-            Math.Vector3 direction = vector3 = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Direction");
+            origin = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
+            Math.Vector3 direction = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Direction");
             // Scale for an arrow is a two-component vector.
-            Math.Vector2 item2 = scale = IO.Tools.xml_Vector2.From_XML_Element(childNode, "Scale");
+            scale = IO.Tools.xml_Vector2.From_XML_Element(childNode, "Scale");
             int style = IO.Tools.xml_Int.From_XML_Element(childNode, "Style", 0);
             // FlatShade defaults to true, and RespectDollHouse defaults to false.
             bool flatShade = IO.Tools.xml_Bool.From_XML_Element(childNode, "FlatShade", true);
@@ -156,7 +155,7 @@ internal partial class DisplayXML_V_1
             bool matchBackground = IO.Tools.xml_Bool.From_XML_Element(childNode, "MatchBackground", wipeout);
             bool nonPickable = IO.Tools.xml_Bool.From_XML_Element(childNode, "NonPickable", false);
             AttributeSystem.FillAt attributeAt = new AttributeSystem.FillAt(colorRGBA, wipeout, matchBackground, nonPickable, depthLevel);
-            Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
+            plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
             double radius = IO.Tools.xml_Double.From_XML_Element(childNode, "Radius", 0.0);
             circleFill = new Entities.CircleFill((uint)decId, plane, radius, attributeAt);
 			if (addToScene)
@@ -209,8 +208,7 @@ internal partial class DisplayXML_V_1
             bool nonPickable = IO.Tools.xml_Bool.From_XML_Element(childNode, "NonPickable", false);
             AttributeSystem.FillAt attributeAt = new AttributeSystem.FillAt(colorRGBA, wipeout, matchBackground, nonPickable, depthLevel);
             Math.Vector3[] points = IO.Tools.xml_Vector3.From_XML_Element_Array(childNode, "Point");
-            Math.VertexData item = new Math.VertexData(points);
-            Math.VertexData vertexData = item;
+            Math.VertexData vertexData = new Math.VertexData(points);
             fill = new Entities.Fill((uint)decId, vertexData, attributeAt);
 			if (addToScene)
 			{
@@ -265,7 +263,7 @@ internal partial class DisplayXML_V_1
             // Scale here is a single double, unlike the Vector2 Scale read for arrows.
             double scale = IO.Tools.xml_Double.From_XML_Element(childNode, "Scale", 1.0);
             double thickness = IO.Tools.xml_Double.From_XML_Element(childNode, "Thickness", 1.0);
-            Math.Vector3 item = origin = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
+            origin = IO.Tools.xml_Vector3.From_XML_Element(childNode, "Origin");
             point = new Entities.Point((uint)decId, origin, new AttributeSystem.PointAt(colorRGBA, (AttributeSystem.PointStyle)style, scale, thickness, depthLevel));
 			if (addToScene)
 			{
@@ -350,7 +348,7 @@ internal partial class DisplayXML_V_1
             // A missing Width defaults to 0.0, and a missing Height defaults to 1.0.
             double width = IO.Tools.xml_Double.From_XML_Element(childNode, "Width", 0.0);
             double height = IO.Tools.xml_Double.From_XML_Element(childNode, "Height", 1.0);
-            Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
+            plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
             AttributeSystem.TextAt attributeAt = new AttributeSystem.TextAt(colorRGBA, fontName, (AttributeSystem.VerticalJustify)verticalJustify, (AttributeSystem.HorizontalJustify)horizontalJustify, bold, italic, strikeOut, underline, depthLevel);
             text = new Entities.Text((uint)decId, textString, plane, width, height, attributeAt);
 			if (addToScene)
@@ -387,7 +385,7 @@ internal partial class DisplayXML_V_1
             string textString = childNode.SelectSingleNode("TextString").InnerText;
             double width = IO.Tools.xml_Double.From_XML_Element(childNode, "Width", 0.0);
             double height = IO.Tools.xml_Double.From_XML_Element(childNode, "Height", 1.0);
-            Math.Plane item = plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
+            plane = IO.Tools.xml_Plane.From_XML_Element(childNode, "Plane");
             AttributeSystem.TextAt attributeAt = new AttributeSystem.TextAt(colorRGBA, fontName, (AttributeSystem.VerticalJustify)verticalJustify, (AttributeSystem.HorizontalJustify)horizontalJustify, bold, italic, strikeOut, underline, depthLevel);
             textFill = new Entities.TextFill((uint)decId, textString, plane, width, height, attributeAt);
 			if (addToScene)

@@ -63,12 +63,10 @@ namespace Display.Import
                     int appId = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     int lineStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
                     double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
                     Plane plane = xml_Plane.From_XML_Attribute(node, "Plane");
-                    Plane ccs = plane;
                     // A missing radius gives 0.0, which still yields an Arc object.
                     double radius = xml_Double.From_XML_Element(node, "Radius", 0.0);
                     double startAngle = xml_Double.From_XML_Element(node, "StartAngle", 0.0);
@@ -104,14 +102,10 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     Vector3 origin = xml_Vector3.From_XML_Attribute(node, "Origin");
-                    Vector3 zoom = origin;
                     Vector3 direction = xml_Vector3.From_XML_Attribute(node, "Direction");
-                    Vector3 rotation = direction;
                     Vector2 scale = xml_Vector2.From_XML_Attribute(node, "Scale");
-                    Vector2 ccs = scale;
 
                     int styleNum = xml_Int.From_XML_Element(node, "Style", 0);
                     bool flatShade = xml_Bool.From_XML_Element(node, "FlatShade", true);
@@ -162,7 +156,6 @@ namespace Display.Import
                         if (overrideAttributes)
                         {
                             ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                            ColorRGBA overrideColor = wireColor;
                             int lineStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
                             double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
                             wireStyle = new WireAt(
@@ -178,7 +171,6 @@ namespace Display.Import
                         // straight into the scene.
                         Add_Entity(fileName, renderService, scene, modelType, node, false, blockEntities);
 
-                        Block? importedFrom = null;
 
                         Block entity;
                         if (overrideAttributes)
@@ -213,7 +205,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA fillColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = fillColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     bool wipeout = xml_Bool.From_XML_Element(node, "Wipeout", false);
                     // MatchBackground defaults to the Wipeout value, so a wipeout with no
@@ -223,7 +214,6 @@ namespace Display.Import
 
                     FillAt fillStyle = new FillAt(fillColor, wipeout, matchBackground, nonPickable, depthLevel);
                     Plane plane = xml_Plane.From_XML_Attribute(node, "Plane");
-                    Plane ccs = plane;
                     double radius = xml_Double.From_XML_Element(node, "Radius", 0.0);
                     // A missing radius gives 0.0; the circle fill is still created.
                     CircleFill entity = new CircleFill((uint)id, plane, radius, fillStyle);
@@ -246,7 +236,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     int lineStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
                     double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
@@ -278,7 +267,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA fillColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = fillColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     bool wipeout = xml_Bool.From_XML_Element(node, "Wipeout", false);
                     // MatchBackground defaults to the Wipeout value, as for circle fills.
@@ -288,7 +276,6 @@ namespace Display.Import
                     FillAt fillStyle = new FillAt(fillColor, wipeout, matchBackground, nonPickable, depthLevel);
 
                     VertexData vertexData = xml_VertexData.From_XML_Attribute(node, "VertexData");
-                    VertexData points = vertexData;
 
                     // A fill keeps the whole VertexData, not just its vertices.
                     Fill entity = new Fill((uint)id, vertexData, fillStyle);
@@ -311,7 +298,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA textColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = textColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // FontName, both justify elements and TextString are required. A missing
                     // element throws NullReferenceException, and a non-integer justify value
@@ -330,11 +316,9 @@ namespace Display.Import
                     bool lockedSize = xml_Bool.From_XML_Element(node, "LockedSize", false);
 
                     Vector3 normal = xml_Vector3.From_XML_Attribute(node, "Normal");
-                    Vector3 ccs = normal;
                     string textString = node.SelectSingleNode("TextString").InnerText;
                     double textHeight = xml_Double.From_XML_Element(node, "Height", 1.0);
                     Vector3 origin = xml_Vector3.From_XML_Attribute(node, "Origin");
-                    Vector3 zoom = origin;
                     // Grid text always gets a zero offset; no Offset element is read for this
                     // kind.
                     Vector2 offset = new Vector2(0.0, 0.0);
@@ -362,7 +346,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA textColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = textColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // The same required elements and exceptions apply as for grid text.
                     string fontName = node.SelectSingleNode("FontName").InnerText;
@@ -376,13 +359,10 @@ namespace Display.Import
                     bool lockedSize = xml_Bool.From_XML_Element(node, "LockedSize", false);
 
                     Vector2 offset = xml_Vector2.From_XML_Attribute(node, "Offset");
-                    Vector2 ccs = offset;
                     string textString = node.SelectSingleNode("TextString").InnerText;
                     double textHeight = xml_Double.From_XML_Element(node, "Height", 1.0);
                     Vector3 origin = xml_Vector3.From_XML_Attribute(node, "Origin");
-                    Vector3 zoom = origin;
                     Vector3 objectCenter = xml_Vector3.From_XML_Attribute(node, "ObjectCenter");
-                    Vector3 rotation = objectCenter;
 
                     ScreenTextAt textStyle = new ScreenTextAt(
                         textColor, lockedSize, offset,
@@ -409,7 +389,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     int lineStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
                     double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
@@ -448,7 +427,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // A style number outside the enum is cast to PointStyle unchecked.
                     int pointStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
@@ -456,7 +434,6 @@ namespace Display.Import
                     double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
 
                     Vector3 origin = xml_Vector3.From_XML_Attribute(node, "Origin");
-                    Vector3 ccs = origin;
 
                     Entity? entity = null;
 
@@ -469,7 +446,6 @@ namespace Display.Import
                         // "plan.v2.xml" gives "plan.v2", and "C:\a.b\plan.xml" gives
                         // "C:\a.b\plan".
                         int idx = fileName.Length - Path.GetExtension(fileName).Length;
-                        string? ext = null;
                         string shortFileName;
                         if (idx != -1)
                             shortFileName = fileName.Substring(0, idx);
@@ -512,7 +488,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     int lineStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
                     double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
@@ -545,11 +520,9 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA meshColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = meshColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     ColorAt colorAt = new ColorAt(meshColor, depthLevel);
                     VertexData vertexData = xml_VertexData.From_XML_Attribute(node, "VertexData");
-                    VertexData points = vertexData;
                     // A quad mesh keeps the whole VertexData with a colour-only style.
                     QuadMesh entity = new QuadMesh((uint)id, vertexData, colorAt);
                     if (addToScene)
@@ -571,7 +544,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA textColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = textColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // The same required elements and exceptions apply as for grid text.
                     string fontName = node.SelectSingleNode("FontName").InnerText;
@@ -585,11 +557,9 @@ namespace Display.Import
                     bool lockedSize = xml_Bool.From_XML_Element(node, "LockedSize", false);
 
                     Vector2 offset = xml_Vector2.From_XML_Attribute(node, "Offset");
-                    Vector2 ccs = offset;
                     string textString = node.SelectSingleNode("TextString").InnerText;
                     double textHeight = xml_Double.From_XML_Element(node, "Height", 1.0);
                     Vector3 origin = xml_Vector3.From_XML_Attribute(node, "Origin");
-                    Vector3 zoom = origin;
 
                     ScreenTextAt textStyle = new ScreenTextAt(
                         textColor, lockedSize, offset,
@@ -615,7 +585,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA textColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = textColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // The same required elements and exceptions apply as for grid text.
                     string fontName = node.SelectSingleNode("FontName").InnerText;
@@ -629,11 +598,9 @@ namespace Display.Import
                     bool lockedSize = xml_Bool.From_XML_Element(node, "LockedSize", false);
 
                     Vector2 offset = xml_Vector2.From_XML_Attribute(node, "Offset");
-                    Vector2 ccs = offset;
                     string textString = node.SelectSingleNode("TextString").InnerText;
                     double textHeight = xml_Double.From_XML_Element(node, "Height", 1.0);
                     Vector3 origin = xml_Vector3.From_XML_Attribute(node, "Origin");
-                    Vector3 zoom = origin;
 
                     ScreenTextAt textStyle = new ScreenTextAt(
                         textColor, lockedSize, offset,
@@ -659,7 +626,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA wireColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = wireColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     int lineStyleNum = xml_Int.From_XML_Element(node, "Style", 0);
                     double thickness = xml_Double.From_XML_Element(node, "Thickness", 1.0);
@@ -692,7 +658,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA textColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = textColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // The same required elements and exceptions apply as for grid text. Here the
                     // bold, italic, strikeout and underline flags are passed on to the style.
@@ -709,7 +674,6 @@ namespace Display.Import
                     double textWidth = xml_Double.From_XML_Element(node, "Width", 0.0);
                     double textHeight = xml_Double.From_XML_Element(node, "Height", 1.0);
                     Plane plane = xml_Plane.From_XML_Attribute(node, "Plane");
-                    Plane ccs = plane;
 
                     TextAt textStyle = new TextAt(
                         textColor, fontName, textJustificationVertical, textJustificationHorizontal,
@@ -735,7 +699,6 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     ColorRGBA textColor = xml_ColorRGBA.From_XML_Attribute(node, "Color");
-                    ColorRGBA color = textColor;
                     int depthLevel = xml_Int.From_XML_Element(node, "DepthLevel", 1);
                     // The same required elements and exceptions apply as for grid text.
                     string fontName = node.SelectSingleNode("FontName").InnerText;
@@ -750,7 +713,6 @@ namespace Display.Import
                     double textWidth = xml_Double.From_XML_Element(node, "Width", 0.0);
                     double textHeight = xml_Double.From_XML_Element(node, "Height", 1.0);
                     Plane plane = xml_Plane.From_XML_Attribute(node, "Plane");
-                    Plane ccs = plane;
 
                     TextAt textStyle = new TextAt(
                         textColor, fontName, textJustificationVertical, textJustificationHorizontal,
@@ -779,14 +741,12 @@ namespace Display.Import
                     int id = xml_Int.From_XML_Attribute(node, "AppId", 0);
                     int sceneUid = xml_Int.From_XML_Attribute(node, "SceneUid", 0);
                     VertexData vertexData = xml_VertexData.From_XML_Attribute(node, "VertexData");
-                    VertexData points = vertexData;
                     // FileName is required here, unlike for points. A missing element throws
                     // NullReferenceException instead of skipping the entry.
                     string pixelDataFileName = node.SelectSingleNode("FileName").InnerText;
                     // The stem is derived the same way as for image symbols, so texture files
                     // follow the same naming rule beside the drawing.
                     int idx = fileName.Length - Path.GetExtension(fileName).Length;
-                    string? ext = null;
                     string shortFileName;
                     if (idx != -1)
                         shortFileName = fileName.Substring(0, idx);

@@ -20,9 +20,7 @@ public class Project
 		// Solves n·(p + t·dir) = n·origin for t; for normal (0,0,1), origin z=5, point z=2, dir
 		// (0,0,1), t = 3.
 		double t = d2 / Vector3.Dot(planeNormal, projectionDirection);
-		Vector3 vector = projectionDirection * t;
-		Vector3 vector2 = point + vector;
-		projectedPoint = vector2;
+		projectedPoint = point + projectionDirection * t;
 		return true;
 	}
 

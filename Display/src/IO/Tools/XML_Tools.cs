@@ -21,14 +21,12 @@ namespace Display.IO.Tools
     {
         internal static void To_XML_Element(XmlTextWriter writer, string name, [MarshalAs(UnmanagedType.U1)] bool value)
         {
-            bool val = value;
-            writer.WriteElementString(name, val.ToString());
+            writer.WriteElementString(name, value.ToString());
         }
 
         internal static void To_XML_Attribute(XmlTextWriter writer, string name, [MarshalAs(UnmanagedType.U1)] bool value)
         {
-            bool val = value;
-            writer.WriteAttributeString(name, val.ToString());
+            writer.WriteAttributeString(name, value.ToString());
         }
 
         /// <summary>
@@ -102,14 +100,12 @@ namespace Display.IO.Tools
     {
         internal static void To_XML_Element(XmlTextWriter writer, string name, double value)
         {
-            double val = value;
-            writer.WriteElementString(name, val.ToString("G17"));
+            writer.WriteElementString(name, value.ToString("G17"));
         }
 
         internal static void To_XML_Attribute(XmlTextWriter writer, string name, double value)
         {
-            double val = value;
-            writer.WriteAttributeString(name, val.ToString("G17"));
+            writer.WriteAttributeString(name, value.ToString("G17"));
         }
 
         internal static double From_XML_Element(XmlNode xmlNode, string name, double defaultValue)
@@ -170,14 +166,12 @@ namespace Display.IO.Tools
     {
         internal static void To_XML_Element(XmlTextWriter writer, string name, int value)
         {
-            int val = value;
-            writer.WriteElementString(name, val.ToString());
+            writer.WriteElementString(name, value.ToString());
         }
 
         internal static void To_XML_Attribute(XmlTextWriter writer, string name, int value)
         {
-            int val = value;
-            writer.WriteAttributeString(name, val.ToString());
+            writer.WriteAttributeString(name, value.ToString());
         }
 
         internal static int From_XML_Element(XmlNode xmlNode, string name, int defaultValue)
@@ -272,17 +266,10 @@ namespace Display.IO.Tools
     {
         internal static unsafe void To_XML_Element(XmlTextWriter writer, string name, SelmeVex.Math.Plane* plane)
         {
-            SelmeVex.Math.Vector3* vectorPtr1;
-            SelmeVex.Math.Vector3* vectorPtr2;
-            SelmeVex.Math.Vector3* vectorPtr3;
-
             writer.WriteStartElement(name);
-            vectorPtr1 = Module1.uno(plane);
-            xml_Vector3.To_XML_Element(writer, "Origin", vectorPtr1);
-            vectorPtr2 = Module1.unm(plane);
-            xml_Vector3.To_XML_Element(writer, "Direction_X", vectorPtr2);
-            vectorPtr3 = Module1.unn(plane);
-            xml_Vector3.To_XML_Element(writer, "Direction_Y", vectorPtr3);
+            xml_Vector3.To_XML_Element(writer, "Origin", Module1.uno(plane));
+            xml_Vector3.To_XML_Element(writer, "Direction_X", Module1.unm(plane));
+            xml_Vector3.To_XML_Element(writer, "Direction_Y", Module1.unn(plane));
             // The element form writes the scale as a full X/Y/Z vector;
             // From_XML_Element recognises it by its X child.
             xml_Vector3.To_XML_Element(writer, "Scale", Module1.unp(plane));
@@ -291,21 +278,12 @@ namespace Display.IO.Tools
 
         internal static unsafe void To_XML_Attribute(XmlTextWriter writer, string name, SelmeVex.Math.Plane* plane)
         {
-            SelmeVex.Math.Vector3* vectorPtr1;
-            SelmeVex.Math.Vector3* vectorPtr2;
-            SelmeVex.Math.Vector3* vectorPtr3;
-            SelmeVex.Math.Vector3* vectorPtr4;
-
             writer.WriteStartElement(name);
-            vectorPtr1 = Module1.uno(plane);
-            xml_Vector3.To_XML_Attribute(writer, "Origin", vectorPtr1);
-            vectorPtr2 = Module1.unm(plane);
-            xml_Vector3.To_XML_Attribute(writer, "Direction_X", vectorPtr2);
-            vectorPtr3 = Module1.unn(plane);
-            xml_Vector3.To_XML_Attribute(writer, "Direction_Y", vectorPtr3);
+            xml_Vector3.To_XML_Attribute(writer, "Origin", Module1.uno(plane));
+            xml_Vector3.To_XML_Attribute(writer, "Direction_X", Module1.unm(plane));
+            xml_Vector3.To_XML_Attribute(writer, "Direction_Y", Module1.unn(plane));
             // The attribute form writes the scale as a full X/Y/Z vector, as the element form does.
-            vectorPtr4 = Module1.unp(plane);
-            xml_Vector3.To_XML_Attribute(writer, "Scale", vectorPtr4);
+            xml_Vector3.To_XML_Attribute(writer, "Scale", Module1.unp(plane));
             writer.WriteEndElement();
         }
 

@@ -22,12 +22,10 @@ internal class xml_ClippingDatum
 			{
 				do
 				{
-					XmlAttributeCollection attributes = xmlNodeList[index].Attributes;
 					// Value and Display attributes must both exist; a missing one fails on the
 					// null lookup before the entry is added.
-					int value = System.Convert.ToInt32(attributes.GetNamedItem("Value").InnerText);
-					XmlAttributeCollection attributes2 = xmlNodeList[index].Attributes;
-					bool display = System.Convert.ToBoolean(attributes2.GetNamedItem("Display").InnerText);
+					int value = System.Convert.ToInt32(xmlNodeList[index].Attributes.GetNamedItem("Value").InnerText);
+					bool display = System.Convert.ToBoolean(xmlNodeList[index].Attributes.GetNamedItem("Display").InnerText);
 					Datum datum = xml_Datum.From_XML(version, xmlNodeList[index]);
 					ClippingDatum item = new ClippingDatum(value, datum, display);
 					clippingDatums.Add(item);

@@ -17,7 +17,6 @@ internal class xml_Datum
 		double c = xml_Double.From_XML_Attribute(datumNode, "C", 0.0);
 		double d = xml_Double.From_XML_Attribute(datumNode, "D", 0.0);
 		Vector3 normal = new Vector3(a, b, c);
-		Datum result = new Datum(normal, d);
-		return result;
+		return new Datum(normal, d);
 	}
 }
