@@ -26,7 +26,7 @@ namespace Display.zRoot
                 // The block is released through otm before its 16 bytes of storage are deleted;
                 // deleting first would hand freed memory to otm.
                 Module1.otm((std.awh*)instance);
-                Module1.delete((void*)instance, 0x10ul);
+                Module1.delete(instance, 0x10ul);
             }
             this.m_Instance = null;
         }
@@ -43,7 +43,7 @@ namespace Display.zRoot
             if (instance != null)
             {
                 Module1.otm((std.awh*)instance);
-                Module1.delete((void*)instance, 0x10ul);
+                Module1.delete(instance, 0x10ul);
             }
             this.m_Instance = null;
         }
@@ -69,10 +69,10 @@ namespace Display.zRoot
             this.Dispose(true);
             // After an explicit dispose the native block is already gone, so the finalizer is
             // suppressed to avoid a second release.
-            global::System.GC.SuppressFinalize((object)this);
+            global::System.GC.SuppressFinalize(this);
             // Keeps this object reachable until the native release has finished, so the finalizer
             // cannot run on it part way through.
-            global::System.GC.KeepAlive((object)this);
+            global::System.GC.KeepAlive(this);
         }
     }
 }
