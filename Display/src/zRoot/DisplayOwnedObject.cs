@@ -4,9 +4,9 @@ namespace Display.zRoot
     /// Base of the wrappers whose native object belongs to the display rather than to the wrapper
     /// (such as Viewport); they are marked ownedByDisplay.
     /// </summary>
-    public class awa : NativeObject
+    public class DisplayOwnedObject : NativeObject
     {
-        internal awa()
+        internal DisplayOwnedObject()
         {
             ownedByDisplay = true;
         }
