@@ -376,13 +376,13 @@ namespace Display.IO.Tools
 
         internal static Vector2 From_XML_Element(XmlNode xmlNode)
         {
-            double val1;
-            double val2;
+            double x;
+            double y;
             Vector2 result;
 
-            val1 = xml_Double.From_XML_Element(xmlNode, componentNames[0], 0.0);
-            val2 = xml_Double.From_XML_Element(xmlNode, componentNames[1], 0.0);
-            result = new Vector2(val1, val2);
+            x = xml_Double.From_XML_Element(xmlNode, componentNames[0], 0.0);
+            y = xml_Double.From_XML_Element(xmlNode, componentNames[1], 0.0);
+            result = new Vector2(x, y);
             return result;
         }
 
@@ -397,13 +397,13 @@ namespace Display.IO.Tools
 
         internal static Vector2 From_XML_Attribute(XmlNode xmlNode, string[] componentNames)
         {
-            double val1;
-            double val2;
+            double x;
+            double y;
             Vector2 result;
 
-            val1 = xml_Double.From_XML_Attribute(xmlNode, componentNames[0], 0.0);
-            val2 = xml_Double.From_XML_Attribute(xmlNode, componentNames[1], 0.0);
-            result = new Vector2(val1, val2);
+            x = xml_Double.From_XML_Attribute(xmlNode, componentNames[0], 0.0);
+            y = xml_Double.From_XML_Attribute(xmlNode, componentNames[1], 0.0);
+            result = new Vector2(x, y);
             return result;
         }
 
