@@ -116,7 +116,7 @@ namespace Display
         }
 
         /// <summary>The native teardown: forgets the window's state and frees the error observer.</summary>
-        private unsafe void wvz()
+        private unsafe void TearDown()
         {
             View.Contexts.TryRemove((long)RenderService, out _);
             if (errObserver != null)

@@ -45,8 +45,8 @@ namespace Display
         }
 
         /// <summary>
-        /// wvz runs before the base frees the native block. The finally makes sure the block is
-        /// still released if wvz throws.
+        /// TearDown runs before the base frees the native block. The finally makes sure the block is
+        /// still released if TearDown throws.
         /// </summary>
         protected override void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
@@ -54,7 +54,7 @@ namespace Display
             {
                 try
                 {
-                    this.wvz();
+                    this.TearDown();
                 }
                 finally
                 {
@@ -63,7 +63,7 @@ namespace Display
             }
             else
             {
-                // The finalizer path skips wvz and only frees the native block.
+                // The finalizer path skips TearDown and only frees the native block.
                 base.Dispose(false);
             }
         }
