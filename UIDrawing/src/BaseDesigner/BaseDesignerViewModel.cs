@@ -955,22 +955,22 @@ namespace UIDrawing.BaseDesigner
             }
         }
 
-        private protected void OnSelectionChanged(Guid obj)
+        private protected void OnSelectionChanged(Guid selectedId)
         {
             // The flag is off while the collection is rebuilt, so selection events fired in
             // between carry false and do not open properties. It is set back to true after the
             // rebuild.
             _activateProperties = false;
             SelectedEntities.Clear();
-            SelectedEntities.Add(obj);
+            SelectedEntities.Add(selectedId);
             IsDirty = true;
             _activateProperties = true;
         }
-        private protected void OnSelectionChanged(Guid[] obj)
+        private protected void OnSelectionChanged(Guid[] selectedIds)
         {
             _activateProperties = false;
             SelectedEntities.Clear();
-            SelectedEntities.AddRange(obj);
+            SelectedEntities.AddRange(selectedIds);
             IsDirty = true;
             _activateProperties = true;
         }

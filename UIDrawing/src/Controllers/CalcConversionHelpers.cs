@@ -29,9 +29,9 @@ internal static class CalcConversionHelpers
         // Results stay null until a calculation has run, hence the placeholder text.
         if (grid.Results is not null)
             text = grid.Results.ShortSummary;
-        var gt2 = new ScreenText(id, text,
+        var summaryText = new ScreenText(id, text,
             Converters.XYZToDisplay(grid.SummaryLocationWorld()), grid.TextSize, at);
-        objects.Add(gt2);
+        objects.Add(summaryText);
         return objects;
     }
 
@@ -87,9 +87,9 @@ internal static class CalcConversionHelpers
 
             if (grid.ShowPoints)
             {
-                var at1 = new PointAt(Converters.ColorToDisplay(pointColor), PointStyle.circle);
-                var cg2 = new Display.Entities.Point(id, Converters.XYZToDisplay(t.Location), at1);
-                aggregateItem.Add(cg2);
+                var pointAt = new PointAt(Converters.ColorToDisplay(pointColor), PointStyle.circle);
+                var point = new Display.Entities.Point(id, Converters.XYZToDisplay(t.Location), pointAt);
+                aggregateItem.Add(point);
             }
 
             if (grid.ShowValues)

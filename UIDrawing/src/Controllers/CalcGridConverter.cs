@@ -34,17 +34,17 @@ internal sealed class CalcGridConverter : IDisplayEntityConverter
         objects.AddRange(CalcConversionHelpers.CreateCalcPoints(grid, id));
 
         // Arrow
-        var at2 = new ArrowAt(Converters.ColorToDisplay(grid.Color), ArrowStyle.line, 1.0, false);
+        var arrowAt = new ArrowAt(Converters.ColorToDisplay(grid.Color), ArrowStyle.line, 1.0, false);
         var arrow = new Display.Entities.Arrow(id, Converters.XYZToDisplay(grid.GridCenterWorld()),
-            Converters.XYZToDisplay(grid.Normal), at2);
+            Converters.XYZToDisplay(grid.Normal), arrowAt);
         objects.Add(arrow);
 
         // Masks
-        var at3 = new WireAt(Converters.ColorToDisplay(grid.Color), LineStyle.dot, 1.0);
+        var maskAt = new WireAt(Converters.ColorToDisplay(grid.Color), LineStyle.dot, 1.0);
         // Masks are dotted and repeat their start point so that each one closes.
         foreach (var item in grid.GridMasksWorld())
         {
-            var mask = new PolyLine(id, Converters.XYZToDisplayRepeatStart(item), at3);
+            var mask = new PolyLine(id, Converters.XYZToDisplayRepeatStart(item), maskAt);
             objects.Add(mask);
         }
 

@@ -14,10 +14,10 @@ namespace UIDrawing.Controllers
 
         private uint IncrementID()
         {
-            var val = Interlocked.Increment(ref seedId);
+            var id = Interlocked.Increment(ref seedId);
             // For a uint only 0 matches, which happens after the counter wraps past 4294967295.
-            if (val <= 0) throw new Exception("Out of IDs, max positive integer value reached.");
-            return val;
+            if (id <= 0) throw new Exception("Out of IDs, max positive integer value reached.");
+            return id;
         }
 
         public uint Add(Guid objectGuid)
@@ -25,22 +25,22 @@ namespace UIDrawing.Controllers
             // Adding a known Guid returns its existing id, so repeated calls are idempotent.
             if (_byObjectID.ContainsKey(objectGuid)) return _byObjectID[objectGuid];
 
-            var val = IncrementID();
+            var id = IncrementID();
             // Returns 0 when the new id is already mapped; that case is the only way Add returns
             // 0.
-            if (_byDisplayID.ContainsKey(val)) return 0;
+            if (_byDisplayID.ContainsKey(id)) return 0;
 
-            _byDisplayID.TryAdd(val, objectGuid);
-            _byObjectID.TryAdd(objectGuid, val);
+            _byDisplayID.TryAdd(id, objectGuid);
+            _byObjectID.TryAdd(objectGuid, id);
 
-            return val;
+            return id;
         }
 
         public uint? GetDisplayID(Guid? objectID)
         {
-            if (objectID != null && _byObjectID.TryGetValue((Guid)objectID, out uint val))
+            if (objectID != null && _byObjectID.TryGetValue((Guid)objectID, out uint id))
             {
-                return val;
+                return id;
             }
             return null;
         }
@@ -86,22 +86,22 @@ namespace UIDrawing.Controllers
 
         private uint IncrementID()
         {
-            var val = Interlocked.Increment(ref seedId);
-            if (val <= 0) throw new Exception("Out of IDs, max positive integer value reached.");
-            return val;
+            var id = Interlocked.Increment(ref seedId);
+            if (id <= 0) throw new Exception("Out of IDs, max positive integer value reached.");
+            return id;
         }
 
         public uint Add(Guid objectGuid)
         {
             if (_byObjectID.ContainsKey(objectGuid)) return _byObjectID[objectGuid];
 
-            var val = IncrementID();
-            if (_byDisplayID.ContainsKey(val)) return 0;
+            var id = IncrementID();
+            if (_byDisplayID.ContainsKey(id)) return 0;
 
-            _byDisplayID.Add(val, objectGuid);
-            _byObjectID.Add(objectGuid, val);
+            _byDisplayID.Add(id, objectGuid);
+            _byObjectID.Add(objectGuid, id);
 
-            return val;
+            return id;
         }
 
         public uint? GetDisplayID(Guid? objectID)

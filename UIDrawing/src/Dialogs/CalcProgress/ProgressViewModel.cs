@@ -116,7 +116,7 @@ namespace UIDrawing.Dialogs.CalcProgress
             }
 		}
 
-        private void CalculationCompleted(CalculationData obj)
+        private void CalculationCompleted(CalculationData data)
 		{
 			// Sounds only for runs longer than 10 seconds.
 			if (_stopwatch.Elapsed > TimeSpan.FromSeconds(10))
@@ -131,12 +131,12 @@ namespace UIDrawing.Dialogs.CalcProgress
             });
 		}
 
-		private void CalculationProgress(CalculationProgressData obj)
+		private void CalculationProgress(CalculationProgressData progressData)
 		{
-			if (obj.Message != null)
+			if (progressData.Message != null)
 			{
 				// Null characters are stripped before parsing.
-				string message = obj.Message.Replace("\0", "");
+				string message = progressData.Message.Replace("\0", "");
 				
 				// Check for progress value (new format)
 				int parsed = EngineStatusParse.ParseProgess(message);
