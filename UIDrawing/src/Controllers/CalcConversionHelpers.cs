@@ -136,21 +136,20 @@ internal static class CalcConversionHelpers
             return [];
 
         var displayGridPoints = Converters.XYZToDisplay(pts);
-        var displayVals = vals;
 
         (var gridOrigin, var p2, var p3) = grid.GetGridPlane();
         var textureZeroPoint = new Math.Plane(Converters.XYZToDisplay(gridOrigin), Converters.XYZToDisplay(p2), Converters.XYZToDisplay(p3));
         var tessellator = new LibTessDotNet.Tess();
         // At least three outline vertices are needed for a polygon to tessellate.
-        if (((PlanerPolygon)grid).Get3DVerticies(true).Length < 3)
+        if (grid.Get3DVerticies(true).Length < 3)
             return [];
         // The tessellation leaves mask holes open, so the heat map skips masked areas.
         var gridTesselation = Tessellation.FromPolygon(
-            new Polygon(((PlanerPolygon)grid).Get3DVerticies(true), ((BaseDrawingEntity)grid).DrawingId),
+            new Polygon(grid.Get3DVerticies(true), grid.DrawingId),
             tessellator,
             grid.GridMasksWorld());
-        var displayTexture = Display.Entities.Data.DataGrid.Generate_PixelData(textureZeroPoint, displayGridPoints, displayVals);
-        var textCoords = Display.Entities.Data.DataGrid.Generate_TextureCoords(textureZeroPoint, displayGridPoints, displayVals,
+        var displayTexture = Display.Entities.Data.DataGrid.Generate_PixelData(textureZeroPoint, displayGridPoints, vals);
+        var textCoords = Display.Entities.Data.DataGrid.Generate_TextureCoords(textureZeroPoint, displayGridPoints, vals,
             gridTesselation.Vertices);
 
         var textData = new Math.VertexData(gridTesselation.Vertices);

@@ -148,7 +148,7 @@ namespace UIDrawing.Controllers
                     // The mapper is stored on the context so each RenderMeshConverter can apply it per face.
                     var renderMeshes = new List<RenderMesh>();
                     foreach (var ent in entities)
-                        if (ent is RenderMesh rm && ((BaseDrawingEntity)rm).IsVisible)
+                        if (ent is RenderMesh rm && rm.IsVisible)
                             renderMeshes.Add(rm);
                     if (renderMeshes.Count > 0)
                     {

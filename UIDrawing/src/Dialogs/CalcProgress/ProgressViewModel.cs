@@ -76,7 +76,7 @@ namespace UIDrawing.Dialogs.CalcProgress
 
 			if (parameters.ContainsKey("title"))
 			{
-				this.Title = (string)parameters.GetValue<string>("title");
+				this.Title = parameters.GetValue<string>("title");
 			}
 			this.Message = "...";
 			// Attached on every open; opening the same instance twice would add a second handler.

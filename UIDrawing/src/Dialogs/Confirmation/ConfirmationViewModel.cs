@@ -37,11 +37,11 @@ namespace UIDrawing.Dialogs.Confirmation
 			// Absent "message" or "title" keeps the default text.
 			if (parameters.ContainsKey("message"))
 			{
-				this.Message = (string)parameters.GetValue<string>("message");
+				this.Message = parameters.GetValue<string>("message");
 			}
 			if (parameters.ContainsKey("title"))
 			{
-				this.Title = (string)parameters.GetValue<string>("title");
+				this.Title = parameters.GetValue<string>("title");
 			}
 		}
 

@@ -35,11 +35,11 @@ namespace UIDrawing.Dialogs.Message
 			// Only keys present in the parameters override the defaults.
 			if (parameters.ContainsKey("message"))
 			{
-				this.Message = (string)parameters.GetValue<string>("message");
+				this.Message = parameters.GetValue<string>("message");
 			}
 			if (parameters.ContainsKey("title"))
 			{
-				this.Title = (string)parameters.GetValue<string>("title");
+				this.Title = parameters.GetValue<string>("title");
 			}
 		}
 

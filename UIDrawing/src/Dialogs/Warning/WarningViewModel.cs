@@ -38,11 +38,11 @@ namespace UIDrawing.Dialogs.Warning
 
 			if (parameters.ContainsKey("message"))
 			{
-				this.Message = (string)parameters.GetValue<string>("message");
+				this.Message = parameters.GetValue<string>("message");
 			}
 			if (parameters.ContainsKey("title"))
 			{
-				this.Title = (string)parameters.GetValue<string>("title");
+				this.Title = parameters.GetValue<string>("title");
 			}
 		}
 
