@@ -20,7 +20,7 @@ internal partial class Module1
 	internal static unsafe float* AllocateFloatArray(auq* _Al, ulong* _Count)
 	{
 		ulong byteCount;
-		ulong count = (ulong)(*_Count);
+		ulong count = *_Count;
 		void* memory;
 		if (count > 4611686018427387903UL)
 		{
@@ -35,13 +35,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (float*)memory;
 	}
@@ -158,7 +156,7 @@ internal partial class Module1
 	internal static unsafe double* AllocateDoubleArray(auk* _Al, ulong* _Count)
 	{
 		ulong byteCount;
-		ulong count = (ulong)(*_Count);
+		ulong count = *_Count;
 		void* memory;
 		if (count > 2305843009213693951UL)
 		{
@@ -171,13 +169,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (double*)memory;
 	}
@@ -188,7 +184,7 @@ internal partial class Module1
 	internal static unsafe int* AllocateIntArray(aum* _Al, ulong* _Count)
 	{
 		ulong byteCount;
-		ulong count = (ulong)(*_Count);
+		ulong count = *_Count;
 		void* memory;
 		if (count > 4611686018427387903UL)
 		{
@@ -201,13 +197,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (int*)memory;
 	}
@@ -259,13 +253,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (float*)memory;
 	}
@@ -324,13 +316,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (double*)memory;
 	}
@@ -352,13 +342,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (int*)memory;
 	}
