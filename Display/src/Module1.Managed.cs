@@ -1226,7 +1226,7 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe Exception CreateErrorException(Display.Error.ErrorObserver* observer, DU_ErrorType errType, sbyte* data)
 	{
-		Exception runTimeException;
+		Exception exception;
 		switch (errType)
 		{
 			case DU_ErrorType.Bad_Data:
@@ -1234,48 +1234,48 @@ internal partial class Module1
 				// The data pointer must point to a null-terminated byte string that stays valid
 				// for the length of this call. The text is copied into the managed string, so the
 				// native buffer may be freed afterwards.
-				runTimeException = new Display.Error.BadDataException(new string(data));
+				exception = new Display.Error.BadDataException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_OpenGL_Action:
 			{
-				runTimeException = new Display.Error.OpenGLException(new string(data));
+				exception = new Display.Error.OpenGLException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_Resource:
 			{
-				runTimeException = new Display.Error.RunTimeException(new string(data));
+				exception = new Display.Error.RunTimeException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_Shader_Action:
 			{
-				runTimeException = new Display.Error.ShaderException(new string(data));
+				exception = new Display.Error.ShaderException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_ShutDown_Attempt:
 			{
-				runTimeException = new Display.Error.ShutDownException(new string(data));
+				exception = new Display.Error.ShutDownException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_StartUp_Attempt:
 			{
-				runTimeException = new Display.Error.StartUpException(new string(data));
+				exception = new Display.Error.StartUpException(new string(data));
 				break;
 			}
 			// The non-fatal start-up case is the only one mapped to WarningException, so callers
 			// can tell a recoverable start-up problem from the fatal StartUpException.
 			case DU_ErrorType.Non_Fatal_Bad_StartUp_Attempt:
 			{
-				runTimeException = new Display.Error.WarningException(new string(data));
+				exception = new Display.Error.WarningException(new string(data));
 				break;
 			}
 			default:
 			{
-				runTimeException = new Display.Error.RunTimeException(new string(data));
+				exception = new Display.Error.RunTimeException(new string(data));
 				break;
 			}
 		}
-		return runTimeException;
+		return exception;
 	}
 
 	/// <summary>
