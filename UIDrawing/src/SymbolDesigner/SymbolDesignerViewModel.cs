@@ -1935,9 +1935,9 @@ namespace UIDrawing.SymbolDesigner {
                 {
                     adjusted.Add(parentId);
                 }
-                var adjusted2 = adjusted.ToList();
-                _pendingCanvasScopeIds = adjusted2;
-                return adjusted2;
+                var adjustedIds = adjusted.ToList();
+                _pendingCanvasScopeIds = adjustedIds;
+                return adjustedIds;
             }
 
             _pendingCanvasScopeIds = selection;
