@@ -19,10 +19,8 @@ public class Project
 		double d2 = d - Vector3.Dot(planeNormal, point);
 		// Solves n·(p + t·dir) = n·origin for t; for normal (0,0,1), origin z=5, point z=2, dir
 		// (0,0,1), t = 3.
-		double num = d2 / Vector3.Dot(planeNormal, projectionDirection);
-		Vector3 vector = projectionDirection * num;
-		Vector3 vector2 = point + vector;
-		projectedPoint = vector2;
+		double t = d2 / Vector3.Dot(planeNormal, projectionDirection);
+		projectedPoint = point + projectionDirection * t;
 		return true;
 	}
 

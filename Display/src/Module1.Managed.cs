@@ -20,7 +20,7 @@ internal partial class Module1
 	internal static unsafe float* AllocateFloatArray(auq* _Al, ulong* _Count)
 	{
 		ulong byteCount;
-		ulong count = (ulong)(*_Count);
+		ulong count = *_Count;
 		void* memory;
 		if (count > 4611686018427387903UL)
 		{
@@ -35,13 +35,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (float*)memory;
 	}
@@ -158,7 +156,7 @@ internal partial class Module1
 	internal static unsafe double* AllocateDoubleArray(auk* _Al, ulong* _Count)
 	{
 		ulong byteCount;
-		ulong count = (ulong)(*_Count);
+		ulong count = *_Count;
 		void* memory;
 		if (count > 2305843009213693951UL)
 		{
@@ -171,13 +169,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (double*)memory;
 	}
@@ -188,7 +184,7 @@ internal partial class Module1
 	internal static unsafe int* AllocateIntArray(aum* _Al, ulong* _Count)
 	{
 		ulong byteCount;
-		ulong count = (ulong)(*_Count);
+		ulong count = *_Count;
 		void* memory;
 		if (count > 4611686018427387903UL)
 		{
@@ -201,13 +197,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (int*)memory;
 	}
@@ -259,13 +253,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (float*)memory;
 	}
@@ -324,13 +316,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (double*)memory;
 	}
@@ -352,13 +342,11 @@ internal partial class Module1
 		}
 		else if (byteCount >= 4096UL)
 		{
-			void* alignedMemory = Module1.AllocateAligned(byteCount);
-			memory = alignedMemory;
+			memory = Module1.AllocateAligned(byteCount);
 		}
 		else
 		{
-			void* plainMemory = Module1.@new(byteCount);
-			memory = plainMemory;
+			memory = Module1.@new(byteCount);
 		}
 		return (int*)memory;
 	}
@@ -1238,7 +1226,7 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe Exception CreateErrorException(Display.Error.ErrorObserver* observer, DU_ErrorType errType, sbyte* data)
 	{
-		Exception runTimeException;
+		Exception exception;
 		switch (errType)
 		{
 			case DU_ErrorType.Bad_Data:
@@ -1246,48 +1234,48 @@ internal partial class Module1
 				// The data pointer must point to a null-terminated byte string that stays valid
 				// for the length of this call. The text is copied into the managed string, so the
 				// native buffer may be freed afterwards.
-				runTimeException = new Display.Error.BadDataException(new string(data));
+				exception = new Display.Error.BadDataException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_OpenGL_Action:
 			{
-				runTimeException = new Display.Error.OpenGLException(new string(data));
+				exception = new Display.Error.OpenGLException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_Resource:
 			{
-				runTimeException = new Display.Error.RunTimeException(new string(data));
+				exception = new Display.Error.RunTimeException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_Shader_Action:
 			{
-				runTimeException = new Display.Error.ShaderException(new string(data));
+				exception = new Display.Error.ShaderException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_ShutDown_Attempt:
 			{
-				runTimeException = new Display.Error.ShutDownException(new string(data));
+				exception = new Display.Error.ShutDownException(new string(data));
 				break;
 			}
 			case DU_ErrorType.Bad_StartUp_Attempt:
 			{
-				runTimeException = new Display.Error.StartUpException(new string(data));
+				exception = new Display.Error.StartUpException(new string(data));
 				break;
 			}
 			// The non-fatal start-up case is the only one mapped to WarningException, so callers
 			// can tell a recoverable start-up problem from the fatal StartUpException.
 			case DU_ErrorType.Non_Fatal_Bad_StartUp_Attempt:
 			{
-				runTimeException = new Display.Error.WarningException(new string(data));
+				exception = new Display.Error.WarningException(new string(data));
 				break;
 			}
 			default:
 			{
-				runTimeException = new Display.Error.RunTimeException(new string(data));
+				exception = new Display.Error.RunTimeException(new string(data));
 				break;
 			}
 		}
-		return runTimeException;
+		return exception;
 	}
 
 	/// <summary>
