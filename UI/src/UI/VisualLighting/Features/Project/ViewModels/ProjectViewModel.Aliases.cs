@@ -21,7 +21,7 @@ public sealed partial class ProjectViewModel
     private Task RunOnRevitExecutorAsync(Action action) => _revit.RunAsync(_ => action());
 
     /// <summary>
-    /// Join: the bounds updates fetch room floor/ceiling candidates under this name; the fetch is
+    /// The bounds updates fetch room floor/ceiling candidates under this name; the fetch is
     /// LoadRoomElevationCandidatesAsync (ProjectViewModel.ViewBounds), false when the result must be dropped.
     /// </summary>
     private Task<bool> FetchCandidatesForRoomsAsync(List<ComposerRoomNode> rooms, Func<bool> canApply) =>

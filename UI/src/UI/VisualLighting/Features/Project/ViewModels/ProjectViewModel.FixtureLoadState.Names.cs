@@ -9,7 +9,7 @@ namespace UI.VisualLighting.Features.Project.ViewModels;
 public sealed partial class ProjectViewModel
 {
     /// <summary>
-    /// Join: the Revit-thread query (<c>LoadFixtures</c>, ProjectViewModel.FixtureLoad) reads the load state under
+    /// The Revit-thread query (<c>LoadFixtures</c>, ProjectViewModel.FixtureLoad) reads the load state under
     /// lower-case names, while the state holder (ProjectViewModel.FixtureLoadIteration) declares them in Pascal case,
     /// and the load runs it as <c>state.QueryRevit</c>. These names lead to the same fields.
     /// </summary>

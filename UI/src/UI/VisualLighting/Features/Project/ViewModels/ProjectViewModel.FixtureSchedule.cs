@@ -23,7 +23,7 @@ public sealed partial class ProjectViewModel
     private IReadOnlyList<LightingFixtureGroup> _lightingFixtureGroups = Array.Empty<LightingFixtureGroup>();
     private IReadOnlyList<LightingFixtureGroup> _pendingLightingFixtureGroups;
 
-    /// <summary>Join: the schedule rows are read as FixtureItems by the visibility code.</summary>
+    /// <summary>The schedule rows are read as FixtureItems by the visibility code.</summary>
     private IReadOnlyList<LightingFixtureItem> FixtureItems => _allLightingFixtureItems;
 
     /// <summary>Shows the schedule's loading state at once (before any host query starts).</summary>
@@ -104,7 +104,7 @@ public sealed partial class ProjectViewModel
         return Task.CompletedTask;
     }
 
-    // Joins: the items' events are wired to these names; the handlers are OnFixtureItemPropertyChanged and
+    // The items' events are wired to these names; the handlers are OnFixtureItemPropertyChanged and
     // ToggleFixtureDemolishedAsync (ProjectViewModel.Demolition), the commands' targets DemolishFixtureFamilyAsync /
     // UndemolishFixtureFamilyAsync.
     private void OnFixtureItemVisibilityChanged(object sender, PropertyChangedEventArgs e) => OnFixtureItemPropertyChanged(sender, e);

@@ -103,6 +103,6 @@ public sealed partial class ProjectViewModel
         OnPropertyChanged(nameof(HasAnySelection));
     }
 
-    /// <summary>Join: the deferred project session load reads the levels/rooms load under this name.</summary>
+    /// <summary>The deferred project session load reads the levels/rooms load under this name.</summary>
     private System.Threading.Tasks.Task LoadLevelsRoomsSelectionDataAsync() => LoadLevelsRoomsDataAsync();
 }

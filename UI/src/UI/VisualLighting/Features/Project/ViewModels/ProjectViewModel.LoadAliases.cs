@@ -48,20 +48,20 @@ public sealed partial class ProjectViewModel
             ReloadActiveSectionAfterReset();
     }
 
-    /// <summary>Join: the fixture schedule load (ProjectViewModel.FixtureSchedule).</summary>
+    /// <summary>The fixture schedule load (ProjectViewModel.FixtureSchedule).</summary>
     private Task LoadFixtureDataAsync() => LoadLightingFixturesAsync(showScanWhenNoFixtures: false);
 
-    /// <summary>Join: the levels/rooms load (ProjectViewModel.LevelsRoomsLoad), skipped once the project load is stale.</summary>
+    /// <summary>The levels/rooms load (ProjectViewModel.LevelsRoomsLoad), skipped once the project load is stale.</summary>
     private Task LoadLevelsAndRoomsAsync(int loadVersion) =>
         CancelIfStale(loadVersion) ? Task.CompletedTask : LoadLevelsRoomsDataAsync();
 
-    /// <summary>Join: dropping the previous view's fixture data is the fixture load state's reset (ProjectViewModel.LightingFixtures).</summary>
+    /// <summary>Dropping the previous view's fixture data is the fixture load state's reset (ProjectViewModel.LightingFixtures).</summary>
     private void ClearLightingFixtureViewData() => ResetLightingFixtureLoadState();
 
-    /// <summary>Join: results are displayed while the results section shows and results are not hidden.</summary>
+    /// <summary>Results are displayed while the results section shows and results are not hidden.</summary>
     private bool IsAnalysisDisplayVisible => ShouldRenderAnalysisDisplayForCurrentSection;
 
-    /// <summary>Join: the calculation results sub-page is the results section.</summary>
+    /// <summary>The calculation results sub-page is the results section.</summary>
     private bool IsCalculationResultsSubpageActive => ShowCalculationResultsView;
 
     /// <summary>The view preview has changes while the visibility page holds unsaved visibility changes.</summary>
@@ -121,10 +121,10 @@ public sealed partial class ProjectViewModel
 
 public sealed partial class ProjectViewModel
 {
-    /// <summary>Join: restoring the dollhouse of a view is enabling it there (ProjectViewModel.ViewRestore).</summary>
+    /// <summary>Restoring the dollhouse of a view is enabling it there (ProjectViewModel.ViewRestore).</summary>
     private Task ApplyDollhouseRestoreForViewAsync(long viewId) => EnableDollhouseForViewAsync(viewId);
 
-    /// <summary>Join: the dollhouse toggle (ProjectViewModel.Sections).</summary>
+    /// <summary>The dollhouse toggle (ProjectViewModel.Sections).</summary>
     public bool IsDollhouseViewEnabled
     {
         get => IsDollhouseEnabled;
@@ -135,7 +135,7 @@ public sealed partial class ProjectViewModel
     private bool CanRestoreDollhouseForActiveView(long viewId) =>
         !(_isDollhouseEnabled && _viewService.SessionWorkingViewId == viewId);
 
-    /// <summary>Join: the active view's scene is restored by applying the scene selection (as the levels load does).</summary>
+    /// <summary>The active view's scene is restored by applying the scene selection (as the levels load does).</summary>
     private Task RestoreSceneForActiveViewAsync() => ApplySceneSelectionAsync();
 
     /// <summary>Reloads the fixture list (the load's secondary phase runs it as UpdateFixtureListCommand).</summary>

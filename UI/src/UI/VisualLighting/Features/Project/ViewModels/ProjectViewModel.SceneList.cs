@@ -61,7 +61,7 @@ public sealed partial class ProjectViewModel
 
         public SceneSelectionSync(ProjectViewModel owner) => _owner = owner;
 
-        /// <summary>Join: the scene apply of the active view (ProjectViewModel.ActiveViewFilters), the analysis display redrawn with it.</summary>
+        /// <summary>The scene apply of the active view (ProjectViewModel.ActiveViewFilters), the analysis display redrawn with it.</summary>
         public Task SyncSceneSelectionAsync() =>
             _owner.ApplySceneSelectionToViewAsync(RevitIdHelper.FromLong(_owner._viewService.ActiveViewId), restoreAnalysisDisplay: true);
     }
