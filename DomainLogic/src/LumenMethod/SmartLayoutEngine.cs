@@ -75,8 +75,8 @@ public class SmartLayoutEngine : IArrangementStrategy
             var polylines = new List<Polyline3>();
             foreach (var x in resultLayout)
             {
-                if (x is Polyline3 p3)
-                    polylines.Add(p3);
+                if (x is Polyline3 polyline)
+                    polylines.Add(polyline);
             }
             // Boundary lines are replaced only when the layout contains some, otherwise the
             // previous ones stay.
@@ -116,14 +116,14 @@ public class SmartLayoutEngine : IArrangementStrategy
                 // dropped.
                 foreach (var inst in arrangement.GetInstances())
                 {
-                    if (inst is ProductInsert inst2)
+                    if (inst is ProductInsert productInsert)
                     {
                         instances.Add(new ArrangementInstance(
-                            inst2.Basepoint,
-                            inst2.Orientation,
-                            inst2.Tilt,
-                            inst2.Roll,
-                            inst2.ProductDefinitionId
+                            productInsert.Basepoint,
+                            productInsert.Orientation,
+                            productInsert.Tilt,
+                            productInsert.Roll,
+                            productInsert.ProductDefinitionId
                         ));
                     }
                 }

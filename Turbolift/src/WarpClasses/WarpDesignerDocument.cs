@@ -15,7 +15,7 @@ namespace Turbolift.WarpClasses
         /// <summary>
         /// Gets or sets the version of the warp operation.
         /// </summary>
-        [ProtoMember(1)] public string Version { get; private set; } = "3.1.0";
+        [ProtoMember(1)] public string Version { get; private set; } = CurrentVersion;
         
         /// <summary>
         /// Gets or sets the collection of photometry definitions.
@@ -108,8 +108,8 @@ namespace Turbolift.WarpClasses
         [ProtoMember(19)] public Guid ID { get; set; } = Guid.NewGuid();
 
         /// <summary>
-        /// This constant matches the initializer of Version. The two must be kept equal by hand,
-        /// since Version is not assigned from this constant.
+        /// Version starts as this constant unless protobuf overwrites it with the value read from
+        /// the stream.
         /// </summary>
         public const string CurrentVersion = "3.1.0";
         /// <summary>
@@ -118,13 +118,13 @@ namespace Turbolift.WarpClasses
         /// </summary>
         public byte[] Serialize()
         {
-            byte[] d;
-            using (MemoryStream m = new())
+            byte[] bytes;
+            using (MemoryStream stream = new())
             {
-                Serializer.Serialize(m, this);
-                d = m.ToArray();
+                Serializer.Serialize(stream, this);
+                bytes = stream.ToArray();
             }
-            return d;
+            return bytes;
         }
         
         /// <summary>
@@ -134,12 +134,12 @@ namespace Turbolift.WarpClasses
         /// </summary>
         public static WarpDesignerDocument Deserialize(byte[] streambuffer)
         {
-            WarpDesignerDocument d;
-            using (MemoryStream m = new(streambuffer))
+            WarpDesignerDocument document;
+            using (MemoryStream stream = new(streambuffer))
             {
-                d = Serializer.Deserialize<WarpDesignerDocument>(m);
+                document = Serializer.Deserialize<WarpDesignerDocument>(stream);
             }
-            return d;
+            return document;
         }
         
     }
