@@ -47,16 +47,14 @@ internal sealed class McdfSerializer
         rootEntry.StartSector = this.AllocateChain(miniStream);
         rootEntry.StreamSize = (ulong)miniStream.Length;
 
-        const uint endOfChain = CfbConstants.EndOfChain;
-        const uint freeSect = CfbConstants.FreeSect;
 
         // MiniFAT
-        uint firstMiniFatSector = endOfChain;
+        uint firstMiniFatSector = CfbConstants.EndOfChain;
         int numMiniFatSectors = 0;
         if (miniFatLinks.Count > 0)
         {
             // The MiniFAT is padded with free entries to whole sectors, e.g. 20 links become 1024.
-            List<uint> paddedMiniFat = this.PadToMultiple(miniFatLinks, EntriesPerFatSector, freeSect);
+            List<uint> paddedMiniFat = this.PadToMultiple(miniFatLinks, EntriesPerFatSector, CfbConstants.FreeSect);
             int before = sectorData.Count;
             firstMiniFatSector = this.AllocateChain(this.SerializeUInt32Array(paddedMiniFat));
             // The sector count is measured as growth of the sector list rather than computed from
@@ -92,7 +90,7 @@ internal sealed class McdfSerializer
 
         // Padding happens after the FAT sector entries are added, so the FAT maps every sector
         // including its own.
-        byte[] fatBytes = this.SerializeUInt32Array(this.PadToMultiple(fatLinks, EntriesPerFatSector, freeSect));
+        byte[] fatBytes = this.SerializeUInt32Array(this.PadToMultiple(fatLinks, EntriesPerFatSector, CfbConstants.FreeSect));
         for (int fatIndex = 0; fatIndex < numFatSectors; fatIndex++)
         {
             Array.Copy(fatBytes, fatIndex * SectorSize, sectorData[(int)fatSectorIndices[fatIndex]], 0, SectorSize);
@@ -159,7 +157,6 @@ internal sealed class McdfSerializer
     /// </summary>
     private uint BuildSiblingBst(List<(string Name, uint EntryId)> children)
     {
-        const uint noSibling = CfbConstants.NoStream;
 
         // Sort order is shorter name first, then case-insensitive ordinal, e.g. "Zz" sorts before
         // "Abc".
@@ -173,7 +170,7 @@ internal sealed class McdfSerializer
         {
             if (low > high)
             {
-                return noSibling;
+                return CfbConstants.NoStream;
             }
 
             int middle = (low + high) / 2;
@@ -192,10 +189,9 @@ internal sealed class McdfSerializer
     /// </summary>
     private uint AllocateChain(byte[] data)
     {
-        const uint endOfChain = CfbConstants.EndOfChain;
         if (data.Length == 0)
         {
-            return endOfChain;
+            return CfbConstants.EndOfChain;
         }
 
         uint startSector = (uint)sectorData.Count;
@@ -208,7 +204,7 @@ internal sealed class McdfSerializer
             Array.Copy(data, i * SectorSize, sector, 0, chunkLength);
             sectorData.Add(sector);
             // Each link points to the next appended sector; the last link is end-of-chain.
-            fatLinks.Add(i < sectorCount - 1 ? (uint)(startSector + i + 1) : endOfChain);
+            fatLinks.Add(i < sectorCount - 1 ? (uint)(startSector + i + 1) : CfbConstants.EndOfChain);
         }
 
         return startSector;
@@ -220,10 +216,9 @@ internal sealed class McdfSerializer
     /// </summary>
     private uint AllocateMiniChain(byte[] data)
     {
-        const uint endOfChain = CfbConstants.EndOfChain;
         if (data.Length == 0)
         {
-            return endOfChain;
+            return CfbConstants.EndOfChain;
         }
 
         // Mini-sector ids continue after those already used by earlier streams.
@@ -237,7 +232,7 @@ internal sealed class McdfSerializer
             // Each mini sector is written zero-padded to 64 bytes, so the mini stream length is
             // always a multiple of 64.
             miniStreamBuffer.Write(miniSector);
-            miniFatLinks.Add(i < miniSectorCount - 1 ? (uint)(startMiniSector + i + 1) : endOfChain);
+            miniFatLinks.Add(i < miniSectorCount - 1 ? (uint)(startMiniSector + i + 1) : CfbConstants.EndOfChain);
         }
 
         return startMiniSector;
@@ -290,7 +285,6 @@ internal sealed class McdfSerializer
     private byte[] SerializeDirectoryEntries()
     {
         const int entriesPerSector = SectorSize / CfbConstants.DirectoryEntrySize;
-        const uint noStream = CfbConstants.NoStream;
         int sectorCount = (entries.Count + entriesPerSector - 1) / entriesPerSector;
         int totalEntries = sectorCount * entriesPerSector;
         byte[] bytes = new byte[totalEntries * CfbConstants.DirectoryEntrySize];
@@ -305,9 +299,9 @@ internal sealed class McdfSerializer
         for (int index = entries.Count; index < totalEntries; index++)
         {
             int offset = index * CfbConstants.DirectoryEntrySize;
-            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 68), noStream); // left sibling
-            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 72), noStream); // right sibling
-            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 76), noStream); // child
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 68), CfbConstants.NoStream); // left sibling
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 72), CfbConstants.NoStream); // right sibling
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(offset + 76), CfbConstants.NoStream); // child
         }
         return bytes;
     }
@@ -351,8 +345,6 @@ internal sealed class McdfSerializer
         int numMiniFatSectors,
         uint[] fatSectorIndices)
     {
-        const uint endOfChain = CfbConstants.EndOfChain;
-        const uint freeSect = CfbConstants.FreeSect;
         const ushort minorVersion = 0x3E;
         const ushort majorVersion = 4;
         const ushort byteOrder = 0xFFFE;
@@ -372,13 +364,13 @@ internal sealed class McdfSerializer
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x38), SectorSize);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x3C), firstMiniFatSector);
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x40), (uint)numMiniFatSectors);
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x44), endOfChain); // firstDifat = none
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x44), CfbConstants.EndOfChain); // firstDifat = none
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x48), 0); // numDifat
 
         // DIFAT slots past the FAT sector count are filled with free markers.
         for (int difatIndex = 0; difatIndex < CfbConstants.HeaderDifatCount; difatIndex++)
         {
-            uint fatSectorIndex = difatIndex < fatSectorIndices.Length ? fatSectorIndices[difatIndex] : freeSect;
+            uint fatSectorIndex = difatIndex < fatSectorIndices.Length ? fatSectorIndices[difatIndex] : CfbConstants.FreeSect;
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x4C + (difatIndex * 4)), fatSectorIndex);
         }
 
