@@ -49,4 +49,19 @@ public class RuleTests
         Assert.InRange(atColour.B, 49, 51);
         Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), map.GetColorArray(1).ToArgb());
     }
+
+    [Fact]
+    public void GridValuesForAnotherSceneMarkThatScene()
+    {
+        var grid = new CalcGrid([new(0, 0), new(4, 0), new(4, 4), new(0, 4)], Guid.Empty);
+        Guid shown = Guid.NewGuid(), other = Guid.NewGuid();
+        grid.SetActiveScene(shown, DomainData.Calc.Point.CalcValueType.TotalIlluminance);
+
+        grid.SetCalcPointValues(new float[grid.CalcPoints.Length], other);
+
+        Assert.Equal(CalcGrid.CalculationState.Calculated, grid.GetSceneState(other));
+        Assert.Equal(CalcGrid.CalculationState.NotCalculated, grid.State);
+        Assert.Null(grid.Results);
+    }
+
 }

@@ -520,7 +520,10 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
             {
                 CalcPoints[i].SetValue(guid, values[i]);
             }
-            State = CalculationState.Calculated;
+            if (guid == DisplayedScene)
+                State = CalculationState.Calculated;
+            else
+                _state[guid] = CalculationState.Calculated;
             return;
         }
 
@@ -534,13 +537,20 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 if (CalcPoints[i].Included)
                     CalcPoints[i].SetValue(guid, values[j++]);
             }
-            State = CalculationState.Calculated;
+            if (guid == DisplayedScene)
+                State = CalculationState.Calculated;
+            else
+                _state[guid] = CalculationState.Calculated;
             return;
         }
 
         // When the length matches neither count, the scene is marked NotCalculated before the
-        // throw. Results are then cleared rather than left showing old values.
-        State = CalculationState.NotCalculated;
+        // throw. For the displayed scene, results are then cleared rather than left showing old
+        // values.
+        if (guid == DisplayedScene)
+            State = CalculationState.NotCalculated;
+        else
+            _state[guid] = CalculationState.NotCalculated;
         throw new ArgumentException("Values.Length must be the same as included or total grid calc points");
     }
 
