@@ -2,6 +2,7 @@ using System.Drawing;
 using DomainData.Calc;
 using DomainData.ColorMath;
 using DomainData.DrawingEntity;
+using DomainData.Project;
 
 namespace DomainData.Tests;
 
@@ -64,4 +65,19 @@ public class RuleTests
         Assert.Null(grid.Results);
     }
 
+    [Fact]
+    public void MetricPowerDensityIsPerSquareMetre()
+    {
+        Units.SetLengthUnit(Units.LengthUnit.Meters);
+        try
+        {
+            // 1 W/ft² is about 10.76 W/m², and reading 10.76 W/m² back gives about 1 W/ft².
+            Assert.Equal(10.76, Units.ShowValue(1, Units.UnitKind.PowerDensity), 2);
+            Assert.Equal(1, Units.ReadValue(10.7639, Units.UnitKind.PowerDensity), 3);
+        }
+        finally
+        {
+            Units.SetLengthUnit(Units.LengthUnit.Feet);
+        }
+    }
 }
