@@ -64,4 +64,15 @@ public class GeometryTests
         Assert.True(ThreeD.RayIntersectsMesh(new XYZ(0.5, 0.5, 1), new XYZ(0, 0, -1), square, out var hit));
         Assert.Equal(new XYZ(0.5, 0.5, 0), hit);
     }
+
+    [Fact]
+    public void TurnedGridLatticeTurnsAboutItsCentre()
+    {
+        // A 10 x 10 grid whose centre is at (5,5); turned 45 degrees, the centre point stays.
+        var grid = new CalcGrid([new(0, 0), new(10, 0), new(10, 10), new(0, 10)], Guid.Empty) { GridCenter = new XY(5, 5) };
+
+        grid.GridOrientationDegrees = 45;
+
+        Assert.Contains(grid.CalcPoints, p => p.Location == new XY(5, 5));
+    }
 }

@@ -662,10 +662,9 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
             rw = 0;
             for (double tr = grid.GridCenter.Y; tr < maxDist + grid.GridCenter.Y; tr += grid.RowSpacing)
             {
-                // Grid coordinates are rotated about the origin, not about GridCenter, before the
-                // inside test. A nonzero angle therefore turns the lattice around the local
-                // origin.
-                var _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(cl, tr));
+                // Grid coordinates are rotated about GridCenter before the inside test, so a
+                // nonzero angle turns the lattice around its centre.
+                var _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(cl, tr) - grid.GridCenter) + grid.GridCenter;
                 if (PointInsideClipBounds(clipPolygons, _pt))
                 {
                     x_incrments.Add(cl);
@@ -674,7 +673,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 }
                 if (cm > 0)
                 {
-                    _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(grid.GridCenter.X - (cm * grid.columnSpacing), tr));
+                    _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(grid.GridCenter.X - (cm * grid.columnSpacing), tr) - grid.GridCenter) + grid.GridCenter;
                     if (PointInsideClipBounds(clipPolygons, _pt))
                     {
                         x_incrments.Add(-cl);
@@ -683,7 +682,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 }
                 if (rw > 0)
                 {
-                    _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(cl, grid.GridCenter.Y - (rw * grid.rowSpacing)));
+                    _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(cl, grid.GridCenter.Y - (rw * grid.rowSpacing)) - grid.GridCenter) + grid.GridCenter;
                     if (PointInsideClipBounds(clipPolygons, _pt))
                     {
                         y_incrments.Add(-tr);
@@ -692,7 +691,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 }
                 if (cm > 0 && rw > 0)
                 {
-                    _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(grid.GridCenter.X - (cm * grid.columnSpacing), grid.GridCenter.Y - (rw * grid.rowSpacing)));
+                    _pt = TwoD.RotatePointAroundOrigin(grid.GridOrientationDegrees, new XY(grid.GridCenter.X - (cm * grid.columnSpacing), grid.GridCenter.Y - (rw * grid.rowSpacing)) - grid.GridCenter) + grid.GridCenter;
                     if (PointInsideClipBounds(clipPolygons, _pt))
                     {
                         points.Add(new Calc.Point { Location = _pt });
