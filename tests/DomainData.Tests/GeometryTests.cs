@@ -66,6 +66,20 @@ public class GeometryTests
     }
 
     [Fact]
+    public void TransformedPointIsRotatedAboutTheBasepoint()
+    {
+        // A quarter turn (local X along world Y) carries (1,0,0) to (0,1,0), then the basepoint
+        // moves it to (10,1,0).
+        var point = new Point(Guid.Empty) { Location = new XYZ(1, 0, 0) };
+        point.BoundingBox();
+
+        point.ApplyTransform(new Transform(new XYZ(10, 0, 0), new OrientationMatrix(new XYZ(0, 1, 0), new XYZ(-1, 0, 0), new XYZ(0, 0, 1))));
+
+        Assert.Equal(new XYZ(10, 1, 0), point.Location);
+        Assert.Equal(new XYZ(10, 1, 0), point.BoundingBox().Min);
+    }
+
+    [Fact]
     public void TurnedGridLatticeTurnsAboutItsCentre()
     {
         // A 10 x 10 grid whose centre is at (5,5); turned 45 degrees, the centre point stays.

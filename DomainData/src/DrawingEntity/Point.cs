@@ -82,8 +82,7 @@ namespace DomainData.DrawingEntity
 
         public override void ApplyTransform(Transform transform)
         {
-            // Only the basepoint translation is applied and the rotation is ignored.
-            Location += transform.Basepoint;
+            Location = transform.Rotation.TransformLocalLocationToWorld(Location, transform.Basepoint);
             _bounds = null;
         }
     }
