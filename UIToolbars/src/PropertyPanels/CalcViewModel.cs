@@ -92,19 +92,18 @@ namespace UIToolbars.PropertyPanels
                 var sceneController = new SceneController(data);
                 var scene = sceneController.GetActiveScene();
 
-                // Passes true when the scene shows direct-only values, into a parameter named
-                // totalIlluminance. SetHeader appends " (Direct Only)" only when that argument is
-                // false, so this call never adds the suffix.
+                // Passes true when the scene shows direct-only values, so SetHeader appends
+                // " (Direct Only)".
                 SetHeader(e.Name, e.IsDefault, scene?.DisplayedValues == CalcValueType.Direct);
             });
         }
 
         /// <summary>
         /// The header reads "Results" for no scene or the default scene, otherwise "&lt;name&gt;
-        /// Results". A false third argument appends " (Direct Only)", while true or null adds
+        /// Results". A true third argument appends " (Direct Only)", while false or null adds
         /// nothing.
         /// </summary>
-        private void SetHeader(string name, bool? isDefault, bool? totalIlluminance)
+        private void SetHeader(string name, bool? isDefault, bool? directOnly)
         {
             if (name == null)
             {
@@ -120,7 +119,7 @@ namespace UIToolbars.PropertyPanels
             }
 
 
-            if (totalIlluminance is false)
+            if (directOnly is true)
             {
                 Header = Header + " (Direct Only)";
             }
