@@ -244,6 +244,25 @@ public partial class LcsBugPlot : UserControl, INotifyPropertyChanged
         var horizontalAngles = Data.HorizontalAngles;
         var candelas = Data.Candelas;
 
+        // Symmetric photometry gives one horizontal angle (the same all round) or only 0–90 or
+        // 0–180. These are mirrored round to a full turn, as CalculateTotalLumens counts them and
+        // GenericPhotoData.MirrorHorizontalAnglesAndIntensities mirrors IES files, so each part
+        // of the turn lands on its own side. One angle is first taken as two equal planes, 0 and 90.
+        if (horizontalAngles.Length == 1)
+        {
+            (horizontalAngles, candelas) = MirrorHorizontal([0], candelas, 45);
+        }
+
+        if (horizontalAngles[0] == 0 && horizontalAngles[^1] == 90 && candelas.GetLength(0) >= horizontalAngles.Length)
+        {
+            (horizontalAngles, candelas) = MirrorHorizontal(horizontalAngles, candelas, 90);
+        }
+
+        if (horizontalAngles[0] == 0 && horizontalAngles[^1] == 180 && candelas.GetLength(0) >= horizontalAngles.Length)
+        {
+            (horizontalAngles, candelas) = MirrorHorizontal(horizontalAngles, candelas, 180);
+        }
+
         for (var i = 0; i < verticalAngles.Length - 1; i++)
         {
             var v1 = verticalAngles[i];
@@ -278,8 +297,8 @@ public partial class LcsBugPlot : UserControl, INotifyPropertyChanged
                 double dpsi;
 
                 // The last horizontal angle wraps around to the first. For 0..350 in steps of 10,
-                // the step is (0 - 350) normalized, which is 10. With only one horizontal angle
-                // the step is 0, so nothing is added.
+                // the step is (0 - 350) normalized, which is 10. A set ending at 360 gives a step
+                // of 0, so nothing is added.
                 if (hIndex == horizontalAngles.Length - 1)
                 {
                     dpsi = NormalizeHorizontal(horizontalAngles[0] - h1);
@@ -370,6 +389,30 @@ public partial class LcsBugPlot : UserControl, INotifyPropertyChanged
         MaxPercent = results.Max(z => z.Percent);
         TrappedLumens = Math.Round(trapped, 1);
         TrappedPercent = total > 0 ? Math.Round(trapped / total * 100.0, 1) : 0;
+    }
+
+    /// <summary>
+    /// Appends the angles mirrored about the given plane, each with the candela column of the
+    /// angle it mirrors. An angle on the plane is kept once: 0, 45, 90 about 90 gives 0, 45, 90,
+    /// 135, 180, and 0 about 45 gives 0, 90.
+    /// </summary>
+    private static (float[] angles, double[,] candelas) MirrorHorizontal(float[] angles, double[,] candelas, float plane)
+    {
+        var count = angles.Length;
+        var total = angles[count - 1] == plane ? count * 2 - 1 : count * 2;
+        var mirroredAngles = new float[total];
+        var mirroredCandelas = new double[total, candelas.GetLength(1)];
+        for (var h = 0; h < total; h++)
+        {
+            var source = h < count ? h : total - 1 - h;
+            mirroredAngles[h] = h < count ? angles[h] : 2 * plane - angles[source];
+            for (var v = 0; v < candelas.GetLength(1); v++)
+            {
+                mirroredCandelas[h, v] = candelas[source, v];
+            }
+        }
+
+        return (mirroredAngles, mirroredCandelas);
     }
 
     private void OnSizeChanged(object sender, SizeChangedEventArgs e) => UpdatePlot();
