@@ -84,6 +84,9 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
                         // Records that the carried box is already on the view so activation and
                         // the post-activation re-apply skip it instead of writing it twice.
                         loadCarryBoundsAppliedBeforeActivation = true;
+                        // The working view that now holds the box is the one activated below; when it
+                        // is the retired id, activation keeps it and it is not queued for deletion.
+                        loadPendingActivateId = _workingViewId;
                         _diagnostics.FirstWorkingViewActivationTarget = $"id {_workingViewId} native-load-carried-bounds";
                     }
                 }
