@@ -127,10 +127,11 @@ namespace UI.VisualLighting.Features.Project.ViewModels
                                     "refreshing=true");
                             }
 
-                            // Snapshot modes are applied only on a fresh load. On a cache restore
-                            // the cache already supplied them, and on a refresh the snapshot is
-                            // kept but not applied.
-                            if (!RestoringFromCache && HasSavedState)
+                            // Snapshot modes (or, without a snapshot, the saved view visibility read
+                            // above) are applied only on a cache restore, after the cache's modes. On
+                            // a refresh that does not restore from the cache the snapshot is kept but
+                            // not applied.
+                            if (RestoringFromCache && HasSavedState)
                             {
                                 var restoreStep = UI.VisualLighting.Helpers.CategoryTreeBootstrapLogger.BeginStep(
                                     _logger,
