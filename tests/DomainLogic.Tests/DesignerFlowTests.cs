@@ -3,6 +3,7 @@ using DomainData.DrawingEntity;
 using DomainData.Entity.Products;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
+using DomainLogic.ObjectSnap;
 using DomainLogic.Services;
 
 namespace DomainLogic.Tests;
@@ -280,5 +281,76 @@ public class DesignerFlowTests
         if (d.Ended.Count == 0) d.Drawing.StepCompleted();
         Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
         Assert.Equal(product.Id, Assert.IsType<ProductInsert>(Assert.Single(d.All<Arrangement>()).Source).ProductDefinitionId);
+    }
+    // A 20 x 20 floor face at z = 0, facing up, in the designer's drawing.
+    static Mesh Floor(Designer d)
+    {
+        var floor = new Mesh(d.Drawing.DrawingId)
+        {
+            Vertices = [new(0, 0, 0), new(20, 0, 0), new(20, 20, 0), new(0, 20, 0)],
+            Normals = [new(0, 0, 1)],
+            Indices = [0, 1, 2, 0, 2, 3],
+        };
+        var change = new EntityChange();
+        change.TrackAdded(floor);
+        d.Project.CommitChange(change);
+        return floor;
+    }
+
+    static RawPickData OnFloor(Mesh floor, double x, double y) =>
+        new(new XYZ(x, y, 0), new XYZ(x, y, 100), new XYZ(0, 0, -1), [floor.Id], 100);
+
+    // The placed luminaire's symbol as drawn: its polygons keep their own, opaque colours.
+    static void AssertOpaque(ProductInsert placed)
+    {
+        var polygons = placed.BlockDefinition.Symbol.OfType<Polygon>().ToArray();
+        Assert.NotEmpty(polygons);
+        Assert.All(polygons, p => Assert.Equal(255, p.Color.A));
+    }
+
+    [Fact]
+    public async Task A_luminaire_placed_on_any_surface_after_its_preview_keeps_its_symbol_colours()
+    {
+        var d = new Designer();
+        var floor = Floor(d);
+
+        d.Drawing.StartCommand("placeluminaireonany");
+        Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
+        Assert.Contains(d.Drawing.GetCurrentPreview(OnFloor(floor, 5, 5)).Entities, e => e is BlockInsert);
+        d.Drawing.PointSelected(OnFloor(floor, 5, 5));
+        d.Drawing.CancelCommand();
+
+        AssertOpaque(Assert.Single(d.All<ProductInsert>()));
+    }
+
+    [Fact]
+    public async Task A_luminaire_placed_on_a_surface_after_its_preview_keeps_its_symbol_colours()
+    {
+        var d = new Designer();
+        var floor = Floor(d);
+
+        d.Drawing.StartCommand("placeluminaireonsurface");
+        Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
+        d.Select(floor.Id);
+        d.Drawing.StepCompleted();
+        Assert.Contains(d.Drawing.GetCurrentPreview(OnFloor(floor, 5, 5)).Entities, e => e is BlockInsert);
+        d.Drawing.PointSelected(OnFloor(floor, 5, 5));
+        d.Drawing.CancelCommand();
+
+        AssertOpaque(Assert.Single(d.All<ProductInsert>()));
+    }
+
+    [Fact]
+    public async Task A_luminaire_centered_after_its_preview_keeps_its_symbol_colours()
+    {
+        var d = new Designer();
+
+        d.Drawing.StartCommand("placeluminairecentered");
+        Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
+        d.Drawing.PointSelected(Designer.At(0, 0));
+        Assert.Contains(d.Drawing.GetCurrentPreview(Designer.At(10, 0)).Entities, e => e is BlockInsert);
+        d.Drawing.PointSelected(Designer.At(10, 0));
+
+        AssertOpaque(Assert.Single(d.All<ProductInsert>()));
     }
 }

@@ -200,15 +200,15 @@ namespace DomainLogic.DesignCommands
                     {
                         if (definition is not null && definition.Symbol is not null)
                         {
-                            var symbol = definition.Symbol.Symbol.ToArray();
+                            var symbol = (definition.Symbol.Duplicate() as BlockDefinition).Symbol.ToArray();
 
                             // Polygons are drawn at alpha 100 so the preview reads as translucent.
                             foreach (var s in symbol)
                             {
                                 if (s is Polygon pol)
                                 {
-                                    // These are the definition's own symbol entities, so the alpha
-                                    // change may also reach the stored symbol.
+                                    // These are copies of the definition's symbol entities, so the
+                                    // alpha change stays out of the stored symbol.
                                     pol.Color = Color.FromArgb(100, pol.Color);
                                 }
                             }

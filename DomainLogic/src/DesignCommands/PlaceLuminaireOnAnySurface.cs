@@ -112,9 +112,9 @@ namespace DomainLogic.DesignCommands
                 if (definition != null)
                 {
                     // The alpha of each polygon color is set to 100 to get the faded look. The
-                    // array holds the definition's own polygon objects, so those objects
-                    // themselves are recolored.
-                    var symbols = definition.Symbol.Symbol.ToArray();
+                    // array holds copies of the definition's symbol entities, so the definition
+                    // itself keeps its colors.
+                    var symbols = (definition.Symbol.Duplicate() as BlockDefinition).Symbol.ToArray();
                     foreach (var p in symbols)
                     {
                         if (p is Polygon polygon)

@@ -156,7 +156,7 @@ namespace DomainLogic.DesignCommands
 		{
 			if (definition is not null)
 			{
-				var tempEntities = definition.Symbol.Symbol.ToArray();
+				var tempEntities = (definition.Symbol.Duplicate() as BlockDefinition).Symbol.ToArray();
 				foreach (var entity in tempEntities)
 				{
 					// Polygons in the copied symbol get alpha 100 of 255, so the preview is drawn
