@@ -282,19 +282,19 @@ public class DesignerFlowTests
         Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
         Assert.Equal(product.Id, Assert.IsType<ProductInsert>(Assert.Single(d.All<Arrangement>()).Source).ProductDefinitionId);
     }
-    // A 20 x 20 floor face at z = 0, facing up, in the designer's drawing.
-    static Mesh Floor(Designer d)
+    // A 20 x 20 horizontal face at height z in the designer's drawing, facing up or down.
+    static Mesh Face(Designer d, double z = 0, bool up = true)
     {
-        var floor = new Mesh(d.Drawing.DrawingId)
+        var face = new Mesh(d.Drawing.DrawingId)
         {
-            Vertices = [new(0, 0, 0), new(20, 0, 0), new(20, 20, 0), new(0, 20, 0)],
-            Normals = [new(0, 0, 1)],
-            Indices = [0, 1, 2, 0, 2, 3],
+            Vertices = [new(0, 0, z), new(20, 0, z), new(20, 20, z), new(0, 20, z)],
+            Normals = [new(0, 0, up ? 1 : -1)],
+            Indices = up ? [0, 1, 2, 0, 2, 3] : [0, 2, 1, 0, 3, 2],
         };
         var change = new EntityChange();
-        change.TrackAdded(floor);
+        change.TrackAdded(face);
         d.Project.CommitChange(change);
-        return floor;
+        return face;
     }
 
     static RawPickData OnFloor(Mesh floor, double x, double y) =>
@@ -312,7 +312,7 @@ public class DesignerFlowTests
     public async Task A_luminaire_placed_on_any_surface_after_its_preview_keeps_its_symbol_colours()
     {
         var d = new Designer();
-        var floor = Floor(d);
+        var floor = Face(d);
 
         d.Drawing.StartCommand("placeluminaireonany");
         Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
@@ -327,7 +327,7 @@ public class DesignerFlowTests
     public async Task A_luminaire_placed_on_a_surface_after_its_preview_keeps_its_symbol_colours()
     {
         var d = new Designer();
-        var floor = Floor(d);
+        var floor = Face(d);
 
         d.Drawing.StartCommand("placeluminaireonsurface");
         Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
@@ -352,5 +352,27 @@ public class DesignerFlowTests
         d.Drawing.PointSelected(Designer.At(10, 0));
 
         AssertOpaque(Assert.Single(d.All<ProductInsert>()));
+    }
+
+    [Fact]
+    public void A_luminaire_low_in_a_room_is_suspended_to_the_ceiling_above_it()
+    {
+        // A room with its floor slab from -1 to 0 and its ceiling at 9; the luminaire stands at
+        // 0.5, nearer to the slab's underside than to the ceiling.
+        var d = new Designer();
+        Face(d, 0, up: true);
+        Face(d, -1, up: false);
+        Face(d, 9, up: false);
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var luminaire = new ProductInsert(d.Drawing.DrawingId) { Basepoint = new XYZ(5, 5, 0.5), BlockDefinition = product.Symbol, ProductDefinitionId = product.Id };
+        var change = new EntityChange();
+        change.TrackAdded(luminaire);
+        d.Project.CommitChange(change);
+
+        d.Select(luminaire.Id);
+        var suspended = d.Run("suspendtoceiling");
+
+        Assert.True(suspended.Success, suspended.Status);
+        Assert.Equal(9, Assert.Single(d.All<ProductInsert>()).Basepoint.Z, 6);
     }
 }

@@ -328,30 +328,25 @@ internal class SuspendToCeilingCmd : BaseDesignCmd
         if (crossings.Count == 0)
             return false;
 
-        // The Z axis in this search runs opposite to the usual sense: "above" keeps crossings with
-        // a lower Z than the luminaire, nearest first, and at an equal Z a ceiling-category mesh
-        // (priority 0) is taken before another mesh (priority 1).
+        // "above" keeps crossings with a higher Z than the luminaire and "below" those with a
+        // lower Z, each nearest first, and at an equal Z a ceiling-category mesh (priority 0) is
+        // taken before another mesh (priority 1).
         var above = crossings
-            .Where(c => c.Z < currentZ - 1e-5)
-            .OrderByDescending(c => c.Z)
+            .Where(c => c.Z > currentZ + 1e-5)
+            .OrderBy(c => c.Z)
             .ThenBy(c => c.Priority);
 
         var below = crossings
-            .Where(c => c.Z > currentZ + 1e-5)
-            .OrderBy(c => c.Z)
+            .Where(c => c.Z < currentZ - 1e-5)
+            .OrderByDescending(c => c.Z)
             .ThenBy(c => c.Priority);
 
         var aboveCeiling = FindExteriorCeiling(above);
         var belowCeiling = FindExteriorCeiling(below);
 
-        // When surfaces exist on both sides and are the same distance away, the "above" one wins
-        // because the comparison uses <=.
-        var targetSurface =
-            !aboveCeiling.HasValue ? belowCeiling :
-            !belowCeiling.HasValue ? aboveCeiling :
-            Math.Abs(aboveCeiling.Value - currentZ) <= Math.Abs(belowCeiling.Value - currentZ)
-                ? aboveCeiling
-                : belowCeiling;
+        // The ceiling above the luminaire is taken, and one below only when there is none above,
+        // so a luminaire low in a room does not drop below its own floor slab.
+        var targetSurface = aboveCeiling ?? belowCeiling;
 
         if (!targetSurface.HasValue)
             return false;
