@@ -375,4 +375,25 @@ public class DesignerFlowTests
         Assert.True(suspended.Success, suspended.Status);
         Assert.Equal(9, Assert.Single(d.All<ProductInsert>()).Basepoint.Z, 6);
     }
+
+    [Fact]
+    public void A_room_whose_outline_crosses_itself_is_not_reported_converted()
+    {
+        // An imported room 3 high whose floor outline crosses itself, which a user room cannot take.
+        var d = new Designer();
+        XYZ[] outline = [new(0, 0, 0), new(10, 10, 0), new(10, 0, 0), new(0, 10, 0), new(0, 0, 0)];
+        var room = new Region("Office", d.Drawing.DrawingId);
+        room.AddFace(new Mesh(d.Drawing.DrawingId) { Vertices = outline, Normals = [new(0, 0, -1)], EdgeSegments = [new Edge(outline)] });
+        room.AddFace(new Mesh(d.Drawing.DrawingId) { Vertices = [.. outline.Select(v => v + new XYZ(0, 0, 3))], Normals = [new(0, 0, 1)] });
+        var change = new EntityChange();
+        change.TrackAdded(room);
+        d.Project.CommitChange(change);
+
+        d.Select(room.Id);
+        var converted = d.Run("createroomexisting");
+
+        Assert.False(converted.Success, converted.Status);
+        Assert.Empty(d.All<UserRegion>());
+        Assert.Single(d.All<Region>());
+    }
 }

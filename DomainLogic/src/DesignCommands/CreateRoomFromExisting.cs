@@ -73,10 +73,15 @@ namespace DomainLogic.DesignCommands
                         }
                     }
                 }
-                catch {}
+                catch (Exception ex)
+                {
+                    // A room that cannot be converted ends the command without committing any.
+                    OnEnded(new DesignerCommandResult { Status = $"Error converting room: {ex.Message}", Success = false, Exception = ex });
+                    return;
+                }
             }
 
-            // The commit and the success result happen even when every room was skipped or threw.
+            // The commit and the success result happen even when every room was skipped.
             var results = project.CommitChange(change);
             OnEnded(new DesignerCommandResult { Status = "Room created", Success = true, Entities = results });
         }
