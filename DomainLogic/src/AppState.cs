@@ -544,10 +544,9 @@ namespace DomainLogic
             var criticalFailures = audits.Where(a => (AuditLevel)a.Severity == AuditLevel.ENGINE).ToList();
             if (criticalFailures.Count > 0)
             {
-                // An ENGINE-level audit sets EngineReady to true rather than false, so a critical
-                // audit failure is shown as an error while the engine stays usable for further
-                // commands.
-                EngineReady = true;
+                // An ENGINE-level audit is a failure of the engine itself, so readiness is cleared
+                // as on every other engine failure, until the engine reports ready again.
+                EngineReady = false;
                 foreach (var failure in criticalFailures)
                 {
                     drawingState?.EngineError(failure.Message ?? "Calculation error", "Engine Audits");

@@ -73,6 +73,19 @@ public class BridgeTests
         Assert.Equal(3, room.Height, 6);
     }
 
+    [Fact]
+    public async Task An_engine_failure_audit_leaves_the_engine_not_ready()
+    {
+        var d = new Designer();
+        d.App.ReceiveCommand(new PipeCommand(WarpCommand.READY, WarpComponent.Bridge, WarpComponent.VISUAL), EventArgs.Empty);
+        Assert.True(d.App.EngineReady);
+        List<WarpEngineAudit> audits = [new() { Severity = WarpEngineAuditSeverity.EXCEPTION, Message = "Engine fault" }];
+
+        await d.App.ReceiveDataAsync(audits, WarpPayloadType.AUDIT, WarpComponent.Engine);
+
+        Assert.False(d.App.EngineReady);
+    }
+
     internal sealed class Disposer(ServerPipeConnection server) : IDisposable
     {
         public ServerPipeConnection Server { get; } = server;
