@@ -3,6 +3,7 @@ using DomainData.DrawingEntity;
 using DomainData.Entity.Products;
 using DomainData.Project;
 using DomainLogic.DesignCommands.Properties;
+using DomainLogic.ObjectSnap;
 using DomainLogic.Services;
 
 namespace DomainLogic.Tests;
@@ -280,5 +281,119 @@ public class DesignerFlowTests
         if (d.Ended.Count == 0) d.Drawing.StepCompleted();
         Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
         Assert.Equal(product.Id, Assert.IsType<ProductInsert>(Assert.Single(d.All<Arrangement>()).Source).ProductDefinitionId);
+    }
+    // A 20 x 20 horizontal face at height z in the designer's drawing, facing up or down.
+    static Mesh Face(Designer d, double z = 0, bool up = true)
+    {
+        var face = new Mesh(d.Drawing.DrawingId)
+        {
+            Vertices = [new(0, 0, z), new(20, 0, z), new(20, 20, z), new(0, 20, z)],
+            Normals = [new(0, 0, up ? 1 : -1)],
+            Indices = up ? [0, 1, 2, 0, 2, 3] : [0, 2, 1, 0, 3, 2],
+        };
+        var change = new EntityChange();
+        change.TrackAdded(face);
+        d.Project.CommitChange(change);
+        return face;
+    }
+
+    static RawPickData OnFloor(Mesh floor, double x, double y) =>
+        new(new XYZ(x, y, 0), new XYZ(x, y, 100), new XYZ(0, 0, -1), [floor.Id], 100);
+
+    // The placed luminaire's symbol as drawn: its polygons keep their own, opaque colours.
+    static void AssertOpaque(ProductInsert placed)
+    {
+        var polygons = placed.BlockDefinition.Symbol.OfType<Polygon>().ToArray();
+        Assert.NotEmpty(polygons);
+        Assert.All(polygons, p => Assert.Equal(255, p.Color.A));
+    }
+
+    [Fact]
+    public async Task A_luminaire_placed_on_any_surface_after_its_preview_keeps_its_symbol_colours()
+    {
+        var d = new Designer();
+        var floor = Face(d);
+
+        d.Drawing.StartCommand("placeluminaireonany");
+        Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
+        Assert.Contains(d.Drawing.GetCurrentPreview(OnFloor(floor, 5, 5)).Entities, e => e is BlockInsert);
+        d.Drawing.PointSelected(OnFloor(floor, 5, 5));
+        d.Drawing.CancelCommand();
+
+        AssertOpaque(Assert.Single(d.All<ProductInsert>()));
+    }
+
+    [Fact]
+    public async Task A_luminaire_placed_on_a_surface_after_its_preview_keeps_its_symbol_colours()
+    {
+        var d = new Designer();
+        var floor = Face(d);
+
+        d.Drawing.StartCommand("placeluminaireonsurface");
+        Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
+        d.Select(floor.Id);
+        d.Drawing.StepCompleted();
+        Assert.Contains(d.Drawing.GetCurrentPreview(OnFloor(floor, 5, 5)).Entities, e => e is BlockInsert);
+        d.Drawing.PointSelected(OnFloor(floor, 5, 5));
+        d.Drawing.CancelCommand();
+
+        AssertOpaque(Assert.Single(d.All<ProductInsert>()));
+    }
+
+    [Fact]
+    public async Task A_luminaire_centered_after_its_preview_keeps_its_symbol_colours()
+    {
+        var d = new Designer();
+
+        d.Drawing.StartCommand("placeluminairecentered");
+        Assert.True(await d.Drawing.FileSelected(d.WriteIes()));
+        d.Drawing.PointSelected(Designer.At(0, 0));
+        Assert.Contains(d.Drawing.GetCurrentPreview(Designer.At(10, 0)).Entities, e => e is BlockInsert);
+        d.Drawing.PointSelected(Designer.At(10, 0));
+
+        AssertOpaque(Assert.Single(d.All<ProductInsert>()));
+    }
+
+    [Fact]
+    public void A_luminaire_low_in_a_room_is_suspended_to_the_ceiling_above_it()
+    {
+        // A room with its floor slab from -1 to 0 and its ceiling at 9; the luminaire stands at
+        // 0.5, nearer to the slab's underside than to the ceiling.
+        var d = new Designer();
+        Face(d, 0, up: true);
+        Face(d, -1, up: false);
+        Face(d, 9, up: false);
+        var product = d.Drawing.AddProduct(new ProductFiles(d.WriteIes()));
+        var luminaire = new ProductInsert(d.Drawing.DrawingId) { Basepoint = new XYZ(5, 5, 0.5), BlockDefinition = product.Symbol, ProductDefinitionId = product.Id };
+        var change = new EntityChange();
+        change.TrackAdded(luminaire);
+        d.Project.CommitChange(change);
+
+        d.Select(luminaire.Id);
+        var suspended = d.Run("suspendtoceiling");
+
+        Assert.True(suspended.Success, suspended.Status);
+        Assert.Equal(9, Assert.Single(d.All<ProductInsert>()).Basepoint.Z, 6);
+    }
+
+    [Fact]
+    public void A_room_whose_outline_crosses_itself_is_not_reported_converted()
+    {
+        // An imported room 3 high whose floor outline crosses itself, which a user room cannot take.
+        var d = new Designer();
+        XYZ[] outline = [new(0, 0, 0), new(10, 10, 0), new(10, 0, 0), new(0, 10, 0), new(0, 0, 0)];
+        var room = new Region("Office", d.Drawing.DrawingId);
+        room.AddFace(new Mesh(d.Drawing.DrawingId) { Vertices = outline, Normals = [new(0, 0, -1)], EdgeSegments = [new Edge(outline)] });
+        room.AddFace(new Mesh(d.Drawing.DrawingId) { Vertices = [.. outline.Select(v => v + new XYZ(0, 0, 3))], Normals = [new(0, 0, 1)] });
+        var change = new EntityChange();
+        change.TrackAdded(room);
+        d.Project.CommitChange(change);
+
+        d.Select(room.Id);
+        var converted = d.Run("createroomexisting");
+
+        Assert.False(converted.Success, converted.Status);
+        Assert.Empty(d.All<UserRegion>());
+        Assert.Single(d.All<Region>());
     }
 }
