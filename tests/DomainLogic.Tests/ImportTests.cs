@@ -71,4 +71,19 @@ public class ImportTests
         Assert.Equal(2, back.All<DomainData.Entity.Products.BaseProductDefinition>().Length);
         Assert.Equal(4, back.Project.GetDrawingEntityType<ProductInsert>(back.Drawing.DrawingId).Count());
     }
+
+    [Fact]
+    public void An_engine_folder_without_its_input_file_fails_the_parse()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var parser = new DomainLogic.Parsers.EngineInputParser(new Progress<DomainData.Project.ProgressData>());
+            Assert.Throws<FileNotFoundException>(() => parser.ParseFile("EngineInput", folder, Guid.NewGuid()));
+        }
+        finally
+        {
+            Directory.Delete(folder);
+        }
+    }
 }

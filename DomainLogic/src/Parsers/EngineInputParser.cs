@@ -21,8 +21,8 @@ namespace DomainLogic.Parsers
 
 
         /// <summary>
-        /// Turns each engine surface into a Surface entity; any failure returns whatever was
-        /// tracked so far, with no error raised.
+        /// Turns each engine surface into a Surface entity; a failure to load or read the
+        /// working folder is thrown on to the caller, so no partial change passes as an import.
         /// </summary>
         public EntityChange ParseFile(string sourceIdentifier, string filename, Guid drawingId)
         {
@@ -69,7 +69,7 @@ namespace DomainLogic.Parsers
             }
             catch
             {
-                return entityChange;
+                throw;
             }
 
             return entityChange;
