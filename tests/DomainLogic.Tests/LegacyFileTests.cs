@@ -87,6 +87,13 @@ public class LegacyFileTests
     }
 
     [Fact]
+    public void A_plain_section_saved_with_a_byte_order_mark_decodes_without_the_mark()
+    {
+        var text = "Solid\r\nName\r\n\"Room 1\"\r\nEnd Solid\r\n";
+        Assert.Equal(text, VslTextSectionDecoder.Decode(new MemoryStream([.. Encoding.UTF8.GetPreamble(), .. Encoding.ASCII.GetBytes(text)])));
+    }
+
+    [Fact]
     public void A_file_without_the_signature_is_refused()
     {
         var path = Path.GetTempFileName();

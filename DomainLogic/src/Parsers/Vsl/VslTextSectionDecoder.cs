@@ -60,7 +60,9 @@ internal static class VslTextSectionDecoder
 
     private static string DecodePlainText(byte[] bytes)
     {
-        string text = Encoding.UTF8.GetString(bytes);
+        // GetString keeps a UTF-8 byte order mark as a leading U+FEFF, which Trim does not
+        // remove, so it is dropped here as the zipped branch's reader drops it.
+        string text = Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF');
         // A NUL character suggests the bytes are not UTF-8 text, so they are reread as ASCII,
         // which turns every non-ASCII byte into '?'.
         return text.Contains('\0') ? Encoding.ASCII.GetString(bytes) : text;
