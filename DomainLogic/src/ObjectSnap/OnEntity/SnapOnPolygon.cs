@@ -2,6 +2,7 @@ using DomainData.DrawingEntity;
 using DomainData.GeometryMath;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DomainLogic.ObjectSnap.OnEntity
 {
@@ -11,9 +12,10 @@ namespace DomainLogic.ObjectSnap.OnEntity
         {
             if (ent is not Polygon polygon) return null;
 
-            // Any vertex or edge snap wins over surface snapping.
+            // Any vertex or edge snap wins over surface snapping. The vertex chain is open, so
+            // the first vertex is repeated at the end to test the polygon's closing edge too.
             PickPointData vertexSnap = SnapOnVertexArray.GetSnap(
-                point, pickOrigin, pickDirection, polygon.Id, polygon.Vertices,
+                point, pickOrigin, pickDirection, polygon.Id, [.. polygon.Vertices, .. polygon.Vertices.Take(1)],
                 datas, points, settings);
             if (vertexSnap != null) return vertexSnap;
 
