@@ -27,4 +27,22 @@ public class SnapOnEntityTests
         Assert.Equal(PickPointType.MIDDLE, snap.PointType);
         Assert.Equal(new XYZ(0, 2, 0), snap.Point);
     }
+
+    [Fact]
+    public void A_moved_insert_meets_the_lines_and_the_drawn_point_around_it()
+    {
+        // A 2 by 2 square symbol about its own origin, placed at (10, 20).
+        var insert = new BlockInsert(Guid.NewGuid()) { Basepoint = new XYZ(10, 20, 0) };
+        insert.BlockDefinition.AddToSymbol(new Polygon([new(-1, -1, 0), new(1, -1, 0), new(1, 1, 0), new(-1, 1, 0)]));
+        var line = new Polyline3([new XYZ(10, 20.5, 0), new XYZ(10, 25, 0)], Guid.NewGuid());
+
+        // The line crosses the symbol's top edge at (10, 21).
+        var crossing = Pick(new SnapOnBlockInsert(), insert, 10, 21, [insert, line], [], new SnapSettings(false) { Intersection = true });
+        Assert.Equal(PickPointType.INTERSECTION, crossing.PointType);
+        Assert.Equal(new XYZ(10, 21, 0), crossing.Point);
+
+        // From the last drawn point (12, 20.5), the foot on the symbol's right edge is (11, 20.5).
+        var foot = Pick(new SnapOnBlockInsert(), insert, 11, 20.5, [insert], [new XYZ(12, 20.5, 0)], new SnapSettings(false) { Perpendicular = true });
+        Assert.Equal(new XYZ(11, 20.5, 0), foot.Point);
+    }
 }

@@ -68,6 +68,7 @@ namespace DomainLogic.ObjectSnap
 
                     m = calcInsert.OrientationMatrix;
                     var localPoint = m.TransformLocationToLocal(point, calcInsert.Basepoint);
+                    var (localDatas, localPoints) = ToLocal(datas, points, m, calcInsert.Basepoint);
 
                                         // Query polygons and meshes independently, accept the first “good enough”
                     // hit, then transform back into world coordinates.
@@ -77,16 +78,15 @@ namespace DomainLogic.ObjectSnap
                         // skipped silently.
                         if (symbol is Polygon symbolPoly)
                         {
-                            // The kernels still receive world-space datas and points while the
-                            // pick values are local, so intersection and perpendicular tests mix
-                            // spaces inside a block.
+                            // The other entities and the drawn points go in local too, so
+                            // intersection and perpendicular tests stay in one space.
                             var polySnap = snapOnPolygon.GetSnapOnEntity(
                                 localPoint,
                                 localOrigin,
                                 localDirection,
                                 symbolPoly,
-                                datas,
-                                points,
+                                localDatas,
+                                localPoints,
                                 settings);
 
                             // The first symbol whose match lies within the aperture is returned,
@@ -111,8 +111,8 @@ namespace DomainLogic.ObjectSnap
                                 localOrigin,
                                 localDirection,
                                 symbolMesh,
-                                datas,
-                                points,
+                                localDatas,
+                                localPoints,
                                 settings);
 
                             // Same acceptance rule as polygons: the first mesh within the aperture
@@ -146,6 +146,7 @@ namespace DomainLogic.ObjectSnap
 
                     m = blockInsert.OrientationMatrix;
                     var localPoint = m.TransformLocationToLocal(point, blockInsert.Basepoint);
+                    var (localDatas, localPoints) = ToLocal(datas, points, m, blockInsert.Basepoint);
 
                     foreach (var symbol in blockDefinition.Symbol)
                     {
@@ -161,8 +162,8 @@ namespace DomainLogic.ObjectSnap
                             localOrigin,
                             localDirection,
                             symbolMesh,
-                            datas,
-                            points,
+                            localDatas,
+                            localPoints,
                             settings);
 
                         // Results outside the aperture are dropped, and the next mesh is tried.
@@ -183,6 +184,19 @@ namespace DomainLogic.ObjectSnap
             // Also reached for entities that are neither insert type, and for plain inserts when
             // end point snapping is off.
             return null;
+        }
+
+        /// <summary>
+        /// The other polylines and the drawn points in the insert's local frame, so the symbol's
+        /// intersection and perpendicular tests compare them with the local pick values.
+        /// </summary>
+        private static (List<IDrawingEntity> Datas, List<XYZ> Points) ToLocal(List<IDrawingEntity> datas, List<XYZ> points, OrientationMatrix m, XYZ basePoint)
+        {
+            XYZ Local(XYZ p) => m.TransformLocationToLocal(p, basePoint);
+            var localDatas = datas.Select(IDrawingEntity (data) => data is Polyline3 polyline
+                ? new Polyline3 { Id = polyline.Id, Vertices = polyline.Vertices.Select(Local).ToArray() }
+                : data).ToList();
+            return (localDatas, points.Select(Local).ToList());
         }
     }
 }

@@ -34,12 +34,13 @@ namespace DomainLogic.ObjectSnap.OnEntity
                     XYZ pickOrigin_ = transform.TransformLocationToLocal(pickOrigin, productInsert.Basepoint);
                     XYZ pickDirection_ = transform.TransformDirectionToLocal(pickDirection);
                     XYZ localPoint = transform.TransformLocationToLocal(point, productInsert.Basepoint);
+                    var (localDatas, localPoints) = ToLocal(datas, points, transform, productInsert.Basepoint);
 
                     foreach (var basePoly in productInsert.BlockDefinition.Symbol)
                     {
                         if (basePoly is Polygon polygon)
                         {
-                            var snapResult = snapOnPolygon.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, polygon, datas, points, settings);
+                            var snapResult = snapOnPolygon.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, polygon, localDatas, localPoints, settings);
                             // Only a match inside the aperture is accepted; the first symbol entry
                             // that qualifies wins, not the nearest one.
                             if (snapResult != null && Math.Abs(snapResult.MatchDistance) < settings.Aperture)
@@ -52,7 +53,7 @@ namespace DomainLogic.ObjectSnap.OnEntity
                         }
                         else if (basePoly is Mesh mesh)
                         {
-                            var snapResult = snapOnMesh.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, mesh, datas, points, settings);
+                            var snapResult = snapOnMesh.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, mesh, localDatas, localPoints, settings);
                             if (snapResult != null && Math.Abs(snapResult.MatchDistance) < settings.Aperture)
                             {
                                 var worldPoint = transform.TransformLocalLocationToWorld(snapResult.Point, productInsert.Basepoint);
@@ -74,6 +75,7 @@ namespace DomainLogic.ObjectSnap.OnEntity
                         XYZ pickOrigin_ = transform.TransformLocationToLocal(pickOrigin, blockInsert.Basepoint);
                         XYZ pickDirection_ = transform.TransformDirectionToLocal(pickDirection);
                         XYZ localPoint = transform.TransformLocationToLocal(point, blockInsert.Basepoint);
+                        var (localDatas, localPoints) = ToLocal(datas, points, transform, blockInsert.Basepoint);
 
                         PickPointData? edgeResult = null;
                         if (settings.EndPoint || settings.MidPoint || settings.Perpendicular || settings.Intersection || settings.OnEdge)
@@ -83,11 +85,11 @@ namespace DomainLogic.ObjectSnap.OnEntity
                                 PickPointData? snapResult = null;
                                 if (basePoly is Mesh mesh)
                                 {
-                                    snapResult = snapOnMesh.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, mesh, datas, points, settings);
+                                    snapResult = snapOnMesh.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, mesh, localDatas, localPoints, settings);
                                 }
                                 else if (basePoly is Polygon polygon)
                                 {
-                                    snapResult = snapOnPolygon.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, polygon, datas, points, settings);
+                                    snapResult = snapOnPolygon.GetSnapOnEntity(localPoint, pickOrigin_, pickDirection_, polygon, localDatas, localPoints, settings);
                                 }
 
                                 // Surface hits are skipped here and collected separately below, so
@@ -167,6 +169,22 @@ namespace DomainLogic.ObjectSnap.OnEntity
 
             
         }
+        /// <summary>
+        /// The other entities' lines and the drawn points in the insert's local frame, so the
+        /// symbol's intersection and perpendicular tests compare them with the local pick.
+        /// </summary>
+        static (IList<IDrawingEntity> datas, List<XYZ> points) ToLocal(IList<IDrawingEntity> datas, List<XYZ> points, OrientationMatrix transform, XYZ basepoint)
+        {
+            XYZ Local(XYZ p) => transform.TransformLocationToLocal(p, basepoint);
+            var localDatas = datas.Select(IDrawingEntity (data) => data switch
+            {
+                Polyline3 polyline => new Polyline3 { Id = polyline.Id, Vertices = polyline.Vertices.Select(Local).ToArray() },
+                Mesh mesh when mesh.EdgeSegments != null => new Mesh(mesh.Id, mesh.DrawingId) { EdgeSegments = mesh.EdgeSegments.Select(edge => new Edge(edge.Vertices.Select(Local).ToArray())).ToList() },
+                _ => data,
+            }).ToList();
+            return (localDatas, points.Select(Local).ToList());
+        }
+
         /// <summary>
         /// Returns the nearest triangle hit, preferring hits along the ray over hits behind its
         /// origin; trailing indices that do
