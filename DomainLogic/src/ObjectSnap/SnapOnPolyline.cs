@@ -13,8 +13,8 @@ namespace DomainLogic.ObjectSnap
         {
             if (ent is Polyline3 polyline)
             {
-                // Like polygons, the vertex array wraps, so the last-to-first segment is also
-                // tested on open polylines.
+                // The vertex array is an open chain, so no segment joins the last vertex to the
+                // first.
                 return SnapOnVertexArray.GetSnap(point, pickOrigin, pickDirection, polyline.Id, polyline.Vertices, datas, points, settings);
             }
 

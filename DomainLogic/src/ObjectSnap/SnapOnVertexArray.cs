@@ -65,8 +65,8 @@ namespace DomainLogic.ObjectSnap
             XYZ runningResult = default;
             bool found = false;
 
-            // The segment from each vertex i goes to (i + 1) modulo the length, so the array is
-            // treated as closed.
+            // The segment from each vertex i goes to vertex i + 1; the last vertex starts none, so
+            // the array is an open chain, and a closed outline repeats its first vertex at the end.
             for (int i = 0; i < vertices.Length; i++)
             {
                 if (settings.EndPoint)
@@ -82,6 +82,11 @@ namespace DomainLogic.ObjectSnap
                         runningResult = vertices[i];
                         found = true;
                     }
+                }
+
+                if (i == vertices.Length - 1)
+                {
+                    continue;
                 }
 
                 if (settings.MidPoint)
@@ -196,11 +201,11 @@ namespace DomainLogic.ObjectSnap
                 {
                     // snap on intersections
                     var intersectableEnts = datas.OfType<Polyline3>();
-                    // Only Polyline3 entities in datas are tested, each treated as closed through
-                    // the same wraparound.
+                    // Only Polyline3 entities in datas are tested, each as an open chain like the
+                    // array.
                     foreach (var e in intersectableEnts)
                     {
-                        for (int j = 0; j < e.Vertices.Length; j++)
+                        for (int j = 0; j < e.Vertices.Length - 1; j++)
                         {
                             if (!ThreeD.DoSegmentsIntersect(vertices[i], vertices[(i + 1) % vertices.Length], e.Vertices[j], e.Vertices[(j + 1) % e.Vertices.Length]))
                             {
