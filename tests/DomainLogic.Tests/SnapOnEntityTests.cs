@@ -29,6 +29,20 @@ public class SnapOnEntityTests
     }
 
     [Fact]
+    public void A_nearer_edge_or_crossing_wins_over_one_found_earlier()
+    {
+        // A 10 by 1 strip: its bottom edge comes first and lies within reach of a pick on its top edge.
+        var strip = new Polygon([new(0, 0, 0), new(10, 0, 0), new(10, 1, 0), new(0, 1, 0)]);
+        var line = new Polyline3([new XYZ(5, -1, 0), new XYZ(5, 2, 0)], Guid.NewGuid());
+
+        var edge = Pick(new SnapOnPolygon(), strip, 5, 1, [], [], new SnapSettings(false) { OnEdge = true });
+        Assert.Equal(new XYZ(5, 1, 0), edge.Point);
+
+        var crossing = Pick(new SnapOnPolygon(), strip, 5, 1, [line], [], new SnapSettings(false) { Intersection = true });
+        Assert.Equal(new XYZ(5, 1, 0), crossing.Point);
+    }
+
+    [Fact]
     public void A_moved_insert_meets_the_lines_and_the_drawn_point_around_it()
     {
         // A 2 by 2 square symbol about its own origin, placed at (10, 20).

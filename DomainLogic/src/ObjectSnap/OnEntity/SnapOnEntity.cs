@@ -128,8 +128,9 @@ namespace DomainLogic.ObjectSnap.OnEntity
                 if (settings.Intersection && i < vertices.Length - 1)
                 {
                     // Intersections and edge points are only tried while no end, middle or
-                    // perpendicular candidate has been found, giving those types precedence.
-                    if (pickPointType == PickPointType.ABS)
+                    // perpendicular candidate has been found, giving those types precedence; an
+                    // earlier candidate of the same kind only has to be beaten on distance.
+                    if (pickPointType is PickPointType.ABS or PickPointType.INTERSECTION)
                     {
                         foreach (var line in ptsLines)
                         {
@@ -159,7 +160,7 @@ namespace DomainLogic.ObjectSnap.OnEntity
                 }
                 if (settings.OnEdge && i < vertices.Length - 1)
                 {
-                    if (pickPointType == PickPointType.ABS)
+                    if (pickPointType is PickPointType.ABS or PickPointType.EDGE)
                     {
                         int v = (i + 1) % vertices.Length;
                         double d2 = ThreeD.DistanceFromRayToLine(pickOrigin, pickDirection, vertices[i], vertices[v], out XYZ ptOnLine);
