@@ -128,6 +128,26 @@ public class PhotomTests
     }
 
     [Fact]
+    public void Ldt_QuadSymmetricFileFillsEveryPlaneFromTheStoredQuarter()
+    {
+        // Isym 4: of the planes C0, C90, C180, C270 only C0 and C90 are stored.
+        var lines = new List<string>
+        {
+            "Test company", "1", "4", "4", "90", "3", "45",
+            "R-1", "Panel", "CAT-1", "panel.ldt", "08-Jun-2012 MF",
+            "600", "600", "80", "500", "500", "0", "0", "0", "0",
+            "10", "100", "1", "0", "1", "1", "LED", "3000", "4000K", "80", "25",
+        };
+        for (int i = 0; i < 10; i++) lines.Add("0.5");
+        lines.AddRange(new[] { "0", "90", "180", "270", "0", "45", "90", "100", "80", "10", "200", "150", "20" });
+        var data = new GenericPhotoData(Units.Meters, 0.1f);
+
+        Assert.True(data.ReadByteArray(Encoding.ASCII.GetBytes(string.Join("\n", lines) + "\n")));
+        Assert.Equal(100, data.Intensity(2, 0));
+        Assert.Equal(150, data.Intensity(3, 1));
+    }
+
+    [Fact]
     public void Ldt_DotDecimalsReadUnderCommaCulture()
     {
         var data = UnderGermanCulture(() => new GenericPhotoData(Ldt(lampSets: 1), Units.Meters, 0.1f));

@@ -598,25 +598,37 @@ namespace CYRINO.Photom.Photometry_Files
         /// structure.
         /// </summary>
         /// <remarks>This method expects the input file to follow the EULUMDAT format, with intensity
-        /// values beginning after the vertical angles section. The method reads all remaining lines up to the product
-        /// of the horizontal and vertical angle counts, applying the conversion factor specified in the file to each
+        /// values beginning after the vertical angles section. The method reads the lines of the C-planes that the
+        /// file's symmetry stores (all of them when it has none) times the vertical angle count, fills every C-plane
+        /// from the stored plane it mirrors, and applies the conversion factor specified in the file to each
         /// intensity value. Intensity values that cannot be parsed as valid numbers, or are not positive, are ignored.
         /// After calling this method, the intensity data can be accessed via the object's photoData property if the
         /// file was parsed successfully.</remarks>
         /// <param name="sr">The stream reader to access the EULUMDAT file.</param>
         private void FileReadIntensityData(StreamReader sr)
         {
-            // The table is read in C-plane-major order: all vertical angles of plane 0, then all
-            // of plane 1, and so on. With 24 planes and 37 vertical angles that is 888 lines, and
-            // entry (c, g) sits at line c * 37 + g of this block.
-            List<string> lines = FileReadInLines(sr, photoData.NumHorizAngles * photoData.NumVertAngles);
-            // Read all intensity values - should be NumHorizAngles × NumVertAngles
-            int lineIndex = 0;
-
-            // If the file ends early, lines is shorter than the product, and indexing past it
-            // throws; the read then reports failure.
-            for (int c = 0; c < photoData.NumHorizAngles; c++)
+            // The table is read in C-plane-major order: all vertical angles of stored plane 0, then
+            // all of stored plane 1, and so on. Only the planes the symmetry leaves distinct are
+            // stored (Mc2 - Mc1 + 1 of them): with 24 planes, no symmetry and 37 vertical angles
+            // that is 888 lines, and entry (s, g) sits at line s * 37 + g of this block.
+            int nc = photoData.NumHorizAngles;
+            int storedPlanes = iSymmetry switch
             {
+                ISymmetry.about_vertical => 1,
+                ISymmetry.bi_0_180_plane or ISymmetry.bi_90_270_plane => nc / 2 + 1,
+                ISymmetry.quad => nc / 4 + 1,
+                _ => nc
+            };
+            List<string> lines = FileReadInLines(sr, storedPlanes * photoData.NumVertAngles);
+
+            // If the file ends early, lines is shorter than the stored block, and indexing past it
+            // throws; the read then reports failure.
+            for (int c = 0; c < nc; c++)
+            {
+                // Line of the first vertical angle of the stored plane that plane c mirrors; every
+                // cell keeps its own line, stored or not, so a skipped value never shifts later
+                // values into the wrong cell.
+                int lineIndex = StoredPlaneIndex(c, nc) * photoData.NumVertAngles;
                 for (int g = 0; g < photoData.NumVertAngles; g++)
                 {
                     // Only positive values are stored
@@ -626,14 +638,38 @@ namespace CYRINO.Photom.Photometry_Files
                         dbIntensity = dbIntensity * this.conversionFactor;
                         photoData.Intensity(c, g, dbIntensity);
                     }
-                    // The counter advances for every cell, stored or not, so a skipped value never
-                    // shifts later values into the wrong cell.
                     lineIndex++;
                 }
             }
         }
 
         #region HELPER METHODS
+
+        /// <summary>
+        /// Index, in the stored block of the intensity table, of the plane that C-plane c (of nc
+        /// planes from C0) takes its values from under the file's symmetry
+        /// </summary>
+        private int StoredPlaneIndex(int c, int nc)
+        {
+            switch (iSymmetry)
+            {
+                case ISymmetry.about_vertical:
+                    return 0;
+                case ISymmetry.bi_0_180_plane:
+                    // C0 to C180 are stored; C(360 - x) = C(x)
+                    return Math.Min(c, nc - c);
+                case ISymmetry.bi_90_270_plane:
+                    // C270 through C0 to C90 are stored (Mc1 = 3 * Nc / 4 + 1); C(180 - x) = C(x)
+                    int s = (c + nc / 4) % nc;
+                    return s <= nc / 2 ? s : (nc + 3 * nc / 4 - c) % nc;
+                case ISymmetry.quad:
+                    // C0 to C90 are stored; mirrored about both planes
+                    int h = Math.Min(c, nc - c);
+                    return Math.Min(h, nc / 2 - h);
+                default:
+                    return c;
+            }
+        }
 
         /// <summary>
         /// Reads up to the given number of lines from the file
