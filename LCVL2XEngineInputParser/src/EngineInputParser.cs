@@ -25,15 +25,24 @@ namespace LC.VL2X.EngineInputParser
         /// <returns></returns>
         public static ProjectContainer LoadFromWorkingFolder(string workingFolderPath)
         {
-            return new ProjectContainer(new ProjectParser(workingFolderPath));
+            // The container reads every section in its constructor, so the files can be closed
+            // once it is built.
+            using (var projectParser = new ProjectParser(workingFolderPath))
+            {
+                return new ProjectContainer(projectParser);
+            }
         }
 
         /// <summary>
         /// Container class for all of the parsers.
         /// </summary>
-        private class ProjectParser : IProjectReader
+        private class ProjectParser : IProjectReader, IDisposable
         {
             private string _workingFolderPath;
+
+            private BinaryReader _engineInputReader;
+            private BinaryReader _luminaireDefinition2Reader;
+            private StreamReader _geometricDiscretizationReader;
 
             private SettingsParser _Settings;
             public IProjectSettingsReader Settings => _Settings;
@@ -62,13 +71,23 @@ namespace LC.VL2X.EngineInputParser
                 // daylighting, calc grids. Each InitializeReader and LoadNextEntity loop must run
                 // to completion in that sequence, or later fields are read from the wrong offset.
                 var engineInputFileStream = new FileStream(EngineInputUtilities.GetInputFilePath(_workingFolderPath, _InputFileName), FileMode.Open, FileAccess.Read);
-                var engineInputReader = new BinaryReader(engineInputFileStream);
+                var engineInputReader = _engineInputReader = new BinaryReader(engineInputFileStream);
 
 
                 // Luminaire definitions come from a separate file with its own reader, so their
                 // reading order is independent of the EngineInput.bin sequence.
-                var luminaireDefinition2FileStream = new FileStream(EngineInputUtilities.GetInputFilePath(_workingFolderPath, _LuminaireDefinition2FileName), FileMode.Open, FileAccess.Read);
-                var luminaireDefinition2Reader = new BinaryReader(luminaireDefinition2FileStream);
+                FileStream luminaireDefinition2FileStream;
+                try
+                {
+                    luminaireDefinition2FileStream = new FileStream(EngineInputUtilities.GetInputFilePath(_workingFolderPath, _LuminaireDefinition2FileName), FileMode.Open, FileAccess.Read);
+                }
+                catch
+                {
+                    // No parser is returned to close EngineInput.bin later.
+                    Dispose();
+                    throw;
+                }
+                var luminaireDefinition2Reader = _luminaireDefinition2Reader = new BinaryReader(luminaireDefinition2FileStream);
 
                 StreamReader geometricDiscretizationReader = null;
                 // The discretization file is optional. A null reader here is what tells
@@ -76,7 +95,7 @@ namespace LC.VL2X.EngineInputParser
                 if (File.Exists(EngineInputUtilities.GetInputFilePath(workingFolderPath, _GeometricDiscretizationFileName)))
                 {
                     var gdFileStream = new FileStream(EngineInputUtilities.GetInputFilePath(workingFolderPath, _GeometricDiscretizationFileName), FileMode.Open, FileAccess.Read);
-                    geometricDiscretizationReader = new StreamReader(gdFileStream, Encoding.ASCII);
+                    geometricDiscretizationReader = _geometricDiscretizationReader = new StreamReader(gdFileStream, Encoding.ASCII);
                 }
 
 
@@ -89,6 +108,16 @@ namespace LC.VL2X.EngineInputParser
                 _Luminaires = new LuminaireLocationsParser(engineInputReader);
                 _Daylighting = new DaylightingSettingsParser(engineInputReader);
                 _CalcGrids = new CalcGridsParser(engineInputReader);
+            }
+
+            /// <summary>
+            /// Closes the input files (each reader closes the stream under it).
+            /// </summary>
+            public void Dispose()
+            {
+                _engineInputReader?.Dispose();
+                _luminaireDefinition2Reader?.Dispose();
+                _geometricDiscretizationReader?.Dispose();
             }
         }
 

@@ -141,4 +141,22 @@ public class EngineInputParserTests
         Assert.Equal(3, project.Daylighting.CIESkyNumber);
         Assert.Equal(new Vector3(2, 1, 2.5f), project.CalcGrids.PointLocation[1]);
     }
+
+    [Fact]
+    public void LoadFromWorkingFolder_LeavesNoInputFileOpen()
+    {
+        var dir = WriteWorkingFolder(daylight: false, discretization: true);
+        static void OpenAlone(string path) => File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
+        EngineInputParser.LoadFromWorkingFolder(dir);
+        foreach (var name in new[] { "EngineInput.bin", "LuminaireDefinition2.bin", "GeometricDiscretization.txt" })
+        {
+            OpenAlone(Path.Combine(dir, name));
+        }
+
+        // The second file missing after the first was opened.
+        File.Delete(Path.Combine(dir, "LuminaireDefinition2.bin"));
+        Assert.Throws<FileNotFoundException>(() => EngineInputParser.LoadFromWorkingFolder(dir));
+        OpenAlone(Path.Combine(dir, "EngineInput.bin"));
+    }
 }
