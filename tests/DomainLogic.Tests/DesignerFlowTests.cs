@@ -282,6 +282,7 @@ public class DesignerFlowTests
         Assert.True(d.Ended[^1].Success, d.Ended[^1].Status);
         Assert.Equal(product.Id, Assert.IsType<ProductInsert>(Assert.Single(d.All<Arrangement>()).Source).ProductDefinitionId);
     }
+
     // A 20 x 20 horizontal face at height z in the designer's drawing, facing up or down.
     static Mesh Face(Designer d, double z = 0, bool up = true)
     {
