@@ -80,6 +80,23 @@ public class GeometryTests
     }
 
     [Fact]
+    public void PointTurnsAboutAnotherBasepoint()
+    {
+        var point = new Point(Guid.Empty) { Location = new XYZ(11, 0, 2) };
+
+        point.Rotate(new XYZ(10, 0, 0), 90);
+
+        Assert.Equal(new XYZ(10, 1, 2), point.Location);
+    }
+
+    [Fact]
+    public void SkewLinesDoNotMeet()
+    {
+        // One line along X at height 0, the other along Y at height 1: they pass one above the other.
+        Assert.False(ThreeD.LineLineIntersection(new(0, 0, 0), new(1, 0, 0), new(0, 0, 1), new(0, 1, 1), out _));
+    }
+
+    [Fact]
     public void TurnedGridLatticeTurnsAboutItsCentre()
     {
         // A 10 x 10 grid whose centre is at (5,5); turned 45 degrees, the centre point stays.

@@ -66,6 +66,20 @@ public class RuleTests
     }
 
     [Fact]
+    public void SwitchingToAnUncalculatedSceneDropsTheShownResults()
+    {
+        var grid = new CalcGrid([new(0, 0), new(4, 0), new(4, 4), new(0, 4)], Guid.Empty);
+        grid.SetActiveScene(Guid.NewGuid(), DomainData.Calc.Point.CalcValueType.TotalIlluminance);
+        grid.SetCalcPointValues(new float[grid.CalcPoints.Length]);
+        Assert.NotNull(grid.Results);
+
+        grid.SetActiveScene(Guid.NewGuid(), DomainData.Calc.Point.CalcValueType.TotalIlluminance);
+
+        Assert.Equal(CalcGrid.CalculationState.NotCalculated, grid.State);
+        Assert.Null(grid.Results);
+    }
+
+    [Fact]
     public void MetricPowerDensityIsPerSquareMetre()
     {
         Units.SetLengthUnit(Units.LengthUnit.Meters);

@@ -131,10 +131,12 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
         get => displayedScene;
         private set
         {
-            // Results are rebuilt for the new scene, but only if some were already shown. The
-            // per-scene state is not checked here.
+            // Results are dropped for a scene that is not calculated, and otherwise rebuilt for
+            // the new scene, but only if some were already shown.
             displayedScene = value;
-            if (Results != null)
+            if (State == CalculationState.NotCalculated)
+                Results = null;
+            else if (Results != null)
                 Results = new Result(this);
         }
     }

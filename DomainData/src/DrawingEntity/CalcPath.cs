@@ -83,7 +83,9 @@ public class CalcPath : BaseDrawingEntity, ICalcArea
         private set
         {
             _displayedScene = value;
-            if (Results != null)
+            if (State == CalcGrid.CalculationState.NotCalculated)
+                Results = null;
+            else if (Results != null)
                 Results = new Result(this);
         }
     }

@@ -75,10 +75,15 @@ namespace DomainData.DrawingEntity
         }
 
         /// <summary>
-        /// A point has no orientation, so rotation is ignored. Rotating about a basepoint other
-        /// than the point does not move it either.
+        /// A point has no orientation, so only its location turns, about the Z axis through the
+        /// basepoint; rotating about its own location leaves it in place.
         /// </summary>
-        public override void Rotate(XYZ basepoint, double angleInDegrees) { return; }
+        public override void Rotate(XYZ basepoint, double angleInDegrees)
+        {
+            var turned = GeometryMath.TwoD.RotatePointAroundOrigin(angleInDegrees, new XY(Location.X - basepoint.X, Location.Y - basepoint.Y));
+            Location = new XYZ(basepoint.X + turned.X, basepoint.Y + turned.Y, Location.Z);
+            _bounds = null;
+        }
 
         public override void ApplyTransform(Transform transform)
         {

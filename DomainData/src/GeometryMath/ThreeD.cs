@@ -178,8 +178,9 @@ public static class ThreeD
 			p3.Y + (t * v.Y),
 			p3.Z + (t * v.Z));
 
-		// For skew lines this is the midpoint of the two closest points and the result is still
-		// true. The caller cannot tell touching lines from passing ones.
+		// Skew lines, whose closest points lie apart, do not meet; for lines that do, this is the
+		// midpoint of the two closest points.
+		if ((seg1Point - seg2Point).Magnitude > epsilon) return false;
 		intersectionPoint = (seg1Point + seg2Point) / 2;
 
 		return true;

@@ -13,8 +13,9 @@ namespace DomainLogic.ObjectSnap
     /// <para>
     /// The pick query is transformed into the insert's local block-definition domain by its
     /// <see cref="OrientationMatrix"/>, then the same snapping kernels used for native geometry
-    /// (<see cref="SnapOnMesh"/>, <see cref="SnapOnPolygon"/>) are asked. The resulting snap point is
-    /// transformed back to world coordinates using <see cref="OrientationMatrix.TransformLocalLocationToWorld"/>.
+    /// (<see cref="SnapOnMesh"/>, <see cref="SnapOnPolygon"/>) are asked. The resulting snap point, with
+    /// its directions and aligned points, is transformed back to world coordinates using
+    /// <see cref="OrientationMatrix.TransformLocalLocationToWorld"/>.
     /// </para>
     /// </remarks>
     internal class SnapOnBlockInsert : ISnapOnEntity
@@ -94,14 +95,15 @@ namespace DomainLogic.ObjectSnap
                             if (polySnap != null && Math.Abs(polySnap.MatchDistance) < settings.Aperture)
                             {
                                 m = calcInsert.OrientationMatrix;
+                                var (directions, alignedPoints) = ToWorld(polySnap, m, calcInsert.Basepoint);
                                 // The result reports the insert's Id, not the symbol's, so
                                 // selection points at the placed product.
                                 return new PickPointData(
                                     m.TransformLocalLocationToWorld(polySnap.Point, calcInsert.Basepoint),
                                     polySnap.PointType,
                                     new List<Guid> { calcInsert.Id },
-                                    polySnap.Directions,
-                                    polySnap.AlignedPoints);
+                                    directions,
+                                    alignedPoints);
                             }
                         }
                         else if (symbol is Mesh symbolMesh)
@@ -120,12 +122,13 @@ namespace DomainLogic.ObjectSnap
                             if (meshSnap != null && Math.Abs(meshSnap.MatchDistance) < settings.Aperture)
                             {
                                 m = calcInsert.OrientationMatrix;
+                                var (directions, alignedPoints) = ToWorld(meshSnap, m, calcInsert.Basepoint);
                                 return new PickPointData(
                                     m.TransformLocalLocationToWorld(meshSnap.Point, calcInsert.Basepoint),
                                     meshSnap.PointType,
                                     new List<Guid> { calcInsert.Id },
-                                    meshSnap.Directions,
-                                    meshSnap.AlignedPoints);
+                                    directions,
+                                    alignedPoints);
                             }
                         }
                     }
@@ -170,12 +173,13 @@ namespace DomainLogic.ObjectSnap
                         if (meshSnap != null && Math.Abs(meshSnap.MatchDistance) < settings.Aperture)
                         {
                             m = blockInsert.OrientationMatrix;
+                            var (directions, alignedPoints) = ToWorld(meshSnap, m, blockInsert.Basepoint);
                             return new PickPointData(
                                 m.TransformLocalLocationToWorld(meshSnap.Point, blockInsert.Basepoint),
                                 meshSnap.PointType,
                                 new List<Guid> { blockInsert.Id },
-                                meshSnap.Directions,
-                                meshSnap.AlignedPoints);
+                                directions,
+                                alignedPoints);
                         }
                     }
                 }
@@ -198,5 +202,12 @@ namespace DomainLogic.ObjectSnap
                 : data).ToList();
             return (localDatas, points.Select(Local).ToList());
         }
+
+        /// <summary>
+        /// The symbol snap's directions and aligned points back in world space, as its point is.
+        /// </summary>
+        private static (List<XYZ> Directions, List<AlignmentPoint> AlignedPoints) ToWorld(PickPointData snap, OrientationMatrix m, XYZ basePoint)
+            => (snap.Directions.Select(d => OrientationMatrix.TransformLocalToWorld(d, m)).ToList(),
+                snap.AlignedPoints.Select(a => new AlignmentPoint(a.Points.Select(p => m.TransformLocalLocationToWorld(p, basePoint)).ToList())).ToList());
     }
 }

@@ -46,9 +46,10 @@ namespace DomainLogic.ObjectSnap.OnEntity
                             if (snapResult != null && Math.Abs(snapResult.MatchDistance) < settings.Aperture)
                             {
                                 var worldPoint = transform.TransformLocalLocationToWorld(snapResult.Point, productInsert.Basepoint);
+                                var (directions, alignedPoints) = ToWorld(snapResult, transform, productInsert.Basepoint);
                                 // The result carries the insert's id rather than the symbol
                                 // entity's id, so callers see the insert as the picked object.
-                                return new PickPointData(worldPoint, snapResult.PointType, [productInsert.Id], snapResult.Directions, snapResult.AlignedPoints);
+                                return new PickPointData(worldPoint, snapResult.PointType, [productInsert.Id], directions, alignedPoints);
                             }
                         }
                         else if (basePoly is Mesh mesh)
@@ -57,7 +58,8 @@ namespace DomainLogic.ObjectSnap.OnEntity
                             if (snapResult != null && Math.Abs(snapResult.MatchDistance) < settings.Aperture)
                             {
                                 var worldPoint = transform.TransformLocalLocationToWorld(snapResult.Point, productInsert.Basepoint);
-                                return new PickPointData(worldPoint, snapResult.PointType, [productInsert.Id], snapResult.Directions, snapResult.AlignedPoints);
+                                var (directions, alignedPoints) = ToWorld(snapResult, transform, productInsert.Basepoint);
+                                return new PickPointData(worldPoint, snapResult.PointType, [productInsert.Id], directions, alignedPoints);
                             }
                         }
                     }
@@ -98,7 +100,8 @@ namespace DomainLogic.ObjectSnap.OnEntity
                                 if (snapResult != null && snapResult.PointType != PickPointType.ON_SURFACE && Math.Abs(snapResult.MatchDistance) < settings.Aperture)
                                 {
                                     var worldPoint = transform.TransformLocalLocationToWorld(snapResult.Point, blockInsert.Basepoint);
-                                    edgeResult = new PickPointData(worldPoint, snapResult.PointType, [blockInsert.Id], snapResult.Directions, snapResult.AlignedPoints);
+                                    var (directions, alignedPoints) = ToWorld(snapResult, transform, blockInsert.Basepoint);
+                                    edgeResult = new PickPointData(worldPoint, snapResult.PointType, [blockInsert.Id], directions, alignedPoints);
                                     break;
                                 }
                             }
@@ -184,6 +187,13 @@ namespace DomainLogic.ObjectSnap.OnEntity
             }).ToList();
             return (localDatas, points.Select(Local).ToList());
         }
+
+        /// <summary>
+        /// The symbol snap's directions and aligned points back in world space, as its point is.
+        /// </summary>
+        static (List<XYZ> directions, List<AlignmentPoint> alignedPoints) ToWorld(PickPointData snap, OrientationMatrix transform, XYZ basepoint)
+            => (snap.Directions.Select(d => OrientationMatrix.TransformLocalToWorld(d, transform)).ToList(),
+                snap.AlignedPoints.Select(a => new AlignmentPoint(a.Points.Select(p => transform.TransformLocalLocationToWorld(p, basepoint)).ToList())).ToList());
 
         /// <summary>
         /// Returns the nearest triangle hit, preferring hits along the ray over hits behind its
