@@ -17,4 +17,16 @@ public class RoomElevationCandidateTests
 
         Assert.Equal(new[] { 10d }, floors);
     }
+
+    [Fact]
+    public void A_slab_over_the_room_gives_its_underside_as_the_ceiling_candidate()
+    {
+        // A room from Z 10 to 20 under a 1 ft slab (Z 20 to 21) that covers it in plan.
+        var room = new BoxExtent(0, 0, 10, 20, 20, 20);
+        var slabs = new[] { new SlabExtent(new BoxExtent(-1, -1, 20, 21, 21, 21), IsFloor: true) };
+
+        var ceilings = RoomElevationCandidateFinder.FindCeilingCandidates(slabs, in room);
+
+        Assert.Equal(new[] { 20d }, ceilings);
+    }
 }

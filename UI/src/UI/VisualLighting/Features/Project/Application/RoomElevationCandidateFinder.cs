@@ -106,11 +106,11 @@ internal static class RoomElevationCandidateFinder
                 continue;
 
             double bottomZ = box.MinZ;
-            // A slab wholly at or above the room top is measured from its underside, and any other
-            // slab from its top face.
+            // A slab wholly at or above the room top is measured from, and reported at, its
+            // underside, and any other slab at its top face.
             double referenceZ = bottomZ >= room.MaxZ ? bottomZ : box.MaxZ;
             double dist = Math.Abs(referenceZ - room.MaxZ);
-            candidates.Add((box.MaxZ, dist));
+            candidates.Add((referenceZ, dist));
         }
 
         return candidates

@@ -156,12 +156,16 @@ public sealed partial class ProjectViewModel : ObservableObject, IProjectImportN
             var visibleTypeIds = new HashSet<long>();
             var hiddenTypeIds = new HashSet<long>();
 
-            // Unlike SetFixtureSceneFilter, these sets are built inside the event from the rows as
-            // they are when it runs. They ignore the scene and photometry filters.
+            // Unlike SetFixtureSceneFilter, these sets are built inside the event from the rows and
+            // the scene selection as they are when it runs. They keep the scene and photometry filters.
+            bool hasSceneFilter = HasFixtureSceneFilter(false);
+            var selectedScenes = GetSelectedFixtureSceneNames(false);
             foreach (var item in FixtureItems)
             {
                 if (!item.FamilyTypeId.HasValue) continue;
-                if (item.IsVisible && !item.IsDemolished)
+                if (item.IsVisible && !item.IsDemolished
+                    && (!hasSceneFilter || item.SceneNames.Any(scene => selectedScenes.Contains(scene)))
+                    && (!HideGenericPhotometry || item.HasIesPhotometry))
                     visibleTypeIds.Add(item.FamilyTypeId.Value);
                 else
                     hiddenTypeIds.Add(item.FamilyTypeId.Value);
