@@ -213,13 +213,13 @@ namespace Turbolift
             else
                 writer.WriteLine($"2 [Full]");
 
-            // Units other than feet or meters are written by their enum value text.
+            // Units other than feet or meters are written as metric (2), as the binary writer does.
             if (metadata.Units == WarpUnits.FEET)
                 writer.WriteLine($"1 [Feet]");
             else if (metadata.Units == WarpUnits.METERS)
                 writer.WriteLine($"2 [Meters]");
             else
-                writer.WriteLine($"{metadata.Units} [Other Metric]");
+                writer.WriteLine($"2 [Other Metric]");
 
             if (metadata.DebugFlag == WarpDebugFlag.DEBUG)
                 writer.WriteLine($"1 [Debug]");

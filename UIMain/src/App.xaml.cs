@@ -356,10 +356,10 @@ public partial class App : PrismApplication
             // OnStartup → LoadFileAtStartupAsync and is not a CLI pipe handshake GUID.
             if (!cmdLines[1].StartsWith("/file:", StringComparison.OrdinalIgnoreCase))
             {
-                // positional[1] must parse as a GUID unless it starts with /file:. Any other value
-                // makes the Guid constructor throw a FormatException inside RegisterTypes.
-                var cliGuid = new Guid(cmdLines[1]);
-                appState.StartPipes(cliGuid);
+                // positional[1] is a pipe GUID unless it starts with /file:. Any other value starts
+                // no pipes.
+                if (Guid.TryParse(cmdLines[1], out var cliGuid))
+                    appState.StartPipes(cliGuid);
             }
         }
         //if the file has a "file" command line it will be read in from the App control in OnStartup.

@@ -94,15 +94,17 @@ public class EngineFileTests : IDisposable
         Assert.Equal(5, second.CalcPoints[1]!.Id);
     }
 
-    [Fact]
-    public void GeometryHeaderCodesMatchThePlainTextWriter()
+    [Theory]
+    [InlineData(WarpUnits.METERS)]
+    [InlineData(WarpUnits.OTHER)]
+    public void GeometryHeaderCodesMatchThePlainTextWriter(WarpUnits units)
     {
         var doc = new WarpRevitDocument();
 #pragma warning disable CS0618
         doc.Metadata.CalcMode = WarpCalcMode.DIRECT;
         doc.Metadata.DebugFlag = WarpDebugFlag.RELEASE;
 #pragma warning restore CS0618
-        doc.Metadata.Units = WarpUnits.METERS;
+        doc.Metadata.Units = units;
 
         ToEngineBinary.WriteRevitEngineInputBinFiles(doc, _dir);
         ToEnginePlainText.WriteRevitEngineInputTextFiles(doc, _dir);

@@ -73,6 +73,21 @@ public sealed class ExportViewModelTests(ExportViewModelTests.StartedAddin addin
     }
 
     [Fact]
+    public async Task A_launch_superseded_while_it_waits_on_cleanup_ends_quietly()
+    {
+        var viewModel = ReadyToLaunch();
+        viewModel.TearDownForWindowClose();      // its view restore waits for the host's next idle tick
+        var first = viewModel.LaunchAsync();
+        var second = viewModel.LaunchAsync();
+
+        await first;
+        for (int i = 0; i < 200 && !second.IsCompleted; i++, await Task.Delay(10))
+            Nice3point.Revit.Toolkit.Context.UiApplication.RaiseIdling();
+        await second;
+        Assert.NotEqual(VisualRevitAddin.Core.Visual.UIState.Initializing, viewModel.CurrentState);
+    }
+
+    [Fact]
     public void Guided_card_stands_in_for_the_preparation_section_until_the_walkthrough_is_done()
     {
         var viewModel = ReadyToLaunch();

@@ -191,6 +191,19 @@ public sealed class AddinTests : IDisposable
     }
 
     [Fact]
+    public void WarpImporter_MakesTheTypesFromAMetricInstallsTemplates()
+    {
+        var metric = Directory.CreateTempSubdirectory("metric-templates-").FullName;
+        foreach (var template in new[] { "Metric Generic Model.rft", "Metric Lighting Fixture.rft" })
+            File.WriteAllText(Path.Combine(metric, template), string.Empty);
+        host.Application.FamilyTemplatePath = metric;
+
+        ImportDesign();
+
+        Assert.All(sample.DesignerDocument.LuminaireDefinitions, d => Assert.IsType<FamilySymbol>(sample.Document.GetElement(new ElementId(d.ID))));
+    }
+
+    [Fact]
     public void ExtensibleStorage_KeepsTheDesignerDocumentOnlyWhenStoredInATransaction()
     {
         var projectInfo = sample.Document.ProjectInformation;

@@ -253,7 +253,7 @@ namespace Turbolift
 			{
 				writer.WriteLine( "2 [Meters]" );
 			}
-			else { writer.WriteLine( $"{metadata.Units} [Other Metric]" ); }
+			else { writer.WriteLine( "2 [Other Metric]" ); }
 
 			// Debug?
 			if( metadata.DebugFlag == WarpDebugFlag.DEBUG )

@@ -39,8 +39,9 @@ public static partial class Importer
 		string lightFixtureTemplatePath = Path.Combine(familyTemplateFolder, "Lighting Fixture.rft");
 		
 		// The template folder can hold the .rft files directly or under English-Imperial. Both
-		// templates must be found together, otherwise the next location is tried. The last
-		// fallback is not checked, so a missing template only shows up when LoadFamily is called.
+		// templates must be found together, otherwise the next location is tried. When the last
+		// fallback misses too, each template is resolved by name, the metric names included, and a
+		// template found nowhere throws there rather than when LoadFamily is called.
 		if (!File.Exists(genericModelTemplatePath) || !File.Exists(lightFixtureTemplatePath))
 		{
 			// Check the English-Imperial subfolder
@@ -54,6 +55,13 @@ public static partial class Importer
 				string parent = Path.Combine(Context.Application.FamilyTemplatePath, "..");
 				genericModelTemplatePath = Path.Combine(parent, "..", "English-Imperial", "Generic Model.rft");
 				lightFixtureTemplatePath = Path.Combine(parent, "..", "English-Imperial", "Lighting Fixture.rft");
+
+				// A metric installation has only the metric templates
+				if (!File.Exists(genericModelTemplatePath) || !File.Exists(lightFixtureTemplatePath))
+				{
+					genericModelTemplatePath = Warp.Import.ImportPrerequisites.ResolveGenericModelTemplate(_logger);
+					lightFixtureTemplatePath = Warp.Import.ImportPrerequisites.ResolveLightingFixtureTemplate(_logger);
+				}
 			}
 		}
 		

@@ -470,44 +470,44 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         CurrentState = VisualRevitAddin.Core.Visual.UIState.Reset;
         CurrentState = VisualRevitAddin.Core.Visual.UIState.Initializing;
 
-        // The init task is taken and cleared, so it is awaited at most once across calls.
-        var pageInit = _initTask;
-        _initTask = null;
-        if (pageInit is not null && !pageInit.IsCompleted)
-        {
-            var timeout = Task.Delay(LaunchPreparationWaitLimit, ct);
-            // Cancellation is checked first, so a superseded session exits by exception instead of
-            // forcing the sign-in state.
-            if (ReferenceEquals(await Task.WhenAny(pageInit, timeout), timeout))
-            {
-                ct.ThrowIfCancellationRequested();
-                await ForceInitializingToSignInAsync("page initialization timeout");
-                return;
-            }
-            await pageInit;
-
-            ct.ThrowIfCancellationRequested();
-        }
-
-        var cleanup = _sessionCoordinator.DrainCleanupAsync(ct);
-        var cleanupReady = await Task.WhenAny(cleanup, Task.Delay(LaunchPreparationWaitLimit, ct));
-        if (!ReferenceEquals(cleanupReady, cleanup))
-        {
-            ct.ThrowIfCancellationRequested();
-            await ForceInitializingToSignInAsync("cleanup timeout");
-            return;
-        }
-        await cleanup;
-
-        ct.ThrowIfCancellationRequested();
-
-        if (!await EnsureSelectedExportViewAsync(ct))
-        {
-            return;
-        }
-
         try
         {
+            // The init task is taken and cleared, so it is awaited at most once across calls.
+            var pageInit = _initTask;
+            _initTask = null;
+            if (pageInit is not null && !pageInit.IsCompleted)
+            {
+                var timeout = Task.Delay(LaunchPreparationWaitLimit, ct);
+                // Cancellation is checked first, so a superseded session exits by exception instead of
+                // forcing the sign-in state.
+                if (ReferenceEquals(await Task.WhenAny(pageInit, timeout), timeout))
+                {
+                    ct.ThrowIfCancellationRequested();
+                    await ForceInitializingToSignInAsync("page initialization timeout");
+                    return;
+                }
+                await pageInit;
+
+                ct.ThrowIfCancellationRequested();
+            }
+
+            var cleanup = _sessionCoordinator.DrainCleanupAsync(ct);
+            var cleanupReady = await Task.WhenAny(cleanup, Task.Delay(LaunchPreparationWaitLimit, ct));
+            if (!ReferenceEquals(cleanupReady, cleanup))
+            {
+                ct.ThrowIfCancellationRequested();
+                await ForceInitializingToSignInAsync("cleanup timeout");
+                return;
+            }
+            await cleanup;
+
+            ct.ThrowIfCancellationRequested();
+
+            if (!await EnsureSelectedExportViewAsync(ct))
+            {
+                return;
+            }
+
             ClearStaleBridgeManagerIfNeeded();
 
             // Polls every 500 ms until a bridge left from an earlier session exits; only

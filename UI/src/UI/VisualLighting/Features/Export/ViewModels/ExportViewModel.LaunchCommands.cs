@@ -74,47 +74,47 @@ public sealed partial class ExportViewModel : ObservableObject, IRequiresExterna
         CurrentState = UIState.Reset;
         CurrentState = UIState.Initializing;
 
-        // The init task is taken and cleared here, so only this launch awaits it and a later
-        // launch never waits on it again.
-        var pendingInit = _initTask;
-        _initTask = null;
-        if (pendingInit is not null && !pendingInit.IsCompleted)
-        {
-            var delayTask = Task.Delay(LaunchPreparationWaitLimit, ct);
-            // A cancelled session also completes the delay task, so the token is checked first;
-            // only a true timeout falls back to sign-in.
-            if (await Task.WhenAny(pendingInit, delayTask) == delayTask)
-            {
-                ct.ThrowIfCancellationRequested();
-                await ForceInitializingToSignInAsync("page initialization timeout");
-                return;
-            }
-            // Awaited again so an exception from initialization surfaces here instead of being
-            // lost inside WhenAny.
-            await pendingInit;
-            ct.ThrowIfCancellationRequested();
-        }
-
-        var cleanupTask = _sessionCoordinator.DrainCleanupAsync(ct);
-        if (await Task.WhenAny(cleanupTask, Task.Delay(LaunchPreparationWaitLimit, ct)) != cleanupTask)
-        {
-            ct.ThrowIfCancellationRequested();
-            await ForceInitializingToSignInAsync("cleanup timeout");
-            return;
-        }
-        // Same pattern as above: WhenAny only tells which task finished, and awaiting rethrows any
-        // cleanup fault.
-        await cleanupTask;
-        ct.ThrowIfCancellationRequested();
-
-        // A false result ends the launch with no extra state change here.
-        if (!await EnsureSelectedExportViewAsync(ct))
-        {
-            return;
-        }
-
         try
         {
+            // The init task is taken and cleared here, so only this launch awaits it and a later
+            // launch never waits on it again.
+            var pendingInit = _initTask;
+            _initTask = null;
+            if (pendingInit is not null && !pendingInit.IsCompleted)
+            {
+                var delayTask = Task.Delay(LaunchPreparationWaitLimit, ct);
+                // A cancelled session also completes the delay task, so the token is checked first;
+                // only a true timeout falls back to sign-in.
+                if (await Task.WhenAny(pendingInit, delayTask) == delayTask)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    await ForceInitializingToSignInAsync("page initialization timeout");
+                    return;
+                }
+                // Awaited again so an exception from initialization surfaces here instead of being
+                // lost inside WhenAny.
+                await pendingInit;
+                ct.ThrowIfCancellationRequested();
+            }
+
+            var cleanupTask = _sessionCoordinator.DrainCleanupAsync(ct);
+            if (await Task.WhenAny(cleanupTask, Task.Delay(LaunchPreparationWaitLimit, ct)) != cleanupTask)
+            {
+                ct.ThrowIfCancellationRequested();
+                await ForceInitializingToSignInAsync("cleanup timeout");
+                return;
+            }
+            // Same pattern as above: WhenAny only tells which task finished, and awaiting rethrows any
+            // cleanup fault.
+            await cleanupTask;
+            ct.ThrowIfCancellationRequested();
+
+            // A false result ends the launch with no extra state change here.
+            if (!await EnsureSelectedExportViewAsync(ct))
+            {
+                return;
+            }
+
             osd.ValidateInstallation();
 
             // Called again before creating the manager because the running-process check may leave
