@@ -4,8 +4,13 @@ using DomainData.Entity;
 using DomainData.Entity.RevitProperties;
 using DomainData.Project;
 using Infrastructure.IO;
+using Infrastructure.Migrations;
 using Infrastructure.Persistance;
+using Infrastructure.Persistance.Serialization;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using ProtoBuf.Meta;
 
 namespace Infrastructure.Tests;
 
@@ -149,6 +154,36 @@ public class ProjectStoreTests
         Assert.Contains("Drawings", tables);
         Assert.Contains("BlockDefinitions", tables);
         Assert.Contains("Materials", tables);
+    }
+
+    [Fact]
+    public void SerializeCalcPoints_CopiesTheStoredPointsIntoTheGridColumn()
+    {
+        var model = ProjectDataContext.DefineMetaInfo(RuntimeTypeModel.Create());
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "CREATE TABLE CalcGrids (Id TEXT PRIMARY KEY); INSERT INTO CalcGrids VALUES ('a'), ('b');"
+            + "CREATE TABLE CalcPoints (Id TEXT PRIMARY KEY, CalcGridId TEXT, Location BLOB NOT NULL, Value REAL NOT NULL);"
+            + "INSERT INTO CalcPoints VALUES ('p2', 'a', $l1, 5), ('p1', 'a', $l2, 6);";
+        command.Parameters.AddWithValue("$l1", ProtobufHelper<XYZ>.ToByteArray(new XYZ(1, 2, 3), model));
+        command.Parameters.AddWithValue("$l2", ProtobufHelper<XYZ>.ToByteArray(new XYZ(0, -4, 0), model));
+        command.ExecuteNonQuery();
+
+        using var context = new ProjectDataContext();
+        foreach (var sql in context.GetService<IMigrationsSqlGenerator>().Generate(new SerializeCalcPoints().UpOperations))
+        {
+            command.CommandText = sql.CommandText;
+            command.ExecuteNonQuery();
+        }
+
+        command.CommandText = "SELECT CalcPoints FROM CalcGrids ORDER BY Id";
+        using var reader = command.ExecuteReader();
+        Assert.True(reader.Read());
+        var points = ProtobufHelper<DomainData.Calc.Point[]>.ByteToObject((byte[])reader[0], model);
+        Assert.Equal([(1.0, 2.0), (0.0, -4.0)], points.Select(p => (p.Location.X, p.Location.Y)));
+        Assert.True(reader.Read());
+        Assert.Empty(ProtobufHelper<DomainData.Calc.Point[]>.ByteToObject((byte[])reader[0], model));
     }
 
     [Fact]

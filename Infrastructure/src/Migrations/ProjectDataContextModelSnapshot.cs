@@ -34,7 +34,7 @@ namespace Infrastructure.Migrations
                 .HasColumnType("BLOB");
 
             // Required blob that replaced the CalcPoints table. Grids migrated from before that
-            // step hold an empty array here.
+            // step without stored points hold an empty array here.
             b.Property<byte[]>("CalcPoints")
                 .IsRequired()
                 .HasColumnType("BLOB");

@@ -11,19 +11,27 @@ namespace Infrastructure.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Dropping the table deletes every stored point. Nothing copies them into the new
-            // column, so existing grids lose their points.
-            migrationBuilder.DropTable(
-                name: "CalcPoints");
-
             // Non-null with an empty array default, so grids that already exist get an empty blob
-            // that the reader must accept as "no points".
+            // (kept by those without stored points) that the reader must accept as "no points".
             migrationBuilder.AddColumn<byte[]>(
                 name: "CalcPoints",
                 table: "CalcGrids",
                 type: "BLOB",
                 nullable: false,
                 defaultValue: new byte[0]);
+
+            // Each grid's stored points, in the order they were stored, go into the new column as
+            // the packed point array: one field 1 per point, holding its location (the stored XYZ
+            // blob, whose Z the point's XY skips) as field 1. Both lengths stay under 128, so each
+            // is one byte. The stored values carry no scene, so they are not kept.
+            migrationBuilder.Sql(
+                @"UPDATE ""CalcGrids"" SET ""CalcPoints"" = CAST((
+                    SELECT group_concat(X'0A' || char(length(""Location"") + 2) || X'0A' || char(length(""Location"")) || ""Location"", '' ORDER BY rowid)
+                    FROM ""CalcPoints"" WHERE ""CalcGridId"" = ""CalcGrids"".""Id"") AS BLOB)
+                WHERE ""Id"" IN (SELECT ""CalcGridId"" FROM ""CalcPoints"");");
+
+            migrationBuilder.DropTable(
+                name: "CalcPoints");
         }
 
         /// <inheritdoc />
