@@ -522,10 +522,7 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
             {
                 CalcPoints[i].SetValue(guid, values[i]);
             }
-            if (guid == DisplayedScene)
-                State = CalculationState.Calculated;
-            else
-                _state[guid] = CalculationState.Calculated;
+            SetSceneState(CalculationState.Calculated);
             return;
         }
 
@@ -539,21 +536,25 @@ public class CalcGrid : PlanerPolygon, IHostInsert, ICalcArea
                 if (CalcPoints[i].Included)
                     CalcPoints[i].SetValue(guid, values[j++]);
             }
-            if (guid == DisplayedScene)
-                State = CalculationState.Calculated;
-            else
-                _state[guid] = CalculationState.Calculated;
+            SetSceneState(CalculationState.Calculated);
             return;
         }
 
         // When the length matches neither count, the scene is marked NotCalculated before the
         // throw. For the displayed scene, results are then cleared rather than left showing old
         // values.
-        if (guid == DisplayedScene)
-            State = CalculationState.NotCalculated;
-        else
-            _state[guid] = CalculationState.NotCalculated;
+        SetSceneState(CalculationState.NotCalculated);
         throw new ArgumentException("Values.Length must be the same as included or total grid calc points");
+
+        // The displayed scene's state goes through State, so its results follow it; another
+        // scene's state is only recorded.
+        void SetSceneState(CalculationState state)
+        {
+            if (guid == DisplayedScene)
+                State = state;
+            else
+                _state[guid] = state;
+        }
     }
 
     public void SetCalcPointState(XYZ[] values, bool included)
